@@ -1,0 +1,114 @@
+using Microsoft.AspNetCore.Antiforgery;
+using Microsoft.AspNetCore.Authentication.Cookies;
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.Data.Sqlite;
+using Microsoft.Win32.SafeHandles;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http.Json;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.AccessControl;
+using System.Security.Claims;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Principal;
+using System.Text;
+using System.Text.Encodings.Web;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using System.Threading.Channels;
+using System.Threading.RateLimiting;
+namespace CalbeNix.Node;
+sealed record RecoveryFile(string Name, long Bytes, string Sha256, bool ReadOnly);
+sealed record RecoveryManifest(int Schema, string Policy, string RecoveryId, NodeIdentity Identity, string BudgetDigest, RecoveryFile[] Files);
+sealed class RecoveryContent : IDisposable
+{
+    public RecoveryContent(RecoveryManifest manifest, byte[] key, Dictionary<string, byte[]> files) { Manifest = manifest; Key = key; Files = files; }
+    internal RecoveryManifest Manifest { get; }
+    internal byte[] Key { get; }
+    internal Dictionary<string, byte[]> Files { get; }
+    public void Dispose()
+    {
+        // Zeroes the key and every file buffer in place; the instance should not be used after
+        // disposal.
+        CryptographicOperations.ZeroMemory(Key);
+        foreach (var bytes in Files.Values) CryptographicOperations.ZeroMemory(bytes);
+    }
+}
+static class NodeRecoveryArchive
+{
+    internal const string Policy = "node-owner-controlled-move-v1";
+    internal const long MaximumDataBytes = 201326592;
+    internal const int MaximumFiles = 2048;
+    static readonly JsonSerializerOptions Options = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower, PropertyNameCaseInsensitive = false, UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow, MaxDepth = 10 };
+    internal static string Hash(ReadOnlySpan<byte> bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
+    internal static NodeFault Invalid() => new(422, "recovery_package_invalid", "恢复包、口令或身份绑定无效；没有覆盖原资料。", false, "修正请求后再试。", null);
+    /// <summary>
+    /// Only node.db or a flat name under objects/ is accepted: ASCII letters, digits, '-', '.',
+    /// '_', no "..", no trailing dot, at most 180 characters, so no entry can name a directory or
+    /// climb out of it.
+    /// </summary>
+    internal static bool Allowed(string name) => name == "node.db" || name.StartsWith("objects/", StringComparison.Ordinal) && name.Length <= 180 && name[8..].Length > 0 && name[8..].All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '.' or '_') && !name.EndsWith('.') && !name.Contains("..", StringComparison.Ordinal);
+    /// <summary>
+    /// The fixed ASCII prefix with a trailing NUL binds the signature to this manifest format, so a
+    /// signature made by the same key over other data does not verify here.
+    /// </summary>
+    static byte[] SignaturePayload(byte[] bytes) => Encoding.ASCII.GetBytes("PELNORO recovery manifest v1\0").Concat(bytes).ToArray();
+    internal static void CheckKey(NodeIdentity identity, byte[] key)
+    {
+        using var ecdsa = ECDsa.Create();
+        ecdsa.ImportPkcs8PrivateKey(key, out var read);
+        // The key must parse completely, be P-256, and export exactly the identity's public key
+        // PEM; the node and owner ids must be their prefix plus 32 lowercase hex digits.
+        if (read != key.Length || ecdsa.KeySize != 256 || ecdsa.ExportParameters(false).Curve.Oid.Value != ECCurve.NamedCurves.nistP256.Oid.Value || ecdsa.ExportSubjectPublicKeyInfoPem() != identity.PublicKeyPem || !Generated(identity.NodeId, "node-") || !Generated(identity.OwnerId, "owner-") || identity.StorageProtection != "windows-dpapi-current-user") throw Invalid();
+    }
+    static bool Generated(string text, string prefix) => text.StartsWith(prefix, StringComparison.Ordinal) && text.Length == prefix.Length + 32 && text[prefix.Length..].All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
+    internal static byte[] Create(string recoveryId, NodeIdentity identity, string budget, byte[] key, Dictionary<string, (byte[] Bytes, bool ReadOnly)> files)
+    {
+        CheckKey(identity, key);
+        // Entries are sorted by ordinal name so the same file set always yields the same manifest
+        // bytes and signature.
+        var entries = files.OrderBy(p => p.Key, StringComparer.Ordinal).Select(p => new RecoveryFile(p.Key, p.Value.Bytes.Length, Hash(p.Value.Bytes), p.Value.ReadOnly)).ToArray();
+        // node.db is mandatory; the total of 201326592 bytes is 192 MiB.
+        if (!entries.Any(f => f.Name == "node.db") || entries.Length > MaximumFiles || entries.Any(f => !Allowed(f.Name)) || entries.Sum(f => f.Bytes) > MaximumDataBytes) throw Invalid();
+        var manifest = new RecoveryManifest(1, Policy, recoveryId, identity, budget, entries); var manifestBytes = JsonSerializer.SerializeToUtf8Bytes(manifest, Options);
+        using var ecdsa = ECDsa.Create(); ecdsa.ImportPkcs8PrivateKey(key, out _);
+        var signaturePayload = SignaturePayload(manifestBytes); byte[] signature;
+        try { signature = ecdsa.SignData(signaturePayload, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation); }
+        finally { CryptographicOperations.ZeroMemory(signaturePayload); }
+        using var raw = new MemoryStream(); try
+        {
+            using (var zip = new ZipArchive(raw, ZipArchiveMode.Create, true))
+            {
+                // Entries are stored uncompressed, so each entry's stored length equals its
+                // declared length.
+                void Add(string name, byte[] bytes) { using var stream = zip.CreateEntry(name, CompressionLevel.NoCompression).Open(); stream.Write(bytes); }
+                Add("manifest.json", manifestBytes); Add("manifest.signature", signature); Add("identity.pkcs8", key);
+                foreach (var f in entries) Add(f.Name, files[f.Name].Bytes);
+            }
+            return raw.ToArray();
+        }
+        finally { if (raw.TryGetBuffer(out var buffer)) CryptographicOperations.ZeroMemory(buffer.AsSpan()); }
+    }
+    static byte[] Read(string name, long maximum, ref ArchiveEntries archive)
+    {
+        if (!archive.entries.TryGetValue(name, out var e) || e.Length > maximum) throw Invalid();
+        // The checked cast throws on an entry length above int range; the declared length is also
+        // bounded by maximum before allocation, so an oversized entry is rejected without
+        // buffering it.
+        var bytes = new byte[checked((int)e.Length)]; var ok = false;
+        // Reading exactly the declared length and then requiring end of stream rejects an entry
+        // whose actual content is longer than its header claims.
+        try { using (var stream = e.Open()) { stream.ReadExactly(bytes); if (stream.ReadByte() != -1) throw Invalid(); } ok = true; return bytes; }
+        finally { if (!ok) CryptographicOperations.ZeroMemory(bytes); }
+    }
+    struct ArchiveEntries
+    {
+        public Dictionary<string, ZipArchiveEntry> entries;
+    }
+}
