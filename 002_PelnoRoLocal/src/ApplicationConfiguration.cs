@@ -1,3 +1,5 @@
+namespace PelnoRo.Local;
+
 internal static class ApplicationConfiguration {
     /// <summary>
     /// Runs before any form is created; visual styles and the text rendering default must be set
