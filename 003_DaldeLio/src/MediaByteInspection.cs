@@ -1,6 +1,7 @@
 namespace DaldeLio;
 
 using System.Buffers.Binary;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
@@ -27,6 +28,44 @@ internal static class MediaByteInspector
     private static MediaByteInspection Result(string hash, string mime, int length, string state,
         string reason, int? width = null, int? height = null, string? text = null)
         => new(hash, mime, length, state, reason, width, height, text);
+
+    /// <summary>
+    /// Hashes the bytes, then checks them against the declared type: text and JSON are decoded as
+    /// strict UTF-8 (JSON also parsed, with repeated names refused); PNG and JPEG must be what the
+    /// leading bytes say and pass the structure walk. No pixel is decoded.
+    /// </summary>
+    internal static MediaByteInspection Inspect(byte[] bytes, string declaredMime)
+    {
+        string hash = Convert.ToHexStringLower(SHA256.HashData(bytes));
+        string detected = Sniff(bytes);
+        if (bytes.Length == 0) return Result(hash, detected, 0, "invalid", "media_empty");
+        if (bytes.Length > MaxBytes) return Result(hash, detected, bytes.Length, "invalid", "media_size_limit");
+        if (declaredMime is "text/plain" or "application/json")
+        {
+            // Only bytes with no binary signature are read as text.
+            if (detected != "application/octet-stream") return Result(hash, detected, bytes.Length, "unsupported", "media_type_mismatch");
+            if (bytes.Length > MaxTextBytes) return Result(hash, declaredMime, bytes.Length, "invalid", "media_text_limit");
+            string text;
+            try { text = StrictUtf8.GetString(bytes); }
+            catch (DecoderFallbackException) { return Result(hash, declaredMime, bytes.Length, "invalid", "media_text_encoding_invalid"); }
+            if (text.Any(c => char.IsControl(c) && c is not ('\t' or '\r' or '\n')))
+                return Result(hash, declaredMime, bytes.Length, "invalid", "media_text_control_character");
+            if (declaredMime == "application/json")
+            {
+                try { using JsonDocument document = JsonDocument.Parse(bytes); CheckJson(document.RootElement); }
+                catch (JsonException) { return Result(hash, declaredMime, bytes.Length, "invalid", "media_json_invalid"); }
+            }
+            return Result(hash, declaredMime, bytes.Length, "valid", "media_text_checked", text: text);
+        }
+        // A declared image type must match the signature, so a JPEG labelled PNG is not valid.
+        if (detected != declaredMime) return Result(hash, detected, bytes.Length, "invalid", "media_type_mismatch");
+        return detected switch
+        {
+            "image/png" => Png(bytes, hash),
+            "image/jpeg" => Jpeg(bytes, hash),
+            _ => Result(hash, detected, bytes.Length, "unsupported", "media_type_unsupported"),
+        };
+    }
 
     private static string Sniff(ReadOnlySpan<byte> bytes)
     {

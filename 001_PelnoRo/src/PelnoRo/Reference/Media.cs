@@ -10,7 +10,7 @@ using Microsoft.AspNetCore.Http;
 namespace PelnoRo.Reference;
 
 public sealed class MediaAccessFault:Exception
-{ public int Status{get;} public string Code{get;} }
+{ public int Status{get;} public string Code{get;} public MediaAccessFault(int status,string code):base(code){Status=status;Code=code;} }
 
 public static class ReferenceMediaApi
 {
