@@ -65,7 +65,7 @@ public class ReferenceToolTests
     public async Task Wrong_credential_localhost_host_and_query_string_are_refused()
     {
         await using var tool = await ReferenceTool.StartAsync();
-        var (status, _, _) = await tool.PostAsync("transform", "w-1", """[{"a":"b"}]""", ["a"], "0" + tool.Credential[1..]);
+        var (status, _, _) = await tool.PostAsync("transform", "w-1", """[{"a":"b"}]""", ["a"], (tool.Credential[0] == '0' ? "1" : "0") + tool.Credential[1..]);
         Assert.Equal(HttpStatusCode.Unauthorized, status);
         using var localhost = new HttpRequestMessage(HttpMethod.Get, "/reference/v1/health");
         localhost.Headers.Host = $"localhost:{Port}";
