@@ -252,7 +252,7 @@ public sealed partial class NodeWorkStore
         Work(database, transaction, principal, id, true);
 
     private static WorkRow Work(SqliteConnection database, SqliteTransaction transaction,
-        string principal, string id, bool byOrder)
+        string principal, string id, bool byOrder = false)
     {
         // The byOrder flag only chooses which column $id is matched against; the text is fixed,
         // and values go in as parameters.
@@ -523,7 +523,7 @@ public sealed partial class NodeWorkStore
     private static string Base64Url(byte[] bytes) =>
         Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
-    private static DateTimeOffset Clock(DateTimeOffset? value) =>
+    private static DateTimeOffset Clock(DateTimeOffset? value = null) =>
         value ?? DateTimeOffset.UtcNow;
 
     private static string Stamp(DateTimeOffset value) => value.UtcDateTime.ToString("O",

@@ -42,6 +42,4 @@ public sealed partial class NodeWorkStore {
  /// </summary>
  private sealed record BrowserHandshakeRow(string Reference,string CookieDigest,string BindingId,long Revision,DateTimeOffset CreatedAt,
   DateTimeOffset ExpiresAt,string? ClientId,BrowserHandshakeReview? ApprovedReview,string? DeliveryReference);
- private sealed partial record ExecutionRow(WorkRow Work,string AttemptId,int SlotId,long Fence,string Controller,long LeaseUntil,string Profile,
-  string AttemptState,long CreatedAt,string GrantId,string TermsDigest);
 }

@@ -46,7 +46,7 @@ public sealed partial class NodeWorkStore
             // The original body is kept so it can be restored even when the inner result throws;
             // later middleware must not write into a disposed wrapper.
             Stream original = context.Response.Body;
-            using Stream metered = transfer.Wrap(original, reading: true);
+            using Stream metered = transfer.Wrap(original, leaveOpen: true);
             try
             {
                 // Swapping Response.Body routes every byte the inner result writes through the

@@ -7,6 +7,15 @@ public sealed partial class NodeWorkStore
 {
     private sealed partial record WorkRow
     {
+        // Backing fields take the positional values, since these explicit properties replace the
+        // ones the record would otherwise generate.
+        private readonly string dla = Buyer;
+        private readonly string dlb = State;
+        private readonly long dlc = Revision;
+        private readonly long dld = UpdatedAt;
+        private readonly string dle = Currency;
+        private readonly QuoteTerms dlf = Terms;
+
         /// <summary>
         /// Each property only reads and sets its backing field, so the record's value equality
         /// compares those fields directly.

@@ -10,6 +10,16 @@ public sealed partial class NodeWorkStore
 {
     private sealed partial class ja
     {
+        // Captured state of one PrepareBrowserPlan call, shared by its two transactions.
+        internal NodeWorkStore dth = null!;
+        internal BrowserSession identity = null!;
+        internal string key = null!;
+        internal string hash = null!;
+        internal string serviceId = null!;
+        internal StandingPermission policy = null!;
+        internal BrowserPlan plan = null!;
+        internal (string, string, DateTimeOffset, string) draft;
+
         /// <summary>
         /// Finds or creates the browser draft for one principal and request key. The same key with
         /// the same body digest returns the stored plan, so a retry does not create a second draft.

@@ -246,7 +246,7 @@ AND s.state='quarantined' ORDER BY a.created_at_ms LIMIT 2
         }
         return claims;
     });
-    internal FixedHttpReconcileResult ReadHttpReconciliationStatus(ExecutionClaim claim,string adapterDigest)=>access.Transaction((database,transaction)=>
+    internal FixedHttpReconcileResult ReadHttpReconciliationStatus(ExecutionClaim claim,string adapterDigest)=>access.Transaction<FixedHttpReconcileResult>((database,transaction)=>
     {
         AssertHttpOriginal(database,transaction,claim,adapterDigest);var work=Work(database,transaction,claim.PrincipalId,claim.TaskId,false);
         // Settled tasks need a finished attempt; unsettled ones must still hold a live slot for
@@ -256,7 +256,7 @@ AND s.state='quarantined' ORDER BY a.created_at_ms LIMIT 2
         {
             if(Number(database,transaction,"SELECT count(*) FROM execution_attempts WHERE attempt_id=$attempt AND state='finished'",("$attempt",claim.AttemptId))!=1) throw ExecutionConflict("http_reconciliation_mismatch");
         }
-        else GuardExecution(database,transaction,claim,Clock(),withResult:false,requireLive:true);
+        else GuardExecution(database,transaction,claim,Clock(),requireLease:false,allowReconciliation:true);
         return new(claim.TaskId,claim.AttemptId,work.State,settled&&work.State=="succeeded"&&ExecutionResultRef(database,transaction,work)!=null);
     });
     private void AssertHttpOriginal(SqliteConnection database,SqliteTransaction transaction,ExecutionClaim claim,string adapterDigest)
@@ -279,7 +279,7 @@ AND s.state='quarantined' ORDER BY a.created_at_ms LIMIT 2
         var initial=ReadHttpReconciliationStatus(claim,adapterDigest);if(initial.State!="reconciliation_required") return initial;
         var terminal=access.Transaction((database,transaction)=>
         {
-            AssertHttpOriginal(database,transaction,claim,adapterDigest);var slot=GuardExecution(database,transaction,claim,Clock(),withResult:false,requireLive:true);
+            AssertHttpOriginal(database,transaction,claim,adapterDigest);var slot=GuardExecution(database,transaction,claim,Clock(),requireLease:false,allowReconciliation:true);
             // A refused delivery ends as canceled and an explicit stop as failed; otherwise the
             // outcome must come from the original response.
             var canceled=HttpDeliveryRefused(database,transaction,claim);if(!stopped&&!canceled) return false;
@@ -290,7 +290,7 @@ AND s.state='quarantined' ORDER BY a.created_at_ms LIMIT 2
             // Without both the response and its CSV the outcome cannot be settled, so the attempt
             // stays in reconciliation.
             if(response is null||csv is null) throw ExecutionConflict("http_original_outcome_unresolved");
-            var check=CheckExecutionArtifactCore(claim,csv,null,trusted:true);CollectExecutionCore(claim,response.Completion,csv,check,null,trusted:true);
+            var check=CheckExecutionArtifactCore(claim,csv,null,reconciliation:true);CollectExecutionCore(claim,response.Completion,csv,check,null,reconciliation:true);
         }
         return ReadHttpReconciliationStatus(claim,adapterDigest);
     }

@@ -90,7 +90,7 @@ public sealed partial class NodeWorkStore
             // stored scope is compared as it stands.
             ClientScopeReview currentScope = ReadClientScope(
                 database, transaction, delivery, credential, now,
-                scope.PermissionId, overlay: !alreadyApproved);
+                scope.PermissionId, requireCalls: !alreadyApproved);
             if (alreadyApproved)
             {
                 // A request that was already approved may be completed again only for the
@@ -151,7 +151,7 @@ public sealed partial class NodeWorkStore
         });
     }
     private static NodeFault CompleteSessionFault(string code, string message) =>
-        new(409, code, message, Retryable: false, "修正请求后再试。");
+        new(409, code, message, retryable: false, "修正请求后再试。");
 
     private void EnsureExecutionSchema() => access.Transaction((database, transaction) =>
     {
@@ -247,10 +247,10 @@ public sealed partial class NodeWorkStore
                     if (reader.Read())
                     { taskId = reader.GetString(0); buyer = reader.GetString(1); }
             if (taskId is null) return null;
-            var work = Work(database, transaction, buyer!, taskId, authorize: false);
+            var work = Work(database, transaction, buyer!, taskId, byOrder: false);
             var boundary = ExecutionOrder(database, transaction, work);
             ValidateExecutionAuthorization(database, transaction, work,
-                boundary.AuthorizationId, at);
+                boundary.GrantId, at);
             ValidateExecutionTerms(work.Terms);
             // The fence grows by one on each claim of a slot, so an older claim with a lower fence
             // can be told apart from the current one.
@@ -294,7 +294,7 @@ public sealed partial class NodeWorkStore
     public void AssertExecutionCanContinue(ExecutionClaim claim) => access.Transaction((database, transaction) =>
     {
         DateTimeOffset now = Clock(null);
-        ExecutionRow row = GuardExecution(database, transaction, claim, now, refreshLease: true);
+        ExecutionRow row = GuardExecution(database, transaction, claim, now, requireLease: true);
         // A requested cancel stops continuation even while the lease is still valid.
         if (row.Work.State == "cancel_requested") throw ExecutionConflict("execution_canceled");
         ValidateExecutionAuthorization(database, transaction, row.Work, row.GrantId, now);
@@ -334,8 +334,8 @@ public sealed partial class NodeWorkStore
         {
             DateTimeOffset at = Clock(now);
             ExecutionRow row = GuardExecution(database, transaction, claim, at,
-                refreshLease: !reconciliation, cancelBeforeExecution: false,
-                allowCancelReconciliation: reconciliation);
+                requireLease: !reconciliation, allowCancellation: false,
+                allowReconciliation: reconciliation);
             if (requireAuthorization)
                 ValidateExecutionAuthorization(database, transaction, row.Work,
                     row.GrantId, at);
@@ -385,8 +385,8 @@ public sealed partial class NodeWorkStore
         {
             DateTimeOffset at = Clock(now);
             ExecutionRow row = GuardExecution(database, transaction, claim, at,
-                refreshLease: !reconciliation, cancelBeforeExecution: false,
-                allowCancelReconciliation: reconciliation);
+                requireLease: !reconciliation, allowCancellation: false,
+                allowReconciliation: reconciliation);
             if (requireAuthorization) ValidateExecutionAuthorization(database, transaction,
                 row.Work, row.GrantId, at);
             return true;
@@ -413,7 +413,7 @@ public sealed partial class NodeWorkStore
         {
             DateTimeOffset at = Clock(now);
             ExecutionRow row = GuardExecution(database, transaction, claim, at,
-                refreshLease: true, cancelBeforeExecution: false);
+                requireLease: true, allowCancellation: false);
             long grantVersion = ValidateExecutionAuthorization(database, transaction,
                 row.Work, row.GrantId, at);
             // The grant is checked again with the exact recipient list attached. A grant that does

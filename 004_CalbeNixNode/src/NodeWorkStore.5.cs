@@ -59,7 +59,7 @@ public sealed partial class NodeWorkStore {
         // The input is read before the guard transaction, and the terms come from a second
         // transaction. The verifier therefore runs outside any database transaction. The lease is
         // required only when this is not a reconciliation.
-        var input = ReadExecutionInputCore(claim, now, requireLease: false, reconciliation);
+        var input = ReadExecutionInputCore(claim, now, requireAuthorization: false, reconciliation);
         var terms = access.Transaction(delegate (SqliteConnection database, SqliteTransaction transaction) {
             var current = GuardExecution(database, transaction, claim, Clock(now), reconciliation is false, allowReconciliation: reconciliation);
             return current.Work.Terms;
@@ -122,7 +122,7 @@ public sealed partial class NodeWorkStore {
         if (claim is null || !Id(claim.TaskId) || !Id(claim.OrderId) || !Id(claim.PrincipalId) || !Id(claim.AttemptId) || !Id(claim.ControllerInstance) ||
             claim.SlotId is < 1 or > 2 || claim.Fence is < 1 or > MaxMoney || !HashText(claim.TermsDigest))
             throw ExecutionConflict("stale_execution_fence");
-        var work = Work(database, transaction, claim.PrincipalId, claim.TaskId, writable: false);
+        var work = Work(database, transaction, claim.PrincipalId, claim.TaskId, byOrder: false);
         // Only starting or running tasks pass by default. A cancel_requested task passes only with
         // allowCancellation, and a reconciliation_required task passes only with
         // allowReconciliation.
@@ -148,12 +148,12 @@ public sealed partial class NodeWorkStore {
         var order = ExecutionOrder(database, transaction, work);
         // The claim must carry the full terms, and their serialized digest must equal the digest
         // stored on the order. A claim cannot carry a matching digest with different terms.
-        if (order.terms != claim.TermsDigest || claim.Terms is null || Digest(JsonSerializer.SerializeToUtf8Bytes(claim.Terms, Wire)) != order.terms) throw ExecutionConflict("execution_terms_mismatch");
+        if (order.Terms != claim.TermsDigest || claim.Terms is null || Digest(JsonSerializer.SerializeToUtf8Bytes(claim.Terms, Wire)) != order.Terms) throw ExecutionConflict("execution_terms_mismatch");
         ValidateExecutionTerms(work.Terms);
-        return new(work, claim.AttemptId, claim.SlotId, claim.Fence, claim.ControllerInstance, lease, profile, attemptState, attemptCreatedAt, order.grant, order.terms);
+        return new(work, claim.AttemptId, claim.SlotId, claim.Fence, claim.ControllerInstance, lease, profile, attemptState, attemptCreatedAt, order.GrantId, order.Terms);
     }
 
-    private static (string grant, string terms) ExecutionOrder(SqliteConnection database, SqliteTransaction transaction, WorkRow work) {
+    private static (string GrantId, string Terms) ExecutionOrder(SqliteConnection database, SqliteTransaction transaction, WorkRow work) {
         using var read = Sql(database, transaction, "SELECT grant_id,terms_digest,quote_id FROM orders WHERE order_id=$id AND principal_id=$owner", ("$id", work.OrderId), ("$owner", work.Buyer));
         using var row = read.ExecuteReader();
         if (!row.Read()) throw StorageFault();
@@ -176,7 +176,7 @@ public sealed partial class NodeWorkStore {
         // credential for this node at its current epoch.
         if (principal.ExecuteScalar() is not long epoch)
             throw new NodeFault(403, "execution_authorization_unavailable", "没有可开始新动作的新鲜主体授权。", false, "修正请求后再试。");
-        access.ValidateGrantInTransaction(database, transaction, new AuthenticatedNodePrincipal(work.Buyer, epoch), Probe(grant, work.Terms.InputRef, work.Terms.TotalCap, work.Terms.ServiceId, work.Terms.Action), clock, revealKnownGrant: false);
+        access.ValidateGrantInTransaction(database, transaction, new AuthenticatedNodePrincipal(work.Buyer, epoch), Probe(grant, work.Terms.InputRef, work.Terms.TotalCap, work.Terms.ServiceId, work.Terms.Action), clock, requireUses: false);
         // Exactly one held reservation must exist for this grant and order, for the full total
         // cap.
         if (Number(database, transaction, "SELECT count(*) FROM grant_reservations WHERE order_id=$order AND grant_id=$grant AND amount_minor=$cap AND state='held'", ("$order", work.OrderId), ("$grant", grant), ("$cap", work.Terms.TotalCap.AmountMinor)) != 1) throw StorageFault();

@@ -170,7 +170,7 @@ WHERE n.principal_id=$owner AND n.event_id=$event",("$owner",owner),("$event",ev
     }
     NodeObjectCapacityLimits EnsureObjectCapacitySchema(NodeObjectCapacityLimits? requested)
     {
-        if(requested is not null)Require(requested);
+        if(requested is not null)ValidateObjectCapacityLimits(requested);
         return access.Transaction((database,transaction)=>{Run(database,transaction,@"CREATE TABLE IF NOT EXISTS object_capacity_policy(singleton INTEGER PRIMARY KEY CHECK(singleton=1),
     limits_json TEXT NOT NULL CHECK(json_valid(limits_json)),legacy_imported INTEGER NOT NULL CHECK(legacy_imported IN(0,1))) STRICT;
 CREATE TABLE IF NOT EXISTS object_capacity_reservations(object_id TEXT PRIMARY KEY,
@@ -189,7 +189,7 @@ CREATE UNIQUE INDEX IF NOT EXISTS output_capacity_attempt ON object_capacity_res
             value=JsonSerializer.Deserialize<NodeObjectCapacityLimits>(stored!,Wire)??throw StorageFault();
             // A stored policy always wins; a constructor that passes different limits fails
             // instead of silently replacing them, while passing null accepts whatever is stored.
-            Require(value);if(requested is not null&&value!=requested)throw Invalid("object_capacity_policy_mismatch","已有私有容量配置不允许被构造器静默替换。");
+            ValidateObjectCapacityLimits(value);if(requested is not null&&value!=requested)throw Invalid("object_capacity_policy_mismatch","已有私有容量配置不允许被构造器静默替换。");
             return value;});
     }
     void ImportUnreferencedLegacyObjects()

@@ -408,12 +408,12 @@ public sealed partial class NodeWorkStore
         if (!IsSimulationTerms(work.Terms) || !HashText(termsDigest))
             throw SimulationFault("simulation_terms_invalid");
         var execution = ExecutionOrder(d, t, work);
-        if (execution.TermsDigest != termsDigest || Simulation(d, t, work.OrderId).TermsDigest != termsDigest)
+        if (execution.Terms != termsDigest || Simulation(d, t, work.OrderId).TermsDigest != termsDigest)
             throw SimulationFault("simulation_terms_digest_mismatch");
         // The grant check runs inside the same transaction as the state reads, so the grant and
         // state are seen together.
         if (requireGrant)
-            access.ValidateGrantInTransaction(d, t, new(work.Buyer, 1), Probe(execution.OrderId, work.Terms.InputRef, work.Terms.TotalCap!, work.Terms.ServiceId, work.Terms.Action), now, false);
+            access.ValidateGrantInTransaction(d, t, new(work.Buyer, 1), Probe(execution.GrantId, work.Terms.InputRef, work.Terms.TotalCap!, work.Terms.ServiceId, work.Terms.Action), now, false);
     }
 
     static string SimulationRequestDigest<T>(T request) => request switch

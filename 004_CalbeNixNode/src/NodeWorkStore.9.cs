@@ -117,7 +117,7 @@ public sealed partial class NodeWorkStore
     internal static IResult MeterLazyResult(Func<IResult> create,NodeTransferSession transfer,NodePayloadAdmission admission){return new AdmittedResult(create,transfer,admission);}
     private TimeProvider simulationTime = TimeProvider.System;
 
-    public NodeWorkStore(PrivateNodeRoot root, Action<string>? faultInjection = null, NodeObjectCapacityLimits? capacityLimits = null, bool simulation = false, TimeProvider? simulationClock = null, FakePaymentScenario simulationScenario = FakePaymentScenario.Authorized)
+    public NodeWorkStore(PrivateNodeRoot root, Action<string>? faultInjection = null, NodeObjectCapacityLimits? capacityLimits = null, bool testing = false, TimeProvider? simulationClock = null, FakePaymentScenario payments = FakePaymentScenario.Authorized)
     {
         this.root = root; this.faultInjection = faultInjection; access = new NodeAccessStore(root);
         access.Transaction((database, transaction) =>
@@ -188,7 +188,7 @@ PRAGMA user_version=2;
         // Transfer limits are read fresh on each call and reservations are written in their own
         // transaction, so a limit changed by ConfigureTransfers applies to sessions already open.
         transfers=new NodeTransferControl(()=>TransferUsage().Limits,(scope,bytes)=>access.Transaction(delegate(SqliteConnection db,SqliteTransaction tx){NodeTransferLedger.Reserve(db,tx,scope,bytes);return true;}));
-        ImportUnreferencedLegacyObjects(); InitializeSimulationMode(simulation, simulationClock, simulationScenario);
+        ImportUnreferencedLegacyObjects(); InitializeSimulationMode(testing, simulationClock, payments);
     }
 
     public ObjectMetadata UploadInput(string token, InputObjectRequest request, DateTimeOffset? now = null)

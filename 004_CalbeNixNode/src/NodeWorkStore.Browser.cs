@@ -175,7 +175,7 @@ public sealed partial class NodeWorkStore
     catch (NodeFault) { return Status("authorization_unavailable"); }
     var delivery = ClientDelivery(db, tx, "a.delivery_ref=$value",
       request.DeliveryReference ?? throw StorageFault()) ?? throw StorageFault();
-    var access = DeliveryMetadata(delivery, trusted: true, now);
+    var access = DeliveryMetadata(delivery, replay: true, now);
     // Delivery states not listed fall through to an unknown outcome rather than being reported as
     // approved.
     return access.State switch
@@ -188,8 +188,7 @@ public sealed partial class NodeWorkStore
       _ => Status("delivery_outcome_unknown")
     };
     BrowserHandshakeStatus Status(string state, bool session = false, DateTimeOffset? until = null)
-      => new(request.Reference, state, request.ApprovedReview is not null,
-        request.ExpiresAt, session, until);
+      => BuildHandshakeStatus(request, state, session, until);
   }
 
   private BrowserHandshakeReview ApprovedHandshakeReview(
@@ -206,7 +205,7 @@ public sealed partial class NodeWorkStore
       || approved.RequestRef != request.Reference
       || approved.ExpiresAt != computed.ExpiresAt || approved.ReviewDigest != computed.ReviewDigest)
       throw HandshakeFault("browser_handshake_client_mismatch", "原申请只属于已经批准的准确客户。", 403);
-    AssertClientAccessScope(db, tx, approved.Access, now, requireInvitationWindow: false);
+    AssertClientAccessScope(db, tx, approved.Access, now, requireCalls: false);
     return approved;
   }
 
@@ -299,7 +298,7 @@ public sealed partial class NodeWorkStore
 
   private static NodeFault HandshakeFault(
     string code, string message, int status = StatusCodes.Status409Conflict)
-    => new(status, code, message, Retry: false, "修正请求后再试。");
+    => new(status, code, message, retryable: false, "修正请求后再试。");
 
   private void EnsureBrowserSchema() => access.Transaction(static (db, tx) => Run(db, tx,
 """

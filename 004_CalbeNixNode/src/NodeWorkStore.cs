@@ -63,7 +63,7 @@ public sealed partial class NodeWorkStore
         {
             // Guarded again in a new transaction because state may have changed since the first
             // check.
-            var execution = GuardExecution(db, tx, claim, Clock(), liveSlot: false, includeTask: false, allowReconciliation: true);
+            var execution = GuardExecution(db, tx, claim, Clock(), requireLease: false, allowCancellation: false, allowReconciliation: true);
             var cancellation = HasOriginalCancellation(db, tx, claim);
             var available = !cancellation && Number(db, tx, "SELECT count(*) FROM principals WHERE principal_id=$buyer AND revoked=0", ("$buyer", claim.PrincipalId)) == 1;
             // A completed turn for a buyer who can still read it is left for delivery below;
@@ -117,7 +117,7 @@ public sealed partial class NodeWorkStore
             throw ExecutionConflict("codex_exposure_mismatch");
         access.Transaction((db, tx) =>
         {
-            var execution = GuardExecution(db, tx, claim, Clock(), liveSlot: true, includeTask: false, allowReconciliation: false);
+            var execution = GuardExecution(db, tx, claim, Clock(), requireLease: true, allowCancellation: false, allowReconciliation: false);
             using var cmd = Sql(db, tx, """
 SELECT count(*) FROM standing_grants g JOIN standing_permissions p ON p.permission_id=g.permission_id
 WHERE g.grant_id=$grant AND g.principal_id=$buyer AND g.input_ref=$input
@@ -150,7 +150,7 @@ CREATE TABLE IF NOT EXISTS codex_attempt_bindings(
     {
         EnsureCodexJournal(db, tx);
         var now = Clock();
-        var execution = GuardExecution(db, tx, claim, now, liveSlot: true, includeTask: false, allowReconciliation: false);
+        var execution = GuardExecution(db, tx, claim, now, requireLease: true, allowCancellation: false, allowReconciliation: false);
         ValidateExecutionAuthorization(db, tx, execution.Work, execution.GrantId!, now);
         if (execution.Profile != CodexProfile || claim.Terms.ServiceId != "text.organize.v1") throw ExecutionConflict("codex_profile_required");
         var inserted = Run(db, tx, "INSERT INTO codex_attempt_bindings(attempt_id,task_id,input_digest,permit_id,state,interrupt_requested,updated_at_ms) VALUES($id,$task,$digest,$permit,'thread_intent',0,$now) ON CONFLICT(attempt_id) DO NOTHING",
@@ -257,7 +257,7 @@ AND s.state='quarantined' ORDER BY a.created_at_ms LIMIT 20
     internal void RecordCodexTurnIntent(ExecutionClaim claim) => access.Transaction((db, tx) =>
     {
         var now = Clock();
-        var execution = GuardExecution(db, tx, claim, now, liveSlot: true, includeTask: false, allowReconciliation: false);
+        var execution = GuardExecution(db, tx, claim, now, requireLease: true, allowCancellation: false, allowReconciliation: false);
         ValidateExecutionAuthorization(db, tx, execution.Work, execution.GrantId!, now);
         var binding = ReadCodexBinding(db, tx, claim.AttemptId);
         // Only one turn per thread. Once the intent is written, a crash leaves a send that must be

@@ -336,7 +336,7 @@ public static class Program
             var ledger = new NodeWorkStore(
                 root,
                 payments: FakePaymentScenario.Authorized,
-                modelExecutionEnabled: true);
+                testing: true);
             if (command == "simulation-payments-status")
             {
                 Write(ledger.InspectSimulationPayments());

@@ -21,7 +21,7 @@ public static class ProviderCodexApproval
         if (expiresAt <= DateTimeOffset.UtcNow)
             throw new NodeFault(409, "codex_client_permission_expired",
                 "先批准本次有限试用范围。", false, "修正请求后再试。", null);
-        var work = new NodeWorkStore(root, scenario: FakePaymentScenario.Authorized);
+        var work = new NodeWorkStore(root, payments: FakePaymentScenario.Authorized);
         var lifecycle = work.GetLifecycleStatus();
         // Any unfinished task, active slot or held reservation blocks enabling, so changing the
         // configuration cannot sidestep outstanding work whose result is unknown.
@@ -80,7 +80,7 @@ public static class ProviderCodexApproval
     /// </summary>
     public static void Revoke(PrivateNodeRoot root)
     {
-        new NodeWorkStore(root, scenario: FakePaymentScenario.Authorized).RevokeAllCodexCalls();
+        new NodeWorkStore(root, payments: FakePaymentScenario.Authorized).RevokeAllCodexCalls();
         var access = new NodeAccessStore(root);
         foreach (var permission in access.ListStandingPermissions().Where(p =>
                      p.ServiceId == "text.organize.v1" && !p.Revoked))
