@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using Microsoft.Win32.SafeHandles;
-using WindowsExecutionBoundary;
+using static CalbeNix.Node.WindowsExecutionBoundary;
 
 namespace CalbeNix.Node;
 

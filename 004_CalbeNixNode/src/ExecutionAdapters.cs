@@ -9,7 +9,6 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using CalbeNix.Contracts;
 using CalbeNix.Fixture;
 
 namespace CalbeNix.Node;

@@ -1001,6 +1001,40 @@ ON CONFLICT(exposure_id) DO UPDATE SET owner_id=excluded.owner_id,current_draft_
             : (byte[])bytes.Clone();
 
     /// <summary>
+    /// Parses a copied draft document with a bounded depth and refuses repeated names at any depth.
+    /// </summary>
+    private static JsonDocument Document(byte[] bytes)
+    {
+        JsonDocument document;
+        try { document = JsonDocument.Parse(bytes, new JsonDocumentOptions { MaxDepth = 16 }); }
+        catch (JsonException) { throw Invalid("invalid_exposure_json"); }
+        try { CheckDuplicates(document.RootElement); }
+        catch { document.Dispose(); throw; }
+        return document;
+    }
+
+    /// <summary>
+    /// An approved path is an absolute path on a local drive letter, already in its full form, with
+    /// no sensitive segment. UNC, device and relative paths are refused; the full path is returned.
+    /// </summary>
+    private static string LocalPath(string? value)
+    {
+        if (string.IsNullOrWhiteSpace(value) || value.Length > 260 || value.Any(char.IsControl)
+            || value.StartsWith(@"\\", StringComparison.Ordinal) || value.StartsWith("//", StringComparison.Ordinal)
+            || value.Length < 3 || !char.IsAsciiLetter(value[0]) || value[1] != ':' || value[2] is not ('\\' or '/'))
+        {
+            throw Invalid("invalid_exposure_path");
+        }
+        string full = Path.GetFullPath(value);
+        if (!string.Equals(full.TrimEnd('\\'), value.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase)
+            || full[3..].Split('\\', StringSplitOptions.RemoveEmptyEntries).Any(Sensitive))
+        {
+            throw Invalid("invalid_exposure_path");
+        }
+        return full.Length > 3 ? full.TrimEnd('\\') : full;
+    }
+
+    /// <summary>
     /// The check recurses through objects and arrays, so a repeated property name at any depth is
     /// rejected rather than letting one value silently win.
     /// </summary>

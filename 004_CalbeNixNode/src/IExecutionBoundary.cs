@@ -1,6 +1,6 @@
 using System.Security.Principal;
 using Microsoft.Win32.SafeHandles;
-using WindowsExecutionBoundary;
+using static CalbeNix.Node.WindowsExecutionBoundary;
 
 namespace CalbeNix.Node;
 

@@ -90,6 +90,54 @@ internal static partial class NodeMediaApi
             this.mode = mode;
             this.binding = binding;
         }
+
+        /// <summary>
+        /// The source is listed under the grant's transfer session; list and validate answer
+        /// metadata, preview answers the source's metadata view, and original streams the checked
+        /// bytes after the one consuming authorization.
+        /// </summary>
+        public async Task ExecuteAsync(HttpContext c)
+        {
+            try
+            {
+                reader.Guard(token, grantId, binding, mode == "original" ? id : null);
+                var (grant, _) = reader.Check(token, grantId);
+                using var source = reader.Source(binding);
+                var session = reader.Transfer(token, grantId, binding, id);
+                var index = await source.ListAsync(session, c.RequestAborted);
+                NodeMediaRead.CheckSource(index, binding);
+                if (mode is "list" or "validate")
+                {
+                    var items = index.Items.Where(x => grant.ObjectScope.Contains(x.ResourceId, StringComparer.Ordinal)).ToArray();
+                    object body = mode == "list"
+                        ? new NodeMediaIndex("1", grantId, index.GrantRevision, items)
+                        : new { grant_id = grantId, source_grant_revision = index.GrantRevision, valid = true, items = items.Length };
+                    await Results.Json(body, NodeJson.Options).ExecuteAsync(c);
+                    return;
+                }
+                var view = NodeMediaRead.Selected(index, binding, id, version);
+                using var payload = reader.EnterPayload();
+                if (mode == "preview")
+                {
+                    var preview = await source.PreviewAsync(session, view, index.GrantRevision, c.RequestAborted);
+                    await Results.Json(new { grant_id = grantId, resource = view, source = preview }, NodeJson.Options).ExecuteAsync(c);
+                    return;
+                }
+                reader.Consume(token, grantId, id);
+                var bytes = await source.ReadOriginalAsync(session, view, index.GrantRevision, c.RequestAborted);
+                try
+                {
+                    reader.Guard(token, grantId, binding, id);
+                    c.Response.ContentType = "application/octet-stream";
+                    c.Response.Headers.ContentDisposition = "attachment; filename=\"" + id + (view.MediaType == "image/png" ? ".png" : ".jpg") + "\"";
+                    c.Response.Headers.ContentSecurityPolicy = "default-src 'none'; sandbox";
+                    c.Response.ContentLength = bytes.Length;
+                    await c.Response.Body.WriteAsync(bytes, c.RequestAborted);
+                }
+                finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(bytes); }
+            }
+            catch (NodeFault fault) { await Error(c, fault); }
+        }
     }
 
     internal static string ReadToken(HttpContext c)

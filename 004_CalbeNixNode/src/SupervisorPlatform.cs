@@ -1,0 +1,1 @@
+namespace CalbeNix.Node; internal static class SupervisorPlatform {}
