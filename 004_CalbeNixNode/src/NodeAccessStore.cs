@@ -16,6 +16,39 @@ public sealed class NodeAccessStore
     /// <summary>每个请求最多保存一个自动接入客户。</summary>
     public const string AutomaticAdmissionClientTable = "automatic_clients";
 
+    /// <summary>打开同一状态数据库；首次使用时建立主体、凭据、授权和持续许可表（版本 1）。</summary>
+    public NodeAccessStore(PrivateNodeRoot root)
+    {
+        this.root = root;
+        SqliteStoreInfrastructure.ImmediateTransaction(() => Open(create: true), (database, transaction) =>
+        {
+            // A blank database gets schema version 1; versions 1 and 2 are kept as they are, and
+            // Open rejects any other version later.
+            if (Scalar(database, transaction, "PRAGMA user_version") == 0)
+                Execute(database, transaction, """
+                    CREATE TABLE principals(
+                        principal_id TEXT PRIMARY KEY,credential_epoch INTEGER NOT NULL CHECK(credential_epoch>=1),
+                        revoked INTEGER NOT NULL CHECK(revoked IN(0,1))) STRICT;
+                    CREATE TABLE credentials(
+                        credential_id TEXT PRIMARY KEY,principal_id TEXT NOT NULL REFERENCES principals(principal_id),
+                        token_sha256 TEXT NOT NULL UNIQUE CHECK(length(token_sha256)=64),purpose TEXT NOT NULL,
+                        node_audience TEXT NOT NULL,credential_epoch INTEGER NOT NULL,expires_at_ms INTEGER NOT NULL,
+                        revoked INTEGER NOT NULL CHECK(revoked IN(0,1))) STRICT;
+                    CREATE TABLE grants(
+                        grant_id TEXT PRIMARY KEY,principal_id TEXT NOT NULL REFERENCES principals(principal_id),
+                        service_id TEXT NOT NULL,service_version TEXT NOT NULL,action TEXT NOT NULL,
+                        object_scope_json TEXT NOT NULL CHECK(json_valid(object_scope_json)),currency TEXT NOT NULL,
+                        max_amount_minor INTEGER NOT NULL,remaining_uses INTEGER NOT NULL,expires_at_ms INTEGER NOT NULL,
+                        data_recipients_json TEXT NOT NULL CHECK(json_valid(data_recipients_json)),
+                        allow_delegation INTEGER NOT NULL CHECK(allow_delegation IN(0,1)),
+                        revoked INTEGER NOT NULL CHECK(revoked IN(0,1))) STRICT;
+                    PRAGMA user_version=1;
+                    """);
+            EnsureStandingSchema(database, transaction);
+            return true;
+        }, Unavailable);
+    }
+
     /// <summary>仅供测试取得新鲜主体凭据。</summary>
     public CredentialDelivery PairTestPrincipal(string principalId, TimeSpan ttl, DateTimeOffset? now = null) =>
         IssueCredential(principalId, ttl, now ?? DateTimeOffset.UtcNow, false);

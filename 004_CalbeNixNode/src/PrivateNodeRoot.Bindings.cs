@@ -1,0 +1,35 @@
+using System.Runtime.Versioning;
+using System.Text.Json;
+
+namespace CalbeNix.Node;
+
+/// <summary>Bindings that carry site tokens, kept under DPAPI like the other secrets of the root.</summary>
+public sealed partial class PrivateNodeRoot
+{
+    public H1ConnectorBinding? ReadH1Binding()
+    {
+        var path = PathOf("h1-binding.bin");
+        if (!File.Exists(path)) return null;
+        var plain = For("h1-binding").Unprotect(ReadLimited(path, 64 * 1024));
+        try { return JsonSerializer.Deserialize<H1ConnectorBinding>(plain, NodeJson.Options) ?? throw Unavailable(); }
+        finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(plain); }
+    }
+
+    public void WriteH1Binding(H1ConnectorBinding binding) =>
+        WriteReplace(PathOf("h1-binding.bin"), For("h1-binding").Protect(JsonSerializer.SerializeToUtf8Bytes(binding, NodeJson.Options)));
+
+    internal LocalBridgeDaemon.Binding? ReadLocalBridgeBinding(string nodeId)
+    {
+        var path = PathOf("local-bridge/" + Id(nodeId) + ".bin");
+        if (!File.Exists(path)) return null;
+        var plain = For("local-bridge:" + nodeId).Unprotect(ReadLimited(path, 64 * 1024));
+        try { return JsonSerializer.Deserialize<LocalBridgeDaemon.Binding>(plain, NodeJson.Options) ?? throw Unavailable(); }
+        finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(plain); }
+    }
+
+    internal void WriteLocalBridgeBinding(LocalBridgeDaemon.Binding binding) =>
+        WriteReplace(PathOf("local-bridge/" + Id(binding.NodeId) + ".bin"),
+            For("local-bridge:" + binding.NodeId).Protect(JsonSerializer.SerializeToUtf8Bytes(binding, NodeJson.Options)));
+
+    internal void RemoveLocalBridgeBinding(string nodeId) => File.Delete(PathOf("local-bridge/" + Id(nodeId) + ".bin"));
+}
