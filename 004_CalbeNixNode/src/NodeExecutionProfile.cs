@@ -351,7 +351,7 @@ public sealed class NodeExecutionDispatcher : BackgroundService
                         try { profile.AssertReady(); readable = true; }
                         catch (Exception error) { FailureCode = SafeFailure(error); continue; }
                     var claim = work.PrepareNextExecution(controller, profile.Profile,
-                        principalId: profile.Principal, serviceId: profile.ServiceId);
+                        allowedPrincipal: profile.Principal, allowedService: profile.ServiceId);
                     if (claim is not null) {
                         var cancellation = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
                         owned.Add(claim.AttemptId, new Owned(claim, cancellation, ExecuteOwned(profile, claim, cancellation.Token)));
