@@ -26,6 +26,46 @@ public static partial class OpenAiResponsesCodec {
         });
     }
     internal sealed record Parsed(string State, string? ResponseId, string? Result, AiUsage? Usage, string? Reason);
+    private static readonly string[] Reasons = ["buyer_authentication", "buyer_missing_input", "provider_device_fault", "provider_confirmation"];
+    /// <summary>
+    /// Reads one Responses API reply. A reply that is not completed is an unknown outcome; a
+    /// completed one must carry exactly one output_text holding the status/result/reason object
+    /// the instructions ask for.
+    /// </summary>
+    internal static Parsed ReadResponse(byte[] response, AiRunnerLimits limits) {
+        if (response is null || response.Length is < 2 or > MaximumResponseBytes) throw Fault("ai_response_limit");
+        using var document = JsonDocument.Parse(response, new JsonDocumentOptions { MaxDepth = 16 });
+        var root = document.RootElement;
+        NodeJson.CheckDuplicates(root, () => Fault("ai_response_invalid"));
+        if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty("id", out var idValue) ||
+            idValue.GetString() is not { } id || !Identifier(id, 200) || !root.TryGetProperty("status", out var status))
+            throw Fault("ai_response_invalid");
+        var usage = ReadUsage(root, limits);
+        if (status.GetString() != "completed") return new("outcome_unknown", id, null, usage, null);
+        if (!root.TryGetProperty("output", out var output) || output.ValueKind != JsonValueKind.Array) throw Fault("ai_response_invalid");
+        var texts = output.EnumerateArray()
+            .Where(item => item.ValueKind == JsonValueKind.Object && item.TryGetProperty("type", out var type) && type.GetString() == "message")
+            .SelectMany(item => item.TryGetProperty("content", out var content) && content.ValueKind == JsonValueKind.Array ? content.EnumerateArray().ToArray() : [])
+            .Where(part => part.ValueKind == JsonValueKind.Object && part.TryGetProperty("type", out var type) && type.GetString() == "output_text")
+            .Select(part => part.TryGetProperty("text", out var text) ? text.GetString() : null).ToArray();
+        if (texts is not [{ } answer]) throw Fault("ai_response_invalid");
+        using var inner = JsonDocument.Parse(answer, new JsonDocumentOptions { MaxDepth = 4 });
+        var value = inner.RootElement;
+        NodeJson.CheckDuplicates(value, () => Fault("ai_response_invalid"));
+        if (value.ValueKind != JsonValueKind.Object ||
+            !value.EnumerateObject().Select(p => p.Name).Order(StringComparer.Ordinal).SequenceEqual(["reason", "result", "status"]))
+            throw Fault("ai_response_invalid");
+        var state = value.GetProperty("status").GetString();
+        var result = value.GetProperty("result");
+        var reason = value.GetProperty("reason");
+        if (state == "completed" && result.ValueKind == JsonValueKind.String && reason.ValueKind == JsonValueKind.Null &&
+            System.Text.Encoding.UTF8.GetByteCount(result.GetString()!) is > 0 and var bytes && bytes <= limits.MaxOutputBytes)
+            return new("completed", id, result.GetString(), usage, null);
+        if (state == "needs_input" && result.ValueKind == JsonValueKind.Null && reason.ValueKind == JsonValueKind.String &&
+            Reasons.Contains(reason.GetString(), StringComparer.Ordinal))
+            return new("needs_input", id, null, usage, reason.GetString());
+        throw Fault("ai_response_invalid");
+    }
     private static AiUsage? ReadUsage(JsonElement response, AiRunnerLimits limits) {
         if (!response.TryGetProperty("usage", out var value) || value.ValueKind == JsonValueKind.Null) return null;
         if (value.ValueKind != JsonValueKind.Object || !Number(value, "input_tokens", out var input) ||

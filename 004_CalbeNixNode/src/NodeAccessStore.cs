@@ -833,7 +833,7 @@ public sealed class NodeAccessStore
             binding.ExpiresAt <= now) throw StandingDenied();
     }
 
-    internal void AssertAutomaticReviewForRelay(AutomaticAdmissionReview scope, bool requireApproved)
+    internal void AssertAutomaticReviewForRelay(AutomaticAdmissionReview scope, bool requireApproved = false)
     {
         ArgumentNullException.ThrowIfNull(scope);
         if (requireApproved)
@@ -1075,7 +1075,7 @@ public sealed class NodeAccessStore
         string principalId,
         ApprovedExposureHandle handle,
         DateTimeOffset expiresAt,
-        int maximumCalls = 6,
+        int maximumJobs = 6,
         long maximumInputBytes = 1_048_576,
         DateTimeOffset? now = null)
     {
@@ -1086,7 +1086,7 @@ public sealed class NodeAccessStore
         // manifest's limit, and extra spend must be zero.
         if (handle.NodeId != root.Identity.NodeId || handle.OwnerId != root.Identity.OwnerId ||
             expiresAt <= clock || expiresAt > clock.AddHours(1) ||
-            maximumCalls is < 1 or > 12 || maximumInputBytes < 1 ||
+            maximumJobs is < 1 or > 12 || maximumInputBytes < 1 ||
             maximumInputBytes > exposure.Manifest.Limits.MaxInputBytes ||
             exposure.Manifest.Limits.ExtraSpendBudget.AmountMinor != 0)
             throw StandingDenied();
@@ -1112,13 +1112,13 @@ public sealed class NodeAccessStore
                 throw StandingDenied();
             var permission = new StandingPermission("permit-" + Guid.NewGuid().ToString("N"), principalId,
                 handle.ExposureId, handle.Digest, exposure.Manifest.ServiceId, "1",
-                exposure.Manifest.AllowedActions[0], expiresAt, maximumCalls, maximumInputBytes, 0, false);
+                exposure.Manifest.AllowedActions[0], expiresAt, maximumJobs, maximumInputBytes, 0, false);
             Execute(db, tx, """
                 INSERT INTO standing_permissions VALUES($id,$p,$e,$d,$s,$v,$a,$expiry,$calls,$bytes,0,0)
                 """, ("$id", permission.PermissionId), ("$p", principalId), ("$e", handle.ExposureId),
                 ("$d", handle.Digest), ("$s", permission.ServiceId), ("$v", permission.ServiceVersion),
                 ("$a", permission.Action), ("$expiry", expiresAt.ToUnixTimeMilliseconds()),
-                ("$calls", maximumCalls), ("$bytes", maximumInputBytes));
+                ("$calls", maximumJobs), ("$bytes", maximumInputBytes));
             return permission;
         });
     }
@@ -1200,7 +1200,7 @@ public sealed class NodeAccessStore
         });
 
     internal StandingPermission CurrentStanding(SqliteConnection db, SqliteTransaction tx, string id,
-        string principal, DateTimeOffset clock, bool newCall)
+        string principal, DateTimeOffset clock, bool newCall = false)
     {
         using var c = Command(db, tx,
             "SELECT * FROM standing_permissions WHERE permission_id=$id AND principal_id=$p",

@@ -47,7 +47,8 @@ public static class NodeApi
                 "local-controlled-mode-samples",
                 "local-approved-directory-sync",
                 "private-local-media-read-grants"
-            ]
+            ],
+            NodeContract.PublicExecutionEnabled
         );
 
     // 真实控制器使用端口 18170；只有测试能通过内部重载改到回环临时端口。

@@ -95,6 +95,60 @@ static class NodeRecoveryArchive
         }
         finally { if (raw.TryGetBuffer(out var buffer)) CryptographicOperations.ZeroMemory(buffer.AsSpan()); }
     }
+    /// <summary>
+    /// Opens a decrypted package: the entry set must be exactly the signed manifest's files plus
+    /// manifest.json, manifest.signature and identity.pkcs8; the key must match the manifest's
+    /// identity, the signature must verify with it, and every file must have its listed length and
+    /// SHA-256.
+    /// </summary>
+    internal static RecoveryContent Read(byte[] package)
+    {
+        using var zip = new ZipArchive(new MemoryStream(package, false), ZipArchiveMode.Read);
+        var archive = new ArchiveEntries { entries = new(StringComparer.Ordinal) };
+        foreach (var entry in zip.Entries)
+            if (entry.Length < 0 || !archive.entries.TryAdd(entry.FullName, entry)) throw Invalid();
+        var manifestBytes = Read("manifest.json", 1024 * 1024, ref archive);
+        RecoveryManifest manifest;
+        try { manifest = JsonSerializer.Deserialize<RecoveryManifest>(manifestBytes, Options) ?? throw Invalid(); }
+        catch (JsonException) { throw Invalid(); }
+        if (manifest.Schema != 1 || manifest.Policy != Policy || manifest.Identity is null || manifest.Files is null ||
+            manifest.Files.Length > MaximumFiles || !manifest.Files.Any(f => f.Name == "node.db") ||
+            manifest.Files.Any(f => f is null || !Allowed(f.Name) || f.Bytes < 0) || manifest.Files.Sum(f => f.Bytes) > MaximumDataBytes ||
+            manifest.Files.Select(f => f.Name).Distinct(StringComparer.Ordinal).Count() != manifest.Files.Length ||
+            archive.entries.Count != manifest.Files.Length + 3) throw Invalid();
+        var signature = Read("manifest.signature", 64, ref archive);
+        var key = Read("identity.pkcs8", 4096, ref archive);
+        var files = new Dictionary<string, byte[]>(StringComparer.Ordinal);
+        var ok = false;
+        try
+        {
+            CheckKey(manifest.Identity, key);
+            using (var ecdsa = ECDsa.Create())
+            {
+                ecdsa.ImportPkcs8PrivateKey(key, out _);
+                var payload = SignaturePayload(manifestBytes);
+                if (signature.Length != 64 || !ecdsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
+                    throw Invalid();
+            }
+            foreach (var file in manifest.Files)
+            {
+                var bytes = Read(file.Name, file.Bytes, ref archive);
+                files.Add(file.Name, bytes);
+                if (bytes.Length != file.Bytes || Hash(bytes) != file.Sha256) throw Invalid();
+            }
+            ok = true;
+            return new RecoveryContent(manifest, key, files);
+        }
+        catch (CryptographicException) { throw Invalid(); }
+        finally
+        {
+            if (!ok)
+            {
+                CryptographicOperations.ZeroMemory(key);
+                foreach (var bytes in files.Values) CryptographicOperations.ZeroMemory(bytes);
+            }
+        }
+    }
     static byte[] Read(string name, long maximum, ref ArchiveEntries archive)
     {
         if (!archive.entries.TryGetValue(name, out var e) || e.Length > maximum) throw Invalid();

@@ -69,6 +69,21 @@ internal static partial class NodeRecoveryLedger
     }
   }
   /// <summary>
+  /// The recorded process is gone when no process has its pid, or the one that has it started
+  /// after the recorded start (a later process reusing the pid). A process that cannot be
+  /// inspected counts as still running.
+  /// </summary>
+  internal static void RequireProcessGone(long processId,long startedMs){
+    if(processId is < 1 or > int.MaxValue)throw Invalid("recovery_connection_stop_unconfirmed");
+    System.Diagnostics.Process process;
+    try{process=System.Diagnostics.Process.GetProcessById((int)processId);}catch(ArgumentException){return;}
+    using(process){
+      try{if(process.HasExited||new DateTimeOffset(process.StartTime.ToUniversalTime()).ToUnixTimeMilliseconds()>startedMs+1000)return;}
+      catch(Exception e) when(e is InvalidOperationException or System.ComponentModel.Win32Exception or NotSupportedException){}
+    }
+    throw Invalid("recovery_process_still_running");
+  }
+  /// <summary>
   /// Runs inside the caller's transaction: any throw, including a budget mismatch, rolls back every
   /// revocation made here. Each step is skipped when its table is missing, so older schemas still
   /// seal.

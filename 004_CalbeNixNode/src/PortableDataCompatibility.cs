@@ -50,6 +50,44 @@ internal static partial class PortableDataCompatibility
         }
     }
 
+    /// <summary>
+    /// True when the candidate assembly carries [AssemblyMetadata(key, value)] whose value is the
+    /// capability itself or lists it among comma-separated values. Unreadable metadata declares
+    /// nothing. The stream is rewound afterwards.
+    /// </summary>
+    private static bool Declares(Stream node, string key, string capability)
+    {
+        try
+        {
+            node.Position = 0;
+            using var pe = new System.Reflection.PortableExecutable.PEReader(node,
+                System.Reflection.PortableExecutable.PEStreamOptions.LeaveOpen);
+            if (!pe.HasMetadata) return false;
+            var reader = pe.GetMetadataReader();
+            foreach (var handle in reader.GetAssemblyDefinition().GetCustomAttributes())
+            {
+                var attribute = reader.GetCustomAttribute(handle);
+                if (attribute.Constructor.Kind != HandleKind.MemberReference) continue;
+                var constructor = reader.GetMemberReference((MemberReferenceHandle)attribute.Constructor);
+                if (constructor.Parent.Kind != HandleKind.TypeReference) continue;
+                var type = reader.GetTypeReference((TypeReferenceHandle)constructor.Parent);
+                if (reader.GetString(type.Namespace) != "System.Reflection" ||
+                    reader.GetString(type.Name) != "AssemblyMetadataAttribute") continue;
+                var blob = reader.GetBlobReader(attribute.Value);
+                // Prolog 0x0001, then the two constructor strings.
+                if (blob.ReadUInt16() != 1 || blob.ReadSerializedString() != key) continue;
+                var value = blob.ReadSerializedString();
+                if (value is not null && value.Split(',').Contains(capability, StringComparer.Ordinal)) return true;
+            }
+            return false;
+        }
+        catch (Exception error) when (error is BadImageFormatException or InvalidOperationException)
+        {
+            return false;
+        }
+        finally { node.Position = 0; }
+    }
+
     internal static PortableDataCompatibilityReview Check(
         Stream node,
         bool required)

@@ -6,7 +6,8 @@ namespace CalbeNix.Node;
 /// Request is null when the poll returns no pending request.
 /// </summary>
 public sealed record RelayTransportPoll(
-    RelayHttpRequest? Request);
+    RelayHttpRequest? Request,
+    bool Retry = false);
 
 /// <summary>
 /// BodyBase64 may be null here though the response body is non-null; ExpiresAtMs is a long count of

@@ -210,6 +210,9 @@ public static class NodeRelayHandshakeClient
 
 public static class NodeRelayOperators
 {
+    /// <summary>The default relay operator; a resource with no operator row belongs to it.</summary>
+    public const string Pelnoro = "https://pelnoro.com";
+
     public static SocketsHttpHandler CreateHandler() => NodeDirectoryTransport.CreateHandler();
 
     public static string BindingOrigin(EndpointBinding binding)
