@@ -287,3 +287,9 @@ public static class InstalledServiceCatalog
     private static NodeFault Unsupported() =>
         new NodeFault(422, "unsupported_installed_service", "只能运行已安装且获准的固定工具。 ", false, "修正请求后再试。");
 }
+internal sealed record LocalAccountSummary(
+    string Origin,
+    string AccountId,
+    string PrincipalId,
+    string DeviceKeyId,
+    DateTimeOffset DeviceExpiresAt);

@@ -95,6 +95,51 @@ static class NodeRecoveryArchive
         }
         finally { if (raw.TryGetBuffer(out var buffer)) CryptographicOperations.ZeroMemory(buffer.AsSpan()); }
     }
+    /// <summary>
+    /// Opens an archive made by Create: exactly the manifest, its signature, the identity key and
+    /// the listed files, each entry named once; the signature must verify under the manifest's own
+    /// identity key and every file must match its listed size and SHA-256.
+    /// </summary>
+    internal static RecoveryContent Read(byte[] plain)
+    {
+        using var zip = new ZipArchive(new MemoryStream(plain, false), ZipArchiveMode.Read);
+        var archive = new ArchiveEntries { entries = new Dictionary<string, ZipArchiveEntry>(StringComparer.Ordinal) };
+        if (zip.Entries.Count > MaximumFiles + 3) throw Invalid();
+        foreach (var entry in zip.Entries) if (!archive.entries.TryAdd(entry.FullName, entry)) throw Invalid();
+        var manifestBytes = Read("manifest.json", 1024 * 1024, ref archive);
+        var signature = Read("manifest.signature", 64, ref archive);
+        var key = Read("identity.pkcs8", 4096, ref archive);
+        var files = new Dictionary<string, byte[]>(StringComparer.Ordinal); var ok = false;
+        try
+        {
+            var manifest = JsonSerializer.Deserialize<RecoveryManifest>(manifestBytes, Options) ?? throw Invalid();
+            if (manifest.Schema != 1 || manifest.Policy != Policy || manifest.Files is null || manifest.Files.Length > MaximumFiles ||
+                !manifest.Files.Any(f => f.Name == "node.db") || manifest.Files.Any(f => !Allowed(f.Name)) ||
+                manifest.Files.Select(f => f.Name).Distinct(StringComparer.Ordinal).Count() != manifest.Files.Length ||
+                manifest.Files.Sum(f => f.Bytes) > MaximumDataBytes || archive.entries.Count != manifest.Files.Length + 3)
+                throw Invalid();
+            CheckKey(manifest.Identity, key);
+            using (var ecdsa = ECDsa.Create())
+            {
+                ecdsa.ImportFromPem(manifest.Identity.PublicKeyPem);
+                if (signature.Length != 64 || !ecdsa.VerifyData(SignaturePayload(manifestBytes), signature, HashAlgorithmName.SHA256,
+                        DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) throw Invalid();
+            }
+            foreach (var file in manifest.Files)
+            {
+                var bytes = Read(file.Name, file.Bytes, ref archive);
+                files.Add(file.Name, bytes);
+                if (bytes.Length != file.Bytes || Hash(bytes) != file.Sha256) throw Invalid();
+            }
+            ok = true;
+            return new RecoveryContent(manifest, key, files);
+        }
+        catch (Exception ex) when (ex is JsonException or CryptographicException or InvalidDataException) { throw Invalid(); }
+        finally
+        {
+            if (!ok) { CryptographicOperations.ZeroMemory(key); foreach (var bytes in files.Values) CryptographicOperations.ZeroMemory(bytes); }
+        }
+    }
     static byte[] Read(string name, long maximum, ref ArchiveEntries archive)
     {
         if (!archive.entries.TryGetValue(name, out var e) || e.Length > maximum) throw Invalid();

@@ -30,8 +30,11 @@ public static class NodeDirectoryTransport
         }
     };
 
+    /// <summary>True for the owner's local trial directory on loopback, the one target that is not a public HTTPS origin.</summary>
+    public static bool IsControlledLoopback(string directory) => directory == LocalDirectory;
+
     public static string ValidateOrigin(string directory) =>
-        directory == LocalDirectory || RelayAddress.TryValidateOrigin(directory, out _)
+        IsControlledLoopback(directory) || RelayAddress.TryValidateOrigin(directory, out _)
             ? directory
             : throw new NodeFault(422, "directory_origin_invalid", "目录地址必须是准确的 HTTPS 来源或本机目录。");
 }
