@@ -96,39 +96,34 @@ static class NodeRecoveryArchive
         finally { if (raw.TryGetBuffer(out var buffer)) CryptographicOperations.ZeroMemory(buffer.AsSpan()); }
     }
     /// <summary>
-    /// Opens a decrypted package: the entry set must be exactly the signed manifest's files plus
-    /// manifest.json, manifest.signature and identity.pkcs8; the key must match the manifest's
-    /// identity, the signature must verify with it, and every file must have its listed length and
-    /// SHA-256.
+    /// Opens an archive made by Create: exactly the manifest, its signature, the identity key and
+    /// the listed files, each entry named once; the signature must verify under the manifest's own
+    /// identity key and every file must match its listed size and SHA-256.
     /// </summary>
-    internal static RecoveryContent Read(byte[] package)
+    internal static RecoveryContent Read(byte[] plain)
     {
-        using var zip = new ZipArchive(new MemoryStream(package, false), ZipArchiveMode.Read);
-        var archive = new ArchiveEntries { entries = new(StringComparer.Ordinal) };
-        foreach (var entry in zip.Entries)
-            if (entry.Length < 0 || !archive.entries.TryAdd(entry.FullName, entry)) throw Invalid();
+        using var zip = new ZipArchive(new MemoryStream(plain, false), ZipArchiveMode.Read);
+        var archive = new ArchiveEntries { entries = new Dictionary<string, ZipArchiveEntry>(StringComparer.Ordinal) };
+        if (zip.Entries.Count > MaximumFiles + 3) throw Invalid();
+        foreach (var entry in zip.Entries) if (!archive.entries.TryAdd(entry.FullName, entry)) throw Invalid();
         var manifestBytes = Read("manifest.json", 1024 * 1024, ref archive);
-        RecoveryManifest manifest;
-        try { manifest = JsonSerializer.Deserialize<RecoveryManifest>(manifestBytes, Options) ?? throw Invalid(); }
-        catch (JsonException) { throw Invalid(); }
-        if (manifest.Schema != 1 || manifest.Policy != Policy || manifest.Identity is null || manifest.Files is null ||
-            manifest.Files.Length > MaximumFiles || !manifest.Files.Any(f => f.Name == "node.db") ||
-            manifest.Files.Any(f => f is null || !Allowed(f.Name) || f.Bytes < 0) || manifest.Files.Sum(f => f.Bytes) > MaximumDataBytes ||
-            manifest.Files.Select(f => f.Name).Distinct(StringComparer.Ordinal).Count() != manifest.Files.Length ||
-            archive.entries.Count != manifest.Files.Length + 3) throw Invalid();
         var signature = Read("manifest.signature", 64, ref archive);
         var key = Read("identity.pkcs8", 4096, ref archive);
-        var files = new Dictionary<string, byte[]>(StringComparer.Ordinal);
-        var ok = false;
+        var files = new Dictionary<string, byte[]>(StringComparer.Ordinal); var ok = false;
         try
         {
+            var manifest = JsonSerializer.Deserialize<RecoveryManifest>(manifestBytes, Options) ?? throw Invalid();
+            if (manifest.Schema != 1 || manifest.Policy != Policy || manifest.Files is null || manifest.Files.Length > MaximumFiles ||
+                !manifest.Files.Any(f => f.Name == "node.db") || manifest.Files.Any(f => !Allowed(f.Name)) ||
+                manifest.Files.Select(f => f.Name).Distinct(StringComparer.Ordinal).Count() != manifest.Files.Length ||
+                manifest.Files.Sum(f => f.Bytes) > MaximumDataBytes || archive.entries.Count != manifest.Files.Length + 3)
+                throw Invalid();
             CheckKey(manifest.Identity, key);
             using (var ecdsa = ECDsa.Create())
             {
-                ecdsa.ImportPkcs8PrivateKey(key, out _);
-                var payload = SignaturePayload(manifestBytes);
-                if (signature.Length != 64 || !ecdsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
-                    throw Invalid();
+                ecdsa.ImportFromPem(manifest.Identity.PublicKeyPem);
+                if (signature.Length != 64 || !ecdsa.VerifyData(SignaturePayload(manifestBytes), signature, HashAlgorithmName.SHA256,
+                        DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) throw Invalid();
             }
             foreach (var file in manifest.Files)
             {
@@ -139,14 +134,10 @@ static class NodeRecoveryArchive
             ok = true;
             return new RecoveryContent(manifest, key, files);
         }
-        catch (CryptographicException) { throw Invalid(); }
+        catch (Exception ex) when (ex is JsonException or CryptographicException or InvalidDataException) { throw Invalid(); }
         finally
         {
-            if (!ok)
-            {
-                CryptographicOperations.ZeroMemory(key);
-                foreach (var bytes in files.Values) CryptographicOperations.ZeroMemory(bytes);
-            }
+            if (!ok) { CryptographicOperations.ZeroMemory(key); foreach (var bytes in files.Values) CryptographicOperations.ZeroMemory(bytes); }
         }
     }
     static byte[] Read(string name, long maximum, ref ArchiveEntries archive)
