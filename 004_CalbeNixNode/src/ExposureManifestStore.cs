@@ -12,30 +12,6 @@ namespace CalbeNix.Node;
 /// The approval record is supplied only by the native management confirmation
 /// ceremony. A digest confirmation cannot create a second effective grant.
 /// </summary>
-public sealed record ExposureDraftSummary(
-    string DraftId,
-    string ExposureId,
-    string Digest,
-    string DisplayStatus,
-    long Revision
-);
-
-public sealed record PrivateExposureDraft(
-    ExposureDraftSummary Summary,
-    ExposureManifest Manifest,
-    PrivateAdapterBinding Binding,
-    byte[] ManifestBytes,
-    byte[] BindingBytes
-);
-
-public sealed record ApprovedExposureHandle(
-    string ExposureId,
-    string Digest,
-    long GrantRevision,
-    string OwnerId,
-    string NodeId
-);
-
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
 public sealed partial class ExposureManifestStore
 {

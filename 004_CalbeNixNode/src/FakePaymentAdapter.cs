@@ -46,6 +46,33 @@ CREATE TABLE IF NOT EXISTS simulation_provider_events(
         // Reads the event key once at startup so a missing key fails here, then wipes the copy.
         var key = root.ReadSimulationEventKey(); CryptographicOperations.ZeroMemory(key);
     }
+    /// <summary>
+    /// Builds the provider request for one node-side payment action without touching storage.
+    /// The key is derived from the order, object, purpose and the buyer's request bytes, so the
+    /// same request always reaches the provider under the same key and is replayed, never repeated.
+    /// </summary>
+    public FakePaymentOperation Prepare(string orderId, string objectId, string purpose, byte[] requestBody, long amountMinor)
+    {
+        var requestDigest = Convert.ToHexStringLower(SHA256.HashData(requestBody));
+        var body = JsonSerializer.SerializeToUtf8Bytes(new { order_id = orderId, object_id = objectId, purpose, amount_minor = amountMinor, request_digest = requestDigest }, NodeJson.Options);
+        var key = purpose + "-" + Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(orderId + "\n" + objectId + "\n" + purpose + "\n" + requestDigest)))[..32];
+        var expected = purpose switch
+        {
+            "authorize" => scenario == FakePaymentScenario.Declined ? "declined" : scenario == FakePaymentScenario.ActionRequired ? "action_required" : "authorized",
+            "capture" => "captured",
+            "void" => "voided",
+            "refund" => scenario == FakePaymentScenario.RefundDelayed ? "refund_pending" : amountMinor == 200 ? "refunded" : "partially_refunded",
+            "query" => "query",
+            _ => throw Fault("simulation_purpose_invalid")
+        };
+        var operation = new FakePaymentOperation(orderId, objectId, Account, "simulation", Channel, purpose, key,
+            Convert.ToHexStringLower(SHA256.HashData(body)), amountMinor, body, expected);
+        if (purpose != "query") Validate(operation);
+        return operation;
+    }
+    /// <summary>True when the provider's answer is for the prepared object and order and left the expected state.</summary>
+    public bool AppliedMatchesRequest(FakePaymentOperation op, FakePaymentSnapshot snapshot) =>
+        snapshot.ObjectId == op.ObjectId && snapshot.OrderId == op.OrderId && snapshot.State == op.ExpectedState;
     public FakePaymentSnapshot Apply(FakePaymentOperation op)
     {
         Validate(op);

@@ -33,7 +33,8 @@ public sealed record SimulationModeStatus(
     string Mode);
 
 /// <summary>
-/// Stored fake operation; Key and BodyDigest allow an idempotent replay of the same request.
+/// Stored fake operation; Key and BodyDigest allow an idempotent replay of the same request. Body
+/// is the exact provider request and ExpectedState the provider state it should leave.
 /// </summary>
 public sealed record FakePaymentOperation(
     string OrderId,
@@ -44,4 +45,6 @@ public sealed record FakePaymentOperation(
     string Purpose,
     string Key,
     string BodyDigest,
-    long AmountMinor);
+    long AmountMinor,
+    byte[] Body,
+    string ExpectedState);

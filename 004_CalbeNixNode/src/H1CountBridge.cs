@@ -350,6 +350,82 @@ public sealed class H1CountBridge : IDisposable
         finally { tasks.Release(); }
     }
 
+    /// <summary>
+    /// Runs one website count dispatch as the binding's own test buyer on this node: the rows are
+    /// uploaded as a sealed input, granted under the binding's standing permission, quoted free,
+    /// accepted, executed once through the configured count profile against the reference tool,
+    /// and the private frequency CSV is returned. Request keys derive from the dispatch task id, so
+    /// a repeated dispatch replays the same input, grant, quote and order instead of adding work.
+    /// </summary>
+    internal async Task<H1TaskResult> ExecuteAsync(H1Dispatch dispatch, Func<Task> acknowledged, Func<Task> running,
+        CancellationToken stopping)
+    {
+        await tasks.WaitAsync(stopping);
+        try
+        {
+            var binding = Binding;
+            if (binding is not { Paused: false, Revoked: false, RevokeRequested: false } || binding.ExpiresAt is null
+                || binding.ExpiresAt <= DateTimeOffset.UtcNow || binding.PrincipalId is null || binding.CredentialFile is null
+                || binding.PermissionId is null || (binding.CapabilityKind ?? "table_count") != "table_count")
+                throw H1ConnectorProtocol.Fault("connector_not_authorized");
+            var input = H1ConnectorProtocol.Input(dispatch);
+            var profile = NodeExecutionProfile.Load(root);
+            if (profile?.ServiceId != "fixture.table.count.v1") throw H1ConnectorProtocol.Fault("connector_fixed_backend_mismatch");
+            await CheckReferenceToolAsync(stopping);
+            await acknowledged();
+            var token = ReadCredential(binding.CredentialFile);
+            var key = "h1-" + dispatch.TaskId;
+            var upload = new InputObjectRequest("1.1", "application/json", Convert.ToBase64String(input), H1ConnectorProtocol.Hash(input));
+            var uploaded = work.UploadInputIdempotent(token, key + "-input", Bytes(upload), upload).Object;
+            var permission = new TaskPermissionRequest("1.1", binding.PermissionId, uploaded.ObjectId);
+            var grant = work.CreateTaskPermission(token, key + "-grant", Bytes(permission), permission);
+            var quoteRequest = new QuoteRequest("1.1", "fixture.table.count.v1", "1", AggregateServiceDefinition.Action,
+                uploaded.ObjectId, new TransformParameters([dispatch.Header], "reject"), new NodeMoney("USD", 0), "none_disclosed");
+            var quote = work.CreateQuoteIdempotent(token, key + "-quote", Bytes(quoteRequest), quoteRequest).Quote;
+            if (quote.Terms.InputRef != uploaded.ObjectId || quote.Terms.QuotedTotal.AmountMinor != 0
+                || !quote.Terms.PaymentOptions.Any(p => p.OptionId == "free" && p.Mode == "free"))
+                throw H1ConnectorProtocol.Fault("connector_quote_mismatch");
+            var accept = new AcceptQuoteRequest("1.1", quote.Terms.QuoteId, quote.TermsDigest, grant.GrantId, key, "free");
+            var order = work.AcceptQuote(token, key + "-order", Bytes(accept), accept);
+            await running();
+            // This bridge owns the controller lock, so it runs the one queued attempt itself.
+            var claim = work.PrepareNextExecution(controller, profile.Profile, allowedPrincipal: profile.Principal,
+                allowedService: profile.ServiceId);
+            if (claim is not null) await profile.RunAsync(work, claim, stopping);
+            var task = work.GetTask(token, order.TaskId);
+            if (task.State != "succeeded" || task.ResultRef is null)
+                return new H1TaskResult("result", dispatch.TaskId, task.State is "failed" or "canceled" or "rejected" ? "failed" : "unknown",
+                    null, null, "local_execution_" + task.State);
+            var csv = work.ReadObject(token, task.ResultRef);
+            if (csv.Length is < 1 or > 16384) throw H1ConnectorProtocol.Fault("connector_output_limit");
+            return new H1TaskResult("result", dispatch.TaskId, "succeeded", Convert.ToBase64String(csv), H1ConnectorProtocol.Hash(csv));
+        }
+        catch (NodeFault fault)
+        {
+            return new H1TaskResult("result", dispatch.TaskId, "failed", null, null, fault.Code);
+        }
+        catch (Exception transient) when (transient is IOException or HttpRequestException or UnauthorizedAccessException
+            or OperationCanceledException && !stopping.IsCancellationRequested)
+        {
+            return new H1TaskResult("result", dispatch.TaskId, "unknown", null, null, "local_execution_unavailable");
+        }
+        finally { tasks.Release(); }
+    }
+
+    /// <summary>The binding's test buyer credential, as delivered into credential-delivery/.</summary>
+    private string ReadCredential(string relativeFile)
+    {
+        if (!relativeFile.StartsWith("credential-delivery/", StringComparison.Ordinal))
+            throw H1ConnectorProtocol.Fault("connector_binding_invalid");
+        var path = root.PathOf(relativeFile);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+        ExecutionArtifactCollector.ValidatePinnedLocalFile(stream, path);
+        if (stream.Length is < 1 or > 256) throw H1ConnectorProtocol.Fault("connector_binding_invalid");
+        var bytes = new byte[(int)stream.Length];
+        stream.ReadExactly(bytes);
+        return System.Text.Encoding.ASCII.GetString(bytes).Trim();
+    }
+
     private H1ConnectorBinding ActiveUpscaleBinding(string? sameToken = null)
     {
         var binding = Binding;

@@ -525,6 +525,51 @@ internal sealed partial class LocalAccountVault
         }
     }
 
+    /// <summary>
+    /// Null when no device is stored. The file is read through a pinned handle, must fit the
+    /// cipher limit and must unprotect for the current user; the plaintext is zeroed after parsing.
+    /// </summary>
+    private StoredDevice? Read()
+    {
+        string path = root.LocalAccountVaultPath;
+        byte[]? plain = null;
+        try
+        {
+            if (!File.Exists(path))
+            {
+                return null;
+            }
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
+            ExecutionArtifactCollector.ValidatePinnedLocalFile(stream, path);
+            if (stream.Length is < 1 or > MaximumCipherBytes)
+            {
+                throw Unavailable();
+            }
+            byte[] cipher = new byte[(int)stream.Length];
+            stream.ReadExactly(cipher);
+            plain = root.LocalAccountVaultProtector().Unprotect(cipher);
+            StoredDevice device = JsonSerializer.Deserialize<StoredDevice>(plain, NodeJson.Options) ?? throw Unavailable();
+            if (device.Version != 1 || device.Key is not { Length: > 0 })
+            {
+                device.Dispose();
+                throw Unavailable();
+            }
+            return device;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or
+            JsonException or System.Security.Cryptography.CryptographicException)
+        {
+            throw Unavailable();
+        }
+        finally
+        {
+            if (plain is not null)
+            {
+                CryptographicOperations.ZeroMemory(plain);
+            }
+        }
+    }
+
     private void Save(StoredDevice device, bool replace)
     {
         byte[] plain = JsonSerializer.SerializeToUtf8Bytes(device, NodeJson.Options);

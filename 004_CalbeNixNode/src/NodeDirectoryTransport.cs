@@ -30,6 +30,9 @@ public static class NodeDirectoryTransport
         }
     };
 
+    /// <summary>The owner's own local directory, whose publication permission is limited to one hour.</summary>
+    public static bool IsControlledLoopback(string directory) => directory == LocalDirectory;
+
     public static string ValidateOrigin(string directory) =>
         directory == LocalDirectory || RelayAddress.TryValidateOrigin(directory, out _)
             ? directory

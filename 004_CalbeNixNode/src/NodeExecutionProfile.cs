@@ -58,7 +58,7 @@ public sealed class NodeExecutionProfile : INodeExecutionProfile
                 settings.CredentialRef is null ? [] : [settings.CredentialRef], StringComparer.Ordinal) ||
             approved.Manifest.Limits.MaxConcurrency != 2 ||
             approved.Manifest.Limits.QueueLimit < 20 ||
-            InstalledServiceCatalog.Find(approved.Manifest.ServiceId) is null ||
+            InstalledServiceCatalog.Find(approved.Manifest.ServiceId, "1") is null ||
             !approved.Manifest.DataRecipients.SequenceEqual([root.Identity.NodeId], StringComparer.Ordinal))
             throw Invalid();
         if (approved.Binding.Kind == "local_http_proxy") {
@@ -351,7 +351,7 @@ public sealed class NodeExecutionDispatcher : BackgroundService
                         try { profile.AssertReady(); readable = true; }
                         catch (Exception error) { FailureCode = SafeFailure(error); continue; }
                     var claim = work.PrepareNextExecution(controller, profile.Profile,
-                        principalId: profile.Principal, serviceId: profile.ServiceId);
+                        allowedPrincipal: profile.Principal, allowedService: profile.ServiceId);
                     if (claim is not null) {
                         var cancellation = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
                         owned.Add(claim.AttemptId, new Owned(claim, cancellation, ExecuteOwned(profile, claim, cancellation.Token)));

@@ -211,8 +211,8 @@ public sealed partial class NodeWorkStore
             // Query is prepared against the order id with amount 0; other purposes target the
             // payment object with the purpose's amount.
             var providerOperation = purpose == "query"
-                ? simulationProvider!.Prepare(order, "query", body, 0)
-                : simulationProvider!.Prepare(operation.Object, purpose, body, amount);
+                ? simulationProvider!.Prepare(order, operation.Object, "query", body, 0)
+                : simulationProvider!.Prepare(order, operation.Object, purpose, body, amount);
             var requestDigest = Digest(body);
             var existing = Replay(d, t, principal.PrincipalId, purpose == "query" ? "simulation_query" : "simulation_" + purpose, key!, requestDigest);
             if (existing is not null)
