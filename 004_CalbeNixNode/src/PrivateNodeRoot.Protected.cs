@@ -188,6 +188,20 @@ public sealed partial class PrivateNodeRoot
             NodeConnectionProof.Encode(Sign(NodeConnectionProof.IdentityPayload(Identity.NodeId, nonce, baseUrl))));
     }
 
+    /// <summary>
+    /// Bearer token for one directory write as the enrolled publisher (the owner id): bound to the
+    /// method, the exact URL and the body's SHA-256, valid for 60 seconds, with a fresh jti.
+    /// </summary>
+    public string SignDirectoryRequest(string method, string url, byte[] body)
+    {
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        return Jws("JWT", Identity.OwnerId, JsonSerializer.SerializeToUtf8Bytes(new
+        {
+            iss = Identity.OwnerId, jti = Guid.NewGuid().ToString("N"), aud = url, iat = now, exp = now + 60, method,
+            body_sha256 = Convert.ToHexString(SHA256.HashData(body)).ToLowerInvariant()
+        }));
+    }
+
     /// <summary>Proof for a directory publisher enrollment challenge, signed by the owner's key.</summary>
     public string SignEnrollmentProof(string directory, string challengeId) =>
         Jws("osn-publisher-enrollment+jws", Identity.OwnerId, JsonSerializer.SerializeToUtf8Bytes(new
