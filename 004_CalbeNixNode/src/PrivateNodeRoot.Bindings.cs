@@ -17,19 +17,4 @@ public sealed partial class PrivateNodeRoot
 
     public void WriteH1Binding(H1ConnectorBinding binding) =>
         WriteReplace(PathOf("h1-binding.bin"), For("h1-binding").Protect(JsonSerializer.SerializeToUtf8Bytes(binding, NodeJson.Options)));
-
-    internal LocalBridgeDaemon.Binding? ReadLocalBridgeBinding(string nodeId)
-    {
-        var path = PathOf("local-bridge/" + Id(nodeId) + ".bin");
-        if (!File.Exists(path)) return null;
-        var plain = For("local-bridge:" + nodeId).Unprotect(ReadLimited(path, 64 * 1024));
-        try { return JsonSerializer.Deserialize<LocalBridgeDaemon.Binding>(plain, NodeJson.Options) ?? throw Unavailable(); }
-        finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(plain); }
-    }
-
-    internal void WriteLocalBridgeBinding(LocalBridgeDaemon.Binding binding) =>
-        WriteReplace(PathOf("local-bridge/" + Id(binding.NodeId) + ".bin"),
-            For("local-bridge:" + binding.NodeId).Protect(JsonSerializer.SerializeToUtf8Bytes(binding, NodeJson.Options)));
-
-    internal void RemoveLocalBridgeBinding(string nodeId) => File.Delete(PathOf("local-bridge/" + Id(nodeId) + ".bin"));
 }
