@@ -16,6 +16,39 @@ public sealed class NodeAccessStore
     /// <summary>每个请求最多保存一个自动接入客户。</summary>
     public const string AutomaticAdmissionClientTable = "automatic_clients";
 
+    /// <summary>打开同一状态数据库；首次使用时建立主体、凭据、授权和持续许可表（版本 1）。</summary>
+    public NodeAccessStore(PrivateNodeRoot root)
+    {
+        this.root = root;
+        SqliteStoreInfrastructure.ImmediateTransaction(() => Open(create: true), (database, transaction) =>
+        {
+            // A blank database gets schema version 1; versions 1 and 2 are kept as they are, and
+            // Open rejects any other version later.
+            if (Scalar(database, transaction, "PRAGMA user_version") == 0)
+                Execute(database, transaction, """
+                    CREATE TABLE principals(
+                        principal_id TEXT PRIMARY KEY,credential_epoch INTEGER NOT NULL CHECK(credential_epoch>=1),
+                        revoked INTEGER NOT NULL CHECK(revoked IN(0,1))) STRICT;
+                    CREATE TABLE credentials(
+                        credential_id TEXT PRIMARY KEY,principal_id TEXT NOT NULL REFERENCES principals(principal_id),
+                        token_sha256 TEXT NOT NULL UNIQUE CHECK(length(token_sha256)=64),purpose TEXT NOT NULL,
+                        node_audience TEXT NOT NULL,credential_epoch INTEGER NOT NULL,expires_at_ms INTEGER NOT NULL,
+                        revoked INTEGER NOT NULL CHECK(revoked IN(0,1))) STRICT;
+                    CREATE TABLE grants(
+                        grant_id TEXT PRIMARY KEY,principal_id TEXT NOT NULL REFERENCES principals(principal_id),
+                        service_id TEXT NOT NULL,service_version TEXT NOT NULL,action TEXT NOT NULL,
+                        object_scope_json TEXT NOT NULL CHECK(json_valid(object_scope_json)),currency TEXT NOT NULL,
+                        max_amount_minor INTEGER NOT NULL,remaining_uses INTEGER NOT NULL,expires_at_ms INTEGER NOT NULL,
+                        data_recipients_json TEXT NOT NULL CHECK(json_valid(data_recipients_json)),
+                        allow_delegation INTEGER NOT NULL CHECK(allow_delegation IN(0,1)),
+                        revoked INTEGER NOT NULL CHECK(revoked IN(0,1))) STRICT;
+                    PRAGMA user_version=1;
+                    """);
+            EnsureStandingSchema(database, transaction);
+            return true;
+        }, Unavailable);
+    }
+
     /// <summary>仅供测试取得新鲜主体凭据。</summary>
     public CredentialDelivery PairTestPrincipal(string principalId, TimeSpan ttl, DateTimeOffset? now = null) =>
         IssueCredential(principalId, ttl, now ?? DateTimeOffset.UtcNow, false);
@@ -833,7 +866,7 @@ public sealed class NodeAccessStore
             binding.ExpiresAt <= now) throw StandingDenied();
     }
 
-    internal void AssertAutomaticReviewForRelay(AutomaticAdmissionReview scope, bool requireApproved)
+    internal void AssertAutomaticReviewForRelay(AutomaticAdmissionReview scope, bool requireApproved = false)
     {
         ArgumentNullException.ThrowIfNull(scope);
         if (requireApproved)
@@ -1075,7 +1108,7 @@ public sealed class NodeAccessStore
         string principalId,
         ApprovedExposureHandle handle,
         DateTimeOffset expiresAt,
-        int maximumCalls = 6,
+        int maximumJobs = 6,
         long maximumInputBytes = 1_048_576,
         DateTimeOffset? now = null)
     {
@@ -1086,7 +1119,7 @@ public sealed class NodeAccessStore
         // manifest's limit, and extra spend must be zero.
         if (handle.NodeId != root.Identity.NodeId || handle.OwnerId != root.Identity.OwnerId ||
             expiresAt <= clock || expiresAt > clock.AddHours(1) ||
-            maximumCalls is < 1 or > 12 || maximumInputBytes < 1 ||
+            maximumJobs is < 1 or > 12 || maximumInputBytes < 1 ||
             maximumInputBytes > exposure.Manifest.Limits.MaxInputBytes ||
             exposure.Manifest.Limits.ExtraSpendBudget.AmountMinor != 0)
             throw StandingDenied();
@@ -1112,13 +1145,13 @@ public sealed class NodeAccessStore
                 throw StandingDenied();
             var permission = new StandingPermission("permit-" + Guid.NewGuid().ToString("N"), principalId,
                 handle.ExposureId, handle.Digest, exposure.Manifest.ServiceId, "1",
-                exposure.Manifest.AllowedActions[0], expiresAt, maximumCalls, maximumInputBytes, 0, false);
+                exposure.Manifest.AllowedActions[0], expiresAt, maximumJobs, maximumInputBytes, 0, false);
             Execute(db, tx, """
                 INSERT INTO standing_permissions VALUES($id,$p,$e,$d,$s,$v,$a,$expiry,$calls,$bytes,0,0)
                 """, ("$id", permission.PermissionId), ("$p", principalId), ("$e", handle.ExposureId),
                 ("$d", handle.Digest), ("$s", permission.ServiceId), ("$v", permission.ServiceVersion),
                 ("$a", permission.Action), ("$expiry", expiresAt.ToUnixTimeMilliseconds()),
-                ("$calls", maximumCalls), ("$bytes", maximumInputBytes));
+                ("$calls", maximumJobs), ("$bytes", maximumInputBytes));
             return permission;
         });
     }
@@ -1200,7 +1233,7 @@ public sealed class NodeAccessStore
         });
 
     internal StandingPermission CurrentStanding(SqliteConnection db, SqliteTransaction tx, string id,
-        string principal, DateTimeOffset clock, bool newCall)
+        string principal, DateTimeOffset clock, bool newCall = false)
     {
         using var c = Command(db, tx,
             "SELECT * FROM standing_permissions WHERE permission_id=$id AND principal_id=$p",
