@@ -146,7 +146,7 @@ public sealed class Api302TaskInterpreter : IIntentTaskInterpreter, IDisposable
           JsonValueKind.Object => action.EnumerateObject().Any(),
           JsonValueKind.String => !string.IsNullOrWhiteSpace(action.GetString()),
           _ => true };
-    public async Task<(JsonElement Reply, string ActualModel)> InterpretAsync(IntentAssistSubmission submission,
+    public async Task<(JsonElement Reply, string Model)> InterpretAsync(IntentAssistSubmission submission,
         string origin, byte[]? image, Func<string?> getKey, CancellationToken ct)
     {
         // The image guard runs here before any validation, again after the key is read, and once

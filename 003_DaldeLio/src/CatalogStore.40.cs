@@ -41,5 +41,8 @@ public sealed partial class CatalogStore
             && !string.Equals(Validity, "within_source_freshness", StringComparison.Ordinal);
     }
 
+    /// <summary>
+    /// Each cursor ties its token to a query and an offset into that query's results.
+    /// </summary>
     private sealed partial record DynamicCursor(string Token, string Query, int Offset);
 }

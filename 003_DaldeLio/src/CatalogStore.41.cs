@@ -3,7 +3,7 @@ using Microsoft.Data.Sqlite;
 
 namespace DaldeLio;
 
-public sealed class CatalogStore
+public sealed partial class CatalogStore
 {
     /// <summary>
     /// Keeps the account and principal together with the key, hash and receipt of one deletion.
@@ -38,9 +38,4 @@ public sealed class CatalogStore
         string BatchHash,
         int Depth,
         ResearchTraceInput Record);
-    private sealed record ResearchVerification(string RequestKey, string RequestHash, string State);
-    /// <summary>
-    /// Each cursor ties its token to a query and an offset into that query's results.
-    /// </summary>
-    private sealed record DynamicCursor(string Token, string Query, int Offset);
 }

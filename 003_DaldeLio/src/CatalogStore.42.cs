@@ -35,6 +35,10 @@ public sealed partial class CatalogStore
         string LastMessageId,
         bool HasResponded,
         SortedDictionary<string, int> CardVersions);
+    /// <summary>
+    /// Keyset paging state for a proposal search; QueryHash ties the cursor to the query it came
+    /// from, and AfterSequence with Price and Delivery mark the last row returned.
+    /// </summary>
     private sealed partial record ProposalCursor(
         string QueryHash,
         long Ceiling,

@@ -6,10 +6,14 @@ namespace DaldeLio;
 public sealed partial class CatalogStore : IAsyncDisposable
 {
     /// <summary>
-    /// Keyset paging state for a proposal search; QueryHash ties the cursor to the query it came
-    /// from, and AfterSequence with Price and Delivery mark the last row returned.
+    /// Waits for a running match or proposal pump to finish, then releases the pooled connections
+    /// to the database file.
     /// </summary>
-    private sealed record ProposalCursor(string QueryHash, long Ceiling, long AfterSequence, double? Price, int? Delivery, bool NullDelivery);
+    public ValueTask DisposeAsync()
+    {
+        lock (matchPumpGate) lock (proposalPumpLock) { using var db = store.Open(); SqliteConnection.ClearPool(db); }
+        return ValueTask.CompletedTask;
+    }
     private sealed record ProposalFanout(
         string Sha, string ArtifactRoot, string Mode, string[] Selected, int After, string RequestHash,
         string? LastError = null);
@@ -21,10 +25,4 @@ public sealed partial class CatalogStore : IAsyncDisposable
     private sealed record PublicationCurrent(
         string Id, int Revision, string Hash, string CardType, bool PublicScope, bool SourceValid,
         string Source, string? LegacyCardJson, string RawBody, bool Deleted);
-    /// <summary>
-    /// Published fields are nullable because a card may never have been published.
-    /// </summary>
-    private sealed record PublicationState(
-        int Revision, string? Hash, string? CardType, bool PublicScope, long Generation, int? PublishedRevision,
-        string? PublishedReviewId, int Version);
 }

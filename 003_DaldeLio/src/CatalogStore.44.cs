@@ -8,6 +8,9 @@ namespace DaldeLio;
 
 public sealed partial class CatalogStore
 {
+    /// <summary>
+    /// Published fields are nullable because a card may never have been published.
+    /// </summary>
     private sealed partial record PublicationState(
         int Revision,
         string Hash,

@@ -20,6 +20,5 @@ namespace DaldeLio;
 
 public sealed partial class CatalogStore
 {
-    private sealed partial record SemanticCursor(string Snapshot, int After, long? VectorWatermark, string? VectorCreatedBefore);
 
 }

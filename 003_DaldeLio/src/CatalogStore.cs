@@ -2,7 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Text.Json.Nodes;
 using Microsoft.Data.Sqlite;
 namespace DaldeLio;
-public sealed partial class CatalogStore(Store store, int maxServices = 3000)
+public sealed partial class CatalogStore
 {
     private const string CatalogEvidenceSchema="pelnoro.catalog-evidence.v1";
     private const string EvidenceTable="intent_catalog_evidence";
@@ -42,8 +42,8 @@ public sealed partial class CatalogStore(Store store, int maxServices = 3000)
     private const string GapChecker="pelnoro.public-gap-review.v1";
     private const string PublicNeedVisibility="s.visibility='public' AND s.status='published' AND s.card_type='need' AND s.withdrawn=0 AND NOT EXISTS(SELECT 1 FROM publishers b WHERE b.id=s.provider AND b.enabled=0) AND NOT EXISTS(SELECT 1 FROM site_restrictions b WHERE (b.scope='service' AND b.subject=s.id) OR (b.scope='provider' AND b.subject=s.provider))";
     internal const string CatalogSourceSchema="pelnoro.catalog-source.v1";
-    private readonly Store store=store;
-    private readonly int maxServices=maxServices;
+    private readonly Store store;
+    private readonly int maxServices;
     private const string EditorProvider="directory-editor";
     private const string WatchFeedColumns="w.subscription_id,w.owner_principal_id,w.target_service_id,w.feed_scope,w.token_version,w.version,w.status,w.expires_at,w.cursor_json,w.revoked_at";
     private const string WatchFeedJournal=" FROM changes c JOIN match_events m ON m.match_event_id=substr(c.event,14) JOIN intent_card_owners o ON o.service_id=m.need_service_id WHERE substr(c.event,1,13)='intent_match:' AND c.status_version=m.version AND c.service=m.need_service_id AND c.version=m.need_revision AND o.principal_id=$owner AND ($target IS NULL OR m.need_service_id=$target)";
@@ -51,7 +51,6 @@ public sealed partial class CatalogStore(Store store, int maxServices = 3000)
     private const string ClaimedInquiryPrefix="claimed-inquiry-policy:";
     internal const string IntentRevisionVisibilityMigration="pelnoro.intent-revision-visibility.v1";
     private const string RevisionScopeInsertTrigger="intent_revision_scope_insert";
-    static readonly string[] EvidenceColumns=["evidence_id","revision","service_id","actor_account_id","body_hash","body_json","created_at"];
     internal static bool CatalogEvidenceReady(SqliteConnection db,SqliteTransaction? tx)=>Scalar(db,tx,"SELECT v FROM meta WHERE k=$k",("$k",CatalogEvidenceSchema)) is "1";
     internal static void ValidateCatalogEvidenceSchema(SqliteConnection db,SqliteTransaction? tx)
     {

@@ -206,7 +206,7 @@ namespace DaldeLio
         /// <summary>
         /// The key comes through a callback so it is read only when a call is made.
         /// </summary>
-        Task<(JsonElement Fields, string Model)> InterpretAsync(IntentAssistSubmission submission, string origin, byte[] image,
+        Task<(JsonElement Reply, string Model)> InterpretAsync(IntentAssistSubmission submission, string origin, byte[] image,
             Func<string> getKey, CancellationToken ct);
     }
 }
