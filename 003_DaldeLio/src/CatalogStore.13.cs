@@ -87,6 +87,7 @@ public sealed partial class CatalogStore {
     /// fields.
     /// </summary>
     private string MatchSourceStateHash(SqliteConnection db,SqliteTransaction tx,string id,int revision,JsonObject legacy){var f=legacy.DeepClone().AsObject();f.Remove("status_ttl_seconds");var facts=new JsonObject{["revision"]=revision,["card"]=f};fsz("signed_availability",Scalar(db,tx,"SELECT payload_json FROM directory_availability WHERE id=$id",("$id",id)) as string,new[]{"state","capacity_total","capacity_available","queue_min_seconds","queue_max_seconds"},ref facts);fsz("inventory",Scalar(db,tx,"SELECT inventory FROM service_details WHERE id=$id",("$id",id))as string,new[]{"available","unit"},ref facts);var signal=CandidateEvidenceSignalAt(db,tx,id,DateTimeOffset.UtcNow);if(signal is not null)facts["attribute_evidence"]=signal;return Hash(facts.ToJsonString(Json.Options));}
+    static void fsz(string name,string? json,string[] fields,ref JsonObject facts){if(json is null||JsonNode.Parse(json) is not JsonObject o)return;var part=new JsonObject();foreach(var k in fields)part[k]=o[k]?.DeepClone();facts[name]=part;}
     /// <summary>
     /// Turns every other event for this need revision and capability into not_match with the given
     /// marker. Rows already carrying the marker are skipped, so repeated calls do not re-journal.

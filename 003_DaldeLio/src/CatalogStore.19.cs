@@ -13,6 +13,7 @@ using Microsoft.Data.Sqlite;
 namespace DaldeLio;
 public sealed partial class CatalogStore{
  internal string[] ProgrammaticSourceKeysIn(SqliteConnection db,SqliteTransaction tx,string? resource=null){var keys=new List<string>();using(var c=Store.Cmd(db,"SELECT DISTINCT source_id,record_key FROM programmatic_sources WHERE ($resource IS NULL OR resource_id=$resource) ORDER BY source_id,record_key",("$resource",resource))){c.Transaction=tx;using var r=c.ExecuteReader();while(r.Read())keys.Add(ProgrammaticSourceKey(r.GetString(0),r.GetString(1)));return keys.ToArray();}}
+ static string? fte(JsonNode? node)=>node is JsonValue v&&v.TryGetValue<string>(out var s)?s:null;
  internal ProgrammaticResourceMark? ProgrammaticMarkIn(SqliteConnection db,SqliteTransaction tx,string id){string body;int version;using(var c=Store.Cmd(db,"SELECT c.body_json,s.version FROM public_capabilities c JOIN services s ON s.id=c.service_id WHERE c.service_id=$id",("$id",id))){c.Transaction=tx;using var r=c.ExecuteReader();if(!r.Read())return null;body=r.GetString(0);version=r.GetInt32(1);}
   // A missing baseline_identity counts as false; a present value that is neither a bool nor a long
   // leaves it null, and a long counts as true only when it equals 1.

@@ -11,8 +11,10 @@ public sealed partial class CatalogStore
  internal ProgrammaticPublication SubmitProgrammaticIn(SqliteConnection db,SqliteTransaction tx,ProgrammaticSourceInput source,PublicSourceRead read,string artifact,string origin,Action<ProgrammaticResourceMutation>? observe=null){
   Rules.Text(source.SourceId,1,200,"source_id");Rules.Text(source.SourceVersion,1,200,"source_version");Rules.Text(source.RecordKey,1,300,"record_key");
   var url=PublicUrl(source.Url);MaterialNeed(PublicUrl(read.Document.Url)==url && read.Document.StatusCode is>=200 and <300,"programmatic_source_mismatch");
-  var hash=PH(read.Text);var now=DateTimeOffset.UtcNow.ToString("O");string? id=null,materialId=null;bool created=false;int currentVersion=0;JsonObject? metadata=null;ProgrammaticMark? before=null;
+  var hash=PH(read.Text);var now=DateTimeOffset.UtcNow.ToString("O");string? id=null,materialId=null;bool created=false;int currentVersion=0;JsonObject? metadata=null;ProgrammaticResourceMark? before=null;
   var sourceKnown=observe!=null && Convert.ToInt64(Scalar(db,tx,"SELECT count(*) FROM programmatic_sources WHERE source_id=$source AND record_key=$record",("$source",source.SourceId),("$record",source.RecordKey)))>0;
+  // The observer sees the resource mark before and after this source, and whether the source key was already known.
+  ProgrammaticPublication Observed(ProgrammaticPublication p){if(observe!=null&&p.ResourceId is {} rid&&ProgrammaticMarkIn(db,tx,rid) is {} after)observe(new("source",before??after with{Version=0,SourceKeys=[],ProfileKeys=[],CapabilityKeys=[]},after,p.NewResource,ProgrammaticSourceKey(source.SourceId,source.RecordKey),sourceKnown,p.Duplicate,p.State));return p;}
   using(var exact=Store.Cmd(db,"SELECT resource_id,material_id,body_json FROM programmatic_sources WHERE source_id=$source AND source_version=$version AND record_key=$record",("$source",source.SourceId),("$version",source.SourceVersion),("$record",source.RecordKey))){exact.Transaction=tx;using var reader=exact.ExecuteReader();if(reader.Read()){
    // Replaying the same source, version and record key must carry identical text; a different text
    // hash under an already stored version is rejected instead of overwriting the earlier capture.

@@ -131,6 +131,14 @@ public sealed partial class CatalogStore
             "(m.expires_at IS NULL OR m.expires_at>$now)",
             "(m.delivery_status!='withdrawn' OR m.sender_principal_id=$p)"
         };
+        // One optional equality filter, bound once and applied to both branches of the union.
+        void fti(string name, string? value, string inquiry, string message)
+        {
+            if (value is null) return;
+            values.Add((name, value));
+            inquiries.Add(inquiry + name);
+            messages.Add(message + name);
+        }
         fti("$bid", input.BroadcastId, "b.broadcast_id=", "m.broadcast_id=");
         // Messages carry no task column, so both branches filter on the broadcast's task through
         // the join.

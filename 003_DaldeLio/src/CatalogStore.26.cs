@@ -70,6 +70,7 @@ public sealed partial class CatalogStore {
 
 	private static void RequirePublicContributionScope(SqliteConnection db, SqliteTransaction tx, string kind, JsonObject input, JsonObject? response = null) {
 		var ids = new HashSet<string>(StringComparer.Ordinal);
+		static void CardIds(JsonNode? node, HashSet<string> ids) { if (node is JsonValue v && v.TryGetValue<string>(out var id)) ids.Add(id); }
 		if (kind is "correction" or "observation") CardIds(input["service_id"], ids);
 		if (kind == "source_lead") CardIds(input["parent"]?["card_id"], ids);
 		if (kind == "bundle" && input["items"] is JsonArray bundleItems) foreach (var item in bundleItems) CardIds(item?["service_id"], ids);

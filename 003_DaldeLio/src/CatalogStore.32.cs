@@ -142,6 +142,7 @@ ORDER BY created_at DESC,id LIMIT 1001
                 // The body must parse as a JSON object. If it does not, the whole request fails
                 // instead of skipping the row.
                 var body = JsonNode.Parse(r.GetString(1))!.AsObject();
+                string Field(string name) => body[name] is JsonValue v && v.TryGetValue<string>(out var s) ? s : "";
                 string stage = Field("stage");
                 // Stage names are mapped onto a fixed set of phases. An unrecognised stage becomes
                 // "unknown" rather than being dropped.

@@ -13,6 +13,9 @@ public sealed partial class CatalogStore
 		var def=Text(r,2) is {} d?Decode<CatalogTableDefinition>(d):null;
 		return new SourceRow(r.GetString(0),r.GetString(1),def,Text(r,3),r.GetInt32(4),r.GetInt64(5),r.GetInt64(6),r.GetString(7),r.GetInt32(8)!=0,Text(r,9),Text(r,10),r.GetInt32(11),r.IsDBNull(12)?null:r.GetInt32(12),Time(r,13),Text(r,14),Text(r,15),Text(r,16),Time(r,17));
 	}
+	private static string? Text(SqliteDataReader r,int i)=>Text(i,r);
+	/// <summary>Times are stored as round-trip ("O") text.</summary>
+	private static DateTimeOffset? Time(SqliteDataReader r,int i)=>r.IsDBNull(i)?null:DateTimeOffset.Parse(r.GetString(i),System.Globalization.CultureInfo.InvariantCulture,System.Globalization.DateTimeStyles.RoundtripKind);
 	private static CatalogSourceReceipt SourceReceipt(SourceRow row,bool changed=false)
 		=> new(row.Id,row.MappingId,row.Revision,row.Version,row.Sequence,row.State,row.CatalogVersion,row.Error,row.ReceivedAt,changed);
 	private static CatalogSourcePrepared SourcePrepare(CatalogSourcePrepare request)

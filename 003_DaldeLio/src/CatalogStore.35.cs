@@ -152,11 +152,11 @@ public sealed partial class CatalogStore
         // Availability is shown only when observed in the past, still valid now, and its source is
         // fresh. Any missing timestamp gives "unknown". Stock follows the same rule and falls back
         // to null.
-        var availability=it.Availability.ObservedAt is {} ao&&ao<=now&&it.Availability.ValidUntil is {} av&&av>now&&Fresh(it.Availability.SourceId,ref it)?it.Availability.Status:"unknown";
-        var stock=it.StockInfo.ObservedAt is {} so&&so<=now&&it.StockInfo.ValidUntil is {} sv&&sv>now&&Fresh(it.StockInfo.SourceId,ref it)?it.StockInfo.Quantity:(long?)null;
+        var availability=it.Availability.ObservedAt is {} ao&&ao<=now&&it.Availability.ValidUntil is {} av&&av>now&&Trusted(it.Availability.SourceId,it.Provenance)?it.Availability.Status:"unknown";
+        var stock=it.StockInfo.ObservedAt is {} so&&so<=now&&it.StockInfo.ValidUntil is {} sv&&sv>now&&Trusted(it.StockInfo.SourceId,it.Provenance)?it.StockInfo.Quantity:(long?)null;
         // Price is downgraded to "unknown" when it has expired or is observed in the future. A
         // source_reference price also needs a fresh source. A missing ValidUntil is left as valid.
-        var priceType=it.PriceInfo.Type;if(it.PriceInfo.ValidUntil is {} pv&&pv<=now||(it.PriceInfo.ObservedAt is {} po&&po>now)||(priceType=="source_reference"&&!Fresh(it.PriceInfo.SourceId,ref it)))priceType="unknown";
+        var priceType=it.PriceInfo.Type;if(it.PriceInfo.ValidUntil is {} pv&&pv<=now||(it.PriceInfo.ObservedAt is {} po&&po>now)||(priceType=="source_reference"&&!Trusted(it.PriceInfo.SourceId,it.Provenance)))priceType="unknown";
         // The merchant id is a 20-character hash of the provider subject plus the service id, so
         // the same subject gives different ids on different services.
         var cat=new CatalogPublic("r5.1",record.Card.OriginKind=="public_lead"?"public_index":"provider_submission",r.GetString(1),r.IsDBNull(2)?null:"merchant-"+Hash(r.GetString(2)+record.Card.ServiceId)[..20],Decode<string[]>(r.GetString(3)),it.Provenance,it.AccessMode,it.ContactEntry,it.AccessMode=="existing_node"&&callable,it.PriceInfo,priceType,it.Availability,availability,it.StockInfo,stock,it.Regions,it.DeclaredConstraints,it.DataOrigin,r.GetInt32(4),p);

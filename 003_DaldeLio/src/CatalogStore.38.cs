@@ -133,7 +133,7 @@ public sealed partial class CatalogStore
     public void InitializeIntentRevisionVisibility()
     {
         using var db = store.Open();
-        if (IsRevisionVisibilityMigrated(db))
+        if (IntentRevisionVisibilityMigrated(null, db))
         {
             ValidateIntentRevisionSchema(db, null);
             return;
@@ -149,7 +149,7 @@ public sealed partial class CatalogStore
             using var tx = db.BeginTransaction(deferred: false);
             // Rechecked under the write lock so two processes starting together cannot both run
             // the migration; the loser only validates.
-            if (IsRevisionVisibilityMigrated(db, tx)) { ValidateIntentRevisionSchema(db, tx); tx.Commit(); return; }
+            if (IntentRevisionVisibilityMigrated(tx, db)) { ValidateIntentRevisionSchema(db, tx); tx.Commit(); return; }
             // The rebuild below assumes this exact five-column order, so columns[3] is
             // contribution_id; any extra, reordered or hidden column aborts before anything is
             // written.

@@ -74,6 +74,8 @@ public sealed partial class CatalogStore
         bool Publish,
         string SnapshotHash,
         string StaticHash,
+        // CatalogVersion always holds a value, while PublicCatalogVersion may be null, so the two
+        // can differ.
         int CatalogVersion,
         int? PublicCatalogVersion,
         DateTimeOffset? ReceivedAt,

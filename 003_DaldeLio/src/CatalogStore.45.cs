@@ -6,23 +6,6 @@ namespace DaldeLio;
 
 public sealed partial class CatalogStore
 {
-    private sealed partial record SourceRow
-    {
-        public bool Publish { get; init; }
-        public string? SnapshotHash { get; init; }
-        public string? StaticHash { get; init; }
-        /// <summary>
-        /// CatalogVersion always holds a value, while PublicCatalogVersion may be null, so the two
-        /// can differ.
-        /// </summary>
-        public int CatalogVersion { get; init; }
-        public int? PublicCatalogVersion { get; init; }
-        public DateTimeOffset? ReceivedAt { get; init; }
-        public string? Error { get; init; }
-        public string? PreviewHash { get; init; }
-        public string? PreviewJson { get; init; }
-        public DateTimeOffset? PreviewAt { get; init; }
-    }
     /// <summary>
     /// Parameter order fixes the constructor and deconstruction order, so reordering would silently
     /// swap same-typed values such as Version and CatalogRevision, or Withdrawn and Native.

@@ -201,6 +201,12 @@ CREATE INDEX content_backfill_reserved ON content_backfill_attempts(job_id,outco
             if(p.Name is "category" or "categories" or "semantic_category")fs(p.Value,categories);
             else if(p.Name is "intent_card" or "library_material" or "changes")BackfillCategories(p.Value,categories);
         }
+        // A category is one string or an array of strings; other values name none.
+        static void fs(JsonElement value,HashSet<string> categories)
+        {
+            if(value.ValueKind==JsonValueKind.String)categories.Add(value.GetString()!);
+            else if(value.ValueKind==JsonValueKind.Array)foreach(var v in value.EnumerateArray())if(v.ValueKind==JsonValueKind.String)categories.Add(v.GetString()!);
+        }
     }
 
     private static string BackfillRisk(Microsoft.Data.Sqlite.SqliteConnection db,Microsoft.Data.Sqlite.SqliteTransaction tx,ContentObjectSource source,DateTimeOffset now)

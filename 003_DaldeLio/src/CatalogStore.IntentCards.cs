@@ -160,6 +160,8 @@ public sealed partial class CatalogStore
         // Legacy fields are truncated to fixed bounds: title 80, summary 260, description 5,000,
         // at most 20 tags of 500 characters each. Category falls back to "development" when no
         // alias maps.
+        // A legacy input or output line is the condition key with its known value or its state.
+        string[] N(string name)=>draft[name] is JsonArray a?a.OfType<JsonObject>().Take(20).Select(c=>Bounded(c["key"]!.GetValue<string>()+": "+(c["state"]?.GetValue<string>()=="known"&&c["value"] is JsonNode v?(v is JsonValue s&&s.TryGetValue<string>(out var text)?text:v.ToJsonString()):c["state"]?.GetValue<string>()??"unknown"),500)).ToArray():[];
         var materialized=new Card{ServiceId=serviceId,ProviderId=principalId,Title=Bounded(draft["title"]!.GetValue<string>(),80),Summary=Bounded(draft["description"]!.GetValue<string>(),260),Description=Bounded(draft["description"]!.GetValue<string>(),5_000),ProviderName="Declared principal",ExecutionProvider="Declared principal",Category=category ?? "development",Tags=tags.Take(20).Select(c=>Bounded(c,500)).ToArray(),Inputs=N("inputs"),Outputs=N("outputs"),Availability="unknown",Pricing=new Price{Mode="quote",Currency="",AmountMinor=null},DataPolicy="Owner declaration; data handling is not independently verified.",OriginKind="provider_declared"};
         // Layout preservation is called both before the row writes and after the receipt is
         // stored, bracketing every change made in this transaction.
@@ -195,6 +197,15 @@ public sealed partial class CatalogStore
         tx.Commit();
         return receipt;
     }
+    /// <summary>
+    /// Cuts text to at most max characters, never inside a surrogate pair.
+    /// </summary>
+    private static string Bounded(string value, int max) => value.Length <= max ? value : value[..(char.IsHighSurrogate(value[max - 1]) ? max - 1 : max)];
+    /// <summary>
+    /// A tag is an explicit alias only when it names a legacy category by key or label; "all" is a
+    /// filter, not a category.
+    /// </summary>
+    private static string? LegacyCategoryAlias(string tag) => Rules.Categories.FirstOrDefault(c => c.Key != "all" && (string.Equals(c.Key, tag.Trim(), StringComparison.OrdinalIgnoreCase) || c.Value == tag.Trim())).Key;
     private static void RequireIntentOwner(SqliteConnection db, SqliteTransaction tx, string id,string principalId)
     {
         // Not owning a card and the card not existing both return the same 404.

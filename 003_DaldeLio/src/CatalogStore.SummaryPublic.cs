@@ -131,6 +131,7 @@ public sealed partial class CatalogStore
     static JsonObject PublishedBodyObject(string raw, string id, int version)
     {
         var body = JsonNode.Parse(raw) as JsonObject ?? throw new JsonException("Stored public body is not an object.");
+        static bool IsString(JsonNode? node) => node is JsonValue value && value.GetValueKind() == JsonValueKind.String;
         if (body["version"] is JsonValue storedVersion && storedVersion.TryGetValue<int>(out var stored) && stored != version)
             throw Fault("version_not_found", "Stored body does not contain this exact version.", 404);
         if (body["service_id"] is JsonValue storedId && storedId.TryGetValue<string>(out var storedIdentity) && storedIdentity is not null && storedIdentity != id)

@@ -19,6 +19,8 @@ public static class Json
     };
 
     public static string String(object o) => JsonSerializer.Serialize(o, Options);
+    /// <summary>Several parts as one JSON array, so a key built from them cannot be split two ways.</summary>
+    public static string String(params object?[] parts) => JsonSerializer.Serialize(parts, Options);
 
     /// <summary>
     /// Parses with the same depth limit as deserialization and rejects duplicate property names at

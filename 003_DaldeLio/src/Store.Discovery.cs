@@ -51,7 +51,7 @@ public sealed partial class CatalogStore
         // a supplier conflict; otherwise the peer counts as a distinct capability, component or
         // version.
         List<(string, string)> conflicts = [];
-        using (SqliteCommand currentCmd = Cmd(db, "SELECT id,body_json FROM unknown_discovery_candidates WHERE url=$url", ("$url", lead.Url)))
+        using (SqliteCommand currentCmd = Store.Cmd(db, "SELECT id,body_json FROM unknown_discovery_candidates WHERE url=$url", ("$url", lead.Url)))
         {
             currentCmd.Transaction = tx;
             using SqliteDataReader current = currentCmd.ExecuteReader();
@@ -82,7 +82,7 @@ public sealed partial class CatalogStore
     internal void DiscoveryVisibility(SqliteConnection db, SqliteTransaction tx, string taskId, string origin)
     {
         List<string> gapIds = [];
-        using (SqliteCommand gapIdsCmd = Cmd(db, "SELECT gap_id FROM unknown_discovery_gaps WHERE task_id=$id", ("$id", taskId)))
+        using (SqliteCommand gapIdsCmd = Store.Cmd(db, "SELECT gap_id FROM unknown_discovery_gaps WHERE task_id=$id", ("$id", taskId)))
         {
             gapIdsCmd.Transaction = tx;
             using SqliteDataReader gapIdsReader = gapIdsCmd.ExecuteReader();
@@ -106,7 +106,7 @@ public sealed partial class CatalogStore
     internal JsonObject DiscoveryTask(SqliteConnection db, SqliteTransaction tx, string id, string origin)
     {
         JsonObject o;
-        using (SqliteCommand taskCmd = Cmd(db, "SELECT topic,trigger_kind,plan_json,status,generation,reason,fixture_sha256,created_ms,ended_ms FROM unknown_discovery_tasks WHERE id=$id", ("$id", id)))
+        using (SqliteCommand taskCmd = Store.Cmd(db, "SELECT topic,trigger_kind,plan_json,status,generation,reason,fixture_sha256,created_ms,ended_ms FROM unknown_discovery_tasks WHERE id=$id", ("$id", id)))
         {
             taskCmd.Transaction = tx;
             using SqliteDataReader r = taskCmd.ExecuteReader();
@@ -134,7 +134,7 @@ public sealed partial class CatalogStore
         }
         // A second read of the same row. It assumes the first query found it, so Read() is not
         // checked.
-        using (SqliteCommand httpCmd = Cmd(db, "SELECT transport_kind,http_limit,byte_limit,wall_ms,http_started_ms,http_deadline_ms,http_attempts,decoded_bytes,http_journal_json,cycle_parent,cooldown_until_ms FROM unknown_discovery_tasks WHERE id=$id", ("$id", id)))
+        using (SqliteCommand httpCmd = Store.Cmd(db, "SELECT transport_kind,http_limit,byte_limit,wall_ms,http_started_ms,http_deadline_ms,http_attempts,decoded_bytes,http_journal_json,cycle_parent,cooldown_until_ms FROM unknown_discovery_tasks WHERE id=$id", ("$id", id)))
         {
             httpCmd.Transaction = tx;
             using SqliteDataReader r = httpCmd.ExecuteReader();
@@ -177,7 +177,7 @@ public sealed partial class CatalogStore
         // effects.
         DiscoveryVisibility(db, tx, id, origin);
         JsonArray gapIds = [];
-        using (SqliteCommand gapIdsCmd = Cmd(db, "SELECT gap_id FROM unknown_discovery_gaps WHERE task_id=$id ORDER BY gap_id", ("$id", id)))
+        using (SqliteCommand gapIdsCmd = Store.Cmd(db, "SELECT gap_id FROM unknown_discovery_gaps WHERE task_id=$id ORDER BY gap_id", ("$id", id)))
         {
             gapIdsCmd.Transaction = tx;
             using SqliteDataReader gapIdsReader = gapIdsCmd.ExecuteReader();
@@ -188,7 +188,7 @@ public sealed partial class CatalogStore
         JsonArray c = [];
         // Both the candidate list and the source chain are capped at 20 rows, so on larger tasks
         // the counts below describe the capped lists and not the full task.
-        using (SqliteCommand contributionsCmd = Cmd(db, "SELECT c.id,c.body_json,c.relation_state,c.contribution_id FROM unknown_discovery_candidates c WHERE EXISTS(SELECT 1 FROM unknown_discovery_leads l WHERE l.candidate_id=c.id AND l.task_id=$task) ORDER BY c.id LIMIT 20", ("$task", id)))
+        using (SqliteCommand contributionsCmd = Store.Cmd(db, "SELECT c.id,c.body_json,c.relation_state,c.contribution_id FROM unknown_discovery_candidates c WHERE EXISTS(SELECT 1 FROM unknown_discovery_leads l WHERE l.candidate_id=c.id AND l.task_id=$task) ORDER BY c.id LIMIT 20", ("$task", id)))
         {
             contributionsCmd.Transaction = tx;
             using SqliteDataReader contributionsReader = contributionsCmd.ExecuteReader();
@@ -213,7 +213,7 @@ public sealed partial class CatalogStore
         o["candidate_count"] = c.Count;
 
         JsonArray sources = [];
-        using (SqliteCommand sourcesCmd = Cmd(db, "SELECT query_id,ordinal,raw_sha256,candidate_id,disposition FROM unknown_discovery_leads WHERE task_id=$id ORDER BY query_id,ordinal LIMIT 20", ("$id", id)))
+        using (SqliteCommand sourcesCmd = Store.Cmd(db, "SELECT query_id,ordinal,raw_sha256,candidate_id,disposition FROM unknown_discovery_leads WHERE task_id=$id ORDER BY query_id,ordinal LIMIT 20", ("$id", id)))
         {
             sourcesCmd.Transaction = tx;
             using SqliteDataReader sourcesReader = sourcesCmd.ExecuteReader();
@@ -232,7 +232,7 @@ public sealed partial class CatalogStore
         // query receipt has an unknown raw_count.
         o["observed_raw_leads"] = sources.Count;
         JsonArray queryReceipts = [];
-        using (SqliteCommand queriesCmd = Cmd(db, "SELECT query_id,status,raw_count,receipt_sha256 FROM unknown_discovery_queries WHERE task_id=$id ORDER BY query_id", ("$id", id)))
+        using (SqliteCommand queriesCmd = Store.Cmd(db, "SELECT query_id,status,raw_count,receipt_sha256 FROM unknown_discovery_queries WHERE task_id=$id ORDER BY query_id", ("$id", id)))
         {
             queriesCmd.Transaction = tx;
             using SqliteDataReader queriesReader = queriesCmd.ExecuteReader();
@@ -284,7 +284,7 @@ public sealed partial class CatalogStore
     {
         JsonArray links = [];
         if (Scalar(db, tx, "SELECT name FROM sqlite_master WHERE type='table' AND name='unknown_discovery_gaps'") is null) return links;
-        using SqliteCommand c = Cmd(db, "SELECT t.id,t.status,t.topic,t.reason FROM unknown_discovery_tasks t JOIN unknown_discovery_gaps g ON g.task_id=t.id WHERE g.gap_id=$id ORDER BY t.id LIMIT 10", ("$id", id));
+        using SqliteCommand c = Store.Cmd(db, "SELECT t.id,t.status,t.topic,t.reason FROM unknown_discovery_tasks t JOIN unknown_discovery_gaps g ON g.task_id=t.id WHERE g.gap_id=$id ORDER BY t.id LIMIT 10", ("$id", id));
         c.Transaction = tx;
         using var r = c.ExecuteReader();
         while (r.Read()) links.Add(new JsonObject

@@ -25,6 +25,11 @@ public sealed record DiscoveryHttpAttempt(
     public string? NextSearchUrl { get; init; }
     [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
     public PublicSourceFailureDiagnostic? FailureDiagnostic { get; init; }
+    /// <summary>Confirmed decoded bytes, else the whole reserved allowance.</summary>
+    public long DecodedBytesCharged => BytesConfirmed ? DecodedBytes : ByteAllowance;
+    public bool DecodedDataboxVerified => BytesConfirmed;
+    /// <summary>A status arrived only through a connection whose address passed the public check.</summary>
+    public bool PublicIpVerified => HttpStatus is not null;
 }
 
 /// <summary>Deliberately unscored capture of two independent public web-search
