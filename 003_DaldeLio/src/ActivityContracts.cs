@@ -34,7 +34,7 @@ public sealed record UsageSummary(
     /// <summary>
     /// Set through init only, so a summary may come without a scope.
     /// </summary>
-    public ActivityScope? Scope { get; init; }
+    public ActivityScope? Scope { get; set; }
 }
 
 public sealed record ActivityReportResult(string EventId, bool Duplicate, UsageSummary Usage);

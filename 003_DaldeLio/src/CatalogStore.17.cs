@@ -35,7 +35,7 @@ public sealed partial class CatalogStore
                 var submission = JsonSerializer.Deserialize<LibraryOrganizationSubmission>(item, DeepCardContract.Wire);
                 MaterialNeed(submission is not null && submission.Lease is not null, "invalid_organization_input");
                 // Each submission is completed alone, so one bad item does not stop the others.
-                CompleteLibraryOrganizationIn([submission!], origin, clock, commit: true);
+                CompleteLibraryOrganizationIn([submission!], origin, clock, validateOnly: false);
                 return new JsonObject { ["index"] = index, ["valid"] = true };
             }
             catch (Exception error) when (error is ApiFault or JsonException or ArgumentException or InvalidOperationException)

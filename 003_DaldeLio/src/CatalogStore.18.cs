@@ -255,7 +255,7 @@ public sealed partial class CatalogStore
         // as expired rather than as still valid.
         var evidence=EvidenceViews(db,tx,cardId,
             state.Unknown?document with{ValidUntil=DateTimeOffset.UnixEpoch}:document,
-            r.GetInt32(2),hash,now,enforceCommercialState:false);
+            r.GetInt32(2),hash,now,false);
         var evidenceToken=EvidenceToken(evidence);
         // The page token changes when either the source state or the evidence changes, so cursors
         // issued before such a change stop matching.

@@ -73,7 +73,7 @@ public sealed partial class CatalogStore
     var intake=BeginPublicSourceIn(db,tx,publicInput,origin);
     // The new card is forced onto the precomputed id so the identity key, legacy link and later
     // lookups all agree on it.
-    var completed=CompletePublicSourceIn(db,tx,intake.Body["contribution_id"]!.GetValue<string>(),publicInput,read.Document,origin,false,metadataPatch:extra=>extra["programmatic"]=metadata.DeepClone(),assignResourceId:id,policy:PublicContributionPolicy.CapturedPublic);
+    var completed=CompletePublicSourceIn(db,tx,intake.Body["contribution_id"]!.GetValue<string>(),publicInput,read.Document,origin,false,maintainedTransform:extra=>extra["programmatic"]=metadata.DeepClone(),maintainedIdentity:id,policy:PublicContributionPolicy.CapturedPublic);
     // Only an HTTP 201 from completion counts as newly created.
     created=completed.HttpStatus==201;currentVersion=completed.Body["version"]!.GetValue<int>();
    } else {

@@ -16,7 +16,7 @@ static string ProposalBroadcastSourcePredicate(SqliteConnection db,SqliteTransac
 static bool ProposalBroadcastSourceAvailable(SqliteConnection db,SqliteTransaction?tx,string id)=>
     Scalar(db,tx,$"SELECT 1 FROM proposal_broadcasts b WHERE b.broadcast_id=$id AND {ProposalBroadcastSourcePredicate(db,tx)}",("$id",id))!=null;
 ProposalFeedQuery ProposalFeedSource(SqliteConnection db,SqliteTransaction? tx,IntentAccountStore accounts,string owner,string?target){
-    int supplier=MatchPrincipalActive(db,tx,accounts,owner,write:false)?1:0;
+    int supplier=MatchPrincipalActive(db,tx,accounts,owner,false)?1:0;
     var values=new[]{("$owner",(object)owner),("$target",(object)target),("$supplier",(object)supplier),("$now",(object)DateTimeOffset.UtcNow.ToString("O"))};
     string sql=$@"SELECT c.seq,t.event_id AS id,c.at,t.delivery_status AS state,t.version,'proposal_broadcast' AS kind FROM changes c JOIN proposal_broadcast_targets t ON c.event='intent_proposal:'||t.event_id AND c.status_version=t.version JOIN proposal_broadcasts b ON b.broadcast_id=t.broadcast_id
 WHERE t.recipient_principal_id=$owner AND $supplier=1 AND (t.delivery_status='expired' OR b.expires_at>$now AND b.status!='cancelled') AND ($target IS NULL OR EXISTS(SELECT 1 FROM json_each(t.related_service_ids_json) WHERE value=$target))

@@ -93,7 +93,7 @@ public sealed partial class CatalogStore {
 	/// RequirePublicIntent. The duplicate flag is set only on the parsed copy that is returned, not
 	/// in the row.
 	/// </summary>
-	private static (string,JsonObject)? PublicReplay(SqliteConnection db,SqliteTransaction tx,string kind,JsonObject input) { RequirePublicContributionScope(db,tx,kind,input); using var cmd=Store.Cmd(db,"SELECT id,digest,response_json FROM public_contributions WHERE request_id=$key",("$key",input["request_id"]!.GetValue<string>())); cmd.Transaction=tx; using var r=cmd.ExecuteReader(); if(!r.Read()) return null; if(r.GetString(1)!=PublicDigest(kind,input)) throw Fault("public_request_conflict","同一request_id不能用于不同操作或内容。请先读取原请求。",409); var response=JsonNode.Parse(r.GetString(2))!.AsObject();RequirePublicContributionScope(db,tx,kind,input,response);response["duplicate"]=true; return (r.GetString(0),IndependentContributionReceipt(db,tx,kind,response)); }
+	private static (string Id,JsonObject Body)? PublicReplay(SqliteConnection db,SqliteTransaction tx,string kind,JsonObject input) { RequirePublicContributionScope(db,tx,kind,input); using var cmd=Store.Cmd(db,"SELECT id,digest,response_json FROM public_contributions WHERE request_id=$key",("$key",input["request_id"]!.GetValue<string>())); cmd.Transaction=tx; using var r=cmd.ExecuteReader(); if(!r.Read()) return null; if(r.GetString(1)!=PublicDigest(kind,input)) throw Fault("public_request_conflict","同一request_id不能用于不同操作或内容。请先读取原请求。",409); var response=JsonNode.Parse(r.GetString(2))!.AsObject();RequirePublicContributionScope(db,tx,kind,input,response);response["duplicate"]=true; return (r.GetString(0),IndependentContributionReceipt(db,tx,kind,response)); }
 	/// <summary>
 	/// Both limits are counted inside the caller's transaction before the insert. The limits are
 	/// 100000 rows in total, and 200 source rows still in processing. Reaching either limit returns
@@ -159,8 +159,8 @@ public sealed partial class CatalogStore {
 		var value=PublicInput(request,"source");
 		// A non-2xx fetch is recorded as failed outside any transaction opened here. The caller
 		// then receives the stored receipt with status 200, not an error code.
-		if(source.StatusCode is<200 or>=300){FailPublicSource(contributionId,"source_fetch_failed","来源返回非成功状态；没有发布。",origin);return new(200,ReadPublicContribution(contributionId,origin: origin)!);}
-		using var db=store.Open();using var tx=db.BeginTransaction(false);var result=CompletePublicSourceIn(db,tx,contributionId,value,source,origin);tx.Commit();return result;
+		if(source.StatusCode is<200 or>=300){FailPublicSource(contributionId,"source_fetch_failed","来源返回非成功状态；没有发布。",origin);return new(200,ReadPublicContribution(contributionId,null,origin)!);}
+		using var db=store.Open();using var tx=db.BeginTransaction(false);var result=CompletePublicSourceIn(db,tx,contributionId,value,source,origin,false);tx.Commit();return result;
 	}
 	internal PublicContributionResult CreateSyntheticSourceIn(SqliteConnection db,SqliteTransaction tx,JsonElement request,PublicSourceDocument source,string origin) {
 		// Begin and complete run in the caller's transaction with the flag set to true. An

@@ -85,7 +85,7 @@ CREATE TABLE IF NOT EXISTS catalog_imports(preview_id TEXT PRIMARY KEY,actor TEX
         if(item.Provenance is null||item.PriceInfo is null)throw Fault("catalog_item_invalid","来源和价目字段不能为null。");
         // An empty provenance list gets one derived source covering every allowed field. Its id is
         // "source-" plus 24 hex digits of the source URL hash.
-        var provenance=item.Provenance.Length==0?new CatalogSource[]{new(derived,source,item.ObservedAt,fields,"not_checked",null)}:item.Provenance;
+        var provenance=item.Provenance.Length==0?new CatalogSource[]{new(derived,source,item.ObservedAt,fields,"not_checked")}:item.Provenance;
         if(provenance.Length>8)throw Fault("catalog_source_limit","来源过多。");
         if(provenance.Any(p=>p is null)||provenance.Select(p=>p.SourceId).Distinct(StringComparer.Ordinal).Count()!=provenance.Length)throw Fault("catalog_source_invalid","来源标识须唯一。");
         foreach(var p in provenance){Rules.Text(p.SourceId,1,100,"来源标识");if(p.ObservedAt==default||p.LastCheckResult is not("not_checked"or"available"or"changed"or"unavailable")||p.FieldPaths is null||p.FieldPaths.Length>fields.Length||p.FieldPaths.Any(f=>!fields.Contains(f)))throw Fault("catalog_source_invalid","来源只能覆盖已允许的公开字段。");NormalizeUrl(p.Url);}

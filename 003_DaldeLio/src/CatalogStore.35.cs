@@ -200,6 +200,6 @@ public sealed partial class CatalogStore
     /// contribution id is created.
     /// </summary>
     internal JsonObject DiscoveryRequest(SqliteConnection db,SqliteTransaction tx,JsonObject input,string taskId,string origin)
-    {var replay=PublicReplay(db,tx,"discovery_task",input);if(replay.HasValue)return replay.Value.body;var id=Id("contribution-");var receipt=Receipt(id,"queued",origin,null,null,null,null,null,["候选发现仅产生待核查线索，不发布、认证或执行能力。"]);receipt["discovery_task_id"]=taskId;receipt["read_url"]=receipt["status_url"]!.DeepClone();InsertPublicRequest(db,tx,id,"discovery_task",input,receipt);return receipt;}
-    internal JsonObject? DiscoveryReplay(SqliteConnection db,SqliteTransaction tx,JsonObject input)=>PublicReplay(db,tx,"discovery_task",input)?.body;
+    {var replay=PublicReplay(db,tx,"discovery_task",input);if(replay.HasValue)return replay.Value.Body;var id=Id("contribution-");var receipt=Receipt(id,"queued",origin,null,null,null,null,null,["候选发现仅产生待核查线索，不发布、认证或执行能力。"]);receipt["discovery_task_id"]=taskId;receipt["read_url"]=receipt["status_url"]!.DeepClone();InsertPublicRequest(db,tx,id,"discovery_task",input,receipt);return receipt;}
+    internal JsonObject? DiscoveryReplay(SqliteConnection db,SqliteTransaction tx,JsonObject input)=>PublicReplay(db,tx,"discovery_task",input)?.Body;
 }

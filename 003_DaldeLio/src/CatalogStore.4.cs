@@ -202,6 +202,13 @@ public sealed partial class CatalogStore
             declared, unknown, limit, next, hits.ToArray());
     }
 
+    /// <summary>
+    /// A blank condition is no condition; others compare compatibility-folded and lower-cased, as
+    /// the page query hash does.
+    /// </summary>
+    private static string? Normalize(string? value) =>
+        string.IsNullOrWhiteSpace(value) ? null : value.Trim().Normalize(System.Text.NormalizationForm.FormKC).ToLowerInvariant();
+
     private static CatalogSearchConditions CatalogConditions(string? color, string? size,
         string? material, string? dateFrom, string? dateTo)
     {

@@ -87,6 +87,28 @@ public sealed partial class CatalogStore
         return id is null ? null : ProcessContentBackfillBatch(id, limit);
     }
 
+    /// <summary>
+    /// Finishes one reserved attempt in its own transaction. A source that is gone, no longer
+    /// public or changed since reservation is skipped; one outside the scope is skipped, or unknown
+    /// when its scope cannot be told. Otherwise the bounded local rules decide it: allowed content
+    /// counts as checked, held or disallowed content as restricted.
+    /// </summary>
+    private void BackfillProcessAttempt(string jobId, ContentBackfillScope scope, BackfillAttempt attempt, DateTimeOffset now)
+    {
+        using var db = store.Open(); using var tx = db.BeginTransaction(false);
+        var source = BackfillSource(db, tx, attempt.Target);
+        if (source is null || !source.PublicScope) BackfillFinishAttempt(db, tx, jobId, attempt.Target, "skipped", "not_public", now);
+        else if (attempt.Hash is not null && attempt.Hash != source.ContentHash) BackfillFinishAttempt(db, tx, jobId, attempt.Target, "skipped", "content_changed", now);
+        else if (!BackfillMatches(db, tx, scope, source, now, out var unknown)) BackfillFinishAttempt(db, tx, jobId, attempt.Target, unknown ? "unknown" : "skipped", unknown ? "scope_unknown" : "outside_scope", now);
+        else
+        {
+            var disposition = DecideContent(db, tx, source, EvaluateContent(source), ContentDecision(db, tx, source)?.DecisionId, false, now);
+            var outcome = disposition.Decision is "allow" or "allow_with_notice" ? "checked" : disposition.Decision is "hold" or "disallow" ? "restricted" : "unknown";
+            BackfillFinishAttempt(db, tx, jobId, attempt.Target, outcome, disposition.ReasonCode, now, disposition.DecisionId);
+        }
+        tx.Commit();
+    }
+
     private static string TargetKey(ContentBackfillTarget t) => new BackfillKey(t.Kind, t.ObjectId, t.Revision).Key;
     /// <summary>
     /// This accepts only 64 lowercase hex characters, the form BackfillLedgerHash returns.

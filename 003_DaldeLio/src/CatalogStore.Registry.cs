@@ -49,7 +49,7 @@ public sealed partial class CatalogStore
         // Any action other than the three listed maps to revoked.
         var status = request.Action switch { "allow_inspection"=>"inspection_allowed","reject"=>"rejected","needs_evidence"=>"needs_evidence",_=>"revoked" };
         var receiptId = Id("contribution-"); var versionAfter = request.ExpectedReviewVersion+1;
-        var receipt = Receipt(receiptId,status,origin,reasons:["允许仅表示可进一步取证；不验证能力或授予外部执行/安装/私有资料权限。"]);
+        var receipt = Receipt(receiptId,status,origin,warnings:["允许仅表示可进一步取证；不验证能力或授予外部执行/安装/私有资料权限。"]);
         receipt["review_receipt_id"]=receiptId; receipt["review_version"]=versionAfter; receipt["discovery_candidate_id"]=request.CandidateId; receipt["discovery_task_id"]=task;
         InsertPublicRequest(db,tx,receiptId,"discovery_review",payload,receipt);
         // Each candidate keeps one review row; the upsert overwrites it and the version rises by
@@ -143,7 +143,7 @@ public sealed partial class CatalogStore
         if(Scalar(db,tx,"SELECT id FROM discovery_inspection_plans WHERE id=$id",("$id",pid))is null){var problem=lead.SourceVersion=="unresolved"||lead.Component=="unresolved"?"source_version_required":lead.SupplierUrl=="unresolved"||sourceIdentity=="supplier_conflict_unverified"?"source_identity_unresolved":(lead.Component!="cli"||lead.Capability!="extract_tables")?"registered_scenario_not_covered":review["source_sha256"]is null?"source_digest_required":InspectionTargetBlock(db,tx,request.CardId,request.CardVersion,lead,origin,request.CreateSyntheticIdentity); var execution=Hash(request.CandidateId+"|table-cli-fixture.v1"); if(Scalar(db,tx,"SELECT plan_id FROM discovery_inspection_executions WHERE execution_key=$key",("$key",execution))is not null) problem="previous_execution_requires_explicit_reinspection_not_new_ids";
             Run(db,tx,"INSERT INTO discovery_inspection_plans(id,candidate_id,review_receipt_id,review_version,candidate_sha,source_sha,scenario,profile_id,target_id,target_version,create_identity,status,reason) VALUES($id,$candidate,$review,$version,$sha,$source,$scenario,$profile,$target,$targetVersion,$create,$status,$reason)",("$id",pid),("$candidate",request.CandidateId),("$review",request.ReviewReceiptId),("$version",request.ReviewVersion),("$sha",sha),("$source",review["source_sha256"]?.GetValue<string>()),("$scenario",request.ScenarioId),("$profile","fixture-table-cli"),("$target",request.CardId),("$targetVersion",request.CardVersion),("$create",request.CreateSyntheticIdentity==false?0:1),("$status",problem is null?"ready":"needs_evidence"),("$reason",problem));
         }
-        var receiptId=Id("contribution-");var receipt=Receipt(receiptId,"pending_evidence",origin,reasons:["计划默认不读取，不代表能力验证或执行授权。"]);receipt["discovery_inspection_plan_id"]=pid;receipt["discovery_candidate_id"]=request.CandidateId;receipt["discovery_task_id"]=task;
+        var receiptId=Id("contribution-");var receipt=Receipt(receiptId,"pending_evidence",origin,warnings:["计划默认不读取，不代表能力验证或执行授权。"]);receipt["discovery_inspection_plan_id"]=pid;receipt["discovery_candidate_id"]=request.CandidateId;receipt["discovery_task_id"]=task;
         InsertPublicRequest(db,tx,receiptId,"discovery_inspection_plan",payload,receipt);return InspectionPlanView(db,tx,pid,origin,true);
     }
     private JsonObject RefreshDiscoveryInspectionReceipt(JsonObject receipt, string origin)

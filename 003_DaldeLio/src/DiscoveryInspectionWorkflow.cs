@@ -16,7 +16,7 @@ public sealed class DiscoveryInspectionWorkflow
     public static async Task<DiscoveryInspectionWorkflow> OpenSyntheticAsync(Store store,DiscoveryReviewSession session){
 	    // The session is checked before the catalog, so a missing session is always denied first.
 	    if(session==null) throw Denied(); var actor=await session.RequireAsync().ConfigureAwait(false); var catalog=store.Catalog ?? throw Denied();
-	    using var db=store.Open();catalog.RequireSyntheticDiscovery(db);return new DiscoveryInspectionWorkflow(store,session.Origin);}
+	    using var db=store.Open();catalog.RequireSyntheticDiscovery(db,null);return new DiscoveryInspectionWorkflow(store,session.Origin);}
     /// <summary>
     /// A session from a different origin is denied even if it is otherwise valid.
     /// </summary>

@@ -63,7 +63,7 @@ public static class LibraryMaterialApi
         {
             // The hash-checked read is used once the media policy is in place; otherwise the plain
             // text read below is the fallback.
-            if (CatalogStore.LibraryMediaPolicyReady(connection))
+            if (CatalogStore.LibraryMediaPolicyReady(connection, null))
                 return Results.Bytes(store.Catalog.ReadCheckedLibraryMaterial(id, materialId, version, byteHash), "text/plain; charset=utf-8");
         }
         return Results.Text(store.Catalog.LibraryMaterialText(materialId), "text/plain; charset=utf-8");

@@ -21,6 +21,26 @@ public sealed record LightweightCatalogDocument
     public string ContinueUrl { get; init; }
     public LightweightCatalogItem[] Items { get; init; } = Array.Empty<LightweightCatalogItem>();
     public LightweightCatalogOffer[] Offers { get; init; } = Array.Empty<LightweightCatalogOffer>();
+
+    /// <summary>
+    /// Every free text a reader sees: item names, categories and descriptions, attribute values and
+    /// units, seller claims and price conditions. Identifiers and URLs are not text.
+    /// </summary>
+    public IEnumerable<string> PolicyTexts()
+    {
+        foreach (var item in Items)
+        {
+            yield return item.Name; yield return item.Category;
+            if (item.Description is not null) yield return item.Description;
+            foreach (var attribute in item.Variants.SelectMany(v => v.Attributes.Values))
+            {
+                if (attribute.Value is not null) yield return attribute.Value;
+                if (attribute.Unit is not null) yield return attribute.Unit;
+            }
+            foreach (var claim in item.HighlightFeatures) { yield return claim.Text; yield return claim.Scope; }
+        }
+        foreach (var offer in Offers) if (offer.PriceInfo.Conditions is not null) yield return offer.PriceInfo.Conditions;
+    }
 }
 
 public sealed record LightweightCatalogItem

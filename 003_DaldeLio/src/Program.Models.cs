@@ -50,11 +50,11 @@ Card Card,int Version,int StatusVersion,DateTimeOffset UpdatedAt,DateTimeOffset 
  public CatalogFit? CatalogFit { get; init; }
  public bool CatalogCallable { get; init; }
  public bool NativePublication { get; init; }
- public string? NativeServiceVersion { get; init; }
- public string? NativeVerificationPolicyRef { get; init; }
- public string? NativeVerificationSummary { get; init; }
- public DateTimeOffset? SignedStatusExpiresAt { get; init; }
- public string? SignedState { get; init; }
+ public string? NativeServiceVersion { get; set; }
+ public string? NativeVerificationPolicyRef { get; set; }
+ public string? NativeVerificationSummary { get; set; }
+ public DateTimeOffset? SignedStatusExpiresAt { get; set; }
+ public string? SignedState { get; set; }
  /// <summary>
  /// Public-index listings expire at their proof's ValidUntil, native ones at the signed expiry, and
  /// both fall back to StatusAt itself. Others get StatusAt plus the card TTL, e.g. 12:00:00 plus
@@ -76,10 +76,10 @@ Card Card,int Version,int StatusVersion,DateTimeOffset UpdatedAt,DateTimeOffset 
   ? (SignedStatusExpiresAt is {} nativeExpiry && nativeExpiry>DateTimeOffset.UtcNow ? SignedState ?? "unknown" : "unknown")
   : Card.Availability is "paused" or "offline" ? Card.Availability : DateTimeOffset.UtcNow>StatusExpiresAt
    ? "unknown" : Card.Availability;
- public ServiceProfile? Profile { get; init; }
- public InventorySnapshot? Inventory { get; init; }
- public DateTimeOffset? InventoryUpdatedAt { get; init; }
- public DateTimeOffset? InventoryExpiresAt { get; init; }
+ public ServiceProfile? Profile { get; set; }
+ public InventorySnapshot? Inventory { get; set; }
+ public DateTimeOffset? InventoryUpdatedAt { get; set; }
+ public DateTimeOffset? InventoryExpiresAt { get; set; }
  public long? EffectiveInventory=>Catalog is { ListingOrigin:"public_index" } proof ? proof.EffectiveStock : InventoryAt(DateTimeOffset.UtcNow);
  /// <summary>
  /// Stock counts only strictly before the expiry; at the expiry instant, or with no expiry set,

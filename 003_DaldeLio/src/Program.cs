@@ -55,7 +55,7 @@ public sealed partial class CatalogStore
         // Replay is checked before the version test so a retried request with the same request_id
         // returns its stored response instead of a 409 after the first attempt already bumped the
         // version.
-        if (PublicReplay(db, tx, "deep_card", request) is { } old) return new PublicContributionResult(200, old.Response);
+        if (PublicReplay(db, tx, "deep_card", request) is { } old) return new PublicContributionResult(200, old.Body);
         var current = Active(db, tx, serviceId);
         if (current.Version != expectedVersion) throw new ApiFault(409, "version_conflict", "Read the current card before maintaining depth.", current.Version);
         // Depth is only written over editor-owned cards whose listing is still unclaimed; signed

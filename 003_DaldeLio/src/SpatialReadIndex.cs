@@ -32,7 +32,7 @@ internal sealed class SpatialReadIndex
         }
         tx.Commit();
     }
-    internal static void InstallInvalidation(Microsoft.Data.Sqlite.SqliteConnection db,Microsoft.Data.Sqlite.SqliteTransaction tx,string[] tables)
+    internal static void InstallInvalidation(Microsoft.Data.Sqlite.SqliteConnection db,Microsoft.Data.Sqlite.SqliteTransaction tx,params string[] tables)
     {
         using var cmd=db.CreateCommand();cmd.Transaction=tx;cmd.CommandText="INSERT OR IGNORE INTO meta(k,v) VALUES('sphere_read_revision','0')";cmd.ExecuteNonQuery();
         foreach(var table in tables)foreach(var operation in new[]{"INSERT","UPDATE","DELETE"})

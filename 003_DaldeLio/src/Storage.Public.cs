@@ -36,7 +36,7 @@ public sealed partial class CatalogStore
         // A replayed request returns its stored receipt with 200 before any new id, row or version
         // is created, so resubmitting the same correction never applies its changes twice.
         if (PublicReplay(db, tx, "correction", correction) is { } replay)
-            return new(200, replay.Stored);
+            return new(200, replay.Body);
 
         var existing = Active(db, tx, id);
         var contributionId = Id("contribution-");
@@ -58,9 +58,9 @@ public sealed partial class CatalogStore
             origin,
             id,
             existing.Version,
-            fields: selfUpdate ? changes.Select(p => p.Key).ToArray() : Array.Empty<string>(),
+            changed: selfUpdate ? changes.Select(p => p.Key).ToArray() : Array.Empty<string>(),
             sources: urls,
-            notes: selfUpdate
+            warnings: selfUpdate
                 ? ["带来源的投稿者更正；不是本站独立认证。"]
                 : [stale
                     ? "期望版本已过时；更正建议已保留，没有覆盖当前内容。"
@@ -189,15 +189,15 @@ public sealed partial class CatalogStore
         using var db = store.Open();
         using var tx = db.BeginTransaction();
         if (PublicReplay(db, tx, "observation", envelope) is { } replay)
-            return new(200, replay.Stored);
+            return new(200, replay.Body);
         var existing = Active(db, tx, serviceId);
         var contributionId = Id("contribution-");
         var now = DateTimeOffset.UtcNow.ToString("O");
         // Observations are published immediately and are tied to the active version at receipt
         // time, not to any version the caller reports.
         var receipt = Receipt(contributionId, "published", origin, serviceId,
-            existing.Version, evidenceUrls: PublicTexts(envelope, "evidence_urls", 25, 2000),
-            notes: ["观察为投稿者上报，限定于给定版本和环境；不计商业调用、收益或总体成功率。"]);
+            existing.Version, sources: PublicTexts(envelope, "evidence_urls", 25, 2000),
+            warnings: ["观察为投稿者上报，限定于给定版本和环境；不计商业调用、收益或总体成功率。"]);
         receipt["related_limits"] = KnownLimits(db, tx, serviceId);
         receipt["troubleshooting"] = new JsonArray();
         receipt["alternatives"] = new JsonArray();
@@ -255,7 +255,7 @@ public sealed partial class CatalogStore
         // current versions. A resubmitted bundle therefore returns its first receipt even if the
         // referenced versions have changed since.
         if (PublicReplay(db, tx, "bundle", bundle) is { } replay)
-            return new(200, replay.Stored);
+            return new(200, replay.Body);
         foreach (var node in items)
         {
             if (node is not JsonObject item)
@@ -283,7 +283,7 @@ public sealed partial class CatalogStore
         var contributionId = Id("contribution-");
         var bundleId = Id("bundle-");
         var receipt = Receipt(contributionId, "published", origin, null, 1, bundleId,
-            notes: ["公共能力清单仅记录引用与条件，不保存私人任务，不执行工作流。"]);
+            warnings: ["公共能力清单仅记录引用与条件，不保存私人任务，不执行工作流。"]);
         InsertPublicRequest(db, tx, contributionId, "bundle", bundle, receipt);
         var now = DateTimeOffset.UtcNow.ToString("O");
         // Intake-only fields are removed before storage so the public bundle body contains only
