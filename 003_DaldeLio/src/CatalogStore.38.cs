@@ -384,8 +384,9 @@ WHERE service_id=$id AND version=$v AND card_type=$type AND visibility='public' 
 
     public async Task<PublicSemanticSearchPage> SearchPublicSemantic(IEmbeddingProvider provider, PublicSemanticSearchRequest request, CancellationToken stop = default)
     {
-        // Without a cursor, the lexical path answers and the provider is not called.
-        if (request.Cursor == null) return SearchPublicLexicalCore(request);
+        // The first page of a card_id search is answered by the lexical path without calling the
+        // provider; semantic_similarity and later pages go through the provider path.
+        if (request.Cursor == null && request.Sort != "semantic_similarity") return SearchPublicLexicalCore(request);
         return await SearchPublicSemanticCore(provider, request, stop);
     }
 

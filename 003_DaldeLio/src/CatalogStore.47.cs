@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -176,5 +177,82 @@ public sealed partial class CatalogStore
     static void Step(bool unknown)
     {
         if (unknown) throw new InvalidOperationException("Unknown public fact target; nothing was read.");
+    }
+}
+
+public sealed partial class CatalogStore
+{
+    private PublicSemanticSearchPage SearchPublicLexicalCore(PublicSemanticSearchRequest request) => SearchPublicCore(request, null, null);
+
+    /// <summary>
+    /// Similarity is used only for an explicit semantic_similarity sort with a ready provider that
+    /// embeds the query; otherwise the keyword fallback answers and says so.
+    /// </summary>
+    private async Task<PublicSemanticSearchPage> SearchPublicSemanticCore(IEmbeddingProvider provider, PublicSemanticSearchRequest request, CancellationToken stop)
+    {
+        float[]? query = null;
+        if (request.Sort == "semantic_similarity" && provider.Health.State == "ready" && request.Query is { Length: > 0 })
+        {
+            var embedded = await provider.EmbedQueryAsync(KeywordSearchText(request.Query.Trim(), true), stop);
+            if (embedded.State == "ready" && embedded.Vector is { Length: > 0 }) query = embedded.Vector;
+        }
+        return SearchPublicCore(request, provider, query);
+    }
+
+    /// <summary>
+    /// Scans the whole public pool, drops hard conflicts before paging and keeps unknown matches.
+    /// Without a query vector the query words must all occur in the title or categories (keyword
+    /// AND) and rows are in card_id order; with one, hard matches come before partial ones, each by
+    /// cosine similarity, and rows without a current vector follow as unknown. The cursor binds
+    /// the query, conditions, sort, model and the exact pool, and freezes the vector-cache boundary
+    /// for the whole traversal; any change returns 409.
+    /// </summary>
+    private PublicSemanticSearchPage SearchPublicCore(PublicSemanticSearchRequest request, IEmbeddingProvider? provider, float[]? query)
+    {
+        if (request is null || request.Query is null || request.Query.Trim().Length is < 1 or > 1000 || request.Limit is < 1 or > 1000 ||
+            request.Sort is not ("card_id" or "semantic_similarity") || (request.All?.Length ?? 0) + (request.Any?.Length ?? 0) > 64 || request.Cursor is { Length: > 1024 })
+            throw Fault("semantic_query_invalid", "Use query, all/any (at most 64 conditions), sort card_id or semantic_similarity, and limit 1-1000.", 400);
+        var text = KeywordSearchText(request.Query.Trim(), true).ToLowerInvariant();
+        var terms = text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Distinct(StringComparer.Ordinal).ToArray();
+        using var db = store.Open(); using var tx = db.BeginTransaction(true);
+        var rows = ScanCandidatePool(db, tx, request.All ?? [], request.Any ?? []);
+        var eligible = rows.Where(r => r.MatchClass != "not_match").ToList();
+        var relevant = query is not null ? eligible : eligible.Where(r =>
+        {
+            var haystack = KeywordSearchText(r.Title + " " + string.Join(' ', r.Categories)).ToLowerInvariant();
+            return terms.All(t => haystack.Contains(t, StringComparison.Ordinal));
+        }).ToList();
+        var snapshot = Hash(Encode(new { text, request.All, request.Any, request.Sort, model = query is null ? null : provider?.Identity, pool = rows.Select(r => new { r.CardId, r.Version }) }));
+        SemanticCursor? cursor = null;
+        if (request.Cursor is not null)
+        {
+            try { cursor = Decode<SemanticCursor>(Encoding.UTF8.GetString(Convert.FromBase64String(request.Cursor))); } catch (Exception e) when (e is FormatException or JsonException or InvalidOperationException) { }
+            if (cursor is null || cursor.Snapshot != snapshot || cursor.After < 0 || cursor.After > relevant.Count) throw Fault("semantic_cursor_changed", "The query or public pool changed; start a new search.", 409);
+        }
+        long watermark = cursor?.VectorWatermark ?? (query is null ? 0 : store.PublicVectorWatermark());
+        string? before = cursor?.VectorCreatedBefore ?? (query is null ? null : DateTimeOffset.UtcNow.ToString("O"));
+        var vectors = query is null || provider is null ? new Dictionary<string, (int version, float[] vector)>() : store.CurrentPublicVectors(provider, watermark, before);
+        double? Cosine(CandidateRow r) => query is not null && vectors.TryGetValue(r.CardId, out var v) && v.version == r.Version && v.vector.Length == query.Length ? Similarity(query, v.vector) : null;
+        var ordered = query is null
+            ? relevant.OrderBy(r => r.CardId, StringComparer.Ordinal).Select(r => (Row: r, Cosine: (double?)null)).ToList()
+            : relevant.Select(r => (Row: r, Cosine: Cosine(r))).OrderBy(x => x.Row.MatchClass == "hard_match" ? 0 : 1).ThenBy(x => x.Cosine is null ? 1 : 0)
+                .ThenByDescending(x => x.Cosine ?? 0).ThenBy(x => x.Row.CardId, StringComparer.Ordinal).ToList();
+        var after = cursor?.After ?? 0;
+        var page = ordered.Skip(after).Take(request.Limit).ToList();
+        var end = after + page.Count >= ordered.Count;
+        var next = end ? null : Convert.ToBase64String(Encoding.UTF8.GetBytes(Encode(new SemanticCursor(snapshot, after + page.Count, watermark, before))));
+        var semanticState = query is not null ? null : request.Sort == "semantic_similarity" ? "provider_unavailable_keyword_fallback" : "not_requested";
+        var items = page.Select(x => new PublicSemanticSearchRow(x.Row, x.Cosine, semanticState ?? (x.Cosine is null ? "missing_current_vector_unknown" : "current_public_vector"))).ToArray();
+        return new(query is null ? "keyword_fallback" : "semantic_similarity", request.Sort, query is null ? "card_id" : "semantic_similarity", rows.Count, eligible.Count, relevant.Count,
+            relevant.Count(r => r.MatchClass == "hard_match"), relevant.Count(r => r.MatchClass != "hard_match"), items, next, end,
+            query is null ? "not_used" : ordered.Count(x => x.Cosine is not null) + "/" + ordered.Count,
+            query is null ? "Keyword AND over public titles and categories; no similarity was computed." : "Cosine similarity of current public card vectors to the query; hard conflicts excluded, missing vectors unknown.");
+    }
+
+    static double Similarity(float[] a, float[] b)
+    {
+        double dot = 0, na = 0, nb = 0;
+        for (var i = 0; i < a.Length; i++) { dot += a[i] * b[i]; na += a[i] * a[i]; nb += b[i] * b[i]; }
+        return na == 0 || nb == 0 ? 0 : dot / Math.Sqrt(na * nb);
     }
 }
