@@ -174,7 +174,7 @@ HTTP contract: {origin.TrimEnd('/')}/api/v1/intent-catalogs/contract and /api/v1
         {
             // The tools are serialized as anonymous objects without Json.Options, so the property
             // names stay as declared ("name", "inputSchema"), matching the lookups below.
-            var item = JsonSerializer.SerializeToNode(tool, null)!.AsObject();
+            var item = JsonSerializer.SerializeToNode(tool, (JsonSerializerOptions?)null)!.AsObject();
             var name = item["name"]!.GetValue<string>();
             var schema = item["inputSchema"]!.AsObject();
             var path = name switch { "get_catalog" => "/api/v1/cards/{card_id}/catalog", "list_catalog_groups" => "/api/v1/intent-catalogs/groups", "get_catalog_group" => "/api/v1/intent-catalogs/groups/{group_id}", "get_catalog_attribute_evidence" => "/api/v1/cards/{card_id}/catalog/evidence/current", _ => "/api/v1/intent-catalogs/search" };
@@ -206,7 +206,7 @@ HTTP contract: {origin.TrimEnd('/')}/api/v1/intent-catalogs/contract and /api/v1
                         ["409"] = new { description = "Public snapshot changed; restart this read" },
                         ["429"] = new { description = "Rate limited; honor Retry-After" },
                         ["503"] = new { description = "Public reading or catalog storage unavailable" },
-                    }, null),
+                    }, (JsonSerializerOptions?)null),
                 },
             };
         }

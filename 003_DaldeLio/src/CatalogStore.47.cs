@@ -256,3 +256,74 @@ public sealed partial class CatalogStore
         return na == 0 || nb == 0 ? 0 : dot / Math.Sqrt(na * nb);
     }
 }
+
+public sealed partial class CatalogStore
+{
+    /// <summary>
+    /// One page of matching catalog rows over every current public catalog, in scan order. The
+    /// continuation carries the query hash, the snapshot of the whole scan and the row offset; a
+    /// continuation from another query gives 409 and so does one whose snapshot no longer holds.
+    /// </summary>
+    public LightweightCatalogSearchPage ReadPublicLightweightCatalogSearch(
+        string? color = null, string? size = null, string? material = null,
+        string? after = null, int limit = 25, string? dateFrom = null, string? dateTo = null)
+    {
+        if (limit is < 1 or > 100) throw Fault("catalog_query_invalid", "Use a page size of 1–100.", 400);
+        var query = CatalogConditions(color, size, material, dateFrom, dateTo);
+        CatalogSearchCursor? cursor = null;
+        if (after is not null)
+        {
+            try { cursor = after.Length > 1024 ? null : Decode<CatalogSearchCursor>(Encoding.UTF8.GetString(Convert.FromBase64String(after))); }
+            catch (Exception error) when (error is FormatException or JsonException or InvalidOperationException) { cursor = null; }
+            if (cursor is null || cursor.Version != 1 || cursor.Offset < 0 || cursor.Snapshot is not { Length: 64 } || !cursor.Snapshot.All(char.IsAsciiHexDigitLower))
+                throw Fault("catalog_search_cursor_invalid", "Use the returned search continuation.", 400);
+            if (cursor.Query != query.Hash) throw Fault("catalog_snapshot_changed", "The query changed. Restart this read.", 409);
+        }
+        var offset = cursor?.Offset ?? 0; long seen = 0; var hits = new List<LightweightCatalogSearchHit>(limit);
+        var totals = ScanPublicCatalogs(query, false, (hit, _, _, _) =>
+        {
+            if (seen >= offset && hits.Count < limit) hits.Add(hit);
+            seen++;
+        });
+        CheckCatalogGroupSnapshot(cursor?.Snapshot, totals.Snapshot);
+        if (offset > totals.Total) throw Fault("catalog_search_cursor_invalid", "Use the returned search continuation.", 400);
+        string? next = offset + hits.Count < totals.Total
+            ? Convert.ToBase64String(Encoding.UTF8.GetBytes(Encode(new CatalogSearchCursor(1, query.Hash, totals.Snapshot, offset + hits.Count)))) : null;
+        return new("pelnoro.catalog.search.v1", totals.Snapshot, totals.PublicCatalogs, totals.MatchedCatalogs, totals.UnindexedPublicCards,
+            totals.DeclaredMatches, totals.NeedsCheck, totals.Total, limit, next, hits.ToArray());
+    }
+}
+
+public sealed partial class CatalogStore
+{
+    /// <summary>
+    /// The reported dynamic states of one item, variant or offer of a public catalog, as the
+    /// source mapping currently projects them (stale or expired values withheld). The continuation
+    /// binds the state token and the target, so a change of either gives 409.
+    /// </summary>
+    public CatalogDynamicPage ReadPublicCatalogStates(string cardId, string targetType, string targetId, string? after, int limit)
+    {
+        if (!Rules.IdRegex().IsMatch(cardId) || targetType is not ("item" or "variant" or "offer") || string.IsNullOrEmpty(targetId) || targetId.Length > 120 || limit is < 1 or > 100)
+            throw Fault("catalog_query_invalid", "Use one item, variant or offer target and limit 1–100.", 400);
+        using var db = store.Open(); using var tx = db.BeginTransaction(true);
+        if (!LightweightCatalogReady(db, tx) || !IndependentParentAvailable(db, tx, cardId) ||
+            Scalar(db, tx, "SELECT public_version FROM intent_lightweight_catalogs WHERE service_id=$id AND public_document_json IS NOT NULL", ("$id", cardId)) is not { } version)
+            throw Fault("not_found", "This public catalog is unavailable.", 404);
+        var state = ReadSourcePublicState(db, tx, cardId, Convert.ToInt32(version), DateTimeOffset.UtcNow);
+        var query = Hash(targetType + "\n" + targetId);
+        var offset = 0;
+        if (after is not null)
+        {
+            DynamicCursor? cursor = null;
+            try { cursor = after.Length > 1024 ? null : Decode<DynamicCursor>(Encoding.UTF8.GetString(Convert.FromBase64String(after))); }
+            catch (Exception error) when (error is FormatException or JsonException or InvalidOperationException) { cursor = null; }
+            if (cursor is null || cursor.Offset < 0) throw Fault("catalog_query_invalid", "Use the returned bounded cursor.", 400);
+            if (cursor.Query != query || cursor.Token != state.Token) throw Fault("catalog_snapshot_changed", "The source state changed. Restart this read.", 409);
+            offset = cursor.Offset;
+        }
+        var matching = state.States.Where(s => s.TargetType == targetType && s.TargetId == targetId).ToArray();
+        var items = matching.Skip(offset).Take(limit).ToArray();
+        var next = offset + items.Length < matching.Length ? Convert.ToBase64String(Encoding.UTF8.GetBytes(Encode(new DynamicCursor(state.Token, query, offset + items.Length)))) : null;
+        return new("pelnoro.catalog-dynamic-states.v1", cardId, state.Token, state.Version, matching.Length, next, items);
+    }
+}

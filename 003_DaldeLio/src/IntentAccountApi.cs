@@ -21,7 +21,7 @@ public static class IntentAccountApi
     {
         IntentEmailApi.Map(app, accounts, emailLogin, origin, body);
 
-        app.MapGet("/api/v1/account/status", context =>
+        app.MapGet("/api/v1/account/status", (HttpContext context) =>
         {
             // Cache headers are set first so that even fault responses thrown by the checks below
             // are marked private and not stored.
@@ -71,7 +71,7 @@ public static class IntentAccountApi
             }, DaldeLio.Json.Options);
         });
 
-        app.MapPost("/api/v1/account/register", async context =>
+        app.MapPost("/api/v1/account/register", async (HttpContext context) =>
         {
             PrivateResponse(context);
             // A disabled store fails with 503 before transport or body checks, so callers learn
@@ -136,7 +136,7 @@ public static class IntentAccountApi
             }
         }).RequireRateLimiting("intent-registration");
 
-        app.MapGet("/api/v1/account/me", context =>
+        app.MapGet("/api/v1/account/me", (HttpContext context) =>
         {
             PrivateResponse(context);
             var domain = Enabled(accounts);
@@ -149,7 +149,7 @@ public static class IntentAccountApi
             return Results.Json(domain.OwnerAccount(auth.Issuer), DaldeLio.Json.Options);
         });
 
-        app.MapGet("/api/v1/account/me/export", context =>
+        app.MapGet("/api/v1/account/me/export", (HttpContext context) =>
         {
             PrivateResponse(context);
             var domain = Enabled(accounts);

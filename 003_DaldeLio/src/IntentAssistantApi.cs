@@ -14,7 +14,7 @@ public static class IntentAssistantApi
   bool draftPreparationEnabled=true)
  {
   app.MapGet("/api/v1/intent-assistant/status",()=>Results.Json(assistant.Status(),Json.Options));
-  app.MapPost("/api/v1/intent-assistant/prepare-draft",async c=>{
+  app.MapPost("/api/v1/intent-assistant/prepare-draft",async (HttpContext c)=>{
    c.Response.Headers.CacheControl="no-store";
    // The draft route can be switched off separately; preview mode, any origin other than the
    // configured site origin, and any Authorization header are all refused, so this route never
@@ -44,7 +44,7 @@ public static class IntentAssistantApi
   foreach(var endpoint in new[]{"interpret","image-check"})
   {
    bool image=endpoint=="image-check";
-   app.MapPost("/api/v1/intent-assistant/"+endpoint,async c=>{
+   app.MapPost("/api/v1/intent-assistant/"+endpoint,async (HttpContext c)=>{
      c.Response.Headers.CacheControl="no-store";
      if(PreviewDirectoryRead.Active || c.Request.Headers.Origin.ToString()!=origin || c.Request.Headers.ContainsKey("Authorization"))
       throw new ApiFault(403,"intent_assist_origin_required","Use the original site page and explicitly send this input. No credentials are required for preparation.");

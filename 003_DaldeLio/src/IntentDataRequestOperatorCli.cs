@@ -91,7 +91,7 @@ public static class IntentDataRequestOperatorCli
             if (input.SchemaVersion != Version || PathBound(input.DatabasePath) != databasePath ||
                 input.Action is not ("inspect" or "respond") || input.Action == "inspect" != (args.Length == 4))
                 throw new ArgumentException("bound_request_required");
-            IntentDataRequestContract.Validate(new(input.RequestId));
+            IntentDataRequestContract.Validate(new IntentDataRequestRead(input.RequestId));
             // Held open for the whole run with FileShare.ReadWrite, so the database file stays
             // open while other readers and writers can still use it.
             using var storageLock = new FileStream(databasePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
@@ -120,7 +120,7 @@ public static class IntentDataRequestOperatorCli
                     source2.Open();
                     target.Open();
                     source2.BackupDatabase(target);
-                    using var check = target.Cmd("PRAGMA quick_check");
+                    using var check = Store.Cmd(target, "PRAGMA quick_check");
                     if (check.ExecuteScalar() as string != "ok") throw new InvalidOperationException("backup_check_failed");
                 }
             }
@@ -207,7 +207,7 @@ public static class IntentDataRequestOperatorCli
         CatalogStore.ValidateIntentDataRequestSchema(db, tx);
         object? Scalar(string sql)
         {
-            using var cmd = db.Cmd(sql);
+            using var cmd = Store.Cmd(db, sql);
             cmd.Transaction = tx;
             return cmd.ExecuteScalar();
         }
@@ -225,7 +225,7 @@ public static class IntentDataRequestOperatorCli
         try
         {
             db.Open();
-            using var cmd = db.Cmd("PRAGMA foreign_keys=ON; PRAGMA busy_timeout=10000;");
+            using var cmd = Store.Cmd(db, "PRAGMA foreign_keys=ON; PRAGMA busy_timeout=10000;");
             cmd.ExecuteNonQuery();
             return db;
         }

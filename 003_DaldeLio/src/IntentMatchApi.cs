@@ -29,7 +29,7 @@ public static class IntentMatchApi
         }
         void Control<T>(string path, Func<string, T, object> action)
         {
-            app.MapPost(path, async c =>
+            app.MapPost(path, async (HttpContext c) =>
             {
                 var (actor, request) = await AuthenticatedControl<T>(c);
                 return Results.Json(action(actor, request), Json.Options);
@@ -38,15 +38,15 @@ public static class IntentMatchApi
         Control<IntentWatchStart>("/api/v1/intent-matches/watch/start", (a, q) => catalog!.StartIntentWatch(accounts!, a, q));
         Control<IntentWatchChange>("/api/v1/intent-matches/watch/change", (a, q) => catalog!.ChangeIntentWatch(accounts!, a, q));
         // Reads take no body, so the proof is checked against an empty byte array.
-        app.MapGet("/api/v1/intent-matches/watch/me", c => { Gate(c); IntentAccountApi.EmptyRead(c); var a = IntentAccountProof.Verify(c, accounts!, Array.Empty<byte>(), origin); return Results.Json(catalog!.ListIntentWatches(accounts!, a.Issuer), Json.Options); });
+        app.MapGet("/api/v1/intent-matches/watch/me", (HttpContext c) => { Gate(c); IntentAccountApi.EmptyRead(c); var a = IntentAccountProof.Verify(c, accounts!, Array.Empty<byte>(), origin); return Results.Json(catalog!.ListIntentWatches(accounts!, a.Issuer), Json.Options); });
         Control<IntentMatchList>("/api/v1/intent-matches/events/list", (a, q) => catalog!.ListIntentMatchEvents(accounts!, a, q));
         Control<IntentMatchEventChange>("/api/v1/intent-matches/events/change", (a, q) => catalog!.ChangeIntentMatchEvent(accounts!, a, q));
         Control<WatchFeedCreate>("/api/v1/intent-matches/feeds/create", (a, q) => catalog!.CreateWatchFeed(accounts!, a, q));
         Control<WatchFeedChange>("/api/v1/intent-matches/feeds/rotate", (a, q) => catalog!.RotateWatchFeed(accounts!, a, q));
         Control<WatchFeedChange>("/api/v1/intent-matches/feeds/revoke", (a, q) => catalog!.RevokeWatchFeed(accounts!, a, q));
         Control<WatchFeedAck>("/api/v1/intent-matches/feeds/ack", (a, q) => catalog!.AckWatchFeed(accounts!, a, q));
-        app.MapGet("/api/v1/intent-matches/feeds/me", c => { Gate(c); IntentAccountApi.EmptyRead(c); var a = IntentAccountProof.Verify(c, accounts!, Array.Empty<byte>(), origin); return Results.Json(catalog!.ListWatchFeeds(accounts!, a.Issuer), Json.Options); });
-        app.MapPost("/api/v1/intent-matches/feeds/pull", async c =>
+        app.MapGet("/api/v1/intent-matches/feeds/me", (HttpContext c) => { Gate(c); IntentAccountApi.EmptyRead(c); var a = IntentAccountProof.Verify(c, accounts!, Array.Empty<byte>(), origin); return Results.Json(catalog!.ListWatchFeeds(accounts!, a.Issuer), Json.Options); });
+        app.MapPost("/api/v1/intent-matches/feeds/pull", async (HttpContext c) =>
         {
             // The pull feed is authorized by the bearer token alone, not by an account proof; the
             // token is the text after the seven-character "Bearer " prefix, matched

@@ -46,8 +46,8 @@ public static class ContentModerationApi
         // A report is signed only when an Authorization header is present; the proof is checked
         // against the raw body bytes before they are parsed, and without the header the report is
         // filed anonymously.
-        app.MapPost("/api/v1/content/reports", async c => { Available(c); var b = await Body(c); string? issuer = null; if (c.Request.Headers.Authorization.Count > 0) { var domain = Domain(c); issuer = IntentAccountProof.Verify(c, domain, b, origin).Issuer; } var report = JsonSerializer.Deserialize<ContentReport>(b, Json.Options) ?? throw new ApiFault(400, "content_report_invalid", "A concrete content report is required."); return Results.Json(issuer is null ? catalog.SubmitAnonymousContentReport(report) : catalog.SubmitContentReport(accounts!, issuer, report), Json.Options); }).RequireRateLimiting("content-reviews");
-        app.MapPost("/api/v1/content/appeals", async c =>
+        app.MapPost("/api/v1/content/reports", async (HttpContext c) => { Available(c); var b = await Body(c); string? issuer = null; if (c.Request.Headers.Authorization.Count > 0) { var domain = Domain(c); issuer = IntentAccountProof.Verify(c, domain, b, origin).Issuer; } var report = JsonSerializer.Deserialize<ContentReport>(b, Json.Options) ?? throw new ApiFault(400, "content_report_invalid", "A concrete content report is required."); return Results.Json(issuer is null ? catalog.SubmitAnonymousContentReport(report) : catalog.SubmitContentReport(accounts!, issuer, report), Json.Options); }).RequireRateLimiting("content-reviews");
+        app.MapPost("/api/v1/content/appeals", async (HttpContext c) =>
         {
             // Appeals always require a signed session, so the account domain is resolved before
             // the body is read and a disabled account feature fails with 503 first.
