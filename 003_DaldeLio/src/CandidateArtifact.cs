@@ -220,7 +220,7 @@ CREATE TABLE candidate_rows(ordinal INTEGER PRIMARY KEY CHECK(ordinal>0),card_id
     }
 
     /// <summary>Returns immutable candidate/snapshot identities only.</summary>
-    public static IEnumerable<(string CandidateId, string Snapshot)> ReadEvidenceBindings(
+    public static IEnumerable<(string CardId, string Snapshot)> ReadEvidenceBindings(
         string root, string key, string expectedSha)
     {
         using var artifact = Verify(root, key, expectedSha);

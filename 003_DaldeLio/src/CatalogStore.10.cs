@@ -117,7 +117,7 @@ public sealed partial class CatalogStore
         return View(db, tx, Header(db, tx, id, actor));
     });
 
-    public object AddCooperationEvent(string actor, string id, CooperationEventRequest input) => Request(actor, "cooperation-event:" + id, input.IdempotencyKey, input, (db, tx) =>
+    public object AddCooperationEvent(string actor, string id, CooperationEventRequest input) => Request<object>(actor, "cooperation-event:" + id, input.IdempotencyKey, input, (db, tx) =>
     {
         var coop = Header(db, tx, id, actor);
         var role = coop.Owner == actor ? "buyer" : "provider";

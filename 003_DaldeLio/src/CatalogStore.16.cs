@@ -192,6 +192,16 @@ public sealed partial class CatalogStore
         // generation fences any earlier holder of an expired lease.
         Run(db, tx, "UPDATE library_organization SET progress='organizing',token=$token,worker=$worker,claim_request_id=$request,generation=generation+1,expected_version=$version,lease_until_ms=$until,updated_at=$now WHERE service_id=$id",
             ("$token", token), ("$worker", worker), ("$request", requestId), ("$version", meta.Version), ("$until", until.ToUnixTimeMilliseconds()), ("$now", now.ToString("O")), ("$id", id));
+        // One row onto the record's constructor, column by parameter; a time column holds Unix
+        // milliseconds or round-trip text.
+        T Read<T>(string sql, params (string, object?)[] values)
+        {
+            using var c = Store.Cmd(db, sql, values); c.Transaction = tx; using var r = c.ExecuteReader(); r.Read();
+            var parameters = typeof(T).GetConstructors().Single().GetParameters();
+            return (T)Activator.CreateInstance(typeof(T), parameters.Select((p, i) => r.IsDBNull(i) ? null : p.ParameterType == typeof(DateTimeOffset)
+                ? r.GetFieldType(i) == typeof(long) ? DateTimeOffset.FromUnixTimeMilliseconds(r.GetInt64(i)) : DateTimeOffset.Parse(r.GetString(i), System.Globalization.CultureInfo.InvariantCulture)
+                : Convert.ChangeType(r.GetValue(i), p.ParameterType, System.Globalization.CultureInfo.InvariantCulture)).ToArray())!;
+        }
         var lease = Read<LibraryOrganizationLease>("SELECT service_id,material_id,token,generation,expected_version,lease_until_ms,claim_request_id,worker FROM library_organization WHERE service_id=$id", ("$id", id));
         // The lease is saved under the request id for replay. A second insert with the same id
         // would only happen if the lookup above missed it.

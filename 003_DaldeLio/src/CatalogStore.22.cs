@@ -4,7 +4,7 @@ using Microsoft.Data.Sqlite;
 
 namespace DaldeLio;
 public sealed partial class CatalogStore {
-  List<(long, WatchFeedItem)> ProposalMailboxHints(SqliteConnection db, SqliteTransaction tx, IntentAccountStore accounts, string owner, string target, long after, int limit) {
+  List<(long seq, WatchFeedItem item)> ProposalMailboxHints(SqliteConnection db, SqliteTransaction tx, IntentAccountStore accounts, string owner, string target, long after, int limit) {
     var hints = new List<(long, WatchFeedItem)>();
     // Returns an empty list when the proposal schema is not present, rather than failing.
     if (!ProposalSchema(db, tx)) return hints;

@@ -132,7 +132,7 @@ public sealed partial class CatalogStore
         // Null means the narrowed consent leaves nothing to say, and the card is skipped.
         var reply = PublicFactsReceptionContract.Build(intent, consent, id + ":v" + revision, false);
         if (reply == null) return null;
-        return new FactualSource(actor!, new ProposalPayload(reply.Summary, Array.Empty<string>(), null, EvidenceRefs: reply.EvidenceRefs, DepthHint: "exploratory"),
+        return new FactualSource(actor!, new ProposalPayload(reply.Summary, Array.Empty<string>(), null, EvidenceRefs: reply.EvidenceRefs, Commitment: "exploratory"),
             new PublicFactualBinding(id, revision, Hash(resolved.RawBody), principal));
     }
 

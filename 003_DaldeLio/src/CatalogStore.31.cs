@@ -51,7 +51,7 @@ public sealed partial class CatalogStore
             throw Fault("gap_workflow_conflict",
                 "Gap attempt no longer owns the review.", 409);
         }
-        DeepCard? published = null;
+        PublicContributionResult? published = null;
         if (depth is not null) {
             ValidateGapScope(work.Request, origin, db, tx);
             // The contribution id comes from the attempt id's hash, so the same attempt always

@@ -168,7 +168,7 @@ public sealed partial class CatalogStore
             return false;
         using var document=JsonDocument.Parse(json);var root=document.RootElement;
         // GetProperty throws if any of these fields is missing from the stored card JSON.
-        bool use=root.GetProperty("execution_mode").GetString()!="human_or_physical"&&root.GetProperty("actions").GetArrayLength()>0&&root.GetProperty("endpoint_ref").ValueKind==JsonValueKind.String&&Uri.TryCreate(root.GetProperty("endpoint_ref").GetString(),UriKind.Absolute,out var u)&&(u.Scheme=="http"||u.Scheme=="https");
+        Uri? u=null;bool use=root.GetProperty("execution_mode").GetString()!="human_or_physical"&&root.GetProperty("actions").GetArrayLength()>0&&root.GetProperty("endpoint_ref").ValueKind==JsonValueKind.String&&Uri.TryCreate(root.GetProperty("endpoint_ref").GetString(),UriKind.Absolute,out u)&&(u.Scheme=="http"||u.Scheme=="https");
         // Plain http is allowed only to loopback hosts. Any URL carrying user info or a fragment
         // is never treated as callable.
         return use&&u.UserInfo.Length==0&&u.Fragment.Length==0&&(u.Scheme=="https"||u.IsLoopback);

@@ -81,14 +81,14 @@ public sealed partial class CatalogStore
     }
     public object InitializeCatalogEvidence(string absoluteNewBackup)
     {
-        using(var db=store.Open())
+        using(var probe=store.Open())
         {
-            if(CatalogEvidenceReady(db,null)){ValidateCatalogEvidenceSchema(db,null);return new{initialized=false};}
+            if(CatalogEvidenceReady(probe,null)){ValidateCatalogEvidenceSchema(probe,null);return new{initialized=false};}
             // A meta value other than "1", or any object already named intent_catalog_evidence
             // without the marker, means storage this code did not create; it is left untouched and
             // reported as a conflict.
-            if(Scalar(db,null,"SELECT v FROM meta WHERE k=$k",("$k",CatalogEvidenceSchema))is not null||Scalar(db,null,"SELECT type FROM sqlite_master WHERE name=$n",("$n",EvidenceTable))is not null)throw Fault("catalog_evidence_schema_incompatible","Unknown evidence storage was preserved.",409);
-            if(!LightweightCatalogReady(db,null)||!IndependentTableExists(db,null,"accounts")||!IntentReaderCompatibility.SupportsFloor(Scalar(db,null,"SELECT v FROM meta WHERE k='intent_reader_floor'")as string))throw Fault("catalog_evidence_dependency_missing","Initialize the existing account and catalog domains.",409);
+            if(Scalar(probe,null,"SELECT v FROM meta WHERE k=$k",("$k",CatalogEvidenceSchema))is not null||Scalar(probe,null,"SELECT type FROM sqlite_master WHERE name=$n",("$n",EvidenceTable))is not null)throw Fault("catalog_evidence_schema_incompatible","Unknown evidence storage was preserved.",409);
+            if(!LightweightCatalogReady(probe,null)||!IndependentTableExists(probe,null,"accounts")||!IntentReaderCompatibility.SupportsFloor(Scalar(probe,null,"SELECT v FROM meta WHERE k='intent_reader_floor'")as string))throw Fault("catalog_evidence_dependency_missing","Initialize the existing account and catalog domains.",409);
         }
         // The path is checked only after the dependency checks, so a caller missing accounts or
         // the catalog gets that error first and no backup is written.

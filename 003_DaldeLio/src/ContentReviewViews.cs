@@ -45,6 +45,6 @@ internal static class ContentReviewViews
         """;
         // The layout call opts into interactive forms because this page posts a report and an
         // appeal.
-        return Views.Layout(L("内容举报与复核", "Content reports and review"), body, "/space", origin, allowInteractiveForms: true);
+        return Views.Layout(L("内容举报与复核", "Content reports and review"), body, "/space", origin, false);
     }
 }

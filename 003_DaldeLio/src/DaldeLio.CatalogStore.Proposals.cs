@@ -155,7 +155,7 @@ INSERT INTO meta(k,v) VALUES('proposal_mailbox_schema','1');"; Run(conn,tx,schem
   CandidateArtifact.ReadManifest(artifactRoot,manifest,input.ArtifactSha256);
   // An empty or absent selection skips this check. Otherwise every selected id must appear among
   // the snapshot's identities, compared ordinally.
-  if(input.SelectedServiceIds is{Length:>0}){var ids=CandidateArtifact.ReadIdentities(artifactRoot,manifest,input.ArtifactSha256).Select(i=>i.ServiceId).ToHashSet(StringComparer.Ordinal);if(input.SelectedServiceIds.Any(id=>!ids.Contains(id)))throw Fault("proposal_selection_invalid","Select only candidates contained in this snapshot.",400);}
+  if(input.SelectedServiceIds is{Length:>0}){var ids=CandidateArtifact.ReadIdentities(artifactRoot,manifest,input.ArtifactSha256).Select(i=>i.CardId).ToHashSet(StringComparer.Ordinal);if(input.SelectedServiceIds.Any(id=>!ids.Contains(id)))throw Fault("proposal_selection_invalid","Select only candidates contained in this snapshot.",400);}
   using var conn=store.Open();using var tx2=conn.BeginTransaction(false);
   // A task owner that changed since the first phase is reported as not found.
   var owner=ProposalTask(conn,tx2,accounts,actor,input.TaskId).Owner;if(owner!=p)throw Fault("not_found","The task owner changed.",404);

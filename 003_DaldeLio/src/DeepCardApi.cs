@@ -96,7 +96,7 @@ public static class DeepCardApi
         GrowthApi.Observe(service, request, "visit");
         // The cast assumes ResolveDeep returns a TaskAnswerResult whenever the query has a goal,
         // which holds because Parse(request, true) always sets Task.
-        var answer = DeepCardSearch.HasGoal(query) ? (TaskAnswerResult)service.ResolveDeep(query) : null; if (answer != null) GrowthApi.Observe(service, request, "query", query: query, result: answer);
+        var answer = DeepCardSearch.HasGoal(query) ? (TaskAnswerResult)service.ResolveDeep(query) : null; if (answer != null) GrowthApi.Observe(service, request, "query", query: query, answer: answer);
         var loaded =
             "<p><a href='/tasks/image-delivery'>图像任务：选择本地图像并填写尺寸、格式和隐私约束 / Image task: inspect a local image and review its constraints</a></p>" +
             "<form method='get' action='/ai/resolve'><label>公开业务需求或工具名<input name='q' type='search' maxlength='200' placeholder='如：汇率 EUR USD、公共仓库 MCP、GitHub release' required></label><button type='submit'>找相关资料</button></form>" +
@@ -109,7 +109,7 @@ public static class DeepCardApi
         // Without a goal the page shows only the search forms and a prompt, and it skips resolving
         // against the directory.
         var body = loaded + (DeepCardSearch.HasGoal(query) ? TaskAnswerViews.Render(answer!) : "<h1>先说要找什么能力</h1><p>输入汇率、公共仓库MCP、正式release等公开业务需求，再核对来源、条件与未知；当前未展开全库候选。</p>");
-        return Results.Content(Views.Layout("任务答案", body, "ai", origin, allowInteractiveForms: true), "text/html; charset=utf-8");
+        return Results.Content(Views.Layout("任务答案", body, "ai", origin, false), "text/html; charset=utf-8");
     }
 
     public static void Map(Microsoft.AspNetCore.Builder.WebApplication app, PublicContributionService service, string origin)
