@@ -241,7 +241,7 @@ public sealed partial class CatalogStore
         using var db=store.Open();using var tx=db.BeginTransaction(true);var (receipt,key)=AuthorizeCandidateSnapshot(db,tx,accounts,actor,input.SnapshotId,input.ArtifactSha256);
         RequireCurrentCandidateScope(db,tx,artifactRoot,key,input.ArtifactSha256);
         var page=CandidateArtifact.ReadPage(artifactRoot,key,input.ArtifactSha256,input.After,input.Limit);
-        return new(receipt,receipt.CandidateCount,page.Candidates,page.NextCursor,page.Complete);
+        return new(receipt,receipt.CandidateCount,page.Items,page.NextAfter,page.Exhausted);
     }
     public string CandidateSnapshotFile(IntentAccountStore accounts, string actor, string id, string sha, string format, string artifactRoot)
     {

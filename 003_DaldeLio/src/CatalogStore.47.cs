@@ -327,3 +327,85 @@ public sealed partial class CatalogStore
         return new("pelnoro.catalog-dynamic-states.v1", cardId, state.Token, state.Version, matching.Length, next, items);
     }
 }
+
+public sealed partial class CatalogStore
+{
+    /// <summary>
+    /// Fans one queued broadcast out by at most limit snapshot candidates and returns how many
+    /// candidates it examined. Broadcasts take turns after the one served last. A candidate is
+    /// targeted only when the mode admits it (hard_match: a hard match under the broadcast's
+    /// criteria; eligible: no hard conflict; selected: a selected card) and its card's current
+    /// owner may receive this inquiry; cards of one owner merge into one target. The progress and
+    /// the targets commit together, and a broadcast that is cancelled, expired or fully examined
+    /// leaves the queue.
+    /// </summary>
+    public int PumpProposals(IntentAccountStore accounts, int limit)
+    {
+        if (limit is < 1 or > 1000) throw new ArgumentOutOfRangeException(nameof(limit));
+        lock (proposalPumpLock)
+        {
+            using var db = store.Open(); using var tx = db.BeginTransaction(false);
+            if (Scalar(db, tx, "SELECT v FROM meta WHERE k='proposal_mailbox_schema'") as string != "1") return 0;
+            var now = DateTimeOffset.UtcNow.ToString("O");
+            string? id = null;
+            foreach (var after in new[] { proposalLastTask, null })
+            {
+                id = Scalar(db, tx, "SELECT broadcast_id FROM proposal_broadcasts WHERE status IN('queued','fanning_out') AND ($after IS NULL OR broadcast_id>$after) ORDER BY broadcast_id LIMIT 1", ("$after", after)) as string;
+                if (id is not null) break;
+            }
+            if (id is null) return 0;
+            proposalLastTask = id;
+            var b = Broadcast(db, tx, id, accounts.TestOnly);
+            var spec = b.Fanout;
+            if (b.View.Status == "cancelled" || string.CompareOrdinal(b.View.ExpiresAt, now) <= 0)
+            {
+                ProposalBroadcastAdvance(db, tx, b, spec, "expired", 0); tx.Commit(); return 0;
+            }
+            (CandidateRow[] Items, int? NextAfter, bool Exhausted) page;
+            try { page = CandidateArtifact.ReadPage(spec.ArtifactRoot, b.View.CandidateSnapshotId, spec.Sha, spec.After, limit); }
+            catch (Exception error) when (error is ApiFault or IOException or InvalidDataException or JsonException)
+            {
+                // An unreadable snapshot stops this broadcast with its reason; nothing is sent.
+                ProposalBroadcastAdvance(db, tx, b, spec with { LastError = error is ApiFault fault ? fault.Code : "candidate_snapshot_unreadable" }, "failed", 0); tx.Commit(); return 0;
+            }
+            var criteria = spec.Mode == "hard_match" ? ProposalLegacyCriteria(db, tx, b) : null;
+            var selected = spec.Selected.ToHashSet(StringComparer.Ordinal);
+            int added = 0;
+            foreach (var candidate in page.Items)
+            {
+                var admitted = spec.Mode switch
+                {
+                    "selected" => selected.Contains(candidate.CardId),
+                    "hard_match" => (criteria is null ? candidate.MatchClass : ProposalLegacyMatch(db, tx, candidate, criteria)) == "hard_match",
+                    _ => candidate.MatchClass != "not_match",
+                };
+                if (!admitted) continue;
+                var recipient = ProposalRecipient(db, tx, accounts, candidate.CardId, candidate.Version, b.View.SenderPrincipalId, "inquiry", b.View.Payload, id);
+                if (recipient is null || recipient == b.View.SenderPrincipalId) continue;
+                using (var existing = Store.Cmd(db, "SELECT related_service_ids_json,card_versions_json FROM proposal_broadcast_targets WHERE broadcast_id=$b AND recipient_principal_id=$r", ("$b", id), ("$r", recipient)))
+                {
+                    existing.Transaction = tx; using var r = existing.ExecuteReader();
+                    if (r.Read())
+                    {
+                        var ids = Decode<string[]>(r.GetString(0)).Append(candidate.CardId).Distinct(StringComparer.Ordinal).Order(StringComparer.Ordinal).ToArray();
+                        var versions = Decode<SortedDictionary<string, int>>(r.GetString(1)); versions[candidate.CardId] = candidate.Version;
+                        r.Close();
+                        Run(db, tx, "UPDATE proposal_broadcast_targets SET related_service_ids_json=$ids,card_versions_json=$versions WHERE broadcast_id=$b AND recipient_principal_id=$r", ("$ids", Encode(ids)), ("$versions", Encode(versions)), ("$b", id), ("$r", recipient));
+                        continue;
+                    }
+                }
+                var eventId = "proposal-target-" + Hash(id + "/" + recipient)[..40];
+                var sequence = ProposalJournal(db, tx, eventId, "pending", 1, now);
+                Run(db, tx, "INSERT INTO proposal_broadcast_targets(broadcast_id,recipient_principal_id,related_service_ids_json,delivery_status,version,event_id,created_sequence,card_versions_json,thread_id) VALUES($b,$r,$ids,'pending',1,$event,$sequence,$versions,$thread)",
+                    ("$b", id), ("$r", recipient), ("$ids", Encode(new[] { candidate.CardId })), ("$event", eventId), ("$sequence", sequence),
+                    ("$versions", Encode(new SortedDictionary<string, int>(StringComparer.Ordinal) { [candidate.CardId] = candidate.Version })), ("$thread", ProposalThread(id, recipient)));
+                added++;
+            }
+            var examined = page.Items.Length;
+            var done = page.Exhausted || page.NextAfter is null;
+            ProposalBroadcastAdvance(db, tx, b, spec with { After = page.NextAfter ?? spec.After + examined, LastError = null }, done ? "fanned_out" : "fanning_out", added);
+            tx.Commit();
+            return examined;
+        }
+    }
+}
