@@ -125,17 +125,17 @@ public sealed partial class CatalogStore
         // Each row's random key is a hash of the seed, the card ID and the schema, so the same
         // seed always gives the same order, and a row keeps its key when other rows are added or
         // removed.
-        var random = request.RandomSeed is null ? null : rows.ToDictionary(r => r.CardId, r => Hash(Encode(new {kind="pelnoro.candidate-random-view.v1", seed=request.RandomSeed, r.CardId, schema=CandidateSnapshotContract.Schema})), StringComparer.Ordinal);
+        var random = request.RandomSeed is null ? null : rows.ToDictionary(r => r.CardId, r => Hash(Encode(new {kind="pelnoro.candidate-random-view.v1", seed=request.RandomSeed, r.CardId, schema=CandidateSnapshotContract.Version})), StringComparer.Ordinal);
         // The comparer applies each sort field in order and falls through to the next only on a
         // tie; "desc" negates the result of that field alone.
+        static int Text(string x,string y)=>string.CompareOrdinal(x,y);
         rows.Sort((a,b)=>{foreach(var f in fields){var result=f.Field switch{
             "match_class" => f.Direction=="asc" ? 0 : 1,
-            "price_amount" => CandidateHardMatcher.NullableNumeric(a.Price,b.Price),
-            "price_confidence" => Rank(b.PriceConfidence,["negotiable","estimate","fixed"],a.PriceConfidence,["negotiable","estimate","fixed"]),
-            "reputation_count" => Numeric(a.Reputation,b.Reputation),
-            "issued_at" => Text(a.CommitmentIssuedAt,b.CommitmentIssuedAt),
-            "expired_at" => Text(a.CommitmentExpiredAt,b.CommitmentExpiredAt),
-            "activity_updated_at" or "claim_updated_at" => Text(a.ActivityUpdatedAt ?? "", b.ActivityUpdatedAt ?? ""),
+            "title" => Text(a.Title,b.Title),
+            "created_at" => Text(a.CreatedAt,b.CreatedAt),
+            "updated_at" => Text(a.UpdatedAt,b.UpdatedAt),
+            "evidence_count" => a.Evidence.Count.CompareTo(b.Evidence.Count),
+            "inquiry_policy" => Text(a.InquiryPolicy,b.InquiryPolicy),
             "random" => Text(random![a.CardId],random[b.CardId]),
             _ => Text(a.CardId,b.CardId)}; if(f.Direction=="desc") result=-result; if(result!=0)return result;} return 0;});
     }
