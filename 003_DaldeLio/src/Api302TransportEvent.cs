@@ -1,5 +1,3 @@
-using CalbeNix;
-
 namespace DaldeLio;
 
 /// <summary>

@@ -3,8 +3,6 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Microsoft.Net.Http.Headers;
-using DaldeLio.Services;
-using DaldeLio.Validation;
 
 namespace DaldeLio;
 

@@ -1,4 +1,3 @@
-using CalbeNix.Contract.Models;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 

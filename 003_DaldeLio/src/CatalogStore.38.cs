@@ -20,7 +20,6 @@ using System.Threading.RateLimiting;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 using Microsoft.AspNetCore.StaticFiles;
-using Microsoft.Extensions.Features;
 using Microsoft.Extensions.Primitives;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;

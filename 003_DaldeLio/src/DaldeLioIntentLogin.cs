@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
-using CalbeNix.Directory;
 namespace DaldeLio;
 
 /// <summary>

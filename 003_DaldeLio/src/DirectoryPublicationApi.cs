@@ -104,7 +104,7 @@ public static class DirectoryPublicationApi
             // compared against the original body.
             NativeDirectoryAck ack = purpose switch
             {
-                "service-card" => store.Publications.Publish(id, user.Issuer, key, bytes, expected, record, baseUrl: baseUrl),
+                "service-card" => store.Publications.Publish(id, user.Issuer, key, bytes, expected, record, projectionOrigin: baseUrl),
                 "availability" => store.Publications.UpdateAvailability(id, user.Issuer, key, bytes, expected, record),
                 "withdraw" => store.Publications.Withdraw(id, user.Issuer, key, bytes, expected, record, root.GetProperty("reason_code").GetString()!),
                 _ => throw new InvalidOperationException("Unknown native publication purpose."),

@@ -380,6 +380,21 @@ INSERT OR IGNORE INTO meta VALUES('directory_publication_schema','1');");
     using SqliteConnection d = store.Open(); using SqliteTransaction tx = d.BeginTransaction(true);
     return GetIn(d, tx, id, now);
   }
+  /// <summary>
+  /// The replication feed after a numeric cursor, oldest first; NextCursor is given only when more
+  /// changes remain past this page.
+  /// </summary>
+  public NativeSyncResponse Changes(long after, int limit)
+  {
+    using SqliteConnection d = store.Open(); using SqliteTransaction tx = d.BeginTransaction(true);
+    List<NativeSyncChange> changes = [];
+    using SqliteCommand c = Store.Cmd(d, "SELECT cursor,kind,id,revision,record_jws,received_at FROM directory_sync WHERE cursor>$after ORDER BY cursor LIMIT $limit", ("$after", after), ("$limit", limit + 1));
+    c.Transaction = tx; using SqliteDataReader r = c.ExecuteReader();
+    while (r.Read()) changes.Add(new(r.GetInt64(0), r.GetString(1), r.GetString(2), r.GetInt64(3), r.GetString(4), r.GetString(5)));
+    bool more = changes.Count > limit;
+    if (more) changes.RemoveAt(limit);
+    return new(changes, more ? changes[^1].Cursor.ToString(CultureInfo.InvariantCulture) : null);
+  }
   public NativeSearchResult Search(string query, string category, string currency, long? priceMax, int limit, string? cursor, DateTimeOffset? now = null)
   {
     // priceMax is in minor units and may not exceed 9e12.

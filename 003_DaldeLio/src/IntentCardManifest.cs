@@ -1,10 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using DaldeLio.AccountAuth;
-using DaldeLio.CandidateSnapshots;
-using DaldeLio.Embeddings;
-using DaldeLio.Proposals;
-using DaldeLio.ResearchTasks;
 
 namespace DaldeLio;
 

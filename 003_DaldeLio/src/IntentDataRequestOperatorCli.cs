@@ -29,7 +29,6 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.FileProviders;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Win32.SafeHandles;
-using CalbeNix.Directory;
 namespace DaldeLio;
 
 /// <summary>

@@ -21,6 +21,31 @@ public sealed record LightweightCatalogSearchPage(
     bool ExecutesActions = false,
     bool IndependentVerification = false);
 
+/// <summary>
+/// One public catalog row together with the fixed card, catalog and source versions it was read
+/// from.
+/// </summary>
+public sealed record LightweightCatalogSearchHit(
+    string CardId,
+    string CatalogId,
+    string SupplierRef,
+    int CardRevision,
+    int CatalogVersion,
+    string SourceVersion,
+    string CoverageState,
+    LightweightCatalogRow Row);
+
+/// <summary>
+/// One page of navigation groups. TotalLeaves counts every matching original row across the pool,
+/// not only the groups on this page; Next is null on the last page.
+/// </summary>
+public sealed record LightweightCatalogGroupPage(string SchemaVersion, string Snapshot, long TotalLeaves, long DeclaredMatches, long NeedsCheck, long PublicCatalogs, long UnindexedPublicCards, int Limit, string? Next, LightweightCatalogGroup[] Items);
+/// <summary>
+/// One page of the original rows of a group; the totals cover the whole group and Next is null
+/// once no rows remain.
+/// </summary>
+public sealed record LightweightCatalogGroupMembersPage(string SchemaVersion, string GroupId, string Snapshot, long Total, long DeclaredMatches, long NeedsCheck, int Limit, string? Next, LightweightCatalogSearchHit[] Items);
+
 public sealed record ClaimRequest(string IdempotencyKey);
 
 /// <summary>

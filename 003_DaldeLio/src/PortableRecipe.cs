@@ -108,25 +108,6 @@ public sealed record RecipeDescription(
 }
 
 /// <summary>
-/// Portable reference to another artifact.
-/// </summary>
-public sealed record RecipeReference(
-    [property: JsonPropertyName("id")]
-    RecipeId Id,
-    [property: JsonPropertyName("contentHash")]
-    string ContentHash,
-    [property: JsonPropertyName("role")]
-    string Role)
-{
-    /// <summary>
-    /// The same reference shape is used for PolicyRef, step references and alternatives. Extra
-    /// fields captured here therefore travel with whichever artifact holds the reference.
-    /// </summary>
-    [JsonExtensionData]
-    public Dictionary<string, JsonElement>? AdditionalFields { get; init; }
-}
-
-/// <summary>
 /// A bounded recipe step with closed declarative fields.
 /// </summary>
 public sealed record RecipeStep(
@@ -148,27 +129,6 @@ public sealed record RecipeStep(
     RecipeAlternative[] Alternatives,
     [property: JsonPropertyName("evidenceRefs")]
     string[] EvidenceRefs);
-
-/// <summary>
-/// The action and provider reference embedded in a recipe step.
-/// </summary>
-public sealed record RecipeInvocation(
-    [property: JsonPropertyName("runtime")]
-    string Runtime,
-    [property: JsonPropertyName("party")]
-    string Party,
-    [property: JsonPropertyName("capability")]
-    string Capability,
-    [property: JsonPropertyName("completeness")]
-    string? Completeness = null)
-{
-    /// <summary>
-    /// Completeness defaults to null when the property is absent. Extra invocation fields land here
-    /// instead of failing deserialization.
-    /// </summary>
-    [JsonExtensionData]
-    public Dictionary<string, JsonElement>? AdditionalFields { get; init; }
-}
 
 /// <summary>
 /// Declared situation content used for recipe preparation or execution.
@@ -255,32 +215,6 @@ public sealed record RecipeRepresentationOutput(
     : RecipeOutput("representation");
 
 /// <summary>
-/// Resource retrieval shape.
-/// </summary>
-public abstract record RecipeRetrieval(
-    [property: JsonPropertyName("operation")]
-    string Operation)
-{
-    /// <summary>
-    /// Abstract like RecipeOutput, so reading a step's Retrieval needs a configured mapping from
-    /// "operation" to a concrete type. Extension data declared here is inherited by every derived
-    /// retrieval record.
-    /// </summary>
-    [JsonExtensionData]
-    public Dictionary<string, JsonElement>? AdditionalFields { get; init; }
-}
-
-/// <summary>
-/// Extension retrieval shape.
-/// </summary>
-public sealed record RecipeExtensionRetrieval(
-    [property: JsonPropertyName("operation")]
-    string Operation,
-    [property: JsonPropertyName("value")]
-    JsonElement Value)
-    : RecipeRetrieval(Operation);
-
-/// <summary>
 /// HTTP header selector in transport retrieval.
 /// </summary>
 public sealed record RecipeHeaderSelector(
@@ -326,27 +260,6 @@ public sealed record RecipePayloadCondition(
     /// <summary>
     /// Path and Value are both required strings. Extra condition fields round-trip through this
     /// dictionary.
-    /// </summary>
-    [JsonExtensionData]
-    public Dictionary<string, JsonElement>? AdditionalFields { get; init; }
-}
-
-/// <summary>
-/// Observable success check description.
-/// </summary>
-public sealed record RecipeSuccessCheck(
-    [property: JsonPropertyName("check")]
-    string Check,
-    [property: JsonPropertyName("value")]
-    string? Value = null,
-    [property: JsonPropertyName("path")]
-    string? Path = null,
-    [property: JsonPropertyName("from")]
-    string? From = null)
-{
-    /// <summary>
-    /// Value, Path and From are optional, and each defaults to null when omitted. Which of them a
-    /// given Check needs is not enforced here.
     /// </summary>
     [JsonExtensionData]
     public Dictionary<string, JsonElement>? AdditionalFields { get; init; }
@@ -411,3 +324,21 @@ public sealed record RecipePolicy(
     long? MaximumCostMinor,
     [property: JsonPropertyName("currency")]
     string? Currency);
+
+/// <summary>
+/// Attribution of the recipe's producer and sources; its fields travel as read.
+/// </summary>
+public sealed record RecipeAttribution
+{
+    [JsonExtensionData]
+    public Dictionary<string, JsonElement>? AdditionalFields { get; init; }
+}
+
+/// <summary>
+/// Optional indexing hints of a recipe; its fields travel as read.
+/// </summary>
+public sealed record RecipeIndexing
+{
+    [JsonExtensionData]
+    public Dictionary<string, JsonElement>? AdditionalFields { get; init; }
+}

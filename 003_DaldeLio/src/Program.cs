@@ -28,7 +28,6 @@ using Microsoft.AspNetCore.Http.HttpResults;
 using Microsoft.AspNetCore.HttpOverrides;
 using Microsoft.AspNetCore.RateLimiting;
 using Microsoft.Data.Sqlite;
-using ServicePolicy;
 using System.Threading.RateLimiting;
 
 namespace DaldeLio;

@@ -166,8 +166,8 @@ namespace DaldeLio
     }
 
     /// <summary>
-    /// Stages are ordered as a request moves through them; KeyReadFailed, KeyShapeInvalid and
-    /// ReplyContractRejected are the failure points.
+    /// Stages are ordered as a request moves through them; the *Failed, *Rejected, KeyShapeInvalid,
+    /// KeyUnavailable and HttpStatus stages are the failure points.
     /// </summary>
     public enum Api302TransportStage
     {
@@ -178,7 +178,27 @@ namespace DaldeLio
         SendAsyncEntered,
         HttpResponseReceived,
         ModelReplyValidated,
-        ReplyContractRejected
+        ReplyContractRejected,
+        KeyLookup,
+        AuthSourceReadStarted,
+        AuthSourceRead,
+        AuthSourceReadFailed,
+        AuthSourceRejected,
+        CredentialReadStarted,
+        CredentialReadSucceeded,
+        CredentialReadFailed,
+        CredentialRejected,
+        KeyReady,
+        KeyUnavailable,
+        RequestStarted,
+        RequestSent,
+        ResponseHeadersReceived,
+        HttpStatus,
+        AuthenticationFailed,
+        ResponseParsed,
+        ResponseValidated,
+        TerminalParsed,
+        Failed
     }
 
     public interface IRecipeScenarioVerifier

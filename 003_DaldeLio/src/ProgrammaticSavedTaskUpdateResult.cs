@@ -1,5 +1,4 @@
 using DaldeLio;
-using DaldeLio.Runtime;
 using System.Diagnostics.CodeAnalysis;
 using System.Security.Cryptography;
 using System.Security.Principal;

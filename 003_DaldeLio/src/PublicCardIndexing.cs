@@ -61,6 +61,14 @@ public interface IEmbeddingProvider
 }
 
 /// <summary>
+/// Marks a provider that serves the public semantic view only when a request explicitly selects
+/// semantic_similarity sorting.
+/// </summary>
+public interface IExplicitPublicSemanticProvider : IEmbeddingProvider
+{
+}
+
+/// <summary>
 /// Fallback provider used when no embedding model is installed: it still normalizes and validates
 /// inputs, so bad cards fail here as they would with a real model, but every embedding comes back
 /// "unavailable" with no vector.

@@ -4,7 +4,6 @@ using System.Net.Mail;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Principal;
-using DaldeLio.ProductSecurity;
 
 namespace DaldeLio;
 

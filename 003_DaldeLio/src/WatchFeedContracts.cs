@@ -14,3 +14,8 @@ public sealed record WatchFeedTokenReceipt(WatchFeedView Subscription, string To
 public sealed record WatchFeedPull(WatchFeedCursor? Cursor = null, int Limit = 50);
 public sealed record WatchFeedItem(string EventId, string Type, string OccurredAt, string Status, int Version);
 public sealed record WatchFeedPage(WatchFeedItem[] Items, WatchFeedCursor NextCursor, bool End, bool TestOnly);
+/// <summary>
+/// TargetServiceId and PrincipalRef are optional narrowing; a null ExpiresAt asks for no expiry.
+/// </summary>
+public sealed record WatchFeedCreate(string Scope, string? TargetServiceId = null, string? PrincipalRef = null, DateTimeOffset? ExpiresAt = null);
+public sealed record WatchFeedChange(string SubscriptionId, int ExpectedVersion);
