@@ -39,12 +39,12 @@ internal static class CaptureChainCommands
             !probe.WorkerStarted && probe.SourceRequests == 0 &&
             !probe.AccountChanged && !probe.CredentialChanged && !probe.ExecutionReady,
             "capture_chain_probe_scope");
-        // useCurrentProcess is false, so the identity check runs against the token SID and groups
-        // recorded in the probe, not against this process.
+        // The identity check runs against the token SID and groups recorded in the probe, not
+        // against this process, so no impersonation is in play.
         ServerLandingTrialEnvironment.CheckIdentity(
             probe.Token.Sid,
             probe.ActualGroups.Select(g => g.Sid).ToArray(),
-            useCurrentProcess: false);
+            impersonating: false);
         ServerLandingTrialEnvironment.ManagedFingerprintGroups(probe.ActualGroups);
         // All three timestamps must be UTC with a zero offset. Received may trail sent by at most
         // 3 minutes, and the call must fall within StartWindow after received. For example, sent

@@ -56,7 +56,7 @@ namespace DaldeLio
         /// </summary>
         void ClearTransientCredential();
         void WriteInstallation(CapturePrepInstallation installation);
-        void Record(string stage, string sid, string errorCode);
+        void Record(string stage, string sid, string errorCode = null);
     }
 
     internal interface ICaptureFixedRecoverySystem : ICapturePreparationSystem
@@ -111,10 +111,10 @@ namespace DaldeLio
         /// </summary>
         Task<ServerLandingReceipt> ResumeAndCollect(CaptureWorkerPlan plan, CaptureWorkerProcess child, CancellationToken token);
         /// <summary>
-        /// Reports whether the worker exited and its exit code, which is null when no code was
-        /// obtained.
+        /// Reports whether the worker's exit was confirmed and its exit code, which is null when no
+        /// code was obtained.
         /// </summary>
-        Task<(bool exited, int? code)> StopAndConfirm(CancellationToken token);
+        Task<(bool confirmed, int? exitCode)> StopAndConfirm(CancellationToken token);
     }
 
     internal interface IProgrammaticBatchBindingAuthority

@@ -28,6 +28,8 @@ public static class ServerLandingTrialContract
     public const string ProductionRelease = $@"{ProductionRoot}\releases\0.1.8-public.1-7eb841a";
     public const string ProductionDatabase = $@"{ProductionData}\directory.db";
     public const string ProductionExecutable = $@"{ProductionRelease}\CalbeNix.Directory.exe";
+    public const string LocalRoot = @"D:\Projects\CalbeNixYellowPages\.local\worktrees\pelnoro-deep-v1";
+    public const string Machine = "WIN-9QFKHJ39QE9";
     /// <summary>
     /// Any change to these paths, the host pin or the policy changes this hash and voids existing
     /// grants.
@@ -90,6 +92,24 @@ public static class ServerLandingTrialContract
         // Issue must follow the clock probe, within 30 s for legacy and within the start window
         // for v2.
         Need(g.Clock.LocalReceivedUtc <= g.IssuedAtUtc && g.IssuedAtUtc - g.Clock.LocalReceivedUtc <= (legacy ? TimeSpan.FromSeconds(30) : StartWindow), "server_trial_clock_stale");
+    }
+    /// <summary>
+    /// A receipt must answer exactly this grant: same hash, run, request, generation, environment,
+    /// artifact, directory and transport, within the grant's request and byte limits, without
+    /// execution or publication. v2 receipts carry their elapsed time and clock flag; legacy
+    /// receipts carry neither.
+    /// </summary>
+    public static void ValidateReceipt(ServerLandingGrant g, ServerLandingReceipt r)
+    {
+        Validate(g);
+        var legacy = g.SchemaVersion == LegacySchema;
+        Need(r.SchemaVersion == (legacy ? LegacyReceiptSchema : ReceiptSchema) && r.GrantSha256 == Hash(g) && r.RunId == g.RunId && r.RequestOrdinal == g.RequestOrdinal
+            && r.Generation == g.Generation && r.EnvironmentSha256 == g.EnvironmentSha256 && r.ArtifactManifestSha256 == g.ArtifactManifestSha256
+            && r.DirectorySha256 == g.DirectorySha256 && r.Transport == g.Transport, "server_trial_receipt_binding");
+        Need(r.StartedAtUtc <= r.FinishedAtUtc && r.Requests is >= 0 && r.Requests <= g.MaximumRequests && !r.CapabilityExecuted && !r.Published
+            && (r.Read is null || r.Read.DecodedBytes <= g.MaximumBytes), "server_trial_receipt_scope");
+        Need(legacy ? r.ExecutionElapsedMilliseconds is null && r.ClockChanged is null
+            : r.ExecutionElapsedMilliseconds is >= 0 && r.ClockChanged is not null, "server_trial_receipt_clock");
     }
     internal static TimeSpan RemoteRemaining(ServerLandingGrant g, DateTimeOffset remoteNow)
     {

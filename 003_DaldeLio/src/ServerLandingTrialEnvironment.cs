@@ -14,6 +14,12 @@ public static class ServerLandingTrialEnvironment
 {
     internal const string ManagedPolicy = "windows-managed-batch-maximum-allowed.v1";
     internal const string ScheduledPolicy = "windows-native-scheduled-batch.v1";
+    internal const string ServiceRoot = ServerLandingTrialContract.RemoteRoot;
+    internal const string Project = ServiceRoot + @"\code";
+    internal const string WorkerPath = Project + @"\PelnoRo.ServerLandingTrial.exe";
+    internal const string GrantPath = ServiceRoot + @"\work\grant.json";
+    internal const string OwnerSid = "S-1-5-21-3707582730-3609732066-1769523795-1000";
+    internal const string Worktree = ServerLandingTrialContract.LocalRoot;
     /// <summary>
     /// Walks from the drive root down to the path itself and fails on the first existing component
     /// that is a reparse point. Components that do not exist are skipped, so a missing tail is
