@@ -134,7 +134,7 @@ public static class ServerLandingTrialContract
         Need(delay <= StartWindow && high + delay < (g.StartDeadlineUtc ?? g.ExpiresAtUtc), "server_trial_expired_or_clock_changed");
         return delay;
     }
-    internal static (DateTimeOffset Low, DateTimeOffset High) LocalClockBounds(ServerLandingGrant g, DateTimeOffset remote)
+    internal static (DateTimeOffset EarliestUtc, DateTimeOffset LatestUtc) LocalClockBounds(ServerLandingGrant g, DateTimeOffset remote)
     {
         // The midpoint of the local send/receive interval is taken as the moment the remote clock
         // read RemoteUtc; e.g. sent 10:00:00, received 10:00:02 gives a midpoint of 10:00:01.
