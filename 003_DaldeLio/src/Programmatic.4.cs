@@ -81,6 +81,61 @@ public sealed class ProgrammaticGateway
             File.Delete(partial);
         }
     }
+    /// <summary>
+    /// One bounded request and its redirects (documents only, at most three). Each hop is reserved
+    /// before it is sent, checked against the batch scope and DNS binding, stored as an immutable
+    /// artifact and receipt, and settled with its observed wire bytes; a failed send leaves the
+    /// reservation unknown.
+    /// </summary>
+    internal async Task<ProgrammaticArtifactReceipt> FetchAsync(string requestId,ProgrammaticRequest request,CancellationToken token,string? planId=null,int? allowance=null)
+    {
+        string originalUrl=request.Url;string urlText=ProgrammaticSafety.RequireUrl(request.Url);string subBudget=request.Kind=="document"?"document":"e2";
+        for(int depth=0;depth<=3;depth++)
+        {
+            string id=depth==0?requestId:requestId+"-redirect-"+depth;
+            var current=request with{Url=urlText};
+            config.BatchLease?.RequireRequest(current);
+            var permit=budget.Reserve(id,allowance??config.MaxDocumentBytes,subBudget,planId)??throw new ProgrammaticPolicyException("budget_exhausted");
+            long observed=0;ProgrammaticResponse response;
+            using(var deadline=CancellationTokenSource.CreateLinkedTokenSource(token))
+            {
+                deadline.CancelAfter(RemainingPartitionWall(subBudget));
+                try
+                {
+                    long started=Stopwatch.GetTimestamp();
+                    try{response=transport is IProgrammaticBoundedTransport bounded?await bounded.SendBoundedAsync(current,permit.Allowance,config.MaxDecodedBytes,n=>observed=n,deadline.Token):await transport.SendAsync(current,deadline.Token);}
+                    finally{ObserveActivity(ActivityObserver,"gateway_transport",started,Stopwatch.GetTimestamp());}
+                }
+                catch(Exception error) when(error is not ProgrammaticFixtureMissingException and not ProgrammaticFixtureFaultException)
+                {budget.MarkUnknown(id,observed);if(deadline.IsCancellationRequested&&!token.IsCancellationRequested)throw new ProgrammaticPolicyException("partition_time_exhausted");throw;}
+            }
+            using var processing=new ResponseActivity(this,ActivityObserver);
+            var host=new Uri(urlText).Host;
+            // The connected address must be one the host resolved to, from the transport's own
+            // proof or, for fixtures, from the fixture resolver.
+            var resolved=response.ResolutionProof.Length>0?response.ResolutionProof:resolve(host).Select(a=>a.ToString()).ToArray();
+            Need(resolved.Contains(response.ConnectedAddress,StringComparer.Ordinal),"source_dns_binding");
+            long wire=response.ObservedResponseBytes??response.Body.LongLength;
+            if(wire>permit.Allowance){budget.MarkUnknown(id,permit.Allowance);throw new ProgrammaticPolicyException("source_decoded_limit");}
+            string text;
+            try{text=new UTF8Encoding(false,true).GetString(response.Body,0,Math.Min(response.Body.Length,config.MaxDecodedBytes));}
+            catch(DecoderFallbackException){budget.Settle(id,wire,"unknown");throw new ProgrammaticPolicyException("source_encoding_unsupported");}
+            var (clean,redacted)=ProgrammaticSafety.Sanitize(text);
+            var bytes=Encoding.UTF8.GetBytes(clean);var sha=Convert.ToHexStringLower(SHA256.HashData(bytes));
+            var artifact=Path.Combine(config.StorageRoot,"artifacts",sha+".txt");Immutable(artifact,bytes);
+            var location=response.Status is 301 or 302 or 303 or 307 or 308?Header(response.Headers,"Location"):null;
+            string? redirect=location is null?null:new Uri(new Uri(urlText),location).AbsoluteUri;
+            var headers=response.Headers?.Where(p=>!ProgrammaticSafety.SecretHeader(p.Key)).ToDictionary(p=>p.Key,p=>p.Value,StringComparer.OrdinalIgnoreCase);
+            var complete=(response.BodyComplete??true)&&response.Body.Length<=config.MaxDecodedBytes;
+            var receipt=new ProgrammaticArtifactReceipt(id,originalUrl,urlText,response.Status,Header(response.Headers,"Content-Type")??response.ContentType,artifact,sha,bytes.Length,wire,Math.Min(response.Body.Length,config.MaxDecodedBytes),permit.Allowance,complete,redacted,redirect,headers){ActualBytes=wire};
+            receipt=receipt with{Outcome=Outcome(receipt)};
+            Immutable(ReceiptPath(id),Encoding.UTF8.GetBytes(JsonSerializer.Serialize(receipt,Json.Options)));
+            budget.Settle(id,wire,Outcome(receipt),JsonSerializer.SerializeToNode(receipt,Json.Options)!.AsObject());
+            if(redirect is null||request.Kind!="document")return receipt;
+            urlText=ProgrammaticSafety.RequireUrl(redirect);
+        }
+        throw new ProgrammaticPolicyException("source_redirect_limit");
+    }
     internal ProgrammaticArtifactReceipt RecoverDocument(string requestId,string originalUrl)
     {
         string urlText=ProgrammaticSafety.RequireUrl(originalUrl);

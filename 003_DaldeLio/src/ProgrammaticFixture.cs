@@ -183,4 +183,22 @@ public sealed record ProgrammaticRunConfig
 /// <summary>One reproducible fake browsing/archive boundary.</summary>
 public sealed record ProgrammaticRequest
 	(string Method, string Url, byte[]? Body = null,
-	 IReadOnlyDictionary<string, string>? Headers = null, string Kind = "document");
+	 IReadOnlyDictionary<string, string>? Headers = null, string Kind = "document")
+{
+	/// <summary>
+	/// A document is only ever read with GET; protocol requests are POSTs, and a DELETE is the
+	/// session cleanup.
+	/// </summary>
+	public ProgrammaticRequestPurpose Purpose => Kind == "document" ? ProgrammaticRequestPurpose.DocumentGet
+		: Method == "DELETE" ? ProgrammaticRequestPurpose.ProtocolCleanup : ProgrammaticRequestPurpose.ProtocolPost;
+}
+
+public enum ProgrammaticRequestPurpose { DocumentGet, ProtocolPost, ProtocolCleanup }
+
+/// <summary>
+/// Test seam of the run store: observes the purpose of every external dispatch attempt.
+/// </summary>
+public static class ProgrammaticManifestStore
+{
+	internal static Action<ProgrammaticRequestPurpose>? ExternalPurposeAttemptForTest { get; set; }
+}

@@ -47,8 +47,8 @@ public sealed class ProgrammaticHttpTransport : IProgrammaticBoundedTransport, I
     public async Task<ProgrammaticResponse> SendBoundedAsync(ProgrammaticRequest request, int wireLimit, int decodedLimit, Action<long>? onObserved, CancellationToken token, Action<string, long, long>? activityObserver)
     {
         Interlocked.Increment(ref externalDispatches); if (request.Purpose == ProgrammaticRequestPurpose.DocumentGet) Interlocked.Increment(ref documentDispatches); ProgrammaticManifestStore.ExternalPurposeAttemptForTest?.Invoke(request.Purpose); token.ThrowIfCancellationRequested();
-        HttpRequestMessage message = new(HttpMethod.Parse(request.Method), request.Target);
-        foreach (var header in request.Headers)
+        HttpRequestMessage message = new(HttpMethod.Parse(request.Method), request.Url);
+        foreach (var header in request.Headers ?? new Dictionary<string, string>())
         {
             // Header names must be printable ASCII without NUL, and values must hold no CR or LF,
             // so no extra header line can be injected.
@@ -57,7 +57,7 @@ public sealed class ProgrammaticHttpTransport : IProgrammaticBoundedTransport, I
                 !message.Headers.TryAddWithoutValidation(header.Key, header.Value))
                 throw new ProgrammaticPolicyException("malformed_header");
         }
-        if (request.Content is not null) message.Content = new ByteArrayContent(request.Content.Span.ToArray());
+        if (request.Body is not null) message.Content = new ByteArrayContent(request.Body);
         IPAddress[]? proof = null; IPAddress? connected = null;
         async ValueTask<Stream> AssignedAsync(string host, int port, CancellationToken ct)
         {
@@ -83,7 +83,7 @@ public sealed class ProgrammaticHttpTransport : IProgrammaticBoundedTransport, I
         using HttpClient client = new(factory?.Invoke(handler, AssignedAsync) ?? handler);
         // With a handler factory no real socket is checked, so connected is set from the target
         // instead.
-        if (factory is not null) connected = new Uri(request.Target).IsLoopback ? IPAddress.Loopback : IPAddress.Parse("198.51.100.10");
+        if (factory is not null) connected = new Uri(request.Url).IsLoopback ? IPAddress.Loopback : IPAddress.Parse("198.51.100.10");
         async Task<HttpResponseMessage> SendHttpAsync()
         {
         // Timing covers only the wait for response headers, recorded even when the send throws.
@@ -92,7 +92,7 @@ public sealed class ProgrammaticHttpTransport : IProgrammaticBoundedTransport, I
         finally { ObserveActivity(activityObserver, headerStarted, Stopwatch.GetTimestamp()); }
         }
         using HttpResponseMessage raw = await SendHttpAsync();
-        var status = Outcome.Code(raw.StatusCode);
+        var status = (int)raw.StatusCode;
         // Auth failures and Retry-After responses are raised as HttpRequestException here instead
         // of returning a body.
         if (status is 401 or 403 or 407 || raw.Headers.RetryAfter is not null) raw.EnsureSuccessStatusCode();
@@ -124,7 +124,7 @@ public sealed class ProgrammaticHttpTransport : IProgrammaticBoundedTransport, I
         bool drainNatural = !compressed && !oversized; if (observed <= wireLimit) { while (drainNatural && !wire.NaturalEnd) { int drained = await wire.ReadAsync(buffer, token).AsTask().WaitAsync(token); if (drained == 0) break; final += drained; count(final); } if (drainNatural) drainNatural = wire.NaturalEnd; }
         // The final flag needs identity encoding, both limits respected and a natural end; a
         // truncated or compressed body is never reported complete.
-        return new(status, headers, raw.Content.Headers.ContentLength, collected.ToArray(), observed, observed <= wireLimit, !compressed && observed <= wireLimit && collected.Length <= decodedLimit && drainNatural) { ResolvedAddresses = proof, ConnectedAddress = connected };
+        return new(status, collected.ToArray(), headers.GetValueOrDefault("Content-Type") ?? "application/octet-stream", headers) { ResolutionProof = proof?.Select(a => a.ToString()).ToArray() ?? [], ConnectedAddress = connected?.ToString() ?? "", ObservedResponseBytes = observed, BodyComplete = !compressed && observed <= wireLimit && collected.Length <= decodedLimit && drainNatural };
     }
     private static Dictionary<string, string> Headers(HttpResponseMessage response)
     {

@@ -34,15 +34,24 @@ public sealed record DiscoveryHttpAttempt(
 
 /// <summary>Deliberately unscored capture of two independent public web-search
 /// catalogues.</summary>
-public sealed class UnknownDiscoveryHttpAdapter
+public sealed class UnknownDiscoveryHttpAdapter : IDisposable
 {
     private readonly IPublicDetailedSourceReader reader;
     public bool SocketFreeFixture { get; }
+    /// <summary>
+    /// The site origin reported in receipts, when the command names one.
+    /// </summary>
+    public string? Origin { get; }
 
     public UnknownDiscoveryHttpAdapter()
     {
         reader = new PublicSourceReader();
     }
+    public UnknownDiscoveryHttpAdapter(Uri origin, DiscoveryRunOptions options) : this()
+    {
+        Origin = origin.GetLeftPart(UriPartial.Authority);
+    }
+    public void Dispose() => (reader as IDisposable)?.Dispose();
     public UnknownDiscoveryHttpAdapter(Func<SocketsHttpHandler, HttpMessageHandler> transportFactory)
     {
         reader = new PublicSourceReader(transportFactory);
