@@ -9,6 +9,13 @@ public sealed record PdfplumberSnapshotIdentity(
     string Database, string Sha256, int Identities, int PublicBodies,
     PdfplumberSnapshotMatch[] Matches);
 
+/// <summary>
+/// One snapshot service that mentions pdfplumber, with its public source URL and listing ownership
+/// when it has them.
+/// </summary>
+public sealed record PdfplumberSnapshotMatch(
+    string ServiceId, string? SourceUrl, int Version, string Provider, string? RecordOwner, string? OwnershipState);
+
 public static class PdfplumberCaptureCommand
 {
     public const string Flag = "--pdfplumber-capture-preflight";
