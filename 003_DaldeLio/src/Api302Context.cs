@@ -22,5 +22,5 @@ public sealed record Api302ContextEvidence(
 /// Token counts reported by the provider; null when a count is absent or out of range.
 /// </summary>
 public sealed record Api302ContextUsage(
-    long? PromptTokens,
-    long? CompletionTokens);
+    long? InputTokens,
+    long? OutputTokens);
