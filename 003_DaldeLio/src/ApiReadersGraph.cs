@@ -157,6 +157,31 @@ public static partial class IntentReaderCompatibility
         return true;
     }
 
+    /// <summary>
+    /// True when the assembly carries [AssemblyMetadata(key, capability)] with exactly this key and
+    /// value; the stream is read from its current position and left open.
+    /// </summary>
+    static bool Declares(Stream assembly, string key, string capability)
+    {
+        using var pe = new System.Reflection.PortableExecutable.PEReader(assembly, System.Reflection.PortableExecutable.PEStreamOptions.LeaveOpen);
+        if (!pe.HasMetadata) return false;
+        var md = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
+        foreach (var handle in md.GetAssemblyDefinition().GetCustomAttributes())
+        {
+            var attribute = md.GetCustomAttribute(handle);
+            if (attribute.Constructor.Kind != System.Reflection.Metadata.HandleKind.MemberReference) continue;
+            var ctor = md.GetMemberReference((System.Reflection.Metadata.MemberReferenceHandle)attribute.Constructor);
+            if (ctor.Parent.Kind != System.Reflection.Metadata.HandleKind.TypeReference) continue;
+            var type = md.GetTypeReference((System.Reflection.Metadata.TypeReferenceHandle)ctor.Parent);
+            if (md.GetString(type.Namespace) != "System.Reflection" || md.GetString(type.Name) != "AssemblyMetadataAttribute") continue;
+            // Custom attribute blobs start with the 0x0001 prolog, then the two string arguments.
+            var blob = md.GetBlobReader(attribute.Value);
+            if (blob.ReadUInt16() != 1) continue;
+            if (blob.ReadSerializedString() == key && blob.ReadSerializedString() == capability) return true;
+        }
+        return false;
+    }
+
     public static IntentReaderReview Check(string database, string targetDll, string expectedDllSha256)
     {
         // Both paths must be absolute and exist, and the digest must be exactly 64 hex characters,

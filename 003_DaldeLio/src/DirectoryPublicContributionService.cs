@@ -12,6 +12,11 @@ namespace DaldeLio;
 public sealed record PublicContributionResult(int HttpStatus, JsonObject Body);
 
 /// <summary>
+/// One piece of public text in a contribution sample; it carries no private task or identity.
+/// </summary>
+public sealed record PublicText(string Text);
+
+/// <summary>
 /// FinalUrl can differ from Url when the checked page redirected.
 /// </summary>
 public sealed record PublicSourceDocument(

@@ -49,6 +49,36 @@ public static class PublicGapContract
         return JsonNode.Parse(json)!.AsObject();
     }
 
+    private static readonly System.Text.RegularExpressions.Regex RequestId = new("^[A-Za-z0-9][A-Za-z0-9._:-]{7,127}$", System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+
+    /// <summary>
+    /// Strict typed read of one gap request: unique keys, every field present, the registered
+    /// schema and code, a fixed profile reference only to the same card version, a condition key
+    /// only for the two condition codes and only from the condition dictionary, and at most eight
+    /// distinct evidence IDs. Every failure is the same 400.
+    /// </summary>
+    public static PublicGapRequest Parse(JsonElement input)
+    {
+        EnsureUnique(input);
+        PublicGapRequest? r;
+        try { r = input.Deserialize<PublicGapRequest>(Wire); }
+        catch (JsonException) { throw Bad(); }
+        if (r is null || r.SchemaVersion != Schema || !r.PublicIntake || r.RequestId is null || !RequestId.IsMatch(r.RequestId) ||
+            r.Subject?.CardId is null || !Rules.IdRegex().IsMatch(r.Subject.CardId) || r.Subject.CardVersion < 1 || !Codes.Contains(r.Code) ||
+            r.EvidenceIds is null || r.EvidenceIds.Length > 8 || r.EvidenceIds.Any(e => string.IsNullOrEmpty(e) || e.Length > 64) ||
+            r.EvidenceIds.Distinct(StringComparer.Ordinal).Count() != r.EvidenceIds.Length)
+            throw Bad();
+        if (r.Subject.Profile is { } profile)
+        {
+            if (profile.CardId != r.Subject.CardId || profile.CardVersion != r.Subject.CardVersion) throw Bad();
+            try { RecipeContract.Reference(profile); } catch (ApiFault) { throw Bad(); }
+        }
+        if ((r.Code is "condition_unknown" or "condition_conflict") != (r.ConditionKey is not null) ||
+            (r.ConditionKey is not null && !DeepCardContract.Values.ContainsKey(r.ConditionKey)))
+            throw Bad();
+        return r;
+    }
+
     /// <summary>
     /// Duplicate property names are rejected at every depth, including objects nested in arrays, so
     /// a repeated key cannot slip past the check as a second value.

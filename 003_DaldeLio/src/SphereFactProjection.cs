@@ -491,6 +491,23 @@ public sealed partial class SphereFactProjection
         }
     }
 
+    /// <summary>
+    /// The fixed card body read under the stable deep-read contract, narrowed to one profile when
+    /// given. A list read keeps an unreadable body as its read_failure object instead of throwing;
+    /// a referenced card that is no longer public resolves as unknown.
+    /// </summary>
+    private JsonObject Exact(SqliteConnection db, SqliteTransaction? tx, string id, int version, string? profile, bool listRead)
+    {
+        var catalog = _store.Catalog!;
+        var body = listRead ? catalog.ReadCapabilityListVersion(db, tx!, id, _origin, version) : catalog.ReadCapabilityVersion(db, tx!, id, _origin, version);
+        if (body["read_failure"] is JsonObject) return body;
+        return CapabilityReadProjection.Apply(body, _origin, profile, reference =>
+        {
+            try { return catalog.ReadCapabilityVersion(db, tx!, reference.CardId, _origin, reference.CardVersion); }
+            catch (ApiFault fault) when (fault.Status == 404) { return null; }
+        });
+    }
+
     /// <summary>Uses the same whole-body fixed read as GET /capabilities/{id}.</summary>
     private JsonObject Node(SqliteConnection db, SqliteTransaction? tx, Record current,
         int version, string? profile, bool listRead = false)
