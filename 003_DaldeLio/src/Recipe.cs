@@ -160,4 +160,56 @@ public static class RecipeContract
         // key throws here.
         return new(body["service_id"]!.GetValue<string>(), body["version"]!.GetValue<int>(), card, profile);
     }
+    /// <summary>
+    /// Checks a validated linear recipe against its own declarations only: each step's fixed
+    /// reference must still resolve to its profile, and each link compares the earlier step's output
+    /// with the next step's input (format, schema, semantics, version, encoding, size and required
+    /// fields). A null on either side is unknown, never compatible. Nothing is executed; a scenario
+    /// set can at most raise a link's verification to what its receipts prove.
+    /// </summary>
+    public static RecipeAssessment Evaluate(StructuredRecipe recipe, Func<RecipeReference, RecipeResolvedProfile?> resolve, RecipeScenarioSet? scenarios)
+    {
+        var gaps = new List<RecipePublicGap>();
+        void Gap(string code, string state, RecipeReference reference, string path) =>
+            gaps.Add(new("rgap-" + RecipeScenarioContract.Digest(new { reference, code, path })[..32], code, state, reference, path));
+        foreach (var step in recipe.Steps)
+        {
+            RecipeResolvedProfile? resolved;
+            try { resolved = resolve(step.Reference); } catch (ApiFault) { resolved = null; }
+            if (resolved is null || !Matches(step.Reference, resolved.Profile)) Gap("deep_profile_not_covered", "unknown", step.Reference, "steps." + step.StepId + ".reference");
+        }
+        var scenario = scenarios is null ? null : RecipeScenarioContract.Verify(recipe, scenarios, resolve, DateTimeOffset.UtcNow);
+        var verification = scenario?.State is "scenario_tested" or "synthetic_consistent" ? scenario.State : "unverified";
+        var links = new List<RecipeLinkAssessment>();
+        for (int i = 0; i < recipe.Links.Length; i++)
+        {
+            RecipeIo output = recipe.Steps[i].Output, input = recipe.Steps[i + 1].Input; var to = recipe.Steps[i + 1];
+            var conflicts = new List<string>(); var unknown = new List<string>();
+            void Same(string field, string? a, string? b) { if (a is null || b is null) unknown.Add(field); else if (!string.Equals(a, b, StringComparison.Ordinal)) conflicts.Add(field); }
+            Same("format", output.Format, input.Format); Same("schema_id", output.SchemaId, input.SchemaId); Same("semantics", output.Semantics, input.Semantics);
+            Same("version", output.Version, input.Version); Same("encoding", output.Encoding, input.Encoding);
+            // An output that may be larger than the next input accepts is a conflict; an unstated
+            // limit on either side leaves the size unknown.
+            if (output.MaximumBytes is null || input.MaximumBytes is null) unknown.Add("maximum_bytes");
+            else if (output.MaximumBytes > input.MaximumBytes) conflicts.Add("maximum_bytes");
+            foreach (var field in input.Fields.Where(f => f.Required == true))
+            {
+                var given = output.Fields.FirstOrDefault(f => f.Name == field.Name);
+                if (given is null) { if (output.FieldsComplete == true) conflicts.Add("fields." + field.Name); else unknown.Add("fields." + field.Name); }
+                else if (given.Type != field.Type || given.Unit != field.Unit) conflicts.Add("fields." + field.Name);
+            }
+            foreach (var f in conflicts) Gap("condition_conflict", "incompatible", to.Reference, "steps." + to.StepId + ".input." + f);
+            foreach (var f in unknown) Gap("condition_unknown", "unknown", to.Reference, "steps." + to.StepId + ".input." + f);
+            links.Add(new(recipe.Links[i].From, recipe.Links[i].To, recipe.Links[i].DeclaredState,
+                conflicts.Count > 0 ? "incompatible" : unknown.Count > 0 ? "unknown" : "compatible", verification,
+                [.. conflicts.Select(f => f + "_mismatch"), .. unknown.Select(f => f + "_unknown")]));
+        }
+        var state = links.Any(l => l.Compatibility == "incompatible") ? "incompatible"
+            : gaps.Count > 0 || links.Any(l => l.Compatibility == "unknown") ? "unknown" : "interface_compatible";
+        // The declared maximum is the sum of every step's maximum in the policy currency; one
+        // unstated or other-currency step leaves it unknown.
+        long? cost = recipe.Steps.All(s => s.Invocation.Cost.MaximumMinor is not null && s.Invocation.Cost.Currency == recipe.Policy.Currency && recipe.Policy.Currency is not null)
+            ? recipe.Steps.Sum(s => s.Invocation.Cost.MaximumMinor!.Value) : null;
+        return new(state, scenario?.State ?? "unverified", cost, recipe.Policy.Currency ?? "unknown", links.ToArray(), gaps.ToArray()) { Scenario = scenario };
+    }
 }
