@@ -30,6 +30,17 @@ public sealed class ProgrammaticCatalog {
     /// Every mutating call enters the writer scope first, so catalog writes never overlap across
     /// these entry points.
     /// </summary>
+    /// <summary>
+    /// The frozen seed ledger of a campaign run and the origins it opens; such a ledger holds no
+    /// database until a runner opens one for its run.
+    /// </summary>
+    public ProgrammaticSeedLedger? Seeds { get; }
+    public string[] Discovery { get; } = [];
+    public ProgrammaticCatalog(ProgrammaticSeedLedger seeds,string[] discovery){Seeds=seeds;Discovery=discovery;config=null!;Database=null!;Store=null!;Writer=null!;}
+    /// <summary>
+    /// Writes the ledger once; an existing file is never replaced.
+    /// </summary>
+    public void Write(string path){if(Seeds is null)throw new ProgrammaticPolicyException("seed_ledger_required");using var stream=new FileStream(path,FileMode.CreateNew,FileAccess.Write,FileShare.Read);stream.Write(System.Text.Encoding.UTF8.GetBytes(Json.String(new{seeds=Seeds,discovery=Discovery})));stream.Flush(true);}
     public ProgrammaticPublication Submit(ProgrammaticSourceInput source,PublicSourceRead read){using(Writer.Enter())return Catalog.SubmitProgrammatic(source,read,config.StorageRoot,Origin,config.BatchLease);}
     public LibraryOrganizationLease Claim(string id,string requestId){using(Writer.Enter())return Catalog.ClaimLibraryOrganization(requestId,"programmatic-parser",id);}
     public bool Complete(LibraryOrganizationLease lease,ProgrammaticSourceInput source,ProgrammaticParsedData parsed)=>Complete(lease,source,parsed,null);

@@ -71,6 +71,41 @@ public sealed record ProgrammaticRunConfig
 	public bool ObserveMetadata { get; init; }
 
 	/// <summary>
+	/// Campaign fields of a command-line run; absent (and so not part of the hashed JSON) for batch
+	/// and offline configs built any other way.
+	/// </summary>
+	[JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+	public string? CampaignConfig { get; init; }
+
+	[JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+	public string? Lifecycle { get; init; }
+
+	[JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+	public int? MaxHostRequests { get; init; }
+
+	[JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+	public int? MaxSeeds { get; init; }
+
+	/// <summary>
+	/// A command-line run keeps everything under its run directory, which is the storage root.
+	/// </summary>
+	[JsonIgnore]
+	public string RunDir => StorageRoot;
+
+	/// <summary>
+	/// A command-line campaign run: every limit comes from its own flag, the run directory is the
+	/// storage root, and the usual validation applies.
+	/// </summary>
+	public ProgrammaticRunConfig(string campaignConfig, string runDir, string runId, int maxRequests, long maxResponseBytes, long maxDocumentBytes, int maxWallSeconds,
+		int maxHostRequests, int maxE2Requests, long maxE2Bytes, int maxSeeds, string mode, string lifecycle) : this()
+	{
+		if (maxDocumentBytes > int.MaxValue) throw new ArgumentException("Positive bounded fixture budgets required.");
+		CampaignConfig = campaignConfig; StorageRoot = runDir; RunId = runId; MaxRequests = maxRequests; MaxResponseBytes = maxResponseBytes; MaxDocumentBytes = (int)maxDocumentBytes;
+		MaxWallSeconds = maxWallSeconds; MaxHostRequests = maxHostRequests; MaxE2Requests = maxE2Requests; MaxE2Bytes = maxE2Bytes; MaxSeeds = maxSeeds; Mode = mode; Lifecycle = lifecycle;
+		Validate();
+	}
+
+	/// <summary>
 	/// These defaults still fail validation because RunId and StorageRoot are empty; callers must
 	/// set both.
 	/// </summary>

@@ -18,7 +18,7 @@ public sealed class ProgrammaticFixtureMissingException:InvalidOperationExceptio
 {
     public ProgrammaticFixtureMissingException():base("Offline fixture missing; real dispatch is forbidden."){}
 }
-public sealed class ProgrammaticFixtureTransport:IProgrammaticTransport
+public sealed class ProgrammaticFixtureTransport:HttpMessageHandler,IProgrammaticTransport
 {
     readonly IReadOnlyDictionary<string,ProgrammaticResponse> responses;readonly Func<ProgrammaticRequest,CancellationToken,Task<ProgrammaticResponse>>? handler;int dispatched,active;
     /// <summary>
@@ -31,6 +31,30 @@ public sealed class ProgrammaticFixtureTransport:IProgrammaticTransport
     /// handler and counts as a dispatch.
     /// </summary>
     public ProgrammaticFixtureTransport(ProgrammaticRunConfig config,Func<ProgrammaticRequest,CancellationToken,Task<ProgrammaticResponse>> handler):this(config,new Dictionary<string,ProgrammaticResponse>(StringComparer.Ordinal)){this.handler=handler;}
+    /// <summary>
+    /// Canned responses of a campaign manifest, keyed by method and normalised URL; the run
+    /// directory must be an isolated offline output and two responses may not share a key.
+    /// </summary>
+    public ProgrammaticFixtureTransport(ProgrammaticFixtureManifest manifest,string runDir,string runId)
+    {
+        ProgrammaticRunConfig.IsolatedPath(runDir);if(!System.Text.RegularExpressions.Regex.IsMatch(runId,"^[a-z0-9][a-z0-9-]{0,63}$"))throw new ArgumentException("Bounded run ID required.");
+        var map=new Dictionary<string,ProgrammaticResponse>(StringComparer.Ordinal);
+        foreach(var r in manifest.Responses)if(!map.TryAdd(r.Method+" "+ProgrammaticUrl.Normalize(r.Url),new ProgrammaticResponse(r.Status,System.Text.Encoding.UTF8.GetBytes(r.Body),r.ContentType,r.Headers)))throw new ProgrammaticPolicyException("duplicate_fixture_response");
+        responses=map;
+    }
+    /// <summary>
+    /// The same lookup behind an HttpClient: the request becomes a document request and the
+    /// canned response its reply.
+    /// </summary>
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request,CancellationToken token)
+    {
+        var body=request.Content is null?null:await request.Content.ReadAsByteArrayAsync(token);
+        var response=await SendAsync(new ProgrammaticRequest(request.Method.Method,ProgrammaticUrl.Normalize(request.RequestUri!.AbsoluteUri),body,request.Headers.ToDictionary(h=>h.Key,h=>string.Join(",",h.Value))),token);
+        var message=new HttpResponseMessage((System.Net.HttpStatusCode)response.Status){Content=new ByteArrayContent(response.Body),RequestMessage=request};
+        message.Content.Headers.TryAddWithoutValidation("Content-Type",response.ContentType);
+        foreach(var header in response.Headers??new Dictionary<string,string>())message.Headers.TryAddWithoutValidation(header.Key,header.Value);
+        return message;
+    }
     public async Task<ProgrammaticResponse> SendAsync(ProgrammaticRequest request,CancellationToken token)
     {
         // The active count rises only after the cancellation check, and the finally block always

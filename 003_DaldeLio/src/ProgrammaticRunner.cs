@@ -24,6 +24,52 @@ public sealed class ProgrammaticRunner : IDisposable
     }
 
     /// <summary>
+    /// A campaign run over a seed ledger: the run's own catalog is opened under its run directory
+    /// and the ledger's seeds (at most MaxSeeds) are enqueued. Without a batch lease only an
+    /// offline transport is accepted.
+    /// </summary>
+    public ProgrammaticRunner(ProgrammaticRunConfig config, ProgrammaticCatalog ledger, IProgrammaticTransport transport) : this(new ProgrammaticCatalog(config), config, transport)
+    {
+        if (!transport.IsOffline && config.BatchLease is null) throw new ProgrammaticPolicyException("offline_transport_required");
+        foreach (var seed in (ledger.Seeds?.Seeds ?? []).Take(config.MaxSeeds ?? int.MaxValue)) frontier.Enqueue(seed);
+    }
+
+    /// <summary>
+    /// Only for a client over the fixture handler, which never reaches the network.
+    /// </summary>
+    internal ProgrammaticRunner(ProgrammaticRunConfig config, ProgrammaticCatalog ledger, HttpClient client) : this(config, ledger, new ClientTransport(client)) { }
+
+    private sealed class ClientTransport(HttpClient client) : IProgrammaticTransport
+    {
+        public bool IsOffline => true;
+        public async Task<ProgrammaticResponse> SendAsync(ProgrammaticRequest request, CancellationToken token)
+        {
+            using var message = new HttpRequestMessage(new HttpMethod(request.Method), request.Url) { Content = request.Body is null ? null : new ByteArrayContent(request.Body) };
+            foreach (var header in request.Headers ?? new Dictionary<string, string>()) message.Headers.TryAddWithoutValidation(header.Key, header.Value);
+            using var response = await client.SendAsync(message, token);
+            var headers = response.Headers.Concat(response.Content.Headers).ToDictionary(h => h.Key, h => string.Join(",", h.Value), StringComparer.OrdinalIgnoreCase);
+            return new ProgrammaticResponse((int)response.StatusCode, await response.Content.ReadAsByteArrayAsync(token), response.Content.Headers.ContentType?.ToString() ?? "text/plain", headers);
+        }
+    }
+
+    /// <summary>
+    /// Runs the campaign within its wall limit and keeps the report as run-report.json in the run
+    /// directory.
+    /// </summary>
+    public void Run()
+    {
+        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(config.MaxWallSeconds));
+        RunCampaignAsync(deadline.Token).GetAwaiter().GetResult();
+    }
+
+    internal async Task<ProgrammaticRunReport> RunCampaignAsync(CancellationToken token)
+    {
+        var report = await RunAsync(false, token);
+        ProgrammaticBatchDelivery.SaveNew(config.Path("run-report.json"), Json.String(report), 1048576);
+        return report;
+    }
+
+    /// <summary>
     /// A resumed run first recovers documents whose receipts were stored before the restart, so
     /// nothing already paid for is fetched twice.
     /// </summary>
