@@ -130,8 +130,8 @@ internal static class PdfplumberSingleDiagnostic
             var reader = new DeepInspectionReader(budget, source);
             var read = await reader.ReadBoundAsync(run,
                 new DeepInspectionSource("https://github.com/jsvine/pdfplumber", "page"),
-                exactRequestedUrl: false,
-                parseTimeout: operation =>
+                cache: false,
+                persist: operation =>
                 {
                     // Any failure from the wrapped operation marks the persistence flag before
                     // rethrowing. The general catch below then skips it, and the bare catch
@@ -143,15 +143,15 @@ internal static class PdfplumberSingleDiagnostic
                         throw;
                     }
                 },
-                cancellationToken: linked.Token,
-                expectedFinalUrl: actual =>
+                token: linked.Token,
+                acceptRequest: actual =>
                 {
                     // The final URL after any redirects must equal the frozen page. Otherwise the
                     // read fails with a 409 scope fault.
                     if (actual != "https://github.com/jsvine/pdfplumber")
                         throw new ApiFault(409, "inspection_diagnostic_scope", "Diagnostic URL is frozen.");
                 },
-                maxBodyBytes: 4096).ConfigureAwait(false);
+                maximumBytes: 4096).ConfigureAwait(false);
             // A truncated body still counts as an observed response, but the run only finishes as
             // partial_unknown with the body-limit reason.
             truncated = read.Truncated;
