@@ -353,30 +353,6 @@ public static partial class IntentReaderCompatibility
         bool Exists(string name) => Scalar(
             "SELECT 1 FROM sqlite_master WHERE type='table' AND name=$name", ("$name", name)) != null;
     }
-
-    /// <summary>
-    /// True when the reader assembly carries [assembly: AssemblyMetadata(key, capability)]. The
-    /// metadata is read from the file without loading the assembly; the stream is left open.
-    /// </summary>
-    static bool Declares(Stream assembly, string key, string capability)
-    {
-        using var pe = new System.Reflection.PortableExecutable.PEReader(assembly, System.Reflection.PortableExecutable.PEStreamOptions.LeaveOpen);
-        if (!pe.HasMetadata) return false;
-        var md = System.Reflection.Metadata.PEReaderExtensions.GetMetadataReader(pe);
-        foreach (var handle in md.GetAssemblyDefinition().GetCustomAttributes())
-        {
-            var attribute = md.GetCustomAttribute(handle);
-            if (attribute.Constructor.Kind != System.Reflection.Metadata.HandleKind.MemberReference) continue;
-            var constructor = md.GetMemberReference((System.Reflection.Metadata.MemberReferenceHandle)attribute.Constructor);
-            if (constructor.Parent.Kind != System.Reflection.Metadata.HandleKind.TypeReference) continue;
-            var type = md.GetTypeReference((System.Reflection.Metadata.TypeReferenceHandle)constructor.Parent);
-            if (md.GetString(type.Name) != "AssemblyMetadataAttribute" || md.GetString(type.Namespace) != "System.Reflection") continue;
-            var value = md.GetBlobReader(attribute.Value);
-            // Prolog 0x0001, then the two constructor strings.
-            if (value.ReadUInt16() == 1 && value.ReadSerializedString() == key && value.ReadSerializedString() == capability) return true;
-        }
-        return false;
-    }
 }
 
 public static class IntentResearchApi

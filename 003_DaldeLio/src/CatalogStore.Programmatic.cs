@@ -286,4 +286,10 @@ public sealed partial class CatalogStore
         tx.Commit();
         return canonical;
     }
+    /// <summary>
+    /// The public correction envelope the programmatic paths write; with Json.Options its names are
+    /// exactly the correction fields request_id, public_intake, service_id, expected_version,
+    /// changes, source_urls and reason.
+    /// </summary>
+    private sealed record Ed(string RequestId, bool PublicIntake, string ServiceId, int ExpectedVersion, JsonObject Changes, string[] SourceUrls, string Reason);
 }

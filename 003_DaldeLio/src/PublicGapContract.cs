@@ -36,33 +36,6 @@ public static class PublicGapContract
     private static ApiFault Bad() => new(400, "invalid_public_gap",
         "Use only fixed public capability references, registered gap codes/condition keys and published evidence IDs; no query values, text, URLs or status claims.");
 
-    /// <summary>
-    /// Reads a gap report with unique keys and every constructor field present, then enforces the
-    /// schema's bounds: the fixed schema and consent, an exact card version, a profile bound to
-    /// that same card version, a registered code, a condition key exactly for the condition codes,
-    /// and at most 8 distinct evidence IDs.
-    /// </summary>
-    public static PublicGapRequest Parse(JsonElement input)
-    {
-        EnsureUnique(input);
-        PublicGapRequest? request;
-        try { request = input.Deserialize<PublicGapRequest>(Wire); }
-        catch (JsonException) { throw Bad(); }
-        if (request is null || request.SchemaVersion != Schema || !request.PublicIntake || request.RequestId is not { Length: >= 8 and <= 128 } ||
-            !char.IsAsciiLetterOrDigit(request.RequestId[0]) || request.RequestId.Any(c => !char.IsAsciiLetterOrDigit(c) && c is not ('.' or '_' or ':' or '-')))
-            throw Bad();
-        var subject = request.Subject;
-        if (subject is null || subject.CardId is not { Length: >= 1 and <= 64 } || !Rules.IdRegex().IsMatch(subject.CardId) || subject.CardVersion < 1 ||
-            (subject.Profile is { } profile && (profile.CardId != subject.CardId || profile.CardVersion != subject.CardVersion || profile.RecipeRevision < 1 ||
-                string.IsNullOrEmpty(profile.ProfileId) || string.IsNullOrEmpty(profile.ComponentVersion) || string.IsNullOrEmpty(profile.RecipeId))))
-            throw Bad();
-        if (!Codes.Contains(request.Code) || (request.Code is "condition_unknown" or "condition_conflict") != request.ConditionKey is { Length: >= 1 and <= 128 } ||
-            request.EvidenceIds is null || request.EvidenceIds.Length > 8 || request.EvidenceIds.Distinct(StringComparer.Ordinal).Count() != request.EvidenceIds.Length ||
-            request.EvidenceIds.Any(id => id is not { Length: >= 1 and <= 64 }))
-            throw Bad();
-        return request;
-    }
-
     public static JsonObject InputSchema()
     {
         // The inline schema repeats Schema and Codes, so changing either constant means editing
