@@ -130,7 +130,7 @@ public sealed partial class CatalogStore
     /// The candidate-facing evidence of a card at one moment, or null when the card has no
     /// published catalog or evidence storage. A given snapshot must still equal the current one.
     /// </summary>
-    CandidateAttributeEvidence? CandidateEvidenceAt(SqliteConnection db, SqliteTransaction tx, string cardId, DateTimeOffset now, string? after, int limit, string? snapshot)
+    CandidateAttributeEvidence? CandidateEvidenceAt(SqliteConnection db, SqliteTransaction tx, string cardId, DateTimeOffset now, string? after = null, int limit = 25, string? snapshot = null)
     {
         if (!CatalogEvidenceReady(db, tx) || !LightweightCatalogReady(db, tx) || !IndependentParentAvailable(db, tx, cardId) ||
             Scalar(db, tx, "SELECT public_version FROM intent_lightweight_catalogs WHERE service_id=$id", ("$id", cardId)) is null) return null;

@@ -78,7 +78,7 @@ public static class DeepCardApi
         GrowthApi.Observe(service, request, "visit");
         // Body continuation reads are excluded from query counting, so paging through one answer
         // records the query only once.
-        if (!request.Query.ContainsKey("read_offset")) GrowthApi.Observe(service, request, "query", query: query, result: result);
+        if (!request.Query.ContainsKey("read_offset")) GrowthApi.Observe(service, request, "query", query: query, answer: result);
         if (request.Query.ContainsKey("read_offset") || request.Query.ContainsKey("body_sha256"))
         {
             // A continuation needs a task-answer result and an integer read_offset; sending

@@ -146,8 +146,8 @@ public sealed partial class CatalogStore
                 serviceId,
                 origin,
                 serviceVersion,
-                projectPublic: projectPublic,
-                requirePublicSource: requirePublicSource);
+                tolerateBadData: projectPublic,
+                currentBody: requirePublicSource);
         if (cardId is not null)
         {
             using var db = store.Open(); using var tx = db.BeginTransaction(true);
@@ -170,6 +170,40 @@ public sealed partial class CatalogStore
         return [.. list];
     }
 
+    /// <summary>
+    /// A read card with its depth. Unreadable depth fails a single read but, when tolerated, is
+    /// carried as empty "missing" depth so a listing keeps the card as legacy_profile_only.
+    /// </summary>
+    static (JsonObject Body, DeepCard Deep) FromStored(JsonObject body, bool tolerateUnreadableDepth)
+    {
+        DeepCard? deep;
+        try { deep = body["read_failure"] is null ? ParseDepth(body) : null; }
+        catch (JsonException) when (tolerateUnreadableDepth) { deep = null; }
+        return (body, deep ?? new DeepCard("pelnoro.deep-card.v1", "pelnoro.conditions.v1", body["version"]!.GetValue<int>(), DateTimeOffset.UnixEpoch, "missing", [], []));
+    }
+
+    private sealed record DeepResolved(string CardId, int CardVersion, string Title, string State, int Score, DeepProfileMatch[] Profiles, string ReadUrl, DateTimeOffset CheckedAt);
+
+    /// <summary>
+    /// One card against a query: no_match when its text does not fit the query words,
+    /// legacy_profile_only without depth profiles, not_checked when the depth is not current, else
+    /// the best profile state (complete_match, then partial_unknown, then conflict). The score is
+    /// the best profile's text score.
+    /// </summary>
+    static DeepResolved ResolveMatch(JsonObject body, DeepCard deep, DeepQuery query, string origin)
+    {
+        var id = body["service_id"]!.GetValue<string>(); var version = body["version"]!.GetValue<int>();
+        var title = body["title"] is JsonValue t && t.TryGetValue<string>(out var text) ? text : id;
+        var readUrl = origin.TrimEnd('/') + "/api/v1/capabilities/" + id + "?version=" + version;
+        var score = deep.Profiles.Length == 0 ? DeepCardSearch.Score(body, null, query.Q) : deep.Profiles.Max(p => DeepCardSearch.Score(body, p, query.Q));
+        if (score == 0) return new(id, version, title, "no_match", 0, [], readUrl, deep.UpdatedAt);
+        if (deep.Profiles.Length == 0) return new(id, version, title, "legacy_profile_only", score, [], readUrl, deep.UpdatedAt);
+        if (deep.ReviewState != "current" || deep.CardVersion != version) return new(id, version, title, "not_checked", score, [], readUrl, deep.UpdatedAt);
+        var profiles = DeepCardMatcher.Match(deep, query);
+        var state = profiles.Any(p => p.State == "complete_match") ? "complete_match" : profiles.Any(p => p.State == "partial_unknown") ? "partial_unknown" : "conflict";
+        return new(id, version, title, state, score, profiles, readUrl, deep.UpdatedAt);
+    }
+
     public static DeepCard? ParseDepth(JsonObject body)
     {
         var raw = body["deep_card"]; if (raw is null) return null;
@@ -189,8 +223,8 @@ public sealed partial class CatalogStore
         var snapshot = Hash(string.Join("\n", source.Select(x => $"{x.Body["service_id"]}:{x.Body["version"]}:{Hash(x.Body.ToJsonString(Json.Options))}")));
         // Ties on score are broken by ordinal card id so the result order is deterministic across
         // runs.
-        var matches = source.Select(x => DeepCardContract.Match(x.Deep, "capability", query))
-            .Where(m => m.State != DeepCardMatchStates.NoMatch)
+        var matches = source.Select(x => ResolveMatch(x.Body, x.Deep, query, origin))
+            .Where(m => m.State != "no_match")
             .OrderByDescending(m => m.Score).ThenBy(m => m.CardId, StringComparer.Ordinal).ToArray();
         var complete = matches.Where(m => m.State == "complete_match").ToArray();
         return new
@@ -228,22 +262,21 @@ public sealed partial class CatalogStore
             return null;
         var recipeEvidence = deep.Evidence.Where(e =>
             e.SourceUrl == read.SourceUrl &&
-            e.Facts.Any(f => f.Condition.Trim().ToLowerInvariant() == "task_id" &&
-                f.Value == work.Request.Task.TaskId)).ToArray();
+            e.Covers.Any(f => f.Key.Trim().ToLowerInvariant() == "task_id" &&
+                f.Value == work.Request.Subject.Profile?.RecipeId)).ToArray();
         // Counts must be equal, so an extra known condition on the profile prevents a match even
         // if all expected ones are present.
         bool ConditionsMatch(params DeepCondition[] expected)
         {
-            var actual = deep.ProfileConditions.Where(c =>
-                c.ProfileId == profile.ProfileId && c.Status == "known").ToArray();
+            var actual = profile.Claims.Where(c => c.Conclusion == "supported").ToArray();
             return actual.Length == expected.Length &&
                 expected.All(e => actual.Any(a =>
-                    string.Equals(a.Condition, e.Condition, StringComparison.OrdinalIgnoreCase) &&
+                    string.Equals(a.Key, e.Key, StringComparison.OrdinalIgnoreCase) &&
                     string.Equals(a.Value, e.Value, StringComparison.OrdinalIgnoreCase)));
         }
         // A null body decodes as empty, so any marker check then fails.
         bool RawContains(params string[] markers) =>
-            Encoding.UTF8.GetString(read.Result.Body ?? []) is { } raw &&
+            read.Text is { } raw &&
             markers.All(m => raw.Contains(m, StringComparison.Ordinal));
         string id; RecipeInvocation invoke; RecipeIo input; RecipeIo output;
         RecipeRetrieval retrieval; RecipeSuccessCheck[] checks;
