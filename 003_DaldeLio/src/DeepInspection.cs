@@ -181,6 +181,58 @@ public sealed partial class DeepInspectionReader(
         persist(() => run.RecordDocument(read, cache));
         return read;
     }
+    /// <summary>
+    /// Reads every planned source in order within one budgeted run (a new one, or the admitted run
+    /// given). A truncated read keeps the source unknown; a source that fails is recorded with its
+    /// reason and the rest are still read, unless the deadline or the caller stops the run. The
+    /// run finishes completed only when every source was read whole.
+    /// </summary>
+    private async Task<DeepInspectionResult> InspectCoreAsync(
+        DeepInspectionPlan plan, CancellationToken token, DeepInspectionRun? run, Action<string>? accept)
+    {
+        run ??= budget.Begin(plan.AttemptId, plan.SourceUrl, plan.Batch, plan.ProfileId, plan.SourceVersion);
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(token);
+        var remaining = run.RemainingTime();
+        linked.CancelAfter(remaining > TimeSpan.Zero ? remaining : TimeSpan.Zero);
+        var persistenceFailed = false;
+        void Persist(Action operation)
+        {
+            try { operation(); }
+            catch (Exception) when (!persistenceFailed) { persistenceFailed = true; throw; }
+        }
+        var sources = new List<DeepInspectedSource>(); string? stop = null;
+        foreach (var source in plan.Sources)
+        {
+            if (stop is not null) { sources.Add(new(source.Url, source.Kind, plan.ProfileId, plan.SourceVersion, "unknown", stop, null!)); continue; }
+            try
+            {
+                var read = await ReadBoundAsync(run, source, false, Persist, linked.Token, accept).ConfigureAwait(false);
+                sources.Add(new(source.Url, source.Kind, plan.ProfileId, plan.SourceVersion, read.Truncated ? "unknown" : "read", read.Truncated ? "source_body_limit" : "", read));
+            }
+            catch (OperationCanceledException)
+            {
+                stop = token.IsCancellationRequested ? "caller_cancelled" : run.RemainingTime() <= TimeSpan.Zero ? "inspection_deadline" : "source_timeout";
+                sources.Add(new(source.Url, source.Kind, plan.ProfileId, plan.SourceVersion, "unknown", stop, null!));
+            }
+            catch (Exception e) when (!persistenceFailed && e is ApiFault or HttpRequestException or IOException or InvalidOperationException)
+            {
+                var reason = e is ApiFault fault ? fault.Code : "source_unavailable";
+                sources.Add(new(source.Url, source.Kind, plan.ProfileId, plan.SourceVersion, "unknown", reason, null!));
+                // A paused or exhausted budget ends the run; other failures leave the next source.
+                if (e is ApiFault { Status: 429 or 409 }) stop = reason;
+            }
+            catch when (persistenceFailed)
+            {
+                run.Finish("failed", "inspection_persistence_failed");
+                throw;
+            }
+        }
+        var status = stop is "inspection_deadline" || run.Usage().Status == "budget_exhausted" ? "budget_exhausted" : stop is "caller_cancelled" or "source_timeout" ? "interrupted"
+            : sources.Count > 0 && sources.All(s => s.State == "read") ? "completed" : "partial_unknown";
+        run.Finish(status, status == "completed" ? null : stop ?? sources.FirstOrDefault(s => s.State != "read")?.UnknownReason);
+        return new(plan.AttemptId, plan.ProfileId, plan.SourceVersion, status, sources.ToArray(), run.Usage(), budget.Attempts(run.Id));
+    }
+
     public Task<DeepInspectionResult> InspectAsync(
         DeepInspectionPlan plan, CancellationToken token) =>
         InspectCoreAsync(plan, token, null, null);

@@ -390,7 +390,11 @@ public sealed partial class DeepInspectionBudget
             (int)Scalar(db, tx, "SELECT count(*) FROM deep_inspection_runs WHERE batch='supplement'"),
             (int)CumulativeHttp(db, tx),
             (int)Scalar(db, tx, "SELECT count(DISTINCT source_url) FROM deep_inspection_runs"),
-            75, MaxSupplements, 900, 50) {
+            75, MaxSupplements, 900, 50,
+            // Qualified cards are public capabilities whose depth is current; unknown before the
+            // public capability table exists.
+            Scalar(db, tx, "SELECT count(*) FROM sqlite_master WHERE type='table' AND name='public_capabilities'") == 0 ? null
+                : (int)Scalar(db, tx, "SELECT count(*) FROM public_capabilities WHERE json_extract(body_json,'$.deep_card.review_state')='current'")) {
             DiagnosticAttempts = (int)Scalar(db, tx,
                 "SELECT count(*) FROM deep_inspection_runs WHERE batch='diagnostic'"),
         };
