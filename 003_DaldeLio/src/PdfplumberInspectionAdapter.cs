@@ -200,6 +200,64 @@ public sealed class PdfplumberInspectionAdapter
         return (commit, tree, landing);
     }
 
+    /// <summary>
+    /// The live read: one calibration run fetches the landing page (when asked), the HEAD commit,
+    /// its tree and the selected files, every document cached in the run. The commit is bound to
+    /// the run once from the confirmed resolver document. A scope or digest fault leaves the
+    /// result partial_unknown with no evidence; nothing is executed.
+    /// </summary>
+    public async Task<PdfplumberInspectionResult> InspectAsync(PdfplumberInspectionPlan plan, CancellationToken token)
+    {
+        Plan(plan);
+        var run = budget.Begin(plan.AttemptId, Repository, "calibration", plan.ProfileId, "unresolved");
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(token);
+        var remaining = run.RemainingTime();
+        linked.CancelAfter(remaining > TimeSpan.Zero ? remaining : TimeSpan.Zero);
+        var evidence = new List<PdfplumberSourceEvidence>(); var reasons = new List<string>();
+        string? commit = null, tree = null; PublicSourceRead? landing = null;
+        var persistenceFailed = false;
+        void Persist(Action operation)
+        {
+            try { operation(); }
+            catch (Exception) when (!persistenceFailed) { persistenceFailed = true; throw; }
+        }
+        try
+        {
+            (commit, tree, landing) = await Collect(plan,
+                (url, kind, accept) => inspector.ReadBoundAsync(run, new DeepInspectionSource(url, kind), true, Persist, linked.Token, accept),
+                (sha, read) =>
+                {
+                    var resolver = budget.Attempts(run.Id).Last(a => a.Outcome == "completed" && a.ContentSha256 == read.Sha256);
+                    budget.BindResolvedVersion(run.Id, resolver.Ordinal, read.Sha256, sha);
+                    commit = sha;
+                }, evidence).ConfigureAwait(false);
+            run.Finish("completed");
+        }
+        catch (OperationCanceledException)
+        {
+            var reason = token.IsCancellationRequested ? "caller_cancelled" : run.RemainingTime() <= TimeSpan.Zero ? "inspection_deadline" : "source_timeout";
+            reasons.Add(reason); evidence.Clear();
+            run.Finish(reason == "inspection_deadline" ? "budget_exhausted" : "interrupted", reason);
+        }
+        catch (ApiFault e) when (!persistenceFailed)
+        {
+            reasons.Add(e.Code); evidence.Clear();
+            run.Finish(run.Usage().Status == "budget_exhausted" ? "budget_exhausted" : "partial_unknown", e.Code);
+        }
+        catch when (persistenceFailed)
+        {
+            run.Finish("failed", "inspection_persistence_failed");
+            throw;
+        }
+        var receipt = budget.Receipt(run.Id);
+        return new PdfplumberInspectionResult(Schema, plan.AttemptId, Repository, commit, tree,
+            reasons.Count == 0 ? "read_not_tested" : "partial_unknown", reasons.ToArray(), evidence.ToArray(),
+            receipt, receipt.Usage.HttpAttempts, false, "not_tested")
+        {
+            IdentitySource = landing
+        };
+    }
+
     public async Task<PdfplumberInspectionResult> RestoreAsync(PdfplumberInspectionPlan plan)
     {
         Plan(plan);
