@@ -286,4 +286,10 @@ public sealed partial class CatalogStore
         tx.Commit();
         return canonical;
     }
+    /// <summary>
+    /// A maintained public correction as WritePublicCorrectionIn reads it: request id, the public
+    /// intake opt-in, the listing and its expected version, the changed fields, their public
+    /// sources and the reason.
+    /// </summary>
+    private sealed record Ed(string RequestId, bool PublicIntake, string ServiceId, int ExpectedVersion, JsonObject Changes, string[] SourceUrls, string Reason);
 }

@@ -390,7 +390,7 @@ public sealed partial class DeepInspectionBudget
             (int)Scalar(db, tx, "SELECT count(*) FROM deep_inspection_runs WHERE batch='supplement'"),
             (int)CumulativeHttp(db, tx),
             (int)Scalar(db, tx, "SELECT count(DISTINCT source_url) FROM deep_inspection_runs"),
-            75, MaxSupplements, 900, 50) {
+            75, MaxSupplements, 900, 50, null) {
             DiagnosticAttempts = (int)Scalar(db, tx,
                 "SELECT count(*) FROM deep_inspection_runs WHERE batch='diagnostic'"),
         };
@@ -1203,7 +1203,7 @@ public sealed partial class DeepInspectionBudget
         if(sha is not null){NormalCaptureContract.Need(sha==digest,"normal_capture_receipt_conflict"); tx.Commit(); return state;}
         var valid=NormalCaptureContract.Bounds(grant,receipt.FinishedAtUtc); var now=clock.GetUtcNow();
         // The receipt's latest finish bound must not pass the grant's receipt deadline.
-        NormalCaptureContract.Need(now>=grant.IssuedAtUtc&&valid.LatestUtc<=grant.ReceiptDeadlineUtc,"normal_capture_receipt_stale");
+        NormalCaptureContract.Need(now>=grant.IssuedAtUtc&&valid.High<=grant.ReceiptDeadlineUtc,"normal_capture_receipt_stale");
         state=receipt.Read is { Truncated:false }?"imported_not_tested":"imported_unknown";
         Execute(db,tx,"UPDATE normal_capture_requests SET state=$state,decoded_bytes=$bytes,requests=$requests,receipt_sha=$sha,receipt_json=$json WHERE id=$id",("$state",state),("$bytes",receipt.DecodedBytes),("$requests",receipt.Requests),("$sha",digest),("$json",Encoding.UTF8.GetString(wire)),("$id",receipt.RequestId));
         tx.Commit(); return state;

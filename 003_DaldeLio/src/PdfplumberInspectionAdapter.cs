@@ -200,6 +200,38 @@ public sealed class PdfplumberInspectionAdapter
         return (commit, tree, landing);
     }
 
+    /// <summary>
+    /// The live counterpart of RestoreAsync: one calibration run under the budget reads the
+    /// landing page (when planned), the commit resolver, the tree and the selected files through
+    /// the bound reader, pinning the commit the resolver reports. Any scope fault leaves a
+    /// partial_unknown result with no evidence.
+    /// </summary>
+    public async Task<PdfplumberInspectionResult> InspectAsync(PdfplumberInspectionPlan plan, CancellationToken token)
+    {
+        Plan(plan);
+        var run = budget.Begin(plan.AttemptId, Repository, "calibration", plan.ProfileId, "unresolved");
+        var evidence = new List<PdfplumberSourceEvidence>();
+        string? commit = null, tree = null;
+        PublicSourceRead? identitySource = null;
+        var reasons = new List<string>(); var attempts = 0;
+        try
+        {
+            (commit, tree, identitySource) = await Collect(plan, (url, kind, accept) =>
+            {
+                attempts++; if (kind == "source") run.ReserveSourceFile();
+                return inspector.ReadBoundAsync(run, new DeepInspectionSource(url, kind), true, write => write(), token, accept);
+            }, (sha, _) => commit = sha, evidence);
+            run.Finish("completed");
+        }
+        catch (ApiFault e) { reasons.Add(e.Code); evidence.Clear(); run.Finish("partial_unknown", e.Code); }
+        return new PdfplumberInspectionResult(Schema, plan.AttemptId, Repository, commit, tree,
+            reasons.Count == 0 ? "read_not_tested" : "partial_unknown", reasons.ToArray(), evidence.ToArray(),
+            budget.Receipt(plan.AttemptId), attempts, false, "not_tested")
+        {
+            IdentitySource = identitySource
+        };
+    }
+
     public async Task<PdfplumberInspectionResult> RestoreAsync(PdfplumberInspectionPlan plan)
     {
         Plan(plan);
