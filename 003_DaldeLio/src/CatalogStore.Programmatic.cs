@@ -287,9 +287,9 @@ public sealed partial class CatalogStore
         return canonical;
     }
     /// <summary>
-    /// A maintained public correction as WritePublicCorrectionIn reads it: request id, the public
-    /// intake opt-in, the listing and its expected version, the changed fields, their public
-    /// sources and the reason.
+    /// The public correction envelope the programmatic paths write; with Json.Options its names are
+    /// exactly the correction fields request_id, public_intake, service_id, expected_version,
+    /// changes, source_urls and reason.
     /// </summary>
     private sealed record Ed(string RequestId, bool PublicIntake, string ServiceId, int ExpectedVersion, JsonObject Changes, string[] SourceUrls, string Reason);
 }
