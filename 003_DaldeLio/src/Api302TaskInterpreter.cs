@@ -23,11 +23,12 @@ public sealed class Api302TaskInterpreter : IIntentTaskInterpreter, IDisposable
     private readonly Api302ModelSelection models;
     private readonly Action<Api302TransportEvent>? observe;
     private readonly Func<bool>? imageCallsAllowed;
+    private readonly string endpoint;
 
     private Api302TaskInterpreter(HttpClient client, bool owns, TimeSpan deadline,
         Api302ModelSelection models, Action<Api302TransportEvent>? observe,
-        Func<bool>? imageCallsAllowed)
-    { this.imageCallsAllowed = imageCallsAllowed; this.client = client; this.owns = owns; this.deadline = deadline;
+        Func<bool>? imageCallsAllowed, string endpoint = Endpoint)
+    { this.endpoint = endpoint; this.imageCallsAllowed = imageCallsAllowed; this.client = client; this.owns = owns; this.deadline = deadline;
         // A null selection falls back to the Legacy choice.
         this.models = models ?? Api302ModelSelection.Legacy; this.observe = observe; }
     public string Provider => "302ai";
@@ -36,7 +37,8 @@ public sealed class Api302TaskInterpreter : IIntentTaskInterpreter, IDisposable
     public static Api302TaskInterpreter CreateProduction(
         Api302ModelSelection? models = null,
         Action<Api302TransportEvent>? observe = null,
-        Func<bool>? imageCallsAllowed = null)
+        Func<bool>? imageCallsAllowed = null,
+        string endpoint = Endpoint)
     {
         // A single connection, no cookies, no redirects and a 16 KB header limit keep the client
         // limited to this one endpoint; the 20-second client timeout matches the per-call
@@ -45,7 +47,7 @@ public sealed class Api302TaskInterpreter : IIntentTaskInterpreter, IDisposable
             AutomaticDecompression = DecompressionMethods.None, MaxConnectionsPerServer = 1,
             ConnectTimeout = TimeSpan.FromSeconds(20), MaxResponseHeadersLength = 16 })
         { Timeout = TimeSpan.FromSeconds(20) };
-        return new(client, true, TimeSpan.FromSeconds(20), models, observe, imageCallsAllowed);
+        return new(client, true, TimeSpan.FromSeconds(20), models, observe, imageCallsAllowed, endpoint);
     }
     internal static Api302TaskInterpreter CreateForTests(HttpClient client,
         TimeSpan? deadline = null,
@@ -204,7 +206,7 @@ public sealed class Api302TaskInterpreter : IIntentTaskInterpreter, IDisposable
                     { role = "system", content = SystemInstructions(model) },
                     new { role = "user", content = userContent } } });
             body = unsignedBody;
-            using HttpRequestMessage request = new(HttpMethod.Post, Endpoint);
+            using HttpRequestMessage request = new(HttpMethod.Post, endpoint);
             request.Content = new ByteArrayContent(body);
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", key);
@@ -226,7 +228,7 @@ public sealed class Api302TaskInterpreter : IIntentTaskInterpreter, IDisposable
             // The response must come from the exact endpoint, be plain JSON and carry no content
             // encoding, which matches the handler settings of no redirects and no automatic
             // decompression.
-            if (responseUri is not null && responseUri.AbsoluteUri != Endpoint ||
+            if (responseUri is not null && responseUri.AbsoluteUri != endpoint ||
                 response.Content.Headers.ContentType?.MediaType != "application/json" ||
                 response.Content.Headers.ContentEncoding.Any()) throw Failure("intent_assist_invalid_response");
             byte[] responseBytes = await OpenAiTaskInterpreter.ReadBounded(response, requestCts.Token)

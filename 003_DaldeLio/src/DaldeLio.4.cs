@@ -47,10 +47,13 @@ public sealed class IntentResendEmailSender : IIntentEmailCodeSender, IDisposabl
     private readonly HttpClient client;
     private readonly string apiKey;
     private readonly string from;
+    private readonly string endpoint;
+    public const string Endpoint = "https://api.resend.com/emails";
 
     public bool TestOnly => false;
 
-    public IntentResendEmailSender(string apiKey, string from, HttpMessageHandler? transport = null)
+    /// <summary>The endpoint is the provider's address unless the site's settings name another.</summary>
+    public IntentResendEmailSender(string apiKey, string from, HttpMessageHandler? transport = null, string endpoint = Endpoint)
     {
         // The key goes into a Bearer header, so whitespace is refused outright; the prefix and
         // length limit reject values that are clearly not a provider key.
@@ -71,6 +74,7 @@ public sealed class IntentResendEmailSender : IIntentEmailCodeSender, IDisposabl
 
         this.apiKey = apiKey;
         this.from = from;
+        this.endpoint = endpoint;
         // Redirects are off so the Authorization header is never replayed to another host, and
         // cookies are off so no provider state carries between sends.
         client = new HttpClient(transport ?? new SocketsHttpHandler { AllowAutoRedirect = false, UseCookies = false })
@@ -95,7 +99,7 @@ public sealed class IntentResendEmailSender : IIntentEmailCodeSender, IDisposabl
         // ResponseHeadersRead leaves outside the HttpClient timeout.
         deadline.CancelAfter(TimeSpan.FromSeconds(15));
         token = deadline.Token;
-        using HttpRequestMessage request = new(HttpMethod.Post, "https://api.resend.com/emails");
+        using HttpRequestMessage request = new(HttpMethod.Post, endpoint);
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue(
             "Bearer", apiKey);
         // The public attempt identifier keeps a bounded client retry from

@@ -1,0 +1,313 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading.RateLimiting;
+using Microsoft.AspNetCore.Http.Features;
+using Microsoft.AspNetCore.RateLimiting;
+
+namespace DaldeLio;
+
+/// <summary>
+/// The start of CalbeNix.Directory: the command-line jobs first, then the directory web site with
+/// the stores, pages, APIs and background loops the settings switch on.
+/// </summary>
+public static class DirectoryHost
+{
+    public static async Task<int> Main(string[] args)
+    {
+        // Each command family claims only its own flags; anything unclaimed starts the web site.
+        if (await ProgrammaticBatchCommands.TryRunAsync(args) is int batch) return batch;
+        if (await ProgrammaticCommand.TryRunAsync(args) || await DeepCardCommand.TryRunAsync(args) ||
+            await PdfplumberCaptureCommand.TryRunAsync(args) || await UnknownDiscoveryCommand.TryRunAsync(args)) return 0;
+        if (IntentReaderCompatibility.TryRun(args) || WebsiteDataPublication.TryRun(args) || GrowthApi.TryRun(args) ||
+            IntentAccountOperatorCli.TryRun(args) || IntentDataRequestOperatorCli.TryRun(args) ||
+            LibraryMaterialCommand.TryRun(args) || PublicGapCommand.TryRun(args)) return 0;
+        if (CaptureChainCommands.TryRun(args, out int exit) || CaptureFixedRecovery.TryRun(args, out exit) ||
+            CaptureSelectedPasswordCommand.TryRun(args, out exit) || NormalCaptureCommands.TryRun(args, out exit) ||
+            ScheduledLandingCommands.TryRun(args, out exit)) return exit;
+
+        // appsettings.json ships beside the program, so its folder is the content root whatever the
+        // working directory; a relative database path is taken from there too.
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+        var config = builder.Configuration;
+        string? Setting(string key) => config[key] is { Length: > 0 } value ? value : null;
+        string origin = Setting("Directory:BaseUrl") ?? "http://127.0.0.1:18219";
+        string database = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, Setting("Directory:DatabasePath") ?? "data/directory.db"));
+        bool catalogEnabled = config.GetValue("Directory:CatalogEnabled", true), indexing = config.GetValue("Directory:IndexingEnabled", false);
+        bool writes = config.GetValue("Directory:WriteApiEnabled", false), remote = config.GetValue("Directory:AllowRemotePublishing", false);
+        bool enrollment = config.GetValue("Directory:LocalEnrollmentEnabled", false), feedback = config.GetValue("Directory:FeedbackWritingEnabled", false);
+        bool contributions = config.GetValue("Directory:PublicContributionsEnabled", false), reading = config.GetValue("Directory:PublicReadEnabled", true);
+        bool accountsEnabled = config.GetValue("Intent:AccountsEnabled", true), intentWrites = config.GetValue("Intent:WritingEnabled", false);
+        string operatorName = Setting("Directory:OperatorName") ?? "", operatorEmail = Setting("Directory:OperatorEmail") ?? "";
+        string data = Path.GetDirectoryName(database)!;
+        // Every schema step that changes the database first copies it to a new file of its own.
+        string Backup(string step) => Path.Combine(data, "backups", $"{step}-{DateTime.UtcNow:yyyyMMddHHmmssfffffff}.db");
+        Directory.CreateDirectory(Path.Combine(data, "backups"));
+
+        var store = new Store(database, config.GetValue("Directory:MaxServices", 10000), catalogEnabled);
+        int at = Array.IndexOf(args, "--create-enrollment-invitation");
+        if (at >= 0)
+        {
+            if (at + 2 >= args.Length) { Console.Error.WriteLine("usage: --create-enrollment-invitation <ownerId> <file>"); return 64; }
+            PublisherEnrollment.CreateInvitation(store, args[at + 1], args[at + 2]);
+            return 0;
+        }
+        store.InitializeSemanticNavigation(Backup("semantic-navigation"));
+        var accounts = accountsEnabled ? new IntentAccountStore(store) : null;
+        accounts?.Initialize(Backup("intent-accounts"));
+        var catalog = store.Catalog;
+        if (catalog is not null)
+        {
+            catalog.InitializePublicContributions();
+            catalog.InitializeLightweightCatalog(Backup("lightweight-catalog"));
+            catalog.InitializeContentModeration(Backup("content-moderation"));
+            catalog.InitializeContentBackfill(Backup("content-backfill"));
+            catalog.InitializeContentBackfillFollowups(Backup("content-backfill-followups"));
+            catalog.InitializePublicationPolicy(Backup("publication-policy"));
+            catalog.InitializePublicationEligibility(Backup("publication-eligibility"));
+            catalog.InitializeLibraryMediaPolicy(Backup("library-media-policy"));
+            if (accounts is not null)
+            {
+                catalog.InitializeCatalogEvidence(Backup("catalog-evidence"));
+                catalog.InitializeCatalogSources(Backup("catalog-sources"));
+                catalog.InitializeIntentMatching(Backup("intent-matching"));
+                catalog.InitializeIntentDataRequests(Backup("intent-data-requests"));
+                catalog.InitializeIntentCardDeletions(Backup("intent-card-deletions"));
+                catalog.InitializeIntentResearch(Backup("intent-research"));
+                catalog.InitializeProposals(Backup("proposals"));
+                catalog.InitializeCandidateEvidence(Backup("candidate-evidence"));
+                catalog.InitializeCandidateSnapshots(Backup("candidate-snapshots"));
+            }
+            if (config.GetValue("Catalog:PreviewFixturesEnabled", false)) CatalogPreviewFixtures.Seed(store, config, origin, database);
+        }
+
+        IntentResendEmailSender? sender = null; IntentEmailLogin? emailLogin = null;
+        if (accounts is not null && Setting("IntentEmail:ApiKey") is { } emailKey)
+        {
+            sender = new IntentResendEmailSender(emailKey, Setting("IntentEmail:From") ?? "", null, Setting("IntentEmail:Endpoint") ?? IntentResendEmailSender.Endpoint);
+            emailLogin = new IntentEmailLogin(accounts, sender, Convert.FromHexString(Setting("IntentEmail:MacKey") ?? ""), null, config.GetValue("IntentEmail:DailyLimit", 100));
+        }
+        var assistantOptions = config.GetSection("IntentAssistant").Get<IntentAssistantOptions>() ?? new();
+        Func<string?> aiKey = () => Setting("IntentAssistant:ApiKey");
+        string? aiEndpoint = Setting("IntentAssistant:Endpoint");
+        IIntentTaskInterpreter interpreter = config["IntentAssistant:Provider"] == "302ai"
+            ? Api302TaskInterpreter.CreateProduction(endpoint: aiEndpoint ?? Api302TaskInterpreter.Endpoint)
+            : OpenAiTaskInterpreter.CreateProduction(endpoint: aiEndpoint ?? OpenAiTaskInterpreter.Endpoint);
+        using var assistant = new IntentAssistant(store, assistantOptions, aiKey, interpreter,
+            OpenAiModerationClassifier.CreateProduction(Setting("IntentAssistant:ModerationEndpoint") ?? OpenAiModerationClassifier.Endpoint));
+        assistant.Initialize(Backup("intent-assistant"));
+        var semantic = LocalCpuSemanticProvider.Create(config);
+        var growth = new GrowthTelemetryStore(store);
+        growth.TryInitialize();
+        var service = new PublicContributionService(store, origin, contributions, reading, growth);
+        var facts = new SphereFactProjection(store, origin, reading);
+        using var release = NodeReleaseDistribution.Open(builder.Environment.ContentRootPath);
+
+        CatalogApi.Configure(builder.Services, origin, database, catalogEnabled);
+        builder.Services.AddRateLimiter(options =>
+        {
+            options.RejectionStatusCode = 429;
+            // Each policy counts per client address in a one-minute window.
+            foreach (var (name, permits) in new[] { ("intent-card-writes", 30), ("feedback", 5), ("intent-registration", 10), ("content-reviews", 10),
+                ("contributions", 10), ("intent-email-complete", 10), ("candidate-snapshot-create", 10) })
+                options.AddPolicy(name, c => RateLimitPartition.GetFixedWindowLimiter(c.Connection.RemoteIpAddress?.ToString() ?? "",
+                    _ => new FixedWindowRateLimiterOptions { PermitLimit = permits, Window = TimeSpan.FromMinutes(1) }));
+        });
+        var app = builder.Build();
+
+        PreviewDirectoryRead.Configure(app, config, origin);
+        app.Use(HumanLanguage.Invoke);
+        app.Use(async (c, next) =>
+        {
+            try { await next(); }
+            catch (ApiFault fault) when (!c.Response.HasStarted)
+            {
+                c.Response.Clear();
+                c.Response.StatusCode = fault.Status;
+                if (InterfaceShell.WantsHtml(c)) await Results.Content(InterfaceShell.Error(fault.Status, fault.Message, origin, c.Request.Path, fault.Code), "text/html; charset=utf-8").ExecuteAsync(c);
+                else await Results.Json(new { error = fault.Code, message = fault.Message, current_version = fault.CurrentVersion, current_status_version = fault.CurrentStatusVersion,
+                    current_revenue_revision = fault.CurrentRevenueRevision, trace_id = c.TraceIdentifier }, Json.Options, statusCode: fault.Status).ExecuteAsync(c);
+            }
+        });
+        app.UseRouting();
+        app.UseRateLimiter();
+
+        CatalogApi.Map(app, store, origin);
+        DirectoryPublicationApi.Map(app, store, origin, writes, remote, ReadBody, enrollment);
+        SphereReadProjection.Map(app, store, null, facts);
+        LibraryMaterialApi.Map(app, store, service);
+        DeepCardApi.Map(app, service, origin);
+        GrowthApi.Map(app, service, origin, ReadBody);
+        GrowthDiscovery.Map(app, service, origin);
+        PublicDiscoveryPages.Map(app, service, origin, indexing);
+        if (catalog is not null)
+        {
+            PublicSemanticSearchApi.Map(app, catalog, semantic, origin);
+            IntentCardApi.Map(app, accounts, catalog, origin, intentWrites, ReadBody);
+            IntentResearchApi.Map(app, accounts, catalog, origin, intentWrites, ReadBody);
+            CandidateSnapshotApi.Map(app, accounts, catalog, origin, intentWrites, Path.Combine(data, "candidate-snapshots"), ReadBody);
+            ContentModerationApi.Map(app, accounts, catalog, origin, intentWrites, ReadBody);
+        }
+        IntentAccountApi.Map(app, accounts, origin, ReadBody, intentWrites, intentWrites, emailLogin);
+        if (catalog is not null && accounts is not null)
+        {
+            IntentDataRequestApi.Map(app, accounts, catalog, origin, intentWrites, ReadBody);
+            IntentMatchApi.Map(app, accounts, catalog, origin, intentWrites, ReadBody);
+            IntentResourceClaimApi.Map(app, accounts, catalog, origin, intentWrites, ReadBody);
+            ProposalApi.Map(app, accounts, catalog, origin, intentWrites, intentWrites, Path.Combine(data, "candidate-snapshots"), Path.Combine(data, "proposal-exports"), ReadBody);
+            CatalogSourceMappingApi.Map(app, catalog, accounts, intentWrites, reading, origin, ReadBody);
+            LightweightCatalogApi.Map(app, catalog, accounts, intentWrites, reading, origin, ReadBody);
+        }
+        IntentAssistantApi.Map(app, assistant, origin, ReadBody);
+        release.Map(app);
+        McpEndpoint.Map(app, store, origin);
+
+        // The public pages of CalbeNix.Shared.PublicDirectoryRoutes, each with its existing renderer.
+        IResult Html(string html) => Results.Content(html, "text/html; charset=utf-8");
+        int Page(HttpContext c, string name, int fallback, int max) => !c.Request.Query.ContainsKey(name) ? fallback
+            : int.TryParse(c.Request.Query[name], out int n) && n >= 1 && n <= max ? n : throw new ApiFault(400, "invalid_query", "查询参数名称、数量、格式或范围不合法。");
+        Record Listed(string id) => store.Get(id) is { Withdrawn: false } r ? r : throw new ApiFault(404, "not_found", "没有此公告对象。");
+        app.MapGet("/", () => Html(PublicDiscoveryPages.HomeLinks(HumanLanguage.English ? EnglishTrialViews.Home(origin, indexing, reading) : Views.Home(origin, indexing), reading)));
+        app.MapGet("/about", () => Html(Views.About(origin, indexing, operatorName, operatorEmail)));
+        app.MapGet("/ai", () => Html(HumanLanguage.English ? EnglishTrialViews.Guide(origin, indexing, contributions) : PublicContributionDiscovery.Render(Views.Ai(origin, indexing), contributions, origin)));
+        app.MapGet("/publish", () => Html(Views.Publish(origin, indexing, writes, operatorName, operatorEmail, enrollment)));
+        app.MapGet("/privacy", () => Html(PrivacyView.Render(origin, indexing, operatorName, operatorEmail, accounts is not null, intentWrites)));
+        app.MapGet("/feedback", (HttpContext c) => Html(Views.Feedback(store.Activity, origin, indexing, feedback, Page(c, "page", 1, 1_000_000))));
+        app.MapGet("/api/feedback", (HttpContext c) => Results.Json(store.Activity.Feedback(Page(c, "page", 1, 1_000_000), 20), Json.Options));
+        app.MapPost("/api/feedback", async (HttpContext c) =>
+        {
+            if (!feedback) throw new ApiFault(403, "feedback_disabled", "此实例尚未开放留言。");
+            var request = JsonSerializer.Deserialize<FeedbackRequest>(await ReadBody(c, 4096), Json.Options) ?? throw new ApiFault(400, "invalid_json", "缺少请求正文。");
+            return Results.Json(store.Activity.SubmitFeedback(request), Json.Options, statusCode: 201);
+        }).RequireRateLimiting("feedback");
+        app.MapGet("/services/{id}", (HttpContext c, string id) => PublicNeedReadApi.Requested(c.Request)
+            ? PublicNeedReadApi.Detail(c, catalog, reading, id, origin, true, indexing)
+            : Html(Views.Detail(Listed(id), origin, indexing, store.Activity.Summary(id), catalogEnabled)));
+        app.MapGet("/api/services", (HttpContext c) =>
+        {
+            if (PublicNeedReadApi.Requested(c.Request)) return PublicNeedReadApi.Search(c, catalog, reading, origin);
+            int page = Page(c, "page", 1, 10000), limit = Page(c, "limit", 20, 50);
+            var (items, total) = store.Search(c.Request.Query["q"].ToString(), c.Request.Query["category"] is { Count: 1 } k ? k.ToString() : "all",
+                c.Request.Query["status"] is { Count: 1 } s ? s.ToString() : "all", page, limit, c.Request.Query["sort"] is { Count: 1 } o ? o.ToString() : "default");
+            var usage = store.Activity.Summaries(items.Select(r => r.Card.ServiceId));
+            return Results.Json(new DirectorySearchView("1.1", "this_directory_only", items.Select(r => r.Projection(usage.GetValueOrDefault(r.Card.ServiceId))).ToList(),
+                total, page, limit, page * limit < total ? page + 1 : null, DateTimeOffset.UtcNow, false), Json.Options);
+        });
+        app.MapGet("/api/services/{id}", (HttpContext c, string id) => PublicNeedReadApi.Requested(c.Request)
+            ? PublicNeedReadApi.Detail(c, catalog, reading, id, origin)
+            : Results.Json(Listed(id).Projection(store.Activity.Summary(id)), Json.Options));
+        app.MapGet("/api/changes", (HttpContext c) => Results.Json(store.Changes(long.TryParse(c.Request.Query["after"], out long after) ? after : 0), Json.Options));
+        app.MapGet("/api/openapi.json", () => Results.Json(PublicContributionDiscovery.OpenApi(
+            (JsonObject)DirectoryReadContract.OpenApi(origin, writes, feedback, enrollment, catalogEnabled), contributions, origin), Json.Options));
+        app.MapGet("/api/schema", () => Results.Json(IntegrationGuide.Schema(origin), Json.Options));
+        app.MapGet("/llms.txt", () => Results.Text(PublicContributionDiscovery.Text(IntentCardGuide.Text(origin, accounts is not null, intentWrites), contributions, origin), "text/plain; charset=utf-8"));
+        app.MapGet("/.well-known/ai-integration.json", () => Results.Json(IntentCardManifest.Enrich(
+            PublicContributionDiscovery.EnrichManifest(IntegrationGuide.Schema(origin), contributions, origin), origin, accounts is not null, intentWrites, false, false, semantic), Json.Options));
+        app.MapGet("/robots.txt", (HttpContext c) => PublicDiscoveryPages.ReadRobots(c.Request, origin, indexing));
+        app.MapGet("/sitemap.xml", (HttpContext c) => PublicDiscoveryPages.ReadSitemap(service, c.Request, origin));
+        app.MapGet("/skills/public-contributions.txt", () => Results.Text(PublicContributionDiscovery.Skill(contributions, origin), "text/plain; charset=utf-8"));
+        app.MapGet("/skills/intent-cards.txt", () => Results.Text(IntentCardGuide.Text(origin, accounts is not null, intentWrites), "text/plain; charset=utf-8"));
+        app.MapGet("/api/v1/intent-card/schema", () => Results.Json(IntentCardContract.Schema, Json.Options));
+        app.MapGet("/api/v1/intent-card/examples", () => Results.Json(IntentCardContract.Examples, Json.Options));
+        app.MapGet("/api/v1/public-gaps/schema", () => Results.Json(PublicGapContract.InputSchema(), Json.Options));
+        app.MapGet("/api/v1/contributions/source-schema", () => Results.Json(PublicContributionValidation.SourceSchema, Json.Options));
+        app.MapGet("/api/v1/semantic/status", () => Results.Json(store.SemanticStatus(semantic), Json.Options));
+        CatalogStore Public() => reading && catalog is not null ? catalog : throw new ApiFault(404, "public_records_unavailable", "此实例未启用固定公共事实读取。");
+        app.MapGet("/capabilities/{id}", (string id) => Html(PublicContributionViews.Capability(origin, Public().ReadPublicCapability(id, origin), indexing, contributions)));
+        app.MapGet("/api/v1/capabilities/{id}", (string id) => Results.Json(Public().ReadPublicCapability(id, origin), Json.Options));
+        app.MapGet("/bundles/{id}", (string id) => Html(PublicContributionViews.Bundle(origin, Public().ReadPublicBundle(id, origin), indexing)));
+        app.MapGet("/api/v1/capability-bundles/{id}", (string id) => Results.Json(Public().ReadPublicBundle(id, origin), Json.Options));
+        app.MapGet("/gaps/{id}", (string id) => Html(PublicGapContract.Render(Public().ReadPublicGap(id, origin), origin, indexing)));
+        app.MapGet("/api/v1/public-gaps/{id}", (string id) => Results.Json(Public().ReadPublicGap(id, origin), Json.Options));
+
+        // The three background loops stop with the application.
+        var stop = app.Lifetime.ApplicationStopping;
+        var workers = new List<Task> { SemanticNavigationWorker.Run(store, semantic, app.Logger, stop) };
+        if (catalog is not null && accounts is not null)
+            workers.AddRange([IntentMatchWorker.Run(catalog, accounts, app.Logger, stop), ProposalWorker.Run(catalog, accounts, app.Logger, stop)]);
+        await app.RunAsync();
+        await Task.WhenAll(workers);
+        sender?.Dispose();
+        return 0;
+    }
+
+    /// <summary>
+    /// Reads a request body of at most limit bytes; a declared or actual length above it is refused
+    /// with 413 before more is buffered.
+    /// </summary>
+    internal static async Task<byte[]> ReadBody(HttpContext context, int limit)
+    {
+        if (context.Features.Get<IHttpMaxRequestBodySizeFeature>() is { IsReadOnly: false } size) size.MaxRequestBodySize = limit;
+        if (context.Request.ContentLength > limit) throw new ApiFault(413, "payload_too_large", "请求正文超过允许大小。");
+        using var buffer = new MemoryStream();
+        var chunk = new byte[8192]; int n;
+        while ((n = await context.Request.Body.ReadAsync(chunk, context.RequestAborted)) > 0)
+        {
+            if (buffer.Length + n > limit) throw new ApiFault(413, "payload_too_large", "请求正文超过允许大小。");
+            buffer.Write(chunk, 0, n);
+        }
+        return buffer.ToArray();
+    }
+}
+
+/// <summary>
+/// The JSON-RPC entry at /mcp: initialize, ping, tools/list and tools/call over the read-only
+/// directory tools and, with a catalog, the catalog read tools.
+/// </summary>
+public static partial class McpEndpoint
+{
+    public static void Map(WebApplication app, Store store, string origin)
+    {
+        app.MapPost("/mcp", async (HttpContext c) =>
+        {
+            using var request = JsonDocument.Parse(await DirectoryHost.ReadBody(c, 65536));
+            var root = request.RootElement;
+            object? id = root.TryGetProperty("id", out var raw) ? raw.Clone() : null;
+            string method = String(root, "method") ?? "";
+            // A notification carries no id and gets no JSON-RPC answer.
+            if (id is null) return Results.Accepted();
+            string version = c.Request.Headers["MCP-Protocol-Version"] is { Count: 1 } header ? DecodeHeader(header[0]!) : Versions[^1];
+            bool modern = version == Versions[0];
+            var arguments = Object(root, "params", out var p) && Object(p, "arguments", out var a) ? a : JsonDocument.Parse("{}").RootElement;
+            try
+            {
+                return method switch
+                {
+                    "initialize" => Result(id, new { protocolVersion = Object(root, "params", out var init) && String(init, "protocolVersion") is { } asked && Versions.Contains(asked) ? asked : Versions[0],
+                        capabilities = new { tools = new { } }, serverInfo = Info, instructions = Instructions }, modern),
+                    "ping" => Result(id, new { }, modern),
+                    "tools/list" => Result(id, new { tools = new object[] {
+                        new { name = "search_services", description = "Search this directory's public service cards (read-only).", inputSchema = SearchSchema(false) },
+                        new { name = "get_service", description = "Read one public service card of this directory (read-only).", inputSchema = ServiceSchema() } }
+                        .Concat(store.Catalog is null ? [] : CatalogMcpTools.Tools()).ToArray() }, modern, true),
+                    "tools/call" => Result(id, Call(store, String(p, "name") ?? "", arguments), modern),
+                    _ => Error(id, -32601, "Method not found")
+                };
+            }
+            catch (ApiFault fault) { return Result(id, new { content = new[] { new { type = "text", text = fault.Code + ": " + fault.Message } }, isError = true }, modern); }
+        });
+    }
+
+    static object Call(Store store, string name, JsonElement args)
+    {
+        object data;
+        if (name == "search_services")
+        {
+            Fields(args, "query", "category", "status", "limit", "page");
+            int Number(string key, int fallback, int max) => !args.TryGetProperty(key, out var v) ? fallback
+                : v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int n) && n >= 1 && n <= max ? n : throw new ApiFault(400, "invalid_arguments", $"Invalid {key}");
+            int page = Number("page", 1, 10000), limit = Number("limit", 20, 50);
+            var (items, total) = store.Search(Text(args, "query", 120), Text(args, "category", 40) is { Length: > 0 } k ? k : "all", Text(args, "status", 40) is { Length: > 0 } s ? s : "all", page, limit);
+            data = new { items = items.Select(r => r.Projection()).ToArray(), total, page, limit, next_page = page * limit < total ? page + 1 : (int?)null };
+        }
+        else if (name == "get_service")
+        {
+            Fields(args, "service_id", "version", "provider_id", "revision", "content_hash", "include_history_summary", "limit");
+            var record = store.Get(Text(args, "service_id", 64, true)) is { Withdrawn: false } r ? r : throw new ApiFault(404, "not_found", "No such public service.");
+            if (args.TryGetProperty("version", out var v) && (!v.TryGetInt32(out int version) || version != record.Version)) throw new ApiFault(404, "version_not_found", "That version is not the current public version.");
+            data = record.Projection();
+        }
+        else data = store.Catalog is { } catalog ? CatalogMcpTools.Read(catalog, name, args) : throw new ApiFault(400, "invalid_arguments", "Unknown tool.");
+        return new { content = new[] { new { type = "text", text = JsonSerializer.Serialize(data, Json.Options) } }, isError = false };
+    }
+}
