@@ -85,6 +85,7 @@ public static class DirectoryHost
         if (accounts is not null && Setting("IntentEmail:ApiKey") is { } emailKey)
         {
             sender = new IntentResendEmailSender(emailKey, Setting("IntentEmail:From") ?? "", null, Setting("IntentEmail:Endpoint") ?? IntentResendEmailSender.Endpoint);
+            accounts.InitializeEmailLogin(Backup("intent-email-login"));
             emailLogin = new IntentEmailLogin(accounts, sender, Convert.FromHexString(Setting("IntentEmail:MacKey") ?? ""), null, config.GetValue("IntentEmail:DailyLimit", 100));
         }
         var assistantOptions = config.GetSection("IntentAssistant").Get<IntentAssistantOptions>() ?? new();

@@ -1,0 +1,206 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Xunit;
+
+namespace Enterprise.Tests;
+
+/// <summary>
+/// Runs the built CalbeNix.Directory as a child process, the way PelnoRo.Local starts it: a free
+/// loopback port through --urls, a temporary database and the Directory__ settings.
+/// </summary>
+public class DirectoryStartTests
+{
+    static readonly string Root = FindRoot();
+    static string FindRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "Enterprise.slnx"))) dir = dir.Parent!;
+        return dir.FullName;
+    }
+    static string Program => Path.Combine(Root, "003_DaldeLio", "bin", AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug", "net10.0", "CalbeNix.Directory.dll");
+    static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
+
+    static ProcessStartInfo Start(string data, int port, params string[] args)
+    {
+        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+        info.ArgumentList.Add(Program);
+        foreach (var a in args) info.ArgumentList.Add(a);
+        info.Environment["Directory__DatabasePath"] = Path.Combine(data, "directory.db");
+        info.Environment["Directory__BaseUrl"] = $"http://127.0.0.1:{port}";
+        info.Environment["Directory__PreviewReadBridgeEnabled"] = "false";
+        info.Environment["Directory__LocalEnrollmentEnabled"] = "true";
+        info.Environment["Directory__WriteApiEnabled"] = "true";
+        info.Environment["Directory__IndexingEnabled"] = "false";
+        info.Environment["Directory__AllowRemotePublishing"] = "false";
+        return info;
+    }
+
+    static async Task<(int Exit, string Output)> Run(ProcessStartInfo info)
+    {
+        using var p = Process.Start(info)!;
+        var output = p.StandardOutput.ReadToEndAsync(); var error = p.StandardError.ReadToEndAsync();
+        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+        try { await p.WaitForExitAsync(limit.Token); } catch (OperationCanceledException) { p.Kill(true); throw; }
+        return (p.ExitCode, await output + await error);
+    }
+
+    /// <summary>Starts the site and waits for GET /api/v1/services, as OwnerRuntime.EnsureDirectory does.</summary>
+    sealed class Site : IAsyncDisposable
+    {
+        public readonly string Data = Directory.CreateTempSubdirectory("directory-start-").FullName;
+        public readonly int Port = FreePort();
+        public readonly HttpClient Http;
+        readonly Process process;
+        public Site(Action<ProcessStartInfo>? settings = null)
+        {
+            var info = Start(Data, Port, "--urls", $"http://127.0.0.1:{Port}");
+            settings?.Invoke(info);
+            process = Process.Start(info)!;
+            process.OutputDataReceived += (_, _) => { }; process.ErrorDataReceived += (_, _) => { };
+            process.BeginOutputReadLine(); process.BeginErrorReadLine();
+            Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}") };
+        }
+        public async Task Ready()
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                Assert.False(process.HasExited, "the directory exited during start");
+                try { if ((await Http.GetAsync("/api/v1/services")).IsSuccessStatusCode) return; } catch (HttpRequestException) { }
+                await Task.Delay(200);
+            }
+            Assert.Fail("the directory did not answer /api/v1/services");
+        }
+        public async ValueTask DisposeAsync()
+        {
+            process.Kill(true); await process.WaitForExitAsync(); process.Dispose(); Http.Dispose();
+            try { Directory.Delete(Data, true); } catch (IOException) { }
+        }
+    }
+
+    /// <summary>A body signed the way the site's account pages sign it: ES256 over the exact bytes, bound to origin, path and method.</summary>
+    static HttpRequestMessage Signed(Site site, string path, ECDsa key, Func<string, object> body)
+    {
+        string pem = key.ExportSubjectPublicKeyInfoPem();
+        byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(body(pem));
+        string issuer = "reg-" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(pem)))[..24];
+        long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        string head = B64(JsonSerializer.SerializeToUtf8Bytes(new { alg = "ES256" }));
+        string claims = B64(JsonSerializer.SerializeToUtf8Bytes(new { iss = issuer, jti = Guid.NewGuid().ToString("N"), aud = $"http://127.0.0.1:{site.Port}{path}",
+            iat = now, exp = now + 120, method = "POST", body_sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes)) }));
+        string signature = B64(key.SignData(Encoding.ASCII.GetBytes(head + "." + claims), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
+        var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new ByteArrayContent(bytes) };
+        request.Content.Headers.ContentType = new("application/json");
+        request.Headers.TryAddWithoutValidation("Authorization", $"Bearer {head}.{claims}.{signature}");
+        return request;
+    }
+
+    [Fact]
+    public async Task Site_serves_services_home_and_about()
+    {
+        await using var site = new Site();
+        await site.Ready();
+        using var services = JsonDocument.Parse(await site.Http.GetStringAsync("/api/v1/services"));
+        Assert.Equal(JsonValueKind.Object, services.RootElement.ValueKind);
+        foreach (var page in new[] { "/", "/about" })
+        {
+            var response = await site.Http.GetAsync(page);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            Assert.Contains("<html", await response.Content.ReadAsStringAsync());
+        }
+    }
+
+    [Fact]
+    public async Task Intent_account_registers_with_a_signed_request()
+    {
+        await using var site = new Site();
+        await site.Ready();
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var response = await site.Http.SendAsync(Signed(site, "/api/v1/account/register", key, pem => new
+        {
+            public_key_pem = pem, email = "owner@example.org", display_name = "Owner", principal_kind = "individual", idempotency_key = "register-0001-start"
+        }));
+        string body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, body);
+        Assert.StartsWith("acct-", JsonDocument.Parse(body).RootElement.GetProperty("account_id").GetString());
+        // The same proof without a signature is refused with the ApiFault JSON reply.
+        var unsigned = new HttpRequestMessage(HttpMethod.Post, "/api/v1/account/register") { Content = new StringContent("{}", Encoding.UTF8, "application/json") };
+        var refused = await site.Http.SendAsync(unsigned);
+        Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+        Assert.Equal("invalid_account_proof", JsonDocument.Parse(await refused.Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public async Task Email_sign_in_code_goes_to_the_configured_mail_endpoint()
+    {
+        var stub = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(Root, "stubs", "resend_email_stub.py") }, RedirectStandardOutput = true, UseShellExecute = false })!;
+        try
+        {
+            string mail = $"http://127.0.0.1:{await stub.StandardOutput.ReadLineAsync()}/emails";
+            await using var site = new Site(info =>
+            {
+                info.Environment["IntentEmail__Endpoint"] = mail; info.Environment["IntentEmail__ApiKey"] = "re_stand_in";
+                info.Environment["IntentEmail__From"] = "signin@example.org"; info.Environment["IntentEmail__MacKey"] = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+            });
+            await site.Ready();
+            using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            var response = await site.Http.SendAsync(Signed(site, "/api/v1/account/email/begin", key, pem => new { email = "owner@example.org", public_key_pem = pem, remember_device = false }));
+            Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+            using var sent = JsonDocument.Parse((await stub.StandardOutput.ReadLineAsync())!);
+            Assert.Equal("owner@example.org", sent.RootElement.GetProperty("to")[0].GetString());
+            Assert.Matches("code: [0-9]{6}", sent.RootElement.GetProperty("text").GetString());
+        }
+        finally { stub.Kill(); stub.Dispose(); }
+    }
+
+    [Fact]
+    public async Task Create_enrollment_invitation_writes_its_file()
+    {
+        var data = Directory.CreateTempSubdirectory("directory-invite-").FullName;
+        string file = Path.Combine(data, "enrollment.invite");
+        // PelnoRo.Local passes --urls first, then the command.
+        var (exit, output) = await Run(Start(data, FreePort(), "--urls", "http://127.0.0.1:18219", "--create-enrollment-invitation", "owner-0001", file));
+        Assert.True(exit == 0, output);
+        Assert.Matches("^[0-9a-f]{64}$", File.ReadAllText(file));
+        Directory.Delete(data, true);
+    }
+
+    /// <summary>
+    /// Each command family claims its own flag before any web start: the database setting points
+    /// under a file, so reaching the web start instead would fail in the Store constructor.
+    /// </summary>
+    [Theory]
+    [InlineData("--programmatic-legacy-export")]
+    [InlineData("--programmatic-batch-usage")]
+    [InlineData("--programmatic-run")]
+    [InlineData("--deep-bootstrap")]
+    [InlineData("--pdfplumber-diagnose-once")]
+    [InlineData("--discovery")]
+    [InlineData("--check-intent-reader")]
+    [InlineData("--website-data-publish")]
+    [InlineData("--growth-summary")]
+    [InlineData("--intent-account-review")]
+    [InlineData("--intent-data-request")]
+    [InlineData("--library-material-wait")]
+    [InlineData("--gap-review")]
+    [InlineData("--capture-chain-support")]
+    [InlineData("--capture-recover-fixed")]
+    [InlineData("--capture-selected-password")]
+    [InlineData("--normal-capture-prepare")]
+    [InlineData("--scheduled-capture-prepare-local")]
+    public async Task Command_dispatch_reaches_the_family(string flag)
+    {
+        var data = Directory.CreateTempSubdirectory("directory-command-").FullName;
+        File.WriteAllText(Path.Combine(data, "file"), "");
+        var info = Start(data, FreePort(), flag);
+        info.Environment["Directory__DatabasePath"] = Path.Combine(data, "file", "directory.db");
+        var (_, output) = await Run(info);
+        Assert.DoesNotContain("Store..ctor", output);
+        Assert.DoesNotContain("Now listening", output);
+        Directory.Delete(data, true);
+    }
+}
