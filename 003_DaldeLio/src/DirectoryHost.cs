@@ -49,7 +49,7 @@ public static class DirectoryHost
         if (at >= 0)
         {
             if (at + 2 >= args.Length) { Console.Error.WriteLine("usage: --create-enrollment-invitation <ownerId> <file>"); return 64; }
-            PublisherEnrollment.CreateInvitation(store, args[at + 1], args[at + 2]);
+            CreateInvitation(store, args[at + 1], args[at + 2]);
             return 0;
         }
         store.InitializeSemanticNavigation(Backup("semantic-navigation"));
@@ -230,6 +230,26 @@ public static class DirectoryHost
         await Task.WhenAll(workers);
         sender?.Dispose();
         return 0;
+    }
+
+    /// <summary>
+    /// One enrollment invitation for a publisher: 32 random bytes as 64 lowercase hex characters in a
+    /// new file, the form LocalDirectoryEnrollment reads back; the site keeps only its SHA-256.
+    /// </summary>
+    static void CreateInvitation(Store store, string publisherId, string file)
+    {
+        if (!Rules.IdRegex().IsMatch(publisherId)) throw new ArgumentException("Invalid publisher id");
+        string invitation = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
+        using (var db = store.Open())
+        {
+            using var create = Store.Cmd(db, "CREATE TABLE IF NOT EXISTS publisher_invitations(publisher_id TEXT PRIMARY KEY,invitation_sha256 TEXT NOT NULL,created_at TEXT NOT NULL)");
+            create.ExecuteNonQuery();
+            using var insert = Store.Cmd(db, "INSERT INTO publisher_invitations VALUES($id,$hash,$at) ON CONFLICT(publisher_id) DO UPDATE SET invitation_sha256=$hash,created_at=$at",
+                ("$id", publisherId), ("$hash", Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(invitation)))), ("$at", DateTimeOffset.UtcNow.ToString("O")));
+            insert.ExecuteNonQuery();
+        }
+        using var output = new FileStream(file, FileMode.CreateNew, FileAccess.Write);
+        output.Write(System.Text.Encoding.ASCII.GetBytes(invitation));
     }
 
     /// <summary>
