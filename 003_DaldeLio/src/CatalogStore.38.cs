@@ -20,7 +20,6 @@ using System.Threading.RateLimiting;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 using Microsoft.AspNetCore.StaticFiles;
-using Microsoft.Extensions.Features;
 using Microsoft.Extensions.Primitives;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
@@ -133,7 +132,7 @@ public sealed partial class CatalogStore
     public void InitializeIntentRevisionVisibility()
     {
         using var db = store.Open();
-        if (IsRevisionVisibilityMigrated(db))
+        if (IntentRevisionVisibilityMigrated(null, db))
         {
             ValidateIntentRevisionSchema(db, null);
             return;
@@ -149,7 +148,7 @@ public sealed partial class CatalogStore
             using var tx = db.BeginTransaction(deferred: false);
             // Rechecked under the write lock so two processes starting together cannot both run
             // the migration; the loser only validates.
-            if (IsRevisionVisibilityMigrated(db, tx)) { ValidateIntentRevisionSchema(db, tx); tx.Commit(); return; }
+            if (IntentRevisionVisibilityMigrated(tx, db)) { ValidateIntentRevisionSchema(db, tx); tx.Commit(); return; }
             // The rebuild below assumes this exact five-column order, so columns[3] is
             // contribution_id; any extra, reordered or hidden column aborts before anything is
             // written.
@@ -384,8 +383,9 @@ WHERE service_id=$id AND version=$v AND card_type=$type AND visibility='public' 
 
     public async Task<PublicSemanticSearchPage> SearchPublicSemantic(IEmbeddingProvider provider, PublicSemanticSearchRequest request, CancellationToken stop = default)
     {
-        // Without a cursor, the lexical path answers and the provider is not called.
-        if (request.Cursor == null) return SearchPublicLexicalCore(request);
+        // The first page of a card_id search is answered by the lexical path without calling the
+        // provider; semantic_similarity and later pages go through the provider path.
+        if (request.Cursor == null && request.Sort != "semantic_similarity") return SearchPublicLexicalCore(request);
         return await SearchPublicSemanticCore(provider, request, stop);
     }
 
