@@ -181,6 +181,47 @@ public sealed partial class DeepInspectionReader(
         persist(() => run.RecordDocument(read, cache));
         return read;
     }
+    /// <summary>
+    /// Reads each planned source once within the run's budget, in plan order. A source that cannot
+    /// be read, answers a non-success status or is truncated stays unknown with its reason; a
+    /// budget or runtime-protection refusal (429) stops the run as budget_exhausted and caller
+    /// cancellation as interrupted. The run is finished with the resulting state; a completed
+    /// state the ledger cannot confirm is recorded as partial_unknown instead.
+    /// </summary>
+    private async Task<DeepInspectionResult> InspectCoreAsync(
+        DeepInspectionPlan plan, CancellationToken token, DeepInspectionRun? admitted, Action<string>? accept)
+    {
+        var run = admitted ?? budget.Begin(plan.AttemptId, plan.SourceUrl, plan.Batch, plan.ProfileId, plan.SourceVersion);
+        var sources = new List<DeepInspectedSource>();
+        var scopes = new List<RuntimeRequestScope>();
+        string status = "completed"; string? reason = null;
+        foreach (var source in plan.Sources)
+        {
+            try
+            {
+                var read = await ReadBoundAsync(run, source, false, write => write(), token, accept, observeProtection: scopes.Add);
+                var unknown = read.Truncated ? "decoded_body_truncated" : read.Document.StatusCode is >= 200 and < 300 ? null : "source_http_error";
+                sources.Add(new(source.Url, source.Kind, plan.ProfileId, plan.SourceVersion, unknown is null ? "read" : "unknown", unknown!, read));
+                if (unknown is not null) { status = "partial_unknown"; reason ??= unknown; }
+            }
+            catch (OperationCanceledException) when (token.IsCancellationRequested) { status = "interrupted"; reason = "interrupted"; break; }
+            catch (ApiFault fault) when (fault.Status == 429) { status = "budget_exhausted"; reason = fault.Code; break; }
+            catch (Exception e) when (e is ApiFault or HttpRequestException or IOException or OperationCanceledException)
+            {
+                var unknown = e is ApiFault fault ? fault.Code : "source_unavailable";
+                sources.Add(new(source.Url, source.Kind, plan.ProfileId, plan.SourceVersion, "unknown", unknown, null!));
+                status = "partial_unknown"; reason ??= "source_unavailable";
+            }
+        }
+        // Nothing read at all is a failure, not a partial result.
+        if (status == "partial_unknown" && sources.All(x => x.Read is null)) status = "failed";
+        try { run.Finish(status, reason); }
+        catch (InvalidOperationException) { status = "partial_unknown"; run.Finish(status, "inspection_unconfirmed"); }
+        return new(plan.AttemptId, plan.ProfileId, plan.SourceVersion, status, sources.ToArray(), run.Usage(), budget.Attempts(run.Id))
+        {
+            RuntimeProtection = scopes.Distinct().Select(protection.Read).ToArray()
+        };
+    }
     public Task<DeepInspectionResult> InspectAsync(
         DeepInspectionPlan plan, CancellationToken token) =>
         InspectCoreAsync(plan, token, null, null);
