@@ -182,57 +182,46 @@ public sealed partial class DeepInspectionReader(
         return read;
     }
     /// <summary>
-    /// Reads every planned source in order within one budgeted run (a new one, or the admitted run
-    /// given). A truncated read keeps the source unknown; a source that fails is recorded with its
-    /// reason and the rest are still read, unless the deadline or the caller stops the run. The
-    /// run finishes completed only when every source was read whole.
+    /// Reads each planned source once within the run's budget, in plan order. A source that cannot
+    /// be read, answers a non-success status or is truncated stays unknown with its reason; a
+    /// budget or runtime-protection refusal (429) stops the run as budget_exhausted and caller
+    /// cancellation as interrupted. The run is finished with the resulting state; a completed
+    /// state the ledger cannot confirm is recorded as partial_unknown instead.
     /// </summary>
     private async Task<DeepInspectionResult> InspectCoreAsync(
-        DeepInspectionPlan plan, CancellationToken token, DeepInspectionRun? run, Action<string>? accept)
+        DeepInspectionPlan plan, CancellationToken token, DeepInspectionRun? admitted, Action<string>? accept)
     {
-        run ??= budget.Begin(plan.AttemptId, plan.SourceUrl, plan.Batch, plan.ProfileId, plan.SourceVersion);
-        using var linked = CancellationTokenSource.CreateLinkedTokenSource(token);
-        var remaining = run.RemainingTime();
-        linked.CancelAfter(remaining > TimeSpan.Zero ? remaining : TimeSpan.Zero);
-        var persistenceFailed = false;
-        void Persist(Action operation)
-        {
-            try { operation(); }
-            catch (Exception) when (!persistenceFailed) { persistenceFailed = true; throw; }
-        }
-        var sources = new List<DeepInspectedSource>(); string? stop = null;
+        var run = admitted ?? budget.Begin(plan.AttemptId, plan.SourceUrl, plan.Batch, plan.ProfileId, plan.SourceVersion);
+        var sources = new List<DeepInspectedSource>();
+        var scopes = new List<RuntimeRequestScope>();
+        string status = "completed"; string? reason = null;
         foreach (var source in plan.Sources)
         {
-            if (stop is not null) { sources.Add(new(source.Url, source.Kind, plan.ProfileId, plan.SourceVersion, "unknown", stop, null!)); continue; }
             try
             {
-                var read = await ReadBoundAsync(run, source, false, Persist, linked.Token, accept).ConfigureAwait(false);
-                sources.Add(new(source.Url, source.Kind, plan.ProfileId, plan.SourceVersion, read.Truncated ? "unknown" : "read", read.Truncated ? "source_body_limit" : "", read));
+                var read = await ReadBoundAsync(run, source, false, write => write(), token, accept, observeProtection: scopes.Add);
+                var unknown = read.Truncated ? "decoded_body_truncated" : read.Document.StatusCode is >= 200 and < 300 ? null : "source_http_error";
+                sources.Add(new(source.Url, source.Kind, plan.ProfileId, plan.SourceVersion, unknown is null ? "read" : "unknown", unknown!, read));
+                if (unknown is not null) { status = "partial_unknown"; reason ??= unknown; }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (token.IsCancellationRequested) { status = "interrupted"; reason = "interrupted"; break; }
+            catch (ApiFault fault) when (fault.Status == 429) { status = "budget_exhausted"; reason = fault.Code; break; }
+            catch (Exception e) when (e is ApiFault or HttpRequestException or IOException or OperationCanceledException)
             {
-                stop = token.IsCancellationRequested ? "caller_cancelled" : run.RemainingTime() <= TimeSpan.Zero ? "inspection_deadline" : "source_timeout";
-                sources.Add(new(source.Url, source.Kind, plan.ProfileId, plan.SourceVersion, "unknown", stop, null!));
-            }
-            catch (Exception e) when (!persistenceFailed && e is ApiFault or HttpRequestException or IOException or InvalidOperationException)
-            {
-                var reason = e is ApiFault fault ? fault.Code : "source_unavailable";
-                sources.Add(new(source.Url, source.Kind, plan.ProfileId, plan.SourceVersion, "unknown", reason, null!));
-                // A paused or exhausted budget ends the run; other failures leave the next source.
-                if (e is ApiFault { Status: 429 or 409 }) stop = reason;
-            }
-            catch when (persistenceFailed)
-            {
-                run.Finish("failed", "inspection_persistence_failed");
-                throw;
+                var unknown = e is ApiFault fault ? fault.Code : "source_unavailable";
+                sources.Add(new(source.Url, source.Kind, plan.ProfileId, plan.SourceVersion, "unknown", unknown, null!));
+                status = "partial_unknown"; reason ??= "source_unavailable";
             }
         }
-        var status = stop is "inspection_deadline" || run.Usage().Status == "budget_exhausted" ? "budget_exhausted" : stop is "caller_cancelled" or "source_timeout" ? "interrupted"
-            : sources.Count > 0 && sources.All(s => s.State == "read") ? "completed" : "partial_unknown";
-        run.Finish(status, status == "completed" ? null : stop ?? sources.FirstOrDefault(s => s.State != "read")?.UnknownReason);
-        return new(plan.AttemptId, plan.ProfileId, plan.SourceVersion, status, sources.ToArray(), run.Usage(), budget.Attempts(run.Id));
+        // Nothing read at all is a failure, not a partial result.
+        if (status == "partial_unknown" && sources.All(x => x.Read is null)) status = "failed";
+        try { run.Finish(status, reason); }
+        catch (InvalidOperationException) { status = "partial_unknown"; run.Finish(status, "inspection_unconfirmed"); }
+        return new(plan.AttemptId, plan.ProfileId, plan.SourceVersion, status, sources.ToArray(), run.Usage(), budget.Attempts(run.Id))
+        {
+            RuntimeProtection = scopes.Distinct().Select(protection.Read).ToArray()
+        };
     }
-
     public Task<DeepInspectionResult> InspectAsync(
         DeepInspectionPlan plan, CancellationToken token) =>
         InspectCoreAsync(plan, token, null, null);
