@@ -8,6 +8,9 @@ namespace DaldeLio;
 
 public sealed partial class CatalogStore
 {
+    /// <summary>
+    /// Published fields are nullable because a card may never have been published.
+    /// </summary>
     private sealed partial record PublicationState(
         int Revision,
         string Hash,
@@ -71,6 +74,8 @@ public sealed partial class CatalogStore
         bool Publish,
         string SnapshotHash,
         string StaticHash,
+        // CatalogVersion always holds a value, while PublicCatalogVersion may be null, so the two
+        // can differ.
         int CatalogVersion,
         int? PublicCatalogVersion,
         DateTimeOffset? ReceivedAt,

@@ -16,7 +16,7 @@ public sealed class DiscoveryInspectionWorkflow
     public static async Task<DiscoveryInspectionWorkflow> OpenSyntheticAsync(Store store,DiscoveryReviewSession session){
 	    // The session is checked before the catalog, so a missing session is always denied first.
 	    if(session==null) throw Denied(); var actor=await session.RequireAsync().ConfigureAwait(false); var catalog=store.Catalog ?? throw Denied();
-	    using var db=store.Open();catalog.RequireSyntheticDiscovery(db);return new DiscoveryInspectionWorkflow(store,session.Origin);}
+	    using var db=store.Open();catalog.RequireSyntheticDiscovery(db,null);return new DiscoveryInspectionWorkflow(store,session.Origin);}
     /// <summary>
     /// A session from a different origin is denied even if it is otherwise valid.
     /// </summary>
@@ -27,7 +27,7 @@ public sealed class DiscoveryInspectionWorkflow
     /// The read-only transaction still runs the synthetic-discovery and allocation guards before
     /// exposing the candidate.
     /// </summary>
-    public async Task<JsonObject> CandidateAsync(DiscoveryReviewSession session,string id){ var actor=await Actor(session);using var db=store.Open();using var tx=db.BeginTransaction(true);Guard(db,tx);var candidate=catalog.InspectionCandidate(db,tx,id,origin);return new JsonObject{["candidate_id"]=id,["candidate_sha256"]=candidate.Digest,["lead"]=System.Text.Json.JsonSerializer.SerializeToNode(candidate.Lead,Json.Options),["original_contribution_id"]=candidate.Original,["review"]=catalog.InspectionReviewView(db,tx,id)};}
+    public async Task<JsonObject> CandidateAsync(DiscoveryReviewSession session,string id){ var actor=await Actor(session);using var db=store.Open();using var tx=db.BeginTransaction(true);Guard(db,tx);var candidate=catalog.InspectionCandidate(db,tx,id,origin);return new JsonObject{["candidate_id"]=id,["candidate_sha256"]=candidate.Sha,["lead"]=System.Text.Json.JsonSerializer.SerializeToNode(candidate.Lead,Json.Options),["original_contribution_id"]=candidate.ReceiptId,["review"]=catalog.InspectionReviewView(db,tx,id)};}
     public async Task<JsonObject> ReviewAsync(DiscoveryReviewSession session,System.Text.Json.JsonElement input){ var actor=await Actor(session);var review=DiscoveryInspectionContract.Review(input);using var db=store.Open();using var tx=db.BeginTransaction();Guard(db,tx);var result=catalog.ReviewInspectionCandidate(db,tx,actor,review,origin);tx.Commit();return result;}
 	    public async Task<JsonObject> PrepareAsync(DiscoveryReviewSession session,System.Text.Json.JsonElement input){ var actor=await Actor(session);var transfer=DiscoveryInspectionContract.Transfer(input);using var db=store.Open();using var tx=db.BeginTransaction();Guard(db,tx);var result=catalog.PrepareInspectionPlan(db,tx,actor,transfer,origin);result["new_attempts_this_operation"]=0;tx.Commit();return result;}
     public async Task<JsonObject> ReadAsync(DiscoveryReviewSession session,string id){ var actor=await Actor(session);using var db=store.Open();using var tx=db.BeginTransaction(true);Guard(db,tx);var result=catalog.InspectionPlanView(db,tx,id,origin,true);result["new_attempts_this_operation"]=0;return result; }
@@ -55,7 +55,7 @@ public sealed class DiscoveryInspectionWorkflow
     // review or plan for the same candidate maps to one key; a second plan for that candidate is
     // refused here.
     if(CatalogStore.Scalar(defined,define,"SELECT attempt_id FROM discovery_inspection_executions WHERE execution_key=$key",("$key",exec))!=null)throw new ApiFault(409,"discovery_execution_exists","A different request/review/plan ID cannot retry this semantic execution.");
-    attempt="candidate-inspection-"+exec[..24];run=budget.BeginAdmitted(defined,define,attempt,candidate.Lead.Url,resolvedTransport:"fixture-table-cli",resolvedVersion:candidate.Lead.SourceVersion);
+    attempt="candidate-inspection-"+exec[..24];run=budget.BeginAdmitted(defined,define,attempt,candidate.Lead.Url,profile:"fixture-table-cli",version:candidate.Lead.SourceVersion);
     CatalogStore.Run(defined,define,"INSERT INTO discovery_inspection_executions VALUES($key,$plan,$attempt)",("$key",exec),("$plan",id),("$attempt",attempt));
     // The plan moves to running and the current generation is captured in the same transaction
     // that inserts the execution row, so later fences and the failure handler can tell whether the
@@ -108,7 +108,7 @@ public sealed class DiscoveryInspectionWorkflow
 	    // version 4.
 	    var card=DeepCardContract.Validate(new DeepCard("pelnoro.deep-card.v1","pelnoro.conditions.v1",expected.Value+1,DateTimeOffset.UtcNow,"stale",new[]{profile},new[]{evidence}));
     var draft=System.Text.Json.JsonSerializer.SerializeToNode(new{target_service_id=target,expected_target_version=expected.Value,card,would_create=true,published=false,write_state="pending",permission_note="Unpublished draft only. Original maintained publication/version/ownership gate remains required; fixture cannot establish real capability."},Json.Options);
-    var evidenceNode=System.Text.Json.JsonSerializer.SerializeToNode(new{candidate_id=plan["candidate_id"]!.GetValue<string>(),inspected_at=candidate.Original,summary=candidate.Summary,requested_via=plan["review_receipt_id"]!.GetValue<string>(),transport="fixture-table-cli",resolved_version=candidate.Lead.SourceVersion,declared_component=candidate.Lead.Component,source_sha256=read.Sha256,budget_receipt_id=run.Id,budget=budget.Receipt(run.Id),content=read.Text,unknown=true,outcome_type=false},Json.Options);
+    var evidenceNode=System.Text.Json.JsonSerializer.SerializeToNode(new{candidate_id=plan["candidate_id"]!.GetValue<string>(),inspected_at=candidate.ReceiptId,summary=candidate.Lead.Capability,requested_via=plan["review_receipt_id"]!.GetValue<string>(),transport="fixture-table-cli",resolved_version=candidate.Lead.SourceVersion,declared_component=candidate.Lead.Component,source_sha256=read.Sha256,budget_receipt_id=run.Id,budget=budget.Receipt(run.Id),content=read.Text,unknown=true,outcome_type=false},Json.Options);
     // Cancellation, session and deadline are checked once more just before writing, so a draft is
     // never committed after the admission window has closed.
     linked.Token.ThrowIfCancellationRequested();session.Current();if(run.RemainingTime()<=TimeSpan.Zero)throw new ApiFault(429,"inspection_deadline","Draft commit missed the original admission window.");

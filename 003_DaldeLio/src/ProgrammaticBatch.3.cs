@@ -56,7 +56,7 @@ namespace DaldeLio
         /// </summary>
         void ClearTransientCredential();
         void WriteInstallation(CapturePrepInstallation installation);
-        void Record(string stage, string sid, string errorCode);
+        void Record(string stage, string sid, string errorCode = null);
     }
 
     internal interface ICaptureFixedRecoverySystem : ICapturePreparationSystem
@@ -111,10 +111,10 @@ namespace DaldeLio
         /// </summary>
         Task<ServerLandingReceipt> ResumeAndCollect(CaptureWorkerPlan plan, CaptureWorkerProcess child, CancellationToken token);
         /// <summary>
-        /// Reports whether the worker exited and its exit code, which is null when no code was
-        /// obtained.
+        /// Reports whether the worker's exit was confirmed and its exit code, which is null when no
+        /// code was obtained.
         /// </summary>
-        Task<(bool exited, int? code)> StopAndConfirm(CancellationToken token);
+        Task<(bool confirmed, int? exitCode)> StopAndConfirm(CancellationToken token);
     }
 
     internal interface IProgrammaticBatchBindingAuthority
@@ -166,8 +166,8 @@ namespace DaldeLio
     }
 
     /// <summary>
-    /// Stages are ordered as a request moves through them; KeyReadFailed, KeyShapeInvalid and
-    /// ReplyContractRejected are the failure points.
+    /// Stages are ordered as a request moves through them; the *Failed, *Rejected, KeyShapeInvalid,
+    /// KeyUnavailable and HttpStatus stages are the failure points.
     /// </summary>
     public enum Api302TransportStage
     {
@@ -178,7 +178,27 @@ namespace DaldeLio
         SendAsyncEntered,
         HttpResponseReceived,
         ModelReplyValidated,
-        ReplyContractRejected
+        ReplyContractRejected,
+        KeyLookup,
+        AuthSourceReadStarted,
+        AuthSourceRead,
+        AuthSourceReadFailed,
+        AuthSourceRejected,
+        CredentialReadStarted,
+        CredentialReadSucceeded,
+        CredentialReadFailed,
+        CredentialRejected,
+        KeyReady,
+        KeyUnavailable,
+        RequestStarted,
+        RequestSent,
+        ResponseHeadersReceived,
+        HttpStatus,
+        AuthenticationFailed,
+        ResponseParsed,
+        ResponseValidated,
+        TerminalParsed,
+        Failed
     }
 
     public interface IRecipeScenarioVerifier
@@ -206,7 +226,7 @@ namespace DaldeLio
         /// <summary>
         /// The key comes through a callback so it is read only when a call is made.
         /// </summary>
-        Task<(JsonElement Fields, string Model)> InterpretAsync(IntentAssistSubmission submission, string origin, byte[] image,
+        Task<(JsonElement Reply, string Model)> InterpretAsync(IntentAssistSubmission submission, string origin, byte[] image,
             Func<string> getKey, CancellationToken ct);
     }
 }

@@ -25,19 +25,33 @@ public sealed record DiscoveryHttpAttempt(
     public string? NextSearchUrl { get; init; }
     [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
     public PublicSourceFailureDiagnostic? FailureDiagnostic { get; init; }
+    /// <summary>Confirmed decoded bytes, else the whole reserved allowance.</summary>
+    public long DecodedBytesCharged => BytesConfirmed ? DecodedBytes : ByteAllowance;
+    public bool DecodedDataboxVerified => BytesConfirmed;
+    /// <summary>A status arrived only through a connection whose address passed the public check.</summary>
+    public bool PublicIpVerified => HttpStatus is not null;
 }
 
 /// <summary>Deliberately unscored capture of two independent public web-search
 /// catalogues.</summary>
-public sealed class UnknownDiscoveryHttpAdapter
+public sealed class UnknownDiscoveryHttpAdapter : IDisposable
 {
     private readonly IPublicDetailedSourceReader reader;
     public bool SocketFreeFixture { get; }
+    /// <summary>
+    /// The site origin reported in receipts, when the command names one.
+    /// </summary>
+    public string? Origin { get; }
 
     public UnknownDiscoveryHttpAdapter()
     {
         reader = new PublicSourceReader();
     }
+    public UnknownDiscoveryHttpAdapter(Uri origin, DiscoveryRunOptions options) : this()
+    {
+        Origin = origin.GetLeftPart(UriPartial.Authority);
+    }
+    public void Dispose() => (reader as IDisposable)?.Dispose();
     public UnknownDiscoveryHttpAdapter(Func<SocketsHttpHandler, HttpMessageHandler> transportFactory)
     {
         reader = new PublicSourceReader(transportFactory);
