@@ -42,12 +42,10 @@ public static class NodeConnectionProof
             return false;
         try
         {
-            using var key = ECDsa.Create();
-            key.ImportFromPem(expected.PublicKeyPem);
             var signature = Convert.FromBase64String(proof.Signature.Replace('-', '+').Replace('_', '/') + "==");
-            return Encode(signature) == proof.Signature && key.VerifyData(IdentityPayload(proof.NodeId, nonce, baseUrl), signature,
-                HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
+            return Encode(signature) == proof.Signature &&
+                NodeIdentityKey.Verify(expected.PublicKeyPem, IdentityPayload(proof.NodeId, nonce, baseUrl), signature);
         }
-        catch (Exception ex) when (ex is FormatException or ArgumentException or CryptographicException) { return false; }
+        catch (Exception ex) when (ex is FormatException) { return false; }
     }
 }

@@ -158,12 +158,7 @@ public sealed partial class PrivateNodeRoot
     byte[] Sign(byte[] data)
     {
         var pkcs8 = RecoveryKey();
-        try
-        {
-            using var key = ECDsa.Create();
-            key.ImportPkcs8PrivateKey(pkcs8, out _);
-            return key.SignData(data, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation);
-        }
+        try { return NodeIdentityKey.Sign(pkcs8, data); }
         finally { CryptographicOperations.ZeroMemory(pkcs8); }
     }
 

@@ -44,10 +44,9 @@ public sealed partial class PrivateNodeRoot
         var path = RootPath(dataRoot);
         if (File.Exists(path) || Directory.Exists(path) && Directory.EnumerateFileSystemEntries(path).Any())
             throw new NodeFault(409, "data_root_not_empty", "数据目录已存在内容，不能覆盖原节点身份。", false, "选择一个新的空目录。");
-        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var (pkcs8, publicKeyPem) = NodeIdentityKey.Generate();
         var identity = new NodeIdentity("node-" + Guid.NewGuid().ToString("N"), "owner-" + Guid.NewGuid().ToString("N"),
-            key.ExportSubjectPublicKeyInfoPem(), StorageProtectionLabel);
-        var pkcs8 = key.ExportPkcs8PrivateKey();
+            publicKeyPem, StorageProtectionLabel);
         try { return Create(path, identity, pkcs8); }
         finally { CryptographicOperations.ZeroMemory(pkcs8); }
     }
@@ -73,7 +72,7 @@ public sealed partial class PrivateNodeRoot
             var root = new PrivateNodeRoot(path, identity, sid);
             // The protected key must open for this Windows user and match the public identity.
             var key = root.RecoveryKey();
-            try { NodeRecoveryArchive.CheckKey(identity, key); }
+            try { CheckKey(identity, key); }
             finally { CryptographicOperations.ZeroMemory(key); }
             return root;
         }
@@ -85,12 +84,26 @@ public sealed partial class PrivateNodeRoot
     /// <summary>Creates a staging root for an imported recovery package from its identity and key.</summary>
     internal static PrivateNodeRoot InitializeRecovery(string dataRoot, NodeIdentity identity, byte[] key)
     {
-        NodeRecoveryArchive.CheckKey(identity, key);
+        CheckKey(identity, key);
         var path = RootPath(dataRoot);
         if (File.Exists(path) || Directory.Exists(path))
             throw new NodeFault(409, "recovery_target_exists", "迁移目标已存在。", false, "选择一个新的空目录。");
         return Create(path, identity, key);
     }
+
+    /// <summary>
+    /// The key must be a complete P-256 PKCS#8 key whose public key is exactly the identity's PEM,
+    /// the ids must be their prefix plus 32 lowercase hex digits, and protection must be DPAPI.
+    /// </summary>
+    static void CheckKey(NodeIdentity identity, byte[] key)
+    {
+        if (NodeIdentityKey.PublicKeyPemOf(key) != identity.PublicKeyPem || !Generated(identity.NodeId, "node-") ||
+            !Generated(identity.OwnerId, "owner-") || identity.StorageProtection != StorageProtectionLabel)
+            throw new CryptographicException("Identity key does not match.");
+    }
+
+    static bool Generated(string text, string prefix) => text.StartsWith(prefix, StringComparison.Ordinal) &&
+        text.Length == prefix.Length + 32 && text[prefix.Length..].All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
 
     static PrivateNodeRoot Create(string path, NodeIdentity identity, byte[] pkcs8)
     {

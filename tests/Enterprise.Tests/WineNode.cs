@@ -50,7 +50,6 @@ public sealed class WineNode : IDisposable
         foreach (var arg in args) start.ArgumentList.Add(arg);
         start.Environment["WINEPREFIX"] = Prefix;
         start.Environment["WINEDEBUG"] = "-all";
-        start.Environment["WINEDLLOVERRIDES"] = "mscoree,mshtml=";
         using var process = Process.Start(start) ?? throw new InvalidOperationException("cannot start " + file);
         var stdout = process.StandardOutput.ReadToEndAsync();
         var stderr = process.StandardError.ReadToEndAsync();
