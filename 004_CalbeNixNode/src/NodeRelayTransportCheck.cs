@@ -10,6 +10,12 @@ namespace CalbeNix.Node;
 public static class NodeRelayTransportCheck {
     public const string Origin = "https://pelnoro.example";
     /// <summary>
+    /// The site checked; PELNORO_NODE_RELAY_CHECK_ORIGIN replaces the real origin only to point
+    /// the check at a local stand-in.
+    /// </summary>
+    private static string CheckOrigin =>
+        Environment.GetEnvironmentVariable("PELNORO_NODE_RELAY_CHECK_ORIGIN") is { Length: > 0 } configured ? configured : Origin;
+    /// <summary>
     /// Returns facts rather than throwing; the stage string records how far the check got, so a
     /// failure reports the last step reached.
     /// </summary>
@@ -29,7 +35,7 @@ public static class NodeRelayTransportCheck {
                 AllowAutoRedirect = false, UseProxy = false, UseCookies = false
             };
             using var client = new HttpClient(handler) { Timeout = Timeout.InfiniteTimeSpan };
-            using var response = await client.GetAsync(Origin + "/health",
+            using var response = await client.GetAsync(CheckOrigin + "/health",
                 HttpCompletionOption.ResponseHeadersRead, limit.Token);
             received = true;
             status = (int)response.StatusCode;
@@ -91,6 +97,6 @@ public static class NodeRelayTransportCheck {
     private static RelayTransportFacts Result(bool received, int? status,
         ConnectionExceptionCause[] causes, string stage,
         bool valid, string? version) =>
-        new(Origin, "/health", DateTimeOffset.UtcNow, received, status, valid, version, stage,
+        new(CheckOrigin, "/health", DateTimeOffset.UtcNow, received, status, valid, version, stage,
             causes);
 }
