@@ -193,6 +193,13 @@ public static class NodeApi
         var app = builder.Build();
         try
         {
+        // Every endpoint's NodeFault becomes its status with the safe JSON error body; each
+        // failure gets a fresh correlation id.
+        app.Use(async (context, next) =>
+        {
+            try { await next(context); }
+            catch (NodeFault fault) { await Error(context, fault, Guid.NewGuid().ToString("N")); }
+        });
         app.UseRouting();
         app.UseRateLimiter();
         app.UseAuthentication();
