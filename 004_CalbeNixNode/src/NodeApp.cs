@@ -61,11 +61,14 @@ static class NodeRecoveryArchive
     static byte[] SignaturePayload(byte[] bytes) => Encoding.ASCII.GetBytes("PELNORO recovery manifest v1\0").Concat(bytes).ToArray();
     internal static void CheckKey(NodeIdentity identity, byte[] key)
     {
-        using var ecdsa = ECDsa.Create();
-        ecdsa.ImportPkcs8PrivateKey(key, out var read);
+        // The key is read in managed code (NodeIdentityKey), as the node made it, so the check also
+        // runs where CNG has no elliptic curves (Wine).
+        string publicKeyPem;
+        try { publicKeyPem = NodeIdentityKey.PublicKeyPemOf(key); }
+        catch (Exception ex) when (ex is CryptographicException or IOException or ArgumentException or InvalidCastException) { throw Invalid(); }
         // The key must parse completely, be P-256, and export exactly the identity's public key
         // PEM; the node and owner ids must be their prefix plus 32 lowercase hex digits.
-        if (read != key.Length || ecdsa.KeySize != 256 || ecdsa.ExportParameters(false).Curve.Oid.Value != ECCurve.NamedCurves.nistP256.Oid.Value || ecdsa.ExportSubjectPublicKeyInfoPem() != identity.PublicKeyPem || !Generated(identity.NodeId, "node-") || !Generated(identity.OwnerId, "owner-") || identity.StorageProtection != "windows-dpapi-current-user") throw Invalid();
+        if (publicKeyPem != identity.PublicKeyPem || !Generated(identity.NodeId, "node-") || !Generated(identity.OwnerId, "owner-") || identity.StorageProtection != "windows-dpapi-current-user") throw Invalid();
     }
     static bool Generated(string text, string prefix) => text.StartsWith(prefix, StringComparison.Ordinal) && text.Length == prefix.Length + 32 && text[prefix.Length..].All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
     internal static byte[] Create(string recoveryId, NodeIdentity identity, string budget, byte[] key, Dictionary<string, (byte[] Bytes, bool ReadOnly)> files)
@@ -77,9 +80,8 @@ static class NodeRecoveryArchive
         // node.db is mandatory; the total of 201326592 bytes is 192 MiB.
         if (!entries.Any(f => f.Name == "node.db") || entries.Length > MaximumFiles || entries.Any(f => !Allowed(f.Name)) || entries.Sum(f => f.Bytes) > MaximumDataBytes) throw Invalid();
         var manifest = new RecoveryManifest(1, Policy, recoveryId, identity, budget, entries); var manifestBytes = JsonSerializer.SerializeToUtf8Bytes(manifest, Options);
-        using var ecdsa = ECDsa.Create(); ecdsa.ImportPkcs8PrivateKey(key, out _);
         var signaturePayload = SignaturePayload(manifestBytes); byte[] signature;
-        try { signature = ecdsa.SignData(signaturePayload, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation); }
+        try { signature = NodeIdentityKey.Sign(key, signaturePayload); }
         finally { CryptographicOperations.ZeroMemory(signaturePayload); }
         using var raw = new MemoryStream(); try
         {
@@ -123,11 +125,9 @@ static class NodeRecoveryArchive
         try
         {
             CheckKey(manifest.Identity, key);
-            using (var ecdsa = ECDsa.Create())
             {
-                ecdsa.ImportPkcs8PrivateKey(key, out _);
                 var payload = SignaturePayload(manifestBytes);
-                if (signature.Length != 64 || !ecdsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
+                if (signature.Length != 64 || !NodeIdentityKey.Verify(manifest.Identity.PublicKeyPem, payload, signature))
                     throw Invalid();
             }
             foreach (var file in manifest.Files)
