@@ -210,8 +210,8 @@ internal sealed class LocalBridgeDaemon
         });
         app.MapGet("/", (HttpContext ctx) =>
         {
-            ctx.Response.Headers["Content-Security-Policy"] = "default-src 'none'; style-src 'unsafe-inline'; script-src 'unsafe-inline'; connect-src 'self'; img-src 'self' data:; base-uri 'none'; form-action 'none'; frame-ancestors 'none'";
-            return Results.Content(LocalStatusPage, "text/html; charset=utf-8");
+            ctx.Response.Headers["Content-Security-Policy"] = LocalTrayPage.ContentSecurityPolicy;
+            return Results.Content(LocalTrayPage.Html, "text/html; charset=utf-8");
         });
         app.MapPost("/api/local/bootstrap", async (HttpContext ctx) =>
         {
