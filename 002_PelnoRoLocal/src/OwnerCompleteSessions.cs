@@ -184,7 +184,7 @@ internal static class OwnerCompleteSessions
             !Uri.TryCreate(entry, UriKind.Absolute, out var entryUri) || entryUri.Scheme != "https" ||
             entryUri.GetLeftPart(UriPartial.Authority) != operatorOrigin || entryUri.Query.Length != 0 || entryUri.Fragment.Length != 0 ||
             !entry.EndsWith("/use/request", StringComparison.Ordinal) ||
-            !RelayAddress.Parse(entry[..^"/use/request".Length], operatorOrigin, ref relayNodeId, ref generation) ||
+            !RelayAddress.Parse(entry[..^"/use/request".Length], operatorOrigin, out relayNodeId, out generation) ||
             relayNodeId != root.Identity.NodeId || entry != RelayConnectionIntentProtocol.RequestEntryAt(operatorOrigin, relayNodeId, generation))
             throw new NodeFault(409, "relay_request_entry_unavailable", "现有服务器没有本节点的受控申请入口。", false, "修正请求后再试。");
         var now = DateTimeOffset.UtcNow;

@@ -37,7 +37,7 @@ internal static class ProviderRelayOnboarding
         OwnerRuntime.Verify(Path.ChangeExtension(transport, ".dll"));
         var provider = new NodeRelayTransportProvider(root);
         var review = provider.ReviewForLocalOwner(transport, automatic.ExpiresAt,
-            automaticAdmission:automatic);
+            automaticScope:automatic);
         lock (gate) { if (sessions.ContainsKey(root.Identity.NodeId)) throw Busy(); preparations[root.Identity.NodeId] = new(provider, review); }
         return review;
     }

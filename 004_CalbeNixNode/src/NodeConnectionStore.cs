@@ -145,7 +145,11 @@ public sealed class NodeConnectionStore
     /// Fetches the candidate's identity proof over HTTPS (no credentials) and, when it is this
     /// node's signature over the candidate's nonce and address, makes it the current binding.
     /// </summary>
-    public async Task<EndpointBinding> VerifyCandidateAsync(CancellationToken cancellationToken)
+    public Task<EndpointBinding> VerifyCandidateAsync(CancellationToken cancellationToken) =>
+        VerifyCandidateAsync(DateTimeOffset.MaxValue, cancellationToken);
+
+    /// <summary>As above; the binding also ends no later than the owner's approved lifetime.</summary>
+    public async Task<EndpointBinding> VerifyCandidateAsync(DateTimeOffset approvedUntil, CancellationToken cancellationToken)
     {
         var candidate = CurrentCandidate() ?? throw new NodeFault(409, "connection_candidate_required", "当前没有待核对连接地址。");
         using var http = new HttpClient(NodeDirectoryTransport.CreateHandler()) { Timeout = TimeSpan.FromSeconds(15) };
@@ -162,7 +166,7 @@ public sealed class NodeConnectionStore
         return Use((db, tx, row) =>
         {
             if (row.Candidate?.Nonce != candidate.Nonce || row.StopRequested) throw NotOwned();
-            var binding = Bind("quick_tunnel", candidate.BaseUrl, candidate.ExpiresAt, true, ["cloudflare"]);
+            var binding = Bind("quick_tunnel", candidate.BaseUrl, approvedUntil < candidate.ExpiresAt ? approvedUntil : candidate.ExpiresAt, true, ["cloudflare"]);
             Run(db, tx, "UPDATE connection_state SET state='connected',binding_json=$b,updated_at_ms=$now WHERE singleton=1",
                 ("$b", Serialize(binding)!), ("$now", Now()));
             return binding;

@@ -1,0 +1,131 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using Xunit;
+
+namespace Enterprise.Tests;
+
+/// <summary>
+/// Publishes PelnoRo.Local (002, with the node beside it) for Windows once per run into the
+/// package layout the tray checks (owner/, owner/reference/), makes one WINEPREFIX and one Xvfb
+/// display, and runs PelnoRo.Local.exe under Wine. Tests that use it must not skip: when Wine,
+/// Xvfb or the publish is broken the fixture fails with the reason.
+/// </summary>
+public sealed class WineTray : IDisposable
+{
+    public string Folder { get; }
+    public string Prefix { get; }
+    public string Package { get; }
+    public string Executable { get; }
+    public string Display { get; }
+    readonly Process xvfb;
+
+    public WineTray()
+    {
+        Folder = Path.Combine(Path.GetTempPath(), "enterprise-wine-tray-" + Guid.NewGuid().ToString("N")[..12]);
+        Prefix = Path.Combine(Folder, "prefix");
+        Package = Path.Combine(Folder, "package");
+        Directory.CreateDirectory(Folder);
+        _ = Which("wine") ?? throw new InvalidOperationException("wine is not installed (apt-get install -y wine wine64)");
+        var rid = RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "win-arm64" : "win-x64";
+        foreach (var (project, output) in new[] { ("002_PelnoRoLocal", "owner"), ("001_PelnoRo", "owner/reference") })
+        {
+            var publish = Run("dotnet", ["publish", Path.Combine(RepositoryRoot(), project), "-c", "Release", "-r", rid,
+                "--self-contained", "-o", Path.Combine(Package, output), "-v", "q", "-nologo"], TimeSpan.FromMinutes(10));
+            if (publish.ExitCode != 0)
+                throw new InvalidOperationException("dotnet publish of " + project + " failed:\n" + Tail(publish.Stdout + publish.Stderr));
+        }
+        Executable = Path.Combine(Package, "owner", "PelnoRo.Local.exe");
+        if (!File.Exists(Executable)) throw new InvalidOperationException("publish made no PelnoRo.Local.exe (is OutputType WinExe?)");
+        var boot = Run(Which("wineboot") ?? "wineboot", ["-i"], TimeSpan.FromMinutes(3));
+        if (boot.ExitCode != 0) throw new InvalidOperationException("wineboot -i failed:\n" + Tail(boot.Stderr));
+        // A display number nobody holds: no X socket and no lock file.
+        var number = Enumerable.Range(91, 60).First(n => !File.Exists("/tmp/.X11-unix/X" + n) && !File.Exists("/tmp/.X" + n + "-lock"));
+        Display = ":" + number;
+        var start = new ProcessStartInfo(Which("Xvfb") ?? throw new InvalidOperationException("Xvfb is not installed (apt-get install -y xvfb)"))
+            { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
+        foreach (var arg in new[] { Display, "-screen", "0", "1280x800x24", "-nolisten", "tcp" }) start.ArgumentList.Add(arg);
+        xvfb = Process.Start(start)!;
+        for (var i = 0; i < 100 && !File.Exists("/tmp/.X11-unix/X" + number); i++) Thread.Sleep(100);
+        if (xvfb.HasExited) throw new InvalidOperationException("Xvfb " + Display + " did not start");
+    }
+
+    /// <summary>Runs PelnoRo.Local.exe to its end; stdout is its one JSON reply.</summary>
+    public (int ExitCode, string Stdout, string Stderr) Local(string[] args, int timeoutSeconds = 120) =>
+        Run(Which("wine")!, [Executable, .. args], TimeSpan.FromSeconds(timeoutSeconds));
+
+    /// <summary>Starts PelnoRo.Local.exe and leaves it running (a window); the caller stops it.</summary>
+    public Process Start(string[] args)
+    {
+        var start = Info(Which("wine")!, [Executable, .. args]);
+        return Process.Start(start) ?? throw new InvalidOperationException("cannot start wine");
+    }
+
+    /// <summary>The names of the top-level windows on the display (xwininfo -root -tree).</summary>
+    public string Windows() => Run(Which("xwininfo") ?? throw new InvalidOperationException("xwininfo is not installed (apt-get install -y x11-utils)"),
+        ["-root", "-tree"], TimeSpan.FromSeconds(20)).Stdout;
+
+    /// <summary>A fresh Windows path (C:\…) to a folder that does not exist yet inside the prefix's drive_c.</summary>
+    public string NewWindowsPath(string name) => @"C:\enterprise-tests\" + name + "-" + Guid.NewGuid().ToString("N")[..8];
+
+    /// <summary>The Linux path of a C:\ path in this prefix.</summary>
+    public string HostPath(string windowsPath) => Path.Combine(Prefix, "drive_c", windowsPath[3..].Replace('\\', '/'));
+
+    /// <summary>The Windows path of a folder under the package (Z: is the host's root in Wine).</summary>
+    public static string WindowsPathOf(string hostPath) => "Z:" + hostPath.Replace('/', '\\');
+
+    ProcessStartInfo Info(string file, string[] args)
+    {
+        var start = new ProcessStartInfo(file) { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true, UseShellExecute = false };
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        start.Environment["WINEPREFIX"] = Prefix;
+        start.Environment["WINEDEBUG"] = "-all";
+        start.Environment["WINEDLLOVERRIDES"] = "mscoree,mshtml=";
+        if (Display is not null) start.Environment["DISPLAY"] = Display;
+        return start;
+    }
+
+    (int ExitCode, string Stdout, string Stderr) Run(string file, string[] args, TimeSpan timeout)
+    {
+        using var process = Process.Start(Info(file, args)) ?? throw new InvalidOperationException("cannot start " + file);
+        var stdout = process.StandardOutput.ReadToEndAsync();
+        var stderr = process.StandardError.ReadToEndAsync();
+        process.StandardInput.Close();
+        if (!process.WaitForExit(timeout))
+        {
+            process.Kill(true);
+            throw new TimeoutException(file + " " + string.Join(' ', args) + " did not finish in " + timeout);
+        }
+        process.WaitForExit();
+        return (process.ExitCode, stdout.Result, stderr.Result);
+    }
+
+    static string Tail(string text) => text.Length > 4000 ? text[^4000..] : text;
+
+    static string? Which(string name) =>
+        (Environment.GetEnvironmentVariable("PATH") ?? "").Split(':').Select(dir => Path.Combine(dir, name)).FirstOrDefault(File.Exists);
+
+    static string RepositoryRoot()
+    {
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
+            if (File.Exists(Path.Combine(dir.FullName, "Enterprise.slnx"))) return dir.FullName;
+        throw new InvalidOperationException("Enterprise.slnx not found above " + AppContext.BaseDirectory);
+    }
+
+    public void Dispose()
+    {
+        try { Run(Which("wineserver") ?? "wineserver", ["-k"], TimeSpan.FromSeconds(30)); } catch (Exception) { }
+        try { if (!xvfb.HasExited) { xvfb.Kill(); xvfb.WaitForExit(); } xvfb.Dispose(); } catch (Exception) { }
+        try { Directory.Delete(Folder, true); } catch (Exception) { }
+    }
+}
+
+[CollectionDefinition("wine-tray")]
+public sealed class WineTrayCollection : ICollectionFixture<WineTray>;
+
+/// <summary>PelnoRo.Local.exe (002) under Wine, from its own start.</summary>
+[Collection("wine-tray")]
+public sealed class LocalTrayTests(WineTray wine)
+{
+    static JsonElement Reply(string stdout) => JsonDocument.Parse(stdout.Trim().Split('\n')[^1]).RootElement;
+}
