@@ -77,7 +77,8 @@ public sealed partial class PrivateNodeRoot
             return root;
         }
         catch (NodeFault) { throw; }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or CryptographicException or ArgumentException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or CryptographicException or ArgumentException or
+            InvalidOperationException or InvalidCastException)
         { throw Unavailable(); }
     }
 
