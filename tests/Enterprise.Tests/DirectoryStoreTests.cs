@@ -120,4 +120,19 @@ public sealed class DirectoryStoreTests : IDisposable
         var invalid = await Assert.ThrowsAsync<ApiFault>(() => catalog.SearchPublicSemantic(provider, new PublicSemanticSearchRequest("markdown", Sort: "price")));
         Assert.Equal(400, invalid.Status);
     }
+
+    [Fact]
+    public void CatalogSearch_RefusesBadPagesAndForeignContinuations_BeforeScanning()
+    {
+        var catalog = store.Catalog!;
+        static string Cursor(string query) => Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(
+            new { version = 1, query, snapshot = new string('a', 64), offset = 0 }));
+        Assert.Equal(400, Assert.Throws<ApiFault>(() => catalog.ReadPublicLightweightCatalogSearch(limit: 0)).Status);
+        Assert.Equal(400, Assert.Throws<ApiFault>(() => catalog.ReadPublicLightweightCatalogSearch(after: "not-a-cursor")).Status);
+        // A well-formed continuation of another query restarts the read (409), not a repair (400).
+        var foreign = Assert.Throws<ApiFault>(() => catalog.ReadPublicLightweightCatalogSearch(color: "red", after: Cursor("other-query")));
+        Assert.Equal((409, "catalog_snapshot_changed"), (foreign.Status, foreign.Code));
+        // Without initialized public catalogs the scan itself answers 503.
+        Assert.Equal(503, Assert.Throws<ApiFault>(() => catalog.ReadPublicLightweightCatalogSearch(color: "red")).Status);
+    }
 }
