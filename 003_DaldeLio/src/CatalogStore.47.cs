@@ -128,7 +128,8 @@ public sealed partial class CatalogStore
 
     /// <summary>
     /// The candidate-facing evidence of a card at one moment, or null when the card has no
-    /// published catalog or evidence storage. A given snapshot must still equal the current one.
+    /// published catalog, no evidence storage or no evidence. A given snapshot must still equal the
+    /// current one.
     /// </summary>
     CandidateAttributeEvidence? CandidateEvidenceAt(SqliteConnection db, SqliteTransaction tx, string cardId, DateTimeOffset now, string? after = null, int limit = 25, string? snapshot = null)
     {
@@ -139,7 +140,8 @@ public sealed partial class CatalogStore
         var state = ReadSourcePublicState(db, tx, cardId, document.Version, now);
         // Unknown source state projects every item as expired, as the match signal does.
         var views = EvidenceViews(db, tx, cardId, state.Unknown ? document.Document with { ValidUntil = DateTimeOffset.UnixEpoch } : document.Document, document.Version, document.Hash, now, false);
-        var token = EvidenceToken(views) ?? Hash(Encode(new { cardId, document.Version, document.Hash }));
+        // No evidence gives no attachment, as the match signal gives no token.
+        if (EvidenceToken(views) is not { } token) return null;
         if (snapshot is not null && snapshot != token) throw Fault("candidate_evidence_snapshot_changed", "This evidence snapshot is no longer current.", 409);
         var offset = 0;
         if (after is not null)
