@@ -1,0 +1,279 @@
+using System.Diagnostics;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Microsoft.Data.Sqlite;
+using Xunit;
+
+namespace Enterprise.Tests;
+
+/// <summary>
+/// The command-line jobs of CalbeNix.Directory, run through the built program's Main as a child
+/// process: arguments in, exit code and JSON out.
+/// </summary>
+public class DirectoryCliTests
+{
+    internal static readonly string Root = FindRoot();
+    static string FindRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "Enterprise.slnx"))) dir = dir.Parent!;
+        return dir.FullName;
+    }
+    internal static string Program => Path.Combine(Root, "003_DaldeLio", "bin", AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug", "net10.0", "CalbeNix.Directory.dll");
+
+    internal static async Task<(int Exit, string Out, string Err)> Run(ProcessStartInfo info)
+    {
+        info.RedirectStandardOutput = true; info.RedirectStandardError = true; info.UseShellExecute = false;
+        using var p = Process.Start(info)!;
+        var output = p.StandardOutput.ReadToEndAsync(); var error = p.StandardError.ReadToEndAsync();
+        using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(120));
+        try { await p.WaitForExitAsync(limit.Token); } catch (OperationCanceledException) { p.Kill(true); throw; }
+        return (p.ExitCode, await output, await error);
+    }
+
+    internal static Task<(int Exit, string Out, string Err)> Directory(params string[] args)
+    {
+        var info = new ProcessStartInfo("dotnet");
+        info.ArgumentList.Add(Program);
+        foreach (var a in args) info.ArgumentList.Add(a);
+        return Run(info);
+    }
+
+    internal static void Sql(string database, string sql)
+    {
+        using var db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = database, Pooling = false }.ToString());
+        db.Open(); using var c = db.CreateCommand(); c.CommandText = sql; c.ExecuteNonQuery();
+    }
+
+    static string Temp(string name) => System.IO.Directory.CreateTempSubdirectory("directory-cli-" + name + "-").FullName;
+
+    static string Snapshot(string dir, bool synthetic = false)
+    {
+        var path = Path.Combine(dir, $"snapshot-{Guid.NewGuid():N}.sqlite");
+        Sql(path, "CREATE TABLE services(id TEXT PRIMARY KEY, withdrawn INTEGER NOT NULL); CREATE TABLE catalog_listings(id TEXT PRIMARY KEY, body_json TEXT NOT NULL);" +
+            "INSERT INTO services VALUES('svc-a',0),('svc-b',0),('svc-c',1);" +
+            (synthetic ? "INSERT INTO catalog_listings VALUES('l-1','{\"data_origin\":\"synthetic_fixture\"}');" : "INSERT INTO catalog_listings VALUES('l-1','{\"data_origin\":\"public_source\"}');"));
+        return path;
+    }
+
+    [Fact]
+    public async Task Deep_bootstrap_copies_the_snapshot_into_a_new_database()
+    {
+        var dir = Temp("bootstrap");
+        var db = Path.Combine(dir, "live", "directory.db"); var report = Path.Combine(dir, "report");
+        var (exit, output, error) = await Directory("--deep-bootstrap", "--database", db, "--base-url", "http://127.0.0.1:18219", "--report-dir", report, "--from-snapshot", Snapshot(dir), "--apply");
+        Assert.True(exit == 0, error);
+        var result = JsonNode.Parse(output)!;
+        Assert.Equal("applied", (string?)result["mode"]);
+        Assert.Equal(2, (int)result["accepted_services"]!);
+        Assert.True(File.Exists(db));
+        Assert.Equal(output.Trim(), File.ReadAllText(Path.Combine(report, "bootstrap.json")).Trim());
+        System.IO.Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public async Task Deep_bootstrap_refuses_test_sources_existing_targets_and_remote_origins()
+    {
+        var dir = Temp("bootstrap-refused");
+        var report = Path.Combine(dir, "report");
+        // A snapshot with a synthetic listing is refused even as a dry run.
+        var synthetic = System.IO.Directory.CreateDirectory(Path.Combine(dir, "synthetic")).FullName;
+        var (exit, _, error) = await Directory("--deep-bootstrap", "--database", Path.Combine(dir, "new.db"), "--base-url", "http://127.0.0.1:18219", "--report-dir", report, "--from-snapshot", Snapshot(synthetic, true));
+        Assert.NotEqual(0, exit); Assert.Contains("Synthetic/test sources cannot bootstrap", error);
+        // An existing destination is never overwritten.
+        var existing = Path.Combine(dir, "existing.db"); File.WriteAllText(existing, "keep");
+        (exit, _, error) = await Directory("--deep-bootstrap", "--database", existing, "--base-url", "http://127.0.0.1:18219", "--report-dir", report, "--from-snapshot", Snapshot(dir), "--apply");
+        Assert.NotEqual(0, exit); Assert.Equal("keep", File.ReadAllText(existing));
+        // Only a bare loopback origin is accepted.
+        (exit, _, error) = await Directory("--deep-bootstrap", "--database", Path.Combine(dir, "new.db"), "--base-url", "https://example.com", "--report-dir", report, "--from-snapshot", Snapshot(dir));
+        Assert.NotEqual(0, exit); Assert.Contains("loopback origin", error);
+        Assert.False(File.Exists(Path.Combine(report, "bootstrap.json")));
+        System.IO.Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public async Task Growth_summary_reports_not_observed_without_events()
+    {
+        var dir = Temp("growth");
+        var db = Path.Combine(dir, "directory.db"); Sql(db, "CREATE TABLE unrelated(id INTEGER PRIMARY KEY)");
+        var (exit, output, error) = await Directory("--growth-summary", "--database", db);
+        Assert.True(exit == 0, error);
+        var summary = JsonNode.Parse(output)!;
+        Assert.Equal("not_observed", (string?)summary["state"]);
+        // Unknown counts stay null rather than reading as measured zeros.
+        Assert.Null(summary["layers"]);
+        System.IO.Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public async Task Gap_review_of_an_unknown_gap_is_refused_and_no_origin_but_loopback_is_accepted()
+    {
+        var dir = Temp("gap");
+        var db = Path.Combine(dir, "directory.db"); Sql(db, "CREATE TABLE unrelated(id INTEGER PRIMARY KEY)");
+        string[] Args(string origin, string receipt) => ["--gap-review", "--database", db, "--base-url", origin, "--gap-id", "gap-missing-0001", "--request-id", "review-0001", "--expected-version", "1", "--action", "claim", "--receipt", receipt];
+        var (exit, _, error) = await Directory(Args("https://example.com", Path.Combine(dir, "remote.json")));
+        Assert.NotEqual(0, exit); Assert.Contains("loopback origin", error);
+        Assert.False(File.Exists(Path.Combine(dir, "remote.json")));
+        (exit, _, error) = await Directory(Args("http://127.0.0.1:18219", Path.Combine(dir, "receipt.json")));
+        Assert.NotEqual(0, exit);
+        Assert.Equal("", File.ReadAllText(Path.Combine(dir, "receipt.json")));
+        System.IO.Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public async Task Legacy_export_outside_the_offline_worktree_is_refused()
+    {
+        var dir = Temp("legacy-native");
+        var db = Path.Combine(dir, "old.sqlite"); Sql(db, "CREATE TABLE services(id TEXT PRIMARY KEY, version INTEGER)");
+        var (exit, _, error) = await Directory("--programmatic-legacy-export", "--database", db, "--output", Path.Combine(dir, "export"));
+        Assert.NotEqual(0, exit);
+        Assert.Contains("Only a new offline worktree output is allowed", error);
+        Assert.False(System.IO.Directory.Exists(Path.Combine(dir, "export")));
+        System.IO.Directory.Delete(dir, true);
+    }
+
+    [Fact]
+    public async Task Selected_password_scope_is_a_pure_digest_and_other_arguments_are_refused()
+    {
+        string a = new('a', 64), b = new('b', 64);
+        var (exit, output, _) = await Directory("--capture-selected-password", "scope", "--artifact-sha256", a, "--archive-sha256", b);
+        Assert.Equal(0, exit);
+        var scope = JsonNode.Parse(output)!;
+        Assert.Equal(0, (int)scope["mutations"]!); Assert.Equal(0, (int)scope["source_requests"]!);
+        var (_, again, _) = await Directory("--capture-selected-password", "scope", "--artifact-sha256", a, "--archive-sha256", b);
+        Assert.Equal((string?)scope["scope"], (string?)JsonNode.Parse(again)!["scope"]);
+        // Any other shape (here a non-hex artifact hash) is refused with no mutation.
+        (exit, output, _) = await Directory("--capture-selected-password", "scope", "--artifact-sha256", "x", "--archive-sha256", b);
+        Assert.Equal(64, exit); Assert.Equal("refused_no_mutation", (string?)JsonNode.Parse(output)!["state"]);
+    }
+
+    [Fact]
+    public async Task Programmatic_batch_scope_is_unapproved_and_unknown_batch_arguments_are_refused()
+    {
+        var (exit, output, _) = await Directory("--programmatic-batch-scope");
+        Assert.Equal(0, exit);
+        var scope = JsonNode.Parse(output)!;
+        Assert.False((bool)scope["approved"]!); Assert.False((bool)scope["installed"]!);
+        Assert.Equal(900, (int)scope["task_time_limit_seconds"]!);
+        (exit, _, var error) = await Directory("--programmatic-batch-scope", "--extra");
+        Assert.NotEqual(0, exit); Assert.Contains("batch_exact_arguments_required", error);
+    }
+}
+
+/// <summary>
+/// Publishes CalbeNix.Directory for Windows once and prepares a Wine prefix whose D: drive is a
+/// temporary folder, so the fixed D:\ offline worktree paths of the legacy commands exist.
+/// </summary>
+public sealed class DirectoryWineFixture : IDisposable
+{
+    public readonly string Prefix = "/tmp/enterprise-wine-dircli";
+    public readonly string Out = Path.Combine(DirectoryCliTests.Root, "out", "dircli-site");
+    public readonly string Drive = System.IO.Directory.CreateTempSubdirectory("directory-cli-d-").FullName;
+    public DirectoryWineFixture()
+    {
+        var rid = System.Runtime.InteropServices.RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.Arm64 ? "win-arm64" : "win-x64";
+        var publish = new ProcessStartInfo("dotnet") { WorkingDirectory = DirectoryCliTests.Root };
+        foreach (var a in new[] { "publish", "003_DaldeLio", "-c", "Release", "-r", rid, "--self-contained", "-o", Out }) publish.ArgumentList.Add(a);
+        var (exit, output, error) = DirectoryCliTests.Run(publish).GetAwaiter().GetResult();
+        Assert.True(exit == 0, output + error);
+        var boot = new ProcessStartInfo("wineboot", "-i"); Environment(boot);
+        DirectoryCliTests.Run(boot).GetAwaiter().GetResult();
+        var link = Path.Combine(Prefix, "dosdevices", "d:");
+        if (File.Exists(link) || System.IO.Directory.Exists(link) || new FileInfo(link).LinkTarget is not null) File.Delete(link);
+        File.CreateSymbolicLink(link, Drive);
+    }
+    public void Environment(ProcessStartInfo info) { info.Environment["WINEPREFIX"] = Prefix; info.Environment["WINEDEBUG"] = "-all"; }
+    public Task<(int Exit, string Out, string Err)> Run(params string[] args)
+    {
+        var info = new ProcessStartInfo("wine"); Environment(info);
+        info.ArgumentList.Add(Path.Combine(Out, "CalbeNix.Directory.exe"));
+        foreach (var a in args) info.ArgumentList.Add(a);
+        return DirectoryCliTests.Run(info);
+    }
+    /// <summary>The host path of a D:\ path.</summary>
+    public string Host(string windowsPath) => Path.Combine(Drive, windowsPath[3..].Replace('\\', '/'));
+    public void Dispose() { try { System.IO.Directory.Delete(Drive, true); } catch (IOException) { } }
+}
+
+public class DirectoryLegacyWineTests(DirectoryWineFixture wine) : IClassFixture<DirectoryWineFixture>
+{
+    const string Offline = @"D:\Projects\CalbeNixYellowPages\.local\worktrees\pelnoro-deep-v1\.local\deep-cards-v1\offline-";
+
+    // Under Wine a refusal (an unhandled exception) ends the launcher with exit code 0 after
+    // winedbg's dump, so refusals are recognised by their code on standard error.
+    static string Hash(string path) => Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path)));
+
+    /// <summary>
+    /// A catalog with the schema the site creates, holding one service and its public capability.
+    /// </summary>
+    static void Catalog(string path)
+    {
+        System.IO.Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        DirectoryCliTests.Sql(path, "CREATE TABLE services(id TEXT PRIMARY KEY, version INTEGER NOT NULL, body TEXT NOT NULL DEFAULT '{}');" +
+            "CREATE TABLE public_capabilities(service_id TEXT PRIMARY KEY, source_url TEXT NOT NULL, body_json TEXT NOT NULL);" +
+            "INSERT INTO services(id,version) VALUES('svc-legacy-1',3);" +
+            "INSERT INTO public_capabilities VALUES('svc-legacy-1','https://example.com/tool','{\"source_check\":{\"final_url\":\"https://example.com/tool/\"}}');");
+    }
+
+    [Fact]
+    public async Task Legacy_export_writes_a_baseline_and_its_map_once()
+    {
+        var database = Offline + @"legacy-export\old.sqlite"; var output = Offline + @"legacy-export\baseline";
+        Catalog(wine.Host(database));
+        var (exit, stdout, stderr) = await wine.Run("--programmatic-legacy-export", "--database", database, "--output", output);
+        Assert.True(exit == 0, stdout + stderr);
+        var result = JsonNode.Parse(stdout.Trim().Split('\n')[^1])!;
+        Assert.Equal("baseline_exported_offline", (string?)result["certification"]);
+        Assert.Equal(1, (int)result["total"]!); Assert.Equal(0, (int)result["certifiable"]!);
+        var map = JsonNode.Parse(File.ReadAllText(wine.Host(output + @"\baseline-map.json")))!;
+        Assert.Equal(Hash(wine.Host(output + @"\baseline.sqlite")), (string?)map["baseline_sha256"]);
+        Assert.Equal((string?)result["baseline_sha256"], (string?)map["baseline_sha256"]);
+        // The recorded and checked URLs of the identity are both kept, normalised.
+        Assert.Equal(2, map["identities"]![0]!["document_urls"]!.AsArray().Count);
+        // A second export into the same output is refused; the baseline is never overwritten.
+        (exit, _, stderr) = await wine.Run("--programmatic-legacy-export", "--database", database, "--output", output);
+        Assert.Contains("legacy_fresh_export", stderr);
+    }
+
+    [Fact]
+    public async Task Legacy_import_merges_a_delivery_once_after_checking_its_digests()
+    {
+        var database = Offline + @"legacy-import\old.sqlite"; var export = Offline + @"legacy-import\baseline";
+        // A catalog database as the directory creates it (setup only; the jobs run through Main).
+        System.IO.Directory.CreateDirectory(Path.GetDirectoryName(wine.Host(database))!);
+        new DaldeLio.Store(wine.Host(database), 100000, true).Catalog!.InitializeLibraryMaterials();
+        SqliteConnection.ClearAllPools();
+        var (exit, stdout, stderr) = await wine.Run("--programmatic-legacy-export", "--database", database, "--output", export);
+        Assert.True(exit == 0 && stdout.Contains("baseline_exported_offline"), stdout + stderr);
+        var target = Offline + @"legacy-import\target"; var collected = Offline + @"legacy-import\collected";
+        System.IO.Directory.CreateDirectory(wine.Host(target)); System.IO.Directory.CreateDirectory(wine.Host(collected));
+        File.Copy(wine.Host(database), wine.Host(target + @"\catalog.sqlite"));
+        File.Copy(wine.Host(database), wine.Host(collected + @"\catalog-final.sqlite"));
+        var final = wine.Host(collected + @"\catalog-final.sqlite");
+        File.WriteAllText(wine.Host(collected + @"\delivery.json"), JsonSerializer.Serialize(new
+        {
+            schema_version = "pelnoro.programmatic-delivery.v1", run_id = "pb-legacy-test-01",
+            files = new[] { new { file_id = new string('0', 64), relative_path = "catalog-final.sqlite", bytes = new FileInfo(final).Length, sha256 = Hash(final) } },
+            total_bytes = new FileInfo(final).Length, missing = Array.Empty<string>()
+        }));
+        var map = export + @"\baseline-map.json";
+        var delivery = Hash(wine.Host(collected + @"\delivery.json"));
+        Task<(int Exit, string Out, string Err)> Import(string deliverySha, string mapSha) => wine.Run("--programmatic-legacy-import", "--target-root", target, "--collected", collected,
+            "--baseline-map", map, "--delivery-sha256", deliverySha, "--baseline-map-sha256", mapSha);
+        // A delivery or map digest other than the file's own is refused before any merge.
+        (_, _, stderr) = await Import(new string('1', 64), Hash(wine.Host(map)));
+        Assert.Contains("legacy_delivery_binding", stderr);
+        (_, _, stderr) = await Import(delivery, new string('2', 64));
+        Assert.Contains("legacy_map_binding", stderr);
+        Assert.Equal(Hash(wine.Host(database)), Hash(wine.Host(target + @"\catalog.sqlite")));
+        (exit, stdout, stderr) = await Import(delivery, Hash(wine.Host(map)));
+        Assert.True(exit == 0, stdout + stderr);
+        var imported = JsonNode.Parse(stdout.Trim().Split('\n')[^1])!;
+        Assert.Equal("imported_not_executed", (string?)imported["state"]); Assert.Equal("pb-legacy-test-01", (string?)imported["run_id"]);
+        Assert.False((bool)imported["duplicate"]!);
+        // The same delivery again is a replay: the stored receipt comes back marked duplicate.
+        (exit, stdout, _) = await Import(delivery, Hash(wine.Host(map)));
+        Assert.True((bool)JsonNode.Parse(stdout.Trim().Split('\n')[^1])!["duplicate"]!);
+    }
+}
