@@ -97,28 +97,10 @@ public sealed class NodeWorkTests(WineNode wine)
     public async Task ServeQuotesAndOrdersForAPairedPrincipal()
     {
         var root = Init();
-        var node = (string)Ok("inspect", "--data-root", root)["node_id"]!;
-        var delivery = Ok("pair", "--data-root", root, "--principal", "buyer-one");
-        var token = File.ReadAllText(Path.Combine(wine.HostPath(root), ((string)delivery["relative_delivery_file"]!).Replace('\\', '/')));
         using var serve = Serve(root);
-        using var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:18170"), Timeout = TimeSpan.FromSeconds(30) };
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        await WaitForCapabilities(http);
-
-        var input = Encoding.UTF8.GetBytes("[{\"name\":\"a\"},{\"name\":\"b\"}]");
-        var uploaded = await Post(http, "/node/v1/objects", "input-0001", new
-        {
-            contract_version = "1.1", media_type = "application/json",
-            content_base64 = Convert.ToBase64String(input), sha256 = Convert.ToHexStringLower(SHA256.HashData(input))
-        }, HttpStatusCode.Created);
-        var objectId = (string)uploaded["object_id"]!;
-
-        var quoteBody = new
-        {
-            contract_version = "1.1", service_id = "fixture.table.csv.v1", service_version = "1", action = "transform",
-            input_ref = objectId, parameters = new { columns = new[] { "name" }, formula_policy = "reject" },
-            requested_cap = new { currency = "USD", amount_minor = 0 }, required_protection = "none_disclosed"
-        };
+        var (http, node, objectId) = await Buyer(root);
+        using var client = http;
+        var quoteBody = QuoteBody(objectId);
         var quote = await Post(http, "/node/v1/quotes", "quote-0001", quoteBody, HttpStatusCode.Created);
         var terms = quote["terms"]!;
         Assert.Equal(objectId, (string)terms["input_ref"]!);
@@ -127,21 +109,8 @@ public sealed class NodeWorkTests(WineNode wine)
         var again = await Post(http, "/node/v1/quotes", "quote-0001", quoteBody, HttpStatusCode.Created);
         Assert.Equal((string)terms["quote_id"]!, (string)again["terms"]!["quote_id"]!);
 
-        var grantFile = wine.NewWindowsPath("grant") + ".json";
-        Directory.CreateDirectory(Path.GetDirectoryName(wine.HostPath(grantFile))!);
-        File.WriteAllText(wine.HostPath(grantFile), JsonSerializer.Serialize(new
-        {
-            grant_id = "grant-buyer-one", principal_id = "buyer-one", service_id = "fixture.table.csv.v1", service_version = "1",
-            action = "transform", object_scope = new[] { objectId }, currency = "USD", max_amount_minor = 0, remaining_uses = 1,
-            expires_at = DateTimeOffset.UtcNow.AddMinutes(30), data_recipients = new[] { node }
-        }));
-        Ok("grant", "--data-root", root, "--file", grantFile);
-
-        var accept = new
-        {
-            contract_version = "1.1", quote_id = (string)terms["quote_id"]!, terms_digest = (string)quote["terms_digest"]!,
-            grant_id = "grant-buyer-one", budget_reservation_ref = "budget-0001", payment_option_id = "free"
-        };
+        Grant(root, node, objectId);
+        var accept = Accept(quote);
         var order = await Post(http, "/node/v1/orders", "order-0001", accept, HttpStatusCode.Accepted);
         Assert.Equal("queued", (string)order["status"]!);
         Assert.False((bool)order["replayed"]!);
@@ -166,6 +135,79 @@ public sealed class NodeWorkTests(WineNode wine)
         var paused = await Post(http, "/node/v1/quotes", "quote-0002", quoteBody, HttpStatusCode.ServiceUnavailable);
         Assert.Equal("node_paused", (string)paused["code"]!);
         Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("/node/v1/orders/" + orderId)).StatusCode);
+    }
+
+    [Fact]
+    public async Task QueuedTaskIsPreparedReleasedAndRejectedOnceItsBuyerIsRevoked()
+    {
+        var root = Init();
+        string task;
+        using (var serve = Serve(root))
+        {
+            var (http, node, objectId) = await Buyer(root);
+            using var client = http;
+            var quote = await Post(http, "/node/v1/quotes", "quote-0001", QuoteBody(objectId), HttpStatusCode.Created);
+            Grant(root, node, objectId);
+            task = (string)(await Post(http, "/node/v1/orders", "order-0001", Accept(quote), HttpStatusCode.Accepted))["task_id"]!;
+        }
+        // The test queue takes the controller lock, so it runs once serve has stopped.
+        var prepared = Ok("queue-prepare", "--data-root", root)["prepared"]!;
+        Assert.Equal(task, (string)prepared["task_id"]!);
+        Assert.Equal(1, (long)Ok("work-inspect", "--data-root", root)["starting"]!);
+        Assert.Equal(1, (long)Ok("queue-recover", "--data-root", root)["released"]!);
+        Assert.Equal(1, (long)Ok("work-inspect", "--data-root", root)["queued"]!);
+        // A buyer revoked after ordering can no longer authorize a start: the task is rejected and
+        // its hold released instead of being prepared.
+        Ok("revoke-principal", "--data-root", root, "--principal", "buyer-one");
+        Assert.Null(Ok("queue-prepare", "--data-root", root)["prepared"]);
+        var work = Ok("work-inspect", "--data-root", root);
+        Assert.Equal(0, (long)work["queued"]!);
+        Assert.Equal(0, (long)work["starting"]!);
+    }
+
+    /// <summary>Pairs buyer-one, waits for serve and uploads one table input.</summary>
+    async Task<(HttpClient Http, string Node, string ObjectId)> Buyer(string root)
+    {
+        var node = (string)Ok("inspect", "--data-root", root)["node_id"]!;
+        var delivery = Ok("pair", "--data-root", root, "--principal", "buyer-one");
+        var token = File.ReadAllText(Path.Combine(wine.HostPath(root), ((string)delivery["relative_delivery_file"]!).Replace('\\', '/')));
+        var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:18170"), Timeout = TimeSpan.FromSeconds(30) };
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        await WaitForCapabilities(http);
+        var input = Encoding.UTF8.GetBytes("[{\"name\":\"a\"},{\"name\":\"b\"}]");
+        var uploaded = await Post(http, "/node/v1/objects", "input-0001", new
+        {
+            contract_version = "1.1", media_type = "application/json",
+            content_base64 = Convert.ToBase64String(input), sha256 = Convert.ToHexStringLower(SHA256.HashData(input))
+        }, HttpStatusCode.Created);
+        return (http, node, (string)uploaded["object_id"]!);
+    }
+
+    static object QuoteBody(string objectId) => new
+    {
+        contract_version = "1.1", service_id = "fixture.table.csv.v1", service_version = "1", action = "transform",
+        input_ref = objectId, parameters = new { columns = new[] { "name" }, formula_policy = "reject" },
+        requested_cap = new { currency = "USD", amount_minor = 0 }, required_protection = "none_disclosed"
+    };
+
+    static object Accept(JsonNode quote) => new
+    {
+        contract_version = "1.1", quote_id = (string)quote["terms"]!["quote_id"]!, terms_digest = (string)quote["terms_digest"]!,
+        grant_id = "grant-buyer-one", budget_reservation_ref = "budget-0001", payment_option_id = "free"
+    };
+
+    /// <summary>Records a one-use grant of buyer-one for the object through the grant command.</summary>
+    void Grant(string root, string node, string objectId)
+    {
+        var grantFile = wine.NewWindowsPath("grant") + ".json";
+        Directory.CreateDirectory(Path.GetDirectoryName(wine.HostPath(grantFile))!);
+        File.WriteAllText(wine.HostPath(grantFile), JsonSerializer.Serialize(new
+        {
+            grant_id = "grant-buyer-one", principal_id = "buyer-one", service_id = "fixture.table.csv.v1", service_version = "1",
+            action = "transform", object_scope = new[] { objectId }, currency = "USD", max_amount_minor = 0, remaining_uses = 1,
+            expires_at = DateTimeOffset.UtcNow.AddMinutes(30), data_recipients = new[] { node }
+        }));
+        Ok("grant", "--data-root", root, "--file", grantFile);
     }
 
     static async Task<JsonNode> Post(HttpClient http, string path, string key, object body, HttpStatusCode expected)
