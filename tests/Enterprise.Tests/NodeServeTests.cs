@@ -1,0 +1,294 @@
+using System.Diagnostics;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using CalbeNix.Node;
+using Enterprise.Stubs;
+using Xunit;
+
+namespace Enterprise.Tests;
+
+/// <summary>
+/// Jobs of issue 4 through the node's own start under Wine: `serve` (dispatcher and directory
+/// sync service), `exposure-draft`, `execution-configure`, `directory-sync-configure` and
+/// `relay-transport-check`. The owner-confirmed commands refuse redirected consoles, so they run
+/// in a pseudo terminal (`script`) and get their "yes" typed in.
+/// </summary>
+[Collection("wine-node")]
+public sealed class NodeServeTests(WineNode wine)
+{
+    /// <summary>One root taken through draft, owner confirmation, execution and directory sync setup.</summary>
+    private sealed record Configured(string Root, string NodeId, JsonElement Draft, JsonElement Execution,
+        JsonElement DirectorySync, string BuyerToken, string Documents);
+
+    private static Configured? configured;
+    private static readonly SemaphoreSlim setup = new(1, 1);
+
+    private async Task<Configured> ConfiguredRoot()
+    {
+        await setup.WaitAsync();
+        try { return configured ??= Configure(); }
+        finally { setup.Release(); }
+    }
+
+    private Configured Configure()
+    {
+        var root = wine.NewWindowsPath("node");
+        var init = Json(Node(["init", "--data-root", root]));
+        var nodeId = init.GetProperty("node_id").GetString()!;
+        var ownerId = init.GetProperty("owner_id").GetString()!;
+        var documents = wine.NewWindowsPath("documents");
+        Directory.CreateDirectory(wine.HostPath(documents));
+        var secretRef = "secret-ref-" + Guid.NewGuid().ToString("N");
+        var exposureId = "exposure-" + Guid.NewGuid().ToString("N");
+        Write(documents, "manifest.json", Manifest(exposureId, ownerId, nodeId, secretRef));
+        Write(documents, "binding.json", Binding());
+        var draft = Json(Node(["exposure-draft", "--data-root", root, "--manifest", documents + @"\manifest.json",
+            "--binding", documents + @"\binding.json"]));
+        var draftId = draft.GetProperty("draft_id").GetString()!;
+        var digest = draft.GetProperty("digest").GetString()!;
+        Json(Interactive(["exposure-confirm", "--data-root", root, "--id", draftId, "--digest", digest], ["yes"]));
+        Write(documents, "execution.json", JsonSerializer.Serialize(new
+        {
+            exposure_id = exposureId, digest, credential_ref = secretRef, timeout_seconds = 30,
+            cli_principal_id = (string?)null, cli_user_name = (string?)null, cli_domain = (string?)null,
+            cli_customer_root = (string?)null
+        }));
+        var execution = Json(Interactive(["execution-configure", "--data-root", root, "--file", documents + @"\execution.json"],
+            ["yes", "reference-credential-" + Guid.NewGuid().ToString("N")]));
+        var sync = Json(Interactive(["directory-sync-configure", "--data-root", root, "--origin", "http://127.0.0.1:18219",
+            "--ttl-seconds", "1800"], ["yes"]));
+        var pair = Json(Node(["pair", "--data-root", root, "--principal", "buyer-a", "--ttl-seconds", "1800"]));
+        var token = File.ReadAllText(wine.HostPath(root + @"\" +
+            pair.GetProperty("relative_delivery_file").GetString()!.Replace('/', '\\'))).Trim();
+        return new Configured(root, nodeId, draft, execution, sync, token, documents);
+    }
+
+    [Fact]
+    public async Task Exposure_draft_stores_a_draft_and_refuses_a_repeated_field()
+    {
+        var node = await ConfiguredRoot();
+        Assert.StartsWith("exposure-draft-", node.Draft.GetProperty("draft_id").GetString());
+        Assert.Matches("^[0-9a-f]{64}$", node.Draft.GetProperty("digest").GetString());
+        // The same name twice in the manifest is refused before anything is stored.
+        var manifest = File.ReadAllText(wine.HostPath(node.Documents + @"\manifest.json"));
+        Write(node.Documents, "repeated.json", manifest.Replace("\"visibility\":", "\"visibility\":\"private\",\"visibility\":"));
+        var refused = Node(["exposure-draft", "--data-root", node.Root, "--manifest", node.Documents + @"\repeated.json",
+            "--binding", node.Documents + @"\binding.json"]);
+        Assert.NotEqual(0, refused.ExitCode);
+        Assert.Equal("duplicate_exposure_field", Json(refused).GetProperty("code").GetString());
+    }
+
+    [Fact]
+    public async Task Execution_configure_enables_the_confirmed_exposure()
+    {
+        var node = await ConfiguredRoot();
+        Assert.True(node.Execution.GetProperty("configured").GetBoolean());
+        Assert.True(File.Exists(wine.HostPath(node.Root + @"\" + NodeExecutionProfile.SettingsFile)));
+    }
+
+    [Fact]
+    public async Task Directory_sync_configure_enables_the_local_directory_target()
+    {
+        var node = await ConfiguredRoot();
+        var target = Assert.Single(node.DirectorySync.GetProperty("targets").EnumerateArray());
+        Assert.Equal("http://127.0.0.1:18219", target.GetProperty("base_url").GetString());
+        Assert.True(target.GetProperty("enabled").GetBoolean());
+        // A loopback directory is limited to one hour of publication.
+        var tooLong = Interactive(["directory-sync-configure", "--data-root", node.Root, "--origin", "http://127.0.0.1:18219",
+            "--ttl-seconds", "7200"], ["yes"]);
+        Assert.Equal("invalid_directory_permission", Json(tooLong).GetProperty("code").GetString());
+    }
+
+    [Fact]
+    public async Task Serve_answers_on_18170_and_its_directory_sync_queues_the_card()
+    {
+        var node = await ConfiguredRoot();
+        Assert.Equal(0, Outbox(node.Root));
+        // 18170 is fixed; another node on this machine may hold it for a while.
+        for (var wait = 0; wait < 180 && PortInUse(18170); wait++) await Task.Delay(1000);
+        using var serve = Start(["serve", "--data-root", node.Root]);
+        try
+        {
+            using var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:18170"), Timeout = TimeSpan.FromSeconds(10) };
+            var capabilities = await Until(async () =>
+            {
+                using var response = await http.GetAsync("/node/v1/capabilities");
+                return response.IsSuccessStatusCode ? await response.Content.ReadAsStringAsync() : null;
+            }, serve);
+            using (var document = JsonDocument.Parse(capabilities))
+                Assert.Equal(node.NodeId, document.RootElement.GetProperty("node_id").GetString());
+            // The dispatcher reports its state to a paired caller.
+            using var runtime = new HttpRequestMessage(HttpMethod.Get, "/node/v1/runtime");
+            runtime.Headers.Authorization = new AuthenticationHeaderValue("Bearer", node.BuyerToken);
+            using var answer = await http.SendAsync(runtime);
+            Assert.True(answer.IsSuccessStatusCode, await answer.Content.ReadAsStringAsync());
+            using (var document = JsonDocument.Parse(await answer.Content.ReadAsStringAsync()))
+                Assert.False(string.IsNullOrEmpty(document.RootElement.GetProperty("status").GetString()));
+            // The directory sync service signs the approved card for 127.0.0.1:18219 into the outbox
+            // and starts delivering it, whatever answers there.
+            await Until(() => Task.FromResult(Outbox(node.Root) > 0 ? "queued" : null), serve);
+            // The owner's stop request ends serve by itself, which frees 18170 for the next node.
+            Json(Node(["node-stop", "--data-root", node.Root]));
+            Assert.True(serve.WaitForExit(TimeSpan.FromSeconds(90)), "serve did not stop on node-stop");
+        }
+        finally { if (!serve.HasExited) serve.Kill(true); }
+    }
+
+    /// <summary>All directory outbox rows, whatever their delivery state.</summary>
+    private long Outbox(string root)
+    {
+        var status = Json(Node(["directory-sync-status", "--data-root", root]));
+        return new[] { "pending", "delivering", "delivered", "quarantined" }.Sum(name => status.GetProperty(name).GetInt64());
+    }
+
+    [Fact]
+    public void Relay_transport_check_verifies_the_directory_health()
+    {
+        using var site = new LoopbackJsonStub();
+        var run = Node(["relay-transport-check"], new() { ["PELNORO_NODE_RELAY_CHECK_ORIGIN"] = "http://127.0.0.1:" + site.Port });
+        var facts = Json(run);
+        Assert.Equal(0, run.ExitCode);
+        Assert.Equal("strict_https_existing_site_verified", facts.GetProperty("stage").GetString());
+        Assert.Equal("GET /health HTTP/1.1", Assert.Single(site.RequestLines));
+    }
+
+    private static string Manifest(string exposureId, string ownerId, string nodeId, string secretRef) => JsonSerializer.Serialize(new
+    {
+        exposure_id = exposureId, owner_id = ownerId, service_id = "fixture.table.csv.v1", adapter_id = "reference.http.table",
+        adapter_version = "1", allowed_actions = new[] { "transform" }, input_roots = Array.Empty<string>(),
+        output_roots = Array.Empty<string>(), allowed_network = new[] { "http://127.0.0.1:18171/fixture/v1/transform" },
+        secret_refs = new[] { secretRef }, data_recipients = new[] { nodeId },
+        limits = new { max_concurrency = 2, queue_limit = 20, max_input_bytes = 1048576, max_output_bytes = 2097152,
+            extra_spend_budget = new { currency = "USD", amount_minor = 0 } },
+        granted_by = ownerId, grant_revision = 1, visibility = "private"
+    });
+
+    private static string Binding() => JsonSerializer.Serialize(new
+    {
+        kind = "loopback_http_fixture", executable_path = (string?)null, executable_sha256 = (string?)null,
+        worker_dll_sha256 = (string?)null, worker_identity_sid = (string?)null,
+        http_endpoint = "http://127.0.0.1:18171/fixture/v1/transform", adapter_sha256 = new string('a', 64),
+        discovery_files = Array.Empty<string>()
+    });
+
+    private void Write(string windowsFolder, string name, string text) =>
+        File.WriteAllText(Path.Combine(wine.HostPath(windowsFolder), name), text);
+
+    private static bool PortInUse(int port)
+    {
+        using var client = new System.Net.Sockets.TcpClient();
+        try { client.Connect(System.Net.IPAddress.Loopback, port); return true; }
+        catch (System.Net.Sockets.SocketException) { return false; }
+    }
+
+    private static async Task<T> Until<T>(Func<Task<T?>> probe, Process watched) where T : class
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(90);
+        while (DateTime.UtcNow < deadline)
+        {
+            if (watched.HasExited)
+                throw new Xunit.Sdk.XunitException($"serve exited early ({watched.ExitCode}): " +
+                    watched.StandardOutput.ReadToEnd() + watched.StandardError.ReadToEnd());
+            try { if (await probe() is { } value) return value; }
+            catch (HttpRequestException) { }
+            catch (TaskCanceledException) { }
+            await Task.Delay(500);
+        }
+        throw new TimeoutException("serve did not answer in time");
+    }
+
+    /// <summary>The last JSON object the node printed (stdout of a plain run, or the terminal of a pty run).</summary>
+    private static JsonElement Json((int ExitCode, string Stdout, string Stderr) run)
+    {
+        var text = Regex.Replace(run.Stdout, @"\x1b\[[0-9;?]*[A-Za-z]", "");
+        var line = text.Split('\n').Select(l => l.Trim()).LastOrDefault(l => l.StartsWith('{'))
+            ?? throw new Xunit.Sdk.XunitException($"no JSON (exit {run.ExitCode}):\n{text}\n{run.Stderr}");
+        using var document = JsonDocument.Parse(line);
+        return document.RootElement.Clone();
+    }
+
+    private ProcessStartInfo WineStart(string file, IEnumerable<string> args, Dictionary<string, string>? environment)
+    {
+        var start = new ProcessStartInfo(file)
+        {
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+            StandardOutputEncoding = Encoding.UTF8
+        };
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        start.Environment["WINEPREFIX"] = wine.Prefix;
+        start.Environment["WINEDEBUG"] = "-all";
+        start.Environment["LANG"] = "C.UTF-8";
+        foreach (var (name, value) in environment ?? []) start.Environment[name] = value;
+        return start;
+    }
+
+    private (int ExitCode, string Stdout, string Stderr) Node(string[] args, Dictionary<string, string>? environment = null)
+    {
+        using var process = Process.Start(WineStart("wine", [wine.Executable, .. args], environment))!;
+        process.StandardInput.Close();
+        var stdout = process.StandardOutput.ReadToEndAsync();
+        var stderr = process.StandardError.ReadToEndAsync();
+        if (!process.WaitForExit(TimeSpan.FromMinutes(2))) { process.Kill(true); throw new TimeoutException(string.Join(' ', args)); }
+        process.WaitForExit();
+        return (process.ExitCode, stdout.Result, stderr.Result);
+    }
+
+    /// <summary>Runs the node in a pseudo terminal and types each answer once the previous one settled.</summary>
+    private (int ExitCode, string Stdout, string Stderr) Interactive(string[] args, string[] answers)
+    {
+        // A wide terminal keeps the console from wrapping the printed JSON.
+        var command = "stty cols 4000; " + string.Join(' ', new[] { "wine", wine.Executable }.Concat(args).Select(a => "'" + a.Replace("'", "'\\''") + "'"));
+        using var process = Process.Start(WineStart("script", ["-qec", command, "/dev/null"], null))!;
+        var stdout = process.StandardOutput.ReadToEndAsync();
+        var stderr = process.StandardError.ReadToEndAsync();
+        foreach (var answer in answers)
+        {
+            Thread.Sleep(TimeSpan.FromSeconds(6));
+            process.StandardInput.Write(answer + "\r");
+            process.StandardInput.Flush();
+        }
+        if (!process.WaitForExit(TimeSpan.FromMinutes(2))) { process.Kill(true); throw new TimeoutException(string.Join(' ', args)); }
+        process.WaitForExit();
+        process.StandardInput.Close();
+        return (process.ExitCode, stdout.Result, stderr.Result);
+    }
+
+    private Process Start(string[] args)
+    {
+        var process = Process.Start(WineStart("wine", [wine.Executable, .. args], null))!;
+        process.StandardInput.Close();
+        return process;
+    }
+}
+
+/// <summary>Rules the exposure and execution jobs rest on, read directly from the node assembly.</summary>
+public sealed class NodeExecutionRuleTests
+{
+    [Theory]
+    [InlineData("https://relay.example.com/api/v1/node", true)]
+    [InlineData("http://relay.example.com/api/v1/node", false)]
+    [InlineData("https://127.0.0.1/api", false)]
+    [InlineData("https://localhost/api", false)]
+    [InlineData("https://relay.example.com:8443/api", false)]
+    [InlineData("https://user@relay.example.com/api", false)]
+    [InlineData("https://relay.example.com/api?x=1", false)]
+    [InlineData("https://intranet/api", false)]
+    public void Existing_https_endpoints_must_be_public_dns_origins_without_extras(string endpoint, bool accepted) =>
+        Assert.Equal(accepted, ApprovedHttpsEndpointPolicy.TryEndpoint(endpoint, out _));
+
+    [Fact]
+    public void Execution_settings_need_every_field_once()
+    {
+        var complete = "{\"exposure_id\":\"e\",\"digest\":\"d\",\"credential_ref\":null,\"timeout_seconds\":30," +
+            "\"cli_principal_id\":null,\"cli_user_name\":null,\"cli_domain\":null,\"cli_customer_root\":null}";
+        Assert.Equal(30, NodeExecutionProfile.Parse(Encoding.UTF8.GetBytes(complete)).TimeoutSeconds);
+        var missing = Assert.Throws<NodeFault>(() => NodeExecutionProfile.Parse(Encoding.UTF8.GetBytes(
+            complete.Replace("\"timeout_seconds\":30,", ""))));
+        Assert.Equal("missing_field", missing.Code);
+        var repeated = Assert.Throws<NodeFault>(() => NodeExecutionProfile.Parse(Encoding.UTF8.GetBytes(
+            complete.Replace("\"digest\":\"d\",", "\"digest\":\"d\",\"digest\":\"e\","))));
+        Assert.Equal("duplicate_json_key", repeated.Code);
+    }
+}
