@@ -60,11 +60,11 @@ public static class DirectoryHost
         {
             catalog.InitializePublicContributions();
             catalog.InitializeLightweightCatalog(Backup("lightweight-catalog"));
+            catalog.InitializePublicationEligibility(Backup("publication-eligibility"));
+            catalog.InitializePublicationPolicy(Backup("publication-policy"));
             catalog.InitializeContentModeration(Backup("content-moderation"));
             catalog.InitializeContentBackfill(Backup("content-backfill"));
             catalog.InitializeContentBackfillFollowups(Backup("content-backfill-followups"));
-            catalog.InitializePublicationPolicy(Backup("publication-policy"));
-            catalog.InitializePublicationEligibility(Backup("publication-eligibility"));
             catalog.InitializeLibraryMediaPolicy(Backup("library-media-policy"));
             if (accounts is not null)
             {
@@ -203,7 +203,8 @@ public static class DirectoryHost
         app.MapGet("/api/schema", () => Results.Json(IntegrationGuide.Schema(origin), Json.Options));
         app.MapGet("/llms.txt", () => Results.Text(PublicContributionDiscovery.Text(IntentCardGuide.Text(origin, accounts is not null, intentWrites), contributions, origin), "text/plain; charset=utf-8"));
         app.MapGet("/.well-known/ai-integration.json", () => Results.Json(IntentCardManifest.Enrich(
-            PublicContributionDiscovery.EnrichManifest(IntegrationGuide.Schema(origin), contributions, origin), origin, accounts is not null, intentWrites, false, false, semantic), Json.Options));
+            PublicContributionDiscovery.EnrichManifest(new { name = McpEndpoint.ServerName, version = McpEndpoint.ServerVersion, links = new { llms = origin + "/llms.txt",
+                openapi = origin + "/api/openapi.json", schema = origin + "/api/schema", mcp = origin + "/mcp" } }, contributions, origin), origin, accounts is not null, intentWrites, false, false, semantic), Json.Options));
         app.MapGet("/robots.txt", (HttpContext c) => PublicDiscoveryPages.ReadRobots(c.Request, origin, indexing));
         app.MapGet("/sitemap.xml", (HttpContext c) => PublicDiscoveryPages.ReadSitemap(service, c.Request, origin));
         app.MapGet("/skills/public-contributions.txt", () => Results.Text(PublicContributionDiscovery.Skill(contributions, origin), "text/plain; charset=utf-8"));

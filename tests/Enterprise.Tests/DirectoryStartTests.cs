@@ -127,8 +127,12 @@ public class DirectoryStartTests
         string body = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, body);
         Assert.StartsWith("acct-", JsonDocument.Parse(body).RootElement.GetProperty("account_id").GetString());
-        // The same proof without a signature is refused with the ApiFault JSON reply.
-        var unsigned = new HttpRequestMessage(HttpMethod.Post, "/api/v1/account/register") { Content = new StringContent("{}", Encoding.UTF8, "application/json") };
+        // The same request without its proof is refused, through the ApiFault handler's JSON reply.
+        var unsigned = Signed(site, "/api/v1/account/register", key, pem => new
+        {
+            public_key_pem = pem, email = "other@example.org", display_name = "Other", principal_kind = "individual", idempotency_key = "register-0002-start"
+        });
+        unsigned.Headers.Remove("Authorization");
         var refused = await site.Http.SendAsync(unsigned);
         Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
         Assert.Equal("invalid_account_proof", JsonDocument.Parse(await refused.Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetString());
@@ -170,36 +174,37 @@ public class DirectoryStartTests
     }
 
     /// <summary>
-    /// Each command family claims its own flag before any web start: the database setting points
-    /// under a file, so reaching the web start instead would fail in the Store constructor.
+    /// Each command family claims its own arguments before any web start and answers with its own
+    /// refusal or usage (marker); the database setting points under a file, so the web start could
+    /// not have run.
     /// </summary>
     [Theory]
-    [InlineData("--programmatic-legacy-export")]
-    [InlineData("--programmatic-batch-usage")]
-    [InlineData("--programmatic-run")]
-    [InlineData("--deep-bootstrap")]
-    [InlineData("--pdfplumber-diagnose-once")]
-    [InlineData("--discovery")]
-    [InlineData("--check-intent-reader")]
-    [InlineData("--website-data-publish")]
-    [InlineData("--growth-summary")]
-    [InlineData("--intent-account-review")]
-    [InlineData("--intent-data-request")]
-    [InlineData("--library-material-wait")]
-    [InlineData("--gap-review")]
-    [InlineData("--capture-chain-support")]
-    [InlineData("--capture-recover-fixed")]
-    [InlineData("--capture-selected-password")]
-    [InlineData("--normal-capture-prepare")]
-    [InlineData("--scheduled-capture-prepare-local")]
-    public async Task Command_dispatch_reaches_the_family(string flag)
+    [InlineData("--programmatic-legacy-export --database /missing/old.db --output /missing/out.json", "ProgrammaticLegacyCommands")]
+    [InlineData("--programmatic-batch-usage", "batch_exact_arguments_required")]
+    [InlineData("--programmatic-run", "ProgrammaticCommand")]
+    [InlineData("--deep-bootstrap", "DeepCardCommand")]
+    [InlineData("--pdfplumber-diagnose-once", "PdfplumberCaptureCommand")]
+    [InlineData("--discovery", "--discovery --action enqueue|run-next|status")]
+    [InlineData("--check-intent-reader", "pelnoro.intent-reader-check.v1")]
+    [InlineData("--website-data-publish --database a --source b --source-sha256 c --manifest d --manifest-sha256 e --origin f --receipt g", "website_database_scope")]
+    [InlineData("--growth-summary", "Usage: --growth-summary")]
+    [InlineData("--intent-account-review", "pelnoro.intent-account-review.v1")]
+    [InlineData("--intent-data-request", "pelnoro.intent-data-request-maintenance.v1")]
+    [InlineData("--library-material-wait", "LibraryMaterialCommand")]
+    [InlineData("--gap-review", "Usage: --gap-review")]
+    [InlineData("--capture-chain-support", "capture_chain_windows_only")]
+    [InlineData("--capture-recover-fixed", "pelnoro.exact-sid-recovery.v1")]
+    [InlineData("--capture-selected-password", "capture_selected_exact_windows_arguments_required")]
+    [InlineData("--normal-capture-prepare", "NormalCaptureCommands")]
+    [InlineData("--scheduled-capture-prepare-local", "scheduled_landing_exact_arguments")]
+    public async Task Command_dispatch_reaches_the_family(string command, string marker)
     {
         var data = Directory.CreateTempSubdirectory("directory-command-").FullName;
         File.WriteAllText(Path.Combine(data, "file"), "");
-        var info = Start(data, FreePort(), flag);
+        var info = Start(data, FreePort(), command.Split(' '));
         info.Environment["Directory__DatabasePath"] = Path.Combine(data, "file", "directory.db");
         var (_, output) = await Run(info);
-        Assert.DoesNotContain("Store..ctor", output);
+        Assert.Contains(marker, output);
         Assert.DoesNotContain("Now listening", output);
         Directory.Delete(data, true);
     }
