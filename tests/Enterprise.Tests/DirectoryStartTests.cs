@@ -162,6 +162,45 @@ public class DirectoryStartTests
     }
 
     [Fact]
+    public async Task Assistant_interprets_through_the_configured_model_endpoint()
+    {
+        var stub = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(Root, "stubs", "openai_responses_stub.py") }, RedirectStandardOutput = true, UseShellExecute = false })!;
+        try
+        {
+            string endpoint = $"http://127.0.0.1:{await stub.StandardOutput.ReadLineAsync()}/v1/responses";
+            await using var site = new Site(info =>
+            {
+                foreach (var (key, value) in new[] { ("Enabled", "true"), ("BudgetId", "test-budget"), ("MaximumInterpretations", "5"), ("MaximumReservedMicroUsd", "100000"),
+                    ("Provider", "openai"), ("ApiKey", "sk-stand-in"), ("Endpoint", endpoint) })
+                    info.Environment["IntentAssistant__" + key] = value;
+            });
+            await site.Ready();
+            string origin = $"http://127.0.0.1:{site.Port}";
+            var request = new HttpRequestMessage(HttpMethod.Post, "/api/v1/intent-assistant/interpret") { Content = JsonContent(new
+            {
+                packet = new { schema_version = "pelnoro.intent-task.request.v1", request_id = "assist-0001-start", origin, input = "convert scanned tables to csv", answers = Array.Empty<object>(),
+                    reply_schema_url = origin + "/assets/intent-task.schema.json", instructions = "Suggest one task." },
+                confirm_outbound = true
+            }) };
+            request.Headers.Add("Origin", origin);
+            var response = await site.Http.SendAsync(request);
+            string body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, body);
+            Assert.Contains("convert scanned tables to csv", body);
+            using var sent = JsonDocument.Parse((await stub.StandardOutput.ReadLineAsync())!);
+            Assert.Equal("gpt-4.1-mini-2025-04-14", sent.RootElement.GetProperty("model").GetString());
+        }
+        finally { stub.Kill(); stub.Dispose(); }
+    }
+
+    static ByteArrayContent JsonContent(object value)
+    {
+        var content = new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes(value));
+        content.Headers.ContentType = new("application/json");
+        return content;
+    }
+
+    [Fact]
     public async Task Create_enrollment_invitation_writes_its_file()
     {
         var data = Directory.CreateTempSubdirectory("directory-invite-").FullName;
