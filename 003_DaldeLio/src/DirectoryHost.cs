@@ -95,7 +95,7 @@ public static class DirectoryHost
             ? Api302TaskInterpreter.CreateProduction(endpoint: aiEndpoint ?? Api302TaskInterpreter.Endpoint)
             : OpenAiTaskInterpreter.CreateProduction(endpoint: aiEndpoint ?? OpenAiTaskInterpreter.Endpoint);
         using var assistant = new IntentAssistant(store, assistantOptions, aiKey, interpreter,
-            OpenAiModerationClassifier.CreateProduction(Setting("IntentAssistant:ModerationEndpoint") ?? OpenAiModerationClassifier.Endpoint));
+            OpenAiModerationClassifier.CreateProduction(Setting("IntentAssistant:ModerationEndpoint")));
         assistant.Initialize(Backup("intent-assistant"));
         var semantic = LocalCpuSemanticProvider.Create(config);
         var growth = new GrowthTelemetryStore(store);
