@@ -20,11 +20,12 @@ public static class ProgrammaticKernel
     }
 
     /// <summary>
-    /// Path of a named file inside the run directory.
+    /// Path of a named file inside the run directory, which is created on first use.
     /// </summary>
     public static string Path(this ProgrammaticRunConfig config, string name)
     {
         var path = System.IO.Path.Combine(config.RunDir, name); ServerLandingTrialEnvironment.SafeAncestors(path);
+        Directory.CreateDirectory(config.RunDir);
         return path;
     }
 }

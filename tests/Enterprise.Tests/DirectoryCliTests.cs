@@ -276,4 +276,37 @@ public class DirectoryLegacyWineTests(DirectoryWineFixture wine) : IClassFixture
         (exit, stdout, _) = await Import(delivery, Hash(wine.Host(map)));
         Assert.True((bool)JsonNode.Parse(stdout.Trim().Split('\n')[^1])!["duplicate"]!);
     }
+
+    [Fact]
+    public async Task Programmatic_fixture_crawl_reads_each_seed_once_and_keeps_its_evidence()
+    {
+        const string Worktree = @"D:\Projects\CalbeNixYellowPages\.local\worktrees\pelnoro-deep-v1";
+        var fixtures = wine.Host(Worktree + @"\fixtures-crawl"); System.IO.Directory.CreateDirectory(fixtures);
+        File.WriteAllText(Path.Combine(fixtures, "seeds.json"), """{"schema_version":"pelnoro.programmatic-seeds.v1","run_id":"x","seeds":[{"url":"https://example.com/tools/pdf","family":"directory_chain","root_seed_id":"seed-1"}]}""");
+        File.WriteAllText(Path.Combine(fixtures, "manifest.json"), """{"schema_version":"pelnoro.programmatic-fixture-manifest.v1","seeds":[],"responses":[{"method":"GET","url":"https://example.com/tools/pdf","status":200,"body":"<html><head><title>PDF table tool</title></head><body><h1>PDF table tool</h1></body></html>","content_type":"text/html"}]}""");
+        File.WriteAllText(Path.Combine(fixtures, "campaign.json"), "{}");
+        var run = Offline + "crawl";
+        var (exit, stdout, stderr) = await wine.Run("--programmatic-campaign-config", Worktree + @"\fixtures-crawl\campaign.json", "--programmatic-run-dir", run, "--programmatic-run-id", "crawl-1",
+            "--programmatic-max-requests", "10", "--programmatic-max-response-bytes", "1048576", "--programmatic-max-document-bytes", "262144", "--programmatic-max-wall-seconds", "240",
+            "--programmatic-max-host-requests", "5", "--programmatic-max-e2-requests", "0", "--programmatic-max-e2-bytes", "0", "--programmatic-max-seeds", "5",
+            "--programmatic-mode", "offline_fixture", "--programmatic-lifecycle", "serial", "--programmatic-transport", "fixture",
+            "--programmatic-frozen-seeds", Worktree + @"\fixtures-crawl\seeds.json", "--programmatic-fixture-manifest", Worktree + @"\fixtures-crawl\manifest.json");
+        Assert.True(exit == 0 && !stderr.Contains("Unhandled exception"), stdout + stderr);
+        var report = JsonNode.Parse(File.ReadAllText(wine.Host(run + @"\run-report.json")))!;
+        Assert.Equal("completed", (string?)report["status"]); Assert.Equal("frontier_exhausted", (string?)report["stop_reason"]);
+        Assert.Equal(1, (int)report["requests"]!); Assert.Equal(0, (int)report["external_dispatches"]!);
+        // One content-addressed artifact and one receipt per request; the ledger hash is the hash
+        // of the ledger as written.
+        var artifact = Assert.Single(System.IO.Directory.GetFiles(wine.Host(run + @"\artifacts")));
+        Assert.Equal(Path.GetFileNameWithoutExtension(artifact), Hash(artifact));
+        Assert.Single(System.IO.Directory.GetFiles(wine.Host(run + @"\http-receipts")));
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(wine.Host(run + @"\source-ledger.json")))), File.ReadAllText(wine.Host(run + @"\source-ledger.sha256")));
+        // A second run into the same directory never rewrites the ledger.
+        (_, _, stderr) = await wine.Run("--programmatic-campaign-config", Worktree + @"\fixtures-crawl\campaign.json", "--programmatic-run-dir", run, "--programmatic-run-id", "crawl-1",
+            "--programmatic-max-requests", "10", "--programmatic-max-response-bytes", "1048576", "--programmatic-max-document-bytes", "262144", "--programmatic-max-wall-seconds", "240",
+            "--programmatic-max-host-requests", "5", "--programmatic-max-e2-requests", "0", "--programmatic-max-e2-bytes", "0", "--programmatic-max-seeds", "5",
+            "--programmatic-mode", "offline_fixture", "--programmatic-lifecycle", "serial", "--programmatic-transport", "fixture",
+            "--programmatic-frozen-seeds", Worktree + @"\fixtures-crawl\seeds.json", "--programmatic-fixture-manifest", Worktree + @"\fixtures-crawl\manifest.json");
+        Assert.Contains("source-ledger.json", stderr);
+    }
 }
