@@ -18,7 +18,7 @@ public static class DirectoryHost
         // Each command family claims only its own flags; anything unclaimed starts the web site.
         if (await ProgrammaticBatchCommands.TryRunAsync(args) is int batch) return batch;
         if (await ProgrammaticCommand.TryRunAsync(args) || await DeepCardCommand.TryRunAsync(args) ||
-            await PdfplumberCaptureCommand.TryRunAsync(args) || await UnknownDiscoveryCommand.TryRunAsync(args)) return 0;
+            await PdfplumberCaptureCommand.TryRunAsync(args) || await UnknownDiscoveryCommand.TryRunAsync(args)) return Environment.ExitCode;
         if (IntentReaderCompatibility.TryRun(args) || WebsiteDataPublication.TryRun(args) || GrowthApi.TryRun(args) ||
             IntentAccountOperatorCli.TryRun(args) || IntentDataRequestOperatorCli.TryRun(args) ||
             LibraryMaterialCommand.TryRun(args) || PublicGapCommand.TryRun(args)) return 0;

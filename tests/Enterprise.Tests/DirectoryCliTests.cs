@@ -122,6 +122,30 @@ public class DirectoryCliTests
     }
 
     [Fact]
+    public async Task Discovery_enqueue_then_status_reads_the_queued_task_without_dispatch()
+    {
+        var dir = Temp("discovery");
+        var db = Path.Combine(dir, "directory.db"); Sql(db, "CREATE TABLE unrelated(id INTEGER PRIMARY KEY)");
+        var request = Path.Combine(dir, "request.json");
+        File.WriteAllText(request, """{"schema_version":"pelnoro.unknown-discovery.v1","request_id":"discover-0001","task_kind":"unknown_discovery","trigger":"exploration","gap_id":null,"topic_id":"tables-from-pdf","known_url":null}""");
+        var (exit, output, error) = await Directory("--discovery", "--action", "enqueue", "--database", db, "--input", request);
+        Assert.True(exit == 0, error);
+        var task = JsonNode.Parse(output)!;
+        // Topic aliases resolve to the registered topic; the plan is fixed, never free text.
+        Assert.Equal("pdf-tables", (string?)task["topic_id"]);
+        (exit, output, error) = await Directory("--discovery", "--action", "status", "--database", db, "--task-id", (string)task["discovery_task_id"]!, "--base-url", "http://127.0.0.1:18219");
+        Assert.True(exit == 0, error);
+        var status = JsonNode.Parse(output)!;
+        Assert.Equal("queued", (string?)status["status"]); Assert.False((bool)status["published"]!);
+        Assert.Equal(0, (int)status["http_usage"]!["attempts"]!);
+        // An unregistered topic is refused and the exit code says so.
+        File.WriteAllText(request, """{"schema_version":"pelnoro.unknown-discovery.v1","request_id":"discover-0002","task_kind":"unknown_discovery","trigger":"exploration","gap_id":null,"topic_id":"anything at all","known_url":null}""");
+        (exit, _, error) = await Directory("--discovery", "--action", "enqueue", "--database", db, "--input", request);
+        Assert.Equal(2, exit); Assert.Contains("Only registered topics", error);
+        System.IO.Directory.Delete(dir, true);
+    }
+
+    [Fact]
     public async Task Legacy_export_outside_the_offline_worktree_is_refused()
     {
         var dir = Temp("legacy-native");
