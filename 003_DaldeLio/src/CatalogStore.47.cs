@@ -49,8 +49,12 @@ public sealed partial class CatalogStore
         var parts = Regex.Split(sql.Trim(), @"\r?\nUNION ALL ").ToList();
         var order = Regex.Match(parts[^1], @"\s+ORDER BY [^\r\n]*$");
         if (order.Success) parts[^1] = parts[^1][..order.Index];
+        // The compound select takes its column names from its first select, so an empty head keeps
+        // the first select's names for ORDER BY even when that select's table is left out.
+        var names = Regex.Match(parts[0], @"^SELECT (.*?) FROM ").Groups[1].Value.Split(',').Select(c => c.Trim().Split(' ')[^1]);
         parts = parts.Where(p => IndependentTableExists(db, tx, Regex.Match(p, @"\bFROM (\w+)").Groups[1].Value)).ToList();
         if (parts.Count == 0) return [];
+        parts.Insert(0, "SELECT " + string.Join(',', names.Select(n => "NULL " + n)) + " WHERE 0");
         var result = new List<ContentObjectSource>();
         using var command = Store.Cmd(db, string.Join("\nUNION ALL ", parts) + (order.Success ? order.Value : ""));
         command.Transaction = tx; using var reader = command.ExecuteReader();
