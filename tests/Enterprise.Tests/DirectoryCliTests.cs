@@ -122,6 +122,30 @@ public class DirectoryCliTests
     }
 
     [Fact]
+    public async Task Discovery_enqueue_then_status_reads_the_queued_task_without_dispatch()
+    {
+        var dir = Temp("discovery");
+        var db = Path.Combine(dir, "directory.db"); Sql(db, "CREATE TABLE unrelated(id INTEGER PRIMARY KEY)");
+        var request = Path.Combine(dir, "request.json");
+        File.WriteAllText(request, """{"schema_version":"pelnoro.unknown-discovery.v1","request_id":"discover-0001","task_kind":"unknown_discovery","trigger":"exploration","gap_id":null,"topic_id":"tables-from-pdf","known_url":null}""");
+        var (exit, output, error) = await Directory("--discovery", "--action", "enqueue", "--database", db, "--input", request);
+        Assert.True(exit == 0, error);
+        var task = JsonNode.Parse(output)!;
+        // Topic aliases resolve to the registered topic; the plan is fixed, never free text.
+        Assert.Equal("pdf-tables", (string?)task["topic_id"]);
+        (exit, output, error) = await Directory("--discovery", "--action", "status", "--database", db, "--task-id", (string)task["discovery_task_id"]!, "--base-url", "http://127.0.0.1:18219");
+        Assert.True(exit == 0, error);
+        var status = JsonNode.Parse(output)!;
+        Assert.Equal("queued", (string?)status["status"]); Assert.False((bool)status["published"]!);
+        Assert.Equal(0, (int)status["http_usage"]!["attempts"]!);
+        // An unregistered topic is refused and the exit code says so.
+        File.WriteAllText(request, """{"schema_version":"pelnoro.unknown-discovery.v1","request_id":"discover-0002","task_kind":"unknown_discovery","trigger":"exploration","gap_id":null,"topic_id":"anything at all","known_url":null}""");
+        (exit, _, error) = await Directory("--discovery", "--action", "enqueue", "--database", db, "--input", request);
+        Assert.Equal(2, exit); Assert.Contains("Only registered topics", error);
+        System.IO.Directory.Delete(dir, true);
+    }
+
+    [Fact]
     public async Task Legacy_export_outside_the_offline_worktree_is_refused()
     {
         var dir = Temp("legacy-native");
@@ -275,5 +299,38 @@ public class DirectoryLegacyWineTests(DirectoryWineFixture wine) : IClassFixture
         // The same delivery again is a replay: the stored receipt comes back marked duplicate.
         (exit, stdout, _) = await Import(delivery, Hash(wine.Host(map)));
         Assert.True((bool)JsonNode.Parse(stdout.Trim().Split('\n')[^1])!["duplicate"]!);
+    }
+
+    [Fact]
+    public async Task Programmatic_fixture_crawl_reads_each_seed_once_and_keeps_its_evidence()
+    {
+        const string Worktree = @"D:\Projects\CalbeNixYellowPages\.local\worktrees\pelnoro-deep-v1";
+        var fixtures = wine.Host(Worktree + @"\fixtures-crawl"); System.IO.Directory.CreateDirectory(fixtures);
+        File.WriteAllText(Path.Combine(fixtures, "seeds.json"), """{"schema_version":"pelnoro.programmatic-seeds.v1","run_id":"x","seeds":[{"url":"https://example.com/tools/pdf","family":"directory_chain","root_seed_id":"seed-1"}]}""");
+        File.WriteAllText(Path.Combine(fixtures, "manifest.json"), """{"schema_version":"pelnoro.programmatic-fixture-manifest.v1","seeds":[],"responses":[{"method":"GET","url":"https://example.com/tools/pdf","status":200,"body":"<html><head><title>PDF table tool</title></head><body><h1>PDF table tool</h1></body></html>","content_type":"text/html"}]}""");
+        File.WriteAllText(Path.Combine(fixtures, "campaign.json"), "{}");
+        var run = Offline + "crawl";
+        var (exit, stdout, stderr) = await wine.Run("--programmatic-campaign-config", Worktree + @"\fixtures-crawl\campaign.json", "--programmatic-run-dir", run, "--programmatic-run-id", "crawl-1",
+            "--programmatic-max-requests", "10", "--programmatic-max-response-bytes", "1048576", "--programmatic-max-document-bytes", "262144", "--programmatic-max-wall-seconds", "240",
+            "--programmatic-max-host-requests", "5", "--programmatic-max-e2-requests", "0", "--programmatic-max-e2-bytes", "0", "--programmatic-max-seeds", "5",
+            "--programmatic-mode", "offline_fixture", "--programmatic-lifecycle", "serial", "--programmatic-transport", "fixture",
+            "--programmatic-frozen-seeds", Worktree + @"\fixtures-crawl\seeds.json", "--programmatic-fixture-manifest", Worktree + @"\fixtures-crawl\manifest.json");
+        Assert.True(exit == 0 && !stderr.Contains("Unhandled exception"), stdout + stderr);
+        var report = JsonNode.Parse(File.ReadAllText(wine.Host(run + @"\run-report.json")))!;
+        Assert.Equal("completed", (string?)report["status"]); Assert.Equal("frontier_exhausted", (string?)report["stop_reason"]);
+        Assert.Equal(1, (int)report["requests"]!); Assert.Equal(0, (int)report["external_dispatches"]!);
+        // One content-addressed artifact and one receipt per request; the ledger hash is the hash
+        // of the ledger as written.
+        var artifact = Assert.Single(System.IO.Directory.GetFiles(wine.Host(run + @"\artifacts")));
+        Assert.Equal(Path.GetFileNameWithoutExtension(artifact), Hash(artifact));
+        Assert.Single(System.IO.Directory.GetFiles(wine.Host(run + @"\http-receipts")));
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(wine.Host(run + @"\source-ledger.json")))), File.ReadAllText(wine.Host(run + @"\source-ledger.sha256")));
+        // A second run into the same directory never rewrites the ledger.
+        (_, _, stderr) = await wine.Run("--programmatic-campaign-config", Worktree + @"\fixtures-crawl\campaign.json", "--programmatic-run-dir", run, "--programmatic-run-id", "crawl-1",
+            "--programmatic-max-requests", "10", "--programmatic-max-response-bytes", "1048576", "--programmatic-max-document-bytes", "262144", "--programmatic-max-wall-seconds", "240",
+            "--programmatic-max-host-requests", "5", "--programmatic-max-e2-requests", "0", "--programmatic-max-e2-bytes", "0", "--programmatic-max-seeds", "5",
+            "--programmatic-mode", "offline_fixture", "--programmatic-lifecycle", "serial", "--programmatic-transport", "fixture",
+            "--programmatic-frozen-seeds", Worktree + @"\fixtures-crawl\seeds.json", "--programmatic-fixture-manifest", Worktree + @"\fixtures-crawl\manifest.json");
+        Assert.Contains("source-ledger.json", stderr);
     }
 }
