@@ -333,4 +333,21 @@ public class DirectoryLegacyWineTests(DirectoryWineFixture wine) : IClassFixture
             "--programmatic-frozen-seeds", Worktree + @"\fixtures-crawl\seeds.json", "--programmatic-fixture-manifest", Worktree + @"\fixtures-crawl\manifest.json");
         Assert.Contains("source-ledger.json", stderr);
     }
+
+    [Fact]
+    public async Task Batch_task_template_verifies_and_a_changed_time_limit_is_refused()
+    {
+        var (exit, stdout, stderr) = await wine.Run("--programmatic-batch-template");
+        Assert.True(exit == 0, stderr);
+        var template = JsonNode.Parse(stdout.Trim().Split('\n')[^1])!;
+        Assert.False((bool)template["authority"]!["enabled"]!); Assert.False((bool)template["budget"]!["approved"]!);
+        var xml = (string)template["task_definition"]!;
+        Assert.Contains("<ExecutionTimeLimit>PT900S</ExecutionTimeLimit>", xml);
+        (exit, stdout, stderr) = await wine.Run("--programmatic-batch-verify-task", "--xml-base64", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(xml)));
+        Assert.True(exit == 0, stderr);
+        Assert.Equal("task_definition_verified_no_native_operation", (string?)JsonNode.Parse(stdout.Trim().Split('\n')[^1])!["state"]);
+        var longer = xml.Replace("PT900S", "PT901S");
+        (_, _, stderr) = await wine.Run("--programmatic-batch-verify-task", "--xml-base64", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(longer)));
+        Assert.Contains("batch_task_limit_or_arguments", stderr);
+    }
 }
