@@ -220,7 +220,7 @@ public sealed class DirectoryWineFixture : IDisposable
     public void Dispose() { try { System.IO.Directory.Delete(Drive, true); } catch (IOException) { } }
 }
 
-public class DirectoryLegacyWineTests(DirectoryWineFixture wine) : IClassFixture<DirectoryWineFixture>
+public class DirectoryCliWineTests(DirectoryWineFixture wine) : IClassFixture<DirectoryWineFixture>
 {
     const string Offline = @"D:\Projects\CalbeNixYellowPages\.local\worktrees\pelnoro-deep-v1\.local\deep-cards-v1\offline-";
 
