@@ -350,4 +350,25 @@ public class DirectoryCliWineTests(DirectoryWineFixture wine) : IClassFixture<Di
         (_, _, stderr) = await wine.Run("--programmatic-batch-verify-task", "--xml-base64", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(longer)));
         Assert.Contains("batch_task_limit_or_arguments", stderr);
     }
+
+    [Fact]
+    public async Task Normal_capture_sources_hash_ignores_file_order_and_unlisted_urls_are_refused()
+    {
+        var file = wine.Host(@"D:\Projects\CalbeNixYellowPages\.local\worktrees\pelnoro-deep-v1\ops\pelnoro_capture_once\normal-capture-sources.json");
+        System.IO.Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        string[] sources = ["""{"url":"https://github.com/jsvine/pdfplumber","profile_id":"pdfplumber-python-extract-tables"}""", """{"url":"https://example.com/b","profile_id":"example-b"}"""];
+        async Task<JsonNode> Listed(params string[] order)
+        {
+            File.WriteAllText(file, "{\"schema_version\":\"pelnoro.normal-capture-sources.v1\",\"sources\":[" + string.Join(",", order) + "]}");
+            var (exit, stdout, stderr) = await wine.Run("--normal-capture-sources");
+            Assert.True(exit == 0, stderr);
+            return JsonNode.Parse(stdout.Trim().Split('\n')[^1])!;
+        }
+        var first = await Listed(sources[0], sources[1]); var second = await Listed(sources[1], sources[0]);
+        Assert.Equal((string?)first["source_configuration_sha256"], (string?)second["source_configuration_sha256"]);
+        Assert.Equal(0, (int)first["dispatched"]!);
+        var (_, stdout, stderr) = await wine.Run("--normal-capture-sources", "--url", "https://example.com/not-listed");
+        Assert.Contains("Unhandled exception. DaldeLio.ApiFault: Normal capture scope is not verified", stderr);
+        Assert.DoesNotContain("selected_sources", stdout);
+    }
 }
