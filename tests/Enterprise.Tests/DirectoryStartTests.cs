@@ -127,8 +127,12 @@ public class DirectoryStartTests
         string body = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, body);
         Assert.StartsWith("acct-", JsonDocument.Parse(body).RootElement.GetProperty("account_id").GetString());
-        // The same proof without a signature is refused with the ApiFault JSON reply.
-        var unsigned = new HttpRequestMessage(HttpMethod.Post, "/api/v1/account/register") { Content = new StringContent("{}", Encoding.UTF8, "application/json") };
+        // The same request without its proof is refused, through the ApiFault handler's JSON reply.
+        var unsigned = Signed(site, "/api/v1/account/register", key, pem => new
+        {
+            public_key_pem = pem, email = "other@example.org", display_name = "Other", principal_kind = "individual", idempotency_key = "register-0002-start"
+        });
+        unsigned.Headers.Remove("Authorization");
         var refused = await site.Http.SendAsync(unsigned);
         Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
         Assert.Equal("invalid_account_proof", JsonDocument.Parse(await refused.Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetString());
@@ -158,6 +162,45 @@ public class DirectoryStartTests
     }
 
     [Fact]
+    public async Task Assistant_interprets_through_the_configured_model_endpoint()
+    {
+        var stub = Process.Start(new ProcessStartInfo("python3") { ArgumentList = { Path.Combine(Root, "stubs", "openai_responses_stub.py") }, RedirectStandardOutput = true, UseShellExecute = false })!;
+        try
+        {
+            string endpoint = $"http://127.0.0.1:{await stub.StandardOutput.ReadLineAsync()}/v1/responses";
+            await using var site = new Site(info =>
+            {
+                foreach (var (key, value) in new[] { ("Enabled", "true"), ("BudgetId", "test-budget"), ("MaximumInterpretations", "5"), ("MaximumReservedMicroUsd", "100000"),
+                    ("Provider", "openai"), ("ApiKey", "sk-stand-in"), ("Endpoint", endpoint) })
+                    info.Environment["IntentAssistant__" + key] = value;
+            });
+            await site.Ready();
+            string origin = $"http://127.0.0.1:{site.Port}";
+            var request = new HttpRequestMessage(HttpMethod.Post, "/api/v1/intent-assistant/interpret") { Content = JsonContent(new
+            {
+                packet = new { schema_version = "pelnoro.intent-task.request.v1", request_id = "assist-0001-start", origin, input = "convert scanned tables to csv", answers = Array.Empty<object>(),
+                    reply_schema_url = origin + "/assets/intent-task.schema.json", instructions = "Suggest one task." },
+                confirm_outbound = true
+            }) };
+            request.Headers.Add("Origin", origin);
+            var response = await site.Http.SendAsync(request);
+            string body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, body);
+            Assert.Contains("convert scanned tables to csv", body);
+            using var sent = JsonDocument.Parse((await stub.StandardOutput.ReadLineAsync())!);
+            Assert.Equal("gpt-4.1-mini-2025-04-14", sent.RootElement.GetProperty("model").GetString());
+        }
+        finally { stub.Kill(); stub.Dispose(); }
+    }
+
+    static ByteArrayContent JsonContent(object value)
+    {
+        var content = new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes(value));
+        content.Headers.ContentType = new("application/json");
+        return content;
+    }
+
+    [Fact]
     public async Task Create_enrollment_invitation_writes_its_file()
     {
         var data = Directory.CreateTempSubdirectory("directory-invite-").FullName;
@@ -170,36 +213,37 @@ public class DirectoryStartTests
     }
 
     /// <summary>
-    /// Each command family claims its own flag before any web start: the database setting points
-    /// under a file, so reaching the web start instead would fail in the Store constructor.
+    /// Each command family claims its own arguments before any web start and answers with its own
+    /// refusal or usage (marker); the database setting points under a file, so the web start could
+    /// not have run.
     /// </summary>
     [Theory]
-    [InlineData("--programmatic-legacy-export")]
-    [InlineData("--programmatic-batch-usage")]
-    [InlineData("--programmatic-run")]
-    [InlineData("--deep-bootstrap")]
-    [InlineData("--pdfplumber-diagnose-once")]
-    [InlineData("--discovery")]
-    [InlineData("--check-intent-reader")]
-    [InlineData("--website-data-publish")]
-    [InlineData("--growth-summary")]
-    [InlineData("--intent-account-review")]
-    [InlineData("--intent-data-request")]
-    [InlineData("--library-material-wait")]
-    [InlineData("--gap-review")]
-    [InlineData("--capture-chain-support")]
-    [InlineData("--capture-recover-fixed")]
-    [InlineData("--capture-selected-password")]
-    [InlineData("--normal-capture-prepare")]
-    [InlineData("--scheduled-capture-prepare-local")]
-    public async Task Command_dispatch_reaches_the_family(string flag)
+    [InlineData("--programmatic-legacy-export --database /missing/old.db --output /missing/out.json", "ProgrammaticLegacyCommands")]
+    [InlineData("--programmatic-batch-usage", "batch_exact_arguments_required")]
+    [InlineData("--programmatic-run", "ProgrammaticCommand")]
+    [InlineData("--deep-bootstrap", "DeepCardCommand")]
+    [InlineData("--pdfplumber-diagnose-once", "PdfplumberCaptureCommand")]
+    [InlineData("--discovery", "--discovery --action enqueue|run-next|status")]
+    [InlineData("--check-intent-reader", "pelnoro.intent-reader-check.v1")]
+    [InlineData("--website-data-publish --database a --source b --source-sha256 c --manifest d --manifest-sha256 e --origin f --receipt g", "website_database_scope")]
+    [InlineData("--growth-summary", "Usage: --growth-summary")]
+    [InlineData("--intent-account-review", "pelnoro.intent-account-review.v1")]
+    [InlineData("--intent-data-request", "pelnoro.intent-data-request-maintenance.v1")]
+    [InlineData("--library-material-wait", "LibraryMaterialCommand")]
+    [InlineData("--gap-review", "Usage: --gap-review")]
+    [InlineData("--capture-chain-support", "capture_chain_windows_only")]
+    [InlineData("--capture-recover-fixed", "pelnoro.exact-sid-recovery.v1")]
+    [InlineData("--capture-selected-password", "capture_selected_exact_windows_arguments_required")]
+    [InlineData("--normal-capture-prepare", "NormalCaptureCommands")]
+    [InlineData("--scheduled-capture-prepare-local", "scheduled_landing_exact_arguments")]
+    public async Task Command_dispatch_reaches_the_family(string command, string marker)
     {
         var data = Directory.CreateTempSubdirectory("directory-command-").FullName;
         File.WriteAllText(Path.Combine(data, "file"), "");
-        var info = Start(data, FreePort(), flag);
+        var info = Start(data, FreePort(), command.Split(' '));
         info.Environment["Directory__DatabasePath"] = Path.Combine(data, "file", "directory.db");
         var (_, output) = await Run(info);
-        Assert.DoesNotContain("Store..ctor", output);
+        Assert.Contains(marker, output);
         Assert.DoesNotContain("Now listening", output);
         Directory.Delete(data, true);
     }
