@@ -220,7 +220,7 @@ public sealed class DirectoryWineFixture : IDisposable
     public void Dispose() { try { System.IO.Directory.Delete(Drive, true); } catch (IOException) { } }
 }
 
-public class DirectoryLegacyWineTests(DirectoryWineFixture wine) : IClassFixture<DirectoryWineFixture>
+public class DirectoryCliWineTests(DirectoryWineFixture wine) : IClassFixture<DirectoryWineFixture>
 {
     const string Offline = @"D:\Projects\CalbeNixYellowPages\.local\worktrees\pelnoro-deep-v1\.local\deep-cards-v1\offline-";
 
@@ -332,5 +332,43 @@ public class DirectoryLegacyWineTests(DirectoryWineFixture wine) : IClassFixture
             "--programmatic-mode", "offline_fixture", "--programmatic-lifecycle", "serial", "--programmatic-transport", "fixture",
             "--programmatic-frozen-seeds", Worktree + @"\fixtures-crawl\seeds.json", "--programmatic-fixture-manifest", Worktree + @"\fixtures-crawl\manifest.json");
         Assert.Contains("source-ledger.json", stderr);
+    }
+
+    [Fact]
+    public async Task Batch_task_template_verifies_and_a_changed_time_limit_is_refused()
+    {
+        var (exit, stdout, stderr) = await wine.Run("--programmatic-batch-template");
+        Assert.True(exit == 0, stderr);
+        var template = JsonNode.Parse(stdout.Trim().Split('\n')[^1])!;
+        Assert.False((bool)template["authority"]!["enabled"]!); Assert.False((bool)template["budget"]!["approved"]!);
+        var xml = (string)template["task_definition"]!;
+        Assert.Contains("<ExecutionTimeLimit>PT900S</ExecutionTimeLimit>", xml);
+        (exit, stdout, stderr) = await wine.Run("--programmatic-batch-verify-task", "--xml-base64", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(xml)));
+        Assert.True(exit == 0, stderr);
+        Assert.Equal("task_definition_verified_no_native_operation", (string?)JsonNode.Parse(stdout.Trim().Split('\n')[^1])!["state"]);
+        var longer = xml.Replace("PT900S", "PT901S");
+        (_, _, stderr) = await wine.Run("--programmatic-batch-verify-task", "--xml-base64", Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(longer)));
+        Assert.Contains("batch_task_limit_or_arguments", stderr);
+    }
+
+    [Fact]
+    public async Task Normal_capture_sources_hash_ignores_file_order_and_unlisted_urls_are_refused()
+    {
+        var file = wine.Host(@"D:\Projects\CalbeNixYellowPages\.local\worktrees\pelnoro-deep-v1\ops\pelnoro_capture_once\normal-capture-sources.json");
+        System.IO.Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        string[] sources = ["""{"url":"https://github.com/jsvine/pdfplumber","profile_id":"pdfplumber-python-extract-tables"}""", """{"url":"https://example.com/b","profile_id":"example-b"}"""];
+        async Task<JsonNode> Listed(params string[] order)
+        {
+            File.WriteAllText(file, "{\"schema_version\":\"pelnoro.normal-capture-sources.v1\",\"sources\":[" + string.Join(",", order) + "]}");
+            var (exit, stdout, stderr) = await wine.Run("--normal-capture-sources");
+            Assert.True(exit == 0, stderr);
+            return JsonNode.Parse(stdout.Trim().Split('\n')[^1])!;
+        }
+        var first = await Listed(sources[0], sources[1]); var second = await Listed(sources[1], sources[0]);
+        Assert.Equal((string?)first["source_configuration_sha256"], (string?)second["source_configuration_sha256"]);
+        Assert.Equal(0, (int)first["dispatched"]!);
+        var (_, stdout, stderr) = await wine.Run("--normal-capture-sources", "--url", "https://example.com/not-listed");
+        Assert.Contains("Unhandled exception. DaldeLio.ApiFault: Normal capture scope is not verified", stderr);
+        Assert.DoesNotContain("selected_sources", stdout);
     }
 }
