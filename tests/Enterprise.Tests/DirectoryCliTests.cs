@@ -191,11 +191,15 @@ public class DirectoryCliTests
 /// </summary>
 public sealed class DirectoryWineFixture : IDisposable
 {
-    public readonly string Prefix = "/tmp/enterprise-wine-dircli";
+    // Prefix and drive stay at fixed places in this worktree's out/ folder: a running wineserver
+    // keeps the drive mapping it has seen, so the D: link is never pointed elsewhere.
+    public readonly string Prefix = Path.Combine(DirectoryCliTests.Root, "out", "wine-dircli");
     public readonly string Out = Path.Combine(DirectoryCliTests.Root, "out", "dircli-site");
-    public readonly string Drive = System.IO.Directory.CreateTempSubdirectory("directory-cli-d-").FullName;
+    public readonly string Drive = Path.Combine(DirectoryCliTests.Root, "out", "wine-dircli-d");
     public DirectoryWineFixture()
     {
+        if (System.IO.Directory.Exists(Drive)) System.IO.Directory.Delete(Drive, true);
+        System.IO.Directory.CreateDirectory(Drive);
         var rid = System.Runtime.InteropServices.RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.Arm64 ? "win-arm64" : "win-x64";
         var publish = new ProcessStartInfo("dotnet") { WorkingDirectory = DirectoryCliTests.Root };
         foreach (var a in new[] { "publish", "003_DaldeLio", "-c", "Release", "-r", rid, "--self-contained", "-o", Out }) publish.ArgumentList.Add(a);
@@ -204,8 +208,7 @@ public sealed class DirectoryWineFixture : IDisposable
         var boot = new ProcessStartInfo("wineboot", "-i"); Environment(boot);
         DirectoryCliTests.Run(boot).GetAwaiter().GetResult();
         var link = Path.Combine(Prefix, "dosdevices", "d:");
-        if (File.Exists(link) || System.IO.Directory.Exists(link) || new FileInfo(link).LinkTarget is not null) File.Delete(link);
-        File.CreateSymbolicLink(link, Drive);
+        if (new FileInfo(link).LinkTarget != Drive) { File.Delete(link); File.CreateSymbolicLink(link, Drive); }
     }
     public void Environment(ProcessStartInfo info) { info.Environment["WINEPREFIX"] = Prefix; info.Environment["WINEDEBUG"] = "-all"; }
     public Task<(int Exit, string Out, string Err)> Run(params string[] args)
@@ -217,7 +220,7 @@ public sealed class DirectoryWineFixture : IDisposable
     }
     /// <summary>The host path of a D:\ path.</summary>
     public string Host(string windowsPath) => Path.Combine(Drive, windowsPath[3..].Replace('\\', '/'));
-    public void Dispose() { try { System.IO.Directory.Delete(Drive, true); } catch (IOException) { } }
+    public void Dispose() { try { System.IO.Directory.Delete(Drive, true); System.IO.Directory.CreateDirectory(Drive); } catch (IOException) { } }
 }
 
 public class DirectoryCliWineTests(DirectoryWineFixture wine) : IClassFixture<DirectoryWineFixture>
