@@ -187,7 +187,7 @@ public class DirectoryCliTests
 
 /// <summary>
 /// Publishes CalbeNix.Directory for Windows once and prepares a Wine prefix whose D: drive is a
-/// temporary folder, so the fixed D:\ offline worktree paths of the legacy commands exist.
+/// folder under out/, so the fixed D:\ offline worktree paths of the commands exist.
 /// </summary>
 public sealed class DirectoryWineFixture : IDisposable
 {
