@@ -9,7 +9,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Channels;
 using CalbeNix.Shared;
-using static CalbeNix.Node.SupervisorPlatform;
 
 namespace CalbeNix.Node;
 

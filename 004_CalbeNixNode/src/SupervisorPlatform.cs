@@ -1,1 +1,0 @@
-namespace CalbeNix.Node; internal static class SupervisorPlatform {}
