@@ -138,6 +138,28 @@ public class DirectoryStartTests
         Assert.Equal("invalid_account_proof", JsonDocument.Parse(await refused.Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetString());
     }
 
+    /// <summary>
+    /// The shared body reader refuses more than the route's limit with the ApiFault 413 reply, and the named
+    /// intent-registration policy answers 429 after ten requests a minute from one address.
+    /// </summary>
+    [Fact]
+    public async Task Site_bounds_bodies_and_rate_limits_registration()
+    {
+        await using var site = new Site();
+        await site.Ready();
+        HttpRequestMessage Post(string path, int bytes) => new(HttpMethod.Post, path)
+        { Content = new StringContent("{\"display_name\":\"" + new string('a', bytes) + "\"}", Encoding.UTF8, "application/json") };
+        // With Expect: 100-continue the refusal arrives before the unread body is sent.
+        var oversized = Post("/mcp", 70_000); oversized.Headers.ExpectContinue = true;
+        var large = await site.Http.SendAsync(oversized);
+        Assert.Equal(HttpStatusCode.RequestEntityTooLarge, large.StatusCode);
+        Assert.Equal("payload_too_large", JsonDocument.Parse(await large.Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetString());
+        var codes = new List<HttpStatusCode>();
+        for (int i = 0; i < 10; i++) codes.Add((await site.Http.SendAsync(Post("/api/v1/account/register", 10))).StatusCode);
+        Assert.DoesNotContain(HttpStatusCode.TooManyRequests, codes);
+        Assert.Equal(HttpStatusCode.TooManyRequests, (await site.Http.SendAsync(Post("/api/v1/account/register", 10))).StatusCode);
+    }
+
     [Fact]
     public async Task Email_sign_in_code_goes_to_the_configured_mail_endpoint()
     {
