@@ -241,6 +241,9 @@ public static class DirectoryHost
     {
         if (!Rules.IdRegex().IsMatch(publisherId)) throw new ArgumentException("Invalid publisher id");
         string invitation = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
+        // The file is created first, so an existing invitation file stops the command before the
+        // stored digest changes.
+        using var output = new FileStream(file, FileMode.CreateNew, FileAccess.Write);
         using (var db = store.Open())
         {
             using var create = Store.Cmd(db, "CREATE TABLE IF NOT EXISTS publisher_invitations(publisher_id TEXT PRIMARY KEY,invitation_sha256 TEXT NOT NULL,created_at TEXT NOT NULL)");
@@ -249,7 +252,6 @@ public static class DirectoryHost
                 ("$id", publisherId), ("$hash", Convert.ToHexStringLower(SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(invitation)))), ("$at", DateTimeOffset.UtcNow.ToString("O")));
             insert.ExecuteNonQuery();
         }
-        using var output = new FileStream(file, FileMode.CreateNew, FileAccess.Write);
         output.Write(System.Text.Encoding.ASCII.GetBytes(invitation));
     }
 
