@@ -217,6 +217,8 @@ public sealed partial class CatalogStore
     public object ResolveDeep(DeepQuery query, string origin)
     {
         DeepCardContract.Query(query);
+        // A query with a task gets the task answer; without one the legacy resolve shape stays.
+        if (query.Task is not null) return ResolveTask(query, origin);
         var source = DeepPublished(origin, query.CardId, query.CardVersion);
         // The snapshot hashes id, version and full body hash of every card read, in read order, so
         // any change in the matched set changes it.
