@@ -40,7 +40,7 @@ public sealed partial class CatalogStore
             if (match.State is "legacy_profile_only" or "not_checked" || read is null)
             {
                 if (query.ProfileId is not null) continue;
-                var code = read is null ? "depth_scope_invalid" : match.State == "not_checked" ? "depth_requires_review" : "deep_profile_not_covered";
+                var code = match.State == "not_checked" ? "depth_requires_review" : read is null ? "depth_scope_invalid" : "deep_profile_not_covered";
                 var gap = new TaskAnswerGap(code, "unknown", "deep_card", null!) { PublicGap = Link(null, id, version, code, null) };
                 found.Add((match.Score, new(id, version, null!, match.Title, "not_covered", match.State, [], [], null!, "no_applicable_depth", [gap], [], Url("/api/v1/capabilities/", null), Url("/capabilities/", null)), []));
                 continue;
