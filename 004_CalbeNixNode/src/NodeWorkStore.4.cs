@@ -287,7 +287,7 @@ public sealed partial class NodeWorkStore
             Event(database, transaction, "fixed_execution_dispatch_registered", taskId, at);
             return new ExecutionClaim(taskId, work.OrderId, buyer!, attemptId, (int)slot.Value,
                 fence, controllerInstance, Stamp(DateTimeOffset.FromUnixTimeMilliseconds(until)),
-                work.Terms, boundary.GrantId);
+                work.Terms, boundary.Terms);
         });
     }
 
