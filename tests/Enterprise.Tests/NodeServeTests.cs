@@ -20,7 +20,7 @@ public sealed class NodeServeTests(WineNode wine)
 {
     /// <summary>One root taken through draft, owner confirmation, execution and directory sync setup.</summary>
     private sealed record Configured(string Root, string NodeId, JsonElement Draft, JsonElement Execution,
-        JsonElement DirectorySync, string BuyerToken, string Documents);
+        JsonElement DirectorySync, string BuyerToken, string Documents, string ToolCredential);
 
     private static Configured? configured;
     private static readonly SemaphoreSlim setup = new(1, 1);
@@ -55,14 +55,16 @@ public sealed class NodeServeTests(WineNode wine)
             cli_principal_id = (string?)null, cli_user_name = (string?)null, cli_domain = (string?)null,
             cli_customer_root = (string?)null
         }));
+        // The adapter credential is the reference tool's own: 64 lowercase hex characters.
+        var toolCredential = Convert.ToHexStringLower(System.Security.Cryptography.RandomNumberGenerator.GetBytes(32));
         var execution = Json(Interactive(["execution-configure", "--data-root", root, "--file", documents + @"\execution.json"],
-            ["yes", "reference-credential-" + Guid.NewGuid().ToString("N")]));
+            ["yes", toolCredential]));
         var sync = Json(Interactive(["directory-sync-configure", "--data-root", root, "--origin", "http://127.0.0.1:18219",
             "--ttl-seconds", "1800"], ["yes"]));
         var pair = Json(Node(["pair", "--data-root", root, "--principal", "buyer-a", "--ttl-seconds", "1800"]));
         var token = File.ReadAllText(wine.HostPath(root + @"\" +
             pair.GetProperty("relative_delivery_file").GetString()!.Replace('/', '\\'))).Trim();
-        return new Configured(root, nodeId, draft, execution, sync, token, documents);
+        return new Configured(root, nodeId, draft, execution, sync, token, documents, toolCredential);
     }
 
     [Fact]
@@ -102,12 +104,20 @@ public sealed class NodeServeTests(WineNode wine)
     }
 
     [Fact]
-    public async Task Serve_answers_on_18170_and_its_directory_sync_queues_the_card()
+    public async Task Serve_answers_on_18170_dispatches_an_order_and_its_directory_sync_queues_the_card()
     {
         var node = await ConfiguredRoot();
         Assert.Equal(0, Outbox(node.Root));
-        // 18170 is fixed; another node on this machine may hold it for a while.
-        for (var wait = 0; wait < 180 && PortInUse(18170); wait++) await Task.Delay(1000);
+        // 18170 and 18171 are fixed; another node or tool on this machine may hold them for a while.
+        for (var wait = 0; wait < 180 && (PortInUse(18170) || PortInUse(18171)); wait++) await Task.Delay(1000);
+        var toolRoot = Path.Combine(wine.Folder, "reference-" + Guid.NewGuid().ToString("N")[..8]);
+        Directory.CreateDirectory(toolRoot);
+        File.WriteAllText(Path.Combine(toolRoot, "credential"), node.ToolCredential);
+        using var tool = Process.Start(new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+        {
+            ArgumentList = { Path.Combine(AppContext.BaseDirectory, "PelnoRo.ReferenceTool.dll"), "--data-root", toolRoot },
+            RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false
+        })!;
         using var serve = Start(["serve", "--data-root", node.Root]);
         try
         {
@@ -120,12 +130,49 @@ public sealed class NodeServeTests(WineNode wine)
             using (var document = JsonDocument.Parse(capabilities))
                 Assert.Equal(node.NodeId, document.RootElement.GetProperty("node_id").GetString());
             // The dispatcher reports its state to a paired caller.
-            using var runtime = new HttpRequestMessage(HttpMethod.Get, "/node/v1/runtime");
-            runtime.Headers.Authorization = new AuthenticationHeaderValue("Bearer", node.BuyerToken);
-            using var answer = await http.SendAsync(runtime);
-            Assert.True(answer.IsSuccessStatusCode, await answer.Content.ReadAsStringAsync());
-            using (var document = JsonDocument.Parse(await answer.Content.ReadAsStringAsync()))
-                Assert.False(string.IsNullOrEmpty(document.RootElement.GetProperty("status").GetString()));
+            var runtime = await Business(http, HttpMethod.Get, "/node/v1/runtime", node.BuyerToken);
+            Assert.Equal("ready", runtime.GetProperty("status").GetString());
+            // A free order for the approved fixture is run by the dispatcher through the reference tool.
+            var input = "[{\"name\":\"x\",\"qty\":\"3\"},{\"name\":\"y\",\"qty\":\"4\"}]"u8.ToArray();
+            var stored = await Business(http, HttpMethod.Post, "/node/v1/objects", node.BuyerToken, new
+            {
+                contract_version = "1.1", media_type = "application/json", content_base64 = Convert.ToBase64String(input),
+                sha256 = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(input))
+            });
+            var objectId = stored.GetProperty("object_id").GetString()!;
+            var grantId = "grant-" + Guid.NewGuid().ToString("N")[..12];
+            Write(node.Documents, grantId + ".json", JsonSerializer.Serialize(new
+            {
+                grant_id = grantId, principal_id = "buyer-a", service_id = "fixture.table.csv.v1", service_version = "1",
+                action = "transform", object_scope = new[] { objectId }, currency = "USD", max_amount_minor = 0, remaining_uses = 2,
+                expires_at = DateTimeOffset.UtcNow.AddMinutes(20).ToString("yyyy-MM-ddTHH:mm:ssZ"), data_recipients = new[] { node.NodeId }
+            }));
+            Json(Node(["grant", "--data-root", node.Root, "--file", node.Documents + @"\" + grantId + ".json"]));
+            var quote = await Business(http, HttpMethod.Post, "/node/v1/quotes", node.BuyerToken, new
+            {
+                contract_version = "1.1", service_id = "fixture.table.csv.v1", service_version = "1", action = "transform",
+                input_ref = objectId, parameters = new { columns = new[] { "name", "qty" }, formula_policy = "reject" },
+                requested_cap = new { currency = "USD", amount_minor = 0 }, required_protection = "none_disclosed"
+            });
+            var order = await Business(http, HttpMethod.Post, "/node/v1/orders", node.BuyerToken, new
+            {
+                contract_version = "1.1", quote_id = quote.GetProperty("terms").GetProperty("quote_id").GetString(),
+                terms_digest = quote.GetProperty("terms_digest").GetString(), grant_id = grantId,
+                budget_reservation_ref = "budget-" + grantId, payment_option_id = "free"
+            });
+            var taskPath = "/node/v1/tasks/" + order.GetProperty("task_id").GetString();
+            var result = await Until(async () =>
+            {
+                var task = await Business(http, HttpMethod.Get, taskPath, node.BuyerToken);
+                Assert.DoesNotContain(task.GetProperty("state").GetString(), new[] { "failed", "reconciliation_required", "canceled" });
+                return task.GetProperty("state").GetString() == "succeeded" ? task.GetProperty("result_ref").GetString() : null;
+            }, serve);
+            using (var csv = new HttpRequestMessage(HttpMethod.Get, "/node/v1/objects/" + result))
+            {
+                csv.Headers.Authorization = new AuthenticationHeaderValue("Bearer", node.BuyerToken);
+                using var answer = await http.SendAsync(csv);
+                Assert.Equal("\"name\",\"qty\"\n\"x\",\"3\"\n\"y\",\"4\"", (await answer.Content.ReadAsStringAsync()).Replace("\r\n", "\n").TrimEnd('\n'));
+            }
             // The directory sync service signs the approved card for 127.0.0.1:18219 into the outbox
             // and starts delivering it, whatever answers there.
             await Until(() => Task.FromResult(Outbox(node.Root) > 0 ? "queued" : null), serve);
@@ -133,7 +180,28 @@ public sealed class NodeServeTests(WineNode wine)
             Json(Node(["node-stop", "--data-root", node.Root]));
             Assert.True(serve.WaitForExit(TimeSpan.FromSeconds(90)), "serve did not stop on node-stop");
         }
-        finally { if (!serve.HasExited) serve.Kill(true); }
+        finally
+        {
+            if (!serve.HasExited) serve.Kill(true);
+            if (!tool.HasExited) tool.Kill(true);
+        }
+    }
+
+    /// <summary>One business call as the paired buyer; writes carry a fresh request key.</summary>
+    private static async Task<JsonElement> Business(HttpClient http, HttpMethod method, string path, string token, object? body = null)
+    {
+        using var request = new HttpRequestMessage(method, path);
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        if (body is not null)
+        {
+            request.Headers.Add("Idempotency-Key", "key-" + Guid.NewGuid().ToString("N"));
+            request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+        }
+        using var response = await http.SendAsync(request);
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, path + ": " + text);
+        using var document = JsonDocument.Parse(text);
+        return document.RootElement.Clone();
     }
 
     /// <summary>All directory outbox rows, whatever their delivery state.</summary>
