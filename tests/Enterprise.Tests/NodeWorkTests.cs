@@ -97,9 +97,10 @@ public sealed class NodeWorkTests(WineNode wine)
     public async Task ServeQuotesAndOrdersForAPairedPrincipal()
     {
         var root = Init();
+        var (node, token) = Pair(root);
         using var serve = Serve(root);
-        var (http, node, objectId) = await Buyer(root);
-        using var client = http;
+        using var http = await Connect(serve, node, token);
+        var objectId = await Upload(http);
         var quoteBody = QuoteBody(objectId);
         var quote = await Post(http, "/node/v1/quotes", "quote-0001", quoteBody, HttpStatusCode.Created);
         var terms = quote["terms"]!;
@@ -141,11 +142,12 @@ public sealed class NodeWorkTests(WineNode wine)
     public async Task QueuedTaskIsPreparedReleasedAndRejectedOnceItsBuyerIsRevoked()
     {
         var root = Init();
+        var (node, token) = Pair(root);
         string task;
         using (var serve = Serve(root))
         {
-            var (http, node, objectId) = await Buyer(root);
-            using var client = http;
+            using var http = await Connect(serve, node, token);
+            var objectId = await Upload(http);
             var quote = await Post(http, "/node/v1/quotes", "quote-0001", QuoteBody(objectId), HttpStatusCode.Created);
             Grant(root, node, objectId);
             task = (string)(await Post(http, "/node/v1/orders", "order-0001", Accept(quote), HttpStatusCode.Accepted))["task_id"]!;
@@ -165,22 +167,47 @@ public sealed class NodeWorkTests(WineNode wine)
         Assert.Equal(0, (long)work["starting"]!);
     }
 
-    /// <summary>Pairs buyer-one, waits for serve and uploads one table input.</summary>
-    async Task<(HttpClient Http, string Node, string ObjectId)> Buyer(string root)
+    /// <summary>
+    /// Pairs buyer-one before serve starts: a node command started next to a starting serve may
+    /// launch the prefix's wineserver, which then keeps that command's output open for as long as
+    /// serve runs.
+    /// </summary>
+    (string Node, string Token) Pair(string root)
     {
         var node = (string)Ok("inspect", "--data-root", root)["node_id"]!;
         var delivery = Ok("pair", "--data-root", root, "--principal", "buyer-one");
-        var token = File.ReadAllText(Path.Combine(wine.HostPath(root), ((string)delivery["relative_delivery_file"]!).Replace('\\', '/')));
+        return (node, File.ReadAllText(Path.Combine(wine.HostPath(root), ((string)delivery["relative_delivery_file"]!).Replace('\\', '/'))));
+    }
+
+    /// <summary>Waits until this root's node (not another program on the fixed port) answers.</summary>
+    static async Task<HttpClient> Connect(ServeProcess serve, string node, string token)
+    {
         var http = new HttpClient { BaseAddress = new Uri("http://127.0.0.1:18170"), Timeout = TimeSpan.FromSeconds(30) };
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        await WaitForCapabilities(http);
+        for (var deadline = DateTime.UtcNow.AddSeconds(90); ; await Task.Delay(500))
+        {
+            try
+            {
+                using var response = await http.GetAsync("/node/v1/capabilities");
+                if (response.IsSuccessStatusCode
+                    && (string?)JsonNode.Parse(await response.Content.ReadAsStringAsync())?["node_id"] == node) return http;
+            }
+            catch (HttpRequestException) when (DateTime.UtcNow < deadline) { }
+            catch (TaskCanceledException) when (DateTime.UtcNow < deadline) { }
+            Assert.True(DateTime.UtcNow < deadline && !serve.Exited,
+                "serve of " + node + " did not answer on 127.0.0.1:18170: " + serve.Output);
+        }
+    }
+
+    static async Task<string> Upload(HttpClient http)
+    {
         var input = Encoding.UTF8.GetBytes("[{\"name\":\"a\"},{\"name\":\"b\"}]");
         var uploaded = await Post(http, "/node/v1/objects", "input-0001", new
         {
             contract_version = "1.1", media_type = "application/json",
             content_base64 = Convert.ToBase64String(input), sha256 = Convert.ToHexStringLower(SHA256.HashData(input))
         }, HttpStatusCode.Created);
-        return (http, node, (string)uploaded["object_id"]!);
+        return (string)uploaded["object_id"]!;
     }
 
     static object QuoteBody(string objectId) => new
@@ -223,23 +250,11 @@ public sealed class NodeWorkTests(WineNode wine)
         return JsonNode.Parse(text)!;
     }
 
-    static async Task WaitForCapabilities(HttpClient http)
-    {
-        for (var deadline = DateTime.UtcNow.AddSeconds(90); ; await Task.Delay(500))
-        {
-            try
-            {
-                if ((await http.GetAsync("/node/v1/capabilities")).IsSuccessStatusCode) return;
-            }
-            catch (HttpRequestException) when (DateTime.UtcNow < deadline) { }
-            catch (TaskCanceledException) when (DateTime.UtcNow < deadline) { }
-            Assert.True(DateTime.UtcNow < deadline, "serve did not answer on 127.0.0.1:18170");
-        }
-    }
-
     /// <summary>Starts `serve` under Wine; disposing stops that process by its id.</summary>
     ServeProcess Serve(string root)
     {
+        // serve's port is fixed; another node still on it (e.g. one stopping) would answer instead.
+        for (var deadline = DateTime.UtcNow.AddSeconds(120); PortTaken() && DateTime.UtcNow < deadline;) Thread.Sleep(500);
         var wineBinary = (Environment.GetEnvironmentVariable("PATH") ?? "").Split(':')
             .Select(dir => Path.Combine(dir, "wine")).First(File.Exists);
         var start = new ProcessStartInfo(wineBinary) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
@@ -251,15 +266,32 @@ public sealed class NodeWorkTests(WineNode wine)
         // for the served node only.
         start.Environment["DOTNET_EnableWriteXorExecute"] = "0";
         var process = Process.Start(start)!;
-        process.OutputDataReceived += (_, _) => { };
-        process.ErrorDataReceived += (_, _) => { };
+        var serve = new ServeProcess(process);
+        process.OutputDataReceived += (_, line) => serve.Add(line.Data);
+        process.ErrorDataReceived += (_, line) => serve.Add(line.Data);
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        return new ServeProcess(process);
+        return serve;
+    }
+
+    static bool PortTaken()
+    {
+        try
+        {
+            using var probe = new System.Net.Sockets.TcpClient();
+            probe.Connect(IPAddress.Loopback, 18170);
+            return true;
+        }
+        catch (System.Net.Sockets.SocketException) { return false; }
     }
 
     sealed class ServeProcess(Process process) : IDisposable
     {
+        readonly StringBuilder output = new();
+        public bool Exited => process.HasExited;
+        public string Output { get { lock (output) return output.ToString(); } }
+        public void Add(string? line) { if (line is not null) lock (output) output.AppendLine(line); }
+
         public void Dispose()
         {
             try { process.Kill(true); process.WaitForExit(30_000); } catch (InvalidOperationException) { }
