@@ -46,6 +46,9 @@ public sealed class WineTray : IDisposable
             { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
         foreach (var arg in new[] { Display, "-screen", "0", "1280x800x24", "-nolisten", "tcp" }) start.ArgumentList.Add(arg);
         xvfb = Process.Start(start)!;
+        // Xvfb writes keyboard warnings; they are read away so a full pipe never stalls the server.
+        xvfb.OutputDataReceived += (_, _) => { }; xvfb.ErrorDataReceived += (_, _) => { };
+        xvfb.BeginOutputReadLine(); xvfb.BeginErrorReadLine();
         for (var i = 0; i < 100 && !File.Exists("/tmp/.X11-unix/X" + number); i++) Thread.Sleep(100);
         if (xvfb.HasExited) throw new InvalidOperationException("Xvfb " + Display + " did not start");
     }
@@ -80,7 +83,9 @@ public sealed class WineTray : IDisposable
         foreach (var arg in args) start.ArgumentList.Add(arg);
         start.Environment["WINEPREFIX"] = Prefix;
         start.Environment["WINEDEBUG"] = "-all";
-        start.Environment["WINEDLLOVERRIDES"] = "mscoree,mshtml=";
+        // No mscoree override here: with mscoree disabled Wine cannot load the framework's IL-only
+        // assemblies (System.Runtime.dll "Module not found") and the program stops in winedbg.
+        start.Environment["DOTNET_EnableWriteXorExecute"] = "0";
         if (Display is not null) start.Environment["DISPLAY"] = Display;
         return start;
     }
@@ -127,5 +132,91 @@ public sealed class WineTrayCollection : ICollectionFixture<WineTray>;
 [Collection("wine-tray")]
 public sealed class LocalTrayTests(WineTray wine)
 {
+    [Fact]
+    public void Buyer_opens_the_buyer_window()
+    {
+        using var buyer = wine.Start(["--buyer"]);
+        try
+        {
+            var seen = false;
+            for (var i = 0; i < 120 && !seen && !buyer.HasExited; i++)
+            {
+                Thread.Sleep(500);
+                seen = wine.Windows().Contains("\"PelnoRo · 需求方\"");
+            }
+            Assert.True(seen, "no window titled PelnoRo · 需求方; exited=" + buyer.HasExited);
+        }
+        finally { if (!buyer.HasExited) { buyer.Kill(true); buyer.WaitForExit(); } }
+    }
+
+    [Fact]
+    public void Prepare_install_reviews_the_package_folder_against_the_tray_file_list()
+    {
+        // The package is the folder above owner/; its manifest lists what the publish made. The
+        // tray's file list also names owner/site/ (CalbeNix.Directory, its wwwroot and Contracts),
+        // NuGet.Config and sample inputs, which this repository does not build, so the review refuses.
+        WriteManifest(wine.Package);
+        var (exit, stdout, _) = wine.Local(["prepare-install", "--data-root", wine.NewWindowsPath("data"), "--install-root", wine.NewWindowsPath("program")]);
+        var reply = Reply(stdout);
+        Assert.Equal(2, exit);
+        Assert.Equal("portable_manifest_invalid", reply.GetProperty("code").GetString());
+    }
+
+    [Fact]
+    public void Prepare_install_refuses_a_missing_or_network_package_folder()
+    {
+        var missing = Reply(wine.Local(["prepare-install", "--package-root", wine.NewWindowsPath("no-package")]).Stdout);
+        Assert.Equal("portable_package_missing", missing.GetProperty("code").GetString());
+        var network = Reply(wine.Local(["prepare-install", "--package-root", @"\\server\share\package"]).Stdout);
+        Assert.Equal("unsafe_portable_path", network.GetProperty("code").GetString());
+    }
+
+    [Fact]
+    public void Status_without_a_running_tray_says_the_background_is_unavailable()
+    {
+        var (exit, stdout, _) = wine.Local(["status", "--data-root", wine.NewWindowsPath("data")]);
+        Assert.Equal(2, exit);
+        Assert.Equal("owner_background_unavailable", Reply(stdout).GetProperty("code").GetString());
+    }
+
+    [Fact]
+    public void Resident_refuses_a_data_root_that_holds_no_node()
+    {
+        var (exit, stdout, _) = wine.Local(["--resident", "--data-root", wine.NewWindowsPath("data"), "--install-root", wine.NewWindowsPath("program")]);
+        Assert.Equal(2, exit);
+        Assert.Equal("node_root_unavailable", Reply(stdout).GetProperty("code").GetString());
+    }
+
+    [Fact]
+    public void Commands_outside_the_fixed_set_and_the_retired_install_route_are_refused()
+    {
+        var (exit, stdout, _) = wine.Local(["run-anything", "--data-root", wine.NewWindowsPath("data")]);
+        Assert.Equal(2, exit);
+        Assert.Equal("unknown_command", Reply(stdout).GetProperty("code").GetString());
+        (exit, stdout, _) = wine.Local(["--provider-install"]);
+        Assert.Equal(1, exit);
+        Assert.Equal("isolation_route_retired_r3", Reply(stdout).GetProperty("errorCode").GetString());
+    }
+
     static JsonElement Reply(string stdout) => JsonDocument.Parse(stdout.Trim().Split('\n')[^1]).RootElement;
+
+    /// <summary>Writes portable-manifest.json for the files under package/owner (schema 2, unsigned tray candidate).</summary>
+    static void WriteManifest(string package)
+    {
+        var owner = Path.Combine(package, "owner");
+        var files = Directory.GetFiles(owner, "*", SearchOption.AllDirectories)
+            .Select(file => new { path = "owner/" + Path.GetRelativePath(owner, file).Replace('\\', '/'), bytes = new FileInfo(file).Length,
+                sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(file))).ToLowerInvariant() })
+            .OrderBy(file => file.path, StringComparer.Ordinal).ToArray();
+        var manifest = new
+        {
+            schema = 2, version = "0.1.0-r6-candidate.8", target = "win-x64", runtime = "10.0.12", signature_status = "not_signed",
+            test_only = true, public_execution_enabled = false, ai_available = false,
+            node_candidate_sha256 = files.Single(file => file.path == "owner/CalbeNix.Node.dll").sha256,
+            worker_candidate_sha256 = files.Single(file => file.path == "owner/reference/PelnoRo.ReferenceTool.dll").sha256,
+            permissions = new[] { "private_node_data", "fixed_worker_process", "loopback_api", "owner_local_controls" },
+            files
+        };
+        File.WriteAllBytes(Path.Combine(package, "portable-manifest.json"), JsonSerializer.SerializeToUtf8Bytes(manifest));
+    }
 }
