@@ -57,6 +57,10 @@ public sealed class WineTray : IDisposable
     public (int ExitCode, string Stdout, string Stderr) Local(string[] args, int timeoutSeconds = 120) =>
         Run(Which("wine")!, [Executable, .. args], TimeSpan.FromSeconds(timeoutSeconds));
 
+    /// <summary>Runs CalbeNix.Node.exe, published beside PelnoRo.Local.exe in owner/.</summary>
+    public (int ExitCode, string Stdout, string Stderr) Node(string[] args, int timeoutSeconds = 120) =>
+        Run(Which("wine")!, [Path.Combine(Package, "owner", "CalbeNix.Node.exe"), .. args], TimeSpan.FromSeconds(timeoutSeconds));
+
     /// <summary>Starts PelnoRo.Local.exe and leaves it running (a window); the caller stops it.</summary>
     public Process Start(string[] args)
     {
@@ -180,11 +184,17 @@ public sealed class LocalTrayTests(WineTray wine)
     }
 
     [Fact]
-    public void Resident_refuses_a_data_root_that_holds_no_node()
+    public void Resident_starts_only_as_the_installed_current_version()
     {
         var (exit, stdout, _) = wine.Local(["--resident", "--data-root", wine.NewWindowsPath("data"), "--install-root", wine.NewWindowsPath("program")]);
         Assert.Equal(2, exit);
         Assert.Equal("node_root_unavailable", Reply(stdout).GetProperty("code").GetString());
+        // On a node root (made by the node beside it) with nothing installed under the install root.
+        var home = wine.NewWindowsPath("node");
+        Assert.Equal(0, wine.Node(["init", "--data-root", home]).ExitCode);
+        (exit, stdout, _) = wine.Local(["--resident", "--data-root", home, "--install-root", wine.NewWindowsPath("program")]);
+        Assert.Equal(2, exit);
+        Assert.Equal("portable_program_inactive", Reply(stdout).GetProperty("code").GetString());
     }
 
     [Fact]
