@@ -20,6 +20,7 @@ internal sealed class TrayContext : ApplicationContext
     private bool exitPending;
     private bool ending;
     private bool stopRequested;
+    private bool disposed;
     private DateTimeOffset exitDeadline;
     private CancellationTokenSource maintenance = new();
     private CancellationTokenSource connectionLifetime = new();
@@ -388,8 +389,11 @@ internal sealed class TrayContext : ApplicationContext
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing)
+        // Windows Forms disposes the context when its message loop ends and Main's using disposes
+        // it again; only the first call releases.
+        if (disposing && !disposed)
         {
+            disposed = true;
             stop.Cancel();
             connectionLifetime.Cancel();
             timer.Dispose();
