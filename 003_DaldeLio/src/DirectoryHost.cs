@@ -135,6 +135,7 @@ public static class DirectoryHost
 
         CatalogApi.Map(app, store, origin);
         DirectoryPublicationApi.Map(app, store, origin, writes, remote, ReadBody, enrollment);
+        if (enrollment) PublisherEnrollment.Map(app, store, origin);
         SphereReadProjection.Map(app, store, null, facts);
         LibraryMaterialApi.Map(app, store, service);
         DeepCardApi.Map(app, service, origin);

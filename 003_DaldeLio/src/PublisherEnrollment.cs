@@ -1,3 +1,6 @@
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace DaldeLio;
@@ -50,5 +53,80 @@ public static partial class PublisherEnrollment
         };
         paths["/api/v1/publishers/challenge"] = Post("Open a one-time enrollment challenge for an invited publisher.", "publisher_id", "identity_fingerprint_sha256");
         paths["/api/v1/publishers/enroll"] = Post("Register the invited publisher's public key with a signed challenge proof.", "publisher_id", "public_key_pem", "identity_fingerprint_sha256", "challenge_id", "proof_signature_pem");
+    }
+
+    /// <summary>
+    /// The two local enrollment routes. The challenge needs the operator's invitation (its SHA-256
+    /// matches the stored one) and lasts five minutes; enrollment needs the same invitation, the
+    /// challenge and an ES256 proof signed by the offered key, then spends both and registers the
+    /// key as the publisher's, so the publication API accepts records it signs.
+    /// </summary>
+    public static void Map(WebApplication app, Store store, string origin)
+    {
+        using (var db = store.Open())
+        {
+            using var invitations = Store.Cmd(db, "CREATE TABLE IF NOT EXISTS publisher_invitations(publisher_id TEXT PRIMARY KEY,invitation_sha256 TEXT NOT NULL,created_at TEXT NOT NULL)");
+            invitations.ExecuteNonQuery();
+            using var challenges = Store.Cmd(db, "CREATE TABLE IF NOT EXISTS publisher_enrollment_challenges(challenge_id TEXT PRIMARY KEY,publisher_id TEXT NOT NULL,expires_ms INTEGER NOT NULL)");
+            challenges.ExecuteNonQuery();
+        }
+        static string Text(JsonElement root, string name) => root.ValueKind == JsonValueKind.Object && root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String
+            ? value.GetString()! : throw new ApiFault(400, "invalid_request", "登记请求缺少 " + name + "。");
+        static ApiFault Refused() => new(403, "enrollment_refused", "邀请、挑战或证明无法核对。");
+        static bool Invited(Microsoft.Data.Sqlite.SqliteConnection db, string id, string invitation)
+        {
+            using var find = Store.Cmd(db, "SELECT count(*) FROM publisher_invitations WHERE publisher_id=$id AND invitation_sha256=$hash",
+                ("$id", id), ("$hash", Convert.ToHexStringLower(SHA256.HashData(Encoding.ASCII.GetBytes(invitation)))));
+            return (long)find.ExecuteScalar()! == 1;
+        }
+        app.MapPost("/api/v1/publishers/challenge", async (HttpContext c) =>
+        {
+            using var body = JsonDocument.Parse(await DirectoryHost.ReadBody(c, 16384));
+            string id = Text(body.RootElement, "publisher_id");
+            using var db = store.Open();
+            if (!Invited(db, id, Text(body.RootElement, "identity_fingerprint_sha256"))) throw Refused();
+            string challenge = Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(32));
+            using var insert = Store.Cmd(db, "INSERT INTO publisher_enrollment_challenges VALUES($challenge,$id,$expires)",
+                ("$challenge", challenge), ("$id", id), ("$expires", DateTimeOffset.UtcNow.AddMinutes(5).ToUnixTimeMilliseconds()));
+            insert.ExecuteNonQuery();
+            return Results.Json(new { publisher_id = id, challenge_id = challenge }, Json.Options);
+        });
+        app.MapPost("/api/v1/publishers/enroll", async (HttpContext c) =>
+        {
+            using var body = JsonDocument.Parse(await DirectoryHost.ReadBody(c, 16384));
+            var root = body.RootElement;
+            string id = Text(root, "publisher_id"), pem = Text(root, "public_key_pem"), invitation = Text(root, "identity_fingerprint_sha256"), challenge = Text(root, "challenge_id");
+            try
+            {
+                // The proof is a compact JWS, as the node's PrivateNodeRoot.SignEnrollmentProof
+                // builds it: kid is the publisher, the payload names this directory and challenge.
+                var p = Text(root, "proof_signature_pem").Split('.');
+                static byte[] Decode(string s) => Convert.FromBase64String(s.Replace('-', '+').Replace('_', '/').PadRight((s.Length + 3) / 4 * 4, '='));
+                using var header = JsonDocument.Parse(Decode(p[0]));
+                using var claims = JsonDocument.Parse(Decode(p[1]));
+                using var key = ECDsa.Create();
+                key.ImportFromPem(pem);
+                if (p.Length != 3 || Text(header.RootElement, "alg") != "ES256" || Text(header.RootElement, "typ") != "osn-publisher-enrollment+jws" || Text(header.RootElement, "kid") != id ||
+                    Text(claims.RootElement, "purpose") != "publisher-enrollment" || Text(claims.RootElement, "directory") != origin.TrimEnd('/') ||
+                    Text(claims.RootElement, "publisher_id") != id || Text(claims.RootElement, "challenge_id") != challenge ||
+                    !key.VerifyData(Encoding.ASCII.GetBytes(p[0] + "." + p[1]), Decode(p[2]), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) throw Refused();
+            }
+            catch (Exception) { throw Refused(); }
+            using (var db = store.Open())
+            {
+                // Invitation and challenge are spent together, so neither can enroll a second key.
+                using var tx = db.BeginTransaction();
+                using var spend = Store.Cmd(db, "DELETE FROM publisher_enrollment_challenges WHERE challenge_id=$challenge AND publisher_id=$id AND expires_ms>$now",
+                    ("$challenge", challenge), ("$id", id), ("$now", DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
+                spend.Transaction = tx;
+                using var used = Store.Cmd(db, "DELETE FROM publisher_invitations WHERE publisher_id=$id AND invitation_sha256=$hash",
+                    ("$id", id), ("$hash", Convert.ToHexStringLower(SHA256.HashData(Encoding.ASCII.GetBytes(invitation)))));
+                used.Transaction = tx;
+                if (spend.ExecuteNonQuery() != 1 || used.ExecuteNonQuery() != 1) throw Refused();
+                tx.Commit();
+            }
+            store.Register(id, pem);
+            return Results.Json(new { publisher_id = id, registered = true }, Json.Options);
+        });
     }
 }

@@ -24,7 +24,7 @@ public class DirectoryStartTests
     static string Program => Path.Combine(Root, "003_DaldeLio", "bin", AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug", "net10.0", "CalbeNix.Directory.dll");
     static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
 
-    static ProcessStartInfo Start(string data, int port, params string[] args)
+    internal static ProcessStartInfo Start(string data, int port, params string[] args)
     {
         var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
         info.ArgumentList.Add(Program);
@@ -39,7 +39,7 @@ public class DirectoryStartTests
         return info;
     }
 
-    static async Task<(int Exit, string Output)> Run(ProcessStartInfo info)
+    internal static async Task<(int Exit, string Output)> Run(ProcessStartInfo info)
     {
         using var p = Process.Start(info)!;
         var output = p.StandardOutput.ReadToEndAsync(); var error = p.StandardError.ReadToEndAsync();
@@ -49,7 +49,7 @@ public class DirectoryStartTests
     }
 
     /// <summary>Starts the site and waits for GET /api/v1/services, as OwnerRuntime.EnsureDirectory does.</summary>
-    sealed class Site : IAsyncDisposable
+    internal sealed class Site : IAsyncDisposable
     {
         public readonly string Data = Directory.CreateTempSubdirectory("directory-start-").FullName;
         public readonly int Port = FreePort();
