@@ -5,31 +5,40 @@ namespace CalbeNix.Node;
 /// <summary>Directory records for the node's public service cards, signed with the owner's key as publisher.</summary>
 public sealed partial class PrivateNodeRoot
 {
-    public const string DirectoryRecordType = "osn-directory-record+jws";
-
+    /// <summary>
+    /// The record JWS typ is the directory route's purpose and kid the enrolled publisher; times are UTC with a Z.
+    /// The card record carries only what the offering holds, under the directory's ServiceRecord names.
+    /// </summary>
     public string SignDirectoryCard(NodeServiceOffering offering, string directory, long revision, DateTimeOffset now)
     {
         ValidateDirectoryCardMetadata(offering, offering.Title, offering.Description);
-        return Jws(DirectoryRecordType, Identity.OwnerId, JsonSerializer.SerializeToUtf8Bytes(new
+        return Jws("service-card", Identity.OwnerId, JsonSerializer.SerializeToUtf8Bytes(new
         {
-            purpose = "service-card", service_id = offering.PublicServiceId, directory, revision,
-            signed_at_ms = now.ToUnixTimeMilliseconds(), card = offering
+            issuer = Identity.OwnerId, issued_at = now.UtcDateTime, record = new
+            {
+                service_id = offering.PublicServiceId, publisher_id = offering.PublisherId, record_revision = revision, updated_at = now.UtcDateTime,
+                service_version = offering.ServiceVersion, title = offering.Title, description = offering.Description,
+                input_summary = offering.InputSummary, output_summary = offering.OutputSummary, actions = offering.Actions,
+                endpoint_ref = offering.EndpointRef, verification_summary = offering.VerificationSummary
+            }
         }, NodeJson.Options));
     }
 
     public string SignDirectoryAvailability(NodeServiceOffering offering, string epoch, long sequence, string state, long slots,
         long acceptingSlots, DateTimeOffset now) =>
-        Jws(DirectoryRecordType, Identity.OwnerId, JsonSerializer.SerializeToUtf8Bytes(new
+        Jws("availability", Identity.OwnerId, JsonSerializer.SerializeToUtf8Bytes(new
         {
-            purpose = "availability", service_id = offering.PublicServiceId, node_id = Identity.NodeId, epoch, sequence, state,
-            slots, accepting_slots = acceptingSlots, signed_at_ms = now.ToUnixTimeMilliseconds(),
-            expires_at_ms = now.AddSeconds(180).ToUnixTimeMilliseconds()
+            service_id = offering.PublicServiceId, service_version = offering.ServiceVersion, node_epoch = epoch, seq = sequence, state,
+            observed_at = now.UtcDateTime, expires_at = now.AddSeconds(180).UtcDateTime, capacity_total = slots,
+            capacity_available = acceptingSlots, queue_min_seconds = (long?)null, queue_max_seconds = (long?)null
         }, NodeJson.Options));
 
+    /// <summary>The withdrawal names the revision it ends and the owner_withdraw reason its request body sends.</summary>
     public string SignDirectoryWithdrawal(string serviceId, long revision, DateTimeOffset now) =>
-        Jws(DirectoryRecordType, Identity.OwnerId, JsonSerializer.SerializeToUtf8Bytes(new
+        Jws("withdraw", Identity.OwnerId, JsonSerializer.SerializeToUtf8Bytes(new
         {
-            purpose = "withdraw", service_id = serviceId, revision, signed_at_ms = now.ToUnixTimeMilliseconds()
+            service_id = serviceId, previous_revision = revision, record_revision = revision + 1, reason_code = "owner_withdraw",
+            issued_at = now.UtcDateTime
         }, NodeJson.Options));
 
     /// <summary>
