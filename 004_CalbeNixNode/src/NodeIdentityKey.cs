@@ -60,7 +60,9 @@ internal static class NodeIdentityKey
         }
     }
 
-    static string PublicKeyPem(byte[] point)
+    static string PublicKeyPem(byte[] point) => PemEncoding.WriteString("PUBLIC KEY", SubjectPublicKeyInfo(point));
+
+    static byte[] SubjectPublicKeyInfo(byte[] point)
     {
         var writer = new AsnWriter(AsnEncodingRules.DER);
         using (writer.PushSequence())
@@ -68,7 +70,19 @@ internal static class NodeIdentityKey
             WriteAlgorithm(writer);
             writer.WriteBitString(point);
         }
-        return PemEncoding.WriteString("PUBLIC KEY", writer.Encode());
+        return writer.Encode();
+    }
+
+    /// <summary>The SubjectPublicKeyInfo DER of a P-256 public key PEM, as ExportSubjectPublicKeyInfo writes it; any other key is refused.</summary>
+    internal static byte[] SubjectPublicKeyInfo(string publicKeyPem)
+    {
+        var fields = PemEncoding.Find(publicKeyPem);
+        var p256 = SecNamedCurves.GetByOid(SecObjectIdentifiers.SecP256r1);
+        if (publicKeyPem[fields.Label] is not "PUBLIC KEY" ||
+            PublicKeyFactory.CreateKey(Convert.FromBase64String(publicKeyPem[fields.Base64Data])) is not ECPublicKeyParameters key ||
+            !key.Parameters.Curve.Equals(p256.Curve) || !key.Parameters.G.Equals(p256.G))
+            throw new CryptographicException("P-256 public key required.");
+        return SubjectPublicKeyInfo(key.Q.GetEncoded(false));
     }
 
     /// <summary>Reads a P-256 PKCS#8 key that must parse completely; anything else is refused.</summary>

@@ -37,23 +37,19 @@ public static class PortablePackageSignature
             "schema", "key_id", "algorithm", "manifest_sha256", "signature");
         try
         {
-            using var publicKey = ECDsa.Create();
-            publicKey.ImportFromPem(trust.PublicKeyPem);
-            var parameters = publicKey.ExportParameters(false);
+            // NodeIdentityKey computes in managed code: Wine's CNG has no elliptic curves.
+            var publicKey = NodeIdentityKey.SubjectPublicKeyInfo(trust.PublicKeyPem);
             // Every check must pass before the signature is tested: the pinned key must be a
-            // 256-bit P-256 key whose SPKI hash equals KeyId, and the document must name this
+            // P-256 key whose SPKI hash equals KeyId, and the document must name this
             // schema, algorithm and key and carry the manifest's hash.
-            if (publicKey.KeySize != 256 || !string.Equals(parameters.Curve.Oid.Value,
-                    ECCurve.NamedCurves.nistP256.Oid.Value, StringComparison.Ordinal) ||
-                trust.KeyId != PortableNodePackage.Hash(publicKey.ExportSubjectPublicKeyInfo()) ||
+            if (trust.KeyId != PortableNodePackage.Hash(publicKey) ||
                 signature.Schema != 1 || signature.Algorithm != Algorithm || signature.KeyId != trust.KeyId ||
                 signature.ManifestSha256 != PortableNodePackage.Hash(manifest) || signature.Signature is null)
                 throw Invalid();
             var bytes = Convert.FromBase64String(signature.Signature);
             // IEEE P1363 format is two 32-byte P-256 integers concatenated, so any other length is
             // refused before verifying.
-            if (bytes.Length != 64 || !publicKey.VerifyData(SigningPayload(manifest), bytes,
-                    HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) throw Invalid();
+            if (bytes.Length != 64 || !NodeIdentityKey.Verify(trust.PublicKeyPem, SigningPayload(manifest), bytes)) throw Invalid();
         }
         catch (Exception exception) when (exception is CryptographicException or ArgumentException or FormatException)
         {
