@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
@@ -14,36 +13,13 @@ namespace Enterprise.Tests;
 /// </summary>
 public sealed class DirectoryAnswerSite : IAsyncLifetime
 {
-    static readonly string Root = FindRoot();
-    static string FindRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "Enterprise.slnx"))) dir = dir.Parent!;
-        return dir.FullName;
-    }
-    static string Program => Path.Combine(Root, "003_DaldeLio", "bin", AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug", "net10.0", "CalbeNix.Directory.dll");
-    static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
-
     public readonly string Data = Directory.CreateTempSubdirectory("directory-answer-").FullName;
-    public readonly int Port = FreePort();
+    public readonly int Port = DirectoryStartTests.FreePort();
     public HttpClient Http = null!;
     Process? site;
     string Origin => $"http://127.0.0.1:{Port}";
 
-    ProcessStartInfo Start(params string[] args)
-    {
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-        info.ArgumentList.Add(Program);
-        foreach (var a in args) info.ArgumentList.Add(a);
-        info.Environment["Directory__DatabasePath"] = Path.Combine(Data, "directory.db");
-        info.Environment["Directory__BaseUrl"] = Origin;
-        info.Environment["Directory__PreviewReadBridgeEnabled"] = "false";
-        info.Environment["Directory__LocalEnrollmentEnabled"] = "true";
-        info.Environment["Directory__WriteApiEnabled"] = "true";
-        info.Environment["Directory__IndexingEnabled"] = "false";
-        info.Environment["Directory__AllowRemotePublishing"] = "false";
-        return info;
-    }
+    ProcessStartInfo Start(params string[] args) => DirectoryStartTests.Start(Data, Port, args);
 
     /// <summary>Runs one --deep-maintain plan and returns its JSON summary.</summary>
     async Task<JsonNode> Publish(string name, object item)
@@ -92,13 +68,7 @@ public sealed class DirectoryAnswerSite : IAsyncLifetime
         site.OutputDataReceived += (_, _) => { }; site.ErrorDataReceived += (_, _) => { };
         site.BeginOutputReadLine(); site.BeginErrorReadLine();
         Http = new HttpClient { BaseAddress = new Uri(Origin) };
-        for (int i = 0; i < 300; i++)
-        {
-            Assert.False(site.HasExited, "the directory exited during start");
-            try { if ((await Http.GetAsync("/api/v1/services")).IsSuccessStatusCode) return; } catch (HttpRequestException) { }
-            await Task.Delay(200);
-        }
-        Assert.Fail("the directory did not answer /api/v1/services");
+        await DirectoryStartTests.Ready(site, Http);
     }
 
     public async Task DisposeAsync()

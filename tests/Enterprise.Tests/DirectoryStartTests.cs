@@ -22,7 +22,7 @@ public class DirectoryStartTests
         return dir.FullName;
     }
     static string Program => Path.Combine(Root, "003_DaldeLio", "bin", AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug", "net10.0", "CalbeNix.Directory.dll");
-    static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
+    internal static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
 
     internal static ProcessStartInfo Start(string data, int port, params string[] args)
     {
@@ -48,7 +48,19 @@ public class DirectoryStartTests
         return (p.ExitCode, await output + await error);
     }
 
-    /// <summary>Starts the site and waits for GET /api/v1/services, as OwnerRuntime.EnsureDirectory does.</summary>
+    /// <summary>Waits for GET /api/v1/services, as OwnerRuntime.EnsureDirectory does.</summary>
+    internal static async Task Ready(Process process, HttpClient http)
+    {
+        for (int i = 0; i < 300; i++)
+        {
+            Assert.False(process.HasExited, "the directory exited during start");
+            try { if ((await http.GetAsync("/api/v1/services")).IsSuccessStatusCode) return; } catch (HttpRequestException) { }
+            await Task.Delay(200);
+        }
+        Assert.Fail("the directory did not answer /api/v1/services");
+    }
+
+    /// <summary>Starts the site; Ready waits for it.</summary>
     internal sealed class Site : IAsyncDisposable
     {
         public readonly string Data = Directory.CreateTempSubdirectory("directory-start-").FullName;
@@ -64,16 +76,7 @@ public class DirectoryStartTests
             process.BeginOutputReadLine(); process.BeginErrorReadLine();
             Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}") };
         }
-        public async Task Ready()
-        {
-            for (int i = 0; i < 300; i++)
-            {
-                Assert.False(process.HasExited, "the directory exited during start");
-                try { if ((await Http.GetAsync("/api/v1/services")).IsSuccessStatusCode) return; } catch (HttpRequestException) { }
-                await Task.Delay(200);
-            }
-            Assert.Fail("the directory did not answer /api/v1/services");
-        }
+        public Task Ready() => DirectoryStartTests.Ready(process, Http);
         public async ValueTask DisposeAsync()
         {
             process.Kill(true); await process.WaitForExitAsync(); process.Dispose(); Http.Dispose();
