@@ -26,23 +26,23 @@ public sealed class WineTray : IDisposable
         Prefix = Path.Combine(Folder, "prefix");
         Package = Path.Combine(Folder, "package");
         Directory.CreateDirectory(Folder);
-        _ = Which("wine") ?? throw new InvalidOperationException("wine is not installed (apt-get install -y wine wine64)");
+        _ = WineNode.Which("wine") ?? throw new InvalidOperationException("wine is not installed (apt-get install -y wine wine64)");
         var rid = RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "win-arm64" : "win-x64";
         foreach (var (project, output) in new[] { ("002_PelnoRoLocal", "owner"), ("001_PelnoRo", "owner/reference") })
         {
-            var publish = Run("dotnet", ["publish", Path.Combine(RepositoryRoot(), project), "-c", "Release", "-r", rid,
+            var publish = Run("dotnet", ["publish", Path.Combine(WineNode.RepositoryRoot(), project), "-c", "Release", "-r", rid,
                 "--self-contained", "-o", Path.Combine(Package, output), "-v", "q", "-nologo"], TimeSpan.FromMinutes(10));
             if (publish.ExitCode != 0)
-                throw new InvalidOperationException("dotnet publish of " + project + " failed:\n" + Tail(publish.Stdout + publish.Stderr));
+                throw new InvalidOperationException("dotnet publish of " + project + " failed:\n" + WineNode.Tail(publish.Stdout + publish.Stderr));
         }
         Executable = Path.Combine(Package, "owner", "PelnoRo.Local.exe");
         if (!File.Exists(Executable)) throw new InvalidOperationException("publish made no PelnoRo.Local.exe (is OutputType WinExe?)");
-        var boot = Run(Which("wineboot") ?? "wineboot", ["-i"], TimeSpan.FromMinutes(3));
-        if (boot.ExitCode != 0) throw new InvalidOperationException("wineboot -i failed:\n" + Tail(boot.Stderr));
+        var boot = Run(WineNode.Which("wineboot") ?? "wineboot", ["-i"], TimeSpan.FromMinutes(3));
+        if (boot.ExitCode != 0) throw new InvalidOperationException("wineboot -i failed:\n" + WineNode.Tail(boot.Stderr));
         // A display number nobody holds: no X socket and no lock file.
         var number = Enumerable.Range(91, 60).First(n => !File.Exists("/tmp/.X11-unix/X" + n) && !File.Exists("/tmp/.X" + n + "-lock"));
         Display = ":" + number;
-        var start = new ProcessStartInfo(Which("Xvfb") ?? throw new InvalidOperationException("Xvfb is not installed (apt-get install -y xvfb)"))
+        var start = new ProcessStartInfo(WineNode.Which("Xvfb") ?? throw new InvalidOperationException("Xvfb is not installed (apt-get install -y xvfb)"))
             { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true };
         foreach (var arg in new[] { Display, "-screen", "0", "1280x800x24", "-nolisten", "tcp" }) start.ArgumentList.Add(arg);
         xvfb = Process.Start(start)!;
@@ -55,21 +55,21 @@ public sealed class WineTray : IDisposable
 
     /// <summary>Runs PelnoRo.Local.exe to its end; stdout is its one JSON reply.</summary>
     public (int ExitCode, string Stdout, string Stderr) Local(string[] args, int timeoutSeconds = 120) =>
-        Run(Which("wine")!, [Executable, .. args], TimeSpan.FromSeconds(timeoutSeconds));
+        Run(WineNode.Which("wine")!, [Executable, .. args], TimeSpan.FromSeconds(timeoutSeconds));
 
     /// <summary>Runs CalbeNix.Node.exe, published beside PelnoRo.Local.exe in owner/.</summary>
     public (int ExitCode, string Stdout, string Stderr) Node(string[] args, int timeoutSeconds = 120) =>
-        Run(Which("wine")!, [Path.Combine(Package, "owner", "CalbeNix.Node.exe"), .. args], TimeSpan.FromSeconds(timeoutSeconds));
+        Run(WineNode.Which("wine")!, [Path.Combine(Package, "owner", "CalbeNix.Node.exe"), .. args], TimeSpan.FromSeconds(timeoutSeconds));
 
     /// <summary>Starts PelnoRo.Local.exe and leaves it running (a window); the caller stops it.</summary>
     public Process Start(string[] args)
     {
-        var start = Info(Which("wine")!, [Executable, .. args]);
+        var start = Info(WineNode.Which("wine")!, [Executable, .. args]);
         return Process.Start(start) ?? throw new InvalidOperationException("cannot start wine");
     }
 
     /// <summary>The names of the top-level windows on the display (xwininfo -root -tree).</summary>
-    public string Windows() => Run(Which("xwininfo") ?? throw new InvalidOperationException("xwininfo is not installed (apt-get install -y x11-utils)"),
+    public string Windows() => Run(WineNode.Which("xwininfo") ?? throw new InvalidOperationException("xwininfo is not installed (apt-get install -y x11-utils)"),
         ["-root", "-tree"], TimeSpan.FromSeconds(20)).Stdout;
 
     /// <summary>A fresh Windows path (C:\…) to a folder that does not exist yet inside the prefix's drive_c.</summary>
@@ -109,21 +109,9 @@ public sealed class WineTray : IDisposable
         return (process.ExitCode, stdout.Result, stderr.Result);
     }
 
-    static string Tail(string text) => text.Length > 4000 ? text[^4000..] : text;
-
-    static string? Which(string name) =>
-        (Environment.GetEnvironmentVariable("PATH") ?? "").Split(':').Select(dir => Path.Combine(dir, name)).FirstOrDefault(File.Exists);
-
-    static string RepositoryRoot()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-            if (File.Exists(Path.Combine(dir.FullName, "Enterprise.slnx"))) return dir.FullName;
-        throw new InvalidOperationException("Enterprise.slnx not found above " + AppContext.BaseDirectory);
-    }
-
     public void Dispose()
     {
-        try { Run(Which("wineserver") ?? "wineserver", ["-k"], TimeSpan.FromSeconds(30)); } catch (Exception) { }
+        try { Run(WineNode.Which("wineserver") ?? "wineserver", ["-k"], TimeSpan.FromSeconds(30)); } catch (Exception) { }
         try { if (!xvfb.HasExited) { xvfb.Kill(); xvfb.WaitForExit(); } xvfb.Dispose(); } catch (Exception) { }
         try { Directory.Delete(Folder, true); } catch (Exception) { }
     }

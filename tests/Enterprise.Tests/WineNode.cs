@@ -64,12 +64,12 @@ public sealed class WineNode : IDisposable
         return (process.ExitCode, stdout.Result, stderr.Result);
     }
 
-    static string Tail(string text) => text.Length > 4000 ? text[^4000..] : text;
+    internal static string Tail(string text) => text.Length > 4000 ? text[^4000..] : text;
 
-    static string? Which(string name) =>
+    internal static string? Which(string name) =>
         (Environment.GetEnvironmentVariable("PATH") ?? "").Split(':').Select(dir => Path.Combine(dir, name)).FirstOrDefault(File.Exists);
 
-    static string RepositoryRoot()
+    internal static string RepositoryRoot()
     {
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
             if (File.Exists(Path.Combine(dir.FullName, "Enterprise.slnx"))) return dir.FullName;
