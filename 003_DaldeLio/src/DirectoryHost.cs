@@ -114,6 +114,9 @@ public static class DirectoryHost
                 options.AddPolicy(name, c => RateLimitPartition.GetFixedWindowLimiter(c.Connection.RemoteIpAddress?.ToString() ?? "",
                     _ => new FixedWindowRateLimiterOptions { PermitLimit = permits, Window = TimeSpan.FromMinutes(1) }));
         });
+        // Run from the build output, wwwroot is found through the static web assets manifest; the
+        // published site has its own wwwroot folder.
+        builder.WebHost.UseStaticWebAssets();
         var app = builder.Build();
 
         PreviewDirectoryRead.Configure(app, config, origin);
@@ -130,6 +133,8 @@ public static class DirectoryHost
                     current_revenue_revision = fault.CurrentRevenueRevision, trace_id = c.TraceIdentifier }, Json.Options, statusCode: fault.Status).ExecuteAsync(c);
             }
         });
+        // The pages link their scripts, styles and samples as /assets/NAME from wwwroot.
+        app.UseStaticFiles(new StaticFileOptions { RequestPath = "/assets" });
         app.UseRouting();
         app.UseRateLimiter();
 
