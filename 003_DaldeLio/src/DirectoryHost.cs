@@ -217,6 +217,11 @@ public static class DirectoryHost
         app.MapGet("/skills/intent-cards.txt", () => Results.Text(IntentCardGuide.Text(origin, accounts is not null, intentWrites), "text/plain; charset=utf-8"));
         app.MapGet("/api/v1/intent-card/schema", () => Results.Json(IntentCardContract.Schema, Json.Options));
         app.MapGet("/api/v1/intent-card/examples", () => Results.Json(IntentCardContract.Examples, Json.Options));
+        app.MapPost("/api/v1/intent-card/validate", async (HttpContext c) =>
+        {
+            var draft = JsonSerializer.Deserialize<JsonElement>(await ReadBody(c, IntentCardContract.MaximumBodyBytes), Json.Options);
+            return Results.Json(IntentCardContract.Validate(draft), Json.Options);
+        });
         app.MapGet("/api/v1/public-gaps/schema", () => Results.Json(PublicGapContract.InputSchema(), Json.Options));
         app.MapGet("/api/v1/contributions/source-schema", () => Results.Json(PublicContributionValidation.SourceSchema, Json.Options));
         app.MapGet("/api/v1/semantic/status", () => Results.Json(store.SemanticStatus(semantic), Json.Options));

@@ -112,10 +112,10 @@ public static class IntentCardApi
 
         // Only save and delete are bound to the "intent-card-writes" limiter. The read and list
         // routes are not.
-        app.MapPost("/api/v1/intent-cards/save", Save).RequireRateLimiting("intent-card-writes");
-        app.MapPost("/api/v1/intent-cards/delete", Delete).RequireRateLimiting("intent-card-writes");
-        app.MapPost("/api/v1/intent-cards/deletions/list", Deletions);
-        app.MapPost("/api/v1/intent-cards/me/list", Mine);
+        app.MapPost("/api/v1/intent-cards/save", (Delegate)Save).RequireRateLimiting("intent-card-writes");
+        app.MapPost("/api/v1/intent-cards/delete", (Delegate)Delete).RequireRateLimiting("intent-card-writes");
+        app.MapPost("/api/v1/intent-cards/deletions/list", (Delegate)Deletions);
+        app.MapPost("/api/v1/intent-cards/me/list", (Delegate)Mine);
         app.MapGet("/api/v1/content-policy", ContentPolicy);
         app.MapGet("/api/v1/intent-cards/me/{id}/publication", OwnerPublication);
         app.MapGet("/api/v1/intent-cards/me/{id}/metrics", OwnerMetrics);

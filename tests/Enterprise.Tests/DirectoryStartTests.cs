@@ -85,11 +85,11 @@ public class DirectoryStartTests
     }
 
     /// <summary>A body signed the way the site's account pages sign it: ES256 over the exact bytes, bound to origin, path and method.</summary>
-    static HttpRequestMessage Signed(Site site, string path, ECDsa key, Func<string, object> body)
+    static HttpRequestMessage Signed(Site site, string path, ECDsa key, Func<string, object> body, string? account = null)
     {
         string pem = key.ExportSubjectPublicKeyInfoPem();
         byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(body(pem));
-        string issuer = "reg-" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(pem)))[..24];
+        string issuer = account ?? "reg-" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(pem)))[..24];
         long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         string head = B64(JsonSerializer.SerializeToUtf8Bytes(new { alg = "ES256" }));
@@ -118,9 +118,25 @@ public class DirectoryStartTests
     }
 
     [Fact]
-    public async Task Intent_account_registers_with_a_signed_request()
+    public async Task Intent_card_draft_is_validated_against_the_published_schema()
     {
         await using var site = new Site();
+        await site.Ready();
+        using var examples = JsonDocument.Parse(await site.Http.GetStringAsync("/api/v1/intent-card/examples"));
+        var valid = await site.Http.PostAsync("/api/v1/intent-card/validate", new StringContent(examples.RootElement[0].GetRawText(), Encoding.UTF8, "application/json"));
+        Assert.True(valid.IsSuccessStatusCode, valid.StatusCode + " " + await valid.Content.ReadAsStringAsync());
+        using var accepted = JsonDocument.Parse(await valid.Content.ReadAsStringAsync());
+        Assert.True(accepted.RootElement.GetProperty("valid").GetBoolean(), accepted.RootElement.ToString());
+        var invalid = await site.Http.PostAsync("/api/v1/intent-card/validate", new StringContent("{}", Encoding.UTF8, "application/json"));
+        using var refused = JsonDocument.Parse(await invalid.Content.ReadAsStringAsync());
+        Assert.False(refused.RootElement.GetProperty("valid").GetBoolean());
+        Assert.NotEqual(0, refused.RootElement.GetProperty("errors").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task Intent_account_registers_with_a_signed_request()
+    {
+        await using var site = new Site(info => info.Environment["Intent__WritingEnabled"] = "true");
         await site.Ready();
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var response = await site.Http.SendAsync(Signed(site, "/api/v1/account/register", key, pem => new
@@ -129,7 +145,13 @@ public class DirectoryStartTests
         }));
         string body = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, body);
-        Assert.StartsWith("acct-", JsonDocument.Parse(body).RootElement.GetProperty("account_id").GetString());
+        string account = JsonDocument.Parse(body).RootElement.GetProperty("account_id").GetString()!;
+        Assert.StartsWith("acct-", account);
+        // The owner's card list, a route whose handler returns its result, answers with a JSON body.
+        var mine = await site.Http.SendAsync(Signed(site, "/api/v1/intent-cards/me/list", key, _ => new { card_type = "need" }, account));
+        body = await mine.Content.ReadAsStringAsync();
+        Assert.True(mine.IsSuccessStatusCode, body);
+        Assert.Equal(JsonValueKind.Object, JsonDocument.Parse(body).RootElement.ValueKind);
         // The same request without its proof is refused, through the ApiFault handler's JSON reply.
         var unsigned = Signed(site, "/api/v1/account/register", key, pem => new
         {

@@ -28,7 +28,7 @@ public sealed class WineTray : IDisposable
         Directory.CreateDirectory(Folder);
         _ = WineNode.Which("wine") ?? throw new InvalidOperationException("wine is not installed (apt-get install -y wine wine64)");
         var rid = RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "win-arm64" : "win-x64";
-        foreach (var (project, output) in new[] { ("002_PelnoRoLocal", "owner"), ("001_PelnoRo", "owner/reference") })
+        foreach (var (project, output) in new[] { ("002_PelnoRoLocal", "owner"), ("001_PelnoRo", "owner/reference"), ("003_DaldeLio", "owner/site") })
         {
             var publish = Run("dotnet", ["publish", Path.Combine(WineNode.RepositoryRoot(), project), "-c", "Release", "-r", rid,
                 "--self-contained", "-o", Path.Combine(Package, output), "-v", "q", "-nologo"], TimeSpan.FromMinutes(10));
@@ -37,6 +37,8 @@ public sealed class WineTray : IDisposable
         }
         Executable = Path.Combine(Package, "owner", "PelnoRo.Local.exe");
         if (!File.Exists(Executable)) throw new InvalidOperationException("publish made no PelnoRo.Local.exe (is OutputType WinExe?)");
+        WriteBuildFiles(Path.Combine(Package, "owner"));
+        WriteManifest(Package);
         var boot = Run(WineNode.Which("wineboot") ?? "wineboot", ["-i"], TimeSpan.FromMinutes(3));
         if (boot.ExitCode != 0) throw new InvalidOperationException("wineboot -i failed:\n" + WineNode.Tail(boot.Stderr));
         // A display number nobody holds: no X socket and no lock file.
@@ -56,6 +58,30 @@ public sealed class WineTray : IDisposable
     /// <summary>Runs PelnoRo.Local.exe to its end; stdout is its one JSON reply.</summary>
     public (int ExitCode, string Stdout, string Stderr) Local(string[] args, int timeoutSeconds = 120) =>
         Run(WineNode.Which("wine")!, [Executable, .. args], TimeSpan.FromSeconds(timeoutSeconds));
+
+    /// <summary>Runs another Windows program of the prefix (a C:\ path) to its end.</summary>
+    public (int ExitCode, string Stdout, string Stderr) Run(string windowsExecutable, string[] args, int timeoutSeconds = 120) =>
+        Run(WineNode.Which("wine")!, [windowsExecutable, .. args], TimeSpan.FromSeconds(timeoutSeconds));
+
+    /// <summary>Runs PelnoRo.Local.exe with args, answers its capability dialog with a key (Return approves, Escape cancels) and waits for its reply.</summary>
+    public (int ExitCode, string Stdout) Approve(string[] args, string key)
+    {
+        using var process = Start(args);
+        var stdout = process.StandardOutput.ReadToEndAsync();
+        _ = process.StandardError.ReadToEndAsync();
+        string? window = null;
+        for (var i = 0; i < 240 && window is null && !process.HasExited; i++)
+        {
+            Thread.Sleep(500);
+            window = Run(WineNode.Which("xdotool") ?? throw new InvalidOperationException("xdotool is not installed (apt-get install -y xdotool)"),
+                ["search", "--name", "PelnoRo · 选择本机开放能力"], TimeSpan.FromSeconds(20)).Stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
+        }
+        if (window is null) throw new InvalidOperationException("no capability dialog; exited=" + process.HasExited + " " + (process.HasExited ? stdout.Result : ""));
+        Thread.Sleep(1000);
+        Run(WineNode.Which("xdotool")!, ["key", "--window", window, key], TimeSpan.FromSeconds(20));
+        if (!process.WaitForExit(TimeSpan.FromMinutes(5))) { process.Kill(true); throw new TimeoutException("install did not finish"); }
+        return (process.ExitCode, stdout.Result);
+    }
 
     /// <summary>Runs CalbeNix.Node.exe, published beside PelnoRo.Local.exe in owner/.</summary>
     public (int ExitCode, string Stdout, string Stderr) Node(string[] args, int timeoutSeconds = 120) =>
@@ -109,6 +135,33 @@ public sealed class WineTray : IDisposable
         return (process.ExitCode, stdout.Result, stderr.Result);
     }
 
+    /// <summary>build-files.sha256 as the README's packaging step writes it: "hash  path" for every other file under owner/, ordinal order.</summary>
+    static void WriteBuildFiles(string owner) =>
+        File.WriteAllLines(Path.Combine(owner, "build-files.sha256"), Directory.GetFiles(owner, "*", SearchOption.AllDirectories)
+            .Select(file => Path.GetRelativePath(owner, file).Replace('\\', '/')).Where(path => path != "build-files.sha256")
+            .Order(StringComparer.Ordinal)
+            .Select(path => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(Path.Combine(owner, path)))).ToLowerInvariant() + "  " + path));
+
+    /// <summary>Writes portable-manifest.json for the files under package/owner (schema 2, unsigned tray candidate).</summary>
+    static void WriteManifest(string package)
+    {
+        var owner = Path.Combine(package, "owner");
+        var files = Directory.GetFiles(owner, "*", SearchOption.AllDirectories)
+            .Select(file => new { path = "owner/" + Path.GetRelativePath(owner, file).Replace('\\', '/'), bytes = new FileInfo(file).Length,
+                sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(file))).ToLowerInvariant() })
+            .OrderBy(file => file.path, StringComparer.Ordinal).ToArray();
+        var manifest = new
+        {
+            schema = 2, version = "0.1.0-r6-candidate.8", target = "win-x64", runtime = "10.0.12", signature_status = "not_signed",
+            test_only = true, public_execution_enabled = false, ai_available = false,
+            node_candidate_sha256 = files.Single(file => file.path == "owner/CalbeNix.Node.dll").sha256,
+            worker_candidate_sha256 = files.Single(file => file.path == "owner/reference/PelnoRo.ReferenceTool.dll").sha256,
+            permissions = new[] { "private_node_data", "fixed_worker_process", "loopback_api", "owner_local_controls" },
+            files
+        };
+        File.WriteAllBytes(Path.Combine(package, "portable-manifest.json"), JsonSerializer.SerializeToUtf8Bytes(manifest));
+    }
+
     public void Dispose()
     {
         try { Run(WineNode.Which("wineserver") ?? "wineserver", ["-k"], TimeSpan.FromSeconds(30)); } catch (Exception) { }
@@ -117,7 +170,8 @@ public sealed class WineTray : IDisposable
     }
 }
 
-[CollectionDefinition("wine-tray")]
+// Alone, after the other collections: the installed tray starts the node, reference tool and site on their fixed loopback ports.
+[CollectionDefinition("wine-tray", DisableParallelization = true)]
 public sealed class WineTrayCollection : ICollectionFixture<WineTray>;
 
 /// <summary>PelnoRo.Local.exe (002) under Wine, from its own start.</summary>
@@ -142,16 +196,51 @@ public sealed class LocalTrayTests(WineTray wine)
     }
 
     [Fact]
-    public void Prepare_install_reviews_the_package_folder_against_the_tray_file_list()
+    public void Prepare_install_reviews_the_package_folder_and_refuses_a_file_outside_its_list()
     {
-        // The package is the folder above owner/; its manifest lists what the publish made. The
-        // tray's file list also names owner/site/ (CalbeNix.Directory, its wwwroot and Contracts),
-        // NuGet.Config and sample inputs, which this repository does not build, so the review refuses.
-        WriteManifest(wine.Package);
+        // The package is the folder above owner/, published and listed by the fixture.
         var (exit, stdout, _) = wine.Local(["prepare-install", "--data-root", wine.NewWindowsPath("data"), "--install-root", wine.NewWindowsPath("program")]);
         var reply = Reply(stdout);
+        Assert.Equal(0, exit);
+        Assert.Equal("installation_review", reply.GetProperty("code").GetString());
+        Assert.Equal("0.1.0-r6-candidate.8", reply.GetProperty("state").GetProperty("version").GetString());
+        Assert.False(reply.GetProperty("state").GetProperty("retains_identity").GetBoolean());
+        var extra = Path.Combine(wine.Package, "owner", "extra.txt");
+        File.WriteAllText(extra, "not in the tray file list");
+        try { Assert.Equal("portable_unlisted_file", Reply(wine.Local(["prepare-install", "--data-root", wine.NewWindowsPath("data")]).Stdout).GetProperty("code").GetString()); }
+        finally { File.Delete(extra); }
+    }
+
+    [Fact]
+    public void Install_approved_in_its_dialog_starts_the_resident_tray_that_typed_commands_reach()
+    {
+        string home = wine.NewWindowsPath("node"), install = wine.NewWindowsPath("program");
+        string[] installing = ["install", "--data-root", home, "--install-root", install];
+        // Closing the capability dialog creates nothing.
+        var (exit, stdout) = wine.Approve(installing, "Escape");
         Assert.Equal(2, exit);
-        Assert.Equal("portable_manifest_invalid", reply.GetProperty("code").GetString());
+        Assert.Equal("owner_approval_required", Reply(stdout).GetProperty("code").GetString());
+        Assert.False(Directory.Exists(wine.HostPath(home)));
+        (exit, stdout) = wine.Approve(installing, "Return");
+        try
+        {
+            var reply = Reply(stdout);
+            Assert.True(exit == 0, stdout);
+            Assert.True(reply.GetProperty("state").GetProperty("state").GetProperty("owner_running").GetBoolean());
+            var paused = Reply(wine.Local(["pause", "--data-root", home]).Stdout);
+            Assert.Equal("admission_changed", paused.GetProperty("code").GetString());
+            Assert.True(paused.GetProperty("state").GetProperty("paused").GetBoolean());
+            Assert.False(Reply(wine.Local(["resume", "--data-root", home]).Stdout).GetProperty("state").GetProperty("paused").GetBoolean());
+            Assert.Equal("services", Reply(wine.Local(["services", "--data-root", home]).Stdout).GetProperty("code").GetString());
+            Assert.True(Reply(wine.Local(["status", "--data-root", home]).Stdout).GetProperty("ok").GetBoolean());
+            // The README's --resident start, from the installed version, opens the running tray's panel.
+            var resident = install + @"\versions\0.1.0-r6-candidate.8\owner\PelnoRo.Local.exe";
+            Assert.Equal(0, wine.Run(resident, ["--resident", "--data-root", home, "--install-root", install]).ExitCode);
+            var panel = false;
+            for (var i = 0; i < 60 && !panel; i++) { Thread.Sleep(500); panel = wine.Windows().Contains("\"PelnoRo\":"); }
+            Assert.True(panel, "no owner panel window titled PelnoRo");
+        }
+        finally { wine.Local(["stop", "--data-root", home]); }
     }
 
     [Fact]
@@ -197,24 +286,4 @@ public sealed class LocalTrayTests(WineTray wine)
     }
 
     static JsonElement Reply(string stdout) => JsonDocument.Parse(stdout.Trim().Split('\n')[^1]).RootElement;
-
-    /// <summary>Writes portable-manifest.json for the files under package/owner (schema 2, unsigned tray candidate).</summary>
-    static void WriteManifest(string package)
-    {
-        var owner = Path.Combine(package, "owner");
-        var files = Directory.GetFiles(owner, "*", SearchOption.AllDirectories)
-            .Select(file => new { path = "owner/" + Path.GetRelativePath(owner, file).Replace('\\', '/'), bytes = new FileInfo(file).Length,
-                sha256 = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(file))).ToLowerInvariant() })
-            .OrderBy(file => file.path, StringComparer.Ordinal).ToArray();
-        var manifest = new
-        {
-            schema = 2, version = "0.1.0-r6-candidate.8", target = "win-x64", runtime = "10.0.12", signature_status = "not_signed",
-            test_only = true, public_execution_enabled = false, ai_available = false,
-            node_candidate_sha256 = files.Single(file => file.path == "owner/CalbeNix.Node.dll").sha256,
-            worker_candidate_sha256 = files.Single(file => file.path == "owner/reference/PelnoRo.ReferenceTool.dll").sha256,
-            permissions = new[] { "private_node_data", "fixed_worker_process", "loopback_api", "owner_local_controls" },
-            files
-        };
-        File.WriteAllBytes(Path.Combine(package, "portable-manifest.json"), JsonSerializer.SerializeToUtf8Bytes(manifest));
-    }
 }
