@@ -50,6 +50,7 @@ internal static class NodeBrowserApi
 
     internal static void Map(WebApplication app,NodeWorkStore work,PrivateNodeRoot root)
     {
+        app.Use(async(context,next)=>{if(context.Request.Path.StartsWithSegments("/use"))AssertOrigin(context);await next(context);});
         MapHandshake(app,root);
         app.MapGet("/use/pair",(HttpContext context,IAntiforgery csrf)=>Html(context,"配对",$"<h1>连接服务</h1><p>仅输入供方给本人的五分钟一次邀请码。不要输入管理员或模型凭据。</p><form method='post' action='{HtmlPath(context,"/use/pair")}'>{Anti(context,csrf)}<label>邀请码<input name='code' autocomplete='off' maxlength='24' required></label><button>配对</button></form>"));
         // The sign-in cookie uses the session's own expiry and cannot be refreshed, so it never

@@ -30,13 +30,13 @@ public sealed class NodeConnectionStore
     static void EnsureSchema(SqliteConnection db, SqliteTransaction tx)
     {
         Run(db, tx, """
-            CREATE TABLE IF NOT EXISTS connection_state(
+            CREATE TABLE IF NOT EXISTS node_connection(
                 singleton INTEGER PRIMARY KEY CHECK(singleton=1),state TEXT NOT NULL,
-                origin_host TEXT,process_id INTEGER,process_path TEXT,process_started_ms INTEGER,
+                origin_host TEXT,process_id INTEGER,process_exe TEXT,process_started_ms INTEGER,
                 stop_requested INTEGER NOT NULL CHECK(stop_requested IN(0,1)),
                 candidate_json TEXT,binding_json TEXT,previous_json TEXT,
-                service_scope_json TEXT,automatic_scope_json TEXT,updated_at_ms INTEGER NOT NULL) STRICT;
-            INSERT OR IGNORE INTO connection_state(singleton,state,stop_requested,updated_at_ms) VALUES(1,'closed',0,0);
+                relay_scope_json TEXT,automatic_scope_json TEXT,revision INTEGER NOT NULL DEFAULT 1,updated_at_ms INTEGER NOT NULL) STRICT;
+            INSERT OR IGNORE INTO node_connection(singleton,state,stop_requested,updated_at_ms) VALUES(1,'closed',0,0);
             """);
     }
 
@@ -46,7 +46,7 @@ public sealed class NodeConnectionStore
 
     static Row Read(SqliteConnection db, SqliteTransaction tx)
     {
-        using var command = Command(db, tx, "SELECT state,origin_host,process_id,process_path,process_started_ms,stop_requested,candidate_json,binding_json,previous_json,automatic_scope_json FROM connection_state WHERE singleton=1");
+        using var command = Command(db, tx, "SELECT state,origin_host,process_id,process_exe,process_started_ms,stop_requested,candidate_json,binding_json,previous_json,automatic_scope_json FROM node_connection WHERE singleton=1");
         using var r = command.ExecuteReader();
         if (!r.Read()) throw Unavailable();
         return new Row(r.GetString(0), r.IsDBNull(1) ? null : r.GetString(1), r.IsDBNull(2) ? null : r.GetInt64(2),
@@ -62,7 +62,7 @@ public sealed class NodeConnectionStore
     {
         var clock = now ?? DateTimeOffset.UtcNow;
         var binding = Live(row.Binding, clock);
-        var state = binding is not null ? "connected" : row.State is "connected" ? (row.ProcessId is null ? "closed" : "starting") : row.State;
+        var state = binding is not null ? "connected" : row.State is "verified" ? (row.ProcessId is null ? "closed" : "starting") : row.State;
         return new ConnectionHealth(state, binding is not null, row.StopRequested, binding?.Mode, binding?.ExpiresAt, row.ProcessId is not null);
     });
 
@@ -88,13 +88,13 @@ public sealed class NodeConnectionStore
     /// </summary>
     public string BeginOwnedProcess() => Use((db, tx, row) =>
     {
-        if (row.ProcessId is not null || row.State is "starting" or "candidate" or "connected" && Live(row.Binding, DateTimeOffset.UtcNow) is not null && !row.StopRequested)
+        if (row.ProcessId is not null || row.State is "starting" or "candidate" or "verified" && Live(row.Binding, DateTimeOffset.UtcNow) is not null && !row.StopRequested)
             throw new NodeFault(409, "connection_already_running", "已有一个本机连接进程；先停止原连接。");
         var host = "node-" + NodeConnectionProof.NewNonce() + ".connection.invalid";
         Run(db, tx, """
-            UPDATE connection_state SET state='starting',origin_host=$host,process_id=NULL,process_path=NULL,process_started_ms=NULL,
+            UPDATE node_connection SET state='starting',origin_host=$host,process_id=NULL,process_exe=NULL,process_started_ms=NULL,
             stop_requested=0,candidate_json=NULL,binding_json=NULL,previous_json=coalesce($previous,previous_json),
-            service_scope_json=NULL,automatic_scope_json=NULL,updated_at_ms=$now WHERE singleton=1
+            relay_scope_json=NULL,automatic_scope_json=NULL,updated_at_ms=$now WHERE singleton=1
             """, ("$host", host), ("$previous", (object?)Serialize(row.Binding) ?? DBNull.Value), ("$now", Now()));
         return host;
     });
@@ -103,7 +103,7 @@ public sealed class NodeConnectionStore
     public void RecordOwnedProcess(int processId, string executable, long startedAtMs) => Use((db, tx, row) =>
     {
         if (row.State != "starting" || row.ProcessId is not null) throw NotOwned();
-        Run(db, tx, "UPDATE connection_state SET process_id=$id,process_path=$path,process_started_ms=$started,updated_at_ms=$now WHERE singleton=1",
+        Run(db, tx, "UPDATE node_connection SET process_id=$id,process_exe=$path,process_started_ms=$started,updated_at_ms=$now WHERE singleton=1",
             ("$id", (long)processId), ("$path", Path.GetFullPath(executable)), ("$started", startedAtMs), ("$now", Now()));
         return true;
     });
@@ -112,9 +112,9 @@ public sealed class NodeConnectionStore
     public void EndOwnedProcess(bool stopped) => Use((db, tx, row) =>
     {
         Run(db, tx, """
-            UPDATE connection_state SET state=$state,process_id=CASE WHEN $stopped THEN NULL ELSE process_id END,
+            UPDATE node_connection SET state=$state,process_id=CASE WHEN $stopped THEN NULL ELSE process_id END,
             candidate_json=NULL,binding_json=NULL,previous_json=coalesce($previous,previous_json),
-            service_scope_json=NULL,automatic_scope_json=NULL,updated_at_ms=$now WHERE singleton=1
+            relay_scope_json=NULL,automatic_scope_json=NULL,updated_at_ms=$now WHERE singleton=1
             """, ("$state", stopped ? "closed" : "unknown"), ("$stopped", stopped),
             ("$previous", (object?)Serialize(row.Binding) ?? DBNull.Value), ("$now", Now()));
         return true;
@@ -123,7 +123,7 @@ public sealed class NodeConnectionStore
     /// <summary>Asks the owned connection to stop; readers stop serving the binding at once.</summary>
     public void RequestStop() => Use((db, tx, _) =>
     {
-        Run(db, tx, "UPDATE connection_state SET stop_requested=1,updated_at_ms=$now WHERE singleton=1", ("$now", Now()));
+        Run(db, tx, "UPDATE node_connection SET stop_requested=1,updated_at_ms=$now WHERE singleton=1", ("$now", Now()));
         return true;
     });
 
@@ -136,7 +136,7 @@ public sealed class NodeConnectionStore
         if (row.Candidate is not null) throw new NodeFault(409, "connection_address_changed", "连接报告了不同地址；须重新核对。");
         var now = DateTimeOffset.UtcNow;
         var candidate = new ConnectionCandidate(root.Identity.NodeId, baseUrl, NodeConnectionProof.NewNonce(), now, now.AddMinutes(10), "unverified");
-        Run(db, tx, "UPDATE connection_state SET state='candidate',candidate_json=$c,updated_at_ms=$now WHERE singleton=1",
+        Run(db, tx, "UPDATE node_connection SET state='candidate',candidate_json=$c,updated_at_ms=$now WHERE singleton=1",
             ("$c", Serialize(candidate)!), ("$now", Now()));
         return candidate;
     });
@@ -169,7 +169,7 @@ public sealed class NodeConnectionStore
             var expires = new[] { candidate.ExpiresAt, approvedUntil }.Min();
             if (expires <= DateTimeOffset.UtcNow) throw NotOwned();
             var binding = Bind("quick_tunnel", candidate.BaseUrl, expires, true, ["cloudflare"]);
-            Run(db, tx, "UPDATE connection_state SET state='connected',binding_json=$b,updated_at_ms=$now WHERE singleton=1",
+            Run(db, tx, "UPDATE node_connection SET state='verified',binding_json=$b,updated_at_ms=$now WHERE singleton=1",
                 ("$b", Serialize(binding)!), ("$now", Now()));
             return binding;
         });
@@ -185,7 +185,7 @@ public sealed class NodeConnectionStore
         var binding = Bind("self_relay", RelayAddress.Base(RelayAddress.ValidateOrigin(operatorOrigin), session.NodeId, session.Generation),
             expires, fixture, [RelayAddress.ValidateOrigin(operatorOrigin)]);
         Run(db, tx, """
-            UPDATE connection_state SET state='connected',binding_json=$b,service_scope_json=$s,automatic_scope_json=$a,updated_at_ms=$now
+            UPDATE node_connection SET state='verified',binding_json=$b,relay_scope_json=$s,automatic_scope_json=$a,updated_at_ms=$now
             WHERE singleton=1
             """, ("$b", Serialize(binding)!), ("$s", (object?)Serialize(serviceScope) ?? DBNull.Value),
             ("$a", (object?)Serialize(automaticScope) ?? DBNull.Value), ("$now", Now()));
@@ -221,9 +221,9 @@ public sealed class NodeConnectionStore
         var cleared = !running && row.State != "closed" || expired;
         if (cleared)
             Run(db, tx, """
-                UPDATE connection_state SET state=CASE WHEN $running THEN state ELSE 'closed' END,
+                UPDATE node_connection SET state=CASE WHEN $running THEN state ELSE 'closed' END,
                 process_id=CASE WHEN $running THEN process_id ELSE NULL END,candidate_json=NULL,binding_json=NULL,
-                previous_json=coalesce($previous,previous_json),service_scope_json=NULL,automatic_scope_json=NULL,updated_at_ms=$now
+                previous_json=coalesce($previous,previous_json),relay_scope_json=NULL,automatic_scope_json=NULL,updated_at_ms=$now
                 WHERE singleton=1
                 """, ("$running", running), ("$previous", (object?)Serialize(row.Binding) ?? DBNull.Value), ("$now", Now()));
         return new { reconciled = cleared, connection_process_exists = running, state = cleared && !running ? "closed" : row.State };

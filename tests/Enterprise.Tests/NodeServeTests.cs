@@ -129,6 +129,7 @@ public sealed class NodeServeTests(WineNode wine)
             }, serve);
             using (var document = JsonDocument.Parse(capabilities))
                 Assert.Equal(node.NodeId, document.RootElement.GetProperty("node_id").GetString());
+            await UsePages(http);
             // The dispatcher reports its state to a paired caller.
             var runtime = await Business(http, HttpMethod.Get, "/node/v1/runtime", node.BuyerToken);
             Assert.Equal("ready", runtime.GetProperty("status").GetString());
@@ -202,6 +203,32 @@ public sealed class NodeServeTests(WineNode wine)
         Assert.True(response.IsSuccessStatusCode, path + ": " + text);
         using var document = JsonDocument.Parse(text);
         return document.RootElement.Clone();
+    }
+
+    /// <summary>
+    /// The /use pages carry the browser headers; a POST from a foreign origin is refused, and a
+    /// same-origin connect request meets the connection table and finds no verified relay binding.
+    /// </summary>
+    private static async Task UsePages(HttpClient http)
+    {
+        using var page = await http.GetAsync("/use/connect");
+        Assert.StartsWith("default-src 'none'", page.Headers.GetValues("Content-Security-Policy").Single());
+        Assert.Equal("strict-origin", page.Headers.GetValues("Referrer-Policy").Single());
+        Assert.Equal("noindex, nofollow", page.Headers.GetValues("X-Robots-Tag").Single());
+        var token = System.Net.WebUtility.HtmlDecode(Regex.Match(await page.Content.ReadAsStringAsync(),
+            "name='__RequestVerificationToken' value='([^']+)'").Groups[1].Value);
+        foreach (var (path, origin, status, code) in new[] { ("/use/pair", "https://foreign.example", 403, "browser_origin_denied"),
+            ("/use/connect", "http://127.0.0.1:18170", 409, "client_access_binding_unavailable") })
+        {
+            using var post = new HttpRequestMessage(HttpMethod.Post, path)
+            { Content = new FormUrlEncodedContent([new("__RequestVerificationToken", token)]) };
+            post.Headers.Add("Origin", origin);
+            using var answer = await http.SendAsync(post);
+            var text = await answer.Content.ReadAsStringAsync();
+            Assert.True((int)answer.StatusCode == status, path + ": " + text);
+            using var error = JsonDocument.Parse(text);
+            Assert.Equal(code, error.RootElement.GetProperty("code").GetString());
+        }
     }
 
     /// <summary>All directory outbox rows, whatever their delivery state.</summary>
