@@ -64,8 +64,9 @@ public sealed partial class CatalogStore
         var now=DateTimeOffset.UtcNow.ToString("O");
         // The existing row is read again here rather than reused from the check loop, because an
         // earlier listing in this same transaction may already have inserted or changed it. Each
-        // "no_change" draft is skipped, but it still appears in the applied ids and counts.
-        foreach(var p in selected.Where(p=>p.Action!="no_change"))SaveListing(db,tx,p.ServiceId,p.Item!,ReadExisting(db,tx,p.ServiceId),p.ExpectedCatalogRevision+1,actor,now);
+        // "no_change" draft is skipped, but it still appears in the applied ids and counts. Each
+        // saved listing is tracked for publication, as the maintain and withdraw paths do.
+        foreach(var p in selected.Where(p=>p.Action!="no_change")){SaveListing(db,tx,p.ServiceId,p.Item!,ReadExisting(db,tx,p.ServiceId),p.ExpectedCatalogRevision+1,actor,now);TrackPublicationRevision(db,tx,p.ServiceId);}
         var applied=new CatalogApplied(id,selected.Select(p=>p.ServiceId).ToArray(),created,selected.Count(p=>p.Action=="update"),selected.Count(p=>p.Action=="no_change"));
         // The result and its digest are stored in the same transaction as the listings, so a
         // replay only ever sees an apply that fully committed.
