@@ -55,8 +55,11 @@ public static class DirectoryPublicationApi
             Queries(ctx.Request);
             ServiceId(service_id);
             // The stored row is checked first, so a withdrawn service answers 410 even when no
-            // signed native record exists, where the lookup below would give 404.
-            if (store.Get(service_id)?.Withdrawn == true) throw new ApiFault(410, "withdrawn", "The service has been withdrawn.");
+            // signed native record exists, where the lookup below would give 404. The row is read
+            // itself, as the public read leaves withdrawn rows out; a deleted intent card (private,
+            // archived) stays unknown.
+            using (var db = store.Open()) using (var row = Store.Cmd(db, "SELECT 1 FROM services WHERE id=$id AND withdrawn=1 AND visibility='public' AND status='published' AND card_type='capability'", ("$id", service_id)))
+                if (row.ExecuteScalar() is not null) throw new ApiFault(410, "withdrawn", "The service has been withdrawn.");
             var view = store.Publications.Get(service_id) ?? throw new ApiFault(404, "native_record_not_found", "No signed native directory record exists.");
             // A native view whose source ends in the withdrawal marker also answers 410, which
             // covers a withdrawal seen only in the native publication.
