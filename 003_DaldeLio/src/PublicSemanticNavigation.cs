@@ -12,13 +12,17 @@ public static class SemanticNavigationWorker
     public static async Task Run(Store store, IEmbeddingProvider provider, Microsoft.Extensions.Logging.ILogger logger, CancellationToken stop)
     {
         using var timer = new PeriodicTimer(TimeSpan.FromSeconds(2));
-        // Cancellation during shutdown ends the loop quietly; any other failure is logged by type
-        // name only and the next tick retries.
-        do
-            try { store.PersistPublicLayouts(256); await store.PumpPublicEmbeddings(provider, 64, stop); }
-            catch (OperationCanceledException) when (stop.IsCancellationRequested) { return; }
-            catch (Exception ex) { logger.LogWarning("Public semantic navigation step failed: {Type}", ex.GetType().Name); }
-        while (await timer.WaitForNextTickAsync(stop));
+        // Cancellation during shutdown, in a step or in the wait for the next tick, ends the loop
+        // quietly; any other failure is logged by type name only and the next tick retries.
+        try
+        {
+            do
+                try { store.PersistPublicLayouts(256); await store.PumpPublicEmbeddings(provider, 64, stop); }
+                catch (OperationCanceledException) when (stop.IsCancellationRequested) { return; }
+                catch (Exception ex) { logger.LogWarning("Public semantic navigation step failed: {Type}", ex.GetType().Name); }
+            while (await timer.WaitForNextTickAsync(stop));
+        }
+        catch (OperationCanceledException) when (stop.IsCancellationRequested) { }
     }
 }
 
