@@ -21,7 +21,7 @@ public static class DirectoryHost
             await PdfplumberCaptureCommand.TryRunAsync(args) || await UnknownDiscoveryCommand.TryRunAsync(args)) return Environment.ExitCode;
         if (IntentReaderCompatibility.TryRun(args) || WebsiteDataPublication.TryRun(args) || GrowthApi.TryRun(args) ||
             IntentAccountOperatorCli.TryRun(args) || IntentDataRequestOperatorCli.TryRun(args) ||
-            LibraryMaterialCommand.TryRun(args) || PublicGapCommand.TryRun(args)) return 0;
+            LibraryMaterialCommand.TryRun(args) || PublicGapCommand.TryRun(args)) return Environment.ExitCode;
         if (CaptureChainCommands.TryRun(args, out int exit) || CaptureFixedRecovery.TryRun(args, out exit) ||
             CaptureSelectedPasswordCommand.TryRun(args, out exit) || NormalCaptureCommands.TryRun(args, out exit) ||
             ScheduledLandingCommands.TryRun(args, out exit)) return exit;
@@ -49,7 +49,9 @@ public static class DirectoryHost
         if (at >= 0)
         {
             if (at + 2 >= args.Length) { Console.Error.WriteLine("usage: --create-enrollment-invitation <ownerId> <file>"); return 64; }
-            CreateInvitation(store, args[at + 1], args[at + 2]);
+            // An existing invitation file is refused before the stored digest changes.
+            try { CreateInvitation(store, args[at + 1], args[at + 2]); }
+            catch (IOException e) { Console.Error.WriteLine("invitation file not written: " + e.Message); return 73; }
             return 0;
         }
         store.InitializeSemanticNavigation(Backup("semantic-navigation"));
