@@ -234,6 +234,20 @@ public static class DirectoryHost
         app.MapGet("/api/v1/capability-bundles/{id}", (string id) => Results.Json(Public().ReadPublicBundle(id, origin), Json.Options));
         app.MapGet("/gaps/{id}", (string id) => Html(PublicGapContract.Render(Public().ReadPublicGap(id, origin), origin, indexing)));
         app.MapGet("/api/v1/public-gaps/{id}", (string id) => Results.Json(Public().ReadPublicGap(id, origin), Json.Options));
+        // The public writes the discovery documents describe, each through its store writer; the
+        // reply carries the receipt's own status (201, 200 on a replay, 202 kept for review, 409).
+        foreach (var (path, write) in new (string, Func<CatalogStore, JsonElement, string, PublicContributionResult>)[] {
+            ("/api/v1/public-gaps", (s, b, o) => s.WritePublicGap(b, o)), ("/api/v1/contributions/corrections", (s, b, o) => s.WritePublicCorrection(b, o)),
+            ("/api/v1/contributions/observations", (s, b, o) => s.WritePublicObservation(b, o)), ("/api/v1/capability-bundles", (s, b, o) => s.WritePublicBundle(b, o)) })
+            app.MapPost(path, async (HttpContext c) =>
+            {
+                if (!contributions) throw new ApiFault(403, "public_contributions_disabled", "此实例尚未开放公共投稿。");
+                JsonElement body;
+                try { body = JsonSerializer.Deserialize<JsonElement>(await ReadBody(c, 65536), Json.Options); }
+                catch (JsonException) { throw new ApiFault(400, "invalid_json", "请求正文不是有效JSON。"); }
+                var result = write(Public(), body, origin);
+                return Results.Json(result.Body, Json.Options, statusCode: result.HttpStatus);
+            }).RequireRateLimiting("contributions");
 
         // The three background loops stop with the application.
         var stop = app.Lifetime.ApplicationStopping;
