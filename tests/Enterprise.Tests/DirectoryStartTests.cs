@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Enterprise.Tests;
@@ -77,9 +78,18 @@ public class DirectoryStartTests
             Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{Port}") };
         }
         public Task Ready() => DirectoryStartTests.Ready(process, Http);
+        /// <summary>A normal stop (SIGTERM, as Ctrl+C or a service stop asks for it); returns the exit code.</summary>
+        public async Task<int> Stop()
+        {
+            using (var kill = Process.Start("kill", ["-TERM", process.Id.ToString()])) await kill.WaitForExitAsync();
+            using var limit = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+            await process.WaitForExitAsync(limit.Token);
+            return process.ExitCode;
+        }
         public async ValueTask DisposeAsync()
         {
-            process.Kill(true); await process.WaitForExitAsync(); process.Dispose(); Http.Dispose();
+            if (!process.HasExited) process.Kill(true);
+            await process.WaitForExitAsync(); process.Dispose(); Http.Dispose();
             try { Directory.Delete(Data, true); } catch (IOException) { }
         }
     }
@@ -115,6 +125,49 @@ public class DirectoryStartTests
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Contains("<html", await response.Content.ReadAsStringAsync());
         }
+        // The public contribution writes stay behind Directory:PublicContributionsEnabled.
+        Assert.Equal(HttpStatusCode.Forbidden, (await site.Http.PostAsync("/api/v1/public-gaps", JsonContent(new { }))).StatusCode);
+        // A normal stop ends the background loops quietly.
+        Assert.Equal(0, await site.Stop());
+    }
+
+    /// <summary>
+    /// A listing applied through the catalog import (preview, then apply) is public at once; with
+    /// public contributions on, a gap about it is taken by the POST the discovery documents name;
+    /// once the editor withdraws it, the native read answers 410.
+    /// </summary>
+    [Fact]
+    public async Task Catalog_import_publishes_takes_a_gap_and_its_withdrawal_answers_410()
+    {
+        await using var site = new Site(info => { info.Environment["Catalog__LocalEditorEnabled"] = "true"; info.Environment["Directory__PublicContributionsEnabled"] = "true"; });
+        await site.Ready();
+        string origin = $"http://127.0.0.1:{site.Port}";
+        async Task<string> Token(string page) => Regex.Match(await site.Http.GetStringAsync(page), "__RequestVerificationToken' value='([^']+)'").Groups[1].Value;
+        var signIn = new HttpRequestMessage(HttpMethod.Post, "/catalog/local-editor") { Content = new FormUrlEncodedContent([new("__RequestVerificationToken", await Token("/catalog"))]) };
+        signIn.Headers.Add("Origin", origin);
+        Assert.True((await site.Http.SendAsync(signIn)).IsSuccessStatusCode);
+        string token = await Token("/catalog/editor");
+        async Task<JsonElement> Write(string path, object body)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent(body) };
+            request.Headers.Add("Origin", origin); request.Headers.Add("X-Catalog-CSRF", token);
+            var response = await site.Http.SendAsync(request);
+            string text = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, text);
+            return JsonDocument.Parse(text).RootElement;
+        }
+        var preview = await Write("/api/catalog/v1/imports/preview", new { batch_key = "batch-0001", items = new[] { new { source_item_key = "shop-a:stands",
+            source_url = "https://market.example.invalid/a", contact_entry = "https://market.example.invalid/shop", observed_at = "2026-01-01T00:00:00Z",
+            title = "Acrylic stands", description = "Small batches of stands.", categories = new[] { "making" } } } });
+        string id = (await Write($"/api/catalog/v1/imports/{preview.GetProperty("preview_id")}/apply", new { selected_indices = new[] { 0 } })).GetProperty("service_ids")[0].GetString()!;
+        Assert.Equal(HttpStatusCode.OK, (await site.Http.GetAsync($"/services/{id}")).StatusCode);
+        var gap = await site.Http.PostAsync("/api/v1/public-gaps", JsonContent(new { schema_version = "pelnoro.public-gap.v1", request_id = "gap-0001-start", public_intake = true,
+            subject = new { card_id = id, card_version = 1, profile = (object?)null }, code = "deep_profile_not_covered", condition_key = (string?)null, evidence_ids = Array.Empty<string>() }));
+        string receipt = await gap.Content.ReadAsStringAsync();
+        Assert.True(gap.StatusCode == HttpStatusCode.Created, receipt);
+        Assert.True((await site.Http.GetAsync(JsonDocument.Parse(receipt).RootElement.GetProperty("read_url").GetString())).IsSuccessStatusCode);
+        await Write($"/api/catalog/v1/services/{id}/withdraw", new { idempotency_key = "withdraw-0001", expected_version = 1, expected_revision = 1 });
+        Assert.Equal(HttpStatusCode.Gone, (await site.Http.GetAsync($"/api/v1/services/{id}")).StatusCode);
     }
 
     [Fact]
@@ -255,14 +308,20 @@ public class DirectoryStartTests
         // PelnoRo.Local passes --urls first, then the command.
         var (exit, output) = await Run(Start(data, FreePort(), "--urls", "http://127.0.0.1:18219", "--create-enrollment-invitation", "owner-0001", file));
         Assert.True(exit == 0, output);
-        Assert.Matches("^[0-9a-f]{64}$", File.ReadAllText(file));
+        string invitation = File.ReadAllText(file);
+        Assert.Matches("^[0-9a-f]{64}$", invitation);
+        // Onto an existing file the command refuses with a message, and the invitation stays.
+        (exit, output) = await Run(Start(data, FreePort(), "--create-enrollment-invitation", "owner-0001", file));
+        Assert.True(exit == 73, output);
+        Assert.Contains("invitation file not written", output);
+        Assert.Equal(invitation, File.ReadAllText(file));
         Directory.Delete(data, true);
     }
 
     /// <summary>
     /// Each command family claims its own arguments before any web start and answers with its own
-    /// refusal or usage (marker); the database setting points under a file, so the web start could
-    /// not have run.
+    /// refusal or usage (marker) and a non-zero exit; the database setting points under a file, so
+    /// the web start could not have run.
     /// </summary>
     [Theory]
     [InlineData("--programmatic-legacy-export --database /missing/old.db --output /missing/out.json", "ProgrammaticLegacyCommands")]
@@ -289,8 +348,9 @@ public class DirectoryStartTests
         File.WriteAllText(Path.Combine(data, "file"), "");
         var info = Start(data, FreePort(), command.Split(' '));
         info.Environment["Directory__DatabasePath"] = Path.Combine(data, "file", "directory.db");
-        var (_, output) = await Run(info);
+        var (exit, output) = await Run(info);
         Assert.Contains(marker, output);
+        Assert.NotEqual(0, exit);
         Assert.DoesNotContain("Now listening", output);
         Directory.Delete(data, true);
     }
