@@ -21,7 +21,7 @@ public static class DirectoryHost
             await PdfplumberCaptureCommand.TryRunAsync(args) || await UnknownDiscoveryCommand.TryRunAsync(args)) return Environment.ExitCode;
         if (IntentReaderCompatibility.TryRun(args) || WebsiteDataPublication.TryRun(args) || GrowthApi.TryRun(args) ||
             IntentAccountOperatorCli.TryRun(args) || IntentDataRequestOperatorCli.TryRun(args) ||
-            LibraryMaterialCommand.TryRun(args) || PublicGapCommand.TryRun(args)) return 0;
+            LibraryMaterialCommand.TryRun(args) || PublicGapCommand.TryRun(args)) return Environment.ExitCode;
         if (CaptureChainCommands.TryRun(args, out int exit) || CaptureFixedRecovery.TryRun(args, out exit) ||
             CaptureSelectedPasswordCommand.TryRun(args, out exit) || NormalCaptureCommands.TryRun(args, out exit) ||
             ScheduledLandingCommands.TryRun(args, out exit)) return exit;
@@ -49,7 +49,9 @@ public static class DirectoryHost
         if (at >= 0)
         {
             if (at + 2 >= args.Length) { Console.Error.WriteLine("usage: --create-enrollment-invitation <ownerId> <file>"); return 64; }
-            CreateInvitation(store, args[at + 1], args[at + 2]);
+            // An existing invitation file is refused before the stored digest changes.
+            try { CreateInvitation(store, args[at + 1], args[at + 2]); }
+            catch (IOException e) { Console.Error.WriteLine("invitation file not written: " + e.Message); return 73; }
             return 0;
         }
         store.InitializeSemanticNavigation(Backup("semantic-navigation"));
@@ -232,6 +234,20 @@ public static class DirectoryHost
         app.MapGet("/api/v1/capability-bundles/{id}", (string id) => Results.Json(Public().ReadPublicBundle(id, origin), Json.Options));
         app.MapGet("/gaps/{id}", (string id) => Html(PublicGapContract.Render(Public().ReadPublicGap(id, origin), origin, indexing)));
         app.MapGet("/api/v1/public-gaps/{id}", (string id) => Results.Json(Public().ReadPublicGap(id, origin), Json.Options));
+        // The public writes the discovery documents describe, each through its store writer; the
+        // reply carries the receipt's own status (201, 200 on a replay, 202 kept for review, 409).
+        foreach (var (path, write) in new (string, Func<CatalogStore, JsonElement, string, PublicContributionResult>)[] {
+            ("/api/v1/public-gaps", (s, b, o) => s.WritePublicGap(b, o)), ("/api/v1/contributions/corrections", (s, b, o) => s.WritePublicCorrection(b, o)),
+            ("/api/v1/contributions/observations", (s, b, o) => s.WritePublicObservation(b, o)), ("/api/v1/capability-bundles", (s, b, o) => s.WritePublicBundle(b, o)) })
+            app.MapPost(path, async (HttpContext c) =>
+            {
+                if (!contributions) throw new ApiFault(403, "public_contributions_disabled", "此实例尚未开放公共投稿。");
+                JsonElement body;
+                try { body = JsonSerializer.Deserialize<JsonElement>(await ReadBody(c, 65536), Json.Options); }
+                catch (JsonException) { throw new ApiFault(400, "invalid_json", "请求正文不是有效JSON。"); }
+                var result = write(Public(), body, origin);
+                return Results.Json(result.Body, Json.Options, statusCode: result.HttpStatus);
+            }).RequireRateLimiting("contributions");
 
         // The three background loops stop with the application.
         var stop = app.Lifetime.ApplicationStopping;
