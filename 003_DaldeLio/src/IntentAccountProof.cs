@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using CalbeNix.Node;
 namespace DaldeLio;
 
 public static class IntentAccountProof
@@ -9,7 +10,7 @@ public static class IntentAccountProof
     {
         // The key is re-exported before hashing so the issuer depends on the key itself, not on
         // how its PEM was written. Any import failure becomes the same refusal as a bad proof.
-        try { using var key = PublicKey(publicKeyPem); return "reg-" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(key.ExportSubjectPublicKeyInfoPem()))).Substring(0, 24); }
+        try { return "reg-" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(PublicKey(publicKeyPem)))).Substring(0, 24); }
         catch (Exception error) when (IsProofError(error)) { throw Refused(); }
     }
 
@@ -104,8 +105,7 @@ public static class IntentAccountProof
                 // and signature work happen only for a well-formed, current, body-bound proof. A
                 // null key result is refused like any other failure.
                 var publicKey = lookup(issuer, kid) ?? throw new FormatException();
-                using var key = PublicKey(publicKey);
-                if (!key.VerifyData(Encoding.ASCII.GetBytes(components[0] + "." + components[1]), signature, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation))
+                if (!NodeIdentityKey.Verify(PublicKey(publicKey), Encoding.ASCII.GetBytes(components[0] + "." + components[1]), signature))
                     throw new FormatException();
                 // The returned binding is method, path and body hash, for example
                 // "POST:/accounts:<64 hex>". The nonce and expiry go with it so a caller can
@@ -123,19 +123,12 @@ public static class IntentAccountProof
 
     private static ApiFault Refused() => new(401, "invalid_account_proof", "A valid account-key request proof is required. Key control is not contact or identity verification; never submit a private key.");
 
-    private static ECDsa PublicKey(string? pem)
+    private static string PublicKey(string? pem)
     {
         if (pem == null || pem.Length > 2048 || !pem.StartsWith("-----BEGIN PUBLIC KEY-----", StringComparison.Ordinal) || pem.Contains("PRIVATE", StringComparison.Ordinal)) throw new FormatException();
-        var key = ECDsa.Create();
-        try
-        {
-            key.ImportFromPem(pem);
-            // Only 256-bit keys on the P-256 curve OID are accepted, matching the ES256 check on
-            // alg.
-            if (key.KeySize != 256 || key.ExportParameters(false).Curve.Oid.Value != "1.2.840.10045.3.1.7") throw new FormatException();
-        }
-        catch { key.Dispose(); throw; }
-        return key;
+        // Only P-256 keys are accepted, matching the ES256 check on alg; any other throws. The
+        // key comes back re-exported, as ExportSubjectPublicKeyInfoPem writes it.
+        return PemEncoding.WriteString("PUBLIC KEY", NodeIdentityKey.SubjectPublicKeyInfo(pem));
     }
 
     private static byte[] Decode(string value, int maximum)

@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
+using CalbeNix.Node;
 
 namespace DaldeLio;
 
@@ -451,16 +452,13 @@ VALUES($id,$account,$principal,$target,$decision,$source,$method,$reviewer,$evid
             throw Fault("intent_public_key_required", "Supply only a P-256 public key; never a private key.");
         try
         {
-            using var ecdsa = ECDsa.Create();
-            ecdsa.ImportFromPem(pem);
-            // This OID is the named-curve identifier for P-256.
-            if (ecdsa.KeySize != 256 || ecdsa.ExportParameters(false).Curve.Oid.Value != "1.2.840.10045.3.1.7")
-                throw Fault("intent_p256_required", "A P-256 public key is required.");
             // Re-exporting gives one canonical PEM per key, so hashes and uniqueness do not depend
             // on the caller's formatting.
-            return ecdsa.ExportSubjectPublicKeyInfoPem();
+            return PemEncoding.WriteString("PUBLIC KEY", NodeIdentityKey.SubjectPublicKeyInfo(pem));
         }
-        catch (Exception ex) when (ex is ArgumentException or CryptographicException)
+        // A readable key on another curve is refused with CryptographicException, unreadable input with ArgumentException.
+        catch (CryptographicException) { throw Fault("intent_p256_required", "A P-256 public key is required."); }
+        catch (ArgumentException)
         {
             throw Fault("intent_public_key_invalid", "The P-256 public key could not be read.");
         }

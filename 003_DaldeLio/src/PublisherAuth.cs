@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
+using CalbeNix.Node;
 
 namespace DaldeLio;
 
@@ -39,11 +40,7 @@ public static class PublisherAuth {
             var digest = Convert.ToHexString(SHA256.HashData(body)).ToLowerInvariant();
             if (cl.GetProperty("body_sha256").GetString() != digest) throw new FormatException();
             var pem = store.Key(iss) ?? throw new FormatException();
-            using var key = ECDsa.Create();
-            key.ImportFromPem(pem);
-            // ES256 signatures are raw r||s (P1363), not DER, so the format must be stated
-            // explicitly.
-            if (!key.VerifyData(Encoding.ASCII.GetBytes(p[0] + "." + p[1]), Decode(p[2]), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) throw new FormatException();
+            if (!NodeIdentityKey.Verify(pem, Encoding.ASCII.GetBytes(p[0] + "." + p[1]), Decode(p[2]))) throw new FormatException();
             // Digest binds method, path and body hash together.
             return new(iss, jti, ctx.Request.Method + ":" + ctx.Request.Path + ":" + digest, exp);
         } catch (Exception ex) when (ex is not ApiFault) { throw new ApiFault(401, "invalid_publisher_proof", "公告更新需要已登记发布者的有效签名；不要提交私人密钥。"); }

@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using CalbeNix.Node;
 
 namespace DaldeLio;
 
@@ -104,12 +105,10 @@ public static partial class PublisherEnrollment
                 static byte[] Decode(string s) => Convert.FromBase64String(s.Replace('-', '+').Replace('_', '/').PadRight((s.Length + 3) / 4 * 4, '='));
                 using var header = JsonDocument.Parse(Decode(p[0]));
                 using var claims = JsonDocument.Parse(Decode(p[1]));
-                using var key = ECDsa.Create();
-                key.ImportFromPem(pem);
                 if (p.Length != 3 || Text(header.RootElement, "alg") != "ES256" || Text(header.RootElement, "typ") != "osn-publisher-enrollment+jws" || Text(header.RootElement, "kid") != id ||
                     Text(claims.RootElement, "purpose") != "publisher-enrollment" || Text(claims.RootElement, "directory") != origin.TrimEnd('/') ||
                     Text(claims.RootElement, "publisher_id") != id || Text(claims.RootElement, "challenge_id") != challenge ||
-                    !key.VerifyData(Encoding.ASCII.GetBytes(p[0] + "." + p[1]), Decode(p[2]), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) throw Refused();
+                    !NodeIdentityKey.Verify(pem, Encoding.ASCII.GetBytes(p[0] + "." + p[1]), Decode(p[2]))) throw Refused();
             }
             catch (Exception) { throw Refused(); }
             using (var db = store.Open())

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using CalbeNix.Node;
 
 namespace DaldeLio;
 
@@ -42,9 +43,7 @@ public static class SignedDirectoryRecord
             // authenticated publisher.
             if (h.ValueKind != JsonValueKind.Object || h.EnumerateObject().Count() != 3 || h.GetProperty("alg").GetString() != "ES256" || h.GetProperty("typ").GetString() != purpose || h.GetProperty("kid").GetString() != issuer) throw new FormatException();
             pem = store.Key(issuer) ?? throw new FormatException();
-            using var key = ECDsa.Create();
-            key.ImportFromPem(pem);
-            if (!key.VerifyData(Encoding.ASCII.GetBytes(p[0] + "." + p[1]), Decode(p[2]), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation)) throw new FormatException();
+            if (!NodeIdentityKey.Verify(pem, Encoding.ASCII.GetBytes(p[0] + "." + p[1]), Decode(p[2]))) throw new FormatException();
             body = Decode(p[1]);
             Json.ValidateBody(body);
             using var document = JsonDocument.Parse(body, new JsonDocumentOptions { MaxDepth = 32 });

@@ -3,6 +3,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using CalbeNix.Node;
 namespace DaldeLio;
 public sealed partial class Store
 {
@@ -630,13 +631,11 @@ public sealed partial class Store
     {
         if (!Rules.IdRegex().IsMatch(id)) throw new ArgumentException("Invalid publisher id");
         if (!pem.TrimStart().StartsWith("-----BEGIN PUBLIC KEY-----", StringComparison.Ordinal) || pem.Contains("PRIVATE KEY", StringComparison.Ordinal)) throw new ArgumentException("A public key only is required");
-        // ImportFromPem throws on malformed input before anything is stored.
-        using var ec = ECDsa.Create(); ec.ImportFromPem(pem.AsSpan());
-        // Only P-256 keys are accepted, identified by curve OID and a 256-bit key size.
-        if (ec.KeySize != 256 || ec.ExportParameters(false).Curve.Oid.Value != "1.2.840.10045.3.1.7") throw new ArgumentException("Only P-256 public keys are supported");
+        // Malformed input and any key but P-256 throw before anything is stored.
+        var key = PemEncoding.WriteString("PUBLIC KEY", NodeIdentityKey.SubjectPublicKeyInfo(pem));
         // Re-registering replaces the key but never sets enabled back to 1, so a disabled
         // publisher stays disabled.
-        using var d = Open(); using var c = Cmd(d, "INSERT INTO publishers(id,public_key,enabled) VALUES($id,$key,1) ON CONFLICT(id) DO UPDATE SET public_key=$key", ("$id", id), ("$key", ec.ExportSubjectPublicKeyInfoPem())); c.ExecuteNonQuery();
+        using var d = Open(); using var c = Cmd(d, "INSERT INTO publishers(id,public_key,enabled) VALUES($id,$key,1) ON CONFLICT(id) DO UPDATE SET public_key=$key", ("$id", id), ("$key", key)); c.ExecuteNonQuery();
     }
     /// <summary>
     /// Revocation is a provider restriction with a fixed reason and contact.
