@@ -1,8 +1,7 @@
-// Stand-in for outside sites the node calls, on 127.0.0.1: the directory site's /health that
+// Stand-in for the outside site the node calls, on 127.0.0.1: the directory site's /health that
 // `CalbeNix.Node.exe relay-transport-check` reads (the real site is https://pelnoro.example; tests
-// point the node at the stand-in with PELNORO_NODE_RELAY_CHECK_ORIGIN), and the owner's local
-// directory on 127.0.0.1:18219 that the node's directory sync service publishes to. It answers
-// every request with one fixed JSON body and records each request line.
+// point the node at the stand-in with PELNORO_NODE_RELAY_CHECK_ORIGIN). It answers every request
+// with one fixed JSON body and records each request line.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;

@@ -7,7 +7,10 @@ public sealed partial class PrivateNodeRoot
 {
     /// <summary>
     /// The record JWS typ is the directory route's purpose and kid the enrolled publisher; times are UTC with a Z.
-    /// The card record carries only what the offering holds, under the directory's ServiceRecord names.
+    /// The card record carries what the directory and the buyer's journey read, from what the node holds: the offering
+    /// (without an approved card, the service id and input summary the owner confirmed on publishing), its free price
+    /// at pricing revision 1 as its quotes state it, this node as the only execution provider and data recipient, the
+    /// category its receipts report, and the directory's own page for the service.
     /// </summary>
     public string SignDirectoryCard(NodeServiceOffering offering, string directory, long revision, DateTimeOffset now)
     {
@@ -17,9 +20,16 @@ public sealed partial class PrivateNodeRoot
             issuer = Identity.OwnerId, issued_at = now.UtcDateTime, record = new
             {
                 service_id = offering.PublicServiceId, publisher_id = offering.PublisherId, record_revision = revision, updated_at = now.UtcDateTime,
-                service_version = offering.ServiceVersion, title = offering.Title, description = offering.Description,
-                input_summary = offering.InputSummary, output_summary = offering.OutputSummary, actions = offering.Actions,
-                endpoint_ref = offering.EndpointRef, verification_summary = offering.VerificationSummary
+                service_version = offering.ServiceVersion, provider_id = offering.PublisherId, execution_provider_id = offering.NodeId, work_id = (string?)null,
+                title = offering.Title ?? offering.ServiceId, description = offering.Description ?? offering.InputSummary,
+                input_summary = offering.InputSummary, output_summary = offering.OutputSummary,
+                category = offering.ServiceId == "image.delivery.v1" ? "images" : "development", execution_mode = "task_isolated",
+                actions = offering.Actions, limitations = Array.Empty<string>(),
+                pricing = new { mode = "free", unit = "task", amount = offering.Price, revision = 1, includes = Array.Empty<string>(),
+                    excludes = Array.Empty<string>(), valid_until = (string?)null, formula_ref = (string?)null },
+                public_page_url = directory + "/services/" + offering.PublicServiceId, data_recipients = new[] { offering.NodeId },
+                endpoint_ref = offering.EndpointRef, verification_policy_ref = (string?)null, verification_summary = offering.VerificationSummary,
+                test_only = offering.TestOnly
             }
         }, NodeJson.Options));
     }

@@ -64,11 +64,12 @@ public class DirectoryStartTests
     internal sealed class Site : IAsyncDisposable
     {
         public readonly string Data = Directory.CreateTempSubdirectory("directory-start-").FullName;
-        public readonly int Port = FreePort();
+        public readonly int Port;
         public readonly HttpClient Http;
         readonly Process process;
-        public Site(Action<ProcessStartInfo>? settings = null)
+        public Site(Action<ProcessStartInfo>? settings = null, int port = 0)
         {
+            Port = port == 0 ? FreePort() : port;
             var info = Start(Data, Port, "--urls", $"http://127.0.0.1:{Port}");
             settings?.Invoke(info);
             process = Process.Start(info)!;

@@ -104,12 +104,18 @@ public sealed class NodeServeTests(WineNode wine)
     }
 
     [Fact]
-    public async Task Serve_answers_on_18170_dispatches_an_order_and_its_directory_sync_queues_the_card()
+    public async Task Serve_answers_on_18170_dispatches_an_order_and_its_directory_sync_publishes_the_card_to_the_site()
     {
         var node = await ConfiguredRoot();
         Assert.Equal(0, Outbox(node.Root));
-        // 18170 and 18171 are fixed; another node or tool on this machine may hold them for a while.
-        for (var wait = 0; wait < 180 && (PortInUse(18170) || PortInUse(18171)); wait++) await Task.Delay(1000);
+        // 18170, 18171 and 18219 are fixed; another node, tool or directory on this machine may hold them for a while.
+        for (var wait = 0; wait < 180 && (PortInUse(18170) || PortInUse(18171) || PortInUse(18219)); wait++) await Task.Delay(1000);
+        // The owner's local directory site, with the node's key registered as its publisher.
+        await using var site = new DirectoryStartTests.Site(port: 18219);
+        await site.Ready();
+        using (var identity = JsonDocument.Parse(File.ReadAllText(wine.HostPath(node.Root + @"\identity.json"))))
+            new DaldeLio.Store(Path.Combine(site.Data, "directory.db"), 3000).Register(identity.RootElement.GetProperty("owner_id").GetString()!,
+                identity.RootElement.GetProperty("public_key_pem").GetString()!);
         var toolRoot = Path.Combine(wine.Folder, "reference-" + Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(toolRoot);
         File.WriteAllText(Path.Combine(toolRoot, "credential"), node.ToolCredential);
@@ -173,9 +179,19 @@ public sealed class NodeServeTests(WineNode wine)
                 using var answer = await http.SendAsync(csv);
                 Assert.Equal("\"name\",\"qty\"\n\"x\",\"3\"\n\"y\",\"4\"", (await answer.Content.ReadAsStringAsync()).Replace("\r\n", "\n").TrimEnd('\n'));
             }
-            // The directory sync service signs the approved card for 127.0.0.1:18219 into the outbox
-            // and starts delivering it, whatever answers there.
-            await Until(() => Task.FromResult(Outbox(node.Root) > 0 ? "queued" : null), serve);
+            // The directory sync service signs the approved card and its availability for 127.0.0.1:18219
+            // and delivers them: the site lists the node's card, accepting.
+            var card = await Until(async () =>
+            {
+                using var services = JsonDocument.Parse(await site.Http.GetStringAsync("/api/v1/services"));
+                return services.RootElement.GetProperty("items").EnumerateArray()
+                    .Where(item => item.GetProperty("effective_state").GetString() == "accepting").Select(item => item.GetProperty("card").GetRawText()).FirstOrDefault();
+            }, serve);
+            using (var listed = JsonDocument.Parse(card))
+            {
+                Assert.Equal(node.NodeId + "-csv", listed.RootElement.GetProperty("service_id").GetString());
+                Assert.Equal(node.NodeId, listed.RootElement.GetProperty("execution_provider_id").GetString());
+            }
             // The owner's stop request ends serve by itself, which frees 18170 for the next node.
             Json(Node(["node-stop", "--data-root", node.Root]));
             Assert.True(serve.WaitForExit(TimeSpan.FromSeconds(90)), "serve did not stop on node-stop");
@@ -288,6 +304,8 @@ public sealed class NodeServeTests(WineNode wine)
         start.Environment["WINEPREFIX"] = wine.Prefix;
         start.Environment["WINEDEBUG"] = "-all";
         start.Environment["LANG"] = "C.UTF-8";
+        // Under Wine 8 a long-running node otherwise dies within seconds (README, Node).
+        start.Environment["DOTNET_EnableWriteXorExecute"] = "0";
         foreach (var (name, value) in environment ?? []) start.Environment[name] = value;
         return start;
     }
