@@ -191,6 +191,7 @@ public sealed class NodeServeTests(WineNode wine)
             {
                 Assert.Equal(node.NodeId + "-csv", listed.RootElement.GetProperty("service_id").GetString());
                 Assert.Equal(node.NodeId, listed.RootElement.GetProperty("execution_provider_id").GetString());
+                Assert.True(listed.RootElement.GetProperty("test_only").GetBoolean());
             }
             // The owner's stop request ends serve by itself, which frees 18170 for the next node.
             Json(Node(["node-stop", "--data-root", node.Root]));
