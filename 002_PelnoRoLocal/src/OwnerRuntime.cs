@@ -120,10 +120,7 @@ internal sealed class OwnerRuntime
     /// </summary>
     internal async Task<OwnerReply> Renew(Form parent, CancellationToken cancellation)
     {
-        var configured = LocalJourneySetup.Read(Root);
-        if (configured.Clients.Length == 0)
-            return new(false, "journey_no_test_clients", null,
-                "本机能力已准备；没有测试客户或可续期的测试许可。原后台继续保持，实际接洽需准确连接申请授权。");
+        LocalJourneySetup.Read(Root);
         if (OwnerScopeConfirmation.Show(
             "允许两个受邀本机客户在一小时内各提交最多六次免费表格转换，仅本次上传资料；可随时暂停和撤销。\n" +
             "重新批准原有限范围，保留身份历史；未决任务会拒绝续开。", "本人确认有限范围", cancellation,

@@ -133,9 +133,7 @@ public static class LocalJourneySetup
         if (invitedTestClients)
         {
             access = new NodeAccessStore(root);
-            deliveries = new[] { "local-buyer-a", "local-buyer-b" }
-                .Select(id => access.PairTestPrincipal(id, TimeSpan.FromHours(1)))
-                .ToArray();
+            deliveries = PairInvitedClients(access);
             permissions = deliveries
                 .Select(c => access.ConfigureStandingPermission(
                     c.PrincipalId, handle, expiresAt,
@@ -204,14 +202,6 @@ public static class LocalJourneySetup
         // is taken inside it, so the order is node first, then tool.
         using var nodeOwnership = NodeApi.TakeControllerLock(root);
         var previous = Read(root);
-        // A prepared-capability setup stores no clients; renewal refuses it instead of creating
-        // test access that was never configured.
-        if (previous.Clients.Length == 0)
-        {
-            throw new NodeFault(409, "journey_no_test_clients",
-                "已准备能力但没有测试客户；真实接洽沿原连接申请授权，不自动补建或续期测试许可。",
-                false, "修正请求后再试。");
-        }
         var toolRoot = ReferenceToolFiles.Open(previous.ToolRoot);
         using var toolOwnership = await TakeReferenceOwnershipAsync(toolRoot, cancellation)
             .ConfigureAwait(false);
@@ -249,15 +239,19 @@ public static class LocalJourneySetup
         foreach (var permission in access.ListStandingPermissions()
             .Where(p => clientIds.Contains(p.PrincipalId)))
             access.RevokeStandingPermission(permission.PermissionId);
-        var deliveries = previous.Clients
+        // A prepared-capability setup has no clients yet: the owner's approval of this limited
+        // scope pairs the two invited clients instead of rotating them.
+        var deliveries = previous.Clients.Length == 0 ? PairInvitedClients(access) : previous.Clients
             .Select(c => access.RotateTestPrincipal(c.PrincipalId, TimeSpan.FromHours(1)))
             .ToArray();
         var expiresAt = DateTimeOffset.UtcNow.AddMinutes(55);
         // Only configure replacements after the only old produce authorizations
-        // allowed to survive a work-idle renewal are gone.
+        // allowed to survive a work-idle renewal are gone. The input cap stays within the
+        // owner-selected capability's own cap.
+        var inputCap = Math.Min(1048576, new ExposureManifestStore(root).AssertCurrent(handle).Manifest.Limits.MaxInputBytes);
         var permissions = deliveries.Select(c => access.ConfigureStandingPermission(
             c.PrincipalId, handle, expiresAt, maximumJobs: 6,
-            maximumInputBytes: 1048576)).ToArray();
+            maximumInputBytes: inputCap)).ToArray();
         // The exposure id, digest, tool root and scope carry over unchanged; only clients,
         // permissions and expiry are replaced.
         var renewed = previous with { Clients = deliveries, Permissions = permissions,
@@ -266,6 +260,11 @@ public static class LocalJourneySetup
             JsonSerializer.SerializeToUtf8Bytes(renewed, NodeJson.Options));
         return renewed;
     }
+
+    private static CredentialDelivery[] PairInvitedClients(NodeAccessStore access) =>
+        new[] { "local-buyer-a", "local-buyer-b" }
+            .Select(id => access.PairTestPrincipal(id, TimeSpan.FromHours(1)))
+            .ToArray();
 
     private static async Task<FileStream> TakeReferenceOwnershipAsync(
         string toolRoot, CancellationToken cancellation)
