@@ -233,29 +233,34 @@ internal sealed class OwnerRuntime
 
     internal async Task EnsureDirectory()
     {
-        if (site is { HasExited: false }) return;
-        // A dead directory process is discarded so a new one starts on the same port.
-        if (site is not null) { site.Dispose(); site = null; }
-        AssertPortFree(18219);
-        string executable = Path.Combine(AppContext.BaseDirectory, "site", "CalbeNix.Directory.exe");
-        Verify(executable); Verify(Path.ChangeExtension(executable, ".dll"));
-        Directory.CreateDirectory(Root.PathOf("directory"));
         string invitation = Root.PathOf("directory/enrollment.invite");
         string receipt = Root.PathOf("directory/enrollment.receipt");
-        // The invitation is created only once: not when a receipt shows enrollment is done, and
-        // not when an invitation is already waiting.
-        if (!File.Exists(receipt) && !File.Exists(invitation))
+        // A running directory is kept; one whose first start outlasted the health wait still
+        // gets its health check and enrollment here.
+        if (site is { HasExited: false } && File.Exists(receipt)) return;
+        // A dead directory process is discarded so a new one starts on the same port.
+        if (site is { HasExited: true }) { site.Dispose(); site = null; }
+        string executable = Path.Combine(AppContext.BaseDirectory, "site", "CalbeNix.Directory.exe");
+        if (site is null)
         {
-            var setup = StartInfo(executable);
-            setup.ArgumentList.Add("--create-enrollment-invitation");
-            setup.ArgumentList.Add(Root.Identity.OwnerId);
-            setup.ArgumentList.Add(invitation);
-            using var process = Process.Start(setup) ?? throw new IOException("directory_setup_failed");
-            await process.WaitForExitAsync();
-            if (process.ExitCode != 0) throw new IOException("directory_setup_failed");
+            AssertPortFree(18219);
+            Verify(executable); Verify(Path.ChangeExtension(executable, ".dll"));
+            Directory.CreateDirectory(Root.PathOf("directory"));
+            // The invitation is created only once: not when a receipt shows enrollment is done, and
+            // not when an invitation is already waiting.
+            if (!File.Exists(receipt) && !File.Exists(invitation))
+            {
+                var setup = StartInfo(executable);
+                setup.ArgumentList.Add("--create-enrollment-invitation");
+                setup.ArgumentList.Add(Root.Identity.OwnerId);
+                setup.ArgumentList.Add(invitation);
+                using var process = Process.Start(setup) ?? throw new IOException("directory_setup_failed");
+                await process.WaitForExitAsync();
+                if (process.ExitCode != 0) throw new IOException("directory_setup_failed");
+            }
+            site = Process.Start(StartInfo(executable)) ??
+                throw new IOException("directory_start_failed");
         }
-        site = Process.Start(StartInfo(executable)) ??
-            throw new IOException("directory_start_failed");
         await Health("http://127.0.0.1:18219/api/v1/services", site);
         // Enrollment needs the directory answering, so it comes after the health check; storing
         // the receipt afterward stops it from happening again.
