@@ -168,13 +168,14 @@ internal static class OwnerInstallation
     private static async Task<OwnerReply> Ready(string home)
     {
         // Polls up to 100 times, with a 1-second call budget plus 100 ms between attempts, until
-        // the status code stops being "starting".
+        // the status code stops being "starting" (a status whose reply outlasted the budget is
+        // asked again).
         for (int attempt = 0; attempt < 100; attempt++)
         {
             try
             {
                 OwnerReply reply = await OwnerControl.Call(home, new("status"), 1000);
-                if (reply.Code != "starting") return reply;
+                if (reply.Code is not "starting" and not "owner_action_outcome_pending") return reply;
             }
             catch (IOException) { }
             catch (TimeoutException) { }
