@@ -417,12 +417,12 @@ public sealed partial class NodeWorkStore
             long grantVersion = ValidateExecutionAuthorization(database, transaction,
                 row.Work, row.GrantId, at);
             // The grant is checked again with the exact recipient list attached. A grant that does
-            // not allow these recipients fails here.
+            // not allow these recipients fails here; its use was already spent with the order.
             ProbeRequest request = Probe(row.GrantId, row.Work.Terms.InputRef,
                 row.Work.Terms.TotalCap, row.Work.Terms.ServiceId, row.Work.Terms.Action)
                 with { DataRecipients = recipients };
             access.ValidateGrantInTransaction(database, transaction,
-                new AuthenticatedNodePrincipal(row.Work.Buyer, grantVersion), request, at);
+                new AuthenticatedNodePrincipal(row.Work.Buyer, grantVersion), request, at, requireUses: false);
             return true;
         });
     }
