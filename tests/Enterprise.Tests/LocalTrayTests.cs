@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text.Json;
+using CalbeNix.Fixture;
 using Xunit;
 
 namespace Enterprise.Tests;
@@ -63,24 +64,37 @@ public sealed class WineTray : IDisposable
     public (int ExitCode, string Stdout, string Stderr) Run(string windowsExecutable, string[] args, int timeoutSeconds = 120) =>
         Run(WineNode.Which("wine")!, [windowsExecutable, .. args], TimeSpan.FromSeconds(timeoutSeconds));
 
-    /// <summary>Runs PelnoRo.Local.exe with args, answers its capability dialog with a key (Return approves, Escape cancels) and waits for its reply.</summary>
-    public (int ExitCode, string Stdout) Approve(string[] args, string key)
+    /// <summary>Runs PelnoRo.Local.exe with args, answers the dialog titled "PelnoRo · title" (its own, or the tray's) with a key
+    /// (Return approves, Escape cancels) until it closes, and waits for its reply.</summary>
+    public (int ExitCode, string Stdout) Approve(string[] args, string key, string title = "选择本机开放能力")
     {
         using var process = Start(args);
         var stdout = process.StandardOutput.ReadToEndAsync();
         _ = process.StandardError.ReadToEndAsync();
-        string? window = null;
-        for (var i = 0; i < 240 && window is null && !process.HasExited; i++)
-        {
-            Thread.Sleep(500);
-            window = Run(WineNode.Which("xdotool") ?? throw new InvalidOperationException("xdotool is not installed (apt-get install -y xdotool)"),
-                ["search", "--name", "PelnoRo · 选择本机开放能力"], TimeSpan.FromSeconds(20)).Stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault();
-        }
-        if (window is null) throw new InvalidOperationException("no capability dialog; exited=" + process.HasExited + " " + (process.HasExited ? stdout.Result : ""));
-        Thread.Sleep(1000);
-        Run(WineNode.Which("xdotool")!, ["key", "--window", window, key], TimeSpan.FromSeconds(20));
-        if (!process.WaitForExit(TimeSpan.FromMinutes(5))) { process.Kill(true); throw new TimeoutException("install did not finish"); }
+        // A dialog that shows before it takes input misses a key, so the key goes again while the dialog stands.
+        var seen = false;
+        for (var deadline = DateTime.UtcNow.AddMinutes(3); !process.HasExited && DateTime.UtcNow < deadline; Thread.Sleep(500))
+            foreach (var window in Xdotool("search", "--name", "PelnoRo · " + title)) { seen = true; Xdotool("key", "--window", window, key); }
+        if (!seen) throw new InvalidOperationException("no dialog " + title + "; exited=" + process.HasExited + " " + (process.HasExited ? stdout.Result : ""));
+        if (!process.WaitForExit(TimeSpan.FromMinutes(5))) { process.Kill(true); throw new TimeoutException(args[0] + " did not finish"); }
         return (process.ExitCode, stdout.Result);
+    }
+
+    /// <summary>Runs xdotool on the display; its output lines.</summary>
+    public string[] Xdotool(params string[] args) =>
+        Run(WineNode.Which("xdotool") ?? throw new InvalidOperationException("xdotool is not installed (apt-get install -y xdotool)"),
+            args, TimeSpan.FromSeconds(20)).Stdout.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+
+    /// <summary>Asks probe every half second until done holds for its answer, for at most the given seconds.</summary>
+    public static T Until<T>(Func<T> probe, Func<T, bool> done, string what, int seconds = 180)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(seconds);
+        for (var value = probe(); ; value = probe())
+        {
+            if (done(value)) return value;
+            if (DateTime.UtcNow > deadline) throw new TimeoutException(what + "; last: " + value);
+            Thread.Sleep(500);
+        }
     }
 
     /// <summary>Runs CalbeNix.Node.exe, published beside PelnoRo.Local.exe in owner/.</summary>
@@ -222,23 +236,75 @@ public sealed class LocalTrayTests(WineTray wine)
         Assert.Equal("owner_approval_required", Reply(stdout).GetProperty("code").GetString());
         Assert.False(Directory.Exists(wine.HostPath(home)));
         (exit, stdout) = wine.Approve(installing, "Return");
+        // A typed command whose reply outlasts its wait on a loaded machine answers owner_action_outcome_pending: ask again.
+        JsonElement Tray(string command) => WineTray.Until(() => Reply(wine.Local([command, "--data-root", home]).Stdout),
+            reply => reply.GetProperty("code").GetString() != "owner_action_outcome_pending", command);
         try
         {
             var reply = Reply(stdout);
             Assert.True(exit == 0, stdout);
             Assert.True(reply.GetProperty("state").GetProperty("state").GetProperty("owner_running").GetBoolean());
-            var paused = Reply(wine.Local(["pause", "--data-root", home]).Stdout);
+            var paused = Tray("pause");
             Assert.Equal("admission_changed", paused.GetProperty("code").GetString());
             Assert.True(paused.GetProperty("state").GetProperty("paused").GetBoolean());
-            Assert.False(Reply(wine.Local(["resume", "--data-root", home]).Stdout).GetProperty("state").GetProperty("paused").GetBoolean());
-            Assert.Equal("services", Reply(wine.Local(["services", "--data-root", home]).Stdout).GetProperty("code").GetString());
-            Assert.True(Reply(wine.Local(["status", "--data-root", home]).Stdout).GetProperty("ok").GetBoolean());
+            Assert.False(Tray("resume").GetProperty("state").GetProperty("paused").GetBoolean());
+            Assert.Equal("services", Tray("services").GetProperty("code").GetString());
+            Assert.True(Tray("status").GetProperty("ok").GetBoolean());
             // The README's --resident start, from the installed version, opens the running tray's panel.
             var resident = install + @"\versions\0.1.0-r6-candidate.8\owner\PelnoRo.Local.exe";
             Assert.Equal(0, wine.Run(resident, ["--resident", "--data-root", home, "--install-root", install]).ExitCode);
-            var panel = false;
-            for (var i = 0; i < 60 && !panel; i++) { Thread.Sleep(500); panel = wine.Windows().Contains("\"PelnoRo\":"); }
-            Assert.True(panel, "no owner panel window titled PelnoRo");
+            WineTray.Until(wine.Windows, windows => windows.Contains("\"PelnoRo\":"), "no owner panel window titled PelnoRo");
+            Tray("hide");
+
+            // renew-service (本人确认有限范围) pairs the journey's two invited clients; publish (本人确认发布名片) starts the
+            // directory site, enrolls the node and lists its card. A site whose first start outlasts the tray's health
+            // wait is enrolled by the next publish.
+            Assert.Equal(0, wine.Approve(["renew-service", "--data-root", home], "Return", "本人确认有限范围").ExitCode);
+            string[] publishing = ["publish", "--data-root", home];
+            (exit, stdout) = wine.Approve(publishing, "Return", "本人确认发布名片");
+            if (exit != 0) (exit, stdout) = wine.Approve(publishing, "Return", "本人确认发布名片");
+            Assert.True(exit == 0, stdout);
+            var service = reply.GetProperty("state").GetProperty("state").GetProperty("node_id").GetString() + "-csv";
+            using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
+            WineTray.Until(() => JsonDocument.Parse(http.GetStringAsync("http://127.0.0.1:18219/api/v1/services").Result).RootElement.GetProperty("items")
+                .EnumerateArray().Any(item => item.GetProperty("card").GetProperty("service_id").GetString() == service
+                    && item.GetProperty("effective_state").GetString() == "accepting"), listed => listed, "the site lists " + service + " accepting");
+
+            // The buyer window: a sample table and an invited client's credential, the plan, 提交, 进度 and 领取.
+            var sample = install + @"\versions\0.1.0-r6-candidate.8\owner\sample-input-a.json";
+            using var journey = JsonDocument.Parse(File.ReadAllBytes(wine.HostPath(home + @"\local-journey.json")));
+            var token = home + "\\" + journey.RootElement.GetProperty("clients")[0].GetProperty("relative_delivery_file").GetString()!.Replace('/', '\\');
+            using var buyer = wine.Start(["--buyer"]);
+            try
+            {
+                var window = WineTray.Until(() => wine.Xdotool("search", "--name", "PelnoRo · 需求方"), found => found.Length > 0, "buyer window")[0];
+                // Keys go through XTEST with the pointer on the window (its dialogs open over it): with no window manager the
+                // X focus follows the pointer, and the shifted characters of C:\ paths need real key events.
+                wine.Xdotool("mousemove", "--window", window, "300", "170");
+                string[] Shown() => wine.Xdotool("search", "--onlyvisible", "--pid", buyer.Id.ToString());
+                foreach (var file in new[] { sample, token })
+                {
+                    wine.Xdotool("key", "Tab", "space");
+                    WineTray.Until(Shown, shown => shown.Length > 1, "file dialog");
+                    wine.Xdotool("type", file);
+                    wine.Xdotool("key", "Return");
+                    WineTray.Until(Shown, shown => shown.Length == 1, "file dialog closes");
+                }
+                wine.Xdotool("key", "Tab", "space");
+                WineTray.Until(() => wine.Xdotool("search", "--name", "本人确认调用计划"), found => found.Length > 0, "the plan");
+                wine.Xdotool("key", "Return");
+                var users = Path.Combine(wine.Prefix, "drive_c", "users");
+                string? Saved(string name) => Directory.GetDirectories(users).Select(user => Path.Combine(user, "AppData", "Local", "PelnoRo", "Buyers"))
+                    .Where(Directory.Exists).SelectMany(buyers => Directory.GetFiles(buyers, name, SearchOption.AllDirectories)).FirstOrDefault();
+                WineTray.Until(() => Saved("buyer-plan.json"), file => file is not null, "the approved plan");
+                // Approving the plan disabled the buttons before 提交, so the focus stands on it.
+                wine.Xdotool("key", "space");
+                WineTray.Until(() => Saved("buyer-order.json"), file => file is not null, "the order");
+                wine.Xdotool("key", "Tab", "space", "Tab");
+                var csv = WineTray.Until(() => { wine.Xdotool("key", "space"); return Saved("buyer-output.csv"); }, file => file is not null, "the CSV result");
+                Assert.Equal(FixtureTable.Convert(File.ReadAllBytes(wine.HostPath(sample)), new(["姓名", "城市", "订单号"], "reject")), File.ReadAllBytes(csv!));
+            }
+            finally { if (!buyer.HasExited) { buyer.Kill(true); buyer.WaitForExit(); } }
         }
         finally { wine.Local(["stop", "--data-root", home]); }
     }
