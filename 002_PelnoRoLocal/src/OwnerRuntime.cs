@@ -120,10 +120,7 @@ internal sealed class OwnerRuntime
     /// </summary>
     internal async Task<OwnerReply> Renew(Form parent, CancellationToken cancellation)
     {
-        var configured = LocalJourneySetup.Read(Root);
-        if (configured.Clients.Length == 0)
-            return new(false, "journey_no_test_clients", null,
-                "本机能力已准备；没有测试客户或可续期的测试许可。原后台继续保持，实际接洽需准确连接申请授权。");
+        LocalJourneySetup.Read(Root);
         if (OwnerScopeConfirmation.Show(
             "允许两个受邀本机客户在一小时内各提交最多六次免费表格转换，仅本次上传资料；可随时暂停和撤销。\n" +
             "重新批准原有限范围，保留身份历史；未决任务会拒绝续开。", "本人确认有限范围", cancellation,
@@ -236,29 +233,34 @@ internal sealed class OwnerRuntime
 
     internal async Task EnsureDirectory()
     {
-        if (site is { HasExited: false }) return;
-        // A dead directory process is discarded so a new one starts on the same port.
-        if (site is not null) { site.Dispose(); site = null; }
-        AssertPortFree(18219);
-        string executable = Path.Combine(AppContext.BaseDirectory, "site", "CalbeNix.Directory.exe");
-        Verify(executable); Verify(Path.ChangeExtension(executable, ".dll"));
-        Directory.CreateDirectory(Root.PathOf("directory"));
         string invitation = Root.PathOf("directory/enrollment.invite");
         string receipt = Root.PathOf("directory/enrollment.receipt");
-        // The invitation is created only once: not when a receipt shows enrollment is done, and
-        // not when an invitation is already waiting.
-        if (!File.Exists(receipt) && !File.Exists(invitation))
+        // A running directory is kept; one whose first start outlasted the health wait still
+        // gets its health check and enrollment here.
+        if (site is { HasExited: false } && File.Exists(receipt)) return;
+        // A dead directory process is discarded so a new one starts on the same port.
+        if (site is { HasExited: true }) { site.Dispose(); site = null; }
+        string executable = Path.Combine(AppContext.BaseDirectory, "site", "CalbeNix.Directory.exe");
+        if (site is null)
         {
-            var setup = StartInfo(executable);
-            setup.ArgumentList.Add("--create-enrollment-invitation");
-            setup.ArgumentList.Add(Root.Identity.OwnerId);
-            setup.ArgumentList.Add(invitation);
-            using var process = Process.Start(setup) ?? throw new IOException("directory_setup_failed");
-            await process.WaitForExitAsync();
-            if (process.ExitCode != 0) throw new IOException("directory_setup_failed");
+            AssertPortFree(18219);
+            Verify(executable); Verify(Path.ChangeExtension(executable, ".dll"));
+            Directory.CreateDirectory(Root.PathOf("directory"));
+            // The invitation is created only once: not when a receipt shows enrollment is done, and
+            // not when an invitation is already waiting.
+            if (!File.Exists(receipt) && !File.Exists(invitation))
+            {
+                var setup = StartInfo(executable);
+                setup.ArgumentList.Add("--create-enrollment-invitation");
+                setup.ArgumentList.Add(Root.Identity.OwnerId);
+                setup.ArgumentList.Add(invitation);
+                using var process = Process.Start(setup) ?? throw new IOException("directory_setup_failed");
+                await process.WaitForExitAsync();
+                if (process.ExitCode != 0) throw new IOException("directory_setup_failed");
+            }
+            site = Process.Start(StartInfo(executable)) ??
+                throw new IOException("directory_start_failed");
         }
-        site = Process.Start(StartInfo(executable)) ??
-            throw new IOException("directory_start_failed");
         await Health("http://127.0.0.1:18219/api/v1/services", site);
         // Enrollment needs the directory answering, so it comes after the health check; storing
         // the receipt afterward stops it from happening again.
