@@ -115,7 +115,7 @@ public static class PublisherView
 <p class="fine-print">撤回后公告不再接受新的推荐；记录保留，不会自动重新发布。本站不替提供者接任务、处理客户文件或收取交易款。</p>
 </section></form>
 <dialog id="publisher-confirmation" aria-labelledby="publisher-confirmation-title"><h2 id="publisher-confirmation-title">确认操作</h2><p id="publisher-confirmation-message"></p><div class="publisher-actions"><button id="publisher-confirmation-cancel" class="button outline" type="button">取消</button><button id="publisher-confirmation-accept" class="button dark" type="button">确认</button></div></dialog>
-</div><script src="/assets/publisher.js?v=g09-draft-roundtrip-20261101" defer></script>
+</div><script src="/assets/publisher.js?v=g10-signed-publisher" defer></script>
 """;
         // The trailing true is passed through to the shared layout for this page; the page content
         // string is not wrapped or encoded again here.
