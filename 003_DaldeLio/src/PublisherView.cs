@@ -72,13 +72,13 @@ public static class PublisherView
 <div class="publisher-actions"><button id="publisher-draft-load" type="button" class="button outline" disabled>载入编辑表单</button><button id="publisher-draft-export" type="button" class="button outline" disabled>下载此预览草稿 JSON ↓</button></div><p class="fine-print">文件中的版本不会用于发布。载入后仍须读取网站当前公告；不同发布者的草稿可保留原作者预览和下载，不会改成本浏览器的身份。</p></section>
 <form id="draft-form">
 <section class="panel"><h2>你的发布身份</h2>
-<div class="two-col"><label>提供者标识<input required name="provider_id" pattern="[a-z0-9][a-z0-9_-]{1,63}" minlength="2" maxlength="64" placeholder="my-studio" autocomplete="off"><small>2–64 位小写字母、数字、短横线或下划线。登记后固定。</small></label><label>公开提供者名称<input required name="provider_name" maxlength="100" placeholder="客户能识别的名称"></label></div>
+<div class="two-col"><label>提供者标识<input required name="provider_id" pattern="[a-z0-9][a-z0-9_\-]{1,63}" minlength="2" maxlength="64" placeholder="my-studio" autocomplete="off"><small>2–64 位小写字母、数字、短横线或下划线。登记后固定。</small></label><label>公开提供者名称<input required name="provider_name" maxlength="100" placeholder="客户能识别的名称"></label></div>
 <div class="publisher-actions"><button id="publisher-enroll" type="button" class="button">建立本浏览器身份</button><button id="publisher-key-download" type="button" class="button outline">下载公开身份文件 ↓</button></div>
 <p id="publisher-identity-status" role="status">正在读取本浏览器的发布身份…</p>
 <p class="fine-print">用于证明公告由你发布的私人密钥只保留在本浏览器，本站不接收它。首次建立后请继续用这个浏览器；清除网站数据、换浏览器或换电脑后，需要联系运营者重新登记。下载的公开身份文件不能用于恢复私人密钥。</p>
 </section>
 <section class="panel"><h2>公告内容</h2>
-<div class="publisher-service"><label>服务标识<input required name="service_id" pattern="[a-z0-9][a-z0-9_-]{1,63}" minlength="2" maxlength="64" placeholder="my-service" autocomplete="off"><small>新服务选一个未使用的标识；编辑已有服务请使用原标识。</small></label><button id="publisher-read" class="button outline" type="button">读取当前公告</button></div>
+<div class="publisher-service"><label>服务标识<input required name="service_id" pattern="[a-z0-9][a-z0-9_\-]{1,63}" minlength="2" maxlength="64" placeholder="my-service" autocomplete="off"><small>新服务选一个未使用的标识；编辑已有服务请使用原标识。</small></label><button id="publisher-read" class="button outline" type="button">读取当前公告</button></div>
 <p id="publisher-record-status" role="status">先读取此标识，确认它是新服务还是你的已有公告。</p>
 <label>服务名称<input required name="title" minlength="2" maxlength="80" placeholder="一句话说明你的能力"></label>
 <label>简介<textarea required name="summary" minlength="5" maxlength="260" rows="3" placeholder="适合哪些需求，明确能做什么"></textarea></label>
