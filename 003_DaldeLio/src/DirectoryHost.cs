@@ -180,6 +180,9 @@ public static class DirectoryHost
         app.MapGet("/about", () => Html(Views.About(origin, indexing, operatorName, operatorEmail)));
         app.MapGet("/ai", () => Html(HumanLanguage.English ? EnglishTrialViews.Guide(origin, indexing, contributions) : PublicContributionDiscovery.Render(Views.Ai(origin, indexing), contributions, origin)));
         app.MapGet("/publish", () => Html(Views.Publish(origin, indexing, writes, operatorName, operatorEmail, enrollment)));
+        app.MapGet("/space", (HttpContext c) => Html(InterfacePanels.Space(origin, catalogEnabled, c.Request.Query["tab"].ToString())));
+        app.MapGet("/intent-cards", (HttpContext c) => Html(IntentCardViews.Render(origin, indexing, c.Request.Query["type"].ToString())));
+        app.MapGet("/connect", () => Html(NodeReleaseInfo.Render(origin, indexing, release.Status)));
         app.MapGet("/privacy", () => Html(PrivacyView.Render(origin, indexing, operatorName, operatorEmail, accounts is not null, intentWrites)));
         app.MapGet("/feedback", (HttpContext c) => Html(Views.Feedback(store.Activity, origin, indexing, feedback, Page(c, "page", 1, 1_000_000))));
         app.MapGet("/api/feedback", (HttpContext c) => Results.Json(store.Activity.Feedback(Page(c, "page", 1, 1_000_000), 20), Json.Options));
@@ -208,7 +211,7 @@ public static class DirectoryHost
         app.MapGet("/api/changes", (HttpContext c) => Results.Json(store.Changes(long.TryParse(c.Request.Query["after"], out long after) ? after : 0), Json.Options));
         app.MapGet("/api/openapi.json", () => Results.Json(PublicContributionDiscovery.OpenApi(
             (JsonObject)DirectoryReadContract.OpenApi(origin, writes, feedback, enrollment, catalogEnabled), contributions, origin), Json.Options));
-        app.MapGet("/api/schema", () => Results.Json(IntegrationGuide.Schema(origin), Json.Options));
+        foreach (var path in new[] { "/api/schema", "/api/schema.json" }) app.MapGet(path, () => Results.Json(IntegrationGuide.Schema(origin), Json.Options));
         app.MapGet("/llms.txt", () => Results.Text(PublicContributionDiscovery.Text(IntentCardGuide.Text(origin, accounts is not null, intentWrites), contributions, origin), "text/plain; charset=utf-8"));
         app.MapGet("/.well-known/ai-integration.json", () => Results.Json(IntentCardManifest.Enrich(
             PublicContributionDiscovery.EnrichManifest(new { name = McpEndpoint.ServerName, version = McpEndpoint.ServerVersion, links = new { llms = origin + "/llms.txt",
