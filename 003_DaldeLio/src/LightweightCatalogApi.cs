@@ -60,6 +60,32 @@ public static class LightweightCatalogApi
             (HttpContext c, string id) => Results.Json(ReadPage(c, id), Json.Options));
         app.MapGet("/api/v1/intent-catalogs/search", (HttpContext c) =>
             Results.Json(ReadSearch(c), Json.Options));
+        // The evidence reads the catalog page and a candidate's read_path link: after and limit,
+        // and on the current read the snapshot, each at most once.
+        (string? After, int Limit, string? Snapshot) EvidenceQuery(HttpContext c, bool current)
+        {
+            c.Response.Headers.CacheControl = "no-store";
+            if (!reading || catalog is null || PreviewDirectoryRead.Active)
+                throw new ApiFault(503, "catalog_reading_disabled",
+                    "Public catalog reading is not enabled here.");
+            var q = c.Request.Query;
+            string[] allowed = current ? ["after", "limit", "snapshot"] : ["after", "limit"];
+            if (q.Keys.Any(k => !allowed.Contains(k, StringComparer.Ordinal)) || q.Any(v => v.Value.Count != 1))
+                throw new ApiFault(400, "catalog_query_invalid", "Use the documented evidence query fields, each at most once.");
+            int limit = 25; if (q.ContainsKey("limit") && !int.TryParse(q["limit"], out limit))
+                throw new ApiFault(400, "catalog_query_invalid", "limit must be 1–100.");
+            return (q["after"].FirstOrDefault(), limit, q["snapshot"].FirstOrDefault());
+        }
+        app.MapGet("/api/v1/cards/{id}/catalog/evidence", (HttpContext c, string id) =>
+        {
+            var q = EvidenceQuery(c, false);
+            return Results.Json(catalog.ReadPublicCatalogAttributeEvidence(id, q.After, q.Limit), Json.Options);
+        });
+        app.MapGet("/api/v1/cards/{id}/catalog/evidence/current", (HttpContext c, string id) =>
+        {
+            var q = EvidenceQuery(c, true);
+            return Results.Json(catalog.ReadPublicCandidateAttributeEvidence(id, q.After, q.Limit, q.Snapshot), Json.Options);
+        });
         app.MapGet("/catalogs", (HttpContext c) =>
         {
             // The HTML page uses the same read as the JSON search, so it has the same 503 and 400
