@@ -200,7 +200,8 @@ public static class DirectoryHost
             if (PublicNeedReadApi.Requested(c.Request)) return PublicNeedReadApi.Search(c, catalog, reading, origin);
             int page = Page(c, "page", 1, 10000), limit = Page(c, "limit", 20, 50);
             var (items, total) = store.Search(c.Request.Query["q"].ToString(), c.Request.Query["category"] is { Count: 1 } k ? k.ToString() : "all",
-                c.Request.Query["status"] is { Count: 1 } s ? s.ToString() : "all", page, limit, c.Request.Query["sort"] is { Count: 1 } o ? o.ToString() : "default");
+                c.Request.Query["status"] is { Count: 1 } s ? s.ToString() : "all", page, limit, c.Request.Query["sort"] is { Count: 1 } o ? o.ToString() : "default",
+                catalog is null ? null : CatalogNeed.Parse(name => c.Request.Query[name].FirstOrDefault()));
             var usage = store.Activity.Summaries(items.Select(r => r.Card.ServiceId));
             return Results.Json(new DirectorySearchView("1.1", "this_directory_only", items.Select(r => r.Projection(usage.GetValueOrDefault(r.Card.ServiceId))).ToList(),
                 total, page, limit, page * limit < total ? page + 1 : null, DateTimeOffset.UtcNow, false), Json.Options);
@@ -331,7 +332,7 @@ public static partial class McpEndpoint
                         capabilities = new { tools = new { } }, serverInfo = Info, instructions = Instructions }, modern),
                     "ping" => Result(id, new { }, modern),
                     "tools/list" => Result(id, new { tools = new object[] {
-                        new { name = "search_services", description = "Search this directory's public service cards (read-only).", inputSchema = SearchSchema(false) },
+                        new { name = "search_services", description = "Search this directory's public service cards (read-only).", inputSchema = SearchSchema(store.Catalog is not null) },
                         new { name = "get_service", description = "Read one public service card of this directory (read-only).", inputSchema = ServiceSchema() } }
                         .Concat(store.Catalog is null ? [] : CatalogMcpTools.Tools()).ToArray() }, modern, true),
                     "tools/call" => Result(id, Call(store, String(p, "name") ?? "", arguments), modern),
@@ -347,11 +348,12 @@ public static partial class McpEndpoint
         object data;
         if (name == "search_services")
         {
-            Fields(args, "query", "category", "status", "limit", "page");
+            Fields(args, ["query", "category", "status", "limit", "page", .. store.Catalog is null ? [] : CatalogNeed.Fields]);
             int Number(string key, int fallback, int max) => !args.TryGetProperty(key, out var v) ? fallback
                 : v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int n) && n >= 1 && n <= max ? n : throw new ApiFault(400, "invalid_arguments", $"Invalid {key}");
             int page = Number("page", 1, 10000), limit = Number("limit", 20, 50);
-            var (items, total) = store.Search(Text(args, "query", 120), Text(args, "category", 40) is { Length: > 0 } k ? k : "all", Text(args, "status", 40) is { Length: > 0 } s ? s : "all", page, limit);
+            var (items, total) = store.Search(Text(args, "query", 120), Text(args, "category", 40) is { Length: > 0 } k ? k : "all", Text(args, "status", 40) is { Length: > 0 } s ? s : "all", page, limit,
+                need: store.Catalog is null ? null : CatalogNeed.ParseJson(args));
             data = new { items = items.Select(r => r.Projection()).ToArray(), total, page, limit, next_page = page * limit < total ? page + 1 : (int?)null };
         }
         else if (name == "get_service")
