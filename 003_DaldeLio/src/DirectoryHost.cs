@@ -169,7 +169,7 @@ public static class DirectoryHost
         }
         IntentAssistantApi.Map(app, assistant, origin, ReadBody);
         release.Map(app);
-        McpEndpoint.Map(app, store, origin);
+        McpEndpoint.Map(app, store, origin, service);
 
         // The public pages of CalbeNix.Shared.PublicDirectoryRoutes, each with its existing renderer.
         IResult Html(string html) => Results.Content(html, "text/html; charset=utf-8");
@@ -232,8 +232,15 @@ public static class DirectoryHost
         app.MapGet("/api/v1/contributions/source-schema", () => Results.Json(PublicContributionValidation.SourceSchema, Json.Options));
         app.MapGet("/api/v1/semantic/status", () => Results.Json(store.SemanticStatus(semantic), Json.Options));
         CatalogStore Public() => reading && catalog is not null ? catalog : throw new ApiFault(404, "public_records_unavailable", "此实例未启用固定公共事实读取。");
-        app.MapGet("/capabilities/{id}", (string id) => Html(PublicContributionViews.Capability(origin, Public().ReadPublicCapability(id, origin), indexing, contributions)));
-        app.MapGet("/api/v1/capabilities/{id}", (string id) => Results.Json(Public().ReadPublicCapability(id, origin), Json.Options));
+        // A read naming a version or profile (or a JSON fragment of one) takes the fixed deep-read contract; the JSON read then pages it.
+        int? Number(HttpContext c, string name) => !c.Request.Query.ContainsKey(name) ? null
+            : int.TryParse(c.Request.Query[name], out int n) ? n : throw new ApiFault(400, "invalid_query", "查询参数名称、数量、格式或范围不合法。");
+        bool Fragment(HttpContext c) => c.Request.Query.ContainsKey("read_offset") || c.Request.Query.ContainsKey("body_sha256");
+        JsonObject Capability(HttpContext c, string id) => !c.Request.Query.ContainsKey("version") && !c.Request.Query.ContainsKey("profile_id") && !Fragment(c)
+            ? Public().ReadPublicCapability(id, origin) : service.CapabilityVersion(id, Number(c, "version"), c.Request.Query["profile_id"].FirstOrDefault());
+        app.MapGet("/capabilities/{id}", (HttpContext c, string id) => Html(PublicContributionViews.Capability(origin, Capability(c, id), indexing, contributions)));
+        app.MapGet("/api/v1/capabilities/{id}", (HttpContext c, string id) => Results.Json(Fragment(c)
+            ? CapabilityReadProjection.Page(Capability(c, id), Number(c, "read_offset") ?? 0, c.Request.Query["body_sha256"].FirstOrDefault()) : Capability(c, id), Json.Options));
         app.MapGet("/bundles/{id}", (string id) => Html(PublicContributionViews.Bundle(origin, Public().ReadPublicBundle(id, origin), indexing)));
         app.MapGet("/api/v1/capability-bundles/{id}", (string id) => Results.Json(Public().ReadPublicBundle(id, origin), Json.Options));
         app.MapGet("/gaps/{id}", (string id) => Html(PublicGapContract.Render(Public().ReadPublicGap(id, origin), origin, indexing)));
@@ -311,7 +318,7 @@ public static class DirectoryHost
 /// </summary>
 public static partial class McpEndpoint
 {
-    public static void Map(WebApplication app, Store store, string origin)
+    public static void Map(WebApplication app, Store store, string origin, PublicContributionService service)
     {
         app.MapPost("/mcp", async (HttpContext c) =>
         {
@@ -335,7 +342,7 @@ public static partial class McpEndpoint
                         new { name = "search_services", description = "Search this directory's public service cards (read-only).", inputSchema = SearchSchema(store.Catalog is not null) },
                         new { name = "get_service", description = "Read one public service card of this directory (read-only).", inputSchema = ServiceSchema() } }
                         .Concat(store.Catalog is null ? [] : CatalogMcpTools.Tools()).ToArray() }, modern, true),
-                    "tools/call" => Result(id, Call(store, String(p, "name") ?? "", arguments), modern),
+                    "tools/call" => Result(id, Call(store, service, String(p, "name") ?? "", arguments), modern),
                     _ => Error(id, -32601, "Method not found")
                 };
             }
@@ -343,7 +350,7 @@ public static partial class McpEndpoint
         });
     }
 
-    static object Call(Store store, string name, JsonElement args)
+    static object Call(Store store, PublicContributionService service, string name, JsonElement args)
     {
         object data;
         if (name == "search_services")
@@ -355,6 +362,14 @@ public static partial class McpEndpoint
             var (items, total) = store.Search(Text(args, "query", 120), Text(args, "category", 40) is { Length: > 0 } k ? k : "all", Text(args, "status", 40) is { Length: > 0 } s ? s : "all", page, limit,
                 need: store.Catalog is null ? null : CatalogNeed.ParseJson(args));
             data = new { items = items.Select(r => r.Projection()).ToArray(), total, page, limit, next_page = page * limit < total ? page + 1 : (int?)null };
+        }
+        else if (name == "get_service" && new[] { "card_version", "profile_id", "read_offset", "body_sha256" }.Any(key => args.TryGetProperty(key, out _)))
+        {
+            // A fixed card version or profile is read as the bounded JSON fragments of the capability read.
+            Fields(args, "service_id", "card_version", "profile_id", "read_offset", "body_sha256");
+            string? Optional(string key) => args.TryGetProperty(key, out _) ? Text(args, key, 64) : null;
+            int? Whole(string key) => !args.TryGetProperty(key, out var n) ? null : n.ValueKind == JsonValueKind.Number && n.TryGetInt32(out int i) ? i : throw new ApiFault(400, "invalid_arguments", $"Invalid {key}");
+            data = CapabilityReadProjection.Page(service.CapabilityVersion(Text(args, "service_id", 64, true), Whole("card_version"), Optional("profile_id")), Whole("read_offset") ?? 0, Optional("body_sha256"));
         }
         else if (name == "get_service")
         {

@@ -37,7 +37,11 @@ public static partial class McpEndpoint {
             revision = new { type = "integer", minimum = 0 },
             content_hash = new { type = "string", pattern = "^[a-fA-F0-9]{64}$" },
             include_history_summary = new { type = "string" },
-            limit = new { type = "string" }
+            limit = new { type = "string" },
+            card_version = new { type = "integer", minimum = 1 },
+            profile_id = new { type = "string", maxLength = 64 },
+            read_offset = new { type = "integer", minimum = 0 },
+            body_sha256 = new { type = "string", pattern = "^[a-fA-F0-9]{64}$" }
         },
         required = new[] { "service_id" },
         additionalProperties = false

@@ -33,8 +33,8 @@ public sealed class PublicContributionService
     public JsonObject ObservationContext(string serviceId, int version, string? profile = null, string? recipe = null, int? revision = null)
         => Catalog.ReadObservationContext(serviceId, version, profile, recipe, revision);
 
-    /// <summary>The stable deep read of one exact card version, narrowed to one profile when given.</summary>
-    public JsonObject CapabilityVersion(string id, int version, string? profile = null)
+    /// <summary>The stable deep read of one exact card version (null: the current one), narrowed to one profile when given.</summary>
+    public JsonObject CapabilityVersion(string id, int? version, string? profile = null)
         => CapabilityReadProjection.Apply(Catalog.ReadCapabilityVersion(id, _origin, version), _origin, profile, Reference);
 
     /// <summary>The card version whose attachments bound a public material read; null is the active version.</summary>
