@@ -142,21 +142,7 @@ public class DirectoryStartTests
     {
         await using var site = new Site(info => { info.Environment["Catalog__LocalEditorEnabled"] = "true"; info.Environment["Directory__PublicContributionsEnabled"] = "true"; });
         await site.Ready();
-        string origin = $"http://127.0.0.1:{site.Port}";
-        async Task<string> Token(string page) => Regex.Match(await site.Http.GetStringAsync(page), "__RequestVerificationToken' value='([^']+)'").Groups[1].Value;
-        var signIn = new HttpRequestMessage(HttpMethod.Post, "/catalog/local-editor") { Content = new FormUrlEncodedContent([new("__RequestVerificationToken", await Token("/catalog"))]) };
-        signIn.Headers.Add("Origin", origin);
-        Assert.True((await site.Http.SendAsync(signIn)).IsSuccessStatusCode);
-        string token = await Token("/catalog/editor");
-        async Task<JsonElement> Write(string path, object body)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent(body) };
-            request.Headers.Add("Origin", origin); request.Headers.Add("X-Catalog-CSRF", token);
-            var response = await site.Http.SendAsync(request);
-            string text = await response.Content.ReadAsStringAsync();
-            Assert.True(response.IsSuccessStatusCode, text);
-            return JsonDocument.Parse(text).RootElement;
-        }
+        var Write = await LocalEditor(site);
         var preview = await Write("/api/catalog/v1/imports/preview", new { batch_key = "batch-0001", items = new[] { new { source_item_key = "shop-a:stands",
             source_url = "https://market.example.invalid/a", contact_entry = "https://market.example.invalid/shop", observed_at = "2026-01-01T00:00:00Z",
             title = "Acrylic stands", description = "Small batches of stands.", categories = new[] { "making" } } } });
@@ -169,6 +155,26 @@ public class DirectoryStartTests
         Assert.True((await site.Http.GetAsync(JsonDocument.Parse(receipt).RootElement.GetProperty("read_url").GetString())).IsSuccessStatusCode);
         await Write($"/api/catalog/v1/services/{id}/withdraw", new { idempotency_key = "withdraw-0001", expected_version = 1, expected_revision = 1 });
         Assert.Equal(HttpStatusCode.Gone, (await site.Http.GetAsync($"/api/v1/services/{id}")).StatusCode);
+    }
+
+    /// <summary>Signs in as the local catalog editor (Catalog__LocalEditorEnabled); returns its JSON write, sent with the exact Origin and the editor's CSRF token.</summary>
+    internal static async Task<Func<string, object, Task<JsonElement>>> LocalEditor(Site site)
+    {
+        string origin = $"http://127.0.0.1:{site.Port}";
+        async Task<string> Token(string page) => Regex.Match(await site.Http.GetStringAsync(page), "__RequestVerificationToken' value='([^']+)'").Groups[1].Value;
+        var signIn = new HttpRequestMessage(HttpMethod.Post, "/catalog/local-editor") { Content = new FormUrlEncodedContent([new("__RequestVerificationToken", await Token("/catalog"))]) };
+        signIn.Headers.Add("Origin", origin);
+        Assert.True((await site.Http.SendAsync(signIn)).IsSuccessStatusCode);
+        string token = await Token("/catalog/editor");
+        return async (path, body) =>
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent(body) };
+            request.Headers.Add("Origin", origin); request.Headers.Add("X-Catalog-CSRF", token);
+            var response = await site.Http.SendAsync(request);
+            string text = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, text);
+            return JsonDocument.Parse(text).RootElement;
+        };
     }
 
     [Fact]
@@ -294,7 +300,7 @@ public class DirectoryStartTests
         finally { stub.Kill(); stub.Dispose(); }
     }
 
-    static ByteArrayContent JsonContent(object value)
+    internal static ByteArrayContent JsonContent(object value)
     {
         var content = new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes(value));
         content.Headers.ContentType = new("application/json");
