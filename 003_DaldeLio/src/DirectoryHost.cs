@@ -169,7 +169,7 @@ public static class DirectoryHost
         }
         IntentAssistantApi.Map(app, assistant, origin, ReadBody);
         release.Map(app);
-        McpEndpoint.Map(app, store, origin);
+        McpEndpoint.Map(app, store, origin, service);
 
         // The public pages of CalbeNix.Shared.PublicDirectoryRoutes, each with its existing renderer.
         IResult Html(string html) => Results.Content(html, "text/html; charset=utf-8");
@@ -180,6 +180,9 @@ public static class DirectoryHost
         app.MapGet("/about", () => Html(Views.About(origin, indexing, operatorName, operatorEmail)));
         app.MapGet("/ai", () => Html(HumanLanguage.English ? EnglishTrialViews.Guide(origin, indexing, contributions) : PublicContributionDiscovery.Render(Views.Ai(origin, indexing), contributions, origin)));
         app.MapGet("/publish", () => Html(Views.Publish(origin, indexing, writes, operatorName, operatorEmail, enrollment)));
+        app.MapGet("/space", (HttpContext c) => Html(InterfacePanels.Space(origin, catalogEnabled, c.Request.Query["tab"].ToString())));
+        app.MapGet("/intent-cards", (HttpContext c) => Html(IntentCardViews.Render(origin, indexing, c.Request.Query["type"].ToString())));
+        app.MapGet("/connect", () => Html(NodeReleaseInfo.Render(origin, indexing, release.Status)));
         app.MapGet("/privacy", () => Html(PrivacyView.Render(origin, indexing, operatorName, operatorEmail, accounts is not null, intentWrites)));
         app.MapGet("/feedback", (HttpContext c) => Html(Views.Feedback(store.Activity, origin, indexing, feedback, Page(c, "page", 1, 1_000_000))));
         app.MapGet("/api/feedback", (HttpContext c) => Results.Json(store.Activity.Feedback(Page(c, "page", 1, 1_000_000), 20), Json.Options));
@@ -197,7 +200,8 @@ public static class DirectoryHost
             if (PublicNeedReadApi.Requested(c.Request)) return PublicNeedReadApi.Search(c, catalog, reading, origin);
             int page = Page(c, "page", 1, 10000), limit = Page(c, "limit", 20, 50);
             var (items, total) = store.Search(c.Request.Query["q"].ToString(), c.Request.Query["category"] is { Count: 1 } k ? k.ToString() : "all",
-                c.Request.Query["status"] is { Count: 1 } s ? s.ToString() : "all", page, limit, c.Request.Query["sort"] is { Count: 1 } o ? o.ToString() : "default");
+                c.Request.Query["status"] is { Count: 1 } s ? s.ToString() : "all", page, limit, c.Request.Query["sort"] is { Count: 1 } o ? o.ToString() : "default",
+                catalog is null ? null : CatalogNeed.Parse(name => c.Request.Query[name].FirstOrDefault()));
             var usage = store.Activity.Summaries(items.Select(r => r.Card.ServiceId));
             return Results.Json(new DirectorySearchView("1.1", "this_directory_only", items.Select(r => r.Projection(usage.GetValueOrDefault(r.Card.ServiceId))).ToList(),
                 total, page, limit, page * limit < total ? page + 1 : null, DateTimeOffset.UtcNow, false), Json.Options);
@@ -208,7 +212,7 @@ public static class DirectoryHost
         app.MapGet("/api/changes", (HttpContext c) => Results.Json(store.Changes(long.TryParse(c.Request.Query["after"], out long after) ? after : 0), Json.Options));
         app.MapGet("/api/openapi.json", () => Results.Json(PublicContributionDiscovery.OpenApi(
             (JsonObject)DirectoryReadContract.OpenApi(origin, writes, feedback, enrollment, catalogEnabled), contributions, origin), Json.Options));
-        app.MapGet("/api/schema", () => Results.Json(IntegrationGuide.Schema(origin), Json.Options));
+        foreach (var path in new[] { "/api/schema", "/api/schema.json" }) app.MapGet(path, () => Results.Json(IntegrationGuide.Schema(origin), Json.Options));
         app.MapGet("/llms.txt", () => Results.Text(PublicContributionDiscovery.Text(IntentCardGuide.Text(origin, accounts is not null, intentWrites), contributions, origin), "text/plain; charset=utf-8"));
         app.MapGet("/.well-known/ai-integration.json", () => Results.Json(IntentCardManifest.Enrich(
             PublicContributionDiscovery.EnrichManifest(new { name = McpEndpoint.ServerName, version = McpEndpoint.ServerVersion, links = new { llms = origin + "/llms.txt",
@@ -228,8 +232,15 @@ public static class DirectoryHost
         app.MapGet("/api/v1/contributions/source-schema", () => Results.Json(PublicContributionValidation.SourceSchema, Json.Options));
         app.MapGet("/api/v1/semantic/status", () => Results.Json(store.SemanticStatus(semantic), Json.Options));
         CatalogStore Public() => reading && catalog is not null ? catalog : throw new ApiFault(404, "public_records_unavailable", "此实例未启用固定公共事实读取。");
-        app.MapGet("/capabilities/{id}", (string id) => Html(PublicContributionViews.Capability(origin, Public().ReadPublicCapability(id, origin), indexing, contributions)));
-        app.MapGet("/api/v1/capabilities/{id}", (string id) => Results.Json(Public().ReadPublicCapability(id, origin), Json.Options));
+        // A read naming a version or profile (or a JSON fragment of one) takes the fixed deep-read contract; the JSON read then pages it.
+        int? Number(HttpContext c, string name) => !c.Request.Query.ContainsKey(name) ? null
+            : int.TryParse(c.Request.Query[name], out int n) ? n : throw new ApiFault(400, "invalid_query", "查询参数名称、数量、格式或范围不合法。");
+        bool Fragment(HttpContext c) => c.Request.Query.ContainsKey("read_offset") || c.Request.Query.ContainsKey("body_sha256");
+        JsonObject Capability(HttpContext c, string id) => !c.Request.Query.ContainsKey("version") && !c.Request.Query.ContainsKey("profile_id") && !Fragment(c)
+            ? Public().ReadPublicCapability(id, origin) : service.CapabilityVersion(id, Number(c, "version"), c.Request.Query["profile_id"].FirstOrDefault());
+        app.MapGet("/capabilities/{id}", (HttpContext c, string id) => Html(PublicContributionViews.Capability(origin, Capability(c, id), indexing, contributions)));
+        app.MapGet("/api/v1/capabilities/{id}", (HttpContext c, string id) => Results.Json(Fragment(c)
+            ? CapabilityReadProjection.Page(Capability(c, id), Number(c, "read_offset") ?? 0, c.Request.Query["body_sha256"].FirstOrDefault()) : Capability(c, id), Json.Options));
         app.MapGet("/bundles/{id}", (string id) => Html(PublicContributionViews.Bundle(origin, Public().ReadPublicBundle(id, origin), indexing)));
         app.MapGet("/api/v1/capability-bundles/{id}", (string id) => Results.Json(Public().ReadPublicBundle(id, origin), Json.Options));
         app.MapGet("/gaps/{id}", (string id) => Html(PublicGapContract.Render(Public().ReadPublicGap(id, origin), origin, indexing)));
@@ -307,7 +318,7 @@ public static class DirectoryHost
 /// </summary>
 public static partial class McpEndpoint
 {
-    public static void Map(WebApplication app, Store store, string origin)
+    public static void Map(WebApplication app, Store store, string origin, PublicContributionService service)
     {
         app.MapPost("/mcp", async (HttpContext c) =>
         {
@@ -328,10 +339,10 @@ public static partial class McpEndpoint
                         capabilities = new { tools = new { } }, serverInfo = Info, instructions = Instructions }, modern),
                     "ping" => Result(id, new { }, modern),
                     "tools/list" => Result(id, new { tools = new object[] {
-                        new { name = "search_services", description = "Search this directory's public service cards (read-only).", inputSchema = SearchSchema(false) },
+                        new { name = "search_services", description = "Search this directory's public service cards (read-only).", inputSchema = SearchSchema(store.Catalog is not null) },
                         new { name = "get_service", description = "Read one public service card of this directory (read-only).", inputSchema = ServiceSchema() } }
                         .Concat(store.Catalog is null ? [] : CatalogMcpTools.Tools()).ToArray() }, modern, true),
-                    "tools/call" => Result(id, Call(store, String(p, "name") ?? "", arguments), modern),
+                    "tools/call" => Result(id, Call(store, service, String(p, "name") ?? "", arguments), modern),
                     _ => Error(id, -32601, "Method not found")
                 };
             }
@@ -339,17 +350,26 @@ public static partial class McpEndpoint
         });
     }
 
-    static object Call(Store store, string name, JsonElement args)
+    static object Call(Store store, PublicContributionService service, string name, JsonElement args)
     {
         object data;
         if (name == "search_services")
         {
-            Fields(args, "query", "category", "status", "limit", "page");
+            Fields(args, ["query", "category", "status", "limit", "page", .. store.Catalog is null ? [] : CatalogNeed.Fields]);
             int Number(string key, int fallback, int max) => !args.TryGetProperty(key, out var v) ? fallback
                 : v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out int n) && n >= 1 && n <= max ? n : throw new ApiFault(400, "invalid_arguments", $"Invalid {key}");
             int page = Number("page", 1, 10000), limit = Number("limit", 20, 50);
-            var (items, total) = store.Search(Text(args, "query", 120), Text(args, "category", 40) is { Length: > 0 } k ? k : "all", Text(args, "status", 40) is { Length: > 0 } s ? s : "all", page, limit);
+            var (items, total) = store.Search(Text(args, "query", 120), Text(args, "category", 40) is { Length: > 0 } k ? k : "all", Text(args, "status", 40) is { Length: > 0 } s ? s : "all", page, limit,
+                need: store.Catalog is null ? null : CatalogNeed.ParseJson(args));
             data = new { items = items.Select(r => r.Projection()).ToArray(), total, page, limit, next_page = page * limit < total ? page + 1 : (int?)null };
+        }
+        else if (name == "get_service" && new[] { "card_version", "profile_id", "read_offset", "body_sha256" }.Any(key => args.TryGetProperty(key, out _)))
+        {
+            // A fixed card version or profile is read as the bounded JSON fragments of the capability read.
+            Fields(args, "service_id", "card_version", "profile_id", "read_offset", "body_sha256");
+            string? Optional(string key) => args.TryGetProperty(key, out _) ? Text(args, key, 64) : null;
+            int? Whole(string key) => !args.TryGetProperty(key, out var n) ? null : n.ValueKind == JsonValueKind.Number && n.TryGetInt32(out int i) ? i : throw new ApiFault(400, "invalid_arguments", $"Invalid {key}");
+            data = CapabilityReadProjection.Page(service.CapabilityVersion(Text(args, "service_id", 64, true), Whole("card_version"), Optional("profile_id")), Whole("read_offset") ?? 0, Optional("body_sha256"));
         }
         else if (name == "get_service")
         {
