@@ -238,7 +238,8 @@ public static class DirectoryHost
         // reply carries the receipt's own status (201, 200 on a replay, 202 kept for review, 409).
         foreach (var (path, write) in new (string, Func<CatalogStore, JsonElement, string, PublicContributionResult>)[] {
             ("/api/v1/public-gaps", (s, b, o) => s.WritePublicGap(b, o)), ("/api/v1/contributions/corrections", (s, b, o) => s.WritePublicCorrection(b, o)),
-            ("/api/v1/contributions/observations", (s, b, o) => s.WritePublicObservation(b, o)), ("/api/v1/capability-bundles", (s, b, o) => s.WritePublicBundle(b, o)) })
+            ("/api/v1/contributions/observations", (s, b, o) => s.WritePublicObservation(b, o)), ("/api/v1/capability-bundles", (s, b, o) => s.WritePublicBundle(b, o)),
+            ("/api/v1/contributions/sources", (s, b, o) => PublicContributionValidation.IsSourceLead(b) ? s.WriteInternalSourceLead(b, o) : s.BeginPublicSource(b, o)) })
             app.MapPost(path, async (HttpContext c) =>
             {
                 if (!contributions) throw new ApiFault(403, "public_contributions_disabled", "此实例尚未开放公共投稿。");
@@ -248,6 +249,9 @@ public static class DirectoryHost
                 var result = write(Public(), body, origin);
                 return Results.Json(result.Body, Json.Options, statusCode: result.HttpStatus);
             }).RequireRateLimiting("contributions");
+        // A receipt reads back by its contribution id (its status_url) or by the caller's request id.
+        app.MapGet("/api/v1/contributions/{id}", (string id) => Results.Json(Public().ReadPublicContribution(id, null, origin), Json.Options));
+        app.MapGet("/api/v1/contributions/by-request/{id}", (string id) => Results.Json(Public().ReadPublicContribution(null, id, origin), Json.Options));
 
         // The three background loops stop with the application.
         var stop = app.Lifetime.ApplicationStopping;
