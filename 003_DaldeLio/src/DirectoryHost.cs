@@ -253,11 +253,14 @@ public static class DirectoryHost
         app.MapGet("/api/v1/contributions/{id}", (string id) => Results.Json(Public().ReadPublicContribution(id, null, origin), Json.Options));
         app.MapGet("/api/v1/contributions/by-request/{id}", (string id) => Results.Json(Public().ReadPublicContribution(null, id, origin), Json.Options));
 
-        // The three background loops stop with the application.
+        // The background loops stop with the application.
         var stop = app.Lifetime.ApplicationStopping;
         var workers = new List<Task> { SemanticNavigationWorker.Run(store, semantic, app.Logger, stop) };
         if (catalog is not null && accounts is not null)
             workers.AddRange([IntentMatchWorker.Run(catalog, accounts, app.Logger, stop), ProposalWorker.Run(catalog, accounts, app.Logger, stop)]);
+        // Accepted public sources are read and recorded.
+        if (catalog is not null && contributions)
+            workers.AddRange([PublicSourceWorker.Run(catalog, origin, app.Logger, stop)]);
         await app.RunAsync();
         await Task.WhenAll(workers);
         sender?.Dispose();
