@@ -169,7 +169,7 @@ public static class DirectoryHost
         }
         IntentAssistantApi.Map(app, assistant, origin, ReadBody);
         release.Map(app);
-        McpEndpoint.Map(app, store, origin);
+        McpEndpoint.Map(app, store, origin, contributions, reading);
 
         // The public pages of CalbeNix.Shared.PublicDirectoryRoutes, each with its existing renderer.
         IResult Html(string html) => Results.Content(html, "text/html; charset=utf-8");
@@ -310,11 +310,11 @@ public static class DirectoryHost
 
 /// <summary>
 /// The JSON-RPC entry at /mcp: initialize, ping, tools/list and tools/call over the read-only
-/// directory tools and, with a catalog, the catalog read tools.
+/// directory tools and, with a catalog, the catalog read tools and the public contribution tools.
 /// </summary>
 public static partial class McpEndpoint
 {
-    public static void Map(WebApplication app, Store store, string origin)
+    public static void Map(WebApplication app, Store store, string origin, bool contributions, bool reading)
     {
         app.MapPost("/mcp", async (HttpContext c) =>
         {
@@ -337,8 +337,9 @@ public static partial class McpEndpoint
                     "tools/list" => Result(id, new { tools = new object[] {
                         new { name = "search_services", description = "Search this directory's public service cards (read-only).", inputSchema = SearchSchema(false) },
                         new { name = "get_service", description = "Read one public service card of this directory (read-only).", inputSchema = ServiceSchema() } }
-                        .Concat(store.Catalog is null ? [] : CatalogMcpTools.Tools()).ToArray() }, modern, true),
-                    "tools/call" => Result(id, Call(store, String(p, "name") ?? "", arguments), modern),
+                        .Concat(store.Catalog is null ? [] : CatalogMcpTools.Tools()).Concat(store.Catalog is null ? [] : PublicContributionDiscovery.Tools(contributions)).ToArray() }, modern, true),
+                    "tools/call" => Result(id, String(p, "name") is { } tool && PublicContributionDiscovery.ToolNames.Contains(tool) && store.Catalog is { } catalog
+                        ? Contribution(catalog, tool, arguments, origin, contributions, reading) : Call(store, String(p, "name") ?? "", arguments), modern),
                     _ => Error(id, -32601, "Method not found")
                 };
             }
