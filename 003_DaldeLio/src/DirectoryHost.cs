@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.RateLimiting;
+using Microsoft.AspNetCore.Antiforgery;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.RateLimiting;
 
@@ -252,6 +253,19 @@ public static class DirectoryHost
         // A receipt reads back by its contribution id (its status_url) or by the caller's request id.
         app.MapGet("/api/v1/contributions/{id}", (string id) => Results.Json(Public().ReadPublicContribution(id, null, origin), Json.Options));
         app.MapGet("/api/v1/contributions/by-request/{id}", (string id) => Results.Json(Public().ReadPublicContribution(null, id, origin), Json.Options));
+        app.MapGet("/contributions/{id}", (string id) => Html(PublicContributionViews.Status(origin, Public().ReadPublicContribution(id, null, origin))));
+        // The intake page's form carries the anti-forgery token and posts its fields back here as one public-source request.
+        IAntiforgery Antiforgery(HttpContext c) => c.RequestServices.GetRequiredService<IAntiforgery>();
+        app.MapGet("/contribute", (HttpContext c) => Html(PublicContributionViews.Intake(origin, contributions, contributions ? Antiforgery(c).GetAndStoreTokens(c).RequestToken : null)));
+        app.MapPost("/contribute", async (HttpContext c) =>
+        {
+            if (!contributions) throw new ApiFault(403, "public_contributions_disabled", "此实例尚未开放公共投稿。");
+            try { await Antiforgery(c).ValidateRequestAsync(c); } catch (AntiforgeryValidationException) { throw new ApiFault(400, "contribution_csrf", "请刷新原页面，再提交本次内容。"); }
+            var form = await c.Request.ReadFormAsync();
+            var receipt = Public().BeginPublicSource(JsonSerializer.SerializeToElement(new { schema_version = form["schema_version"].ToString(), request_id = form["request_id"].ToString(),
+                public_intake = form["public_intake"] == "true", source_url = form["source_url"].ToString() }), origin);
+            return Results.Redirect(HumanLanguage.Path("/contributions/" + Uri.EscapeDataString(receipt.Body["contribution_id"]!.GetValue<string>())));
+        }).RequireRateLimiting("contributions");
 
         // The background loops stop with the application.
         var stop = app.Lifetime.ApplicationStopping;
