@@ -1,4 +1,5 @@
-// site.js: page-shell helpers; copies the AI integration guide and shows short notices.
+// site.js: page-shell helpers; copies the AI integration guide, shows short notices and sends the
+// feedback form.
 (function () {
   'use strict';
   function toast(text) {
@@ -27,5 +28,19 @@
       else manual();
     }
     if (event.target.closest('[data-close-copy]')) document.getElementById('copy-dialog').close();
+  });
+  // The feedback form sends its text as the JSON that POST /api/feedback reads.
+  var feedback = document.getElementById('feedback-form');
+  if (feedback) feedback.addEventListener('submit', function (event) {
+    event.preventDefault();
+    var result = document.getElementById('feedback-result');
+    fetch('/api/feedback', { method: 'POST', headers: { 'Content-Type': 'application/json' }, body: JSON.stringify({ content: feedback.elements.content.value }) })
+      .then(function (response) {
+        return response.json().then(function (body) {
+          result.textContent = response.ok ? '已收到，审核后公开。' : body.message || body.error;
+          if (response.ok) feedback.reset();
+        });
+      })
+      .catch(function () { result.textContent = '提交未完成，请稍后重试。'; });
   });
 })();
