@@ -149,7 +149,7 @@ public sealed partial class CatalogStore
         // The result id is derived from the attempt hash like the card id, so one attempt yields
         // one stable result id.
         var result = (JsonObject)CanonicalNode(JsonSerializer.SerializeToNode(
-            new { id = "gap-result-" + Hash(work.AttemptId)[..32],
+            new { request_id = "gap-result-" + Hash(work.AttemptId)[..32],
                 task_id = work.Id, attempt_id = work.AttemptId,
                 outcome = reason }, Json.Options))!;
         var contribution = Id("contribution-");

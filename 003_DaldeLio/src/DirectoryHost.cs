@@ -272,9 +272,9 @@ public static class DirectoryHost
         var workers = new List<Task> { SemanticNavigationWorker.Run(store, semantic, app.Logger, stop) };
         if (catalog is not null && accounts is not null)
             workers.AddRange([IntentMatchWorker.Run(catalog, accounts, app.Logger, stop), ProposalWorker.Run(catalog, accounts, app.Logger, stop)]);
-        // Accepted public sources are read and recorded.
+        // Accepted public sources are read and recorded, and posted public gaps reviewed from the verified cache.
         if (catalog is not null && contributions)
-            workers.AddRange([PublicSourceWorker.Run(catalog, origin, app.Logger, stop)]);
+            workers.AddRange([PublicSourceWorker.Run(catalog, origin, app.Logger, stop), PublicGapWorker.Run(store, origin, app.Logger, stop)]);
         await app.RunAsync();
         await Task.WhenAll(workers);
         sender?.Dispose();
