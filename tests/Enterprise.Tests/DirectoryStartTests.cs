@@ -128,6 +128,8 @@ public class DirectoryStartTests
         }
         // The public contribution writes stay behind Directory:PublicContributionsEnabled.
         Assert.Equal(HttpStatusCode.Forbidden, (await site.Http.PostAsync("/api/v1/public-gaps", JsonContent(new { }))).StatusCode);
+        string mcp = await (await site.Http.PostAsync("/mcp", JsonContent(new { jsonrpc = "2.0", id = 1, method = "tools/call", @params = new { name = "submit_public_gap", arguments = new { } } }))).Content.ReadAsStringAsync();
+        Assert.Contains("public_contributions_disabled", mcp);
         // A normal stop ends the background loops quietly.
         Assert.Equal(0, await site.Stop());
     }
@@ -142,13 +144,28 @@ public class DirectoryStartTests
     {
         await using var site = new Site(info => { info.Environment["Catalog__LocalEditorEnabled"] = "true"; info.Environment["Directory__PublicContributionsEnabled"] = "true"; });
         await site.Ready();
+        var write = await Editor(site);
+        string id = await Listing(write);
+        Assert.Equal(HttpStatusCode.OK, (await site.Http.GetAsync($"/services/{id}")).StatusCode);
+        var gap = await site.Http.PostAsync("/api/v1/public-gaps", JsonContent(new { schema_version = "pelnoro.public-gap.v1", request_id = "gap-0001-start", public_intake = true,
+            subject = new { card_id = id, card_version = 1, profile = (object?)null }, code = "deep_profile_not_covered", condition_key = (string?)null, evidence_ids = Array.Empty<string>() }));
+        string receipt = await gap.Content.ReadAsStringAsync();
+        Assert.True(gap.StatusCode == HttpStatusCode.Created, receipt);
+        Assert.True((await site.Http.GetAsync(JsonDocument.Parse(receipt).RootElement.GetProperty("read_url").GetString())).IsSuccessStatusCode);
+        await write($"/api/catalog/v1/services/{id}/withdraw", new { idempotency_key = "withdraw-0001", expected_version = 1, expected_revision = 1 });
+        Assert.Equal(HttpStatusCode.Gone, (await site.Http.GetAsync($"/api/v1/services/{id}")).StatusCode);
+    }
+
+    /// <summary>Signs in as the local catalog editor (Catalog:LocalEditorEnabled); returns its JSON writer with the exact Origin and anti-forgery header.</summary>
+    internal static async Task<Func<string, object, Task<JsonElement>>> Editor(Site site)
+    {
         string origin = $"http://127.0.0.1:{site.Port}";
         async Task<string> Token(string page) => Regex.Match(await site.Http.GetStringAsync(page), "__RequestVerificationToken' value='([^']+)'").Groups[1].Value;
         var signIn = new HttpRequestMessage(HttpMethod.Post, "/catalog/local-editor") { Content = new FormUrlEncodedContent([new("__RequestVerificationToken", await Token("/catalog"))]) };
         signIn.Headers.Add("Origin", origin);
         Assert.True((await site.Http.SendAsync(signIn)).IsSuccessStatusCode);
         string token = await Token("/catalog/editor");
-        async Task<JsonElement> Write(string path, object body)
+        return async (path, body) =>
         {
             var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent(body) };
             request.Headers.Add("Origin", origin); request.Headers.Add("X-Catalog-CSRF", token);
@@ -156,19 +173,16 @@ public class DirectoryStartTests
             string text = await response.Content.ReadAsStringAsync();
             Assert.True(response.IsSuccessStatusCode, text);
             return JsonDocument.Parse(text).RootElement;
-        }
-        var preview = await Write("/api/catalog/v1/imports/preview", new { batch_key = "batch-0001", items = new[] { new { source_item_key = "shop-a:stands",
+        };
+    }
+
+    /// <summary>One listing applied through the catalog import (preview, then apply); returns its public id.</summary>
+    internal static async Task<string> Listing(Func<string, object, Task<JsonElement>> write)
+    {
+        var preview = await write("/api/catalog/v1/imports/preview", new { batch_key = "batch-0001", items = new[] { new { source_item_key = "shop-a:stands",
             source_url = "https://market.example.invalid/a", contact_entry = "https://market.example.invalid/shop", observed_at = "2026-01-01T00:00:00Z",
             title = "Acrylic stands", description = "Small batches of stands.", categories = new[] { "making" } } } });
-        string id = (await Write($"/api/catalog/v1/imports/{preview.GetProperty("preview_id")}/apply", new { selected_indices = new[] { 0 } })).GetProperty("service_ids")[0].GetString()!;
-        Assert.Equal(HttpStatusCode.OK, (await site.Http.GetAsync($"/services/{id}")).StatusCode);
-        var gap = await site.Http.PostAsync("/api/v1/public-gaps", JsonContent(new { schema_version = "pelnoro.public-gap.v1", request_id = "gap-0001-start", public_intake = true,
-            subject = new { card_id = id, card_version = 1, profile = (object?)null }, code = "deep_profile_not_covered", condition_key = (string?)null, evidence_ids = Array.Empty<string>() }));
-        string receipt = await gap.Content.ReadAsStringAsync();
-        Assert.True(gap.StatusCode == HttpStatusCode.Created, receipt);
-        Assert.True((await site.Http.GetAsync(JsonDocument.Parse(receipt).RootElement.GetProperty("read_url").GetString())).IsSuccessStatusCode);
-        await Write($"/api/catalog/v1/services/{id}/withdraw", new { idempotency_key = "withdraw-0001", expected_version = 1, expected_revision = 1 });
-        Assert.Equal(HttpStatusCode.Gone, (await site.Http.GetAsync($"/api/v1/services/{id}")).StatusCode);
+        return (await write($"/api/catalog/v1/imports/{preview.GetProperty("preview_id")}/apply", new { selected_indices = new[] { 0 } })).GetProperty("service_ids")[0].GetString()!;
     }
 
     [Fact]
@@ -294,7 +308,7 @@ public class DirectoryStartTests
         finally { stub.Kill(); stub.Dispose(); }
     }
 
-    static ByteArrayContent JsonContent(object value)
+    internal static ByteArrayContent JsonContent(object value)
     {
         var content = new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes(value));
         content.Headers.ContentType = new("application/json");
