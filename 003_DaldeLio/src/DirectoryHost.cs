@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.RateLimiting;
+using Microsoft.AspNetCore.Antiforgery;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.RateLimiting;
 
@@ -169,7 +170,7 @@ public static class DirectoryHost
         }
         IntentAssistantApi.Map(app, assistant, origin, ReadBody);
         release.Map(app);
-        McpEndpoint.Map(app, store, origin, service);
+        McpEndpoint.Map(app, store, origin, service, contributions, reading);
 
         // The public pages of CalbeNix.Shared.PublicDirectoryRoutes, each with its existing renderer.
         IResult Html(string html) => Results.Content(html, "text/html; charset=utf-8");
@@ -249,7 +250,8 @@ public static class DirectoryHost
         // reply carries the receipt's own status (201, 200 on a replay, 202 kept for review, 409).
         foreach (var (path, write) in new (string, Func<CatalogStore, JsonElement, string, PublicContributionResult>)[] {
             ("/api/v1/public-gaps", (s, b, o) => s.WritePublicGap(b, o)), ("/api/v1/contributions/corrections", (s, b, o) => s.WritePublicCorrection(b, o)),
-            ("/api/v1/contributions/observations", (s, b, o) => s.WritePublicObservation(b, o)), ("/api/v1/capability-bundles", (s, b, o) => s.WritePublicBundle(b, o)) })
+            ("/api/v1/contributions/observations", (s, b, o) => s.WritePublicObservation(b, o)), ("/api/v1/capability-bundles", (s, b, o) => s.WritePublicBundle(b, o)),
+            ("/api/v1/contributions/sources", (s, b, o) => PublicContributionValidation.IsSourceLead(b) ? s.WriteInternalSourceLead(b, o) : s.BeginPublicSource(b, o)) })
             app.MapPost(path, async (HttpContext c) =>
             {
                 if (!contributions) throw new ApiFault(403, "public_contributions_disabled", "此实例尚未开放公共投稿。");
@@ -259,12 +261,31 @@ public static class DirectoryHost
                 var result = write(Public(), body, origin);
                 return Results.Json(result.Body, Json.Options, statusCode: result.HttpStatus);
             }).RequireRateLimiting("contributions");
+        // A receipt reads back by its contribution id (its status_url) or by the caller's request id.
+        app.MapGet("/api/v1/contributions/{id}", (string id) => Results.Json(Public().ReadPublicContribution(id, null, origin), Json.Options));
+        app.MapGet("/api/v1/contributions/by-request/{id}", (string id) => Results.Json(Public().ReadPublicContribution(null, id, origin), Json.Options));
+        app.MapGet("/contributions/{id}", (string id) => Html(PublicContributionViews.Status(origin, Public().ReadPublicContribution(id, null, origin))));
+        // The intake page's form carries the anti-forgery token and posts its fields back here as one public-source request.
+        IAntiforgery Antiforgery(HttpContext c) => c.RequestServices.GetRequiredService<IAntiforgery>();
+        app.MapGet("/contribute", (HttpContext c) => Html(PublicContributionViews.Intake(origin, contributions, contributions ? Antiforgery(c).GetAndStoreTokens(c).RequestToken : null)));
+        app.MapPost("/contribute", async (HttpContext c) =>
+        {
+            if (!contributions) throw new ApiFault(403, "public_contributions_disabled", "此实例尚未开放公共投稿。");
+            try { await Antiforgery(c).ValidateRequestAsync(c); } catch (AntiforgeryValidationException) { throw new ApiFault(400, "contribution_csrf", "请刷新原页面，再提交本次内容。"); }
+            var form = await c.Request.ReadFormAsync();
+            var receipt = Public().BeginPublicSource(JsonSerializer.SerializeToElement(new { schema_version = form["schema_version"].ToString(), request_id = form["request_id"].ToString(),
+                public_intake = form["public_intake"] == "true", source_url = form["source_url"].ToString() }), origin);
+            return Results.Redirect(HumanLanguage.Path("/contributions/" + Uri.EscapeDataString(receipt.Body["contribution_id"]!.GetValue<string>())));
+        }).RequireRateLimiting("contributions");
 
-        // The three background loops stop with the application.
+        // The background loops stop with the application.
         var stop = app.Lifetime.ApplicationStopping;
         var workers = new List<Task> { SemanticNavigationWorker.Run(store, semantic, app.Logger, stop) };
         if (catalog is not null && accounts is not null)
             workers.AddRange([IntentMatchWorker.Run(catalog, accounts, app.Logger, stop), ProposalWorker.Run(catalog, accounts, app.Logger, stop)]);
+        // Accepted public sources are read and recorded, and posted public gaps reviewed from the verified cache.
+        if (catalog is not null && contributions)
+            workers.AddRange([PublicSourceWorker.Run(catalog, origin, app.Logger, stop), PublicGapWorker.Run(store, origin, app.Logger, stop)]);
         await app.RunAsync();
         await Task.WhenAll(workers);
         sender?.Dispose();
@@ -314,11 +335,11 @@ public static class DirectoryHost
 
 /// <summary>
 /// The JSON-RPC entry at /mcp: initialize, ping, tools/list and tools/call over the read-only
-/// directory tools and, with a catalog, the catalog read tools.
+/// directory tools and, with a catalog, the catalog read tools and the public contribution tools.
 /// </summary>
 public static partial class McpEndpoint
 {
-    public static void Map(WebApplication app, Store store, string origin, PublicContributionService service)
+    public static void Map(WebApplication app, Store store, string origin, PublicContributionService service, bool contributions, bool reading)
     {
         app.MapPost("/mcp", async (HttpContext c) =>
         {
@@ -341,8 +362,9 @@ public static partial class McpEndpoint
                     "tools/list" => Result(id, new { tools = new object[] {
                         new { name = "search_services", description = "Search this directory's public service cards (read-only).", inputSchema = SearchSchema(store.Catalog is not null) },
                         new { name = "get_service", description = "Read one public service card of this directory (read-only).", inputSchema = ServiceSchema() } }
-                        .Concat(store.Catalog is null ? [] : CatalogMcpTools.Tools()).ToArray() }, modern, true),
-                    "tools/call" => Result(id, Call(store, service, String(p, "name") ?? "", arguments), modern),
+                        .Concat(store.Catalog is null ? [] : CatalogMcpTools.Tools()).Concat(store.Catalog is null ? [] : PublicContributionDiscovery.Tools(contributions)).ToArray() }, modern, true),
+                    "tools/call" => Result(id, String(p, "name") is { } tool && PublicContributionDiscovery.ToolNames.Contains(tool) && store.Catalog is { } catalog
+                        ? Contribution(catalog, tool, arguments, origin, contributions, reading) : Call(store, service, String(p, "name") ?? "", arguments), modern),
                     _ => Error(id, -32601, "Method not found")
                 };
             }

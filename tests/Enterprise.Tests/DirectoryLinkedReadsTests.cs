@@ -65,7 +65,7 @@ public class DirectoryLinkedReadsTests
     {
         await using var site = new Site(info => info.Environment["Catalog__LocalEditorEnabled"] = "true");
         await site.Ready();
-        var write = await LocalEditor(site);
+        var write = await Editor(site);
         async Task<string> Import(string batch, object item)
         {
             var preview = await write("/api/catalog/v1/imports/preview", new { batch_key = batch, items = new[] { item } });
