@@ -65,12 +65,15 @@ public sealed class FixedHttpAdapter : IDisposable
     public async Task<HttpFixtureResult?> RunAsync(ExecutionClaim claim, CancellationToken cancellationToken = default)
     {
         byte[] requestBytes;
+        NodeTransferSession transfer;
         try
         {
             Assert(claim, 0);
             var input = work.ReadExecutionInput(claim);
             Assert(claim, input.Length);
             requestBytes = RequestBytes(claim, input);
+            // The body goes out under the task's transfer session; a paused owner limit stops the attempt before it starts.
+            transfer = work.OpenTaskTransfer(claim.TaskId);
             work.RecordExecutionStarted(claim, null, DateTimeOffset.UtcNow,
                 fixture is not null ? FixtureIdentity : ProxyIdentity, AdapterSha256);
         }
@@ -83,7 +86,7 @@ public sealed class FixedHttpAdapter : IDisposable
         byte[] content;
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Post, Endpoint) { Content = new ByteArrayContent(requestBytes) };
+            using var request = new HttpRequestMessage(HttpMethod.Post, Endpoint) { Content = new NodeTransferHttpContent(requestBytes, transfer) };
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
             request.Headers.Authorization = fixture?.Authorization() ?? proxy!.Authorization();
             using var answer = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);

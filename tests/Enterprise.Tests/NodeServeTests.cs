@@ -104,7 +104,7 @@ public sealed class NodeServeTests(WineNode wine)
     }
 
     [Fact]
-    public async Task Serve_answers_on_18170_dispatches_an_order_and_its_directory_sync_publishes_the_card_to_the_site()
+    public async Task Serve_answers_on_18170_dispatches_orders_under_the_transfer_limits_and_its_directory_sync_publishes_the_card_to_the_site()
     {
         var node = await ConfiguredRoot();
         Assert.Equal(0, Outbox(node.Root));
@@ -155,25 +155,48 @@ public sealed class NodeServeTests(WineNode wine)
                 expires_at = DateTimeOffset.UtcNow.AddMinutes(20).ToString("yyyy-MM-ddTHH:mm:ssZ"), data_recipients = new[] { node.NodeId }
             }));
             Json(Node(["grant", "--data-root", node.Root, "--file", node.Documents + @"\" + grantId + ".json"]));
-            var quote = await Business(http, HttpMethod.Post, "/node/v1/quotes", node.BuyerToken, new
+            async Task<string> Order()
             {
-                contract_version = "1.1", service_id = "fixture.table.csv.v1", service_version = "1", action = "transform",
-                input_ref = objectId, parameters = new { columns = new[] { "name", "qty" }, formula_policy = "reject" },
-                requested_cap = new { currency = "USD", amount_minor = 0 }, required_protection = "none_disclosed"
-            });
-            var order = await Business(http, HttpMethod.Post, "/node/v1/orders", node.BuyerToken, new
+                var quote = await Business(http, HttpMethod.Post, "/node/v1/quotes", node.BuyerToken, new
+                {
+                    contract_version = "1.1", service_id = "fixture.table.csv.v1", service_version = "1", action = "transform",
+                    input_ref = objectId, parameters = new { columns = new[] { "name", "qty" }, formula_policy = "reject" },
+                    requested_cap = new { currency = "USD", amount_minor = 0 }, required_protection = "none_disclosed"
+                });
+                var order = await Business(http, HttpMethod.Post, "/node/v1/orders", node.BuyerToken, new
+                {
+                    contract_version = "1.1", quote_id = quote.GetProperty("terms").GetProperty("quote_id").GetString(),
+                    terms_digest = quote.GetProperty("terms_digest").GetString(), grant_id = grantId,
+                    budget_reservation_ref = "budget-" + grantId + "-" + Guid.NewGuid().ToString("N")[..6], payment_option_id = "free"
+                });
+                return "/node/v1/tasks/" + order.GetProperty("task_id").GetString();
+            }
+            // With the owner's transfer rate at 0 the task's body is not sent to the tool: the attempt ends transfer_paused.
+            JsonElement Transfers(long rate)
             {
-                contract_version = "1.1", quote_id = quote.GetProperty("terms").GetProperty("quote_id").GetString(),
-                terms_digest = quote.GetProperty("terms_digest").GetString(), grant_id = grantId,
-                budget_reservation_ref = "budget-" + grantId, payment_option_id = "free"
-            });
-            var taskPath = "/node/v1/tasks/" + order.GetProperty("task_id").GetString();
+                Write(node.Documents, "transfer.json", JsonSerializer.Serialize(new { bytes_per_second = rate,
+                    max_transfer_bytes = 6291456, max_task_bytes = 16777216, max_total_bytes = 268435456 }));
+                return Json(Node(["transfer-configure", "--data-root", node.Root, "--file", node.Documents + @"\transfer.json"]));
+            }
+            Transfers(0);
+            var pausedPath = await Order();
+            var pausedState = await Until(async () => (await Business(http, HttpMethod.Get, pausedPath, node.BuyerToken))
+                .GetProperty("state").GetString() is var state && state is not ("queued" or "starting" or "running") ? state : null, serve);
+            Assert.Equal("failed", pausedState);
+            Assert.Equal("transfer_paused", (await Business(http, HttpMethod.Get, "/node/v1/runtime", node.BuyerToken))
+                .GetProperty("last_attempt_at").GetString());
+            // At a normal rate the task's outbound body is counted under its own transfer scope.
+            var before = Transfers(1048576);
+            var taskPath = await Order();
             var result = await Until(async () =>
             {
                 var task = await Business(http, HttpMethod.Get, taskPath, node.BuyerToken);
                 Assert.DoesNotContain(task.GetProperty("state").GetString(), new[] { "failed", "reconciliation_required", "canceled" });
                 return task.GetProperty("state").GetString() == "succeeded" ? task.GetProperty("result_ref").GetString() : null;
             }, serve);
+            var after = Json(Node(["transfer-inspect", "--data-root", node.Root]));
+            Assert.Equal(before.GetProperty("tracked_scopes").GetInt64() + 1, after.GetProperty("tracked_scopes").GetInt64());
+            Assert.True(after.GetProperty("reserved_bytes").GetInt64() > before.GetProperty("reserved_bytes").GetInt64());
             using (var csv = new HttpRequestMessage(HttpMethod.Get, "/node/v1/objects/" + result))
             {
                 csv.Headers.Authorization = new AuthenticationHeaderValue("Bearer", node.BuyerToken);
