@@ -256,6 +256,17 @@ public sealed class LocalTrayTests(WineTray wine)
             WineTray.Until(wine.Windows, windows => windows.Contains("\"PelnoRo\":"), "no owner panel window titled PelnoRo");
             Tray("hide");
 
+            // 取消 in the automatic admission dialog closes it with no change; the Tab order wraps from its first field to 取消.
+            using (var admission = wine.Start(["automatic-admission", "--data-root", home]))
+            {
+                var dialog = WineTray.Until(() => wine.Xdotool("search", "--onlyvisible", "--name", "PelnoRo · 本轮自动接入范围"),
+                    found => found.Length > 0, "the admission dialog")[0];
+                Thread.Sleep(2000);
+                wine.Xdotool("key", "--window", dialog, "shift+Tab", "space");
+                Assert.True(admission.WaitForExit(TimeSpan.FromSeconds(60)), "取消 left the admission dialog standing");
+                Assert.Equal("owner_approval_required", Reply(admission.StandardOutput.ReadToEnd()).GetProperty("code").GetString());
+            }
+
             // renew-service (本人确认有限范围) pairs the journey's two invited clients; publish (本人确认发布名片) starts the
             // directory site, enrolls the node and lists its card. A site whose first start outlasts the tray's health
             // wait is enrolled by the next publish.
