@@ -140,4 +140,4 @@ public sealed record CatalogTableColumn(int Index, string Header);
 /// <summary>Defaults are client mapping policy only; the server still validates and enforces the current card.</summary>
 public sealed record CatalogTableDefinition(string SchemaVersion, string SourceRef, string Format, string? Sheet,
     Dictionary<string, CatalogTableColumn> Columns, CatalogTableDefaults Defaults, int FreshnessSeconds, bool Publish);
-public sealed record CatalogTableDefaults(string Category, string Currency, string Unit, string SourceUrl);
+public sealed record CatalogTableDefaults(string? Category, string? Currency, string? Unit, string SourceUrl);
