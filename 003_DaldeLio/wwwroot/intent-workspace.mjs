@@ -1,5 +1,5 @@
 // intent-workspace.mjs: "my space"; reads the signed-in owner's saved cards of each list, page by page.
-import { accountPost } from './intent-account-client.mjs';
+import { accountPost } from './intent-account-client.mjs?v=v22-ui-complete-20261116';
 import { cardRow } from './workspace-card-context.mjs';
 import { openAddressed } from './workspace-relation-view.mjs';
 
