@@ -15,7 +15,7 @@ namespace Enterprise.Tests;
 /// </summary>
 public class DirectoryStartTests
 {
-    static readonly string Root = FindRoot();
+    internal static readonly string Root = FindRoot();
     static string FindRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
@@ -95,19 +95,24 @@ public class DirectoryStartTests
         }
     }
 
-    /// <summary>A body signed the way the site's account pages sign it: ES256 over the exact bytes, bound to origin, path and method.</summary>
-    static HttpRequestMessage Signed(Site site, string path, ECDsa key, Func<string, object> body, string? account = null)
+    /// <summary>
+    /// A body signed the way the site's account pages sign it: ES256 over the exact bytes, bound to origin, path and method;
+    /// without a body, a GET over empty bytes; with a device key id (e-mail sign-in), its kid.
+    /// </summary>
+    internal static HttpRequestMessage Signed(Site site, string path, ECDsa key, Func<string, object>? body, string? account = null, string? kid = null)
     {
         string pem = key.ExportSubjectPublicKeyInfoPem();
-        byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(body(pem));
+        byte[] bytes = body is null ? [] : JsonSerializer.SerializeToUtf8Bytes(body(pem));
         string issuer = account ?? "reg-" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(pem)))[..24];
         long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        string head = B64(JsonSerializer.SerializeToUtf8Bytes(new { alg = "ES256" }));
+        string head = B64(JsonSerializer.SerializeToUtf8Bytes(kid is null ? new { alg = "ES256" } : (object)new { alg = "ES256", kid }));
         string claims = B64(JsonSerializer.SerializeToUtf8Bytes(new { iss = issuer, jti = Guid.NewGuid().ToString("N"), aud = $"http://127.0.0.1:{site.Port}{path}",
-            iat = now, exp = now + 120, method = "POST", body_sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes)) }));
+            iat = now, exp = now + 120, method = body is null ? "GET" : "POST", body_sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes)) }));
         string signature = B64(key.SignData(Encoding.ASCII.GetBytes(head + "." + claims), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
-        var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new ByteArrayContent(bytes) };
+        var request = new HttpRequestMessage(body is null ? HttpMethod.Get : HttpMethod.Post, path);
+        if (body is null) { request.Headers.TryAddWithoutValidation("Authorization", $"Bearer {head}.{claims}.{signature}"); return request; }
+        request.Content = new ByteArrayContent(bytes);
         request.Content.Headers.ContentType = new("application/json");
         request.Headers.TryAddWithoutValidation("Authorization", $"Bearer {head}.{claims}.{signature}");
         return request;
@@ -142,21 +147,7 @@ public class DirectoryStartTests
     {
         await using var site = new Site(info => { info.Environment["Catalog__LocalEditorEnabled"] = "true"; info.Environment["Directory__PublicContributionsEnabled"] = "true"; });
         await site.Ready();
-        string origin = $"http://127.0.0.1:{site.Port}";
-        async Task<string> Token(string page) => Regex.Match(await site.Http.GetStringAsync(page), "__RequestVerificationToken' value='([^']+)'").Groups[1].Value;
-        var signIn = new HttpRequestMessage(HttpMethod.Post, "/catalog/local-editor") { Content = new FormUrlEncodedContent([new("__RequestVerificationToken", await Token("/catalog"))]) };
-        signIn.Headers.Add("Origin", origin);
-        Assert.True((await site.Http.SendAsync(signIn)).IsSuccessStatusCode);
-        string token = await Token("/catalog/editor");
-        async Task<JsonElement> Write(string path, object body)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent(body) };
-            request.Headers.Add("Origin", origin); request.Headers.Add("X-Catalog-CSRF", token);
-            var response = await site.Http.SendAsync(request);
-            string text = await response.Content.ReadAsStringAsync();
-            Assert.True(response.IsSuccessStatusCode, text);
-            return JsonDocument.Parse(text).RootElement;
-        }
+        var Write = await LocalEditor(site);
         var preview = await Write("/api/catalog/v1/imports/preview", new { batch_key = "batch-0001", items = new[] { new { source_item_key = "shop-a:stands",
             source_url = "https://market.example.invalid/a", contact_entry = "https://market.example.invalid/shop", observed_at = "2026-01-01T00:00:00Z",
             title = "Acrylic stands", description = "Small batches of stands.", categories = new[] { "making" } } } });
@@ -169,6 +160,26 @@ public class DirectoryStartTests
         Assert.True((await site.Http.GetAsync(JsonDocument.Parse(receipt).RootElement.GetProperty("read_url").GetString())).IsSuccessStatusCode);
         await Write($"/api/catalog/v1/services/{id}/withdraw", new { idempotency_key = "withdraw-0001", expected_version = 1, expected_revision = 1 });
         Assert.Equal(HttpStatusCode.Gone, (await site.Http.GetAsync($"/api/v1/services/{id}")).StatusCode);
+    }
+
+    /// <summary>The local catalog editor's session (Catalog:LocalEditorEnabled): a JSON write with its origin and anti-forgery token.</summary>
+    internal static async Task<Func<string, object, Task<JsonElement>>> LocalEditor(Site site)
+    {
+        string origin = $"http://127.0.0.1:{site.Port}";
+        async Task<string> Token(string page) => Regex.Match(await site.Http.GetStringAsync(page), "__RequestVerificationToken' value='([^']+)'").Groups[1].Value;
+        var signIn = new HttpRequestMessage(HttpMethod.Post, "/catalog/local-editor") { Content = new FormUrlEncodedContent([new("__RequestVerificationToken", await Token("/catalog"))]) };
+        signIn.Headers.Add("Origin", origin);
+        Assert.True((await site.Http.SendAsync(signIn)).IsSuccessStatusCode);
+        string token = await Token("/catalog/editor");
+        return async (path, body) =>
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent(body) };
+            request.Headers.Add("Origin", origin); request.Headers.Add("X-Catalog-CSRF", token);
+            var response = await site.Http.SendAsync(request);
+            string text = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, text);
+            return JsonDocument.Parse(text).RootElement;
+        };
     }
 
     [Fact]
@@ -294,7 +305,7 @@ public class DirectoryStartTests
         finally { stub.Kill(); stub.Dispose(); }
     }
 
-    static ByteArrayContent JsonContent(object value)
+    internal static ByteArrayContent JsonContent(object value)
     {
         var content = new ByteArrayContent(JsonSerializer.SerializeToUtf8Bytes(value));
         content.Headers.ContentType = new("application/json");
