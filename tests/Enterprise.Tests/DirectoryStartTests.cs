@@ -15,7 +15,7 @@ namespace Enterprise.Tests;
 /// </summary>
 public class DirectoryStartTests
 {
-    static readonly string Root = FindRoot();
+    internal static readonly string Root = FindRoot();
     static string FindRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
@@ -95,19 +95,24 @@ public class DirectoryStartTests
         }
     }
 
-    /// <summary>A body signed the way the site's account pages sign it: ES256 over the exact bytes, bound to origin, path and method.</summary>
-    static HttpRequestMessage Signed(Site site, string path, ECDsa key, Func<string, object> body, string? account = null)
+    /// <summary>
+    /// A body signed the way the site's account pages sign it: ES256 over the exact bytes, bound to origin, path and method;
+    /// without a body, a GET over empty bytes; with a device key id (e-mail sign-in), its kid.
+    /// </summary>
+    internal static HttpRequestMessage Signed(Site site, string path, ECDsa key, Func<string, object>? body, string? account = null, string? kid = null)
     {
         string pem = key.ExportSubjectPublicKeyInfoPem();
-        byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(body(pem));
+        byte[] bytes = body is null ? [] : JsonSerializer.SerializeToUtf8Bytes(body(pem));
         string issuer = account ?? "reg-" + Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(pem)))[..24];
         long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
-        string head = B64(JsonSerializer.SerializeToUtf8Bytes(new { alg = "ES256" }));
+        string head = B64(JsonSerializer.SerializeToUtf8Bytes(kid is null ? new { alg = "ES256" } : (object)new { alg = "ES256", kid }));
         string claims = B64(JsonSerializer.SerializeToUtf8Bytes(new { iss = issuer, jti = Guid.NewGuid().ToString("N"), aud = $"http://127.0.0.1:{site.Port}{path}",
-            iat = now, exp = now + 120, method = "POST", body_sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes)) }));
+            iat = now, exp = now + 120, method = body is null ? "GET" : "POST", body_sha256 = Convert.ToHexStringLower(SHA256.HashData(bytes)) }));
         string signature = B64(key.SignData(Encoding.ASCII.GetBytes(head + "." + claims), HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation));
-        var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new ByteArrayContent(bytes) };
+        var request = new HttpRequestMessage(body is null ? HttpMethod.Get : HttpMethod.Post, path);
+        if (body is null) { request.Headers.TryAddWithoutValidation("Authorization", $"Bearer {head}.{claims}.{signature}"); return request; }
+        request.Content = new ByteArrayContent(bytes);
         request.Content.Headers.ContentType = new("application/json");
         request.Headers.TryAddWithoutValidation("Authorization", $"Bearer {head}.{claims}.{signature}");
         return request;
