@@ -19,9 +19,14 @@ public static class DirectoryHost
         if (await ProgrammaticBatchCommands.TryRunAsync(args) is int batch) return batch;
         if (await ProgrammaticCommand.TryRunAsync(args) || await DeepCardCommand.TryRunAsync(args) ||
             await PdfplumberCaptureCommand.TryRunAsync(args) || await UnknownDiscoveryCommand.TryRunAsync(args)) return Environment.ExitCode;
-        if (IntentReaderCompatibility.TryRun(args) || WebsiteDataPublication.TryRun(args) || GrowthApi.TryRun(args) ||
-            IntentAccountOperatorCli.TryRun(args) || IntentDataRequestOperatorCli.TryRun(args) ||
-            LibraryMaterialCommand.TryRun(args) || PublicGapCommand.TryRun(args)) return Environment.ExitCode;
+        // A command's refusal of its arguments ends with its message and exit 2.
+        try
+        {
+            if (IntentReaderCompatibility.TryRun(args) || WebsiteDataPublication.TryRun(args) || GrowthApi.TryRun(args) ||
+                IntentAccountOperatorCli.TryRun(args) || IntentDataRequestOperatorCli.TryRun(args) ||
+                LibraryMaterialCommand.TryRun(args) || PublicGapCommand.TryRun(args)) return Environment.ExitCode;
+        }
+        catch (ArgumentException e) { Console.Error.WriteLine(e.Message); return 2; }
         if (CaptureChainCommands.TryRun(args, out int exit) || CaptureFixedRecovery.TryRun(args, out exit) ||
             CaptureSelectedPasswordCommand.TryRun(args, out exit) || NormalCaptureCommands.TryRun(args, out exit) ||
             ScheduledLandingCommands.TryRun(args, out exit)) return exit;
@@ -52,6 +57,7 @@ public static class DirectoryHost
             // An existing invitation file is refused before the stored digest changes.
             try { CreateInvitation(store, args[at + 1], args[at + 2]); }
             catch (IOException e) { Console.Error.WriteLine("invitation file not written: " + e.Message); return 73; }
+            catch (ArgumentException e) { Console.Error.WriteLine("invitation file not written: " + e.Message); return 64; }
             return 0;
         }
         store.InitializeSemanticNavigation(Backup("semantic-navigation"));

@@ -320,6 +320,25 @@ public class DirectoryStartTests
     }
 
     /// <summary>
+    /// A command's refusal of its arguments ends with its message and a non-zero exit, not an
+    /// unhandled exception.
+    /// </summary>
+    [Theory]
+    [InlineData("--growth-summary", "Usage: --growth-summary", 2)]
+    [InlineData("--gap-review --database /missing.db", "Usage: --gap-review", 2)]
+    [InlineData("--library-material-wait --file ready.json --seconds 1", "Missing --directory", 2)]
+    [InlineData("--create-enrollment-invitation owner/0001 DATA/enrollment.invite", "Invalid publisher id", 64)]
+    public async Task Command_refusal_ends_with_its_message(string command, string message, int code)
+    {
+        var data = Directory.CreateTempSubdirectory("directory-refusal-").FullName;
+        var (exit, output) = await Run(Start(data, FreePort(), command.Replace("DATA", data).Split(' ')));
+        Assert.True(exit == code, output);
+        Assert.Contains(message, output);
+        Assert.DoesNotContain("Unhandled exception", output);
+        Directory.Delete(data, true);
+    }
+
+    /// <summary>
     /// Each command family claims its own arguments before any web start and answers with its own
     /// refusal or usage (marker) and a non-zero exit; the database setting points under a file, so
     /// the web start could not have run.
@@ -333,11 +352,8 @@ public class DirectoryStartTests
     [InlineData("--discovery", "--discovery --action enqueue|run-next|status")]
     [InlineData("--check-intent-reader", "pelnoro.intent-reader-check.v1")]
     [InlineData("--website-data-publish --database a --source b --source-sha256 c --manifest d --manifest-sha256 e --origin f --receipt g", "website_database_scope")]
-    [InlineData("--growth-summary", "Usage: --growth-summary")]
     [InlineData("--intent-account-review", "pelnoro.intent-account-review.v1")]
     [InlineData("--intent-data-request", "pelnoro.intent-data-request-maintenance.v1")]
-    [InlineData("--library-material-wait", "LibraryMaterialCommand")]
-    [InlineData("--gap-review", "Usage: --gap-review")]
     [InlineData("--capture-chain-support", "capture_chain_windows_only")]
     [InlineData("--capture-recover-fixed", "pelnoro.exact-sid-recovery.v1")]
     [InlineData("--capture-selected-password", "capture_selected_exact_windows_arguments_required")]
