@@ -88,6 +88,7 @@ public static class DirectoryHost
             }
             if (config.GetValue("Catalog:PreviewFixturesEnabled", false)) CatalogPreviewFixtures.Seed(store, config, origin, database);
         }
+        if (Artifacts(args, store, origin, data) is int artifacts) return artifacts;
 
         IntentResendEmailSender? sender = null; IntentEmailLogin? emailLogin = null;
         if (accounts is not null && Setting("IntentEmail:ApiKey") is { } emailKey)
@@ -263,6 +264,35 @@ public static class DirectoryHost
         await app.RunAsync();
         await Task.WhenAll(workers);
         sender?.Dispose();
+        return 0;
+    }
+
+    /// <summary>
+    /// The operator's local commands of the served guide on this site's database: --public-mirror DIR,
+    /// --backup-artifacts DIR and --restore-artifacts BACKUP NEW_ROOT EXPECTED_CURRENT_DLL_SHA256
+    /// [--deletion-ledger CURRENT_DATABASE] (checked against this program's own DLL). The receipt goes to
+    /// standard output; a refusal ends with its message and exit 2; null when no such command is named.
+    /// </summary>
+    static int? Artifacts(string[] args, Store store, string origin, string data)
+    {
+        object receipt;
+        try
+        {
+            switch (args)
+            {
+                case ["--public-mirror", var mirror]: receipt = PublicDirectoryMirror.Create(store, origin, mirror); break;
+                case ["--backup-artifacts", var backup]:
+                    receipt = LocalArtifactBackup.Create(store, Path.Combine(data, "candidate-snapshots"), Path.Combine(data, "proposal-exports"), backup); break;
+                case ["--restore-artifacts", var backup, var root, var sha, .. var ledger] when ledger is [] or ["--deletion-ledger", _]:
+                    receipt = LocalArtifactBackup.Restore(backup, root, typeof(DirectoryHost).Assembly.Location, sha, ledger is [_, var current] ? current : null); break;
+                case ["--public-mirror" or "--backup-artifacts" or "--restore-artifacts", ..]:
+                    Console.Error.WriteLine("usage: --public-mirror DIR | --backup-artifacts DIR | --restore-artifacts BACKUP NEW_ROOT DLL_SHA256 [--deletion-ledger DB]"); return 64;
+                default: return null;
+            }
+        }
+        catch (Exception e) when (e is IOException or ArgumentException or InvalidOperationException or UnauthorizedAccessException or ApiFault)
+        { Console.Error.WriteLine(e.Message); return 2; }
+        Console.WriteLine(Json.String(receipt));
         return 0;
     }
 

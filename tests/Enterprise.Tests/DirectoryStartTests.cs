@@ -320,6 +320,41 @@ public class DirectoryStartTests
     }
 
     /// <summary>
+    /// The operator commands the served guide names, on the site's database: --public-mirror writes the
+    /// public JSONL, its manifest and the viewer; --backup-artifacts then --restore-artifacts into a new
+    /// root carries the database over (here the stored invitation digest); a restore checked against
+    /// another DLL digest is refused and writes nothing.
+    /// </summary>
+    [Fact]
+    public async Task Mirror_backup_and_restore_commands_write_their_artifacts()
+    {
+        var data = Directory.CreateTempSubdirectory("directory-artifacts-").FullName;
+        string mirror = Path.Combine(data, "mirror"), backup = Path.Combine(data, "backup"), restored = Path.Combine(data, "restored");
+        Assert.Equal(0, (await Run(Start(data, FreePort(), "--create-enrollment-invitation", "owner-0001", Path.Combine(data, "invite")))).Exit);
+        var (exit, output) = await Run(Start(data, FreePort(), "--public-mirror", mirror));
+        Assert.True(exit == 0, output);
+        using (var manifest = JsonDocument.Parse(File.ReadAllText(Path.Combine(mirror, "manifest.json"))))
+            Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(Path.Combine(mirror, "cards.jsonl")))), manifest.RootElement.GetProperty("jsonl_sha256").GetString());
+        Assert.True(File.Exists(Path.Combine(mirror, "index.html")) && File.Exists(Path.Combine(mirror, "mirror.mjs")));
+        (exit, output) = await Run(Start(data, FreePort(), "--backup-artifacts", backup));
+        Assert.True(exit == 0, output);
+        string sha = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(Program)));
+        (exit, output) = await Run(Start(data, FreePort(), "--restore-artifacts", backup, restored, new string('0', 64)));
+        Assert.True(exit == 2 && !Directory.Exists(restored), output);
+        (exit, output) = await Run(Start(data, FreePort(), "--restore-artifacts", backup, restored, sha, "--deletion-ledger", Path.Combine(data, "directory.db")));
+        Assert.True(exit == 0, output);
+        Assert.Contains("\"deletion_reconciled_through_current\":true", output);
+        string Invitation(string database)
+        {
+            using var db = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={database};Mode=ReadOnly;Pooling=False");
+            db.Open(); using var read = db.CreateCommand(); read.CommandText = "SELECT invitation_sha256 FROM publisher_invitations";
+            return (string)read.ExecuteScalar()!;
+        }
+        Assert.Equal(Invitation(Path.Combine(data, "directory.db")), Invitation(Path.Combine(restored, "directory.sqlite")));
+        Directory.Delete(data, true);
+    }
+
+    /// <summary>
     /// A command's refusal of its arguments ends with its message and a non-zero exit, not an
     /// unhandled exception.
     /// </summary>
