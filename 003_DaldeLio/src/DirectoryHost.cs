@@ -256,11 +256,16 @@ public static class DirectoryHost
                 return Results.Json(result.Body, Json.Options, statusCode: result.HttpStatus);
             }).RequireRateLimiting("contributions");
 
-        // The three background loops stop with the application.
+        // The background loops stop with the application.
         var stop = app.Lifetime.ApplicationStopping;
         var workers = new List<Task> { SemanticNavigationWorker.Run(store, semantic, app.Logger, stop) };
         if (catalog is not null && accounts is not null)
             workers.AddRange([IntentMatchWorker.Run(catalog, accounts, app.Logger, stop), ProposalWorker.Run(catalog, accounts, app.Logger, stop)]);
+        // The catalog's content batches: started backfill jobs, the promised once-only policy audit and content rechecks.
+        if (catalog is not null)
+            workers.AddRange([ContentBatchWorker.Run("Content backfill", () => catalog.ProcessNextContentBackfillBatch() is { HasMore: true }, app.Logger, stop),
+                ContentBatchWorker.Run("Publication policy", () => catalog.ProcessPublicationPolicyBatch().AtLimit, app.Logger, stop),
+                ContentBatchWorker.Run("Independent content", () => catalog.ProcessIndependentContentBatch().HasMore, app.Logger, stop)]);
         await app.RunAsync();
         await Task.WhenAll(workers);
         sender?.Dispose();
