@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DaldeLio;
 
 /// <summary>
@@ -10,14 +12,18 @@ public sealed class RevenueReceipt
     public long RefundMinor { get; set; }
     public long FeesMinor { get; set; }
 }
+/// <summary>
+/// One use as the node's directory sync posts it: receipt_id, accepted_at, category and key carry the
+/// event id, its time, the task category and the usage source.
+/// </summary>
 public sealed class ActivityReceipt
 {
-    public string EventId { get; set; } = "";
-    public DateTimeOffset OccurredAt { get; set; }
+    [JsonPropertyName("receipt_id")] public string EventId { get; set; } = "";
+    [JsonPropertyName("accepted_at")] public DateTimeOffset OccurredAt { get; set; }
     public string Outcome { get; set; } = "";
     public string? ServiceVersion { get; set; }
-    public string? TaskCategory { get; set; }
-    public string? UsageSource { get; set; }
+    [JsonPropertyName("category")] public string? TaskCategory { get; set; }
+    [JsonPropertyName("key")] public string? UsageSource { get; set; }
     public RevenueReceipt? Revenue { get; set; }
 }
 public sealed class RevenueCorrection

@@ -183,6 +183,8 @@ public static class DirectoryHost
         int Page(HttpContext c, string name, int fallback, int max) => !c.Request.Query.ContainsKey(name) ? fallback
             : int.TryParse(c.Request.Query[name], out int n) && n >= 1 && n <= max ? n : throw new ApiFault(400, "invalid_query", "查询参数名称、数量、格式或范围不合法。");
         Record Listed(string id) => store.Get(id) is { Withdrawn: false } r ? r : throw new ApiFault(404, "not_found", "没有此公告对象。");
+        // A client's read of one service's card counts toward its usage.
+        Record Read(string id) { var record = Listed(id); store.Activity.RecordDirectoryRead(id); return record; }
         app.MapGet("/", () => Html(PublicDiscoveryPages.HomeLinks(HumanLanguage.English ? EnglishTrialViews.Home(origin, indexing, reading) : Views.Home(origin, indexing), reading)));
         app.MapGet("/about", () => Html(Views.About(origin, indexing, operatorName, operatorEmail)));
         app.MapGet("/ai", () => Html(HumanLanguage.English ? EnglishTrialViews.Guide(origin, indexing, contributions) : PublicContributionDiscovery.Render(Views.Ai(origin, indexing), contributions, origin)));
@@ -198,7 +200,7 @@ public static class DirectoryHost
         }).RequireRateLimiting("feedback");
         app.MapGet("/services/{id}", (HttpContext c, string id) => PublicNeedReadApi.Requested(c.Request)
             ? PublicNeedReadApi.Detail(c, catalog, reading, id, origin, true, indexing)
-            : Html(Views.Detail(Listed(id), origin, indexing, store.Activity.Summary(id), catalogEnabled)));
+            : Html(Views.Detail(Read(id), origin, indexing, store.Activity.Summary(id), catalogEnabled)));
         app.MapGet("/api/services", (HttpContext c) =>
         {
             if (PublicNeedReadApi.Requested(c.Request)) return PublicNeedReadApi.Search(c, catalog, reading, origin);
@@ -211,7 +213,16 @@ public static class DirectoryHost
         });
         app.MapGet("/api/services/{id}", (HttpContext c, string id) => PublicNeedReadApi.Requested(c.Request)
             ? PublicNeedReadApi.Detail(c, catalog, reading, id, origin)
-            : Results.Json(Listed(id).Projection(store.Activity.Summary(id)), Json.Options));
+            : Results.Json(Read(id).Projection(store.Activity.Summary(id)), Json.Options));
+        // The node's directory sync reports each completed use, signed by its enrolled publisher key.
+        app.MapPost("/api/services/{id}/receipts", async (HttpContext c, string id) =>
+        {
+            if (!writes) throw new ApiFault(403, "publishing_disabled", "此实例尚未开放公告写入。");
+            var body = await ReadBody(c, 4096);
+            string publisher = PublisherAuth.Verify(c, store, body, origin).Issuer;
+            var receipt = JsonSerializer.Deserialize<ActivityReceipt>(body, Json.Options) ?? throw new ApiFault(400, "invalid_json", "缺少请求正文。");
+            return Results.Json(store.Activity.Report(store.GetForPublisher(id, publisher) ?? throw new ApiFault(404, "not_found", "服务不存在。"), publisher, receipt), Json.Options);
+        });
         app.MapGet("/api/changes", (HttpContext c) => Results.Json(store.Changes(long.TryParse(c.Request.Query["after"], out long after) ? after : 0), Json.Options));
         app.MapGet("/api/openapi.json", () => Results.Json(PublicContributionDiscovery.OpenApi(
             (JsonObject)DirectoryReadContract.OpenApi(origin, writes, feedback, enrollment, catalogEnabled), contributions, origin), Json.Options));

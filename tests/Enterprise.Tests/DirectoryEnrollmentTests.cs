@@ -11,7 +11,8 @@ namespace Enterprise.Tests;
 /// <summary>
 /// The node's local enrollment against the running directory: the invitation written by
 /// --create-enrollment-invitation, the challenge, the proof as PrivateNodeRoot.SignEnrollmentProof
-/// builds it, then a card signed with the enrolled key through the publication API.
+/// builds it, then a card signed with the enrolled key through the publication API and a use
+/// reported for it.
 /// </summary>
 public class DirectoryEnrollmentTests
 {
@@ -45,7 +46,7 @@ public class DirectoryEnrollmentTests
     }
 
     [Fact]
-    public async Task Invited_node_enrolls_and_its_signed_card_is_accepted()
+    public async Task Invited_node_enrolls_and_its_signed_card_and_use_receipt_are_accepted()
     {
         await using var site = new Site();
         await site.Ready();
@@ -79,6 +80,30 @@ public class DirectoryEnrollmentTests
         var published = await site.Http.SendAsync(put);
         Assert.True(published.IsSuccessStatusCode, await published.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.OK, (await site.Http.GetAsync(path)).StatusCode);
+
+        // A completed use, posted as the node's directory sync posts it, signed with the same key;
+        // the service's usage counts it and the read of its card.
+        string receipts = "/api/services/csv-count/receipts";
+        byte[] use = JsonSerializer.SerializeToUtf8Bytes(new { receipt_id = "use-" + Guid.NewGuid().ToString("N"), accepted_at = now, outcome = "succeeded",
+            service_version = "1", category = "development", key = "self_test" });
+        HttpRequestMessage Receipt(ECDsa signer)
+        {
+            var post = new HttpRequestMessage(HttpMethod.Post, receipts) { Content = new ByteArrayContent(use) };
+            post.Content.Headers.ContentType = new("application/json");
+            post.Headers.TryAddWithoutValidation("Authorization", "Bearer " + Jws(signer, new { alg = "ES256", kid = Owner, typ = "JWT" }, new
+            {
+                iss = Owner, jti = Guid.NewGuid().ToString("N"), aud = $"http://127.0.0.1:{site.Port}{receipts}", iat = at, exp = at + 60, method = "POST",
+                body_sha256 = Convert.ToHexStringLower(SHA256.HashData(use))
+            }));
+            return post;
+        }
+        using var stranger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await site.Http.SendAsync(Receipt(stranger))).StatusCode);
+        var reported = await site.Http.SendAsync(Receipt(key));
+        Assert.True(reported.IsSuccessStatusCode, await reported.Content.ReadAsStringAsync());
+        var usage = (await site.Http.GetFromJsonAsync<JsonElement>("/api/services/csv-count")).GetProperty("usage");
+        Assert.Equal(1, usage.GetProperty("completed_calls").GetInt64());
+        Assert.Equal(1, usage.GetProperty("directory_reads").GetInt64());
     }
 
     [Fact]

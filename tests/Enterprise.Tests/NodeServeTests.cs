@@ -194,6 +194,13 @@ public sealed class NodeServeTests(WineNode wine)
                 Assert.Equal(node.NodeId, listed.RootElement.GetProperty("execution_provider_id").GetString());
                 Assert.True(listed.RootElement.GetProperty("test_only").GetBoolean());
             }
+            // It then reports the completed use: the service's usage counts it, and no outbox row was refused.
+            await Until(async () =>
+            {
+                using var service = JsonDocument.Parse(await site.Http.GetStringAsync($"/api/services/{node.NodeId}-csv"));
+                return service.RootElement.GetProperty("usage").GetProperty("completed_calls") is { ValueKind: JsonValueKind.Number } calls && calls.GetInt64() == 1 ? "" : null;
+            }, serve);
+            Assert.Equal(0, Json(Node(["directory-sync-status", "--data-root", node.Root])).GetProperty("quarantined").GetInt64());
             // The owner's stop request ends serve by itself, which frees 18170 for the next node.
             Json(Node(["node-stop", "--data-root", node.Root]));
             Assert.True(serve.WaitForExit(TimeSpan.FromSeconds(90)), "serve did not stop on node-stop");
