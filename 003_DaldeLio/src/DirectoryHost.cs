@@ -20,9 +20,14 @@ public static class DirectoryHost
         if (await ProgrammaticBatchCommands.TryRunAsync(args) is int batch) return batch;
         if (await ProgrammaticCommand.TryRunAsync(args) || await DeepCardCommand.TryRunAsync(args) ||
             await PdfplumberCaptureCommand.TryRunAsync(args) || await UnknownDiscoveryCommand.TryRunAsync(args)) return Environment.ExitCode;
-        if (IntentReaderCompatibility.TryRun(args) || WebsiteDataPublication.TryRun(args) || GrowthApi.TryRun(args) ||
-            IntentAccountOperatorCli.TryRun(args) || IntentDataRequestOperatorCli.TryRun(args) ||
-            LibraryMaterialCommand.TryRun(args) || PublicGapCommand.TryRun(args)) return Environment.ExitCode;
+        // A command's refusal of its arguments ends with its message and exit 2.
+        try
+        {
+            if (IntentReaderCompatibility.TryRun(args) || WebsiteDataPublication.TryRun(args) || GrowthApi.TryRun(args) ||
+                IntentAccountOperatorCli.TryRun(args) || IntentDataRequestOperatorCli.TryRun(args) ||
+                LibraryMaterialCommand.TryRun(args) || PublicGapCommand.TryRun(args)) return Environment.ExitCode;
+        }
+        catch (ArgumentException e) { Console.Error.WriteLine(e.Message); return 2; }
         if (CaptureChainCommands.TryRun(args, out int exit) || CaptureFixedRecovery.TryRun(args, out exit) ||
             CaptureSelectedPasswordCommand.TryRun(args, out exit) || NormalCaptureCommands.TryRun(args, out exit) ||
             ScheduledLandingCommands.TryRun(args, out exit)) return exit;
@@ -53,6 +58,7 @@ public static class DirectoryHost
             // An existing invitation file is refused before the stored digest changes.
             try { CreateInvitation(store, args[at + 1], args[at + 2]); }
             catch (IOException e) { Console.Error.WriteLine("invitation file not written: " + e.Message); return 73; }
+            catch (ArgumentException e) { Console.Error.WriteLine("invitation file not written: " + e.Message); return 64; }
             return 0;
         }
         store.InitializeSemanticNavigation(Backup("semantic-navigation"));
@@ -83,6 +89,7 @@ public static class DirectoryHost
             }
             if (config.GetValue("Catalog:PreviewFixturesEnabled", false)) CatalogPreviewFixtures.Seed(store, config, origin, database);
         }
+        if (Artifacts(args, store, origin, data) is int artifacts) return artifacts;
 
         IntentResendEmailSender? sender = null; IntentEmailLogin? emailLogin = null;
         if (accounts is not null && Setting("IntentEmail:ApiKey") is { } emailKey)
@@ -177,6 +184,8 @@ public static class DirectoryHost
         int Page(HttpContext c, string name, int fallback, int max) => !c.Request.Query.ContainsKey(name) ? fallback
             : int.TryParse(c.Request.Query[name], out int n) && n >= 1 && n <= max ? n : throw new ApiFault(400, "invalid_query", "查询参数名称、数量、格式或范围不合法。");
         Record Listed(string id) => store.Get(id) is { Withdrawn: false } r ? r : throw new ApiFault(404, "not_found", "没有此公告对象。");
+        // A client's read of one service's card counts toward its usage.
+        Record Read(string id) { var record = Listed(id); store.Activity.RecordDirectoryRead(id); return record; }
         app.MapGet("/", () => Html(PublicDiscoveryPages.HomeLinks(HumanLanguage.English ? EnglishTrialViews.Home(origin, indexing, reading) : Views.Home(origin, indexing), reading)));
         app.MapGet("/about", () => Html(Views.About(origin, indexing, operatorName, operatorEmail)));
         app.MapGet("/ai", () => Html(HumanLanguage.English ? EnglishTrialViews.Guide(origin, indexing, contributions) : PublicContributionDiscovery.Render(Views.Ai(origin, indexing), contributions, origin)));
@@ -195,7 +204,7 @@ public static class DirectoryHost
         }).RequireRateLimiting("feedback");
         app.MapGet("/services/{id}", (HttpContext c, string id) => PublicNeedReadApi.Requested(c.Request)
             ? PublicNeedReadApi.Detail(c, catalog, reading, id, origin, true, indexing)
-            : Html(Views.Detail(Listed(id), origin, indexing, store.Activity.Summary(id), catalogEnabled)));
+            : Html(Views.Detail(Read(id), origin, indexing, store.Activity.Summary(id), catalogEnabled)));
         app.MapGet("/api/services", (HttpContext c) =>
         {
             if (PublicNeedReadApi.Requested(c.Request)) return PublicNeedReadApi.Search(c, catalog, reading, origin);
@@ -209,7 +218,16 @@ public static class DirectoryHost
         });
         app.MapGet("/api/services/{id}", (HttpContext c, string id) => PublicNeedReadApi.Requested(c.Request)
             ? PublicNeedReadApi.Detail(c, catalog, reading, id, origin)
-            : Results.Json(Listed(id).Projection(store.Activity.Summary(id)), Json.Options));
+            : Results.Json(Read(id).Projection(store.Activity.Summary(id)), Json.Options));
+        // The node's directory sync reports each completed use, signed by its enrolled publisher key.
+        app.MapPost("/api/services/{id}/receipts", async (HttpContext c, string id) =>
+        {
+            if (!writes) throw new ApiFault(403, "publishing_disabled", "此实例尚未开放公告写入。");
+            var body = await ReadBody(c, 4096);
+            string publisher = PublisherAuth.Verify(c, store, body, origin).Issuer;
+            var receipt = JsonSerializer.Deserialize<ActivityReceipt>(body, Json.Options) ?? throw new ApiFault(400, "invalid_json", "缺少请求正文。");
+            return Results.Json(store.Activity.Report(store.GetForPublisher(id, publisher) ?? throw new ApiFault(404, "not_found", "服务不存在。"), publisher, receipt), Json.Options);
+        });
         app.MapGet("/api/changes", (HttpContext c) => Results.Json(store.Changes(long.TryParse(c.Request.Query["after"], out long after) ? after : 0), Json.Options));
         app.MapGet("/api/openapi.json", () => Results.Json(PublicContributionDiscovery.OpenApi(
             (JsonObject)DirectoryReadContract.OpenApi(origin, writes, feedback, enrollment, catalogEnabled), contributions, origin), Json.Options));
@@ -286,9 +304,43 @@ public static class DirectoryHost
         // Accepted public sources are read and recorded, and posted public gaps reviewed from the verified cache.
         if (catalog is not null && contributions)
             workers.AddRange([PublicSourceWorker.Run(catalog, origin, app.Logger, stop), PublicGapWorker.Run(store, origin, app.Logger, stop)]);
+        // The catalog's content batches: started backfill jobs, the promised once-only policy audit and content rechecks.
+        if (catalog is not null)
+            workers.AddRange([ContentBatchWorker.Run("Content backfill", () => catalog.ProcessNextContentBackfillBatch() is { HasMore: true }, app.Logger, stop),
+                ContentBatchWorker.Run("Publication policy", () => catalog.ProcessPublicationPolicyBatch().AtLimit, app.Logger, stop),
+                ContentBatchWorker.Run("Independent content", () => catalog.ProcessIndependentContentBatch().HasMore, app.Logger, stop)]);
         await app.RunAsync();
         await Task.WhenAll(workers);
         sender?.Dispose();
+        return 0;
+    }
+
+    /// <summary>
+    /// The operator's local commands of the served guide on this site's database: --public-mirror DIR,
+    /// --backup-artifacts DIR and --restore-artifacts BACKUP NEW_ROOT EXPECTED_CURRENT_DLL_SHA256
+    /// [--deletion-ledger CURRENT_DATABASE] (checked against this program's own DLL). The receipt goes to
+    /// standard output; a refusal ends with its message and exit 2; null when no such command is named.
+    /// </summary>
+    static int? Artifacts(string[] args, Store store, string origin, string data)
+    {
+        object receipt;
+        try
+        {
+            switch (args)
+            {
+                case ["--public-mirror", var mirror]: receipt = PublicDirectoryMirror.Create(store, origin, mirror); break;
+                case ["--backup-artifacts", var backup]:
+                    receipt = LocalArtifactBackup.Create(store, Path.Combine(data, "candidate-snapshots"), Path.Combine(data, "proposal-exports"), backup); break;
+                case ["--restore-artifacts", var backup, var root, var sha, .. var ledger] when ledger is [] or ["--deletion-ledger", _]:
+                    receipt = LocalArtifactBackup.Restore(backup, root, typeof(DirectoryHost).Assembly.Location, sha, ledger is [_, var current] ? current : null); break;
+                case ["--public-mirror" or "--backup-artifacts" or "--restore-artifacts", ..]:
+                    Console.Error.WriteLine("usage: --public-mirror DIR | --backup-artifacts DIR | --restore-artifacts BACKUP NEW_ROOT DLL_SHA256 [--deletion-ledger DB]"); return 64;
+                default: return null;
+            }
+        }
+        catch (Exception e) when (e is IOException or ArgumentException or InvalidOperationException or UnauthorizedAccessException or ApiFault)
+        { Console.Error.WriteLine(e.Message); return 2; }
+        Console.WriteLine(Json.String(receipt));
         return 0;
     }
 

@@ -190,6 +190,51 @@ public class DirectoryStartTests
         return (await write($"/api/catalog/v1/imports/{preview.GetProperty("preview_id")}/apply", new { selected_indices = new[] { 0 } })).GetProperty("service_ids")[0].GetString()!;
     }
 
+    /// <summary>
+    /// A content backfill job the editor starts over the imported listing is advanced by the site's
+    /// background batch to its end; the publication policy audit and independent content batches run
+    /// beside it (each records its latest batch in meta).
+    /// </summary>
+    [Fact]
+    public async Task Started_backfill_job_completes_and_the_content_batches_run()
+    {
+        await using var site = new Site(info => info.Environment["Catalog__LocalEditorEnabled"] = "true");
+        await site.Ready();
+        string origin = $"http://127.0.0.1:{site.Port}";
+        async Task<string> Token(string page) => Regex.Match(await site.Http.GetStringAsync(page), "__RequestVerificationToken' value='([^']+)'").Groups[1].Value;
+        var signIn = new HttpRequestMessage(HttpMethod.Post, "/catalog/local-editor") { Content = new FormUrlEncodedContent([new("__RequestVerificationToken", await Token("/catalog"))]) };
+        signIn.Headers.Add("Origin", origin);
+        Assert.True((await site.Http.SendAsync(signIn)).IsSuccessStatusCode);
+        string token = await Token("/catalog/editor");
+        async Task<JsonElement> Write(string path, object body)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent(body) };
+            request.Headers.Add("Origin", origin); request.Headers.Add("X-Catalog-CSRF", token);
+            var response = await site.Http.SendAsync(request);
+            string text = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, text);
+            return JsonDocument.Parse(text).RootElement;
+        }
+        var preview = await Write("/api/catalog/v1/imports/preview", new { batch_key = "batch-0001", items = new[] { new { source_item_key = "shop-a:stands",
+            source_url = "https://market.example.invalid/a", contact_entry = "https://market.example.invalid/shop", observed_at = "2026-01-01T00:00:00Z",
+            title = "Acrylic stands", description = "Small batches of stands.", categories = new[] { "making" } } } });
+        await Write($"/api/catalog/v1/imports/{preview.GetProperty("preview_id")}/apply", new { selected_indices = new[] { 0 } });
+        var job = await Write("/api/catalog/v1/content/backfills", new { job_id = "backfill-0001", scope = new { policy_version = "pelnoro.content-policy.v2.2-text.1",
+            kinds = new[] { "card" }, categories = Array.Empty<string>(), languages = Array.Empty<string>() } });
+        Assert.Equal("active", job.GetProperty("state").GetString());
+        for (int i = 0; i < 50 && job.GetProperty("state").GetString() == "active"; i++)
+        {
+            await Task.Delay(200);
+            job = JsonDocument.Parse(await site.Http.GetStringAsync("/api/catalog/v1/content/backfills/backfill-0001")).RootElement;
+        }
+        Assert.Equal("completed", job.GetProperty("state").GetString());
+        Assert.Equal(1, job.GetProperty("checked").GetInt32());
+        using var db = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={Path.Combine(site.Data, "directory.db")};Mode=ReadOnly;Pooling=False");
+        db.Open(); using var meta = db.CreateCommand();
+        meta.CommandText = "SELECT count(*) FROM meta WHERE k='publication_text_policy_batch' OR k='content_migration_after' AND v='end'";
+        Assert.Equal(2L, (long)meta.ExecuteScalar()!);
+    }
+
     [Fact]
     public async Task Intent_card_draft_is_validated_against_the_published_schema()
     {
@@ -339,6 +384,60 @@ public class DirectoryStartTests
     }
 
     /// <summary>
+    /// The operator commands the served guide names, on the site's database: --public-mirror writes the
+    /// public JSONL, its manifest and the viewer; --backup-artifacts then --restore-artifacts into a new
+    /// root carries the database over (here the stored invitation digest); a restore checked against
+    /// another DLL digest is refused and writes nothing.
+    /// </summary>
+    [Fact]
+    public async Task Mirror_backup_and_restore_commands_write_their_artifacts()
+    {
+        var data = Directory.CreateTempSubdirectory("directory-artifacts-").FullName;
+        string mirror = Path.Combine(data, "mirror"), backup = Path.Combine(data, "backup"), restored = Path.Combine(data, "restored");
+        Assert.Equal(0, (await Run(Start(data, FreePort(), "--create-enrollment-invitation", "owner-0001", Path.Combine(data, "invite")))).Exit);
+        var (exit, output) = await Run(Start(data, FreePort(), "--public-mirror", mirror));
+        Assert.True(exit == 0, output);
+        using (var manifest = JsonDocument.Parse(File.ReadAllText(Path.Combine(mirror, "manifest.json"))))
+            Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(Path.Combine(mirror, "cards.jsonl")))), manifest.RootElement.GetProperty("jsonl_sha256").GetString());
+        Assert.True(File.Exists(Path.Combine(mirror, "index.html")) && File.Exists(Path.Combine(mirror, "mirror.mjs")));
+        (exit, output) = await Run(Start(data, FreePort(), "--backup-artifacts", backup));
+        Assert.True(exit == 0, output);
+        string sha = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(Program)));
+        (exit, output) = await Run(Start(data, FreePort(), "--restore-artifacts", backup, restored, new string('0', 64)));
+        Assert.True(exit == 2 && !Directory.Exists(restored), output);
+        (exit, output) = await Run(Start(data, FreePort(), "--restore-artifacts", backup, restored, sha, "--deletion-ledger", Path.Combine(data, "directory.db")));
+        Assert.True(exit == 0, output);
+        Assert.Contains("\"deletion_reconciled_through_current\":true", output);
+        string Invitation(string database)
+        {
+            using var db = new Microsoft.Data.Sqlite.SqliteConnection($"Data Source={database};Mode=ReadOnly;Pooling=False");
+            db.Open(); using var read = db.CreateCommand(); read.CommandText = "SELECT invitation_sha256 FROM publisher_invitations";
+            return (string)read.ExecuteScalar()!;
+        }
+        Assert.Equal(Invitation(Path.Combine(data, "directory.db")), Invitation(Path.Combine(restored, "directory.sqlite")));
+        Directory.Delete(data, true);
+    }
+
+    /// <summary>
+    /// A command's refusal of its arguments ends with its message and a non-zero exit, not an
+    /// unhandled exception.
+    /// </summary>
+    [Theory]
+    [InlineData("--growth-summary", "Usage: --growth-summary", 2)]
+    [InlineData("--gap-review --database /missing.db", "Usage: --gap-review", 2)]
+    [InlineData("--library-material-wait --file ready.json --seconds 1", "Missing --directory", 2)]
+    [InlineData("--create-enrollment-invitation owner/0001 DATA/enrollment.invite", "Invalid publisher id", 64)]
+    public async Task Command_refusal_ends_with_its_message(string command, string message, int code)
+    {
+        var data = Directory.CreateTempSubdirectory("directory-refusal-").FullName;
+        var (exit, output) = await Run(Start(data, FreePort(), command.Replace("DATA", data).Split(' ')));
+        Assert.True(exit == code, output);
+        Assert.Contains(message, output);
+        Assert.DoesNotContain("Unhandled exception", output);
+        Directory.Delete(data, true);
+    }
+
+    /// <summary>
     /// Each command family claims its own arguments before any web start and answers with its own
     /// refusal or usage (marker) and a non-zero exit; the database setting points under a file, so
     /// the web start could not have run.
@@ -352,11 +451,8 @@ public class DirectoryStartTests
     [InlineData("--discovery", "--discovery --action enqueue|run-next|status")]
     [InlineData("--check-intent-reader", "pelnoro.intent-reader-check.v1")]
     [InlineData("--website-data-publish --database a --source b --source-sha256 c --manifest d --manifest-sha256 e --origin f --receipt g", "website_database_scope")]
-    [InlineData("--growth-summary", "Usage: --growth-summary")]
     [InlineData("--intent-account-review", "pelnoro.intent-account-review.v1")]
     [InlineData("--intent-data-request", "pelnoro.intent-data-request-maintenance.v1")]
-    [InlineData("--library-material-wait", "LibraryMaterialCommand")]
-    [InlineData("--gap-review", "Usage: --gap-review")]
     [InlineData("--capture-chain-support", "capture_chain_windows_only")]
     [InlineData("--capture-recover-fixed", "pelnoro.exact-sid-recovery.v1")]
     [InlineData("--capture-selected-password", "capture_selected_exact_windows_arguments_required")]
