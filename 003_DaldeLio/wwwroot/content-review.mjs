@@ -1,5 +1,5 @@
 // content-review.mjs: reads the reviewed object's current target, then sends a report (anonymous) or a signed appeal.
-import { accountPost } from './intent-account-client.mjs';
+import { accountPost } from './workspace-card-context.mjs';
 
 const root = document.querySelector('[data-content-review]');
 if (root) {

@@ -1,5 +1,5 @@
 // intent-data-requests.mjs: lists this account's data-handling requests (delete/correct) and their status.
-import { accountPost } from './intent-account-client.mjs';
+import { accountPost } from './workspace-card-context.mjs';
 
 const root = document.querySelector('[data-data-list]')?.closest('section, [data-requests]') ?? document;
 const list = root.querySelector('[data-data-list]');

@@ -1,5 +1,5 @@
 // intent-matches.mjs: reads the signed-in owner's match candidates; a candidate is not a contact or a deal.
-import { accountPost } from './intent-account-client.mjs';
+import { accountPost } from './workspace-card-context.mjs';
 
 const refresh = document.querySelector('[data-match-refresh]');
 const status = document.querySelector('[data-match-status]');

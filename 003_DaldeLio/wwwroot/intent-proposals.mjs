@@ -1,5 +1,5 @@
 // intent-proposals.mjs: reads the signed-in owner's proposals and messages, a batch at a time.
-import { accountPost } from './intent-account-client.mjs';
+import { accountPost } from './workspace-card-context.mjs';
 
 const root = document.getElementById('intent-proposals');
 if (root) {

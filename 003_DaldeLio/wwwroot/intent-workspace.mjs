@@ -1,6 +1,5 @@
 // intent-workspace.mjs: "my space"; reads the signed-in owner's saved cards of each list, page by page.
-import { accountPost } from './intent-account-client.mjs';
-import { cardRow } from './workspace-card-context.mjs';
+import { accountPost, cardRow } from './workspace-card-context.mjs';
 import { openAddressed } from './workspace-relation-view.mjs';
 
 openAddressed();
