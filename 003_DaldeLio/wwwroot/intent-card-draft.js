@@ -71,12 +71,6 @@
     byId('intent-readable-content').replaceChildren(list);
     byId('intent-readable-preview').hidden = false;
   }
-  // What an automatic factual reply may return: the selected public declarations of this version; unknowns stay in the mailbox.
-  function factsPreview(draft) {
-    var reception = draft.public_facts_reception, sources = { service_region: 'location_or_service_region', price_wording: 'price_or_budget', availability: 'availability', contact_instructions: 'contact_policy' };
-    byId('intent-facts-preview').hidden = !reception;
-    if (reception) show('intent-facts-preview', reception.fields.map(function (field) { return field + ': ' + assessment(draft[sources[field]]); }).join('\n'));
-  }
   function validate(draft) {
     return fetch(form.action, { method: 'POST', headers: { 'Content-Type': 'application/json' }, body: JSON.stringify(draft) })
       .then(function (r) { return r.json().then(function (body) { return { ok: r.ok, body: body }; }); })
@@ -88,7 +82,10 @@
           li.textContent = typeof e === 'string' ? e : (e.field || e.path || '') + ' ' + (e.message || e.code || '');
           return li;
         }));
-        if (result.ok && errors.length === 0) { readable(draft); factsPreview(draft); }
+        if (result.ok && errors.length === 0) readable(draft);
+        // The validate route previews the automatic factual reply of the selected public fields.
+        byId('intent-facts-preview').hidden = !result.body.public_facts_preview;
+        if (result.body.public_facts_preview) show('intent-facts-preview', result.body.public_facts_preview.summary);
         return result.ok && errors.length === 0;
       }, function (error) { show('intent-result', error.message); return false; });
   }
