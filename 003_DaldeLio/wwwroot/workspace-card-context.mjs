@@ -10,8 +10,8 @@ const hex = (bytes) => Array.from(new Uint8Array(bytes), (b) => b.toString(16).p
 const b64url = (bytes) => btoa(String.fromCharCode(...new Uint8Array(bytes))).replace(/=+$/, '').replace(/\+/g, '-').replace(/\//g, '_');
 const json = (value) => b64url(new TextEncoder().encode(JSON.stringify(value)));
 
-// A read carries the same proof as a signed POST, over an empty body and with method GET.
-export async function accountGet(path) {
+// A read carries the same proof as a signed POST, over an empty body and with method GET; a file read answers its bytes.
+export async function accountGet(path, file = false) {
   const device = await saved();
   if (!device) throw new Error('sign-in required');
   const now = Math.floor(Date.now() / 1000);
@@ -20,6 +20,7 @@ export async function accountGet(path) {
     iat: now, exp: now + 120, method: 'GET', body_sha256: hex(await crypto.subtle.digest('SHA-256', new Uint8Array(0))) });
   const signature = b64url(await crypto.subtle.sign({ name: 'ECDSA', hash: 'SHA-256' }, device.key, new TextEncoder().encode(`${head}.${claims}`)));
   const response = await fetch(path, { headers: { Authorization: `Bearer ${head}.${claims}.${signature}` } });
+  if (file && response.ok) return response.blob();
   const answer = await response.json().catch(() => ({}));
   if (!response.ok) throw new Error(answer.message ?? response.statusText);
   return answer;
