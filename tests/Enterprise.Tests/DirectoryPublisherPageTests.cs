@@ -70,7 +70,7 @@ public class DirectoryPublisherPageTests
     }
 
     /// <summary>Headless Chromium on one page, driven over the DevTools protocol (Runtime.evaluate).</summary>
-    sealed class Chromium : IAsyncDisposable
+    internal sealed class Chromium : IAsyncDisposable
     {
         readonly Process process;
         readonly ClientWebSocket socket = new();

@@ -15,7 +15,7 @@ namespace Enterprise.Tests;
 /// </summary>
 public class DirectoryStartTests
 {
-    static readonly string Root = FindRoot();
+    internal static readonly string Root = FindRoot();
     static string FindRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
