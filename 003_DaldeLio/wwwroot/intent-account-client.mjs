@@ -33,8 +33,8 @@ async function newKey() {
 }
 
 // A request with the proof the site checks: ES256 over header.claims, bound to origin+path, method and body hash
-// (a GET signs an empty body). A refusal throws the site's message with its status.
-export async function signedRequest(method, path, body, key, issuer, kid) {
+// (a GET signs an empty body; a file read answers its bytes). A refusal throws the site's message with its status.
+export async function signedRequest(method, path, body, key, issuer, kid, file = false) {
   const bytes = method === 'GET' ? new Uint8Array() : text(JSON.stringify(body));
   const now = Math.floor(Date.now() / 1000);
   const head = b64url(text(JSON.stringify(kid ? { alg: 'ES256', kid } : { alg: 'ES256' })));
@@ -44,6 +44,7 @@ export async function signedRequest(method, path, body, key, issuer, kid) {
   const authorization = `Bearer ${head}.${claims}.${signature}`;
   const response = await fetch(path, method === 'GET' ? { headers: { Authorization: authorization } }
     : { method, headers: { 'Content-Type': 'application/json', Authorization: authorization }, body: bytes });
+  if (file && response.ok) return response.blob();
   const answer = await response.json().catch(() => ({}));
   if (!response.ok) throw Object.assign(new Error(answer.message ?? response.statusText), { status: response.status });
   return answer;
@@ -53,13 +54,13 @@ export const signedPost = (path, body, key, issuer, kid) => signedRequest('POST'
 // An advanced key this page registered or resumed; it signs instead of the e-mail device until the next e-mail sign-in.
 let pageKey = null;
 // A signed request of this page's key or the signed-in device, or an error when this browser has not signed in.
-async function accountRequest(method, path, body) {
+async function accountRequest(method, path, body, file) {
   const device = pageKey ?? await saved();
   if (!device) throw new Error('sign-in required');
-  return signedRequest(method, path, body, device.key, device.accountId, device.deviceKeyId);
+  return signedRequest(method, path, body, device.key, device.accountId, device.deviceKeyId, file);
 }
 export const accountPost = (path, body) => accountRequest('POST', path, body);
-export const accountGet = (path) => accountRequest('GET', path);
+export const accountGet = (path, file = false) => accountRequest('GET', path, undefined, file);
 
 const section = document.querySelector('[data-intent-account]');
 if (section) {

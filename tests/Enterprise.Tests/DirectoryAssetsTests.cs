@@ -29,7 +29,7 @@ public class DirectoryAssetsTests
         await site.Ready();
         string loaded = Regex.Match(await site.Http.GetStringAsync("/catalog-editor"), "/assets/(intent-account-client\\.mjs\\?v=[^']+)'").Groups[1].Value;
         Assert.NotEmpty(loaded);
-        foreach (var module in new[] { "lightweight-catalog", "catalog-source-editor", "intent-data-requests", "content-review", "intent-matches", "intent-proposals", "intent-workspace" })
+        foreach (var module in new[] { "lightweight-catalog", "catalog-source-editor", "workspace-card-context" })
             Assert.Contains($"from './{loaded}'", await site.Http.GetStringAsync($"/assets/{module}.mjs"));
     }
 }
