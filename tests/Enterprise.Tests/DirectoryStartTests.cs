@@ -200,26 +200,9 @@ public class DirectoryStartTests
     {
         await using var site = new Site(info => info.Environment["Catalog__LocalEditorEnabled"] = "true");
         await site.Ready();
-        string origin = $"http://127.0.0.1:{site.Port}";
-        async Task<string> Token(string page) => Regex.Match(await site.Http.GetStringAsync(page), "__RequestVerificationToken' value='([^']+)'").Groups[1].Value;
-        var signIn = new HttpRequestMessage(HttpMethod.Post, "/catalog/local-editor") { Content = new FormUrlEncodedContent([new("__RequestVerificationToken", await Token("/catalog"))]) };
-        signIn.Headers.Add("Origin", origin);
-        Assert.True((await site.Http.SendAsync(signIn)).IsSuccessStatusCode);
-        string token = await Token("/catalog/editor");
-        async Task<JsonElement> Write(string path, object body)
-        {
-            var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = JsonContent(body) };
-            request.Headers.Add("Origin", origin); request.Headers.Add("X-Catalog-CSRF", token);
-            var response = await site.Http.SendAsync(request);
-            string text = await response.Content.ReadAsStringAsync();
-            Assert.True(response.IsSuccessStatusCode, text);
-            return JsonDocument.Parse(text).RootElement;
-        }
-        var preview = await Write("/api/catalog/v1/imports/preview", new { batch_key = "batch-0001", items = new[] { new { source_item_key = "shop-a:stands",
-            source_url = "https://market.example.invalid/a", contact_entry = "https://market.example.invalid/shop", observed_at = "2026-01-01T00:00:00Z",
-            title = "Acrylic stands", description = "Small batches of stands.", categories = new[] { "making" } } } });
-        await Write($"/api/catalog/v1/imports/{preview.GetProperty("preview_id")}/apply", new { selected_indices = new[] { 0 } });
-        var job = await Write("/api/catalog/v1/content/backfills", new { job_id = "backfill-0001", scope = new { policy_version = "pelnoro.content-policy.v2.2-text.1",
+        var write = await Editor(site);
+        await Listing(write);
+        var job = await write("/api/catalog/v1/content/backfills", new { job_id = "backfill-0001", scope = new { policy_version = "pelnoro.content-policy.v2.2-text.1",
             kinds = new[] { "card" }, categories = Array.Empty<string>(), languages = Array.Empty<string>() } });
         Assert.Equal("active", job.GetProperty("state").GetString());
         for (int i = 0; i < 50 && job.GetProperty("state").GetString() == "active"; i++)
