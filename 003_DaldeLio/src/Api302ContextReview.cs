@@ -81,8 +81,8 @@ public sealed class Api302ContextReview:IDisposable{
    // The image guard is checked again after decoding and after the body is built. If image calls
    // are switched off partway through, nothing is sent.
    if(input.Image!=null&&!ImageModelCallGuard.Allowed(imageCallsAllowed))return Unknown(input,hash,"image_model_disabled");
-   // If decoding returns null, image stays null and the request is built as text-only with the
-   // text model.
+   // If decoding returns null, image stays null and the request is built as text-only, still with
+   // the model that this input requests.
    if(input.Image!=null){var decoded=IntentAssistImages.Decode(input.Image);if(decoded!=null)image=decoded;}
    // The deadline applies on top of the caller's token. Which token fired decides "interrupted"
    // versus "timeout" in the catch.
@@ -90,7 +90,7 @@ public sealed class Api302ContextReview:IDisposable{
    // The key is limited to letters, digits, '-', '.' and '_', and to 4096 characters. Any other
    // key is refused before it reaches the Authorization header.
    Emit(Api302TransportStage.CredentialReadStarted);string key;try{key=getKey();}catch{Emit(Api302TransportStage.CredentialReadFailed);return Unknown(input,hash,"auth_required");}if(string.IsNullOrWhiteSpace(key)||key.Length>4096||key.Any(c=>!char.IsAsciiLetterOrDigit(c)&&c!='-'&&c!='.'&&c!='_')){Emit(Api302TransportStage.CredentialRejected);return Unknown(input,hash,"auth_required");}Emit(Api302TransportStage.CredentialReadSucceeded);
-   var requested=RequestedModel(image!=null);var inputText=InputText(input);object user=image==null?inputText:new object[]{new{type="text",text=inputText},new{type="image_url",image_url=new{url="data:"+input.Image.Mime+";base64,"+Convert.ToBase64String(image)}}};body=JsonSerializer.SerializeToUtf8Bytes(new{model=requested,stream=false,enable_thinking=false,n=1,max_tokens=MaximumOutputTokens,messages=new object[]{new{role="system",content=Instructions},new{role="user",content=user}}});if(input.Image!=null&&!ImageModelCallGuard.Allowed(imageCallsAllowed))return Unknown(input,hash,"image_model_disabled");
+   var requested=RequestedModel(input.Image!=null);var inputText=InputText(input);object user=image==null?inputText:new object[]{new{type="text",text=inputText},new{type="image_url",image_url=new{url="data:"+input.Image.Mime+";base64,"+Convert.ToBase64String(image)}}};body=JsonSerializer.SerializeToUtf8Bytes(new{model=requested,stream=false,enable_thinking=false,n=1,max_tokens=MaximumOutputTokens,messages=new object[]{new{role="system",content=Instructions},new{role="user",content=user}}});if(input.Image!=null&&!ImageModelCallGuard.Allowed(imageCallsAllowed))return Unknown(input,hash,"image_model_disabled");
  using var request=new HttpRequestMessage(HttpMethod.Post,"https://api.302.ai/v1/chat/completions"){Content=new ByteArrayContent(body)};request.Content.Headers.ContentType=new MediaTypeHeaderValue("application/json");request.Headers.Authorization=new AuthenticationHeaderValue("Bearer",key);
    // Only headers are awaited here. The body is read later through ReadBounded, so its size stays
    // limited.
