@@ -227,7 +227,7 @@ ORDER BY target_type,target_id
         // second query. It is dropped, and the next cursor is the key of the last object actually
         // returned.
         var overflow = result.Count > limit; if (overflow) result.RemoveAt(result.Count - 1);
-        return (result.ToArray(), overflow ? result[^1].Kind + ":" + result[^1].ObjectId : null);
+        return (result.ToArray(), overflow ? (result[^1].Kind.EndsWith("_fact", StringComparison.Ordinal) ? "public_fact" : result[^1].Kind) + ":" + result[^1].ObjectId : null);
     }
 
     static JsonObject IndependentContributionReceipt(SqliteConnection db, SqliteTransaction tx, string kind, JsonObject response)
