@@ -112,7 +112,7 @@ public sealed partial class CatalogStore
    }
    // Pointing organization at new material resets progress and clears any worker claim and lease,
    // and the generation bump lets stale workers detect that their claim is gone.
-   Run(db,tx,"INSERT INTO library_organization(service_id,material_id,progress,semantic_state,evidence_grade,generation,updated_at) VALUES($id,$material,'unorganized','unknown','documentation_only',0,$at) ON CONFLICT(service_id) DO UPDATE SET material_id=$material,progress='unorganized',generation=generation+1,token=NULL,worker=NULL,claim_request_id=NULL,lease_until_ms=NULL,updated_at=$at",("$id",id),("$material",materialId),("$at",now));
+   Run(db,tx,"INSERT INTO library_organization(service_id,material_id,progress,semantic_state,evidence_grade,generation,updated_at) VALUES($id,$material,'unorganized','unknown','documentation_only',0,$at) ON CONFLICT(service_id) DO UPDATE SET material_id=$material,progress='unorganized',generation=generation+1,token=NULL,worker=NULL,claim_request_id=NULL,lease_until_ms=NULL,updated_at=$at WHERE library_organization.material_id IS NOT $material",("$id",id),("$material",materialId),("$at",now));
   }
   if(id!=null && materialId!=null)CheckReferencedLibraryMedia(db,tx,id,currentVersion);
   var body=JsonSerializer.SerializeToNode(source,Json.Options)!.AsObject();body["text_utf8_sha256"]=hash;body["completeness"]=read.Truncated?"incomplete":"complete";
