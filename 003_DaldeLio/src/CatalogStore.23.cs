@@ -218,14 +218,17 @@ public sealed partial class CatalogStore
             seek = " AND sequence>$after";
             if (input.Sort == "price")
             {
-                if (cursor.Price is null)
-                    throw Fault("proposal_cursor_invalid", "The price bookmark is unavailable.", StatusCodes.Status400BadRequest);
-                values.Add(("$price", cursor.Price));
                 // This is a keyset seek on (price, sequence) that matches the price ordering. Rows
                 // at the bookmark price continue only past the bookmark sequence, so equal prices
-                // are neither skipped nor repeated. Price sorting has no null-price lane, so a
-                // bookmark without a price is rejected.
-                seek = " AND (price>$price OR price=$price AND sequence>$after)";
+                // are neither skipped nor repeated. Null prices sort first, so a bookmark without a
+                // price continues with later null rows and then every priced row.
+                if (cursor.Price is null)
+                    seek = " AND (price IS NOT NULL OR sequence>$after)";
+                else
+                {
+                    values.Add(("$price", cursor.Price));
+                    seek = " AND (price>$price OR price=$price AND sequence>$after)";
+                }
             }
             else if (input.Sort == "delivery")
             {
