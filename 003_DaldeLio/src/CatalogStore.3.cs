@@ -129,7 +129,7 @@ public sealed partial class CatalogStore
         // tie; "desc" negates the result of that field alone.
         static int Text(string x,string y)=>string.CompareOrdinal(x,y);
         rows.Sort((a,b)=>{foreach(var f in fields){var result=f.Field switch{
-            "match_class" => f.Direction=="asc" ? 0 : 1,
+            "match_class" => Array.IndexOf(new[]{"hard_match","partial_or_unknown","not_match"},a.MatchClass).CompareTo(Array.IndexOf(new[]{"hard_match","partial_or_unknown","not_match"},b.MatchClass)),
             "title" => Text(a.Title,b.Title),
             "created_at" => Text(a.CreatedAt,b.CreatedAt),
             "updated_at" => Text(a.UpdatedAt,b.UpdatedAt),
