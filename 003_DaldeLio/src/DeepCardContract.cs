@@ -109,7 +109,7 @@ public static class DeepCardContract
         }
         foreach (var p in card.Profiles)
         {
-            Check(Rules.IdRegex().IsMatch(p.ProfileId) && !string.IsNullOrWhiteSpace(p.ComponentVersion) &&
+            Check(p.ProfileId is not null && Rules.IdRegex().IsMatch(p.ProfileId) && !string.IsNullOrWhiteSpace(p.ComponentVersion) &&
                   !string.IsNullOrWhiteSpace(p.Summary) && p.Claims is { Length: > 0 and <= 100 }, "Invalid profile.");
             foreach (var c in p.Claims)
             {
@@ -131,7 +131,7 @@ public static class DeepCardContract
             // a command line, are accepted as plain text.
             var hasUri = Uri.TryCreate(p.Connection.Entry, UriKind.Absolute, out var u) && u.Scheme is "http" or "https";
             if (hasUri) _ = PublicContributionValidation.PublicUrl(p.Connection.Entry);
-            Check(p.Recipe is not null && Rules.IdRegex().IsMatch(p.Recipe.RecipeId) && p.Recipe.Revision > 0 && p.Recipe.Steps is { Length: > 0 and <= 12 } &&
+            Check(p.Recipe is not null && p.Recipe.RecipeId is not null && Rules.IdRegex().IsMatch(p.Recipe.RecipeId) && p.Recipe.Revision > 0 && p.Recipe.Steps is { Length: > 0 and <= 12 } &&
                   p.Recipe.RequiredCapabilities is not null && p.Recipe.Preconditions is not null,
                 "Recipe requires versioned bounded steps.");
             Check(!string.IsNullOrWhiteSpace(p.Recipe.Validation) && !string.IsNullOrWhiteSpace(p.Recipe.FailureFallback) &&

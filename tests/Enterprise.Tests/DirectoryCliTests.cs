@@ -93,6 +93,19 @@ public class DirectoryCliTests
     }
 
     [Fact]
+    public async Task Deep_maintain_refuses_a_profile_without_its_id_as_an_invalid_card()
+    {
+        var dir = Temp("deep-profile");
+        var profile = new { component_version = "1.0", summary = "Command line OCR.", claims = new[] { new { key = "operation", value = "ocr", conclusion = "unknown", unknown_reason = "untested", evidence_refs = Array.Empty<string>() } } };
+        var card = new { schema_version = "pelnoro.deep-card.v1", dictionary_version = "pelnoro.conditions.v1", card_version = 1, updated_at = "2026-12-01T00:00:00Z", review_state = "current", profiles = new[] { profile }, evidence = Array.Empty<object>() };
+        string plan = Path.Combine(dir, "plan.json");
+        File.WriteAllText(plan, JsonSerializer.Serialize(new { schema_version = "pelnoro.deep-publication.v1", items = new[] { new { request_id = "deep-profile-0001", service_id = "svc-a", expected_version = 1, deep_card = card } } }));
+        var (exit, _, error) = await Directory("--deep-maintain", plan, "--database", Path.Combine(dir, "directory.db"), "--base-url", "http://127.0.0.1:18219", "--report-dir", Path.Combine(dir, "report"), "--limit", "1");
+        Assert.NotEqual(0, exit); Assert.Contains("Invalid profile.", error);
+        System.IO.Directory.Delete(dir, true);
+    }
+
+    [Fact]
     public async Task Growth_summary_reports_not_observed_without_events()
     {
         var dir = Temp("growth");
