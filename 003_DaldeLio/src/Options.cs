@@ -82,7 +82,7 @@ public static class ProgrammaticCommand
             // requests and 120 seconds. For example, with 100 max requests and 30 E2 requests it
             // gets min(60, 70) = 60.
             var staticDocumentLimit = new ProgrammaticPartitionLimit(Math.Min(60, cfg.MaxRequests - cfg.MaxE2Requests), Math.Min(cfg.MaxResponseBytes, cfg.MaxDocumentBytes), Math.Min(120, cfg.MaxWallSeconds));
-            var staticE2Limit = new ProgrammaticPartitionLimit(cfg.MaxE2Requests, cfg.MaxE2Bytes, Math.Min(120, cfg.MaxWallSeconds));
+            var staticE2Limit = new ProgrammaticPartitionLimit(cfg.MaxE2Requests, cfg.MaxE2Bytes, Math.Min(120, cfg.MaxWallSeconds - staticDocumentLimit.WallSeconds));
             var staticPartitions = new ProgrammaticStaticPartitions(staticDocumentLimit, staticE2Limit) { Document = staticDocumentLimit, E2 = staticE2Limit };
             staticPartitions.Validate(cfg);
         }
