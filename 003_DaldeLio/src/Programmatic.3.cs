@@ -102,7 +102,7 @@ public static class ProgrammaticSafety{
    else if(!schema&&Secrets.Contains(Uri.UnescapeDataString(WebUtility.HtmlDecode(key))))o[key]="<redacted>";
    else if(key is "inputSchema" or "outputSchema")RedactNode(o[key]!,true);
    else if(schema&&(key is "properties" or "$defs" or "definitions"))RedactNode(o[key]!,true,false,true);
-  else if(schema&&(key is "default" or "example" or "examples"))RedactNode(o[key]!);
+  else if(schema&&(key is "default" or "example" or "examples")){if(o[key] is JsonValue dv&&dv.TryGetValue(out string? dt))o[key]=RedactString(dt!);else RedactNode(o[key]!);}
    else if(o[key] is JsonValue jv&&jv.TryGetValue(out string? text))o[key]=RedactString(text!);else RedactNode(o[key]!,schema,sensitiveSchema);}break;
   // A bare flag element such as "--token" marks the next array element as its value, so that
   // element is replaced and skipped; outside schemas only, and never past the last element.

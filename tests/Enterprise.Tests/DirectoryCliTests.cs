@@ -351,6 +351,26 @@ public class DirectoryCliWineTests(DirectoryWineFixture wine) : IClassFixture<Di
     }
 
     [Fact]
+    public async Task Programmatic_fixture_crawl_within_a_minute_keeps_a_sample_key_in_a_schema_default_redacted()
+    {
+        const string Worktree = @"D:\Projects\CalbeNixYellowPages\.local\worktrees\pelnoro-deep-v1";
+        var fixtures = wine.Host(Worktree + @"\fixtures-short"); System.IO.Directory.CreateDirectory(fixtures);
+        File.WriteAllText(Path.Combine(fixtures, "seeds.json"), """{"schema_version":"pelnoro.programmatic-seeds.v1","run_id":"x","seeds":[{"url":"https://example.com/tools.json","family":"directory_chain","root_seed_id":"seed-1"}]}""");
+        File.WriteAllText(Path.Combine(fixtures, "manifest.json"), """{"schema_version":"pelnoro.programmatic-fixture-manifest.v1","seeds":[],"responses":[{"method":"GET","url":"https://example.com/tools.json","status":200,"body":"{\"tools\":[{\"name\":\"convert\",\"inputSchema\":{\"type\":\"object\",\"properties\":{\"format\":{\"type\":\"string\",\"default\":\"sk-sample0000000000\"}}}}]}","content_type":"application/json"}]}""");
+        File.WriteAllText(Path.Combine(fixtures, "campaign.json"), "{}");
+        var run = Offline + "short";
+        // A wall limit under the two static partitions' 120 seconds each still completes.
+        var (exit, stdout, stderr) = await wine.Run("--programmatic-campaign-config", Worktree + @"\fixtures-short\campaign.json", "--programmatic-run-dir", run, "--programmatic-run-id", "short-1",
+            "--programmatic-max-requests", "10", "--programmatic-max-response-bytes", "1048576", "--programmatic-max-document-bytes", "262144", "--programmatic-max-wall-seconds", "60",
+            "--programmatic-max-host-requests", "5", "--programmatic-max-e2-requests", "0", "--programmatic-max-e2-bytes", "0", "--programmatic-max-seeds", "5",
+            "--programmatic-mode", "offline_fixture", "--programmatic-lifecycle", "serial", "--programmatic-transport", "fixture",
+            "--programmatic-frozen-seeds", Worktree + @"\fixtures-short\seeds.json", "--programmatic-fixture-manifest", Worktree + @"\fixtures-short\manifest.json");
+        Assert.True(exit == 0 && !stderr.Contains("Unhandled exception"), stdout + stderr);
+        Assert.Equal("completed", (string?)JsonNode.Parse(File.ReadAllText(wine.Host(run + @"\run-report.json")))!["status"]);
+        Assert.DoesNotContain("sk-sample", File.ReadAllText(Assert.Single(System.IO.Directory.GetFiles(wine.Host(run + @"\artifacts")))));
+    }
+
+    [Fact]
     public async Task Batch_task_template_verifies_and_a_changed_time_limit_is_refused()
     {
         var (exit, stdout, stderr) = await wine.Run("--programmatic-batch-template");
