@@ -113,7 +113,7 @@ internal static class ProgrammaticBatchUsage
             // Negative sums or more completed than total requests mean the data is inconsistent,
             // so no snapshot is returned.
             if (new[] { requests, completed, committedBytes, uncommittedBytes, usedAllowance, unknownAllowance, reservedRequests, reservedBytes }.Any(n => n < 0) || completed > requests) throw new InvalidDataException("Invalid budget counts");
-            return new { state = "budget_snapshot_readonly", readOnly = true, runId, programmaticRequests = requests, completedProgrammaticRequests = completed, committedDecodedBytes = committedBytes, uncommittedDecodedBytes = uncommittedBytes, unkeyedUsedRequests = usedAllowance, unkeyedUnknown = unknownAllowance, reservedRemainingRequests = reservedRequests, reservedRemainingBytes = reservedBytes, usageConsumed = true };
+            return new { state = "budget_snapshot_readonly", readOnly = true, runId, programmaticRequests = requests, completedProgrammaticRequests = completed, committedDecodedBytes = committedBytes, uncommittedDecodedBytes = uncommittedBytes, unkeyedUsedRequests = usedAllowance, unkeyedUnknown = unknownAllowance, reservedRemainingRequests = reservedRequests, reservedRemainingBytes = reservedBytes, usageConsumed = false };
         }
         catch (Exception ex) when (ex is SqliteException or IOException or UnauthorizedAccessException) { return new { state = "budget_read_unknown", readOnly = false, runId, exception = ex.GetType().FullName, hr = ex.HResult, sqlite = (ex as SqliteException)?.SqliteErrorCode }; }
     }
