@@ -99,7 +99,7 @@ public sealed class ProgrammaticHttpTransport : IProgrammaticBoundedTransport, I
         var headers = Headers(raw);
         if (headers.Keys.Any(k => k.Any(c => c < '!' || c > '~')) || headers.Values.Any(v => v.Any(c => c == '\n' || c == '\r'))) throw new ProgrammaticPolicyException("malformed_header");
         // observed tracks the latest running total and forwards it to onObserved on every read.
-        long observed = 0; Action<long> count = n => { observed = n; onObserved(n); };
+        long observed = 0; Action<long> count = n => { observed = n; onObserved?.Invoke(n); };
         using Counted wire = new(await raw.Content.ReadAsStreamAsync(token).WaitAsync(token), wireLimit, count);
         // Any non-identity encoding or a partial range counts as compressed, so the declared
         // length cannot be trusted against the decoded cap.
@@ -110,9 +110,9 @@ public sealed class ProgrammaticHttpTransport : IProgrammaticBoundedTransport, I
         byte[] buffer = new byte[65536];
         while (!oversized)
         {
-            // Reading at most decodedLimit minus collected lets one extra zero or short read show
-            // the end; with a 100 byte cap and 100 collected, limit is 0.
-            int limit = (int)Math.Min(buffer.Length, decodedLimit - collected.Length);
+            // Reading at most one byte past decodedLimit minus collected lets one extra zero or short
+            // read show the end; with a 100 byte cap and 100 collected, limit is 1.
+            int limit = (int)Math.Min(buffer.Length, decodedLimit + 1L - collected.Length);
             int amount = await decoded.ReadAsync(buffer.AsMemory(0, limit), token).AsTask().WaitAsync(token); if (amount == 0) break;
             collected.Write(buffer, 0, amount); oversized = collected.Length > decodedLimit;
         }
