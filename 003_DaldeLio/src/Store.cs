@@ -770,7 +770,7 @@ public sealed partial class Store
     /// <summary>
     /// The fixed seed jti makes repeated seeding idempotent.
     /// </summary>
-    public void Seed(string baseUrl) { foreach (var c in Seeds.Create(baseUrl)) if (Get(c.ServiceId) == null) Write(c.ServiceId, c.ProviderId, "seed-" + c.ServiceId, "seed", 0, 0, c, null, false); }
+    public void Seed(string baseUrl) { foreach (var c in Seeds.Create(baseUrl)) { bool missing; using (var d = Open()) missing = Get(d, c.ServiceId) == null; if (missing) Write(c.ServiceId, c.ProviderId, "seed-" + c.ServiceId, "seed", 0, 0, c, null, false); } }
     private static string LegacyProfile(ServiceProfile profile) { var node = JsonNode.Parse(Json.String(profile))!.AsObject();node.Remove("input_contract");node.Remove("output_contract");node.Remove("verification_policy");return node.ToJsonString(Json.Options); }
     private static void SavePublicVerification(SqliteConnection database,SqliteTransaction transaction,string id,ServiceProfile profile)
     {
