@@ -186,6 +186,10 @@ public static class InstalledServiceCatalog
             ImageDeliveryServiceDefinition.ValidateInput(input,
                 (ImageDeliveryParameters)terms.Parameters);
         }
+        else if (terms.ServiceId == "text.organize.v1")
+        {
+            ShortTextServiceDefinition.Input(input);
+        }
         else
         {
             ValidateInput(terms, input);
