@@ -184,6 +184,11 @@ public static class InstalledServiceCatalog
                 input,(ImageDeliveryParameters)terms.Parameters);
             return;
         }
+        if (terms.ServiceId == ShortTextServiceDefinition.ServiceId)
+        {
+            ShortTextServiceDefinition.Input(input);
+            return;
+        }
         ValidateInput(terms,input);
     }
     internal static Fixture.TableData ValidateInput(
