@@ -91,7 +91,7 @@ internal sealed partial class LocalAccountVault
         {
             email,
             device_public_key = publicKey,
-            test_only = true
+            test_only = origin.IsAbsoluteUri && origin.Host == "localhost"
         });
         // The issuer uses the first 24 characters of the key id, so KeyId must return at least 24
         // characters.
