@@ -1712,6 +1712,7 @@ internal sealed class LocalBridgeDaemon
     // Pending approvals
     approvalSection.hidden = pending.length === 0;
     approvalCount.textContent = String(pending.length);
+    const openIds = new Set(Array.from(approvalList.querySelectorAll('details[open]'), d => d.closest('[data-pending-id]')?.dataset.pendingId));
     approvalList.replaceChildren();
     for (const item of pending) {
       const p = item.proposal || {};
@@ -1732,6 +1733,7 @@ internal sealed class LocalBridgeDaemon
       const meta = el('p', 'approval-meta', scopeText);
 
       const det = el('details', 'audit-details');
+      det.open = openIds.has(String(item.id));
       det.append(el('summary', '', say('查看详情 ▾', 'Details ▾')));
       const grid = el('div', 'detail-grid');
       grid.append(

@@ -697,6 +697,7 @@ internal static class LocalTrayPage
     // Pending approvals
     approvalSection.hidden = pending.length === 0;
     approvalCount.textContent = String(pending.length);
+    const openIds = new Set(Array.from(approvalList.querySelectorAll('details[open]'), d => d.closest('[data-pending-id]')?.dataset.pendingId));
     approvalList.replaceChildren();
     for (const item of pending) {
       const p = item.proposal || {};
@@ -717,6 +718,7 @@ internal static class LocalTrayPage
       const meta = el('p', 'approval-meta', scopeText);
 
       const det = el('details', 'audit-details');
+      det.open = openIds.has(String(item.id));
       det.append(el('summary', '', say('查看详情 ▾', 'Details ▾')));
       const grid = el('div', 'detail-grid');
       grid.append(
