@@ -184,5 +184,5 @@ internal static class NodeImageRaster
     [StructLayout(LayoutKind.Sequential)] private struct Rect { public int X, Y, Width, Height; }
     [StructLayout(LayoutKind.Sequential)] private struct Data { public uint Width, Height; public int Stride, PixelFormat; public nint Scan0, Reserved; }
     [StructLayout(LayoutKind.Sequential)] private struct Startup { public uint Version; public nint Callback; public int NoThread, NoCodecs; }
-    [StructLayout(LayoutKind.Sequential)] private struct EncoderParameters { public uint Count; public Guid Identifier; public uint Values, Kind; public nint Data; }
+    [StructLayout(LayoutKind.Sequential)] private struct EncoderParameters { public nint Count; public Guid Identifier; public uint Values, Kind; public nint Data; }
 }
