@@ -138,10 +138,10 @@ WHERE o.status='pending' AND n.event_id IS NULL ORDER BY o.created_at_ms,o.event
             using var command=Sql(database,transaction,@"SELECT o.event_id,o.kind,n.task_id,o.created_at_ms FROM notification_delivery n
 JOIN outbox o ON o.event_id=n.event_id
 WHERE n.principal_id=$owner AND n.acknowledged_at_ms IS NULL
-ORDER BY o.created_at_ms,o.event_id LIMIT 100",("$owner",owner));using var reader=command.ExecuteReader();
-            while(reader.Read()){
-                // Hidden tasks are skipped after the LIMIT, so one page can hold fewer than 100
-                // notices even when more are waiting.
+ORDER BY o.created_at_ms,o.event_id",("$owner",owner));using var reader=command.ExecuteReader();
+            while(result.Count<100&&reader.Read()){
+                // Hidden tasks are skipped while reading, and a page stops once it holds 100
+                // visible notices.
                 if(!NodeRelayBusinessContext.TaskVisible(database,transaction,reader.GetString(2)))continue;
                 result.Add(new NodeNotification(reader.GetString(0),reader.GetString(1),reader.GetString(2),NodeContract.Timestamp(DateTimeOffset.FromUnixTimeMilliseconds(reader.GetInt64(3))),"private_poll_inbox","unacknowledged",TaskSimulationMode(database,transaction,reader.GetString(2))=="simulation"));
             }
