@@ -68,7 +68,7 @@ public sealed partial class NodeWorkStore
         using var c = Sql(d, t, "SELECT terms_digest FROM orders WHERE order_id=$order", ("$order", order));
         var termsDigest = (string)c.ExecuteScalar()!;
         Run(d, t,
-            "INSERT INTO simulation_payments VALUES($order,$object,'prepared',0,0,0,NULL,'pending',NULL,0,$digest,NULL,NULL)",
+            "INSERT INTO simulation_payments SELECT $order,$object,'prepared',0,0,0,NULL,'pending',NULL,0,$digest,NULL,NULL WHERE NOT EXISTS(SELECT 1 FROM simulation_payments WHERE order_id=$order)",
             ("$order", order), ("$object", "sim-pay-" + Guid.NewGuid().ToString("N")), ("$digest", termsDigest));
     }
 
@@ -194,7 +194,7 @@ public sealed partial class NodeWorkStore
                 // instead of inserting a second payment row.
                 Run(d, t,
                     "UPDATE orders SET state='funding_pending',state_version=state_version+1,updated_at_ms=$now WHERE order_id=$order AND buyer=$buyer AND state='quote_accepted'",
-                    ("$now", now), ("$order", order), ("$buyer", principal.PrincipalId));
+                    ("$now", now.ToUnixTimeMilliseconds()), ("$order", order), ("$buyer", principal.PrincipalId));
                 if (Change(d, t) != 1L) throw SimulationFault("simulation_funding_barrier_lost");
                 var accepted = WorkByOrder(d, t, principal.PrincipalId, order);
                 InsertSimulationOrder(d, t, accepted.OrderId, accepted.TaskId, now);
