@@ -8,28 +8,28 @@ using System.Text.Encodings.Web;
 namespace CalbeNix.Node;
 public sealed partial class NodeWorkStore
 {
-    private sealed partial class ja
+    private sealed partial class BrowserPlanPreparation
     {
         // Captured state of one PrepareBrowserPlan call, shared by its two transactions.
-        internal NodeWorkStore dth = null!;
+        internal NodeWorkStore store = null!;
         internal BrowserSession identity = null!;
         internal string key = null!;
         internal string hash = null!;
         internal string serviceId = null!;
         internal StandingPermission policy = null!;
         internal BrowserPlan plan = null!;
-        internal (string, string, DateTimeOffset, string) draft;
+        internal (string PlanId, string PermissionId, DateTimeOffset ExpiresAt, string PlanJson) draft;
 
         /// <summary>
         /// Finds or creates the browser draft for one principal and request key. The same key with
         /// the same body digest returns the stored plan, so a retry does not create a second draft.
         /// The same key with a different digest is refused.
         /// </summary>
-        internal ValueTuple<string, string, DateTimeOffset, string> dtl(SqliteConnection db, SqliteTransaction tx)
+        internal (string PlanId, string PermissionId, DateTimeOffset ExpiresAt, string PlanJson) FindOrCreateDraft(SqliteConnection db, SqliteTransaction tx)
         {
             // The credential is checked inside the same transaction as the draft read and insert.
             // A credential revoked before commit therefore cannot leave a draft behind.
-            dth.access.AuthenticateInTransaction(db, tx, identity.Credential, DateTimeOffset.UtcNow);
+            store.access.AuthenticateInTransaction(db, tx, identity.Credential, DateTimeOffset.UtcNow);
             using SqliteCommand existing = Sql(db, tx, "SELECT plan_id,body_digest,permission_id,expires_at_ms,plan_json FROM browser_drafts WHERE principal_id=$p AND request_key=$key", ("$p", identity.PrincipalId), ("$key", key));
             using (SqliteDataReader reader = existing.ExecuteReader())
             {
@@ -41,7 +41,7 @@ public sealed partial class NodeWorkStore
                     // The body digest must match the stored one. A changed service or input under
                     // a reused request key gets 409 and is never served the old plan.
                     if (reader.GetString(1) != hash) throw new NodeFault(409, "browser_plan_changed", "原请求的服务或输入已改变，请重新查看新计划。", false, "修正请求后再试。", null);
-                    // plan_json is null until dtm has stored the plan, so callers must accept a
+                    // plan_json is null until StorePlan has stored the plan, so callers must accept a
                     // null fourth item.
                     return (reader.GetString(0), reader.GetString(2), DateTimeOffset.FromUnixTimeMilliseconds(reader.GetInt64(3)), reader.IsDBNull(4) ? null : reader.GetString(4));
                 }
@@ -65,18 +65,18 @@ public sealed partial class NodeWorkStore
         /// Stores the serialized plan once. The re-check of the credential keeps the write under
         /// the same authority as the draft.
         /// </summary>
-        internal bool dtm(SqliteConnection db, SqliteTransaction tx)
+        internal bool StorePlan(SqliteConnection db, SqliteTransaction tx)
         {
-            dth.access.AuthenticateInTransaction(db, tx, identity.Credential, DateTimeOffset.UtcNow);
+            store.access.AuthenticateInTransaction(db, tx, identity.Credential, DateTimeOffset.UtcNow);
             // The `plan_json IS NULL` guard means the first stored plan wins and later writes
             // change nothing. The method still returns true when no row matched.
-            Run(db, tx, "UPDATE browser_drafts SET plan_json=$plan WHERE plan_id=$id AND principal_id=$p AND plan_json IS NULL", ("$plan", JsonSerializer.Serialize(plan, Wire)), ("$id", draft.Item1), ("$p", identity.PrincipalId));
+            Run(db, tx, "UPDATE browser_drafts SET plan_json=$plan WHERE plan_id=$id AND principal_id=$p AND plan_json IS NULL", ("$plan", JsonSerializer.Serialize(plan, Wire)), ("$id", draft.PlanId), ("$p", identity.PrincipalId));
             return true;
         }
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private struct iu
+    private struct CapturedHandshakeRequest
     { public BrowserHandshakeRow request; }
 }
 /// <summary>Permission snapshot of one service node choosing to pay for one bounded Codex call on a named model.  It carries no prompt or data-recipient authority.</summary>

@@ -417,16 +417,16 @@ WHERE t.state='starting' AND a.profile=$profile AND a.state='prepared' AND a.wor
             }
         }
         catch (Exception ex) when (ex is NodeFault or FixtureTableException or JsonException) { throw InputFault(); }
-        var plan = new ja
+        var plan = new BrowserPlanPreparation
         {
-            dth = this, identity = identity, key = requestKey, serviceId = serviceId,
+            store = this, identity = identity, key = requestKey, serviceId = serviceId,
             hash = Digest(JsonSerializer.SerializeToUtf8Bytes(new { serviceId, input = Convert.ToBase64String(input) }, Wire))
         };
         plan.policy = access.Transaction((database, transaction) => access.CurrentStanding(database, transaction,
             relayScope?.PermissionId ?? BrowserPermission(database, transaction, identity.PrincipalId, serviceId),
             identity.PrincipalId, DateTimeOffset.UtcNow, true));
-        plan.draft = access.Transaction(plan.dtl);
-        if (plan.draft.Item4 is not null) return ReadBrowserPlan(identity, plan.draft.Item1);
+        plan.draft = access.Transaction(plan.FindOrCreateDraft);
+        if (plan.draft.PlanJson is not null) return ReadBrowserPlan(identity, plan.draft.PlanId);
         var upload = new InputObjectRequest("1.1", "application/json", Convert.ToBase64String(input), Digest(input));
         var stored = UploadInputIdempotent(identity.Credential, requestKey + "-input",
             JsonSerializer.SerializeToUtf8Bytes(upload, Wire), upload);
@@ -437,10 +437,10 @@ WHERE t.state='starting' AND a.profile=$profile AND a.state='prepared' AND a.wor
             stored.Object.ObjectId, parameters, new NodeMoney("USD", 0), "none_disclosed");
         var quote = CreateQuoteIdempotent(identity.Credential, requestKey + "-quote",
             JsonSerializer.SerializeToUtf8Bytes(quoteRequest, Wire), quoteRequest);
-        plan.plan = new BrowserPlan(plan.draft.Item1, identity.PrincipalId, serviceId, plan.draft.Item2, quote.Quote,
-            permission, plan.draft.Item3, false, null!);
-        access.Transaction(plan.dtm);
-        return ReadBrowserPlan(identity, plan.draft.Item1);
+        plan.plan = new BrowserPlan(plan.draft.PlanId, identity.PrincipalId, serviceId, plan.draft.PermissionId, quote.Quote,
+            permission, plan.draft.ExpiresAt, false, null!);
+        access.Transaction(plan.StorePlan);
+        return ReadBrowserPlan(identity, plan.draft.PlanId);
     }
 
     /// <summary>The first live standing permission of the client for the service, with calls left.</summary>
