@@ -9,12 +9,12 @@ public sealed partial class NodeWorkStore
     {
         // Backing fields take the positional values, since these explicit properties replace the
         // ones the record would otherwise generate.
-        private readonly string dla = Buyer;
-        private readonly string dlb = State;
-        private readonly long dlc = Revision;
-        private readonly long dld = UpdatedAt;
-        private readonly string dle = Currency;
-        private readonly QuoteTerms dlf = Terms;
+        private readonly string buyer = Buyer;
+        private readonly string state = State;
+        private readonly long revision = Revision;
+        private readonly long updatedAt = UpdatedAt;
+        private readonly string currency = Currency;
+        private readonly QuoteTerms terms = Terms;
 
         /// <summary>
         /// Each property only reads and sets its backing field, so the record's value equality
@@ -22,38 +22,38 @@ public sealed partial class NodeWorkStore
         /// </summary>
         public string Buyer
         {
-            get => dla;
-            init => dla = value;
+            get => buyer;
+            init => buyer = value;
         }
 
         public string State
         {
-            get => dlb;
-            init => dlb = value;
+            get => state;
+            init => state = value;
         }
 
         public long Revision
         {
-            get => dlc;
-            init => dlc = value;
+            get => revision;
+            init => revision = value;
         }
 
         public long UpdatedAt
         {
-            get => dld;
-            init => dld = value;
+            get => updatedAt;
+            init => updatedAt = value;
         }
 
         public string Currency
         {
-            get => dle;
-            init => dle = value;
+            get => currency;
+            init => currency = value;
         }
 
         public QuoteTerms Terms
         {
-            get => dlf;
-            init => dlf = value;
+            get => terms;
+            init => terms = value;
         }
 
         /// <summary>
