@@ -40,10 +40,10 @@ internal static partial class NodeMediaApi
         {
             string token = ReadToken(c);
             if (resource is not null && (!NodeMediaContract.ResourceId(resource) || version < 1)) throw new NodeFault(400, "media_resource_id_invalid", "需要清单内的资源ID和正数版本。", false, "修正请求后再试。");
-            (ManagementGrant, NodeMediaBinding) scope = reader.Check(token, grant, resource, mode == "original");
+            (ManagementGrant Grant, NodeMediaBinding Binding) scope = reader.Check(token, grant, resource, mode == "original");
             // resource is null for list and validate, and MediaResult receives it with the
             // null-forgiving operator.
-            return new MediaResult(reader, token, grant, resource!, version, mode, scope.Item2);
+            return new MediaResult(reader, token, grant, resource!, version, mode, scope.Binding);
         }
     }
 

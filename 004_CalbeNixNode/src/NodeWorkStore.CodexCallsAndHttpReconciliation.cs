@@ -242,7 +242,7 @@ AND s.state='quarantined' ORDER BY a.created_at_ms LIMIT 2
             // rather than failing the whole read.
             if(InstalledServiceCatalog.SupportsOriginalHttpReceipt(work.Terms.ServiceId))
                 claims.Add(new(row.Task,work.OrderId,row.Principal,row.Attempt,row.Slot,row.Fence,row.Controller,
-                    Stamp(DateTimeOffset.FromUnixTimeMilliseconds(row.Lease)),work.Terms,order.Item2));
+                    Stamp(DateTimeOffset.FromUnixTimeMilliseconds(row.Lease)),work.Terms,order.Terms));
         }
         return claims;
     });
@@ -265,7 +265,7 @@ AND s.state='quarantined' ORDER BY a.created_at_ms LIMIT 2
         var work=Work(database,transaction,claim.PrincipalId,claim.TaskId,false);var order=ExecutionOrder(database,transaction,work);
         // The claim's terms are re-serialised and must hash to the stored order digest, and the
         // runtime row must match this adapter digest with no process id.
-        if(work.OrderId!=claim.OrderId||order.Item2!=claim.TermsDigest||!InstalledServiceCatalog.SupportsOriginalHttpReceipt(work.Terms.ServiceId)||Digest(JsonSerializer.SerializeToUtf8Bytes<QuoteTerms>(claim.Terms,Wire))!=order.Item2||
+        if(work.OrderId!=claim.OrderId||order.Terms!=claim.TermsDigest||!InstalledServiceCatalog.SupportsOriginalHttpReceipt(work.Terms.ServiceId)||Digest(JsonSerializer.SerializeToUtf8Bytes<QuoteTerms>(claim.Terms,Wire))!=order.Terms||
             Number(database,transaction,"SELECT count(*) FROM tasks t JOIN execution_attempts a ON a.attempt_id=t.active_attempt_id\nJOIN execution_runtime r ON r.attempt_id=a.attempt_id\nWHERE t.task_id=$task AND a.task_id=t.task_id AND a.attempt_id=$attempt AND a.slot_id=$slot\nAND a.fence=$fence AND a.profile=$profile AND a.worker_dispatched=1\nAND r.worker_identity_ref='approved-http-fixture' AND r.process_id IS NULL AND r.adapter_sha256=$digest",
             ("$task",claim.TaskId),("$attempt",claim.AttemptId),("$slot",claim.SlotId),("$fence",claim.Fence),("$profile",HttpProfile),("$digest",adapterDigest))!=1) throw ExecutionConflict("http_reconciliation_mismatch");
     }

@@ -56,9 +56,9 @@ public sealed partial class NodeWorkStore
                 ("$task", claim.TaskId), ("$attempt", claim.AttemptId), ("$fence", claim.Fence), ("$profile", CodexProfile)) != 1) throw ExecutionConflict("codex_reconciliation_mismatch");
             // On a repeat call for a settled task, the result is true only if it succeeded and a
             // result reference exists.
-            return (terminal, terminal && work.State == "succeeded" && ExecutionResultRef(db, tx, work) is not null);
+            return (terminal, succeeded: terminal && work.State == "succeeded" && ExecutionResultRef(db, tx, work) is not null);
         });
-        if (reconciled.terminal) return reconciled.Item2;
+        if (reconciled.terminal) return reconciled.succeeded;
         var canceled = access.Transaction((db, tx) =>
         {
             // Guarded again in a new transaction because state may have changed since the first
@@ -213,16 +213,16 @@ AND s.state='quarantined' ORDER BY a.created_at_ms LIMIT 20
             if (metadata.MediaType != "application/json" || metadata.SizeBytes is < 1 or > 8192 || metadata.Sha256 != attempt.InputDigest) throw StorageFault();
             using var cmd = Sql(db, tx, "SELECT storage_key FROM objects WHERE object_id=$id AND principal_id=$owner",
                 ("$id", metadata.ObjectId), ("$owner", claim.PrincipalId));
-            return (metadata, (string)cmd.ExecuteScalar()!);
+            return (metadata, StorageKey: (string)cmd.ExecuteScalar()!);
         });
         // The key must match the fixed layout, so a stored key cannot point anywhere else under
         // the root.
-        if (staged.Item2 != $"objects/{staged.metadata.ObjectId}.json") throw StorageFault();
-        using var file = new FileStream(root.PathOf(staged.Item2), FileMode.Open, FileAccess.Read, FileShare.Read);
-        ExecutionArtifactCollector.ValidatePinnedLocalFile(file, root.PathOf(staged.Item2));
+        if (staged.StorageKey != $"objects/{staged.metadata.ObjectId}.json") throw StorageFault();
+        using var file = new FileStream(root.PathOf(staged.StorageKey), FileMode.Open, FileAccess.Read, FileShare.Read);
+        ExecutionArtifactCollector.ValidatePinnedLocalFile(file, root.PathOf(staged.StorageKey));
         // The file is pinned, then checked for length, read-only flag and SHA-256, so bytes
         // changed since upload are refused.
-        if (file.Length != staged.metadata.SizeBytes || !File.GetAttributes(root.PathOf(staged.Item2)).HasFlag(FileAttributes.ReadOnly))
+        if (file.Length != staged.metadata.SizeBytes || !File.GetAttributes(root.PathOf(staged.StorageKey)).HasFlag(FileAttributes.ReadOnly))
             throw StorageFault();
         var bytes = new byte[(int)file.Length];
         file.ReadExactly(bytes);

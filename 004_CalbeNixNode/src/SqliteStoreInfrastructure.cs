@@ -21,13 +21,13 @@ internal static class SqliteStoreInfrastructure
                 " PRAGMA busy_timeout=5000;";
             policy.ExecuteNonQuery();
         }
-        foreach (var required in new[] {
+        foreach (var (pragma, expected) in new[] {
             ("foreign_keys", 1L), ("synchronous", 2L), ("busy_timeout", 5000L) })
         {
             using var command = database.CreateCommand();
-            command.CommandText = "PRAGMA " + required.Item1;
+            command.CommandText = "PRAGMA " + pragma;
             if (Convert.ToInt64(command.ExecuteScalar(),
-                    System.Globalization.CultureInfo.InvariantCulture) != required.Item2)
+                    System.Globalization.CultureInfo.InvariantCulture) != expected)
                 throw unavailable();
         }
     }
