@@ -204,7 +204,7 @@ internal static class LocalTrayShell
         {
             // The window is zero-sized and never shown. It only receives tray, timer and close
             // messages.
-            window = CreateWindowExW(0x80, name, "PELNORO", unchecked((uint)0x80000000), 0, 0, 0, 0, 0, 0, instance, 0);
+            window = CreateWindowExW(0x80, name, "PELNORO", 0x80000000, 0, 0, 0, 0, 0, 0, instance, 0);
             if (window == 0) throw Fault("local_tray_window_failed");
             // Cancellation may fire on any thread, so it only posts a close. The registration is
             // disposed before the cleanup destroys the window.

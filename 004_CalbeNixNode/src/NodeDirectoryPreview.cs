@@ -54,7 +54,7 @@ public static class NodeDirectoryPreview
         var suffix = context.Request.Path.Value![Prefix.Length..];
         using var request = new HttpRequestMessage(HttpMethod.Get, localDirectory.TrimEnd('/') + suffix + context.Request.QueryString);
         if (context.Request.Headers.AcceptLanguage is { Count: 1 } acceptLanguage && acceptLanguage[0] is "en" or "zh")
-            request.Headers.TryAddWithoutValidation("Accept-Language", (string)acceptLanguage![0]!);
+            request.Headers.TryAddWithoutValidation("Accept-Language", acceptLanguage[0]!);
         // The secret is zeroed in the finally block whatever the outcome, so it must not be read
         // again after this method returns.
         var secret = readSecret();

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using Microsoft.Data.Sqlite;
-using System.Data.Common;
 using System.Runtime.Versioning;
 using System.Text; using System.Text.Json;
 namespace CalbeNix.Node; [SupportedOSPlatform("windows")] public static class NodeRecovery{
@@ -48,7 +47,7 @@ namespace CalbeNix.Node; [SupportedOSPlatform("windows")] public static class No
  /// </summary>
  static string DatabasePath(PrivateNodeRoot root){var path=root.PathOf("node.db");if(!File.Exists(path)||File.Exists(root.PathOf("budget.db")))throw Fault("recovery_provider_root_required");return path;}
  // Pre-capacity roots and older pre-release archives omit these facts.
- static NodeObjectCapacityLimits Limits(SqliteConnection db){if(!NodeRecoveryLedger.Has(db,null,"object_capacity_policy"))return NodeObjectCapacityLimits.ControlledLocal;using var select=NodeRecoveryLedger.Command(db,null,"SELECT limits_json FROM object_capacity_policy WHERE singleton=1");return JsonSerializer.Deserialize<NodeObjectCapacityLimits>((string)((DbCommand)select).ExecuteScalar()!,NodeJson.Options)??throw Fault();}
+ static NodeObjectCapacityLimits Limits(SqliteConnection db){if(!NodeRecoveryLedger.Has(db,null,"object_capacity_policy"))return NodeObjectCapacityLimits.ControlledLocal;using var select=NodeRecoveryLedger.Command(db,null,"SELECT limits_json FROM object_capacity_policy WHERE singleton=1");return JsonSerializer.Deserialize<NodeObjectCapacityLimits>((string)select.ExecuteScalar()!,NodeJson.Options)??throw Fault();}
  /// <summary>
  /// The first nine characters of the recovery id are dropped, which removes the "recovery-" prefix
  /// from generated ids.
@@ -90,10 +89,10 @@ namespace CalbeNix.Node; [SupportedOSPlatform("windows")] public static class No
  string payloadDigest;using(var digestDb=NodeRecoveryLedger.Open(DatabasePath(sourceRoot),false))payloadDigest=NodeRecoveryLedger.Fingerprint(digestDb,null,false);
  // The source is retired before the sealing transaction, and the fingerprint is compared again
  // inside that transaction so a change after review cannot be sealed.
- sourceRoot.RetireForRecovery(review.RecoveryId);using var db=NodeRecoveryLedger.Open(DatabasePath(sourceRoot),false);using var transaction=db.BeginTransaction(false);NodeRecoveryLedger.RequireStopped(db,transaction);if(NodeRecoveryLedger.Fingerprint(db,transaction,false)!=payloadDigest)throw Fault("recovery_review_changed");using(var table=NodeRecoveryLedger.Command(db,transaction,"CREATE TABLE IF NOT EXISTS node_recovery_state(recovery_id TEXT PRIMARY KEY,policy TEXT NOT NULL,sealed_at_ms INTEGER NOT NULL) STRICT"))((DbCommand)table).ExecuteNonQuery();
+ sourceRoot.RetireForRecovery(review.RecoveryId);using var db=NodeRecoveryLedger.Open(DatabasePath(sourceRoot),false);using var transaction=db.BeginTransaction(false);NodeRecoveryLedger.RequireStopped(db,transaction);if(NodeRecoveryLedger.Fingerprint(db,transaction,false)!=payloadDigest)throw Fault("recovery_review_changed");using(var table=NodeRecoveryLedger.Command(db,transaction,"CREATE TABLE IF NOT EXISTS node_recovery_state(recovery_id TEXT PRIMARY KEY,policy TEXT NOT NULL,sealed_at_ms INTEGER NOT NULL) STRICT"))table.ExecuteNonQuery();
  // The seal and its state row are written only once per recovery id; a resumed export finds the
  // row and keeps the first seal time instead of resealing.
- using var already=NodeRecoveryLedger.Command(db,transaction,"SELECT count(*) FROM node_recovery_state WHERE recovery_id=$id");already.Parameters.AddWithValue("$id",review.RecoveryId);if(Convert.ToInt64(already.ExecuteScalar(),System.Globalization.CultureInfo.InvariantCulture)==0){long sealedAt=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();NodeRecoveryLedger.Seal(db,transaction,review.RecoveryId,sealedAt);using var insert=NodeRecoveryLedger.Command(db,transaction,"INSERT INTO node_recovery_state VALUES($id,$policy,$now)");insert.Parameters.AddWithValue("$id",review.RecoveryId);insert.Parameters.AddWithValue("$policy","node-owner-controlled-move-v1");insert.Parameters.AddWithValue("$now",sealedAt);((DbCommand)insert).ExecuteNonQuery();}transaction.Commit();NodeRecoveryLedger.AssertSealed(db);
+ using var already=NodeRecoveryLedger.Command(db,transaction,"SELECT count(*) FROM node_recovery_state WHERE recovery_id=$id");already.Parameters.AddWithValue("$id",review.RecoveryId);if(Convert.ToInt64(already.ExecuteScalar(),System.Globalization.CultureInfo.InvariantCulture)==0){long sealedAt=DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();NodeRecoveryLedger.Seal(db,transaction,review.RecoveryId,sealedAt);using var insert=NodeRecoveryLedger.Command(db,transaction,"INSERT INTO node_recovery_state VALUES($id,$policy,$now)");insert.Parameters.AddWithValue("$id",review.RecoveryId);insert.Parameters.AddWithValue("$policy","node-owner-controlled-move-v1");insert.Parameters.AddWithValue("$now",sealedAt);insert.ExecuteNonQuery();}transaction.Commit();NodeRecoveryLedger.AssertSealed(db);
  // A later resume must replay the same logical backup: the original review
  // digest binds the pre-seal payload, while every resume review includes the
  // committed seal bytes in its payload digest. Therefore preserve the first
@@ -127,7 +126,7 @@ namespace CalbeNix.Node; [SupportedOSPlatform("windows")] public static class No
   // The restored ledger must still carry the seal, the budget fingerprint recorded in the
   // manifest, and a node_recovery_state row naming this recovery id with the move policy; any
   // mismatch aborts before the move.
-  using(var db=NodeRecoveryLedger.Open(root.PathOf("node.db"),false)){NodeRecoveryLedger.Validate(db);NodeRecoveryLedger.AssertSealed(db);if(NodeRecoveryLedger.Fingerprint(db,null,true)!=content.Manifest.BudgetDigest)throw Fault("recovery_budget_changed");using(var state=NodeRecoveryLedger.Command(db,null,"SELECT policy FROM node_recovery_state WHERE recovery_id=$id")){state.Parameters.AddWithValue("$id",content.Manifest.RecoveryId);if(((DbCommand)state).ExecuteScalar() as string!="node-owner-controlled-move-v1")throw Fault("recovery_seal_missing");}
+  using(var db=NodeRecoveryLedger.Open(root.PathOf("node.db"),false)){NodeRecoveryLedger.Validate(db);NodeRecoveryLedger.AssertSealed(db);if(NodeRecoveryLedger.Fingerprint(db,null,true)!=content.Manifest.BudgetDigest)throw Fault("recovery_budget_changed");using(var state=NodeRecoveryLedger.Command(db,null,"SELECT policy FROM node_recovery_state WHERE recovery_id=$id")){state.Parameters.AddWithValue("$id",content.Manifest.RecoveryId);if(state.ExecuteScalar() as string!="node-owner-controlled-move-v1")throw Fault("recovery_seal_missing");}
   // Objects re-runs the inventory and digest checks against the restored ledger; the bytes are
   // only needed for those checks and are zeroed at once.
   var restored=Objects(root,db);Clear(restored);}root.RecoveryWrite("recovery-receipt.json",JsonSerializer.SerializeToUtf8Bytes(new{schema_version=1,recovery_id=content.Manifest.RecoveryId,package_sha256=sha,provider_credentials_revoked=true,controller_reissued=false,online=true},NodeJson.Options));PrivateNodeRoot.Open(staging);FreshPath(target);

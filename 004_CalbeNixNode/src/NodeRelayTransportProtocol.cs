@@ -161,7 +161,7 @@ public static class NodeRelayTransportProtocol
     /// Control bodies are limited to 3,000,000 bytes and a nesting depth of 32, and duplicate JSON
     /// property names are rejected before deserializing; a JSON null result counts as a fault.
     /// </summary>
-    public static T Read<T>(byte[] bytes) { Require(bytes.Length <= ControlBodyLimit); try { using var document = JsonDocument.Parse(bytes, new JsonDocumentOptions { MaxDepth = 32 }); NodeJson.CheckDuplicates(document.RootElement, (Func<Exception>)Fault); return JsonSerializer.Deserialize<T>(bytes, NodeJson.Options) ?? throw Fault(); } catch (JsonException) { throw Fault(); } }
+    public static T Read<T>(byte[] bytes) { Require(bytes.Length <= ControlBodyLimit); try { using var document = JsonDocument.Parse(bytes, new JsonDocumentOptions { MaxDepth = 32 }); NodeJson.CheckDuplicates(document.RootElement, Fault); return JsonSerializer.Deserialize<T>(bytes, NodeJson.Options) ?? throw Fault(); } catch (JsonException) { throw Fault(); } }
     private static void Require([DoesNotReturnIf(false)] bool value, string? reason = null) { if (!value) throw Fault(reason); }
     /// <summary>
     /// A null reason maps to the generic envelope fault; request reasons and response cookie

@@ -113,7 +113,7 @@ public static class CodexHostModelRequests
                     input_digest = inputDigest,
                     text,
                     required_marker = marker
-                }, (JsonSerializerOptions?)null),
+                }),
                 text_elements = Array.Empty<object>()
             } },
             outputSchema

@@ -22,7 +22,7 @@ internal sealed class OwnedJobResourceMonitor : IDisposable
     /// Packets carrying any other key mark the read as failed, so only notifications from this
     /// job's association are counted.
     /// </summary>
-    private static readonly nuint CompletionKey = unchecked((nuint)1);
+    private static readonly nuint CompletionKey = 1;
     private readonly WindowsExecutionBoundary.SafeKernelHandle port;
     private readonly OwnedJobLimits? limits;
     private readonly HashSet<int> limitMessages = [];
