@@ -9,4 +9,4 @@ public sealed record NodeMediaEnableRequest(string PrincipalId, string Reference
 /// <summary>Opaque retry/source binding for one supplied ID; never names stored media state.</summary>
 public sealed record NodeMediaBinding(string SchemaVersion, string GrantId, string CredentialRef, long SourceGrantRevision, string GrantFingerprint);
 /// <summary>Permission basis for a readable ID, not a global media catalogue.</summary>
-public sealed record NodeMediaReview(string GrantId, string PrincipalId, int MaximumReads, DateTimeOffset ExpiresAt, long SourceGrantRevision, global::PelnoRo.Reference.MediaResourceView[] Items, string Authority = "Read these stable IDs and their later versions within the same source grant; not public or executable");
+public sealed record NodeMediaReview(string GrantId, string PrincipalId, int MaximumReads, DateTimeOffset ExpiresAt, long SourceGrantRevision, PelnoRo.Reference.MediaResourceView[] Items, string Authority = "Read these stable IDs and their later versions within the same source grant; not public or executable");

@@ -3,6 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text.Json;
+using CalbeNix.Shared;
 
 namespace CalbeNix.Node;
 
@@ -12,7 +13,7 @@ public static class NodeRelayTransportProtocol
     public const string ControlPrefix = "/_pelnoro_relay/v1";
     public const int RequestBodyLimit = 1_440_000, ResponseBodyLimit = 2_097_152, ControlBodyLimit = 3_000_000;
 
-    public static string PublicBase(string nodeId, string generation, string origin = Origin) => global::CalbeNix.Shared.RelayAddress.Base(origin, nodeId, generation);
+    public static string PublicBase(string nodeId, string generation, string origin = Origin) => RelayAddress.Base(origin, nodeId, generation);
     /// <summary>
     /// The purpose is overwritten so transport handshake claims cannot be confused with other
     /// handshake claims built from the same challenge.
@@ -95,7 +96,7 @@ public static class NodeRelayTransportProtocol
         {
             if (h.Name.Equals("location", StringComparison.OrdinalIgnoreCase))
             {
-                var basePath = global::CalbeNix.Shared.RelayAddress.PathBase(response.NodeId, response.Generation);
+                var basePath = RelayAddress.PathBase(response.NodeId, response.Generation);
                 // A redirect must stay under this node's path base and name a route a GET could
                 // reach, so the remainder after the base is run through the same route check.
                 Require(h.Value.StartsWith(basePath + "/", StringComparison.Ordinal) && RouteAllowed("GET", h.Value[basePath.Length..]), null);
@@ -107,7 +108,7 @@ public static class NodeRelayTransportProtocol
                 // A set-cookie must carry exactly one path attribute equal to this node's path
                 // base plus "/use" and no domain attribute, keeping the cookie inside the same
                 // node and generation.
-                Require(!parts.Any(p => p.StartsWith("domain=", StringComparison.OrdinalIgnoreCase)) && parts.Count(p => p.StartsWith("path=", StringComparison.OrdinalIgnoreCase)) == 1 && parts.Single(p => p.StartsWith("path=", StringComparison.OrdinalIgnoreCase))[5..] == global::CalbeNix.Shared.RelayAddress.PathBase(response.NodeId, response.Generation) + "/use", "relay_response_cookie_path_invalid");
+                Require(!parts.Any(p => p.StartsWith("domain=", StringComparison.OrdinalIgnoreCase)) && parts.Count(p => p.StartsWith("path=", StringComparison.OrdinalIgnoreCase)) == 1 && parts.Single(p => p.StartsWith("path=", StringComparison.OrdinalIgnoreCase))[5..] == RelayAddress.PathBase(response.NodeId, response.Generation) + "/use", "relay_response_cookie_path_invalid");
             }
             // Refresh is accepted only as the exact value "3", which carries no target URL.
             if (h.Name.Equals("refresh", StringComparison.OrdinalIgnoreCase)) Require(h.Value == "3");
@@ -119,7 +120,7 @@ public static class NodeRelayTransportProtocol
     /// 请求与响应共用同一输入规则，防止异常标头集合绕过转发前后的固定协议边界。</summary>
     public static void Headers(RelayHeader[] values, bool response, string nodeId, string generation, string origin = Origin)
     {
-        global::CalbeNix.Shared.RelayAddress.ValidateOrigin(origin);
+        RelayAddress.ValidateOrigin(origin);
         HeaderBounds(values, response); var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var h in values)
         {
@@ -149,7 +150,7 @@ public static class NodeRelayTransportProtocol
     /// comparison is ordinal, so case matters.
     /// </summary>
     private static bool CookieName(string value) => value is "PelnoRo.Buyer" or "PelnoRo.Form" or "PelnoRo.Pending" || (value.StartsWith("PelnoRo.BuyerC", StringComparison.Ordinal) && value["PelnoRo.BuyerC".Length..] is "1" or "2" or "3");
-    private static bool Identity(string id, string node, string gen, string session) => global::CalbeNix.Shared.RelayAddress.Hex(id) && global::CalbeNix.Shared.RelayAddress.NodeId(node) && global::CalbeNix.Shared.RelayAddress.Hex(gen) && global::CalbeNix.Shared.RelayAddress.Hex(session);
+    private static bool Identity(string id, string node, string gen, string session) => RelayAddress.Hex(id) && RelayAddress.NodeId(node) && RelayAddress.Hex(gen) && RelayAddress.Hex(session);
     /// <summary>
     /// Base64 length is checked before decoding so oversized input is rejected cheaply; a limit of
     /// 1,440,000 bytes allows at most 1,920,000 characters. Re-encoding must reproduce the text
