@@ -278,7 +278,7 @@ public static class NodeApi
             byte[] body;
             try
             {
-                body = await NodeApi.ReadBody(context, maximumBytes: 1_440_000);
+                body = await NodeApi.ReadBody(context, maximumBytes: NodeJson.MaximumUploadBodyBytes);
             }
             finally
             {
@@ -286,7 +286,7 @@ public static class NodeApi
             }
             // The parse limit matches the read cap, so a body that was read in full is never
             // rejected only for size.
-            var request = NodeJson.ReadWithinLimit<InputObjectRequest>(body, 1_440_000,
+            var request = NodeJson.ReadWithinLimit<InputObjectRequest>(body, NodeJson.MaximumUploadBodyBytes,
                 "contract_version",
                 "media_type",
                 "content_base64",

@@ -345,7 +345,7 @@ public sealed partial class NodeWorkStore
             // size, and its digest must equal the one fixed in the terms.
             if (!InstalledServiceCatalog.AcceptsInputMedia(row.Work.Terms.ServiceId,
                     metadata.MediaType)
-                || metadata.SizeBytes is < 1 or > 1_048_576
+                || metadata.SizeBytes is < 1 or > InputLimit
                 || metadata.Sha256 != row.Work.Terms.InputDigest) throw StorageFault();
             using var command = Sql(database, transaction,
                 "SELECT storage_key FROM objects WHERE object_id=$id AND principal_id=$owner",

@@ -216,7 +216,7 @@ PRAGMA user_version=2;
             AuthenticatedNodePrincipal principal = access.AuthenticateInTransaction(database, transaction, token, Clock(now));
             if (key is not null)
             {
-                ValidateBody(key, originalBody, request, 1_440_000);
+                ValidateBody(key, originalBody, request, NodeJson.MaximumUploadBodyBytes);
                 string? objectId = Replay(database, transaction, principal.PrincipalId, "upload_input", key, Digest(originalBody!));
                 if (objectId is not null)
                     return (principal.PrincipalId, Metadata(database, transaction, principal.PrincipalId, objectId));
