@@ -39,8 +39,8 @@ namespace CalbeNix.Node; [SupportedOSPlatform("windows")] public static class No
   // At most 2048 files are accepted; taking 2049 lets one extra file be seen and rejected. Sealed
   // files must match size and digest exactly, while unsealed staging files may only be shorter
   // than their reservation.
-  foreach(var path in Directory.EnumerateFiles(inventory).Take(2049)){var key="objects/"+Path.GetFileName(path);var full=root.PathOf(key);if(!expected.TryGetValue(key,out var row)||!NodeRecoveryArchive.Allowed(key)||result.Count>=2048||new FileInfo(full).Length>201326592)throw Fault("recovery_object_inventory_invalid");var bytes=File.ReadAllBytes(full);result.Add(key,(bytes,(File.GetAttributes(full)&FileAttributes.ReadOnly)!=0));if(row.Sealed&&(bytes.Length!=row.Size||row.Digest==null||NodeRecoveryArchive.Hash(bytes)!=row.Digest)||!row.Sealed&&bytes.Length>row.Size)throw Fault("recovery_object_digest_mismatch");}
- } if(expected.Any(e=>e.Value.Sealed&&!result.ContainsKey(e.Key))||result.Sum(p=>(long)p.Value.Bytes.Length)>201326592)throw Fault("recovery_objects_incomplete");return result;}catch{foreach(var entry in result.Values)CryptographicOperations.ZeroMemory(entry.Bytes);throw;}}
+  foreach(var path in Directory.EnumerateFiles(inventory).Take(NodeRecoveryArchive.MaximumFiles+1)){var key="objects/"+Path.GetFileName(path);var full=root.PathOf(key);if(!expected.TryGetValue(key,out var row)||!NodeRecoveryArchive.Allowed(key)||result.Count>=NodeRecoveryArchive.MaximumFiles||new FileInfo(full).Length>NodeRecoveryArchive.MaximumDataBytes)throw Fault("recovery_object_inventory_invalid");var bytes=File.ReadAllBytes(full);result.Add(key,(bytes,(File.GetAttributes(full)&FileAttributes.ReadOnly)!=0));if(row.Sealed&&(bytes.Length!=row.Size||row.Digest==null||NodeRecoveryArchive.Hash(bytes)!=row.Digest)||!row.Sealed&&bytes.Length>row.Size)throw Fault("recovery_object_digest_mismatch");}
+ } if(expected.Any(e=>e.Value.Sealed&&!result.ContainsKey(e.Key))||result.Sum(p=>(long)p.Value.Bytes.Length)>NodeRecoveryArchive.MaximumDataBytes)throw Fault("recovery_objects_incomplete");return result;}catch{foreach(var entry in result.Values)CryptographicOperations.ZeroMemory(entry.Bytes);throw;}}
  static void Clear(Dictionary<string,(byte[] Bytes,bool ReadOnly)> files){foreach(var entry in files.Values)CryptographicOperations.ZeroMemory(entry.Bytes);}
  /// <summary>
  /// A root holding budget.db is refused, so only a root with node.db and no budget.db can be moved.
@@ -76,7 +76,7 @@ namespace CalbeNix.Node; [SupportedOSPlatform("windows")] public static class No
   CheckBackupCapacity(root,db,recoveryId);
   // The package limit counts the database plus all object bytes, and the file count adds one for
   // node.db.
-  if(size+files.Sum(p=>(long)p.Value.Bytes.Length)>201326592)throw Fault("recovery_size_exceeded");return new NodeRecoveryExportReview(root.Identity.NodeId,root.Identity.OwnerId,recoveryId,digest,files.Count+1,size+files.Sum(p=>(long)p.Value.Bytes.Length),root.RecoveryRetirementId!=null);}finally{Clear(files);}}
+  if(size+files.Sum(p=>(long)p.Value.Bytes.Length)>NodeRecoveryArchive.MaximumDataBytes)throw Fault("recovery_size_exceeded");return new NodeRecoveryExportReview(root.Identity.NodeId,root.Identity.OwnerId,recoveryId,digest,files.Count+1,size+files.Sum(p=>(long)p.Value.Bytes.Length),root.RecoveryRetirementId!=null);}finally{Clear(files);}}
  // The private controller token only opens the local plan; destinations and
  // passphrases remain separate physical operations.
  public static NodeRecoveryExportReview ReviewExport(string sourceRoot)=>Safe(()=>{var source=PrivateNodeRoot.OpenForRecovery(sourceRoot);using var control=NodeApi.TakeControllerLock(source);using var locked=ConnectionLock(source);return Review(source);});
