@@ -114,7 +114,7 @@ public sealed class CloudflaredConnectionProvider(PrivateNodeRoot root) : IConne
             process=OwnedConnectionProcess.Start(
                 executable,
                 ApprovedSha256,
-                new[]{"--config",empty,"--no-autoupdate","tunnel","--url","http://127.0.0.1:"+18170,"--protocol","http2","--http-host-header",expected},
+                new[]{"--config",empty,"--no-autoupdate","tunnel","--url","http://127.0.0.1:"+NodeApi.BusinessPort,"--protocol","http2","--http-host-header",expected},
                 workspace);
             store.RecordOwnedProcess(process.ProcessId,executable,process.StartedAt.ToUnixTimeMilliseconds());
             process.CloseInput();

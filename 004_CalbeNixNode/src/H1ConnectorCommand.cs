@@ -82,7 +82,7 @@ public static class H1ConnectorCommand
         // backend address shown on the page; it and the other listed ports are refused like
         // out-of-range values.
         if (!int.TryParse(values.GetValueOrDefault("--listen-port", "0"), out var port) ||
-            port is < 0 or > 65535 or 18170 or 18171 or 18248 or 18250)
+            port is < 0 or > 65535 or NodeApi.BusinessPort or 18171 or 18248 or 18250)
             throw H1ConnectorProtocol.Fault("connector_port_invalid");
         var openBrowser = values.GetValueOrDefault("--open-browser", "true") switch
         {

@@ -38,7 +38,7 @@ public sealed class ApprovedLocalHttpProxyConfig : IDisposable
     {
         if (!Uri.TryCreate(text, UriKind.Absolute, out var uri) || uri.Scheme != "http" || uri.Host != "127.0.0.1" ||
             uri.UserInfo.Length != 0 || uri.Query.Length != 0 || uri.Fragment.Length != 0 || uri.Port <= 0 ||
-            uri.Port is 22 or 23 or 135 or 139 or 445 or 3389 or 5985 or 5986 or 18170 ||
+            uri.Port is 22 or 23 or 135 or 139 or 445 or 3389 or 5985 or 5986 or NodeApi.BusinessPort ||
             uri.AbsolutePath.Length <= 0 || text.Contains('\\') ||
             uri.AbsolutePath.Split('/').Any(s => Uri.UnescapeDataString(s) is "." or ".."))
             return false;

@@ -24,12 +24,12 @@ public sealed class NodeRelayTransportClient {
     public string? PublicBase => Active ? binding!.BaseUrl : null;
     private string stage = "prepare";
     public NodeRelayTransportClient(PrivateNodeRoot root) {
-        this.root = root; store = new NodeConnectionStore(root); localPort = 18170;
+        this.root = root; store = new NodeConnectionStore(root); localPort = NodeApi.BusinessPort;
     }
     internal NodeRelayTransportClient(PrivateNodeRoot root, HttpClient http, int nodePort,
         ClientScopeReview? serviceScope = null, string relayOrigin = NodeRelayTransportCheck.Origin,
         AutomaticAdmissionReview? automaticScope = null) : this(root)
-    { if (nodePort<1024 || nodePort>65535 || nodePort == 18170 ||
+    { if (nodePort<1024 || nodePort>65535 || nodePort == NodeApi.BusinessPort ||
         (serviceScope is not null && automaticScope is not null))
         throw new ArgumentException(); testClient=http; localPort=nodePort;
         testServiceScope=serviceScope; testAutomaticScope=automaticScope;

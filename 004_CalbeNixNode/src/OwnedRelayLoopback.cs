@@ -61,7 +61,7 @@ public static class OwnedRelayLoopback
         // 18171.
         if (settings.NodeId != root.Identity.NodeId ||
             settings.RelayPort is < 1024 or > 65535 ||
-            settings.RelayPort is 18170 or 18171)
+            settings.RelayPort is NodeApi.BusinessPort or 18171)
         {
             throw new IOException("Owned relay settings do not match this root.");
         }
