@@ -277,7 +277,7 @@ internal static class NodeRecoveryEnvelope
     {
         if (cleartext.Length > MaximumPayloadBytes) { throw Invalid(); }
         ValidatePassphrase(passphrase);
-        Span<byte> key = stackalloc byte[32];
+        Span<byte> key = stackalloc byte[KeyLength];
         byte[]? password = null; byte[]? result = null; bool complete = false;
         try
         {
@@ -285,15 +285,15 @@ internal static class NodeRecoveryEnvelope
             result = GC.AllocateUninitializedArray<byte>(HeaderLength + cleartext.Length + TagLength);
             Span<byte> output = result; Span<byte> header = output[..HeaderLength];
             Magic.CopyTo(header);
-            BinaryPrimitives.WriteUInt32LittleEndian(header[8..12], 1);
+            BinaryPrimitives.WriteUInt32LittleEndian(header[8..12], SchemaVersion);
             BinaryPrimitives.WriteUInt32LittleEndian(header[12..16], Pbkdf2Iterations);
             BinaryPrimitives.WriteUInt64LittleEndian(header[16..24], (ulong)cleartext.Length);
-            RandomNumberGenerator.Fill(header[24..56]); RandomNumberGenerator.Fill(header[56..68]);
-            Rfc2898DeriveBytes.Pbkdf2(password, header[24..56], key, Pbkdf2Iterations, HashAlgorithmName.SHA256);
+            RandomNumberGenerator.Fill(header.Slice(SaltOffset, SaltLength)); RandomNumberGenerator.Fill(header.Slice(NonceOffset, NonceLength));
+            Rfc2898DeriveBytes.Pbkdf2(password, header.Slice(SaltOffset, SaltLength), key, Pbkdf2Iterations, HashAlgorithmName.SHA256);
             using var aes = new AesGcm(key, TagLength);
             // The whole 68-byte header is passed as associated data, so any change to magic,
             // counts, length, salt or nonce makes the tag check fail on decrypt.
-            aes.Encrypt(header[56..68], cleartext, output.Slice(HeaderLength, cleartext.Length), output.Slice(HeaderLength + cleartext.Length, TagLength), header);
+            aes.Encrypt(header.Slice(NonceOffset, NonceLength), cleartext, output.Slice(HeaderLength, cleartext.Length), output.Slice(HeaderLength + cleartext.Length, TagLength), header);
             complete = true;
             return result;
         }
@@ -312,16 +312,16 @@ internal static class NodeRecoveryEnvelope
     {
         int length = PayloadLength(envelope);
         ValidatePassphrase(passphrase);
-        Span<byte> key = stackalloc byte[32];
+        Span<byte> key = stackalloc byte[KeyLength];
         byte[]? password = null; byte[]? result = null; bool complete = false;
         try
         {
             password = EncodePassword(passphrase);
             var header = envelope[..HeaderLength];
-            Rfc2898DeriveBytes.Pbkdf2(password, header[24..56], key, Pbkdf2Iterations, HashAlgorithmName.SHA256);
+            Rfc2898DeriveBytes.Pbkdf2(password, header.Slice(SaltOffset, SaltLength), key, Pbkdf2Iterations, HashAlgorithmName.SHA256);
             result = GC.AllocateUninitializedArray<byte>(length);
             using var aes = new AesGcm(key, TagLength);
-            aes.Decrypt(header[56..68], envelope.Slice(HeaderLength, length), envelope.Slice(HeaderLength + length, TagLength), result, header);
+            aes.Decrypt(header.Slice(NonceOffset, NonceLength), envelope.Slice(HeaderLength, length), envelope.Slice(HeaderLength + length, TagLength), result, header);
             complete = true;
             return result;
         }
@@ -341,7 +341,7 @@ internal static class NodeRecoveryEnvelope
         // Envelopes written with another iteration count or schema are rejected rather than
         // honoured, so the header cannot lower the key-derivation cost.
         if (envelope.Length < HeaderLength + TagLength || !envelope[..8].SequenceEqual(Magic)
-            || BinaryPrimitives.ReadUInt32LittleEndian(envelope[8..12]) != 1
+            || BinaryPrimitives.ReadUInt32LittleEndian(envelope[8..12]) != SchemaVersion
             || BinaryPrimitives.ReadUInt32LittleEndian(envelope[12..16]) != Pbkdf2Iterations) { throw Invalid(); }
         ulong payload = BinaryPrimitives.ReadUInt64LittleEndian(envelope[16..24]);
         // The stored length must match the actual size exactly: a 1,000-byte payload needs an
