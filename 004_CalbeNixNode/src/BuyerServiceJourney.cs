@@ -333,9 +333,8 @@ public sealed class BuyerServiceJourney : IDisposable
     {
         var plan = ApprovedPlan();
         var order = ReadSaved<OrderAck>("buyer-order.json") ?? throw Fault("buyer_order_missing", "尚无确定订单；先核对原请求。");
-        var result = await Post<TaskView>("/node/v1/tasks/" + order.TaskId + "/cancel",
+        return await Post<TaskView>("/node/v1/tasks/" + order.TaskId + "/cancel",
             new CancelRequest("1.1", "user_request"), plan.PlanId + "-cancel", ct);
-        return result;
     }
 
     private async Task<OrderAck?> TryLookup(BuyerJourneyPlan plan, CancellationToken ct)

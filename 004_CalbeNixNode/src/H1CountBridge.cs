@@ -219,8 +219,7 @@ public sealed class H1CountBridge : IDisposable
         }
         if (profile is null) return "not_configured";
         if (profile.ServiceId != "fixture.table.count.v1") return "configuration_mismatch";
-        var state = await ProbeReferenceToolAsync(stopping);
-        return state;
+        return await ProbeReferenceToolAsync(stopping);
     }
     private static async Task CheckReferenceToolAsync(CancellationToken stopping)
     {

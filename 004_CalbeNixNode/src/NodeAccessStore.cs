@@ -924,8 +924,7 @@ public sealed class NodeAccessStore
             ("$id", id), ("$p", identity.PrincipalId));
         using var row = p.ExecuteReader();
         if (!row.Read()) throw NodeRelayScope.Denied();
-        var stored = ReadStanding(row);
-        return stored;
+        return ReadStanding(row);
     }
 
     internal void AssertAutomaticInputLimit(
