@@ -52,7 +52,7 @@ internal static class NodeBrowserApi
     {
         app.Use(async(context,next)=>{if(context.Request.Path.StartsWithSegments("/use"))AssertOrigin(context);await next(context);});
         MapHandshake(app,root);
-        app.MapGet("/use/pair",(HttpContext context,IAntiforgery csrf)=>Html(context,"配对",$"<h1>连接服务</h1><p>仅输入供方给本人的五分钟一次邀请码。不要输入管理员或模型凭据。</p><form method='post' action='{HtmlPath(context,"/use/pair")}'>{Anti(context,csrf)}<label>邀请码<input name='code' autocomplete='off' maxlength='24' required></label><button>配对</button></form>"));
+        app.MapGet("/use/pair",(HttpContext context,IAntiforgery csrf)=>Html(context,"配对",$"<h1>连接服务</h1><p>仅输入供方给本人的五分钟一次邀请码。不要输入管理员或模型凭据。</p><form method='post' action='{HtmlPath(context,"/use/pair")}'>{AntiforgeryField(context,csrf)}<label>邀请码<input name='code' autocomplete='off' maxlength='24' required></label><button>配对</button></form>"));
         // The sign-in cookie uses the session's own expiry and cannot be refreshed, so it never
         // outlives the paired session.
         app.MapPost("/use/pair",async(HttpContext context,IAntiforgery csrf)=>{IFormCollection form=await Form(context,csrf);BrowserSession session=work.PairBrowser(Field(form,"code"));ClaimsIdentity identity=new(new[]{new Claim(ClaimTypes.NameIdentifier,session.SessionId)},Scheme);await context.SignInAsync(Scheme,new(identity),new AuthenticationProperties{IsPersistent=false,ExpiresUtc=session.ExpiresAt,AllowRefresh=false});return Results.Redirect(BrowserPath(context,"/use"));});
@@ -63,7 +63,7 @@ internal static class NodeBrowserApi
         if(services.Length>0)foreach(var item in services)body+=ServiceForm(context,csrf,item);else body+="<p>当前没有本客户获准的可用服务。真实 AI 服务尚未启用。</p>";
         IReadOnlyList<string> plans=work.BrowserPlanIds(session);
         if(plans.Count>0)body+="<p>原计划与订单</p><ul>"+string.Join("",plans.Select(id=>$"<li><a href='{HtmlPath(context,"/use/order/"+id)}'>{E(id)}</a></li>"))+"</ul>";
-        return Html(context,"使用服务",body+$"<form method='post' action='{HtmlPath(context,"/use/logout")}'>{Anti(context,csrf)}<button>退出配对</button></form>");
+        return Html(context,"使用服务",body+$"<form method='post' action='{HtmlPath(context,"/use/logout")}'>{AntiforgeryField(context,csrf)}<button>退出配对</button></form>");
     });
         app.MapPost("/use/plan",async(HttpContext context,IAntiforgery csrf)=>
         {
@@ -110,7 +110,7 @@ internal static class NodeBrowserApi
             string body=$"<h1>{(plan.Order==null?"计划":"原订单")}</h1><dl><dt>服务</dt><dd>{E(t.ServiceId)} / {E(t.ServiceVersion)}</dd><dt>输入摘要</dt><dd>{E(t.InputDigest)}</dd><dt>收件者</dt><dd>{E(string.Join(", ", plan.Permission.DataRecipients))}</dd><dt>费用上限</dt><dd>0 USD</dd><dt>核验</dt><dd>{E(t.VerificationPolicy.AcceptanceStatement)}</dd></dl>";
             // The approve form is offered only before the plan expires; approving binds to the
             // shown terms digest.
-            if(plan.Order==null){body+="<p>有效至 "+E(plan.ExpiresAt.ToString("u"))+"。改变输入或服务必须重看计划。确认会使用原持续许可中的一次名额。</p>";if(plan.ExpiresAt>DateTimeOffset.UtcNow)body+=$"<form method='post' action='{HtmlPath(context,"/use/approve")}'>{Anti(context,csrf)}<input type='hidden' name='plan_id' value='{E(plan.PlanId)}'><input type='hidden' name='terms_digest' value='{E(plan.Quote.TermsDigest)}'><button>批准并提交</button></form>";else body+="<p>计划已过期，未提交。</p>";}
+            if(plan.Order==null){body+="<p>有效至 "+E(plan.ExpiresAt.ToString("u"))+"。改变输入或服务必须重看计划。确认会使用原持续许可中的一次名额。</p>";if(plan.ExpiresAt>DateTimeOffset.UtcNow)body+=$"<form method='post' action='{HtmlPath(context,"/use/approve")}'>{AntiforgeryField(context,csrf)}<input type='hidden' name='plan_id' value='{E(plan.PlanId)}'><input type='hidden' name='terms_digest' value='{E(plan.Quote.TermsDigest)}'><button>批准并提交</button></form>";else body+="<p>计划已过期，未提交。</p>";}
             else
             {
                 TaskView task=work.GetTask(session.Credential,plan.Order.TaskId);body+=$"<p>订单：{E(plan.Order.OrderId)}<br>任务：{E(task.TaskId)}<br>状态：<strong>{E(task.State)}</strong></p>";
@@ -138,7 +138,7 @@ internal static class NodeBrowserApi
                     // IssuedAt does not parse, the page never refreshes and the user queries by
                     // hand.
                     if(DateTimeOffset.TryParse(t.IssuedAt,out DateTimeOffset issued)&&DateTimeOffset.UtcNow<issued.AddMinutes(2))context.Response.Headers["Refresh"]="3";
-                    body+=$"<p><a href='{HtmlPath(context,"/use/order/"+planId)}'>查询原任务</a></p><form method='post' action='{HtmlPath(context,"/use/cancel/"+planId)}'>{Anti(context,csrf)}<button>取消原任务</button></form>";
+                    body+=$"<p><a href='{HtmlPath(context,"/use/order/"+planId)}'>查询原任务</a></p><form method='post' action='{HtmlPath(context,"/use/cancel/"+planId)}'>{AntiforgeryField(context,csrf)}<button>取消原任务</button></form>";
                 }
                 else if(task.State=="reconciliation_required")body+="<p>结果未知，保留原单核对，不自动再执行。</p>";
             }
@@ -158,7 +158,7 @@ internal static class NodeBrowserApi
         string fields="<input type='hidden' name='service_id' value='"+E(offering.ServiceId)+"'>";
         if(offering.ServiceId=="text.organize.v1")fields+=$"<p>正文将交给提供方专用 Codex 和 OpenAI；只检查输出格式，内容需要本人验收。</p><label>正文<textarea name='text' rows='7' maxlength='6000' required></textarea></label><label>本次标记<input name='marker' maxlength='80' pattern='[A-Za-z0-9_-]+' value='text-{Guid.NewGuid():N}' required></label>";
         else fields+="<label>输入 JSON<textarea name='input' rows='7' placeholder='[{&quot;name&quot;:&quot;本次新标记&quot;,&quot;text&quot;:&quot;需要转换的内容&quot;}]'></textarea></label><label>或选择 JSON 文件<input type='file' name='file' accept='.json,application/json'></label>";
-        return $"<h2>{E(offering.ServiceId)}</h2><p>{E(offering.OutputSummary)}</p><form method='post' action='{HtmlPath(context,"/use/plan")}' enctype='multipart/form-data'>{Anti(context,csrf)}<input type='hidden' name='request_key' value='web-{Guid.NewGuid():N}'>{fields}<button>查看计划</button></form>";
+        return $"<h2>{E(offering.ServiceId)}</h2><p>{E(offering.OutputSummary)}</p><form method='post' action='{HtmlPath(context,"/use/plan")}' enctype='multipart/form-data'>{AntiforgeryField(context,csrf)}<input type='hidden' name='request_key' value='web-{Guid.NewGuid():N}'>{fields}<button>查看计划</button></form>";
     }
 
     internal static byte[] EncodeTextInput(string text,string marker)
@@ -188,7 +188,7 @@ internal static class NodeBrowserApi
     /// The request token is HTML-encoded into the hidden field, and calling this also stores the
     /// matching cookie token.
     /// </summary>
-    static string Anti(HttpContext context,IAntiforgery csrf)=>"<input type='hidden' name='__RequestVerificationToken' value='"+E(csrf.GetAndStoreTokens(context).RequestToken??"")+"'>";
+    static string AntiforgeryField(HttpContext context,IAntiforgery csrf)=>"<input type='hidden' name='__RequestVerificationToken' value='"+E(csrf.GetAndStoreTokens(context).RequestToken??"")+"'>";
     static string E(string value)=>WebUtility.HtmlEncode(value);
     /// <summary>
     /// Paths are built under PathBase, so redirects and links work when the app is mounted below
@@ -223,17 +223,17 @@ internal static class NodeBrowserApi
             if(pending is null){pending=WebEncoders.Base64UrlEncode(RandomNumberGenerator.GetBytes(32));SetPendingCookie(context,pending,DateTimeOffset.UtcNow.AddMinutes(5));}
             BrowserHandshakeStatus? status=new NodeAiClientAccess(root).ReadBrowserHandshake(pending);
             string body="<h1>连接服务</h1>";
-            if(status is null)body+=$"<p>申请仅属于当前浏览器。机主已开放自动接入时，在该轮共享范围内自动连接；无需传递邀请码。</p><form method='post' action='{HtmlPath(context,"/use/connect")}'>{Anti(context,csrf)}<button>申请连接</button></form>";
+            if(status is null)body+=$"<p>申请仅属于当前浏览器。机主已开放自动接入时，在该轮共享范围内自动连接；无需传递邀请码。</p><form method='post' action='{HtmlPath(context,"/use/connect")}'>{AntiforgeryField(context,csrf)}<button>申请连接</button></form>";
             else
             {
                 body+="<dl><dt>本次申请</dt><dd id='request-ref'>"+E(status.RequestRef)+"</dd></dl>";
                 if(status.State=="pending")
                 {
                     if(status.ExpiresAt>DateTimeOffset.UtcNow)context.Response.Headers["Refresh"]="3";
-                    body+=$"<p>当前尚无可用自动接入范围，或机主已暂停。此时尚未取得客户身份或任务权限。</p><form method='post' action='{HtmlPath(context,"/use/connect")}'>{Anti(context,csrf)}<button>在原申请中重试</button></form>";
+                    body+=$"<p>当前尚无可用自动接入范围，或机主已暂停。此时尚未取得客户身份或任务权限。</p><form method='post' action='{HtmlPath(context,"/use/connect")}'>{AntiforgeryField(context,csrf)}<button>在原申请中重试</button></form>";
                 }
                 else if(status.State is "approved" or "session_established")
-                    body+=$"<p>本次连接已获准。AI可继续进入原服务。</p><form method='post' action='{HtmlPath(context,"/use/connect/complete")}'>{Anti(context,csrf)}<button>进入服务</button></form>";
+                    body+=$"<p>本次连接已获准。AI可继续进入原服务。</p><form method='post' action='{HtmlPath(context,"/use/connect/complete")}'>{AntiforgeryField(context,csrf)}<button>进入服务</button></form>";
                 else body+="<p>本次连接已失效或被撤回，不会自动重新申请或恢复权限。</p>";
             }
             return Html(context,"连接服务",body);
