@@ -3,7 +3,7 @@ using Microsoft.Data.Sqlite;
 namespace DaldeLio;
 
 /// <summary>
-/// Explicit synthetic preview seed for DIR-R5. The seed writes its durable
+/// Explicit synthetic seed for the local catalog preview. The seed writes its durable
 /// completion marker only after the public/provider/admin summary path has
 /// produced durable fictional demonstration cooperations.
 /// It refuses to add demonstration data to a database that already holds services.
