@@ -223,7 +223,7 @@ public static class LightweightCatalogApi
                 throw new ApiFault(403, "catalog_origin_required",
                     "Use this site's catalog editor. Preparation grants no publication permission.");
             // The body is checked for size, JSON form and duplicate keys before it is normalized.
-            byte[] body = await _Body(c, read);
+            byte[] body = await ReadJsonBody(c, read);
             using var json = JsonDocument.Parse(body);
             var document = LightweightCatalogContract.Normalize(json.RootElement);
             // Nothing is stored. The fixed zero and false values show that preparation never
@@ -237,7 +237,7 @@ public static class LightweightCatalogApi
                 // Writing is checked before the body is read, so a disabled service or a wrong
                 // transport fails without reading the payload.
                 AssertWrite(c, writing, catalog, accounts, origin);
-                byte[] body = await _Body(c, read);
+                byte[] body = await ReadJsonBody(c, read);
                 // The proof is checked against the exact body bytes, so it runs after the read and
                 // before any parse into the save type.
                 var auth = IntentAccountProof.Verify(c, accounts, body, origin);
@@ -284,7 +284,7 @@ public static class LightweightCatalogApi
         // disabled service always answers 503 first.
         IntentAccountApi.SecureTransport(c, origin); IntentAccountApi.NoQuery(c);
     }
-    static async Task<byte[]> _Body(HttpContext c, Func<HttpContext, int, Task<byte[]>> read)
+    static async Task<byte[]> ReadJsonBody(HttpContext c, Func<HttpContext, int, Task<byte[]>> read)
     {
         // A non-JSON content type is refused with 415 before any bytes are read.
         if (!c.Request.HasJsonContentType()) throw new ApiFault(415, "json_required", "Use the documented catalog JSON.");
