@@ -92,11 +92,11 @@ internal static class CaptureFixedRecovery
             if(!resume){system.ConfigureNewAccount(Sid);var after=system.Inspect();CapturePreparationScope.Need(after.Account?.Sid==Sid&&after.Manager==before.Manager,"capture_recovery_identity_changed");CapturePreparationManager.ValidateAccount(after.Account);stage="account_rights_prepared";system.Record(stage,Sid,null);system.PrepareNewDirectories(Sid);}
             stage="directories_prepared";system.Record(stage,Sid,null);
             var proof=system.VerifyNewInstallation(Sid);CapturePreparationManager.ValidateProof(proof);stage="native_isolation_verified";system.Record(stage,Sid,null);
-            string scope2=CapturePreparationScope.Digest(before.Manager.Machine,1);var context=CaptureCredential.Context(before.Manager.Machine,Sid,scope2,Guid.NewGuid().ToString("N"),1);
+            string preparationScope=CapturePreparationScope.Digest(before.Manager.Machine,1);var context=CaptureCredential.Context(before.Manager.Machine,Sid,preparationScope,Guid.NewGuid().ToString("N"),1);
             // stored is set before persisting, so a failure midway reports the credential as
             // possibly retained.
             system.Record("credential_store_started",Sid,null);stored=true;var credential=system.PersistNewCredential(context);CaptureCredential.ValidateReference(credential,context);stage="credential_stored_and_batch_verified";system.Record(stage,Sid,null);
-            var installation=new CapturePrepInstallation("pelnoro.capture-preparation.v2",before.Manager.Machine,scope2,"ZalvetiaCaptureOnce",Sid,@"D:\PelnoRoResearch\PELNORO-DEEP-20261021-01\server-landing-control-01",@"D:\PelnoRoResearch\PELNORO-DEEP-20261021-01\server-landing-trial-01",DateTimeOffset.UtcNow,proof,"enabled_batch_only","server_only_machine_dpapi_v1_no_automatic_reset_or_rotation",credential);
+            var installation=new CapturePrepInstallation("pelnoro.capture-preparation.v2",before.Manager.Machine,preparationScope,"ZalvetiaCaptureOnce",Sid,@"D:\PelnoRoResearch\PELNORO-DEEP-20261021-01\server-landing-control-01",@"D:\PelnoRoResearch\PELNORO-DEEP-20261021-01\server-landing-trial-01",DateTimeOffset.UtcNow,proof,"enabled_batch_only","server_only_machine_dpapi_v1_no_automatic_reset_or_rotation",credential);
             system.WriteInstallation(installation);stage="recovered_preparation";system.Record(stage,Sid,null);ready=true;return Result("recovered_credential_execution_not_ready",null);
         }
         catch(Exception ex)

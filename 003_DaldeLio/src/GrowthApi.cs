@@ -82,7 +82,7 @@ public static class GrowthApi
         // give observation_scope_invalid.
         app.MapGet("/api/v1/capabilities/{id}/observations",(HttpContext c,string id)=>{if(c.Request.Query.Any(p=>p.Key is not("version"or"profile_id"or"recipe_id"or"recipe_revision")||p.Value.Count!=1)||!int.TryParse(c.Request.Query["version"],out var v)||v<1)throw new ApiFault(400,"observation_scope_invalid","Use a fixed version and optional profile/recipe.");
             // recipe_revision is optional, but when present it must be a positive integer.
-            int? rr=null;if(c.Request.Query.ContainsKey("recipe_revision")){if(!int.TryParse(c.Request.Query["recipe_revision"],out var n)||n<=0)throw new ApiFault(400,"observation_scope_invalid","Invalid recipe revision.");rr=n;}
-            c.Response.Headers.CacheControl="no-store";return Results.Json(service.ObservationContext(id,v,c.Request.Query["profile_id"].FirstOrDefault(),c.Request.Query["recipe_id"].FirstOrDefault(),rr),Json.Options);});
+            int? recipeRevision=null;if(c.Request.Query.ContainsKey("recipe_revision")){if(!int.TryParse(c.Request.Query["recipe_revision"],out var n)||n<=0)throw new ApiFault(400,"observation_scope_invalid","Invalid recipe revision.");recipeRevision=n;}
+            c.Response.Headers.CacheControl="no-store";return Results.Json(service.ObservationContext(id,v,c.Request.Query["profile_id"].FirstOrDefault(),c.Request.Query["recipe_id"].FirstOrDefault(),recipeRevision),Json.Options);});
     }
 }

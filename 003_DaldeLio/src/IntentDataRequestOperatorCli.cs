@@ -111,14 +111,14 @@ public static class IntentDataRequestOperatorCli
                 // before any write, so a failed check aborts before the database changes.
                 backup = Path.Combine(Path.GetDirectoryName(receiptFile)!,
                     "data-request-before-" + Guid.NewGuid().ToString("N") + ".sqlite");
-                using (var source2 = new SqliteConnection(new SqliteConnectionStringBuilder
+                using (var sourceDb = new SqliteConnection(new SqliteConnectionStringBuilder
                 { DataSource = databasePath, Mode = SqliteOpenMode.ReadOnly, Pooling = false }.ToString()))
                 using (var target = new SqliteConnection(new SqliteConnectionStringBuilder
                 { DataSource = backup, Mode = SqliteOpenMode.ReadWriteCreate, Pooling = false }.ToString()))
                 {
-                    source2.Open();
+                    sourceDb.Open();
                     target.Open();
-                    source2.BackupDatabase(target);
+                    sourceDb.BackupDatabase(target);
                     using var check = Store.Cmd(target, "PRAGMA quick_check");
                     if (check.ExecuteScalar() as string != "ok") throw new InvalidOperationException("backup_check_failed");
                 }

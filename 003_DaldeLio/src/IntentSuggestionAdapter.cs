@@ -1112,20 +1112,20 @@ public static class IntentSuggestionAdapter
                 {
                     if (question is System.Text.Json.Nodes.JsonValue
                             textQuestion &&
-                        textQuestion.TryGetValue<string>(out var value1))
+                        textQuestion.TryGetValue<string>(out var questionText))
                     {
                         // An empty question string maps to no questions. A non-empty one becomes a
                         // single question with the id "clarify".
-                        fields["questions"] = value1.Length == 0
+                        fields["questions"] = questionText.Length == 0
                             ? []
                             : new System.Text.Json.Nodes.JsonArray([
                                 new System.Text.Json.Nodes.JsonObject
                                 {
                                     ["id"] = "clarify",
-                                    ["text"] = value1
+                                    ["text"] = questionText
                                 }
                               ]);
-                        if (value1.Length > 0) Adapt("single_question_mapped");
+                        if (questionText.Length > 0) Adapt("single_question_mapped");
                     }
                     else
                     {
