@@ -110,10 +110,10 @@ public static class CandidateHardMatcher
           if (allowed && n is not null && expected is not null)
           {
             string a = n.ToJsonString().Trim('"'), b = expected.ToJsonString().Trim('"');
-            // Because && binds tighter than ||, kb is true whenever b is "true" or "false", even
-            // if a is not a boolean.
-            bool ka = a is "true" or "false", kb = ka && b is "true" or "false";
-            if (kb) return a == b;
+            // The "or" belongs to the pattern, so bothBoolean holds only when a and b are both
+            // "true" or "false".
+            bool aBoolean = a is "true" or "false", bothBoolean = aBoolean && b is "true" or "false";
+            if (bothBoolean) return a == b;
           }
           return JsonNode.DeepEquals(n, expected);
         }
