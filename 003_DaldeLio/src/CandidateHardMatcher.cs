@@ -163,16 +163,14 @@ public static class CandidateHardMatcher
         }
       }
     }
-    string state2;
     // One hard-matching profile makes the row a hard match. not_match needs at least one profile
     // and all of them not matching.
     if (profiles.Any(p => p.MatchClass == "hard_match"))
-      state2 = "hard_match";
+      state = "hard_match";
     else if (profiles.Count > 0 && profiles.All(p => p.MatchClass == "not_match"))
-      state2 = "not_match";
+      state = "not_match";
     else
-      state2 = all.Length == 0 && any.Length == 0 ? "hard_match" : "partial_or_unknown";
-    state = state2;
+      state = all.Length == 0 && any.Length == 0 ? "hard_match" : "partial_or_unknown";
     return new(id, version, title, categories, created, updated, state, [.. profiles], new(refs, count, present),
       policy, [.. facts], "/api/v1/capabilities/" + id + "?version=" + version)
     {

@@ -126,7 +126,7 @@ public static class CatalogSourceMappingContract
     /// compared on business values alone.
     /// </summary>
     internal static CatalogSourceStateInput Business(CatalogSourceStateInput s)
-    { var copy = s with { ObservedAt = DateTimeOffset.UnixEpoch, ValidUntil = DateTimeOffset.UnixEpoch, PriceInfo = s.PriceInfo is null ? null : s.PriceInfo with { ObservedAt = null, ValidUntil = null } }; return copy; }
+    { return s with { ObservedAt = DateTimeOffset.UnixEpoch, ValidUntil = DateTimeOffset.UnixEpoch, PriceInfo = s.PriceInfo is null ? null : s.PriceInfo with { ObservedAt = null, ValidUntil = null } }; }
 }
 /// <summary>
 /// Hashes and the normalized request, document and states computed together for one prepared

@@ -133,8 +133,7 @@ public static class Views
                         var ver = E(g.ServiceVersion ?? "未知");
                         var cat = E(g.TaskCategory is not null && Rules.Categories.TryGetValue(g.TaskCategory, out var catLabel) ? catLabel : "未知");
                         var source = g.UsageSource switch { "self_test" => "自测", "invited_free" => "受邀免费", "independent_call" => "独立调用上报", "paid_reported" => "付费上报未核实", _ => "未知" };
-                        string row = $"<tr><td>{ver}</td><td>{cat}</td><td>{E(source)}</td><td>{g.Succeeded}</td><td>{g.Failed}</td><td>{g.Cancelled}</td></tr>";
-                        return row;
+                        return $"<tr><td>{ver}</td><td>{cat}</td><td>{E(source)}</td><td>{g.Succeeded}</td><td>{g.Failed}</td><td>{g.Cancelled}</td></tr>";
                     })) + "</tbody></table>";
             if (usage!.RevenueTotals.Count > 0)
                 html += "<table><caption>当前累计收益</caption><thead><tr><th>币种</th><th>毛额</th><th>退款</th><th>费用</th><th>净额</th></tr></thead><tbody>" + string.Join("", usage.RevenueTotals.Select(m => $"<tr><td>{E(m.Currency)}</td><td>{m.GrossMinor / 100m:0.00}</td><td>{m.RefundMinor / 100m:0.00}</td><td>{m.FeesMinor / 100m:0.00}</td><td>{m.NetMinor / 100m:0.00}</td></tr>")) + "</tbody></table>";

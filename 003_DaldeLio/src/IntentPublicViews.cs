@@ -48,5 +48,5 @@ public static class IntentPublicViews
     /// <summary>
     /// The value is shown only for the known state; a non-empty note is appended for any state.
     /// </summary>
-    internal static string Status(JsonNode? n){var s=Str(n?["state"]);var word=s switch{"known"=>Text("声明已知","Declared known"),"not_applicable"=>Text("不适用","Not applicable"),"not_supported"=>Text("明确不支持","Not supported"),_=>Text("未知","Unknown")};var v=E(word)+(s=="known"?" · "+E(Str(n?["value"])):"")+(Str(n?["note"]).Length>0?" · "+E(Str(n?["note"])):"");return v;}
+    internal static string Status(JsonNode? n){var s=Str(n?["state"]);var word=s switch{"known"=>Text("声明已知","Declared known"),"not_applicable"=>Text("不适用","Not applicable"),"not_supported"=>Text("明确不支持","Not supported"),_=>Text("未知","Unknown")};return E(word)+(s=="known"?" · "+E(Str(n?["value"])):"")+(Str(n?["note"]).Length>0?" · "+E(Str(n?["note"])):"");}
 }

@@ -144,8 +144,7 @@ public static class LibraryMaterialCommand
             // Checked after the handlers are attached, so a file that already exists, or appears
             // between setup and this check, still counts as ready.
             if (File.Exists(Path.Combine(directory, filename))) ready.TrySetResult(true);
-            bool ready2 = ready.Task.Wait(TimeSpan.FromSeconds(seconds));
-            Console.WriteLine(Json.String(new { status = ready2 ? "ready" : "timeout", file = filename, source_requests = 0, capability_executions = 0 }));
+            Console.WriteLine(Json.String(new { status = ready.Task.Wait(TimeSpan.FromSeconds(seconds)) ? "ready" : "timeout", file = filename, source_requests = 0, capability_executions = 0 }));
             return true;
         }
         string databasePath = Local(Option(args, "--database"));
