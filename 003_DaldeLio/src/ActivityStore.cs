@@ -126,7 +126,7 @@ public sealed class ActivityStore
             FROM activity_receipts r LEFT JOIN activity_context c ON c.publisher_id=r.publisher_id AND c.event_id=r.event_id
             LEFT JOIN activity_sources s ON s.publisher_id=r.publisher_id AND s.event_id=r.event_id
             WHERE ($id IS NULL OR r.service_id=$id) GROUP BY r.service_id,c.service_version,c.task_category,s.usage_source ORDER BY r.service_id,c.service_version,c.task_category,s.usage_source
-            """, ("$id", (object?)id));
+            """, ("$id", id));
         cmd.Transaction = tx;
         using var reader = cmd.ExecuteReader();
         var result = new Dictionary<string, ActivityScope>(StringComparer.Ordinal);

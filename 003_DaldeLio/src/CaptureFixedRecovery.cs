@@ -71,7 +71,7 @@ internal static class CaptureFixedRecovery
         // The credential flag is true only when nothing was stored and absence of outputs was
         // verified. It is false once ready, and null when this is unknown, for example if a store
         // was attempted.
-        CaptureRecoveryResult Result(string state,string? error)=>new(Schema,state,error,Sid,stage,attempted,authorized,adopted,reset,ready,ready,ready?false:!stored&&absenceVerified?true:(bool?)null,ready?"current_dpapi_readback_and_batch_verified":stored?"may_be_retained_incomplete":"not_written_or_not_checked",journal,false,"unknown",true,0,accessFailure);
+        CaptureRecoveryResult Result(string state,string? error)=>new(Schema,state,error,Sid,stage,attempted,authorized,adopted,reset,ready,ready,ready?false:!stored&&absenceVerified?true:null,ready?"current_dpapi_readback_and_batch_verified":stored?"may_be_retained_incomplete":"not_written_or_not_checked",journal,false,"unknown",true,0,accessFailure);
         try
         {
             // The scope is checked again here because Run can be called directly, not only through

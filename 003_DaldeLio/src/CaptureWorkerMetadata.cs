@@ -105,7 +105,7 @@ internal sealed class CaptureWorkerMetadata : IDisposable
         foreach (var (path, entry) in held)
         {
             if (!DuplicateHandle(GetCurrentProcess(), entry.Handle, owned.Handle, out var target, 0, false, DUPLICATE_SAME_ACCESS)) throw CaptureWorkerNative.Fail("capture_worker_metadata_copy");
-            transfers.Add(new CaptureMetadataTransfer(path, entry.Directory, (long)target, entry.Sha));
+            transfers.Add(new CaptureMetadataTransfer(path, entry.Directory, target, entry.Sha));
         }
         return ([.. transfers], [.. absent]);
     }
