@@ -91,7 +91,7 @@ public static class ReferenceMediaApi
         app.MapGet("/reference/v1/media",(HttpContext c)=>{Authorized(c,authorized);var list=catalog.List();return new CheckedJson(list,()=>catalog.CheckGrant(list.GrantRevision));});
         // Only metadata is returned, so the bytes that were read are zeroed before the response is
         // built.
-        app.MapGet("/reference/v1/media/{id}/versions/{version:long}/grants/{grant:long}/preview",(HttpContext c,string id,long version,long grant)=>{Authorized(c,authorized);using(catalog.EnterPayload()){var j=catalog.Read(id,version,grant);CryptographicOperations.ZeroMemory(j.Bytes);return new CheckedJson(new{resource=j.Resource,grant_revision=grant,delivery="metadata_only",pixels_decoded=0},()=>catalog.CheckGrant(grant));}});
+        app.MapGet("/reference/v1/media/{id}/versions/{version:long}/grants/{grant:long}/preview",(HttpContext c,string id,long version,long grant)=>{Authorized(c,authorized);using(catalog.EnterPayload()){var snapshot=catalog.Read(id,version,grant);CryptographicOperations.ZeroMemory(snapshot.Bytes);return new CheckedJson(new{resource=snapshot.Resource,grant_revision=grant,delivery="metadata_only",pixels_decoded=0},()=>catalog.CheckGrant(grant));}});
         // The grant is checked once here, so a revoked grant fails before any payload slot is
         // taken, and again inside Original just before writing.
         app.MapGet("/reference/v1/media/{id}/versions/{version:long}/grants/{grant:long}/original",(HttpContext c,string id,long version,long grant)=>{Authorized(c,authorized);catalog.CheckGrant(grant);return new Original(catalog,id,version,grant);});
@@ -140,6 +140,6 @@ public static class ReferenceMediaApi
         /// prepared and before headers are set. The bytes are zeroed in finally, whether the write
         /// finishes, fails or is cancelled.
         /// </summary>
-        public async Task ExecuteAsync(HttpContext c){using var slot=catalog.EnterPayload();var j=catalog.Read(id,version,grant);try{var transfer=catalog.Transfer(id,version,grant);catalog.CheckGrant(grant);c.Response.ContentType="application/octet-stream";c.Response.Headers.ContentDisposition="attachment; filename=\""+id+(j.Resource.MediaType=="image/png"?".png":".jpg")+"\"";c.Response.Headers.ContentSecurityPolicy="default-src 'none'; sandbox";c.Response.ContentLength=j.Bytes.Length;using var stream=transfer.Wrap(c.Response.Body,true);await stream.WriteAsync(j.Bytes,c.RequestAborted);}finally{CryptographicOperations.ZeroMemory(j.Bytes);}}
+        public async Task ExecuteAsync(HttpContext c){using var slot=catalog.EnterPayload();var snapshot=catalog.Read(id,version,grant);try{var transfer=catalog.Transfer(id,version,grant);catalog.CheckGrant(grant);c.Response.ContentType="application/octet-stream";c.Response.Headers.ContentDisposition="attachment; filename=\""+id+(snapshot.Resource.MediaType=="image/png"?".png":".jpg")+"\"";c.Response.Headers.ContentSecurityPolicy="default-src 'none'; sandbox";c.Response.ContentLength=snapshot.Bytes.Length;using var stream=transfer.Wrap(c.Response.Body,true);await stream.WriteAsync(snapshot.Bytes,c.RequestAborted);}finally{CryptographicOperations.ZeroMemory(snapshot.Bytes);}}
     }
 }
