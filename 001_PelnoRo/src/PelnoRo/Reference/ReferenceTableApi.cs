@@ -48,7 +48,7 @@ public static class ReferenceTableApi
         var input=Convert.FromBase64String(request.InputContentBase64);
         // The digest is compared as lowercase hex, matching the Digest check on the request. The
         // decoded input is capped at 1 MiB, below the 1,500,000 byte body limit.
-        if(input.Length>1048576||Convert.ToHexString(
+        if(input.Length>FixtureTable.MaximumInputBytes||Convert.ToHexString(
         System.Security.Cryptography.SHA256.HashData(input)).ToLowerInvariant()!=
         request.InputDigest)return Results.StatusCode(422);
         // A zero timeout never queues. At most two posts run their work at once, and a third gets
@@ -185,7 +185,7 @@ public static class ReferenceTableApi
         conversation.FencingToken!=fence||conversation.ExecutionStatus!="completed"||
         conversation.ArtifactName!="output.csv"||conversation.SafeErrorCode!=null||
         conversation.Meter is null||conversation.Meter.InputRecords<1||
-        conversation.Meter.InputRecords>10000||
+        conversation.Meter.InputRecords>FixtureTable.MaximumRows||
         (count
         ?conversation.Meter.OutputRecords<1||
         conversation.Meter.OutputRecords>conversation.Meter.InputRecords
@@ -195,7 +195,7 @@ public static class ReferenceTableApi
         var csv=Convert.FromBase64String(response.ContentBase64);
         // Re-encoding must reproduce the stored text exactly, so only canonical padded base64 is
         // accepted and the output digest covers a single spelling.
-        if(csv.Length<1||csv.Length>2097152||
+        if(csv.Length<1||csv.Length>FixtureTable.MaximumOutputBytes||
         Convert.ToBase64String(csv)!=response.ContentBase64||Hash(csv)!=completed.OutputSha256)
         return Results.StatusCode(409);
         if(count&&(FixtureTable.ParseCsvArtifact(csv).Count-1!=conversation.Meter.OutputRecords))
