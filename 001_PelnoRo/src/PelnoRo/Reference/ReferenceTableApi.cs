@@ -149,7 +149,7 @@ public static class ReferenceTableApi
         // Start records written without a run id or request digest are answered as "unknown"
         // rather than rejected; records that carry them must be well formed, or a JsonException is
         // thrown.
-        if(started.RunId==null||started.RequestDigest==null)return E("unknown");
+        if(started.RunId==null||started.RequestDigest==null)return Answer("unknown");
         if(!Nonce(started.RunId)||!Digest(started.RequestDigest)||
         !Digest(started.InputSha256)||started.StartedAt==default)
         throw new JsonException();
@@ -160,11 +160,11 @@ public static class ReferenceTableApi
         // means "running" while the name is still in the active set, and "unknown" once it has
         // left without a completion.
         if(pinnedCompleted==null)
-        return started.RunId!=runId?E("stopped"):E(active.ContainsKey(name)?"running":"unknown");
+        return started.RunId!=runId?Answer("stopped"):Answer(active.ContainsKey(name)?"running":"unknown");
         var completed=ReadRecord<CompletedAttempt>(pinnedCompleted);
         if(completed.TaskId!=task||completed.AttemptId!=attempt)
         return Results.StatusCode(409);
-        if(completed.RunId==null||completed.RequestDigest==null)return E("unknown");
+        if(completed.RunId==null||completed.RequestDigest==null)return Answer("unknown");
         if(completed.FencingToken!=fence||completed.RunId!=started.RunId||
         completed.RequestDigest!=requestDigest||completed.ServiceId!=started.ServiceId||
         completed.InputSha256!=started.InputSha256||
@@ -174,7 +174,7 @@ public static class ReferenceTableApi
         return Results.StatusCode(409);
         var pinnedResponse=readPinned(name+".response",MaximumResponseBytes);
         // Never await the filesystem or recompute an unbounded response inline.
-        if(pinnedResponse==null)return E("unknown");
+        if(pinnedResponse==null)return Answer("unknown");
         // The length and hash must both match the completion record before the response is parsed.
         if(completed.ResponseBytes!=pinnedResponse.Length||
         Hash(pinnedResponse)!=completed.ResponseSha256)
@@ -202,8 +202,8 @@ public static class ReferenceTableApi
         return Results.StatusCode(409);
         using var document=JsonDocument.Parse(pinnedResponse,new(){MaxDepth=12});
         // Clone so the payload outlives the disposed document.
-        return E("completed",document.RootElement.Clone());
-        IResult E(string state,JsonElement? payload=null)=>Results.Json(new
+        return Answer("completed",document.RootElement.Clone());
+        IResult Answer(string state,JsonElement? payload=null)=>Results.Json(new
         {
             task_id=task,attempt_id=attempt,fencing_token=fence,
             request_digest=requestDigest,state,conversation_payload=payload
