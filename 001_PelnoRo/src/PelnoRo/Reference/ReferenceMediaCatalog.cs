@@ -425,7 +425,7 @@ public sealed class ReferenceMediaCatalog
             false);
     }
 
-    private static bool ResourceId(string id)
+    private static bool IsResourceId(string id)
     {
         // 38 is 6 for "media-" plus 32 hex digits from Guid "N" format.
         return id.Length == 38 && id.StartsWith("media-", StringComparison.Ordinal)
@@ -502,7 +502,7 @@ public sealed class ReferenceMediaCatalog
                 || state.Entries.Length > MaximumFiles
                 || state.ReservedBytes < 0
                 || state.Entries.Sum(entry => entry.ReservedBytes) > state.ReservedBytes
-                || state.Entries.Any(entry => !ResourceId(entry.ResourceId) || entry.Version < 1
+                || state.Entries.Any(entry => !IsResourceId(entry.ResourceId) || entry.Version < 1
                     || entry.ReservedBytes < 0)
                 || state.Entries.Select(entry => entry.ResourceId).Distinct(StringComparer.Ordinal).Count()
                     != state.Entries.Length)
@@ -571,7 +571,7 @@ public sealed class ReferenceMediaCatalog
 
     private static Entry Find(State state, string id, long version)
     {
-        if (!ResourceId(id)
+        if (!IsResourceId(id)
             || state.Entries.SingleOrDefault(entry => entry.ResourceId == id)
                 is not { } entry)
         {
