@@ -16,11 +16,10 @@ internal static class OwnerStartup
     internal static void ApplyApproved(PrivateNodeRoot root, string executable, string home, string install,
         bool enabled, string? testFolder = null)
     {
-        var folder = testFolder ?? Location(root);
         // A test folder replaces only the directory; the file name stays the same as in the real
         // Startup folder.
         var location = testFolder is null
-            ? folder
+            ? Location(root)
             : Path.Combine(testFolder, "PelnoRo-" + root.Identity.NodeId + ".lnk");
         // The path check runs before any COM object exists, so a refused path leaves nothing to
         // release.
