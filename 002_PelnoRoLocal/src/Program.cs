@@ -23,7 +23,7 @@ internal static class OwnerStartup
             : Path.Combine(testFolder, "PelnoRo-" + root.Identity.NodeId + ".lnk");
         // The path check runs before any COM object exists, so a refused path leaves nothing to
         // release.
-        PortablePath(location);
+        RefuseLinkedPath(location);
         object? shell = null, link = null;
         try
         {
@@ -85,7 +85,7 @@ internal static class OwnerStartup
     /// is a reparse point (symlink or junction), so the shortcut cannot be written or deleted
     /// somewhere other than the folder named.
     /// </summary>
-    private static void PortablePath(string path)
+    private static void RefuseLinkedPath(string path)
     {
         var root = Path.GetPathRoot(path)!;
         foreach (var part in path[root.Length..].Split(Path.DirectorySeparatorChar, StringSplitOptions.RemoveEmptyEntries))
