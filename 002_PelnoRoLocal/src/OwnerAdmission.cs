@@ -38,18 +38,18 @@ internal static class OwnerAutomaticAdmission
 #pragma warning disable CA2000
         if(cancellation.IsCancellationRequested||serviceId is not ("fixture.table.csv.v1" or "fixture.table.count.v1"))return null;
         using var dialog=new Form{Text="PelnoRo · 本轮自动接入范围",Width=570,Height=490,StartPosition=FormStartPosition.CenterScreen,ShowInTaskbar=true,TopMost=true,MinimizeBox=false,MaximizeBox=false,FormBorderStyle=FormBorderStyle.FixedDialog};
-        var clients=new NumericUpDown{Minimum=1,Maximum=12,Value=6,Dock=DockStyle.Top};var calls=new NumericUpDown{Minimum=1,Maximum=inputLimit,Value=inputLimit,Dock=DockStyle.Top};var minutes=new NumericUpDown{Minimum=1,Maximum=10,Value=5,Dock=DockStyle.Top};
-        var root=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=9,Padding=new Padding(18)};
-        root.Controls.Add(new Label{Text="本次能力："+CapabilityLabel(serviceId),AutoSize=true});root.Controls.Add(new Label{Text="所有新客户共享总次数（不是每人一份）",AutoSize=true});root.Controls.Add(clients);
-        root.Controls.Add(new Label{Text=$"每次输入字节上限；输出保持已选上限 {outputLimit}字节",AutoSize=true});root.Controls.Add(calls);root.Controls.Add(new Label{Text="本轮最长分钟数（原连接上限10分钟）",AutoSize=true});root.Controls.Add(minutes);
-        root.Controls.Add(new Label{Text="下一页审阅实际程序、经营者和权限后一次批准。默认关闭，不自动续期。",AutoSize=true});
+        var clients=new NumericUpDown{Minimum=1,Maximum=12,Value=6,Dock=DockStyle.Top};var inputBytes=new NumericUpDown{Minimum=1,Maximum=inputLimit,Value=inputLimit,Dock=DockStyle.Top};var minutes=new NumericUpDown{Minimum=1,Maximum=10,Value=5,Dock=DockStyle.Top};
+        var layout=new TableLayoutPanel{Dock=DockStyle.Fill,ColumnCount=1,RowCount=9,Padding=new Padding(18)};
+        layout.Controls.Add(new Label{Text="本次能力："+CapabilityLabel(serviceId),AutoSize=true});layout.Controls.Add(new Label{Text="所有新客户共享总次数（不是每人一份）",AutoSize=true});layout.Controls.Add(clients);
+        layout.Controls.Add(new Label{Text=$"每次输入字节上限；输出保持已选上限 {outputLimit}字节",AutoSize=true});layout.Controls.Add(inputBytes);layout.Controls.Add(new Label{Text="本轮最长分钟数（原连接上限10分钟）",AutoSize=true});layout.Controls.Add(minutes);
+        layout.Controls.Add(new Label{Text="下一页审阅实际程序、经营者和权限后一次批准。默认关闭，不自动续期。",AutoSize=true});
         var buttons=new FlowLayoutPanel{Dock=DockStyle.Fill,AutoSize=true,FlowDirection=FlowDirection.RightToLeft};var ok=ModernTheme.AdmissionButton("审阅本轮范围",true);var revoke=ModernTheme.AdmissionButton("撤回自动接入");ok.DialogResult=DialogResult.OK;revoke.DialogResult=DialogResult.Abort;
-        buttons.Controls.Add(ok);buttons.Controls.Add(revoke);buttons.Controls.Add(ModernTheme.AdmissionButton("取消"));root.Controls.Add(buttons);dialog.Controls.Add(root);dialog.AcceptButton=ok;
+        buttons.Controls.Add(ok);buttons.Controls.Add(revoke);buttons.Controls.Add(ModernTheme.AdmissionButton("取消"));layout.Controls.Add(buttons);dialog.Controls.Add(layout);dialog.AcceptButton=ok;
         _=dialog.Handle;
         using var registration=cancellation.Register(()=>{try{dialog.BeginInvoke(()=>{if(!dialog.IsDisposed){dialog.DialogResult=DialogResult.Cancel;dialog.Close();}});}catch(ObjectDisposedException){}catch(InvalidOperationException){}});dialog.FormClosing+=(_,_)=>{if(cancellation.IsCancellationRequested)dialog.DialogResult=DialogResult.Cancel;};
         var result=dialog.ShowDialog();
         if(cancellation.IsCancellationRequested)return null;
-        return result==DialogResult.Abort?new AutomaticAdmissionChoice("revoke",serviceId,1,1,DateTimeOffset.UtcNow):result==DialogResult.OK?new($"auto-owner-{Guid.NewGuid():N}",serviceId,(int)clients.Value,(long)calls.Value,DateTimeOffset.UtcNow.AddMinutes((int)minutes.Value)):null;
+        return result==DialogResult.Abort?new AutomaticAdmissionChoice("revoke",serviceId,1,1,DateTimeOffset.UtcNow):result==DialogResult.OK?new($"auto-owner-{Guid.NewGuid():N}",serviceId,(int)clients.Value,(long)inputBytes.Value,DateTimeOffset.UtcNow.AddMinutes((int)minutes.Value)):null;
     }
 }
 internal static class OwnerClientAccess
