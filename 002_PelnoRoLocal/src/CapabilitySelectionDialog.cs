@@ -21,8 +21,8 @@ internal static class CapabilitySelectionDialog {
         }
         // Both start at the widest value; Sync then lowers them to the selected option's own caps,
         // e.g. 1048576 input becomes 65536 if that option allows only 65536.
-        NumericUpDown input = new() { Name = "capability-input-limit", Minimum = 1, Maximum = 1048576, Value = 1048576, Dock = DockStyle.Top };
-        NumericUpDown output = new() { Name = "capability-output-limit", Minimum = 1, Maximum = 2097152, Value = 2097152, Dock = DockStyle.Top };
+        NumericUpDown input = new() { Name = "capability-input-limit", Minimum = 1, Maximum = LocalCapabilities.MaximumInputBytes, Value = LocalCapabilities.MaximumInputBytes, Dock = DockStyle.Top };
+        NumericUpDown output = new() { Name = "capability-output-limit", Minimum = 1, Maximum = LocalCapabilities.MaximumOutputBytes, Value = LocalCapabilities.MaximumOutputBytes, Dock = DockStyle.Top };
         Label explanation = new() { Name = "capability-description", AutoSize = true, MaximumSize = new Size(580, 0), Dock = DockStyle.Top };
         // Runs on each selection change: the limits are clamped to the chosen option's maxima, and
         // values already below them are kept.
