@@ -51,7 +51,7 @@ internal sealed class OwnerRuntime
                 "固定工具尚未准备，需本人批准接入。", false, "修正请求后再试。");
             // Port 18170 must be free before anything launches, so a foreign process on the node
             // port fails here instead of passing the later health check.
-            AssertPortFree(18170);
+            AssertPortFree(NodeApi.BusinessPort);
             // An exited tool is dropped so the block below relaunches it; a live tool is reused
             // and its port is not rechecked.
             if (tool is { HasExited: true }) { tool.Dispose(); tool = null; }
