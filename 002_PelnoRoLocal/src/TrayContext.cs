@@ -28,10 +28,10 @@ internal sealed class TrayContext : ApplicationContext
     internal static TrayContext? Create(string home, string install)
     {
         var root = PrivateNodeRoot.Open(home);
-        var package = new PortableNodePackageManager(root, install).ResolveCurrentOwnerExecutableForLocalOwner();
+        var executable = new PortableNodePackageManager(root, install).ResolveCurrentOwnerExecutableForLocalOwner();
         // Refuses to run unless this process is the executable the package manager resolves as
         // current. The path comparison ignores case.
-        if (!StringComparer.OrdinalIgnoreCase.Equals(package, Environment.ProcessPath))
+        if (!StringComparer.OrdinalIgnoreCase.Equals(executable, Environment.ProcessPath))
             throw new NodeFault(409, "owner_version_not_current", "此程序不是原节点已安装的当前版本，不启动第二套后台。");
         FileStream lease;
         // FileShare.None makes this file a cross-process lease. A second instance gets an
