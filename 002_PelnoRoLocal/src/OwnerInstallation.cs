@@ -34,8 +34,8 @@ internal static class OwnerInstallation
                 OwnerControl.Normalize(Path.GetDirectoryName(
                     Path.GetDirectoryName(manager.ResolveCurrentOwnerExecutableForLocalOwner()))!),
                 StringComparison.OrdinalIgnoreCase);
-        // R6 must not let one side become the other's child/parent: package
-        // switching and state recovery must retain exclusive trees.
+        // No root may become another's child or parent: package switching and state recovery
+        // must retain exclusive trees.
         if (Overlaps(home, install) || Overlaps(install, home)
                 || Overlaps(home, packageRoot) || Overlaps(packageRoot, home)
                 || ((!portableAlreadyCurrent) && (Overlaps(install, packageRoot)
