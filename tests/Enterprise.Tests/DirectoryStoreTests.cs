@@ -6,7 +6,7 @@ using Xunit;
 namespace Enterprise.Tests;
 
 /// <summary>
-/// Rules of the directory store members written for issue 7, on a real store over a temp SQLite
+/// Rules of directory store members, on a real store over a temp SQLite
 /// file: the embedding pump and the public semantic search.
 /// </summary>
 public sealed class DirectoryStoreTests : IDisposable

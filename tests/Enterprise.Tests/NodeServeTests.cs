@@ -10,7 +10,7 @@ using Xunit;
 namespace Enterprise.Tests;
 
 /// <summary>
-/// Jobs of issue 4 through the node's own start under Wine: `serve` (dispatcher and directory
+/// Node jobs through the node's own start under Wine: `serve` (dispatcher and directory
 /// sync service), `exposure-draft`, `execution-configure`, `directory-sync-configure` and
 /// `relay-transport-check`. The owner-confirmed commands refuse redirected consoles, so they run
 /// in a pseudo terminal (`script`) and get their "yes" typed in.

@@ -10,7 +10,7 @@ using Xunit;
 namespace Enterprise.Tests;
 
 /// <summary>
-/// The node's work, lifecycle, storage and order jobs (issue 5), run through CalbeNix.Node.exe
+/// The node's work, lifecycle, storage and order jobs, run through CalbeNix.Node.exe
 /// under Wine on a freshly initialized root.
 /// </summary>
 [Collection("wine-node")]
