@@ -368,7 +368,6 @@ public sealed partial class CatalogStore
         transaction.Commit();
     }
 
-    static string PH(string value) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(value)));
     internal static string ArtifactFile(string root,PublicSourceRead read,ProgrammaticBatchLease? lease)
     {
         if (lease?.Live == true) {
@@ -377,7 +376,7 @@ public sealed partial class CatalogStore
         } else ProgrammaticRunConfig.IsolatedPath(root);
         // Artifacts are named by the SHA-256 of their UTF-8 text, so identical texts share one
         // file.
-        var bytes=Encoding.UTF8.GetBytes(read.Text);var hash=PH(read.Text);var directory=Path.Combine(root,"artifacts");Directory.CreateDirectory(directory);
+        var bytes=Encoding.UTF8.GetBytes(read.Text);var hash=Hash(read.Text);var directory=Path.Combine(root,"artifacts");Directory.CreateDirectory(directory);
         var path=Path.Combine(directory,hash+".txt");
         // An existing file with the same name must hold identical bytes; a mismatch fails rather
         // than overwriting it.

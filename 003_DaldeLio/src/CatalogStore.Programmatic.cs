@@ -114,7 +114,7 @@ public sealed partial class CatalogStore
         // The correction id hashes the source key together with the serialized parse, so the same
         // input always yields the same id.
         var envelope = JsonSerializer.SerializeToElement(new Ed(
-            "programmatic-organize-" + PH(source.SourceId + source.SourceVersion + source.RecordKey + Json.String(parsed)),
+            "programmatic-organize-" + Hash(source.SourceId + source.SourceVersion + source.RecordKey + Json.String(parsed)),
             true, id, lease.ExpectedVersion, publicFields,
             [source.Url],
             "Deterministic extraction from captured evidence; no model or capability execution."), Json.Options);
@@ -231,7 +231,7 @@ public sealed partial class CatalogStore
         {
             var current = Body(resource);
             var envelope = JsonSerializer.SerializeToElement(new Ed(
-                "programmatic-identity-" + PH(resource + strongKey + ownerEvidence), true,
+                "programmatic-identity-" + Hash(resource + strongKey + ownerEvidence), true,
                 resource, Active(db, tx, resource).Version,
                 new JsonObject { ["unknowns"] = current["unknowns"]!.DeepClone() }, [current["source_url"]!.GetValue<string>()], reason), Json.Options);
             var result = WritePublicCorrectionIn(db, tx, envelope, origin, s => s["programmatic"] = metadata, PublicContributionPolicy.CapturedPublic);

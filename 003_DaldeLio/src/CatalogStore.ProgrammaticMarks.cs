@@ -40,7 +40,7 @@ public sealed partial class CatalogStore{
  /// The profile id comes from the normalized endpoint, so endpoints that normalize alike map to one
  /// profile.
  /// </summary>
- static JsonObject Profile(string endpoint,string evidence="E0",string access="unknown",JsonArray? capabilities=null,bool complete=false)=>new(){["profile_id"]="profile-"+PH(ProgrammaticUrl.Normalize(endpoint)).Substring(0,24),["endpoint"]=ProgrammaticUrl.Normalize(endpoint),["transport"]="unknown",["access_status"]=access,["evidence_level"]=evidence,["execution_test"]="not_run",["capabilities"]=capabilities?.DeepClone()??new JsonArray(),["metadata_complete"]=complete};
+ static JsonObject Profile(string endpoint,string evidence="E0",string access="unknown",JsonArray? capabilities=null,bool complete=false)=>new(){["profile_id"]="profile-"+Hash(ProgrammaticUrl.Normalize(endpoint)).Substring(0,24),["endpoint"]=ProgrammaticUrl.Normalize(endpoint),["transport"]="unknown",["access_status"]=access,["evidence_level"]=evidence,["execution_test"]="not_run",["capabilities"]=capabilities?.DeepClone()??new JsonArray(),["metadata_complete"]=complete};
  /// <summary>
  /// An incoming profile replaces an existing one with the same id only when its evidence level
  /// sorts equal or higher by ordinal comparison, so E1 replaces E0 but not the reverse. An unknown

@@ -11,7 +11,7 @@ public sealed partial class CatalogStore
  internal ProgrammaticPublication SubmitProgrammaticIn(SqliteConnection db,SqliteTransaction tx,ProgrammaticSourceInput source,PublicSourceRead read,string artifact,string origin,Action<ProgrammaticResourceMutation>? observe=null){
   Rules.Text(source.SourceId,1,200,"source_id");Rules.Text(source.SourceVersion,1,200,"source_version");Rules.Text(source.RecordKey,1,300,"record_key");
   var url=PublicUrl(source.Url);MaterialNeed(PublicUrl(read.Document.Url)==url && read.Document.StatusCode is>=200 and <300,"programmatic_source_mismatch");
-  var hash=PH(read.Text);var now=DateTimeOffset.UtcNow.ToString("O");string? id=null,materialId=null;bool created=false;int currentVersion=0;JsonObject? metadata=null;ProgrammaticResourceMark? before=null;
+  var hash=Hash(read.Text);var now=DateTimeOffset.UtcNow.ToString("O");string? id=null,materialId=null;bool created=false;int currentVersion=0;JsonObject? metadata=null;ProgrammaticResourceMark? before=null;
   var sourceKnown=observe!=null && Convert.ToInt64(Scalar(db,tx,"SELECT count(*) FROM programmatic_sources WHERE source_id=$source AND record_key=$record",("$source",source.SourceId),("$record",source.RecordKey)))>0;
   // The observer sees the resource mark before and after this source, and whether the source key was already known.
   ProgrammaticPublication Observed(ProgrammaticPublication p){if(observe!=null&&p.ResourceId is {} rid&&ProgrammaticMarkIn(db,tx,rid) is {} after)observe(new("source",before??after with{Version=0,SourceKeys=[],ProfileKeys=[],CapabilityKeys=[]},after,p.NewResource,ProgrammaticSourceKey(source.SourceId,source.RecordKey),sourceKnown,p.Duplicate,p.State));return p;}
@@ -37,7 +37,7 @@ public sealed partial class CatalogStore
    if(id==null && source.RecordKey=="document" && source.Family is not("registry" or "package_index")) using(var c=Store.Cmd(db,"SELECT resource_id FROM programmatic_legacy_documents WHERE url=$url ORDER BY resource_id",("$url",ProgrammaticUrl.Normalize(url)))){c.Transaction=tx;using var r=c.ExecuteReader();if(r.Read()){var x=r.GetString(0);if(!r.Read())id=x;}}
    // The fallback id depends only on the strong identity key, or on source id plus record key, so
    // repeat observations of the same record land on the same card without any earlier row.
-   id??="cap-p-"+PH(oid??source.SourceId+"\n"+source.RecordKey)[..24];
+   id??="cap-p-"+Hash(oid??source.SourceId+"\n"+source.RecordKey)[..24];
    // a public identity alias is a redirect, not a second thing for the resource card to represent.
    var current=Scalar(db,tx,"SELECT body_json FROM public_capabilities WHERE service_id=$id",("$id",id)) as string;
    // Alias chains are followed at most 8 hops, so a cycle of aliases cannot loop forever; the last
@@ -61,13 +61,13 @@ public sealed partial class CatalogStore
    AddProfile(metadata,source.Endpoint,"E0","unknown",null,false);
    // An existing material with the same URL and content hash is reused; otherwise the id is
    // derived from URL and hash, so identical bytes from one URL map to one material.
-   materialId=Scalar(db,tx,"SELECT material_id FROM library_materials WHERE source_url=$url AND content_sha256=$sha",("$url",url),("$sha",read.Sha256)) as string ?? "material-"+PH(url+"\n"+read.Sha256)[..32];
+   materialId=Scalar(db,tx,"SELECT material_id FROM library_materials WHERE source_url=$url AND content_sha256=$sha",("$url",url),("$sha",read.Sha256)) as string ?? "material-"+Hash(url+"\n"+read.Sha256)[..32];
    if(current is null){
     // Titles that are blank or shorter than 2 characters after trimming fall back to the URL host,
     // so a new card always gets a readable title.
     var title=string.IsNullOrWhiteSpace(source.Title)||source.Title.Trim().Length<2?new Uri(url).Host:source.Title;
     // Public/captured observations also create a reviewable card in the same transaction.
-    var input=new JsonObject{["schema_version"]="pelnoro.public-source.v1",["request_id"]="programmatic-source-"+PH(source.SourceId+"\n"+source.RecordKey+"\n"+source.SourceVersion),["public_intake"]=true,["source_url"]=url,["proposed_card"]=new JsonObject{["title"]=TrimPublicText(title,80),["summary"]="未整理：公开资料已保存；身份、能力、认证及价格未知，尚未实测。",["unknowns"]=new JsonArray("未整理；未知字段不代表免费、无需认证或可用。")}};
+    var input=new JsonObject{["schema_version"]="pelnoro.public-source.v1",["request_id"]="programmatic-source-"+Hash(source.SourceId+"\n"+source.RecordKey+"\n"+source.SourceVersion),["public_intake"]=true,["source_url"]=url,["proposed_card"]=new JsonObject{["title"]=TrimPublicText(title,80),["summary"]="未整理：公开资料已保存；身份、能力、认证及价格未知，尚未实测。",["unknowns"]=new JsonArray("未整理；未知字段不代表免费、无需认证或可用。")}};
     input["proposed_card"]=PreparePublicCard(input,read.Document,PublicContributionPolicy.CapturedPublic);
     var publicInput=PublicInput(JsonSerializer.SerializeToElement(input,Json.Options),"source",PublicContributionPolicy.CapturedPublic);
     var intake=BeginPublicSourceIn(db,tx,publicInput,origin);
@@ -86,7 +86,7 @@ public sealed partial class CatalogStore
     // The note is added only while fewer than 30 unknowns exist, so repeated attachments cannot
     // grow the list without bound.
     var unknowns=existingCard["unknowns"]!.AsArray().DeepClone().AsArray();if(unknowns.Count<30)unknowns.Add("有新来源资料待整理；保留原可用版本及未知。");
-    var patch=JsonSerializer.SerializeToElement(new{boundary_version="programmatic-attachment-"+PH(source.SourceId+source.SourceVersion+source.RecordKey),update=true,resource_id=id,expected_version=currentVersion,mechanism_patch=new{unknowns},evidence_refs=new[]{url},note="Attach new source without clearing existing usable facts."},Json.Options);
+    var patch=JsonSerializer.SerializeToElement(new{boundary_version="programmatic-attachment-"+Hash(source.SourceId+source.SourceVersion+source.RecordKey),update=true,resource_id=id,expected_version=currentVersion,mechanism_patch=new{unknowns},evidence_refs=new[]{url},note="Attach new source without clearing existing usable facts."},Json.Options);
     var completed=WritePublicCorrectionIn(db,tx,patch,origin,extra=>extra["programmatic"]=metadata!.DeepClone(),policy:PublicContributionPolicy.CapturedPublic);
     // A correction that is held for review leaves the card untouched. The source row is still
     // stored as latest, with no resource or material link and with the pending id in its body, so
@@ -97,7 +97,7 @@ public sealed partial class CatalogStore
      Run(db,tx,"INSERT INTO programmatic_sources VALUES($source,$version,$record,NULL,NULL,$artifact,$body,1,$at)",("$source",source.SourceId),("$version",source.SourceVersion),("$record",source.RecordKey),("$artifact",artifact),("$body",needed.ToJsonString(Json.Options)),("$at",now));
      // The parse job is keyed by source, version and record key, and INSERT OR IGNORE keeps
      // replays from queuing it twice.
-     Run(db,tx,"INSERT OR IGNORE INTO programmatic_jobs(job_id,kind,state,source_id,source_version,record_key,resource_id,artifact_path,body_json) VALUES($job,'parse','needs_review',$source,$version,$record,$id,$artifact,$body)",("$job","parse-"+PH(source.SourceId+source.SourceVersion+source.RecordKey)),("$source",source.SourceId),("$version",source.SourceVersion),("$record",source.RecordKey),("$id",id!),("$artifact",artifact),("$body",needed.ToJsonString(Json.Options)));
+     Run(db,tx,"INSERT OR IGNORE INTO programmatic_jobs(job_id,kind,state,source_id,source_version,record_key,resource_id,artifact_path,body_json) VALUES($job,'parse','needs_review',$source,$version,$record,$id,$artifact,$body)",("$job","parse-"+Hash(source.SourceId+source.SourceVersion+source.RecordKey)),("$source",source.SourceId),("$version",source.SourceVersion),("$record",source.RecordKey),("$id",id!),("$artifact",artifact),("$body",needed.ToJsonString(Json.Options)));
      return Observed(new ProgrammaticPublication(id,null,currentVersion,false,false,"needs_review"));
     }
     currentVersion=completed.Body["version"]!.GetValue<int>();
@@ -108,7 +108,7 @@ public sealed partial class CatalogStore
    if(Scalar(db,tx,"SELECT 1 FROM library_materials WHERE material_id=$id",("$id",materialId))==null){
     var bytes=Encoding.UTF8.GetBytes(read.Text);
     Run(db,tx,"INSERT INTO library_materials VALUES($material,$id,$url,$key,$sha,$title,$type,$decoded,$text,$textsha,$textbytes,$at,$capture)",
-     ("$material",materialId),("$id",id),("$url",url),("$key",url),("$sha",read.Sha256),("$title",TrimPublicText(read.Document.Title??new Uri(url).Host,250)),("$type",read.ContentType),("$decoded",read.DecodedBytes),("$text",bytes),("$textsha",hash),("$textbytes",bytes.Length),("$at",read.Document.CheckedAt.ToString("O")),("$capture","offline-"+PH(source.SourceId+source.SourceVersion)[..32]));
+     ("$material",materialId),("$id",id),("$url",url),("$key",url),("$sha",read.Sha256),("$title",TrimPublicText(read.Document.Title??new Uri(url).Host,250)),("$type",read.ContentType),("$decoded",read.DecodedBytes),("$text",bytes),("$textsha",hash),("$textbytes",bytes.Length),("$at",read.Document.CheckedAt.ToString("O")),("$capture","offline-"+Hash(source.SourceId+source.SourceVersion)[..32]));
    }
    // Pointing organization at new material resets progress and clears any worker claim and lease,
    // and the generation bump lets stale workers detect that their claim is gone.
@@ -121,7 +121,7 @@ public sealed partial class CatalogStore
   Run(db,tx,"UPDATE programmatic_sources SET latest=0 WHERE source_id=$source AND record_key=$record",("$source",source.SourceId),("$record",source.RecordKey));
   Run(db,tx,"INSERT INTO programmatic_sources VALUES($source,$version,$record,$id,$material,$artifact,$body,1,$at)",("$source",source.SourceId),("$version",source.SourceVersion),("$record",source.RecordKey),("$id",id),("$material",materialId),("$artifact",artifact),("$body",body.ToJsonString(Json.Options)),("$at",now));
   // Non-service sources have no id, so they are stored without a parse job.
-  if(id!=null)Run(db,tx,"INSERT OR IGNORE INTO programmatic_jobs(job_id,kind,state,source_id,source_version,record_key,resource_id,artifact_path) VALUES($job,'parse','pending',$source,$version,$record,$id,$artifact)",("$job","parse-"+PH(source.SourceId+source.SourceVersion+source.RecordKey)),("$source",source.SourceId),("$version",source.SourceVersion),("$record",source.RecordKey),("$id",id),("$artifact",artifact));
+  if(id!=null)Run(db,tx,"INSERT OR IGNORE INTO programmatic_jobs(job_id,kind,state,source_id,source_version,record_key,resource_id,artifact_path) VALUES($job,'parse','pending',$source,$version,$record,$id,$artifact)",("$job","parse-"+Hash(source.SourceId+source.SourceVersion+source.RecordKey)),("$source",source.SourceId),("$version",source.SourceVersion),("$record",source.RecordKey),("$id",id),("$artifact",artifact));
   return Observed(new ProgrammaticPublication(id,materialId,currentVersion,created,false,"published"));
  }
 }

@@ -110,7 +110,7 @@ internal bool RevokeProgrammaticAlias(string id,string evidence,string origin){
     // Each listing is republished from its own revision as of the alias, restoring its
     // programmatic block while unknowns and source URL come from that same revision.
     foreach(var (serviceId,activeAtAlias)in new[]{(id,priorVersion),(target,priorTarget)}){var prior=ReadCapabilityVersion(db,tx,serviceId,origin,activeAtAlias);
-        var extraction=JsonSerializer.SerializeToElement(new{proposal_id="programmatic-unmerge-"+PH(serviceId+at+evidence),allowed=true,service_id=serviceId,expected_version=Active(db,tx,serviceId).Version,contribution=new{unknowns=prior["unknowns"]!.DeepClone()},source_urls=new[]{prior["source_url"]!.GetValue<string>()},reasoning_summary="Revoke a strong mapping with unchanged-version fencing; retain every historical ID and revision."},Json.Options);
+        var extraction=JsonSerializer.SerializeToElement(new{proposal_id="programmatic-unmerge-"+Hash(serviceId+at+evidence),allowed=true,service_id=serviceId,expected_version=Active(db,tx,serviceId).Version,contribution=new{unknowns=prior["unknowns"]!.DeepClone()},source_urls=new[]{prior["source_url"]!.GetValue<string>()},reasoning_summary="Revoke a strong mapping with unchanged-version fencing; retain every historical ID and revision."},Json.Options);
         var result=WritePublicCorrectionIn(db,tx,extraction,origin,prior2=>prior2["programmatic"]=prior["programmatic"]!.DeepClone(),PublicContributionPolicy.CapturedPublic);
         MaterialNeed(result.Body["status"]!.GetValue<string>()=="published","programmatic_unmerge_conflict");}
     // Only the alias row matched by created_at is marked revoked, so older revoked rows for the
@@ -160,7 +160,7 @@ internal bool ApplyProgrammaticProtocol(ProgrammaticProtocolJob job,Programmatic
     profile["protocol_status"]=result.Status;profile["protocol_warnings"]=JsonSerializer.SerializeToNode(result.Warnings,Json.Options);
     // The proposal id hashes job, generation and the full result, so a repeated identical
     // application produces the same id.
-    var extraction=JsonSerializer.SerializeToElement(new{proposal_id="programmatic-protocol-"+PH(job.Id+job.Generation+Json.String(result)),allowed=true,service_id=job.ResourceId,expected_version=Active(db,tx,job.ResourceId).Version,contribution=new{unknowns=current["unknowns"]!.DeepClone()},source_urls=new[]{current["source_url"]!.GetValue<string>()},reasoning_summary="Versioned metadata-only protocol observation; tools/call and business execution were not run."},Json.Options);
+    var extraction=JsonSerializer.SerializeToElement(new{proposal_id="programmatic-protocol-"+Hash(job.Id+job.Generation+Json.String(result)),allowed=true,service_id=job.ResourceId,expected_version=Active(db,tx,job.ResourceId).Version,contribution=new{unknowns=current["unknowns"]!.DeepClone()},source_urls=new[]{current["source_url"]!.GetValue<string>()},reasoning_summary="Versioned metadata-only protocol observation; tools/call and business execution were not run."},Json.Options);
     var write=WritePublicCorrectionIn(db,tx,extraction,origin,j=>j["programmatic"]=metadata,PublicContributionPolicy.CapturedPublic);
     MaterialNeed(write.Body["status"]!.GetValue<string>()=="published","programmatic_protocol_conflict");
     // Marking the job done in the same transaction as the published write means a failed publish
