@@ -82,13 +82,13 @@ public sealed partial class CatalogStore
         using var cmd = Store.Cmd(db, "SELECT candidate_id,review_receipt_id,review_version,candidate_sha,source_sha,scenario,profile_id,target_id,target_version,create_identity,status,generation,attempt_id,fixture_sha,source_receipt_id,evidence_json,draft_json,reason FROM discovery_inspection_plans WHERE id=$id",("$id",id));
         cmd.Transaction = tx;
         using var r = cmd.ExecuteReader();
-        string? fsn(int i) => r.IsDBNull(i) ? null : r.GetString(i);
+        string? OptionalString(int i) => r.IsDBNull(i) ? null : r.GetString(i);
         if (!r.Read()) throw Fault("not_found","No inspection plan.",404);
-        var body = new JsonObject{["plan_id"]=id,["candidate_id"]=fsn(0),["review_receipt_id"]=fsn(1),["review_version"]=r.GetInt32(2),
-            ["candidate_sha256"]=fsn(3),["source_sha256"]=fsn(4),["scenario_id"]=fsn(5),["profile_id"]=fsn(6),["card_id"]=fsn(7),
-            ["card_version"]=r.IsDBNull(8)?null:r.GetInt32(8),["create_identity"]=r.GetInt32(9)!=0,["status"]=fsn(10),["generation"]=r.GetInt32(11),
-            ["attempt_id"]=fsn(12),["fixture_sha256"]=fsn(13),["source_identity_receipt_id"]=fsn(14),
-            ["evidence"]=fsn(15)is string e?JsonNode.Parse(e):null,["draft"]=fsn(16)is string d?JsonNode.Parse(d):null,["reason"]=fsn(17),
+        var body = new JsonObject{["plan_id"]=id,["candidate_id"]=OptionalString(0),["review_receipt_id"]=OptionalString(1),["review_version"]=r.GetInt32(2),
+            ["candidate_sha256"]=OptionalString(3),["source_sha256"]=OptionalString(4),["scenario_id"]=OptionalString(5),["profile_id"]=OptionalString(6),["card_id"]=OptionalString(7),
+            ["card_version"]=r.IsDBNull(8)?null:r.GetInt32(8),["create_identity"]=r.GetInt32(9)!=0,["status"]=OptionalString(10),["generation"]=r.GetInt32(11),
+            ["attempt_id"]=OptionalString(12),["fixture_sha256"]=OptionalString(13),["source_identity_receipt_id"]=OptionalString(14),
+            ["evidence"]=OptionalString(15)is string e?JsonNode.Parse(e):null,["draft"]=OptionalString(16)is string d?JsonNode.Parse(d):null,["reason"]=OptionalString(17),
             ["published"]=false,["real_source_review"]="pending",["transport"]="sealed_socket_free_fixture_only"};
         return body;
     }
