@@ -80,7 +80,7 @@ public sealed partial class CatalogStore
         string ScopeId(string key) => "CASE WHEN json_type(body_json,'$." + key + "')='text' AND length(json_extract(body_json,'$." + key + "')) BETWEEN 2 AND 64 AND instr(json_extract(body_json,'$." + key + "'),char(0))=0 AND substr(json_extract(body_json,'$." + key + "'),1,1) GLOB '[a-z0-9]' AND json_extract(body_json,'$." + key + "') NOT GLOB '*[^a-z0-9_-]*' THEN json_extract(body_json,'$." + key + "') END";
         static int? Number(JsonObject value, string key) => value[key] is JsonValue v && v.TryGetValue<int>(out var n) && n > 0 ? n : null;
         // The same id rule as ScopeId: 2-64 characters of a-z, 0-9, '_' or '-', starting with a letter or digit.
-        static string? fsr(JsonObject value, string key) => value[key] is JsonValue v && v.TryGetValue<string>(out var s) && s.Length is >= 2 and <= 64 && char.IsAsciiLetterOrDigit(s[0]) && s.All(ch => char.IsAsciiLetterLower(ch) || char.IsAsciiDigit(ch) || ch is '_' or '-') ? s : null;
+        static string? ScopedId(JsonObject value, string key) => value[key] is JsonValue v && v.TryGetValue<string>(out var s) && s.Length is >= 2 and <= 64 && char.IsAsciiLetterOrDigit(s[0]) && s.All(ch => char.IsAsciiLetterLower(ch) || char.IsAsciiDigit(ch) || ch is '_' or '-') ? s : null;
         // The SQL prefilter treats a missing or malformed scope field as matching any requested
         // value. Only a present value that differs excludes the row.
         var sql = "WITH scoped AS (SELECT body_json,created_at,id," + ScopeNumber("service_version") + " AS v," + ScopeId("profile_id") + " AS p," + ScopeId("recipe_id") + " AS r," + ScopeNumber("recipe_revision") + " AS rev FROM public_capability_observations WHERE service_id=$id) " + "SELECT id,body_json FROM scoped WHERE (v IS NULL OR v=$version) AND ($profile IS NULL OR p IS NULL OR p=$profile) AND ($recipe IS NULL OR r IS NULL OR r=$recipe) AND ($revision IS NULL OR rev IS NULL OR rev=$revision) ORDER BY created_at DESC,id";
@@ -93,7 +93,7 @@ public sealed partial class CatalogStore
             // their bodies are never parsed.
             if (!IndependentContentAllowed(c, t, "observation", id)) continue;
             var item = IndependentPublicProjection(c, t, "observation", id, JsonNode.Parse(reader.GetString(1)) as JsonObject ?? new JsonObject());
-            var reportedVersion = Number(item, "service_version"); var reportedProfile = fsr(item, "profile_id"); var reportedRecipe = fsr(item, "recipe_id"); var reportedRevision = Number(item, "recipe_revision");
+            var reportedVersion = Number(item, "service_version"); var reportedProfile = ScopedId(item, "profile_id"); var reportedRecipe = ScopedId(item, "recipe_id"); var reportedRevision = Number(item, "recipe_revision");
             // These checks repeat the SQL filter on the public projection, because the projection
             // may differ from the stored body the SQL inspected.
             if (reportedVersion.HasValue && reportedVersion != version) continue;
