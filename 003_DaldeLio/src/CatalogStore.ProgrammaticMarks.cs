@@ -13,23 +13,23 @@ using Microsoft.Data.Sqlite;
 namespace DaldeLio;
 public sealed partial class CatalogStore{
  internal string[] ProgrammaticSourceKeysIn(SqliteConnection db,SqliteTransaction tx,string? resource=null){var keys=new List<string>();using(var c=Store.Cmd(db,"SELECT DISTINCT source_id,record_key FROM programmatic_sources WHERE ($resource IS NULL OR resource_id=$resource) ORDER BY source_id,record_key",("$resource",resource))){c.Transaction=tx;using var r=c.ExecuteReader();while(r.Read())keys.Add(ProgrammaticSourceKey(r.GetString(0),r.GetString(1)));return keys.ToArray();}}
- static string? fte(JsonNode? node)=>node is JsonValue v&&v.TryGetValue<string>(out var s)?s:null;
+ static string? StringValue(JsonNode? node)=>node is JsonValue v&&v.TryGetValue<string>(out var s)?s:null;
  internal ProgrammaticResourceMark? ProgrammaticMarkIn(SqliteConnection db,SqliteTransaction tx,string id){string body;int version;using(var c=Store.Cmd(db,"SELECT c.body_json,s.version FROM public_capabilities c JOIN services s ON s.id=c.service_id WHERE c.service_id=$id",("$id",id))){c.Transaction=tx;using var r=c.ExecuteReader();if(!r.Read())return null;body=r.GetString(0);version=r.GetInt32(1);}
   // A missing baseline_identity counts as false; a present value that is neither a bool nor a long
   // leaves it null, and a long counts as true only when it equals 1.
-  var root=JsonNode.Parse(body) as JsonObject;var p=root?["programmatic"] as JsonObject;string resourceType=fte(p?["resource_type"])??"unknown";string evidence=fte(p?["evidence_level"])??"E0";string? alias=fte(p?["alias_to"]);bool? baseline=p?["baseline_identity"] is null?false:null;if(p?["baseline_identity"] is JsonValue bv){if(bv.TryGetValue<bool>(out var bb))baseline=bb;else if(bv.TryGetValue<long>(out var bl))baseline=bl==1;}
+  var root=JsonNode.Parse(body) as JsonObject;var p=root?["programmatic"] as JsonObject;string resourceType=StringValue(p?["resource_type"])??"unknown";string evidence=StringValue(p?["evidence_level"])??"E0";string? alias=StringValue(p?["alias_to"]);bool? baseline=p?["baseline_identity"] is null?false:null;if(p?["baseline_identity"] is JsonValue bv){if(bv.TryGetValue<bool>(out var bb))baseline=bb;else if(bv.TryGetValue<long>(out var bl))baseline=bl==1;}
   var profiles=new HashSet<string>(StringComparer.Ordinal);var caps=new HashSet<string>(StringComparer.Ordinal);bool capsComplete=true,profilesComplete=true;
   // Malformed profile or capability entries are skipped rather than failing the read, but they
   // clear the completeness flags so callers can tell the sets are partial. A resources capability
   // counts only when it carries a uri.
-  switch(p?["profiles"]){case JsonArray pr:foreach(var n in pr){if(n is not JsonObject o||fte(o["profile_id"])is not string pid){capsComplete=false;profilesComplete=false;continue;}profiles.Add(pid);if(o["capabilities"]is JsonArray ca){foreach(var cn in ca){if(cn is not JsonObject c||fte(c["metadata_kind"])is not string kind||fte(c["name"])is not string cname||(kind=="resources"&&fte(c["uri"])is null)){capsComplete=false;continue;}caps.Add(Json.String(pid,kind,cname,kind=="resources"?fte(c["uri"]):null));}}else if(o["capabilities"]is not null)capsComplete=false;}break;
+  switch(p?["profiles"]){case JsonArray pr:foreach(var n in pr){if(n is not JsonObject o||StringValue(o["profile_id"])is not string pid){capsComplete=false;profilesComplete=false;continue;}profiles.Add(pid);if(o["capabilities"]is JsonArray ca){foreach(var cn in ca){if(cn is not JsonObject c||StringValue(c["metadata_kind"])is not string kind||StringValue(c["name"])is not string cname||(kind=="resources"&&StringValue(c["uri"])is null)){capsComplete=false;continue;}caps.Add(Json.String(pid,kind,cname,kind=="resources"?StringValue(c["uri"]):null));}}else if(o["capabilities"]is not null)capsComplete=false;}break;
    // A profiles value that is present but not an array marks both sets incomplete; a missing one
    // leaves them empty and complete.
    case JsonNode:capsComplete=false;profilesComplete=false;break;}
   // Identity is decided only for a confirmed remote_mcp entry at E1 or E2 with no alias; it is
   // then the negation of the baseline, or null when the baseline could not be read, and false in
   // every other case.
-  bool exact=fte(p?["schema_version"])=="pelnoro.programmatic-resource.v1"&&resourceType=="remote_mcp"&&fte(p?["identity_status"])=="confirmed"&&(evidence=="E1"||evidence=="E2");bool? identity=exact&&p?["alias_to"] is null?(baseline is null?null:!baseline):false;
+  bool exact=StringValue(p?["schema_version"])=="pelnoro.programmatic-resource.v1"&&resourceType=="remote_mcp"&&StringValue(p?["identity_status"])=="confirmed"&&(evidence=="E1"||evidence=="E2");bool? identity=exact&&p?["alias_to"] is null?(baseline is null?null:!baseline):false;
   return new(id,version,identity,resourceType,evidence,alias,ProgrammaticSourceKeysIn(db,tx,id),profiles.Order(StringComparer.Ordinal).ToArray(),caps.Order(StringComparer.Ordinal).ToArray(),capsComplete,profilesComplete);}
  /// <summary>
  /// Each id comes from public_capabilities inside the same transaction, which is why the per-id
