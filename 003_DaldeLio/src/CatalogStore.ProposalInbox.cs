@@ -132,19 +132,19 @@ public sealed partial class CatalogStore
             "(m.delivery_status!='withdrawn' OR m.sender_principal_id=$p)"
         };
         // One optional equality filter, bound once and applied to both branches of the union.
-        void fti(string name, string? value, string inquiry, string message)
+        void AddEqualityFilter(string name, string? value, string inquiry, string message)
         {
             if (value is null) return;
             values.Add((name, value));
             inquiries.Add(inquiry + name);
             messages.Add(message + name);
         }
-        fti("$bid", input.BroadcastId, "b.broadcast_id=", "m.broadcast_id=");
+        AddEqualityFilter("$bid", input.BroadcastId, "b.broadcast_id=", "m.broadcast_id=");
         // Messages carry no task column, so both branches filter on the broadcast's task through
         // the join.
-        fti("$task", input.TaskId, "b.task_id=", "b.task_id=");
-        fti("$thread", input.ThreadId, "t.thread_id=", "m.thread_id=");
-        fti("$state", input.DeliveryStatus, "t.delivery_status=", "m.delivery_status=");
+        AddEqualityFilter("$task", input.TaskId, "b.task_id=", "b.task_id=");
+        AddEqualityFilter("$thread", input.ThreadId, "t.thread_id=", "m.thread_id=");
+        AddEqualityFilter("$state", input.DeliveryStatus, "t.delivery_status=", "m.delivery_status=");
         if (input.TargetServiceId is not null)
         {
             values.Add(("$service", input.TargetServiceId));
