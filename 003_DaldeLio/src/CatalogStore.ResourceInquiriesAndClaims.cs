@@ -220,11 +220,11 @@ public sealed partial class CatalogStore
         ledger.Open(); using var lt = ledger.BeginTransaction(true);
         ValidateIntentCardDeletionSchema(ledger, lt);
         var currentMode = Scalar(ledger, lt, "SELECT v FROM meta WHERE k='intent_accounts_mode'") as string;
-        var champs = new List<StoredIntentCardDeletion>();
-        using (var cmd = Store.Cmd(ledger, "SELECT service_id,deletion_id,owner_account_id,owner_principal_id,previous_version,version,request_key,request_hash,deleted_at,receipt_json,test_only FROM intent_card_deletions ORDER BY service_id")) { cmd.Transaction = lt; using var r = cmd.ExecuteReader(); while (r.Read()) champs.Add(IntentCardDeletionRow(r)); }
+        var deletions = new List<StoredIntentCardDeletion>();
+        using (var cmd = Store.Cmd(ledger, "SELECT service_id,deletion_id,owner_account_id,owner_principal_id,previous_version,version,request_key,request_hash,deleted_at,receipt_json,test_only FROM intent_card_deletions ORDER BY service_id")) { cmd.Transaction = lt; using var r = cmd.ExecuteReader(); while (r.Read()) deletions.Add(IntentCardDeletionRow(r)); }
         // The proof hashes every ledger row in service_id order, so the same ledger always yields
         // the same proof.
-        var proof = Hash(Encode(champs));
+        var proof = Hash(Encode(deletions));
         using var db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = restoredDatabase, Mode = SqliteOpenMode.ReadWrite, Pooling = false }.ToString());
         db.Open(); using (var cmd = Store.Cmd(db, "PRAGMA foreign_keys=ON; PRAGMA busy_timeout=10000")) cmd.ExecuteNonQuery();
         // All rows are applied in one write transaction; any conflict throws before Commit and the
@@ -232,8 +232,8 @@ public sealed partial class CatalogStore
         using var tx = db.BeginTransaction(false);
         try {
             int restored = 0, missing = 0, already = 0;
-            foreach (var champ in champs) {
-                var proved = champ.Receipt;
+            foreach (var deletion in deletions) {
+                var proved = deletion.Receipt;
                 var id = proved.CardId;
                 var provider = Scalar(db, tx, "SELECT provider FROM services WHERE id=$id", ("$id", id)) as string;
                 // Services absent from the restored database are counted as missing and skipped,
@@ -241,8 +241,8 @@ public sealed partial class CatalogStore
                 if (provider is null) { missing++; continue; }
                 // The provider, accounts mode and owner principal must all match the ledger,
                 // otherwise a deletion could be applied to a different owner's service.
-                if (provider != champ.Principal || Scalar(db, tx, "SELECT v FROM meta WHERE k='intent_accounts_mode'") as string != currentMode
-                    || Scalar(db, tx, "SELECT 1 FROM account_principals WHERE account_id=$a AND principal_id=$p AND role='owner'", ("$a", champ.Account), ("$p", champ.Principal)) is null)
+                if (provider != deletion.Principal || Scalar(db, tx, "SELECT v FROM meta WHERE k='intent_accounts_mode'") as string != currentMode
+                    || Scalar(db, tx, "SELECT 1 FROM account_principals WHERE account_id=$a AND principal_id=$p AND role='owner'", ("$a", deletion.Account), ("$p", deletion.Principal)) is null)
                     throw new IOException("Restore deletion identity conflicts with the supplied ledger.");
                 var kind = Scalar(db, tx, "SELECT json_extract(body_json,'$.record_kind') FROM public_capabilities WHERE service_id=$id", ("$id", id)) as string;
                 // Only owner intent records, live or already deleted, may be erased; any other
@@ -251,10 +251,10 @@ public sealed partial class CatalogStore
                 EnsureIntentCardDeletionSchema(db, tx);
                 // An existing deletion row must equal the ledger row exactly; an equal row counts
                 // as already present, and a missing row is inserted from the ledger receipt.
-                using (var cmd = Store.Cmd(db, "SELECT service_id,deletion_id,owner_account_id,owner_principal_id,previous_version,version,request_key,request_hash,deleted_at,receipt_json,test_only FROM intent_card_deletions WHERE service_id=$id", ("$id", id))) { cmd.Transaction = tx; using var r = cmd.ExecuteReader(); if (r.Read()) { var existing = IntentCardDeletionRow(r); if (existing != champ) throw new IOException("Restore deletion receipt conflicts with the supplied ledger."); already++; } else { r.Close(); Run(db, tx, "INSERT INTO intent_card_deletions(service_id,deletion_id,owner_account_id,owner_principal_id,previous_version,version,request_key,request_hash,deleted_at,receipt_json,test_only) VALUES($id,$deletion,$account,$principal,$previous,$version,$key,$hash,$at,$receipt,$test)", ("$id", id), ("$deletion", proved.DeletionId), ("$account", champ.Account), ("$principal", champ.Principal), ("$previous", proved.PreviousVersion), ("$version", proved.Version), ("$key", champ.Key), ("$hash", champ.Hash), ("$at", proved.DeletedAt), ("$receipt", Encode(proved)), ("$test", proved.TestOnly ? 1 : 0)); } }
+                using (var cmd = Store.Cmd(db, "SELECT service_id,deletion_id,owner_account_id,owner_principal_id,previous_version,version,request_key,request_hash,deleted_at,receipt_json,test_only FROM intent_card_deletions WHERE service_id=$id", ("$id", id))) { cmd.Transaction = tx; using var r = cmd.ExecuteReader(); if (r.Read()) { var existing = IntentCardDeletionRow(r); if (existing != deletion) throw new IOException("Restore deletion receipt conflicts with the supplied ledger."); already++; } else { r.Close(); Run(db, tx, "INSERT INTO intent_card_deletions(service_id,deletion_id,owner_account_id,owner_principal_id,previous_version,version,request_key,request_hash,deleted_at,receipt_json,test_only) VALUES($id,$deletion,$account,$principal,$previous,$version,$key,$hash,$at,$receipt,$test)", ("$id", id), ("$deletion", proved.DeletionId), ("$account", deletion.Account), ("$principal", deletion.Principal), ("$previous", proved.PreviousVersion), ("$version", proved.Version), ("$key", deletion.Key), ("$hash", deletion.Hash), ("$at", proved.DeletedAt), ("$receipt", Encode(proved)), ("$test", proved.TestOnly ? 1 : 0)); } }
                 // The deletion state is reapplied even for rows already present, so a restore that
                 // kept the receipt but not the deleted state is still brought in line.
-                ApplyIntentCardDeletionState(db, tx, id, champ.Principal, proved.Version, proved.DeletedAt); restored++;
+                ApplyIntentCardDeletionState(db, tx, id, deletion.Principal, proved.Version, proved.DeletedAt); restored++;
             }
             // Any row from foreign_key_check means a violation, and the reconciliation is rejected
             // before commit.
