@@ -120,7 +120,7 @@ public static class PublicContributionViews
         string ownership = Text(data, "ownership_state");
         // Either a "claimed" ownership state or a provider_claimed true flag counts as claimed;
         // "pending" is reported separately and grants no maintainer rights.
-        string maintainerStatus = ownership == "claimed" || data["provider_claimed"] is JsonValue c0 && c0.TryGetValue<bool>(out var cc0) && cc0 ? "维护权已按原渠道核对；不代表全部字段、真人身份或质量获认证"
+        string maintainerStatus = ownership == "claimed" || data["provider_claimed"] is JsonValue providerClaimed && providerClaimed.TryGetValue<bool>(out var claimed) && claimed ? "维护权已按原渠道核对；不代表全部字段、真人身份或质量获认证"
             : ownership == "pending" ? "认领待核对，尚未取得维护权" : "尚未被提供者认领";
         string body = "<h2>" + E(title) + "</h2><p class='page-lead'>" + E(Text(data, "summary")) + "</p><p>根据公开资料整理 · " + E(maintainerStatus) + "。提交者名称和样例测试不是提供者授权、本站认证或持续可用承诺。</p>" + CatalogStore.CurrentInquiryNotice(data);
         if (data["library_material"] is JsonObject material)
@@ -129,9 +129,9 @@ public static class PublicContributionViews
         }
         if (data["programmatic"] is JsonObject)
         {
-            string qra(string key) => Text(data, key) switch { "organized" => "已整理", "unorganized" => "未整理", "processing" => "整理中", "confirmed" => "按来源确认", "pending" => "身份待核对", "auth_required" => "需要认证", "reachable" => "协议入口可达", "public_observed" => "公开协议元数据可读", "restricted" => "访问受限", "not_run" => "未执行", "E0" => "E0：证据不足", "E1" => "E1：远程声明证据", "E2" => "E2：协议元数据证据", _ => "未知" };
-            body += "<section aria-label='资料与验证状态'><h3>资料与验证状态</h3><p>此固定版本：" + E(qra("processing_status")) + "；身份：" + E(qra("identity_status")) + "；访问：" + E(qra("access_status")) + "；证据：" + E(qra("evidence_level")) + "；业务调用：" + E(qra("execution_test")) + "。</p><p class='fine-print'>身份与证据来自所列来源；协议元数据不证明业务调用成功，未知不代表免费、免认证或不可用。</p>";
-            if (data["current_processing"] is JsonObject current) body += "<p>当前整理进度：" + (Text(current, "processing_status") == "processing" ? "整理中（当前有效编辑租约）" : E(qra("processing_status"))) + "；此动态进度不属于固定版本证据。</p>";
+            string StatusLabel(string key) => Text(data, key) switch { "organized" => "已整理", "unorganized" => "未整理", "processing" => "整理中", "confirmed" => "按来源确认", "pending" => "身份待核对", "auth_required" => "需要认证", "reachable" => "协议入口可达", "public_observed" => "公开协议元数据可读", "restricted" => "访问受限", "not_run" => "未执行", "E0" => "E0：证据不足", "E1" => "E1：远程声明证据", "E2" => "E2：协议元数据证据", _ => "未知" };
+            body += "<section aria-label='资料与验证状态'><h3>资料与验证状态</h3><p>此固定版本：" + E(StatusLabel("processing_status")) + "；身份：" + E(StatusLabel("identity_status")) + "；访问：" + E(StatusLabel("access_status")) + "；证据：" + E(StatusLabel("evidence_level")) + "；业务调用：" + E(StatusLabel("execution_test")) + "。</p><p class='fine-print'>身份与证据来自所列来源；协议元数据不证明业务调用成功，未知不代表免费、免认证或不可用。</p>";
+            if (data["current_processing"] is JsonObject current) body += "<p>当前整理进度：" + (Text(current, "processing_status") == "processing" ? "整理中（当前有效编辑租约）" : E(StatusLabel("processing_status"))) + "；此动态进度不属于固定版本证据。</p>";
             // Only a positive integer version produces a pinned link; zero, negative or
             // non-integer values show nothing.
             if (data["last_good_version"] is JsonValue lgv && lgv.TryGetValue<int>(out var lgvValue) && lgvValue > 0)
@@ -154,7 +154,7 @@ public static class PublicContributionViews
             body += "<p class='fine-print'>代码仓库不是正在运行的 API；网页可打开不证明业务成功。外部命令仅为资料，执行、资料分享和付费需另行授权。</p></section>";
         }
         if (data["pricing"] is JsonObject price) body += "<section><h3>第三方价格与条款</h3><p>" + E(Label(Text(price, "model"))) + "。" + E(Text(price, "notes")) + "</p><p>" + Url(price["source_url"]?.GetValue<string>(), "价格来源") + " · " + Url(data["terms_url"]?.GetValue<string>(), "提供者条款") + "</p></section>";
-        if (data["data_handling"] is JsonObject data2) body += "<section><h3>资料去向</h3><p>" + E(Label(Text(data2, "location"))) + "。" + E(Text(data2, "notes")) + "</p></section>";
+        if (data["data_handling"] is JsonObject handling) body += "<section><h3>资料去向</h3><p>" + E(Label(Text(handling, "location"))) + "。" + E(Text(handling, "notes")) + "</p></section>";
         body += "<section><h3>限制</h3>" + List(data["limitations"]) + "<h3>仍需核对</h3>" + List(data["unknowns"], "没有提供额外未知项；不代表全部条件已验证。") + "</section>";
         if (data["verification"] is JsonObject v) body += "<section><h3>提交者报告的验证</h3><p>" + E(Label(Text(v, "level"))) + " · " + E(Label(Text(v, "outcome"))) + "</p><p>" + E(Text(v, "test_summary")) + "</p><dl>" + Field("日期", v["checked_at"]) + Field("软件版本", v["software_version"]) + "</dl><h4>实际检查</h4>" + List(v["checks_performed"]) + "<h4>未验证范围</h4>" + List(v["not_verified"]) + Evidence(v["evidence_urls"]) + "<p class='fine-print'>这是有条件的提交者观察。HTTP、安装、执行、输出核对和用户验收分别判断；不计算总体成功率或商业收入。</p></section>";
         body += "<section><h3>来源与贡献者</h3><p>" + Url(data["source_url"]?.GetValue<string>(), "主要公开来源") + "</p>";
