@@ -49,16 +49,16 @@ public sealed class ProgrammaticBudget
  private ProgrammaticBudgetSnapshot Snapshot(SqliteConnection db,SqliteTransaction? tx)
  {var values=new[]{("$run",(object?)config.RunId)};
   var requests=(int)N(db,tx,"SELECT count(*) FROM normal_capture_requests WHERE batch_id=$run",values);
-  long J(string expression,string condition="1=1")=>N(db,tx,"SELECT coalesce(sum("+expression+"),0) FROM normal_capture_requests WHERE batch_id=$run AND "+condition,values);
+  long Sum(string expression,string condition="1=1")=>N(db,tx,"SELECT coalesce(sum("+expression+"),0) FROM normal_capture_requests WHERE batch_id=$run AND "+condition,values);
   // Unknown requests keep their allowance counted as uncertain rather than reserved, so a request
   // whose outcome is unclear still blocks its bytes until settled.
-  var actual=J("decoded_bytes","receipt_sha IS NOT NULL");var reserved=J("allowance","receipt_sha IS NULL AND state<>'unknown'");
-  var uncertain=J("allowance","receipt_sha IS NULL AND state='unknown'");
+  var actual=Sum("decoded_bytes","receipt_sha IS NOT NULL");var reserved=Sum("allowance","receipt_sha IS NULL AND state<>'unknown'");
+  var uncertain=Sum("allowance","receipt_sha IS NULL AND state='unknown'");
   var planRequests=(int)N(db,tx,"SELECT coalesce(sum(remaining_requests),0) FROM programmatic_budget_plans WHERE run_id=$run AND state='reserved'",values);
   var planBytes=N(db,tx,"SELECT coalesce(sum(remaining_bytes),0) FROM programmatic_budget_plans WHERE run_id=$run AND state='reserved'",values);
   var e2=(int)N(db,tx,"SELECT count(*) FROM normal_capture_requests WHERE batch_id=$run AND json_extract(grant_json,'$.sub_budget')='e2'",values);
-  var e2Actual=J("decoded_bytes","receipt_sha IS NOT NULL AND json_extract(grant_json,'$.sub_budget')='e2'");
-  var e2Reserved=J("allowance","receipt_sha IS NULL AND json_extract(grant_json,'$.sub_budget')='e2'");
+  var e2Actual=Sum("decoded_bytes","receipt_sha IS NOT NULL AND json_extract(grant_json,'$.sub_budget')='e2'");
+  var e2Reserved=Sum("allowance","receipt_sha IS NULL AND json_extract(grant_json,'$.sub_budget')='e2'");
   // Remaining bytes subtract settled bytes, live reservations, uncertain allowances and unspent
   // plan bytes together, floored at zero. For example, with 1000 max bytes, 300 settled, 200
   // reserved, 100 unknown and 150 in plans, 250 bytes remain.
