@@ -723,24 +723,24 @@ public sealed partial class Store
         if (withdraw) next.Availability = "paused";
         // A status update keeps the card version. Every write increments status_version.
         int ver = state == null ? (existing?.Version ?? 0) + 1 : existing!.Version; int sv = (existing?.StatusVersion ?? 0) + 1;
-        using var q2 = Cmd(d, "INSERT INTO services(id,provider,body,version,status_version,updated,status_at,withdrawn) VALUES($id,$p,$b,$v,$sv,$u,$s,$w) ON CONFLICT(id) DO UPDATE SET body=$b,version=$v,status_version=$sv,updated=$u,status_at=$s,withdrawn=$w",
+        using var upsert = Cmd(d, "INSERT INTO services(id,provider,body,version,status_version,updated,status_at,withdrawn) VALUES($id,$p,$b,$v,$sv,$u,$s,$w) ON CONFLICT(id) DO UPDATE SET body=$b,version=$v,status_version=$sv,updated=$u,status_at=$s,withdrawn=$w",
             ("$id", id), ("$p", issuer), ("$b", Json.String(next)), ("$v", ver), ("$sv", sv), ("$u", (state == null ? now : existing!.UpdatedAt).ToString("O")), ("$s", now.ToString("O")), ("$w", withdraw ? 1 : 0));
-        q2.Transaction = tx; q2.ExecuteNonQuery();
+        upsert.Transaction = tx; upsert.ExecuteNonQuery();
         var evt = withdraw ? "withdrawn" : state != null ? "availability_updated" : "updated";
-        if (profile != null) { using var qio=Cmd(d,"INSERT INTO service_io(id,input_contract,output_contract) VALUES($id,$input,$output) ON CONFLICT(id) DO UPDATE SET input_contract=$input,output_contract=$output",("$id",id),("$input",profile.InputContract==null?null:Json.String(profile.InputContract)),("$output",profile.OutputContract==null?null:Json.String(profile.OutputContract)));qio.Transaction=tx;qio.ExecuteNonQuery(); }
+        if (profile != null) { using var io=Cmd(d,"INSERT INTO service_io(id,input_contract,output_contract) VALUES($id,$input,$output) ON CONFLICT(id) DO UPDATE SET input_contract=$input,output_contract=$output",("$id",id),("$input",profile.InputContract==null?null:Json.String(profile.InputContract)),("$output",profile.OutputContract==null?null:Json.String(profile.OutputContract)));io.Transaction=tx;io.ExecuteNonQuery(); }
         if (profile != null) SavePublicVerification(d, tx, id, profile);
         var incomingInventory = state?.Inventory ?? inventory; Rules.Inventory(incomingInventory);
         if (profile != null || incomingInventory != null)
         {
             // COALESCE keeps existing values when a field is not supplied.
-            using var q3 = Cmd(d, "INSERT INTO service_details(id,profile,inventory,inventory_at,inventory_expires_at) VALUES($id,$profile,$stock,$at,$expiry) ON CONFLICT(id) DO UPDATE SET profile=COALESCE($profile,profile),inventory=COALESCE($stock,inventory),inventory_at=COALESCE($at,inventory_at),inventory_expires_at=COALESCE($expiry,inventory_expires_at)",
+            using var details = Cmd(d, "INSERT INTO service_details(id,profile,inventory,inventory_at,inventory_expires_at) VALUES($id,$profile,$stock,$at,$expiry) ON CONFLICT(id) DO UPDATE SET profile=COALESCE($profile,profile),inventory=COALESCE($stock,inventory),inventory_at=COALESCE($at,inventory_at),inventory_expires_at=COALESCE($expiry,inventory_expires_at)",
                 ("$id", id), ("$profile", profile == null ? null : LegacyProfile(profile)), ("$stock", incomingInventory == null ? null : Json.String(incomingInventory)), ("$at", incomingInventory == null ? null : now.ToString("O")), ("$expiry", incomingInventory == null ? null : now.AddSeconds(next.StatusTtlSeconds).ToString("O")));
-            q3.Transaction = tx; q3.ExecuteNonQuery();
+            details.Transaction = tx; details.ExecuteNonQuery();
         }
-        using var q4 = Cmd(d, "INSERT INTO changes(service,version,status_version,event,at) VALUES($id,$v,$sv,$e,$t)", ("$id", id), ("$v", ver), ("$sv", sv), ("$e", evt), ("$t", now.ToString("O")));
-        q4.Transaction = tx; q4.ExecuteNonQuery();
+        using var change = Cmd(d, "INSERT INTO changes(service,version,status_version,event,at) VALUES($id,$v,$sv,$e,$t)", ("$id", id), ("$v", ver), ("$sv", sv), ("$e", evt), ("$t", now.ToString("O")));
+        change.Transaction = tx; change.ExecuteNonQuery();
         var response = Json.String(new { service_id = id, version = ver, status_version = sv, withdrawn = withdraw, updated_at = now });
-        using (var q5 = Cmd(d, "INSERT INTO requests VALUES($i,$j,$d,$r,$e)", ("$i", issuer), ("$j", jti), ("$d", digest), ("$r", response), ("$e", expires))) { q5.Transaction = tx; q5.ExecuteNonQuery(); }
+        using (var replay = Cmd(d, "INSERT INTO requests VALUES($i,$j,$d,$r,$e)", ("$i", issuer), ("$j", jti), ("$d", digest), ("$r", response), ("$e", expires))) { replay.Transaction = tx; replay.ExecuteNonQuery(); }
         // Replay rows are kept for 300 seconds past their expiry before purging.
         using (var old = Cmd(d, "DELETE FROM requests WHERE expires<$now", ("$now", now.ToUnixTimeSeconds() - 300))) { old.Transaction = tx; old.ExecuteNonQuery(); }
         CatalogStore.TrackPublicationRevision(d, tx, id);
