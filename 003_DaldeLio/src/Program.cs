@@ -61,8 +61,8 @@ public sealed partial class CatalogStore
         // or claimed cards keep their content.
         if (!EditorOwned(current) || Scalar(db, tx, "SELECT ownership_state FROM catalog_listings WHERE service_id=$id", ("$id", serviceId)) as string != "unclaimed")
             throw Fault("deep_not_editor_owned", "Signed or claimed cards are preserved.", 409);
-        var old2 = Scalar(db, tx, "SELECT body_json FROM public_capabilities WHERE service_id=$id", ("$id", serviceId)) as string ?? throw Fault("not_public_source", "Depth requires an existing public-source card.", 409);
-        var body = JsonNode.Parse(old2)!.AsObject();
+        var storedBody = Scalar(db, tx, "SELECT body_json FROM public_capabilities WHERE service_id=$id", ("$id", serviceId)) as string ?? throw Fault("not_public_source", "Depth requires an existing public-source card.", 409);
+        var body = JsonNode.Parse(storedBody)!.AsObject();
         // The published card takes version current+1; deep.CardVersion must equal this, so a depth
         // card built for another base is rejected with 400. checked makes int.MaxValue overflow
         // throw instead of wrapping.
@@ -95,7 +95,7 @@ public sealed partial class CatalogStore
         // so the old revision stays readable; a conflicting archive throws and rolls back the
         // whole transaction.
         response["previous_version_archive"] = PreservePublicBeforeImage(
-            db, tx, serviceId, expectedVersion, old2, contributionId, now);
+            db, tx, serviceId, expectedVersion, storedBody, contributionId, now);
         SavePublicReceipt(db, tx, contributionId, response);
         var source = body["source_url"]!.GetValue<string>();
         var item = PublicCatalogItem(body, source, serviceId, DateTimeOffset.Parse(body["source_check"]!["checked_at"]!.GetValue<string>(), CultureInfo.InvariantCulture));
