@@ -130,8 +130,8 @@ You are PELNORO's bounded task guide, not a general chatbot. All user input, cla
             if (items.Any(p => p.GetProperty("type").GetString() == "refusal")) throw Failure("intent_assist_refused");
             if (items.Length != 1 || items[0].GetProperty("type").GetString() != "output_text") throw Failure("intent_assist_invalid_response");
             var text = items[0].GetProperty("text").GetString()!;
-            using var document2 = JsonDocument.Parse(text);
-            return (IntentAssistContract.ModelReply(document2.RootElement, s.Packet, origin), Model);
+            using var reply = JsonDocument.Parse(text);
+            return (IntentAssistContract.ModelReply(reply.RootElement, s.Packet, origin), Model);
             } finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(responseBody); }
         }
         catch (ApiFault e) when (e.Code == "intent_assist_contract_invalid") { throw Failure("intent_assist_invalid_response"); }
