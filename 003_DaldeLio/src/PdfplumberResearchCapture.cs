@@ -123,10 +123,10 @@ internal static class PdfplumberResearchCapture
         if (variable.GetProperty("state").GetString() == "registered_pending_create")
         {
             var full = At(root, "执行/work_items.json");
-            var root2 = JsonNode.Parse(File.ReadAllText(full))!.AsObject();
-            var raw = root2["items"]!.AsArray().Single(i => i!["id"]!.GetValue<string>() == TaskId)!["real_research_collection"]!.AsObject();
+            var workItems = JsonNode.Parse(File.ReadAllText(full))!.AsObject();
+            var raw = workItems["items"]!.AsArray().Single(i => i!["id"]!.GetValue<string>() == TaskId)!["real_research_collection"]!.AsObject();
             raw["state"] = "initialized"; raw["ledger_created_at"] = DateTimeOffset.UtcNow.ToString("O");
-            File.WriteAllText(full, root2.ToJsonString(new JsonSerializerOptions(Json.Options) { WriteIndented = true }) + "\n", new UTF8Encoding(false));
+            File.WriteAllText(full, workItems.ToJsonString(new JsonSerializerOptions(Json.Options) { WriteIndented = true }) + "\n", new UTF8Encoding(false));
         }
         return new DeepInspectionBudget(store);
     }
