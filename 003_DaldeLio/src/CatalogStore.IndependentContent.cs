@@ -47,20 +47,20 @@ public sealed partial class CatalogStore
         var target = row.OfferId is not null ? ("offer", row.OfferId) :
             row.VariantId is not null ? ("variant", row.VariantId) : ("item", row.ItemId);
         var currentStates = state.States.Where(value => value.TargetType == target.Item1 && value.TargetId == target.Item2).ToArray();
-        var state0 = currentStates.FirstOrDefault(value => value.DateFrom == dateFrom && value.DateTo == dateTo);
+        var matching = currentStates.FirstOrDefault(value => value.DateFrom == dateFrom && value.DateTo == dateTo);
         var scopes = currentStates.Select(value => new CatalogConditionScope(value.DateFrom, value.DateTo)).Distinct().ToArray();
         var review = row.NeedsCheck.ToList();
         if (state.Unknown) review.Add(state.Validity);
         // States exist for the target, but none matches the requested date window. The row is
         // flagged rather than filled from another window.
-        if (currentStates.Length > 0 && state0 is null) review.Add("availability_conditions_unknown");
-        if (state0?.State is "expired" or "unknown") review.Add("dynamic_state_unknown");
+        if (currentStates.Length > 0 && matching is null) review.Add("availability_conditions_unknown");
+        if (matching?.State is "expired" or "unknown") review.Add("dynamic_state_unknown");
         // When the matching state is missing, the price comes from the row itself. Condition
         // scopes are capped at 8, while the total still reports the full distinct count.
         return row with
         {
-            PriceInfo = state0?.PriceInfo ?? row.PriceInfo,
-            DynamicState = state0,
+            PriceInfo = matching?.PriceInfo ?? row.PriceInfo,
+            DynamicState = matching,
             ConditionScopes = scopes.Take(8).ToArray(),
             ConditionScopeTotal = scopes.Length,
             StateContinuation = currentStates.Length == 0 ? null : $"/api/v1/cards/{cardId}/catalog/states?target_type={target.Item1}&target_id={Uri.EscapeDataString(target.Item2)}",
