@@ -111,7 +111,7 @@ internal bool RevokeProgrammaticAlias(string id,string evidence,string origin){
     // programmatic block while unknowns and source URL come from that same revision.
     foreach(var (serviceId,activeAtAlias)in new[]{(id,priorVersion),(target,priorTarget)}){var prior=ReadCapabilityVersion(db,tx,serviceId,origin,activeAtAlias);
         var extraction=JsonSerializer.SerializeToElement(new{proposal_id="programmatic-unmerge-"+Hash(serviceId+at+evidence),allowed=true,service_id=serviceId,expected_version=Active(db,tx,serviceId).Version,contribution=new{unknowns=prior["unknowns"]!.DeepClone()},source_urls=new[]{prior["source_url"]!.GetValue<string>()},reasoning_summary="Revoke a strong mapping with unchanged-version fencing; retain every historical ID and revision."},Json.Options);
-        var result=WritePublicCorrectionIn(db,tx,extraction,origin,prior2=>prior2["programmatic"]=prior["programmatic"]!.DeepClone(),PublicContributionPolicy.CapturedPublic);
+        var result=WritePublicCorrectionIn(db,tx,extraction,origin,next=>next["programmatic"]=prior["programmatic"]!.DeepClone(),PublicContributionPolicy.CapturedPublic);
         MaterialNeed(result.Body["status"]!.GetValue<string>()=="published","programmatic_unmerge_conflict");}
     // Only the alias row matched by created_at is marked revoked, so older revoked rows for the
     // same alias stay untouched.
