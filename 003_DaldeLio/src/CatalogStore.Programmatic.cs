@@ -75,7 +75,7 @@ public sealed partial class CatalogStore
                 // A plan feature table claim is keyed by its upper-cased feature name, so "sso"
                 // and "SSO" fall into one group. Any other claim is compared under the single
                 // field "price".
-                string? feature = rule == "explicit_plan_feature_table" && raw is JsonObject raw0 ? raw0["feature"]?.GetValue<string>() : null;
+                string? feature = rule == "explicit_plan_feature_table" && raw is JsonObject rawObject ? rawObject["feature"]?.GetValue<string>() : null;
                 // For a plan price table the nested "price" is compared, or the whole value when
                 // it has none. Two claims with prices 10 and 12 in one scope mark pricing as a
                 // conflict.
