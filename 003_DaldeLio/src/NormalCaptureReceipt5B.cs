@@ -10,7 +10,7 @@ internal static class NormalCaptureCommands {
         // Unrelated arguments return false so the caller can handle them, while a recognised
         // command in the wrong shape falls through to the 400 fault below.
         exit=0; if(args.Length==0||args[0] is not("--normal-capture-prepare"or"--normal-capture-sources"or"--normal-capture-prepare-configured"or"--normal-capture-prepare-budgeted"or"--normal-capture-budget"or"--normal-capture-import"or"--normal-capture-seal-unknown")) return false;
-        if(args is{Length:1}&&args[0]=="--normal-capture-budget") { var cap0=NormalCaptureBudgetConfiguration.Load(NormalCaptureBudgetConfiguration.DefaultPath); Console.WriteLine(Json.String(new{reason="budget_configuration_validated_no_dispatch",configuration=cap0.Selected(),sentRequests=0,receivedBytes=0,importedExtractorOutputs=0,remoteCheck="not_checked"})); return true; }
+        if(args is{Length:1}&&args[0]=="--normal-capture-budget") { var budgetConfiguration=NormalCaptureBudgetConfiguration.Load(NormalCaptureBudgetConfiguration.DefaultPath); Console.WriteLine(Json.String(new{reason="budget_configuration_validated_no_dispatch",configuration=budgetConfiguration.Selected(),sentRequests=0,receivedBytes=0,importedExtractorOutputs=0,remoteCheck="not_checked"})); return true; }
         if((args is{Length:1}&&args[0]=="--normal-capture-sources")||(args is{Length:3}&&args[0]=="--normal-capture-sources"&&args[1]=="--url")) {
             var configured=NormalCaptureSources.Load(NormalCaptureSources.DefaultPath);
             // With --url only that one source is listed, but the sources count still reports every
