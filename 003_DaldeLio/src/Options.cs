@@ -62,15 +62,15 @@ public static class ProgrammaticCommand
                     // A request with no body gives null for the method and cursor, so it only
                     // matches responses whose MatchRpcMethod and MatchCursor are also null.
                     var response = manifest.Responses.SingleOrDefault(r => r.Method == request.Method && ProgrammaticUrl.Normalize(r.Url) == request.Url && r.MatchRpcMethod == method && r.MatchCursor == cursor) ?? throw new ProgrammaticFixtureMissingException();
-                    string body2 = response.Body;
+                    string body = response.Body;
                     if (response.EchoRequestId) {
-                        var bodyNode = System.Text.Json.Nodes.JsonNode.Parse(body2) as System.Text.Json.Nodes.JsonObject ?? throw new ProgrammaticPolicyException("fixture_echo_requires_JSON_object");
+                        var bodyNode = System.Text.Json.Nodes.JsonNode.Parse(body) as System.Text.Json.Nodes.JsonObject ?? throw new ProgrammaticPolicyException("fixture_echo_requires_JSON_object");
                         // The response takes the caller's JSON-RPC id, or null when the request
                         // had none, so one canned body can answer any request id.
                         bodyNode["id"] = doc?["id"]?.DeepClone();
-                        body2 = bodyNode.ToJsonString(Json.Options);
+                        body = bodyNode.ToJsonString(Json.Options);
                     }
-                    return Task.FromResult(new ProgrammaticResponse(response.Status, System.Text.Encoding.UTF8.GetBytes(body2), response.ContentType, response.Headers));
+                    return Task.FromResult(new ProgrammaticResponse(response.Status, System.Text.Encoding.UTF8.GetBytes(body), response.ContentType, response.Headers));
                 }, (ICommittedLineageStore)new ProgrammaticNonForkingLineageStore(cfg), () => transport, cancel);
             }
             else
