@@ -132,7 +132,7 @@ public static class ProgrammaticSources
     // When "total" is absent it is assumed to equal from plus this page's count, which yields no
     // next page. For example, with from=0, size=20 and total=45, the next page uses from=20. An
     // empty page always stops.
-    var total=root["total"]as JsonValue is{}totalValue&&totalValue.TryGetValue<int>(out var total0)?total0:from+objects.Count;var next=objects.Count>0&&from+size<total?Query(Query(read.Document.FinalUrl,"from",(from+size).ToString(CultureInfo.InvariantCulture)),"size",size.ToString(CultureInfo.InvariantCulture)):null;return new(records.ToArray(),links.ToArray(),next,next is null?null:(from+size).ToString(CultureInfo.InvariantCulture),null,null);}
+    var total=root["total"]as JsonValue is{}totalValue&&totalValue.TryGetValue<int>(out var reported)?reported:from+objects.Count;var next=objects.Count>0&&from+size<total?Query(Query(read.Document.FinalUrl,"from",(from+size).ToString(CultureInfo.InvariantCulture)),"size",size.ToString(CultureInfo.InvariantCulture)):null;return new(records.ToArray(),links.ToArray(),next,next is null?null:(from+size).ToString(CultureInfo.InvariantCulture),null,null);}
 
     /// <summary>
     /// At most one retry, and only for status 0 (no response), 408, 429 or any 5xx. A numeric
