@@ -161,8 +161,8 @@ public static class PublicDiscoveryPages
                 // Gap code order: no profile first, then missing structured recipe, otherwise
                 // evidence review.
                 string gapCode = selected == null ? "deep_profile_not_covered" : selected.StructuredRecipe == null ? "structured_recipe_unknown" : "recipe_evidence_review";
-                var request0 = new PublicGapRequest("pelnoro.public-gap.v1", "replace-with-unique-public-request-id", true, new PublicGapSubject(id, version, reference), gapCode, null, []);
-                starter = JsonSerializer.SerializeToNode(new { request = request0, existing = service.FindGap(request0.Subject, gapCode), related_gaps = service.RelatedGaps(request0.Subject) }, Json.Options)!.AsObject();
+                var gapRequest = new PublicGapRequest("pelnoro.public-gap.v1", "replace-with-unique-public-request-id", true, new PublicGapSubject(id, version, reference), gapCode, null, []);
+                starter = JsonSerializer.SerializeToNode(new { request = gapRequest, existing = service.FindGap(gapRequest.Subject, gapCode), related_gaps = service.RelatedGaps(gapRequest.Subject) }, Json.Options)!.AsObject();
             }
             string pathGap = pathEn + (profile == null ? "" : "&profile_id=" + Uri.EscapeDataString(profile)); return Html(request, "Public gap scope", EnglishTrialViews.GapBody(body, starter, profile) + candidates, pathGap, origin, false);
         }
