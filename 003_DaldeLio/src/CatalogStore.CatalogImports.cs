@@ -154,7 +154,7 @@ public sealed partial class CatalogStore
         // fresh. Any missing timestamp gives "unknown". Stock follows the same rule and falls back
         // to null.
         var availability=it.Availability.ObservedAt is {} ao&&ao<=now&&it.Availability.ValidUntil is {} av&&av>now&&Trusted(it.Availability.SourceId,it.Provenance)?it.Availability.Status:"unknown";
-        var stock=it.StockInfo.ObservedAt is {} so&&so<=now&&it.StockInfo.ValidUntil is {} sv&&sv>now&&Trusted(it.StockInfo.SourceId,it.Provenance)?it.StockInfo.Quantity:(long?)null;
+        var stock=it.StockInfo.ObservedAt is {} so&&so<=now&&it.StockInfo.ValidUntil is {} sv&&sv>now&&Trusted(it.StockInfo.SourceId,it.Provenance)?it.StockInfo.Quantity:null;
         // Price is downgraded to "unknown" when it has expired or is observed in the future. A
         // source_reference price also needs a fresh source. A missing ValidUntil is left as valid.
         var priceType=it.PriceInfo.Type;if(it.PriceInfo.ValidUntil is {} pv&&pv<=now||(it.PriceInfo.ObservedAt is {} po&&po>now)||(priceType=="source_reference"&&!Trusted(it.PriceInfo.SourceId,it.Provenance)))priceType="unknown";

@@ -364,7 +364,7 @@ WHERE service_id=$id AND version=$v AND card_type=$type AND visibility='public' 
                 if (visibleIds != null && itemsForSitemap.Any(i => !visibleIds.Contains(i!["service_id"]!.GetValue<string>())))
                     continue;
                 foreach (var item in itemsForSitemap)
-                    ReadCapabilityVersion(item!["service_id"]!.GetValue<string>(), origin, (int?)item["version"]!.GetValue<int>());
+                    ReadCapabilityVersion(item!["service_id"]!.GetValue<string>(), origin, item["version"]!.GetValue<int>());
                 output.Add("<url><loc>" + System.Security.SecurityElement.Escape(origin.TrimEnd('/') + "/bundles/" + Uri.EscapeDataString(id)) + "</loc></url>");
             }
             catch (ApiFault a) when (a.Status == 404 || a.Status == 409) { }

@@ -21,7 +21,7 @@ public static partial class McpEndpoint {
         // Catalog fields extend the search schema: callable_now is boolean, quantity is at least
         // 1, max_delivery_days may be 0, both capped at one billion, and every other field is a
         // string of at most 80 characters.
-        if (catalog) foreach (var f in CatalogNeed.Fields) properties[f] = f == "callable_now" ? new { type = "boolean" } : f is "quantity" or "max_delivery_days" ? new { type = "integer", minimum = f == "quantity" ? 1 : 0, maximum = 1_000_000_000 } : (object)new { type = "string", maxLength = 80 };
+        if (catalog) foreach (var f in CatalogNeed.Fields) properties[f] = f == "callable_now" ? new { type = "boolean" } : f is "quantity" or "max_delivery_days" ? new { type = "integer", minimum = f == "quantity" ? 1 : 0, maximum = 1_000_000_000 } : new { type = "string", maxLength = 80 };
         return new {
             type = "object",
             properties,

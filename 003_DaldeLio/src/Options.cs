@@ -71,7 +71,7 @@ public static class ProgrammaticCommand
                         body = bodyNode.ToJsonString(Json.Options);
                     }
                     return Task.FromResult(new ProgrammaticResponse(response.Status, System.Text.Encoding.UTF8.GetBytes(body), response.ContentType, response.Headers));
-                }, (ICommittedLineageStore)new ProgrammaticNonForkingLineageStore(cfg), () => transport, cancel);
+                }, new ProgrammaticNonForkingLineageStore(cfg), () => transport, cancel);
             }
             else
             {
