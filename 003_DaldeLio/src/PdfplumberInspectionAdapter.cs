@@ -318,13 +318,12 @@ public sealed class PdfplumberInspectionAdapter
             Require(budget.Receipt(plan.AttemptId).Sha256 == receipt.Sha256, "repository_cache_receipt_changed");
         }
         catch (ApiFault e) { reasons.Add(e.Code); evidence.Clear(); }
-        var result = new PdfplumberInspectionResult(Schema, plan.AttemptId, Repository, commit, tree,
+        return new PdfplumberInspectionResult(Schema, plan.AttemptId, Repository, commit, tree,
             reasons.Count == 0 ? "read_not_tested" : "partial_unknown", reasons.ToArray(), evidence.ToArray(),
             receipt, 0, reasons.Count == 0, "not_tested")
         {
             IdentitySource = identitySource
         };
-        return result;
     }
 
     private sealed record Entry(string Path, string Mode, string Type, string Sha, int? Size);
