@@ -44,8 +44,8 @@ public sealed class NodeReleaseDistribution : System.IDisposable
                 "b4ea994a73ea286055305ed5d8140486a3856df1c21a845ed43384c5250ada1d", "application/json"),
             ["signature"] = new("portable-manifest.signature.json", 308L,
                 "61a4dbf52b030b3f5ced9b073bbd9c98fdb5c4138bc94a119b417739f25d57e9", "application/json"),
-            ["download"] = new(FileName, 171576882L,
-                "bd586cec983c5c05c94ec2915c2726cfb62d6142f44efc1008e869a4cbf06f3f", "application/zip")
+            ["download"] = new(FileName, PackageBytes,
+                PackageSha256, "application/zip")
         };
     private readonly Dictionary<string, FileStream> files = new(StringComparer.Ordinal);
     private bool available;
