@@ -174,7 +174,7 @@ internal static class ProgrammaticBatchCommands
         {
             string runPath=ProgrammaticBatchContract.RunPath(TrialRoot,fileRun);
             ProgrammaticBatchReceipt receipt=JsonSerializer.Deserialize<ProgrammaticBatchReceipt>(
-                ProgrammaticBatchDelivery.ReadText(Path.Combine(runPath,"receipt.json"),1048576),Json.Options)!;
+                ProgrammaticBatchDelivery.ReadText(Path.Combine(runPath,"receipt.json"),ProgrammaticBatchContract.ReceiptBytes),Json.Options)!;
             // Failed runs cannot be served; only receipts in any other state permit chunk reads.
             ProgrammaticBatchContract.Need(receipt.State!="failed","batch_failed_not_importable");
             string deliveryPath=Path.Combine(runPath,"delivery.json");
@@ -191,7 +191,7 @@ internal static class ProgrammaticBatchCommands
                 ProgrammaticArchiveManifest archive=JsonSerializer.Deserialize<ProgrammaticArchiveManifest>(
                     ProgrammaticBatchDelivery.ReadText(Path.Combine(runPath,"archive.json"),65536),Json.Options)!;
                 ProgrammaticBatchReceipt bound=JsonSerializer.Deserialize<ProgrammaticBatchReceipt>(
-                    ProgrammaticBatchDelivery.ReadText(Path.Combine(runPath,"receipt.json"),1048576),Json.Options)!;
+                    ProgrammaticBatchDelivery.ReadText(Path.Combine(runPath,"receipt.json"),ProgrammaticBatchContract.ReceiptBytes),Json.Options)!;
                 ProgrammaticArchive.ValidateManifest(archive,fileRun,ProgrammaticBatchContract.Hash(delivery));
                 ProgrammaticBatchContract.Need(bound.ArchiveManifestSha256==ProgrammaticBatchContract.Hash(archive),
                     "archive_receipt_binding");

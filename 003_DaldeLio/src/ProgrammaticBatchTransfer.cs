@@ -103,7 +103,7 @@ public static class ProgrammaticBatchDelivery
     internal static string ReadReceiptWire(string run, string runId)
     {
         string receiptPath = Path.Combine(run, "receipt.json");
-        string receipt = ReadText(receiptPath, 1048576);
+        string receipt = ReadText(receiptPath, ProgrammaticBatchContract.ReceiptBytes);
         ProgrammaticBatchReceipt receiptRecord = JsonSerializer.Deserialize<ProgrammaticBatchReceipt>(receipt, Json.Options)!;
         ProgrammaticBatchContract.Need(receiptRecord.RunId == runId && receiptRecord.SchemaVersion == "pelnoro.programmatic-batch-receipt.v1", "batch_receipt_binding");
         string delivery;

@@ -83,14 +83,14 @@ internal static class ProgrammaticBatchWorker
             // Any uncertain reserved bytes override the runner's status, so a run that may have
             // spent unmeasured budget never reports its plain status.
             var receipt = new ProgrammaticBatchReceipt("pelnoro.programmatic-batch-receipt.v1", config.RunId, lease.Trust.RequestSha, lease.Trust.PolicySha, report.UncertainReservedBytes > 0 ? "completed_with_unknown_spend" : report.Status, report, missing, ProgrammaticBatchContract.Hash(delivery), clock.ElapsedMilliseconds, false, false, archive is null ? null : ProgrammaticBatchContract.Hash(archive));
-            ProgrammaticBatchDelivery.SaveNew(receiptPath, Json.String(receipt), 1048576); return receipt;
+            ProgrammaticBatchDelivery.SaveNew(receiptPath, Json.String(receipt), ProgrammaticBatchContract.ReceiptBytes); return receipt;
         }
         catch (Exception error) when (error is not ProgrammaticFixtureFaultException and not OperationCanceledException) { return SealFailure(lease, stage, error, clock.ElapsedMilliseconds, runner, prepared); }
     }
     internal static ProgrammaticBatchReceipt? ReadPrevious(ProgrammaticBatchLease lease)
     {
         var path = Path.Combine(lease.StorageRoot, "receipt.json"); if (!File.Exists(path)) return null;
-        var receipt = JsonSerializer.Deserialize<ProgrammaticBatchReceipt>(ProgrammaticBatchDelivery.ReadText(path, 1048576), Json.Options)!;
+        var receipt = JsonSerializer.Deserialize<ProgrammaticBatchReceipt>(ProgrammaticBatchDelivery.ReadText(path, ProgrammaticBatchContract.ReceiptBytes), Json.Options)!;
         ProgrammaticBatchContract.Need(receipt.SchemaVersion == "pelnoro.programmatic-batch-receipt.v1" && receipt.RunId == lease.Request.RunId && receipt.RequestSha256 == lease.Trust.RequestSha && receipt.PolicySha256 == lease.Trust.PolicySha, "batch_receipt_binding");
         return receipt;
     }
@@ -124,7 +124,7 @@ internal static class ProgrammaticBatchWorker
         if (!File.Exists(deliveryPath)) ProgrammaticBatchDelivery.SaveNew(deliveryPath, Json.String(delivery), 1048576);
         string[] missing = ["run_failed_not_importable", classification, "failure_stage_" + stage, "error_code:" + ProgrammaticBatchStartupFailure.SafeErrorCode(error), report is null ? "usage_unknown" : "usage_from_existing_ledger", retained ? "delivery_retained_verified" : "delivery_empty_metadata"];
         var receipt = new ProgrammaticBatchReceipt("pelnoro.programmatic-batch-receipt.v1", lease.Request.RunId, lease.Trust.RequestSha, lease.Trust.PolicySha, "failed", report, missing, ProgrammaticBatchContract.Hash(delivery), elapsedMilliseconds, false, false, null);
-        ProgrammaticBatchDelivery.SaveNew(receiptPath, Json.String(receipt), 1048576); return receipt;
+        ProgrammaticBatchDelivery.SaveNew(receiptPath, Json.String(receipt), ProgrammaticBatchContract.ReceiptBytes); return receipt;
     }
 }
 internal static class ProgrammaticBatchStartupFailure
