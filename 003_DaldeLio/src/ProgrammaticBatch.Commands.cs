@@ -158,7 +158,7 @@ internal static class ProgrammaticBatchCommands
                     task_time_limit_seconds=900,max_wall_seconds=880,max_e2_requests=20,
                     max_e2_bytes=4194304,max_e2_profiles=3,
                     consumed_requests=(long?)null,consumed_response_bytes=(long?)null,consumed_wall_seconds=(long?)null,
-                    delivery="exact_manifest_and_receiver_budget",chunk_bytes=1048576,installed=false
+                    delivery="exact_manifest_and_receiver_budget",chunk_bytes=ProgrammaticBatchContract.ChunkBytes,installed=false
                 }
             }));
             return 0;

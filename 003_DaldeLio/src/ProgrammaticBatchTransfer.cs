@@ -66,7 +66,7 @@ public static class ProgrammaticBatchDelivery
         var file = delivery.Files.SingleOrDefault(f => f.FileId == fileId) ?? throw new ProgrammaticPolicyException("batch_file_id");
         // Offsets must fall on 1 MiB boundaries inside the file; for a 2,500,000-byte file the
         // valid offsets are 0, 1048576 and 2097152.
-        ProgrammaticBatchContract.Need(offset >= 0 && offset < file.Bytes && offset % 1048576L == 0, "batch_file_offset");
+        ProgrammaticBatchContract.Need(offset >= 0 && offset < file.Bytes && offset % ProgrammaticBatchContract.ChunkBytes == 0, "batch_file_offset");
         string rootFull = Path.GetFullPath(root);
         string path = Path.GetFullPath(Path.Combine(root, file.RelativePath));
         string trusted = file.RelativePath;
@@ -82,7 +82,7 @@ public static class ProgrammaticBatchDelivery
         read.Position = offset;
         // The last chunk is shorter: at offset 2097152 of a 2,500,000-byte file it is 402848
         // bytes.
-        byte[] bytes = new byte[(int)Math.Min(1048576L, file.Bytes - offset)];
+        byte[] bytes = new byte[(int)Math.Min(ProgrammaticBatchContract.ChunkBytes, file.Bytes - offset)];
         read.ReadExactly(bytes);
         return new
         {
