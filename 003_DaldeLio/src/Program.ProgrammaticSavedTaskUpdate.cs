@@ -45,8 +45,8 @@ internal static class ProgrammaticSavedTaskUpdate
         var limit = XmlConvert.ToTimeSpan(limitElement!.Value);
         // Only the 45-second legacy limit and the 900-second batch limit are accepted; the value
         // is rewritten to the PTnS form so equivalent spellings such as PT15M compare equally.
-        Need(limit == TimeSpan.FromSeconds(45) || limit == TimeSpan.FromSeconds(900));
-        var expectedLimit = limit == TimeSpan.FromSeconds(900)
+        Need(limit == TimeSpan.FromSeconds(45) || limit == TimeSpan.FromSeconds(ProgrammaticBatchContract.TaskSeconds));
+        var expectedLimit = limit == TimeSpan.FromSeconds(ProgrammaticBatchContract.TaskSeconds)
             ? "PT900S" : "PT45S";
         limitElement.Value = expectedLimit;
         var arguments = action?.Element(Ns + "Exec")?.Element(Ns + "Arguments")?.Value;

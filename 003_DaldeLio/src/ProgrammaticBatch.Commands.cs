@@ -117,7 +117,7 @@ internal static class ProgrammaticBatchCommands
             Console.WriteLine(Json.String(new
             {
                 schema_version="pelnoro.programmatic-candidate-scope.v1",
-                task_time_limit_seconds=900,maximum_wall_clock_seconds=880,maximum_e2_requests=20,
+                task_time_limit_seconds=ProgrammaticBatchContract.TaskSeconds,maximum_wall_clock_seconds=ProgrammaticBatchContract.WorkerSeconds,maximum_e2_requests=20,
                 approved=false,extra_request_records=0,installed=false,
                 note="Real protected control approval, approved baseline/input staging and installation are required; legacy roundtrip adapter is implemented."
             }));
@@ -130,7 +130,7 @@ internal static class ProgrammaticBatchCommands
             {
                 RunId=proposedRun,StorageRoot=ProgrammaticBatchContract.RunPath(TrialRoot,proposedRun),
                 Mode="bound_batch",BudgetStatus="unapproved_proposal",MaxRequests=120,
-                MaxResponseBytes=41943040,MaxWallSeconds=880,MaxE2Requests=20,MaxE2Bytes=4194304,MaxE2Profiles=3
+                MaxResponseBytes=41943040,MaxWallSeconds=ProgrammaticBatchContract.WorkerSeconds,MaxE2Requests=20,MaxE2Bytes=4194304,MaxE2Profiles=3
             };
             ProgrammaticCandidate[] seeds=[new ProgrammaticCandidate(
                 "https://registry.modelcontextprotocol.io/v0.1/servers?limit=100&version=latest","registry","registry-pilot")];
@@ -139,7 +139,7 @@ internal static class ProgrammaticBatchCommands
             // The all-zero 64-character hash fills the first hash field of this unapproved
             // proposal; config and seeds hashes come from the values printed alongside.
             ProgrammaticBatchPolicy policy=new("pelnoro.programmatic-batch-policy.v1",false,false,null,null,null,
-                new string('0',64),configSha,seedsSha,120,41943040,900,880,20,4194304,3,
+                new string('0',64),configSha,seedsSha,120,41943040,ProgrammaticBatchContract.TaskSeconds,ProgrammaticBatchContract.WorkerSeconds,20,4194304,3,
                 [new ProgrammaticBatchService("registry-pilot","https://registry.modelcontextprotocol.io","/v0.1/servers",[])],
                 [new ProgrammaticBatchFile("config.json",Encoding.UTF8.GetByteCount(Json.String(config)),configSha),
                     new ProgrammaticBatchFile("seeds.json",Encoding.UTF8.GetByteCount(Json.String(seeds)),seedsSha)],
@@ -155,7 +155,7 @@ internal static class ProgrammaticBatchCommands
                 budget=new
                 {
                     approved=false,proposal=true,max_requests=120,max_response_bytes=41943040,
-                    task_time_limit_seconds=900,max_wall_seconds=880,max_e2_requests=20,
+                    task_time_limit_seconds=ProgrammaticBatchContract.TaskSeconds,max_wall_seconds=ProgrammaticBatchContract.WorkerSeconds,max_e2_requests=20,
                     max_e2_bytes=4194304,max_e2_profiles=3,
                     consumed_requests=(long?)null,consumed_response_bytes=(long?)null,consumed_wall_seconds=(long?)null,
                     delivery="exact_manifest_and_receiver_budget",chunk_bytes=ProgrammaticBatchContract.ChunkBytes,installed=false

@@ -39,7 +39,7 @@ internal static class ProgrammaticBatchWorker
             var consumed = Path.Combine(run, "consumed.json"); var resume = File.Exists(consumed);
             // resumeNotAfter is 900 seconds after the request's NotBeforeUtc; for example,
             // 12:00:00 gives 12:15:00.
-            ProgrammaticBatchDelivery.SaveNew(consumed, Json.String(new { lease.Trust.RequestSha, lease.Trust.PolicySha, config.RunId, lease.WorkerDeadline, resumeNotAfter = lease.Request.NotBeforeUtc.AddSeconds(900) }), 4096);
+            ProgrammaticBatchDelivery.SaveNew(consumed, Json.String(new { lease.Trust.RequestSha, lease.Trust.PolicySha, config.RunId, lease.WorkerDeadline, resumeNotAfter = lease.Request.NotBeforeUtc.AddSeconds(ProgrammaticBatchContract.TaskSeconds) }), 4096);
             // The baseline is copied only when no catalog exists. A resumed run therefore keeps
             // the catalog it has already built instead of being reset to the baseline.
             if (lease.Policy.IdentityBaselineReady && !File.Exists(Path.Combine(run, "catalog.sqlite")))

@@ -221,7 +221,7 @@ public static class ProgrammaticEndpointPlan
     /// <summary>Creates a bounded batch for explicitly selected endpoints; an empty selection is the transparent first-endpoint default.</summary>
     public static ProgrammaticEndpointProposal ProposeSelected(ProgrammaticEndpointExport export, ProgrammaticRunConfig config, ProgrammaticProtocolStep[] minimumPlan, string[] endpoints)
     {
-        Need(config.MaxRequests <= 120 && config.MaxResponseBytes <= 41943040 && config.MaxWallSeconds <= 880 && config.MaxE2Requests <= 20 && config.MaxE2Bytes <= 4194304 && config.MaxE2Profiles <= 3, "endpoint_proposal_total_limits");
+        Need(config.MaxRequests <= 120 && config.MaxResponseBytes <= 41943040 && config.MaxWallSeconds <= ProgrammaticBatchContract.WorkerSeconds && config.MaxE2Requests <= 20 && config.MaxE2Bytes <= 4194304 && config.MaxE2Profiles <= 3, "endpoint_proposal_total_limits");
         // At most three endpoints may be selected, and two spellings that canonicalize to the same
         // URL count as duplicates.
         Need(endpoints.Length <= 3 && endpoints.Select(Canonical).Distinct(StringComparer.Ordinal).Count() == endpoints.Length, "endpoint_selection_size_or_duplicate");
