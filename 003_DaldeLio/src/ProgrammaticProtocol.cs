@@ -62,14 +62,14 @@ public sealed class ProgrammaticProtocol
     private static event Action<string, ProgrammaticProtocol, long>? SerialChanged;
     internal IDisposable WatchSerial(Action<ProgrammaticProtocol, long> observer)
     {
-        void H(string database, ProgrammaticProtocol source, long at)
+        void OnSerialChanged(string database, ProgrammaticProtocol source, long at)
         {
             // Events are raised for every database; this filter passes on only those for this
             // instance's database.
             if (database == catalog.Database) observer(source, at);
         }
-        SerialChanged += H;
-        return new SerialWatch(H);
+        SerialChanged += OnSerialChanged;
+        return new SerialWatch(OnSerialChanged);
     }
     private void SerialEdge()
     {
