@@ -121,7 +121,7 @@
     session.then(function (s) { return s.saved().then(function (device) { return device ? s.accountGet('/api/v1/account/me') : null; }); }).then(function (me) {
       var select = byId('intent-principal');
       if (!me) return;
-      select.replaceChildren.apply(select, me.principals.map(function (p) { var option = new Option(p.display_name + ' · ' + p.kind + ' · ' + p.assurance, p.principal_id); return option; }));
+      select.replaceChildren.apply(select, me.principals.map(function (p) { return new Option(p.display_name + ' · ' + p.kind + ' · ' + p.assurance, p.principal_id); }));
       select.disabled = false;
       byId('intent-principal-summary').hidden = false;
       show('intent-principal-summary', me.email + ' · ' + me.assurance);
