@@ -327,15 +327,15 @@ WHERE c.service_id=$id AND s.withdrawn=0 AND p.status='approved' AND p.public_pa
         // are never merged.
         foreach (var grp in rows.GroupBy(r => (r.Context, r.Revision)))
         {
-            var rr = grp.Select(r => r.Summary).ToArray();
-            long Outcome(string value) => rr.LongCount(row => row.BuyerOutcome == value);
+            var summaries = grp.Select(r => r.Summary).ToArray();
+            long Outcome(string value) => summaries.LongCount(row => row.BuyerOutcome == value);
             // Confirmation and dispute counts can overlap the outcome counts and are not meant to
             // be added. The system-observed count is always 0 here.
-            groups.Add(new CatalogPerformanceGroup(grp.Key.Context, grp.Key.Revision, rr.Length,
-                rr.LongCount(row => row.BuyerOutcome != null), Outcome("completed_as_agreed"),
+            groups.Add(new CatalogPerformanceGroup(grp.Key.Context, grp.Key.Revision, summaries.Length,
+                summaries.LongCount(row => row.BuyerOutcome != null), Outcome("completed_as_agreed"),
                 Outcome("completed_with_rework"), Outcome("not_completed"), Outcome("ended_without_engagement"),
-                Outcome("unknown"), rr.LongCount(row => row.BuyerOutcome == null),
-                rr.LongCount(row => row.ProviderConfirmed), 0, rr.LongCount(row => row.Disputed)));
+                Outcome("unknown"), summaries.LongCount(row => row.BuyerOutcome == null),
+                summaries.LongCount(row => row.ProviderConfirmed), 0, summaries.LongCount(row => row.Disputed)));
         }
         return new CatalogPerformance("current_consented_public_cooperations", groups.ToArray(),
             "仅自愿公开且当前可发布的记录；按语境及名片版本分组。缺反馈不算失败。确认/系统观察/分歧可重叠，不相加；测试不代表真实成交，无成功率、星级或收入推断。",
