@@ -198,11 +198,11 @@ CREATE INDEX content_backfill_reserved ON content_backfill_attempts(job_id,outco
         {
             // Only these wrapper properties are searched for categories. Other nested objects are
             // not.
-            if(p.Name is "category" or "categories" or "semantic_category")fs(p.Value,categories);
+            if(p.Name is "category" or "categories" or "semantic_category")AddCategories(p.Value,categories);
             else if(p.Name is "intent_card" or "library_material" or "changes")BackfillCategories(p.Value,categories);
         }
         // A category is one string or an array of strings; other values name none.
-        static void fs(JsonElement value,HashSet<string> categories)
+        static void AddCategories(JsonElement value,HashSet<string> categories)
         {
             if(value.ValueKind==JsonValueKind.String)categories.Add(value.GetString()!);
             else if(value.ValueKind==JsonValueKind.Array)foreach(var v in value.EnumerateArray())if(v.ValueKind==JsonValueKind.String)categories.Add(v.GetString()!);
