@@ -27,8 +27,8 @@ public sealed partial class CatalogStore
   // source-version is only a transport dedupe key.  The record key is the canonical public publication:
   // an updated version of the same service must enter the same publication path.
   if(source.IsService){
-   var oid=source.OwnerVerified && source.StrongIdentityKey!=null && source.OwnerEvidenceRef!=null ? source.StrongIdentityKey : null;
-   if(oid!=null)id=Scalar(db,tx,"SELECT resource_id FROM programmatic_identity_keys WHERE identity_key=$key",("$key",oid)) as string;
+   var identityKey=source.OwnerVerified && source.StrongIdentityKey!=null && source.OwnerEvidenceRef!=null ? source.StrongIdentityKey : null;
+   if(identityKey!=null)id=Scalar(db,tx,"SELECT resource_id FROM programmatic_identity_keys WHERE identity_key=$key",("$key",identityKey)) as string;
    // Automation may observe the same endpoint repeatedly but has no owner proof.  The weak parser stream
    // attaches to its own concrete record; nothing automatic becomes canonical by content hash or title.
    id??=Scalar(db,tx,"SELECT resource_id FROM programmatic_sources WHERE source_id=$source AND record_key=$record AND resource_id IS NOT NULL ORDER BY latest DESC,created_at DESC LIMIT 1",("$source",source.SourceId),("$record",source.RecordKey)) as string;
@@ -37,7 +37,7 @@ public sealed partial class CatalogStore
    if(id==null && source.RecordKey=="document" && source.Family is not("registry" or "package_index")) using(var c=Store.Cmd(db,"SELECT resource_id FROM programmatic_legacy_documents WHERE url=$url ORDER BY resource_id",("$url",ProgrammaticUrl.Normalize(url)))){c.Transaction=tx;using var r=c.ExecuteReader();if(r.Read()){var x=r.GetString(0);if(!r.Read())id=x;}}
    // The fallback id depends only on the strong identity key, or on source id plus record key, so
    // repeat observations of the same record land on the same card without any earlier row.
-   id??="cap-p-"+Hash(oid??source.SourceId+"\n"+source.RecordKey)[..24];
+   id??="cap-p-"+Hash(identityKey??source.SourceId+"\n"+source.RecordKey)[..24];
    // a public identity alias is a redirect, not a second thing for the resource card to represent.
    var current=Scalar(db,tx,"SELECT body_json FROM public_capabilities WHERE service_id=$id",("$id",id)) as string;
    // Alias chains are followed at most 8 hops, so a cycle of aliases cannot loop forever; the last
@@ -48,7 +48,7 @@ public sealed partial class CatalogStore
    // An existing card with no programmatic metadata that has a legacy document row is flagged as
    // baseline identity, keeping it apart from cards created through this path.
    if(current is not null && oldMetadata is null && Convert.ToInt64(Scalar(db,tx,"SELECT count(*) FROM programmatic_legacy_documents WHERE resource_id=$id",("$id",id)))>0)metadata["baseline_identity"]=true;
-   if(oid==null && metadata["identity_status"]?.GetValue<string>()=="pending"){
+   if(identityKey==null && metadata["identity_status"]?.GetValue<string>()=="pending"){
     // Same-title matches are only recorded as weak hints for review and never change which
     // resource this source attaches to.
     var weak=new JsonArray();using var same=Store.Cmd(db,"SELECT service_id FROM public_capabilities WHERE service_id<>$id AND json_extract(body_json,'$.title')=$title",("$id",id),("$title",source.Title));same.Transaction=tx;using var rs=same.ExecuteReader();while(rs.Read())weak.Add(new JsonObject{["resource_id"]=rs.GetString(0),["reason"]="same_title_is_weak_not_identity"});
@@ -56,7 +56,7 @@ public sealed partial class CatalogStore
    }
    // Owner-verified identity overrides a pending status; without owner proof the status stays as
    // the existing metadata has it.
-   if(oid!=null){metadata["identity_status"]="confirmed";metadata["strong_identity_key"]=oid;metadata["owner_evidence_ref"]=source.OwnerEvidenceRef;}
+   if(identityKey!=null){metadata["identity_status"]="confirmed";metadata["strong_identity_key"]=identityKey;metadata["owner_evidence_ref"]=source.OwnerEvidenceRef;}
    var sources=metadata["source_ids"]!.AsArray();if(!sources.Any(x=>x?.GetValue<string>()==source.SourceId))sources.Add(source.SourceId);
    AddProfile(metadata,source.Endpoint,"E0","unknown",null,false);
    // An existing material with the same URL and content hash is reused; otherwise the id is
@@ -104,7 +104,7 @@ public sealed partial class CatalogStore
    }
    // The identity key is bound only after the card write has succeeded; an existing binding for
    // the key is left as it is.
-   if(oid!=null)Run(db,tx,"INSERT OR IGNORE INTO programmatic_identity_keys VALUES($key,$id,'verified_service_record',$evidence)",("$key",oid),("$id",id!),("$evidence",source.OwnerEvidenceRef!));
+   if(identityKey!=null)Run(db,tx,"INSERT OR IGNORE INTO programmatic_identity_keys VALUES($key,$id,'verified_service_record',$evidence)",("$key",identityKey),("$id",id!),("$evidence",source.OwnerEvidenceRef!));
    if(Scalar(db,tx,"SELECT 1 FROM library_materials WHERE material_id=$id",("$id",materialId))==null){
     var bytes=Encoding.UTF8.GetBytes(read.Text);
     Run(db,tx,"INSERT INTO library_materials VALUES($material,$id,$url,$key,$sha,$title,$type,$decoded,$text,$textsha,$textbytes,$at,$capture)",
