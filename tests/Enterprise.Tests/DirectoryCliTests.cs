@@ -20,7 +20,7 @@ public class DirectoryCliTests
         while (!File.Exists(Path.Combine(dir.FullName, "Enterprise.slnx"))) dir = dir.Parent!;
         return dir.FullName;
     }
-    internal static string Program => Path.Combine(Root, "003_DaldeLio", "bin", AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug", "net10.0", "CalbeNix.Directory.dll");
+    internal static string Program => Path.Combine(Root, "DaldeLio", "bin", AppContext.BaseDirectory.Contains("Release") ? "Release" : "Debug", "net10.0", "CalbeNix.Directory.dll");
 
     internal static async Task<(int Exit, string Out, string Err)> Run(ProcessStartInfo info)
     {
@@ -215,7 +215,7 @@ public sealed class DirectoryWineFixture : IDisposable
         System.IO.Directory.CreateDirectory(Drive);
         var rid = System.Runtime.InteropServices.RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.Arm64 ? "win-arm64" : "win-x64";
         var publish = new ProcessStartInfo("dotnet") { WorkingDirectory = DirectoryCliTests.Root };
-        foreach (var a in new[] { "publish", "003_DaldeLio", "-c", "Release", "-r", rid, "--self-contained", "-o", Out }) publish.ArgumentList.Add(a);
+        foreach (var a in new[] { "publish", "DaldeLio", "-c", "Release", "-r", rid, "--self-contained", "-o", Out }) publish.ArgumentList.Add(a);
         var (exit, output, error) = DirectoryCliTests.Run(publish).GetAwaiter().GetResult();
         Assert.True(exit == 0, output + error);
         var boot = new ProcessStartInfo("wineboot", "-i"); Environment(boot);

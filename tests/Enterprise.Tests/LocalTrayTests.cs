@@ -29,7 +29,7 @@ public sealed class WineTray : IDisposable
         Directory.CreateDirectory(Folder);
         _ = WineNode.Which("wine") ?? throw new InvalidOperationException("wine is not installed (apt-get install -y wine wine64)");
         var rid = RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "win-arm64" : "win-x64";
-        foreach (var (project, output) in new[] { ("002_PelnoRoLocal", "owner"), ("001_PelnoRo", "owner/reference"), ("003_DaldeLio", "owner/site") })
+        foreach (var (project, output) in new[] { ("PelnoRo.Local", "owner"), ("PelnoRo.Reference", "owner/reference"), ("DaldeLio", "owner/site") })
         {
             var publish = Run("dotnet", ["publish", Path.Combine(WineNode.RepositoryRoot(), project), "-c", "Release", "-r", rid,
                 "--self-contained", "-o", Path.Combine(Package, output), "-v", "q", "-nologo"], TimeSpan.FromMinutes(10));

@@ -5,7 +5,7 @@ using Xunit;
 namespace Enterprise.Tests;
 
 /// <summary>
-/// Publishes 004_CalbeNixNode once per test run for Windows (win-x64, or win-arm64 on an arm64
+/// Publishes CalbeNix.Node once per test run for Windows (win-x64, or win-arm64 on an arm64
 /// machine), makes one WINEPREFIX, and runs CalbeNix.Node.exe under Wine. Tests that use it must
 /// not skip: when Wine or the publish is broken the fixture fails with the reason.
 /// </summary>
@@ -23,7 +23,7 @@ public sealed class WineNode : IDisposable
         var wine = Which("wine") ?? throw new InvalidOperationException("wine is not installed (apt-get install -y wine wine64)");
         var rid = RuntimeInformation.OSArchitecture == Architecture.Arm64 ? "win-arm64" : "win-x64";
         var output = Path.Combine(Folder, "owner");
-        var publish = Run("dotnet", ["publish", Path.Combine(RepositoryRoot(), "004_CalbeNixNode"), "-c", "Release", "-r", rid,
+        var publish = Run("dotnet", ["publish", Path.Combine(RepositoryRoot(), "CalbeNix.Node"), "-c", "Release", "-r", rid,
             "--self-contained", "-o", output, "-v", "q", "-nologo"], null, TimeSpan.FromMinutes(10));
         if (publish.ExitCode != 0)
             throw new InvalidOperationException("dotnet publish of 004 failed:\n" + Tail(publish.Stdout + publish.Stderr));
