@@ -19,7 +19,7 @@ internal sealed record CaptureSelectedPasswordSnapshot(
 internal static class CaptureSelectedPasswordRecovery
 {
     internal const string Schema = "pelnoro.selected-password-recovery.v1";
-    private const string LogonSid = "S-1-5-21-1111111111-2222222222-3333333333-1000";
+    private const string LogonSid = CaptureFixedRecovery.Sid;
     private static readonly object NativeStatusKey = new();
 
     /// <summary>
