@@ -97,7 +97,7 @@ if(NodeWorkStore.ServiceWithdrawn(d,t,offering.ServiceId))continue;var service=S
     /// expected value; availability keeps it. The cursor only moves forward through MAX, so an
     /// older cursor never rolls it back.
     /// </summary>
-    internal void Complete(DirectoryEvent item,long cursor){var p=item.Delivery;access.Transaction((d,t)=>{Run(d,t,"UPDATE outbox SET status='delivered' WHERE event_id=$id AND kind=$kind AND status='delivering'",("$id",item.EventId),("$kind",Kind));if(p.Purpose=="activity")return true;var expectedRevision=p.ExpectedRevision+(p.Purpose is "service-card" or "withdraw"?1:0);Run(d,t,@"UPDATE directory_sync_services SET revision=$revision,
+    internal void Complete(DirectoryEvent item,long cursor){var p=item.Delivery;access.Transaction((d,t)=>{if(Run(d,t,"UPDATE outbox SET status='delivered' WHERE event_id=$id AND kind=$kind AND status='delivering'",("$id",item.EventId),("$kind",Kind))==0||p.Purpose=="activity")return true;var expectedRevision=p.ExpectedRevision+(p.Purpose is "service-card" or "withdraw"?1:0);Run(d,t,@"UPDATE directory_sync_services SET revision=$revision,
     fingerprint=CASE WHEN $purpose='service-card' THEN $fingerprint ELSE fingerprint END,
     withdrawn=CASE WHEN $purpose='withdraw' THEN 1 ELSE withdrawn END,
     last_state=$state,last_at_ms=$now WHERE base_url=$url AND service_id=$id",
