@@ -369,7 +369,7 @@ public sealed class ProgrammaticParser
         {
         // Only documents with more than one server are split per server. Otherwise the page is
         // parsed as one record.
-        var documents = StructuredDocuments(read).Where(static d => (d.Document["mcpServers"] ?? d.Document["mcp_servers"]) is JsonObject servers && servers.Count > 1).ToArray();
+        var documents = StructuredDocuments(read).Where(static d => { try { return (d.Document["mcpServers"] ?? d.Document["mcp_servers"]) is JsonObject servers && servers.Count > 1; } catch (ArgumentException) { return false; } }).ToArray();
         if (documents.Length == 0) return [new(source, Parse(read, source))];
         List<ProgrammaticRecordParse> parsed = [];
         foreach (var (document, selector, provenance) in documents)

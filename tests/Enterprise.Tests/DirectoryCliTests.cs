@@ -371,6 +371,26 @@ public class DirectoryCliWineTests(DirectoryWineFixture wine) : IClassFixture<Di
     }
 
     [Fact]
+    public async Task Programmatic_fixture_crawl_completes_over_a_json_source_that_repeats_a_name()
+    {
+        const string Worktree = @"D:\Projects\CalbeNixYellowPages\.local\worktrees\pelnoro-deep-v1";
+        var fixtures = wine.Host(Worktree + @"\fixtures-parse"); System.IO.Directory.CreateDirectory(fixtures);
+        File.WriteAllText(Path.Combine(fixtures, "seeds.json"), """{"schema_version":"pelnoro.programmatic-seeds.v1","run_id":"x","seeds":[{"url":"https://example.com/tool.json","family":"directory_chain","root_seed_id":"seed-1"}]}""");
+        File.WriteAllText(Path.Combine(fixtures, "manifest.json"), """{"schema_version":"pelnoro.programmatic-fixture-manifest.v1","seeds":[],"responses":[{"method":"GET","url":"https://example.com/tool.json","status":200,"body":"{\"name\":\"a\",\"name\":\"b\",\"description\":\"x\"}","content_type":"application/json"}]}""");
+        File.WriteAllText(Path.Combine(fixtures, "campaign.json"), "{}");
+        var run = Offline + "parse";
+        var (exit, stdout, stderr) = await wine.Run("--programmatic-campaign-config", Worktree + @"\fixtures-parse\campaign.json", "--programmatic-run-dir", run, "--programmatic-run-id", "parse-1",
+            "--programmatic-max-requests", "10", "--programmatic-max-response-bytes", "1048576", "--programmatic-max-document-bytes", "262144", "--programmatic-max-wall-seconds", "240",
+            "--programmatic-max-host-requests", "5", "--programmatic-max-e2-requests", "0", "--programmatic-max-e2-bytes", "0", "--programmatic-max-seeds", "5",
+            "--programmatic-mode", "offline_fixture", "--programmatic-lifecycle", "serial", "--programmatic-transport", "fixture",
+            "--programmatic-frozen-seeds", Worktree + @"\fixtures-parse\seeds.json", "--programmatic-fixture-manifest", Worktree + @"\fixtures-parse\manifest.json");
+        // A repeated name in the top-level object is read as one record, not an unhandled exception.
+        Assert.True(exit == 0 && !stderr.Contains("Unhandled exception"), stdout + stderr);
+        var report = JsonNode.Parse(File.ReadAllText(wine.Host(run + @"\run-report.json")))!;
+        Assert.Equal("completed", (string?)report["status"]); Assert.Equal(1, (int)report["processed"]!);
+    }
+
+    [Fact]
     public async Task Batch_task_template_verifies_and_a_changed_time_limit_is_refused()
     {
         var (exit, stdout, stderr) = await wine.Run("--programmatic-batch-template");
