@@ -118,7 +118,7 @@ public sealed partial class CatalogStore
             true, id, lease.ExpectedVersion, publicFields,
             [source.Url],
             "Deterministic extraction from captured evidence; no model or capability execution."), Json.Options);
-        var result = WritePublicCorrectionIn(db, tx, envelope, origin, b => { b["programmatic"] = metadata; b["library_material"]!["organization"] = "organized";
+        var result = WritePublicCorrectionIn(db, tx, envelope, origin, b => { b["programmatic"] = metadata; b["library_material"] ??= new JsonObject(); b["library_material"]!["organization"] = "organized";
             b["library_material"]!["semantic_state"] = parsed.SemanticCategory == "unknown" ? "unknown" : "classified";
             b["library_material"]!["semantic_category"] = parsed.SemanticCategory; }, PublicContributionPolicy.CapturedPublic);
         // Anything other than a published result throws inside the transaction, so the lease and
