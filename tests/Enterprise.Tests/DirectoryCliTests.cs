@@ -223,7 +223,7 @@ public sealed class DirectoryWineFixture : IDisposable
         var link = Path.Combine(Prefix, "dosdevices", "d:");
         if (new FileInfo(link).LinkTarget != Drive) { File.Delete(link); File.CreateSymbolicLink(link, Drive); }
     }
-    public void Environment(ProcessStartInfo info) { info.Environment["WINEPREFIX"] = Prefix; info.Environment["WINEDEBUG"] = "-all"; }
+    public void Environment(ProcessStartInfo info) { info.Environment["WINEPREFIX"] = Prefix; info.Environment["WINEDEBUG"] = "-all"; info.Environment["DOTNET_EnableWriteXorExecute"] = "0"; }
     public Task<(int Exit, string Out, string Err)> Run(params string[] args)
     {
         var info = new ProcessStartInfo("wine"); Environment(info);
@@ -371,12 +371,12 @@ public class DirectoryCliWineTests(DirectoryWineFixture wine) : IClassFixture<Di
     }
 
     [Fact]
-    public async Task Programmatic_fixture_crawl_completes_over_a_json_source_that_repeats_a_name()
+    public async Task Programmatic_fixture_crawl_reads_a_crlf_text_and_a_json_that_repeats_a_name()
     {
         const string Worktree = @"D:\Projects\CalbeNixYellowPages\.local\worktrees\pelnoro-deep-v1";
         var fixtures = wine.Host(Worktree + @"\fixtures-parse"); System.IO.Directory.CreateDirectory(fixtures);
-        File.WriteAllText(Path.Combine(fixtures, "seeds.json"), """{"schema_version":"pelnoro.programmatic-seeds.v1","run_id":"x","seeds":[{"url":"https://example.com/tool.json","family":"directory_chain","root_seed_id":"seed-1"}]}""");
-        File.WriteAllText(Path.Combine(fixtures, "manifest.json"), """{"schema_version":"pelnoro.programmatic-fixture-manifest.v1","seeds":[],"responses":[{"method":"GET","url":"https://example.com/tool.json","status":200,"body":"{\"name\":\"a\",\"name\":\"b\",\"description\":\"x\"}","content_type":"application/json"}]}""");
+        File.WriteAllText(Path.Combine(fixtures, "seeds.json"), """{"schema_version":"pelnoro.programmatic-seeds.v1","run_id":"x","seeds":[{"url":"https://example.com/tool.json","family":"directory_chain","root_seed_id":"seed-1"},{"url":"https://example.com/tool.txt","family":"directory_chain","root_seed_id":"seed-2"}]}""");
+        File.WriteAllText(Path.Combine(fixtures, "manifest.json"), """{"schema_version":"pelnoro.programmatic-fixture-manifest.v1","seeds":[],"responses":[{"method":"GET","url":"https://example.com/tool.json","status":200,"body":"{\"name\":\"a\",\"name\":\"b\",\"description\":\"x\"}","content_type":"application/json"},{"method":"GET","url":"https://example.com/tool.txt","status":200,"body":"# PDF table tool\r\nTurns PDF tables into CSV, free plan included.\r\n","content_type":"text/plain"}]}""");
         File.WriteAllText(Path.Combine(fixtures, "campaign.json"), "{}");
         var run = Offline + "parse";
         var (exit, stdout, stderr) = await wine.Run("--programmatic-campaign-config", Worktree + @"\fixtures-parse\campaign.json", "--programmatic-run-dir", run, "--programmatic-run-id", "parse-1",
@@ -387,7 +387,11 @@ public class DirectoryCliWineTests(DirectoryWineFixture wine) : IClassFixture<Di
         // A repeated name in the top-level object is read as one record, not an unhandled exception.
         Assert.True(exit == 0 && !stderr.Contains("Unhandled exception"), stdout + stderr);
         var report = JsonNode.Parse(File.ReadAllText(wine.Host(run + @"\run-report.json")))!;
-        Assert.Equal("completed", (string?)report["status"]); Assert.Equal(1, (int)report["processed"]!);
+        Assert.Equal("completed", (string?)report["status"]); Assert.Equal(2, (int)report["processed"]!);
+        // A prose line ending in CR LF is the text source's description.
+        using var db = new SqliteConnection("Data Source=" + wine.Host(run + @"\catalog.sqlite") + ";Pooling=False"); db.Open();
+        using var summary = db.CreateCommand(); summary.CommandText = "SELECT group_concat(json_extract(body_json,'$.summary'),'|') FROM public_capabilities";
+        Assert.Contains("Turns PDF tables into CSV, free plan included.", summary.ExecuteScalar() as string);
     }
 
     [Fact]
