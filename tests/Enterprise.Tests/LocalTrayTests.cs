@@ -288,7 +288,9 @@ public sealed class LocalTrayTests(WineTray wine)
             using var buyer = wine.Start(["--buyer"]);
             try
             {
-                var window = WineTray.Until(() => wine.Xdotool("search", "--name", "PelnoRo · 需求方"), found => found.Length > 0, "buyer window")[0];
+                // A window found before it is shown, or shown before it takes input, misses the first keys.
+                var window = WineTray.Until(() => wine.Xdotool("search", "--onlyvisible", "--name", "PelnoRo · 需求方"), found => found.Length > 0, "buyer window")[0];
+                Thread.Sleep(2000);
                 // Keys go through XTEST with the pointer on the window (its dialogs open over it): with no window manager the
                 // X focus follows the pointer, and the shifted characters of C:\ paths need real key events.
                 wine.Xdotool("mousemove", "--window", window, "300", "170");
